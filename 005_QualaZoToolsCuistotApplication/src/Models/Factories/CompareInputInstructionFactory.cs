@@ -1,0 +1,53 @@
+using QualaZo.Tools.Cuistot.Application.Interfaces;
+using QualaZo.Tools.Cuistot.Application.Models.Comparison;
+using QualaZo.Tools.Cuistot.Application.Models.Variable;
+using System.Collections.Generic;
+using static QualaZo.Tools.Cuistot.Application.Models.Comparison.CompareInput;
+
+namespace QualaZo.Tools.Cuistot.Application.Models.Factories
+{
+    public class CompareInputInstructionFactory : InstructionFactory
+    {
+        public CompareInputInstructionFactory() { }
+
+        public override IInstruction CreateInstruction(int id, string instructionDisplayName, IDictionary<string, string> arguments)
+        {
+            var vectorArgs = InstructionFactoryHelpers.GetVectorSpecifications<CompareInput>();
+            InstructionFactoryHelpers.CheckFactoryArguments<CompareInput>(vectorArgs, arguments);
+
+            var input = InstructionFactoryHelpers.GetVariableVector<string, CompareInput>(vectorArgs, arguments, "Input");
+
+            // Check Type
+            List<string> compType = new List<string>();
+            compType.Add("contains");
+            compType.Add("startswith");
+            compType.Add("endswith");
+            compType.Add("equals");
+            foreach (var t in compType)
+            {
+                var tVal = GetOptionalArgument(t, arguments);
+                if (tVal != null)
+                {
+                    arguments.Add("Type", tVal);
+                    break;
+                }
+
+                tVal = GetOptionalArgument("not" + t, arguments);
+
+                if (tVal != null)
+                {
+                    arguments.Add("Type", tVal);
+                    arguments.Add("Invert", "True");
+                    break;
+                }
+            }
+
+            var type = InstructionFactoryHelpers.GetVariableVector<CompareType, CompareInput>(vectorArgs, arguments, "Type");
+            var invert = InstructionFactoryHelpers.GetVariableVector<bool, CompareInput>(vectorArgs, arguments, "Invert");
+            var comparing = InstructionFactoryHelpers.GetVariableVector<string, CompareInput>(vectorArgs, arguments, "Comparing");
+            var output = InstructionFactoryHelpers.GetVariableVector<bool, CompareInput>(vectorArgs, arguments, "Output");
+
+            return new CompareInput(id, instructionDisplayName, input, comparing, type, output, invert);
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using MediatR;
+using System.Collections.Generic;
+using QualaZo.Tools.Cuistot.Application.Interfaces;
+using QualaZo.Tools.Cuistot.Application.Models.Host;
+
+namespace QualaZo.Tools.Cuistot.Application.Models.Factories
+{
+    /// <inheritdoc />
+    public class SetComputerNameInstructionFactory : InstructionFactory
+    {
+        private readonly IMediator m_mediator;
+
+        /// <summary>
+        /// Default ctor.
+        /// </summary>
+        /// <param name="mediator"></param>
+        public SetComputerNameInstructionFactory(IMediator mediator)
+        {
+            m_mediator = mediator;
+        }
+
+        /// <inheritdoc />
+        public override IInstruction CreateInstruction(int id, string instructionDisplayName, IDictionary<string, string> arguments)
+        {
+            // Get the specs from the instruction type Vector.
+            var specifications = InstructionFactoryHelpers.GetVectorSpecifications<SetComputerName>();
+            // Check the specs based on the arguments (mandatory, optional, default value)
+            specifications.CheckFactoryArguments<SetComputerName>(arguments);
+
+            // Create the VariableVector for arguments, based on the specifications metadata (defined on the instruction_type)
+            var newNameVector = specifications.GetVariableVector<string, SetComputerName>(arguments, nameof(SetComputerName.NewName));
+
+            // Create the instruction with all the required vector on proper type
+            // This pattern is used so you cannot create an instruction without being forced to respect the specifications.
+            var setComputerName = new SetComputerName(id, instructionDisplayName, newNameVector, m_mediator);
+            return setComputerName;
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using MediatR;
+using System.Collections.Generic;
+using QualaZo.Tools.Cuistot.Application.Interfaces;
+using QualaZo.Tools.Cuistot.Application.Models.Service;
+
+namespace QualaZo.Tools.Cuistot.Application.Models.Factories
+{
+    /// <inheritdoc />
+    public class SetServiceDescriptionInstructionFactory : InstructionFactory
+    {
+        private readonly IMediator m_mediator;
+
+        /// <summary>
+        /// Default ctor.
+        /// </summary>
+        public SetServiceDescriptionInstructionFactory(IMediator mediator)
+        {
+            m_mediator = mediator;
+        }
+
+        /// <inheritdoc />
+        public override IInstruction CreateInstruction(int id, string instructionDisplayName, IDictionary<string, string> arguments)
+        {
+            // Get the specs from the instruction type Vector.
+            var specifications = InstructionFactoryHelpers.GetVectorSpecifications<SetServiceDescription>();
+            // Check the specs based on the arguments (mandatory, optional, default value)
+            specifications.CheckFactoryArguments<SetServiceDescription>(arguments);
+
+            // Create the VariableVector for arguments, based on the specifications metadata (defined on the instruction_type)
+            var serviceNameVector = specifications.GetVariableVector<string, SetServiceDescription>(arguments, nameof(SetServiceDescription.Name));
+            var newDescriptionVector = specifications.GetVariableVector<string, SetServiceDescription>(arguments, nameof(SetServiceDescription.NewDescription));
+
+            // Create the instruction with all the required vector on proper type
+            // This pattern is used so you cannot create an instruction without being forced to respect the specifications.
+            var setServiceDescription = new SetServiceDescription(id, instructionDisplayName, serviceNameVector, newDescriptionVector, m_mediator);
+            return setServiceDescription;
+        }
+    }
+}

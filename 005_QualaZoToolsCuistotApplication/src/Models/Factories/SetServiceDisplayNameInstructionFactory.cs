@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using QualaZo.Tools.Cuistot.Application.Interfaces;
+using QualaZo.Tools.Cuistot.Application.Models.Service;
+using QualaZo.Tools.Cuistot.Application.Models.Variable;
+using MediatR;
+
+namespace QualaZo.Tools.Cuistot.Application.Models.Factories
+{
+	public class SetServiceDisplayNameInstructionFactory : InstructionFactory
+	{
+		private readonly IMediator m_mediator;
+
+		/// <summary>
+		/// Constructor.
+		/// </summary>
+		/// <param name="mediator">A <see cref="IMediator" /> to be passed on to each instruction.</param>
+		public SetServiceDisplayNameInstructionFactory(IMediator mediator)
+		{
+			m_mediator = mediator;
+		}
+
+		/// <summary>
+		/// Creates an instruction from the specified arguments.
+		/// </summary>
+		/// <param name="id">The id of the instruction.</param>
+		/// <param name="instructionDisplayName">The Description of the instruction.</param>
+		/// <param name="arguments">A set of arguments to be used when creating the instruction. The arguments will be validated for mandatory arguments.</param>
+		/// <returns>An instruction.</returns>
+		/// <exception cref="InvalidArgumentsException">If arguments are invalid.</exception>
+		public override IInstruction CreateInstruction(int id, string instructionDisplayName, IDictionary<string, string> arguments)
+		{
+			var vectorSpecifications = InstructionFactoryHelpers.GetVectorSpecifications<SetServiceDisplayName>();
+
+			InstructionFactoryHelpers.CheckFactoryArguments<SetServiceDisplayName>(vectorSpecifications, arguments);
+
+			var serviceName = InstructionFactoryHelpers.GetVariableVector<string, SetServiceDisplayName>(vectorSpecifications, arguments, "Name");
+			var newDisplayName = InstructionFactoryHelpers.GetVariableVector<string, SetServiceDisplayName>(vectorSpecifications, arguments, "NewDisplayName");
+
+			return new SetServiceDisplayName(
+				id,
+				instructionDisplayName,
+				serviceName,
+				newDisplayName,
+				m_mediator);
+		}
+	}
+}

@@ -1,0 +1,21 @@
+using System;
+using QualaZo.Tools.Cuistot.Domain.Infrastructure;
+
+namespace QualaZo.Tools.Cuistot.Application.Notifications.Package
+{
+    /// <summary>
+    /// Notification that notifies that the execution of an package failed.
+    /// </summary>
+    public class PackageFailedNotification : PackageNotification
+    {
+        /// <summary>
+        /// Gets or set the identifier of the package execution.
+        /// </summary>
+        public Guid PackageExecutionId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the error.
+        /// </summary>
+        public string Reason { get; set; }
+    }
+}

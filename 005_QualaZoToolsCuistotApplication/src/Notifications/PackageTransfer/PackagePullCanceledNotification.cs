@@ -1,0 +1,11 @@
+using QualaZo.Tools.Cuistot.Domain.Notifications;
+
+namespace QualaZo.Tools.Cuistot.Application.Notifications.PackageTransfer
+{
+    public class PackagePullCanceledNotification : PackageTransferNotification
+    {
+        public PackagePullCanceledNotification() : base(NotificationOperation.PullCanceled)
+        {
+        }
+    }
+}

@@ -1,0 +1,61 @@
+using QualaZo.Tools.Cuistot.Application.Attributes;
+using QualaZo.Tools.Cuistot.Application.Exceptions;
+using QualaZo.Tools.Cuistot.Application.Interfaces;
+using QualaZo.Tools.Cuistot.Application.Models;
+using QualaZo.Tools.Cuistot.Application.Models.Instructions;
+using QualaZo.Tools.Cuistot.Application.Models.Wrappers;
+using QualaZo.Tools.Cuistot.Application.Sharp.Requests.Hardware;
+using MediatR;
+using System;
+using System.Threading.Tasks;
+
+namespace QualaZo.Tools.Cuistot.Application.Sharp.Models.Hardware
+{
+    /// <summary>
+    /// Represent an instruction that set the Watchdog on the QualaZo APU hardware.
+    /// </summary>
+    public class SetWatchdogState : BaseInstruction
+    {
+        private readonly IMediator m_mediator;
+
+        /// <summary>
+        /// Represent a vector that indicate the new state of the Watchdog.
+        /// </summary>
+        [VectorSpec("TRUE: The watchdog expect notifications and will reboot the device in case of timeout; FALSE: The watchdog does not expect notifications, and will not reboot the device.", "State", false)]
+        public IVariableVector<bool> State
+        {
+            get;
+        }
+
+        /// <param name="entityId"><see cref="IEntity.Id"/>.</param>
+        /// <param name="description"><inheritdoc/></param>
+        /// <param name="state">Watchdog state vector.</param>
+        /// <param name="mediator"><see cref="Requests.Hardware.WatchdogStateSetRequest"/>.</param>
+        public SetWatchdogState(int entityId, string description, IVariableVector<bool> state, IMediator mediator)
+            : base(entityId, description)
+        {
+            m_mediator = mediator;
+            State = state;
+        }
+
+        /// <inheritdoc/>
+        public override async Task CheckupAsync(IInstructionExecutionContext executionContext)
+        {
+            await Task.CompletedTask;
+        }
+
+        /// <inheritdoc/>
+        public override async Task ExecuteAsync(IInstructionExecutionContext executionContext)
+        {
+            var newState = await State.GetValueAsync(executionContext).ConfigureAwait(false);
+
+            var currentState = await m_mediator.Send(new WatchdogGetStateRequest()).ConfigureAwait(false);
+
+            executionContext.Information($"Watchdog current status is '{(currentState ? "Enabled (true)" : "Disabled (false)")}'.");
+
+            await m_mediator.Send(new WatchdogStateSetRequest { State = newState }).ConfigureAwait(false);
+
+            executionContext.Information($"Watchdog current status is '{(newState ? "Enabled (true)" : "Disabled (false)")}'.");
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace QualaZo.Tools.Cuistot.Common.BasicProviders
+{
+    using System;
+
+    public interface IUniqueIdProvider
+    {
+        Guid NewId { get; }
+    }
+}

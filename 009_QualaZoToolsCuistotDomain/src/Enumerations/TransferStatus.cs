@@ -1,0 +1,13 @@
+/*
+ * Lists the states of one package download.
+ */
+namespace QualaZo.Tools.Cuistot.Domain.Enumerations
+{
+    public enum TransferStatus
+    {
+        Pending,
+        Active,
+        Succeeded,
+        Failed
+    }
+}

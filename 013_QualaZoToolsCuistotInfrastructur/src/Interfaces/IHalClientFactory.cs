@@ -1,0 +1,6 @@
+namespace QualaZo.Tools.Cuistot.Infrastructure.SharpV.Interfaces;
+
+public interface IHalClientFactory
+{
+    IHalClient Create();
+}

@@ -1,0 +1,19 @@
+using System.IO;
+using QualaZo.Tools.Cuistot.Application.Requests.IO.File;
+using MediatR;
+
+namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.IO.File
+{
+    public class FileMoveHandler : RequestHandler<FileMoveRequest>
+    {
+        protected override void Handle(FileMoveRequest request)
+        {
+            if (request.Overwrite && System.IO.File.Exists(request.Destination))
+            {
+                System.IO.File.Delete(request.Destination);
+            }
+
+            System.IO.File.Move(request.Source, request.Destination);
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Diagnostics;
+using System.IO;
+using QualaZo.Tools.Cuistot.Application.Requests.IO.File;
+using MediatR;
+
+namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.IO.File
+{
+    public class FileVersionHandler : RequestHandler<FileVersionRequest, System.Version>
+    {
+        protected override System.Version Handle(FileVersionRequest request)
+        {
+            return new System.Version(FileVersionInfo.GetVersionInfo(request.Path).FileVersion);
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using QualaZo.Tools.Cuistot.Application.Enumerations;
+using QualaZo.Tools.Cuistot.Application.Requests.Service;
+using MediatR;
+using Microsoft.Win32;
+
+namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.Service
+{
+    /// <summary>
+    /// The handler responsible for retrieving a service's automatic start mode.
+    /// </summary>
+    public class ServiceGetAutomaticStartModeHandler : RequestHandler<ServiceGetAutomaticStartModeRequest, StartMode>
+    {
+        protected override StartMode Handle(ServiceGetAutomaticStartModeRequest request)
+        {
+            if (string.IsNullOrEmpty(request.ServiceName))
+                throw new ArgumentNullException("ServiceName", "Service name cannot be empty.");
+
+            using (var serviceRegKey =
+                Microsoft.Win32.Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Services\{request.ServiceName}", true))
+            {
+                if (serviceRegKey == null)
+                    throw new KeyNotFoundException("Registry key was not found.");
+
+                return (StartMode)serviceRegKey.GetValue("Start");
+            }
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.ServiceProcess;
+using AutoMapper;
+using QualaZo.Tools.Cuistot.Application.Enumerations;
+using QualaZo.Tools.Cuistot.Application.Requests.Service;
+using MediatR;
+
+namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.Service
+{
+    /// <summary>
+    /// The handler responsible for retrieving a service's current state.
+    /// </summary>
+    public class ServiceGetStateHandler : RequestHandler<ServiceGetStateRequest, ServiceState>
+    {
+        private readonly IMapper m_mapper;
+
+        public ServiceGetStateHandler(IMapper mapper)
+        {
+            m_mapper = mapper;
+        }
+
+        protected override ServiceState Handle(ServiceGetStateRequest request)
+        {
+            try
+            {
+                using (var service = new ServiceController(request.ServiceName))
+                {
+                    return m_mapper.Map<ServiceState>(service.Status);
+                }
+            }
+            catch (InvalidOperationException ex)
+            {
+                if (ex.Message.Contains("not found on computer"))
+                {
+                    return ServiceState.Invalid;
+                }
+                throw;
+            }
+        }
+    }
+}

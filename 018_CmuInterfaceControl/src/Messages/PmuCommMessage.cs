@@ -1,0 +1,9 @@
+using CmuInterfaceControl;
+using CmuInterfaceControl.Transport;
+
+namespace CmuInterfaceControl.Messages {
+    public class PmuCommMessage : CommMessage {
+        public PmuCommMessage(CommMessage.CommandClass commClass) : base(commClass) {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace EvoInterfaceControl.Context
+{
+    internal enum CalibrationImageRequestType
+    {
+        CloseIrisAndStayAtRequestedExposure,
+        StopClosedIrisRequest,
+        GoToRequestedExposureForSingleFrame
+    }
+}

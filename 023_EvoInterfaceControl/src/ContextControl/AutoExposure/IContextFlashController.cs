@@ -1,0 +1,10 @@
+using Lantedor.CameraExposureUtilities;
+
+namespace EvoInterfaceControl.ContextControl.AutoExposure
+{
+    internal interface IContextFlashController
+    {
+        double ComputeFlashRelativeDuration(Gain gain);
+        void Reset(ContextFlashControllerParameters parameters);
+    }
+}

@@ -1,0 +1,4 @@
+namespace EvoInterfaceControl.ContextControl
+{
+    public delegate void NewContextImageReceivedDelegate(byte[] pixels, IContextImageMetaData metaData);
+}

@@ -1,0 +1,4 @@
+namespace EvoInterfaceControl.ContextControl
+{
+    internal delegate void NewExposureRequestedDelegate(ExposureSettings exposureSettings);
+}

@@ -1,0 +1,7 @@
+namespace EvoInterfaceControl
+{
+    public interface IFpgaMemoryAccessReadOnly
+    {
+        uint ReadAddress(uint baseAddress, uint address);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace EvoInterfaceControl
+{
+    internal interface IPcbVersionProvider
+    {
+        event Action PcbVersionFound;
+    }
+}

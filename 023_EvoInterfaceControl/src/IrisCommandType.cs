@@ -1,0 +1,12 @@
+namespace EvoInterfaceControl
+{
+    public enum IrisCommandType
+    {
+        FullOpen,
+        FullClose,
+        MoveAbsoluteFraction,
+        MoveAbsoluteIndex,
+        MoveRelativeFraction,
+        MoveRelativeCount,
+    }
+}

@@ -1,0 +1,10 @@
+using Quanevik;
+using Lantedor.CameraExposureUtilities;
+
+namespace EvoInterfaceControl.LprControl
+{
+    public interface ILprImageMetaData : IImageMetaData
+    {
+        bool[] InputPinStates { get; }
+    }
+}

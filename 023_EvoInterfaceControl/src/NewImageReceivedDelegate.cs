@@ -1,0 +1,4 @@
+namespace EvoInterfaceControl
+{
+    public delegate void NewImageReceivedDelegate(byte[] dataBytes, IImageMetaData metaData);
+}

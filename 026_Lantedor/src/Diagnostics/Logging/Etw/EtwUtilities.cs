@@ -1,0 +1,5 @@
+using System.Diagnostics.Eventing;
+
+namespace Lantedor.Diagnostics.Logging.Etw
+{
+}

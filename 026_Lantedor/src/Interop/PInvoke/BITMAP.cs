@@ -1,0 +1,8 @@
+namespace Lantedor.Interop.PInvoke
+{
+    #region Enums and structures
+
+
+
+    #endregion
+}

@@ -1,0 +1,7 @@
+namespace Lantedor.Interop.PInvoke
+{
+    #region Enums and structures
+
+
+    #endregion
+}

@@ -1,0 +1,21 @@
+using Lantedor.Specifications;
+using Lantedor.Specifications.PasswordSpecifications;
+
+namespace Lantedor.Security.PasswordStrengthEstimation
+{
+	/// <summary>
+	///     Enumeration of password strengths
+	/// </summary>
+	public enum PasswordStrength
+	{
+		/// <summary>
+		///     Default value
+		/// </summary>
+		Default,
+		VeryWeak,
+		Weak,
+		Good,
+		Strong,
+		VeryStrong
+	}
+}

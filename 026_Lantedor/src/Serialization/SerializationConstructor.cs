@@ -1,0 +1,9 @@
+namespace Lantedor.Serialization
+{
+    public class SerializationConstructor
+    {
+        private SerializationConstructor()
+        {
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+using Lantedor.LicensePlateManagement.Protocol.Common.Locations;
+using Lantedor.LicensePlateManagement.Protocol.Common.Runtime;
+
+namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
+{
+    public class ClockSyncEventArgs
+    {
+        public DateTime UpdatedDateTimeUtc { get; }
+
+        public ClockSyncEventArgs(DateTime updatedDateTimeUtc)
+        {
+            Guard.CheckForUtcDateTime(updatedDateTimeUtc, nameof(updatedDateTimeUtc));
+            UpdatedDateTimeUtc = updatedDateTimeUtc;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
+{
+    public interface IConnectionResult
+    {
+        bool Connected { get; }
+
+        bool TryGetConnectedServerUri(out Uri uri);
+    }
+}

@@ -1,0 +1,61 @@
+using Lantedor.UnitSimulator.Common.Http;
+using Lantedor.UnitSimulator.Http.Commands;
+using Lantedor.UnitSimulator.Utilities;
+using Lantedor.UnitSimulator.Http.Base;
+
+namespace Lantedor.UnitSimulator.Http.Cgi
+{
+    [Cgi("/api/mjpegvideo.cgi")]
+    internal class MjpegVideoCgiHandler : CgiBase
+    {
+        public MjpegVideoCgiHandler(ICommandHandler commandHandler)
+            : base(commandHandler)
+        {
+        }
+
+        public override void HandleRequest(HttpContext context)
+        {
+            int inputNumber, streamNumber, frameRate;
+            UnserializeMjpegVideoParameters(context.Request.Url, out inputNumber, out streamNumber, out frameRate);
+            if (inputNumber <= 0)
+            {
+                context.Response.Status = HttpResponseStatusCodes.BadRequest;
+                context.Close();
+                return;
+            }
+
+            var command = new JpegStreamCommand(context);
+            command.InputNumber = inputNumber;
+            command.StreamNumber = streamNumber;
+            command.FrameRate = frameRate;
+
+            // Only a command is raised because we must receive the packetOut injection handle of the video source driver
+            RaiseCommandReceived(command);
+        }
+
+        private void UnserializeMjpegVideoParameters(HttpUrl url, out int inputNumber, out int streamNumber, out int frameRate)
+        {
+            inputNumber = streamNumber = frameRate = 0;
+            //
+            // Extract params from query
+            //
+            string query = url.Query.Substring(1);
+            var paramList = new ParameterPairList(query, "&");
+            foreach (ParameterPair cgiParam in paramList)
+                switch (cgiParam.Param)
+                {
+                    case "InputNumber":
+                        inputNumber = int.Parse(cgiParam.Value);
+                        break;
+
+                    case "StreamNumber":
+                        streamNumber = int.Parse(cgiParam.Value);
+                        break;
+
+                    case "FrameRate":
+                        frameRate = int.Parse(cgiParam.Value);
+                        break;
+                }
+        }
+    };
+}

@@ -1,0 +1,10 @@
+namespace Lantedor.Updater.Shared.Messaging
+{
+    using System;
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
+    public sealed class MessageTypeAttribute : Attribute
+    {
+        public int Id { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Lantedor.Updater
+{
+    public enum RecoverAction
+    {
+        None,
+        Restart,
+    }
+}

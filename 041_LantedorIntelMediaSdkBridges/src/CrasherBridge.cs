@@ -1,0 +1,14 @@
+/*
+ * Declares a class with no state whose only constructor does nothing.
+ */
+namespace Lantedor.IntelMediaSdk.Bridges
+{
+  public class CrasherBridge
+  {
+
+    public CrasherBridge()
+    {
+    }
+
+  }
+}

@@ -1,0 +1,8 @@
+namespace QualaZo.Common.Settings
+{
+    internal interface IUiExpanded
+    {
+        Variable Variable { get; }
+        void ToggleIsExpanded();
+    }
+}

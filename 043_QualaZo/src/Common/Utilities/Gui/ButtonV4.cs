@@ -1,0 +1,113 @@
+using System.ComponentModel;
+using System.Diagnostics.CodeAnalysis;
+using System.Drawing;
+using QualaZo.Common.Utilities.Properties;
+
+namespace QualaZo.Common.Utilities.Gui
+{
+    /// <summary>
+    /// OK or Cancel button whose artwork is chosen only through ButtonType. The image properties
+    /// are read-only to callers.
+    /// </summary>
+    public class ButtonV4 : ImageButton
+    {
+        public enum StyleType
+        {
+            None,
+            OK,
+            Cancel
+        }
+
+        private StyleType _buttonType;
+
+        /// <summary>
+        /// Type of button - must assign one of the types
+        /// to use this button (Default=None).
+        /// </summary>
+        [Description("Type of button")]
+        [Category("Appearance")]
+        public StyleType ButtonType
+        {
+            get { return _buttonType; }
+
+            set
+            {
+                // Unchanged values return early, so the images are not reassigned.
+                if (_buttonType == value)
+                {
+                    return;
+                }
+
+                _buttonType = value;
+                OnButtonTypeChanged();
+            }
+        }
+
+        /// <summary>
+        /// The private setters write the base fields directly, so no repaint or resize happens when
+        /// they change.
+        /// </summary>
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public new Image NormalImage
+        {
+            get { return _normalImage; }
+            private set { _normalImage = value; }
+        }
+
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public new Image OverImage
+        {
+            get { return _overImage; }
+            private set { _overImage = value; }
+        }
+
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public new Image DisabledImage
+        {
+            get { return _disabledImage; }
+            private set { _disabledImage = value; }
+        }
+
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public new Image PressedImage
+        {
+            get { return _pressedImage; }
+            private set { _pressedImage = value; }
+        }
+
+        #region Constructor
+
+        public ButtonV4()
+        {
+        }
+        #endregion
+
+        #region Private methods
+
+        private void OnButtonTypeChanged()
+        {
+            switch (_buttonType)
+            {
+                case StyleType.OK:
+                    NormalImage = Resources.ButtonOKDefault;
+                    DisabledImage = Resources.ButtonOKDisabled;
+                    break;
+                case StyleType.Cancel:
+                    NormalImage = Resources.ButtonCancelDefault;
+                    DisabledImage = Resources.ButtonCancelDisabled;
+                    break;
+                // None, or any other value, clears the artwork.
+                default:
+                    NormalImage = null;
+                    DisabledImage = null;
+                    break;
+            }
+        }
+
+        #endregion
+    }
+}

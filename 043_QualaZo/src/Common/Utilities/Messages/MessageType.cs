@@ -1,0 +1,12 @@
+namespace QualaZo.Common.Utilities.Messages
+{
+	public enum MessageType
+	{
+		DebugInfo,
+		Info,
+		Warning,
+		Error,
+		FatalError,
+		Popup
+	}
+}

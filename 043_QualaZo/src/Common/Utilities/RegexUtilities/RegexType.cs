@@ -1,0 +1,15 @@
+namespace QualaZo.Common.Utilities.RegexUtilities
+{
+	public enum RegexType
+	{
+		None,
+		NonNegativeInt,
+		Int,
+		LettersOnly,
+		TimeFormat,
+		Ftp,
+		Http,
+		FolderPath,
+		FilePath
+	}
+}

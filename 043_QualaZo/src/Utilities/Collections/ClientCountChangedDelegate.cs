@@ -1,0 +1,4 @@
+namespace QualaZo.Utilities.Collections
+{
+	public delegate void ClientCountChangedDelegate();
+}

@@ -1,0 +1,15 @@
+#pragma warning disable 1591
+using System.Net.Sockets;
+using Lantedor.Net.Streaming.Rtsp;
+using Lantedor.Net.Streaming.Rtsp.Rtp.Rtcp;
+using Lantedor.UnitSimulator.Common.Http;
+using Lantedor.UnitSimulator.Common.Workarounds;
+using Lantedor.VideoSurveillance.Common.SharedObjects.Rtsp;
+
+namespace Lantedor.MediaServer
+{
+    public delegate void OnSendDataDel(object o, MediaSourceArgs a);
+    public delegate void OnSendDataSecondaryDel(object o, MediaSourceArgs a);
+}
+
+#pragma warning restore 1591

@@ -1,0 +1,90 @@
+using System;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Lantedor.LicensePlateManagement.PlateReader.DaldeNia.Streaming;
+using Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Extensions;
+using Lantedor.LicensePlateManagement.Sharp.Common.DaldeNia.Entities;
+using Lantedor.LicensePlateManagement.Sharp.Common.Streaming;
+using Microsoft.Extensions.Configuration;
+using Lantedor.LicensePlateManagement.PlateReader.Configuration;
+
+namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Controllers.Api.DaldeNia
+{
+		/// <summary>
+		/// Represents a controller for the mjpegvideo.cgi request.
+		/// </summary>
+		[Route("mjpegvideo.cgi")]
+		[ApiController]
+		[Authorize]
+		public class MjpegVideoController : ControllerBase
+		{
+			private readonly IUnit m_unit;
+			private readonly IHttpContextAccessor m_accessor;
+			private IConfiguration m_configuration;
+
+			/// <summary>
+			/// Constructor.
+			/// </summary>
+			public MjpegVideoController(IUnit unit, IHttpContextAccessor accessor, IConfiguration configuration)
+			{
+				m_unit = unit;
+				m_accessor = accessor;
+				m_configuration = configuration;
+			}
+
+			/// <summary>
+			/// Handles the GET request.
+			/// </summary>
+			/// <param name="inputNumber">The input number.</param>
+			/// <param name="streamNumber">The stream number.</param>
+			public IActionResult Get(int inputNumber, int streamNumber)
+			{
+				//Call get overload with 0 for the default fps
+				return Get(inputNumber, streamNumber, 0);
+			}
+
+			/// <summary>
+			/// Handles the GET request.
+			/// </summary>
+			/// <param name="inputNumber">The input number.</param>
+			/// <param name="streamNumber">The stream number.</param>
+			/// <param name="frameRate">The desired frame rate.</param>
+			public IActionResult Get(int inputNumber, int streamNumber, int frameRate)
+			{
+				Request.TraceRequest();
+
+				if (inputNumber < 1 || inputNumber > m_unit.VideoInputs.Count || streamNumber != 1)
+				{
+					return BadRequest("Invalid input or stream number");
+				}
+
+				if (m_configuration.GetValue<RtspEncodingType>("EncodingType") != RtspEncodingType.Mjpeg)
+				{
+					return BadRequest("Unit has not been set to stream MJPEG video.");
+				}
+
+				var videoInput = m_unit.VideoInputs[inputNumber-1];
+
+				var videoStreamData = string.Format("{0}: {1} @ {2} FPS MJPEG", m_accessor.HttpContext.Connection.RemoteIpAddress, videoInput.Name, frameRate);
+				if (m_unit.MjpegVideoStreams.Contains(videoStreamData))
+				{
+					return BadRequest("Input is already streaming.");
+				}
+
+				m_unit.MjpegVideoStreams.Add(videoStreamData);
+
+				var videoStreamer = new MjpegVideoStreamer(videoInput, frameRate);
+				videoStreamer.StreamClosed += (object sender, EventArgs args) =>
+				{
+					m_unit.MjpegVideoStreams.Remove(videoStreamData);
+				};
+
+				string contentType = string.Format("multipart/x-mixed-replace, boundary={0}", videoStreamer.VideoAggregator.MultipartBoundary);
+
+				return new PushStreamResult(videoStreamer.OnStreamAvailable, contentType, this.HttpContext.RequestAborted);
+			}
+
+
+		}
+}

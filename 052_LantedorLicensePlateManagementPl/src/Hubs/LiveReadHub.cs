@@ -1,0 +1,16 @@
+namespace Lantedor.LicensePlateManagement.PlateReader.Api.Integration.Hubs
+{
+    using System;
+    using Microsoft.AspNet.SignalR;
+    using Sharp.Common.IntegrationApi;
+
+    public class LiveReadHub : Hub
+    {        
+        private readonly ILiveReadWatcher m_liveReadWatcher;
+
+        public LiveReadHub(ILiveReadWatcher liveReadWatcher)
+        {            
+            m_liveReadWatcher = liveReadWatcher ?? throw new ArgumentNullException(nameof(liveReadWatcher));            
+        }       
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.UploadToCloud
+{
+    public interface INonSensitiveUserConfigurationGenerator
+    {
+        string Generate();
+    }
+}

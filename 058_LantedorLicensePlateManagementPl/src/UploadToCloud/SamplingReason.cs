@@ -1,0 +1,8 @@
+namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.UploadToCloud
+{
+    public enum SamplingReason
+    {
+        BestRead,
+        Timer
+    }
+}

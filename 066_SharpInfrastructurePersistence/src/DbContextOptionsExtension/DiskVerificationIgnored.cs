@@ -1,0 +1,23 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Sharp.Infrastructure.Persistence.DbContextOptionsExtension
+{
+    public class DiskVerificationIgnored : IDbContextOptionsExtension
+    {
+        public string LogFragment => "";
+
+        public bool ApplyServices(IServiceCollection services) => true;
+
+        public long GetServiceProviderHashCode() => -1;
+
+        public void Validate(IDbContextOptions options) { }
+    }
+
+    public static class Extensions
+    {
+        public static DbContextOptionsBuilder<TContext> IgnoreDiskVerification<TContext>(this DbContextOptionsBuilder<TContext> optionsBuilder) where TContext : DbContext =>
+            new DbContextOptionsBuilder<TContext>((DbContextOptions<TContext>)optionsBuilder.Options.WithExtension(new DiskVerificationIgnored()));
+    }
+}

@@ -1,0 +1,16 @@
+namespace Sharp.Interfaces
+{
+    public class SelfSignedCertificationRequest
+    {
+        public string CountryCode { get; set; }
+        public string FriendlyName { get; set; }
+        public string IPv4Address { get; set; }
+        public string[] IPv6Addresses { get; set; }
+        public string Locality { get; set; }
+        public string Organization { get; set; }
+        public string OrganizationUnit { get; set; }
+        public string ServerName { get; set; }
+        public string State { get; set; }
+        public int Validity { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using SyslogNet.Client.Transport;
+
+namespace Lantedor.LicensePlateManagement.Logger
+{
+    public interface ISyslogMessageSenderFactory
+    {
+        ISyslogMessageSender Get(string server, int port, string protocol);
+    }
+}

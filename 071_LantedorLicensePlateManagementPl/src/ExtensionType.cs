@@ -1,0 +1,10 @@
+namespace Lantedor.LicensePlateManagement.PlateReader
+{
+    internal enum ExtensionType
+    {
+        None,
+        Mobile,
+        SecurityCenter,
+        FTP
+    }
+}

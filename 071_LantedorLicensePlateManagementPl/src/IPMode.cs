@@ -1,0 +1,9 @@
+namespace Lantedor.LicensePlateManagement.PlateReader
+{
+    internal enum IPMode
+    {
+        None,
+        Dhcp,
+        Static
+    }
+}

@@ -1,0 +1,135 @@
+namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
+{
+    using System.Web.Http;
+    using System.Web.Http.Controllers;
+    using System.Web.Http.Filters;
+    using Autofac;
+    using Autofac.Integration.WebApi;
+    using Converters;
+    using Filters;
+    using Microsoft.AspNet.SignalR;
+    using Newtonsoft.Json;
+    using Newtonsoft.Json.Converters;
+    using Owin;
+    using WebService.Diagnostics;
+    using WebService.Entities;
+    using Lantedor.LicensePlateManagement.OwinMiddlewares.Extensions;
+    using Lantedor.LicensePlateManagement.OwinMiddlewares;
+    using Lantedor.LicensePlateManagement.Sharp.Common.Diagnostics;
+    using Lantedor.LicensePlateManagement.PlateReader.Api.DaldeNia.Diagnostics;
+    using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics;
+
+    /// <summary>
+    /// Defines an OWIN self host.
+    /// </summary>
+    public class SelfHost
+    {
+        /// <summary>
+        /// Gets the <see cref="IContainer"/> to use to resolve dependencies.
+        /// </summary>
+        private static IContainer Container { get; set; }
+
+        static SelfHost()
+        {
+            var defaultTraceListener = new LogClientWriterCombinedTraceListener("Web Services", false);
+            defaultTraceListener.RegisterTraceSource(Api.DaldeNia.Diagnostics.Logger.Current, false);
+            defaultTraceListener.RegisterTraceSource(Api.Integration.Diagnostics.Logger.Current, false);
+            defaultTraceListener.RegisterTraceSource(Api.Portal.Diagnostics.Logger.Current, false);
+            defaultTraceListener.RegisterTraceSource(Diagnostics.Logger.Current, false);
+            defaultTraceListener.RegisterTraceSource(DaldeNia.Diagnostics.Logger.Current, false);
+        }
+
+        /// <summary>
+        /// Configure the self-host and its dependencies.
+        /// </summary>
+        /// <param name="container">The dependency injection container.</param>
+        public static void Configure(IContainer container) => Container = container;
+
+        /// <summary>
+        /// Configures the self-host.
+        /// </summary>
+        /// <param name="appBuilder">Application builder.</param>
+        public void Configuration(IAppBuilder appBuilder)
+        {
+            appBuilder.Use(typeof(JwtAuthenticationMiddleware));
+            appBuilder.Use(typeof(DigestAuthenticationMiddleware));
+            appBuilder.Use(typeof(LocalHostWithoutAuthMiddleware));
+            appBuilder.Use(typeof(SecurityHeadersMiddleware));
+            appBuilder.UseHttpsRedirect();
+
+            var configuration = new HttpConfiguration
+            {
+                DependencyResolver = new AutofacWebApiDependencyResolver(Container)
+            };
+
+            ConfigureFilters(configuration.Filters);
+            configuration.MapHttpAttributeRoutes();
+
+            configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertConverter<System.Collections.Generic.Dictionary<string, byte[]>>());
+            configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertConverter<System.Collections.Generic.IDictionary<string, Sharp.Common.Entities.ImageFeedType>>());
+            configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertConverter<System.Collections.Generic.List<Sharp.Common.Entities.Point2D>>());
+            configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertPlateConverter());
+            configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertCustomFieldConverter());
+            configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new StringEnumConverter());
+
+            configuration.Formatters.Remove(configuration.Formatters.XmlFormatter);
+
+            ConfigureRoutes(configuration.Routes);
+            ConfigureServices(configuration.Services);
+
+            configuration.EnsureInitialized();
+
+            ApiDocumentation.Initialize(configuration);
+
+            appBuilder.UseWebApi(configuration);
+            RegisterHubs(appBuilder, Container);
+        }
+
+        /// <summary>
+        /// Configures the filters to use at the global level.
+        /// </summary>
+        /// <param name="filters">The filters collection.</param>
+        private static void ConfigureFilters(HttpFilterCollection filters)
+        {
+            filters.Add(new System.Web.Http.AuthorizeAttribute());
+            filters.Add(new DefaultExceptionFilterAttribute());
+            filters.Add(new NoCacheHeaderFilter());
+        }
+
+        /// <summary>
+        /// Configures the routes for web api.
+        /// </summary>
+        /// <param name="routes">The <see cref="HttpRouteCollection"/> to configure</param>
+        private static void ConfigureRoutes(HttpRouteCollection routes)
+        {
+            routes.MapHttpRoute(
+                name: "Portal",
+                routeTemplate: "Portal/Performance",
+                defaults: new { controller = "Performance" });
+        }
+
+        /// <summary>
+        /// Configures the services for web api.
+        /// </summary>
+        /// <param name="services">The <see cref="ServicesContainer"/> to configure</param>
+        private static void ConfigureServices(ServicesContainer services)
+        {
+        }
+
+        private static void RegisterHubs(IAppBuilder appBuilder, IContainer container)
+        {
+            var hubConfig = new HubConfiguration
+            {
+                EnableJSONP = true,
+                EnableDetailedErrors = false,
+                EnableJavaScriptProxies = false,
+                Resolver = container.Resolve<IDependencyResolver>()
+            };
+
+            appBuilder.Map("/signalr", map => map.RunSignalR(hubConfig));
+
+            var configurationManager = hubConfig.Resolver.Resolve<Microsoft.AspNet.SignalR.Configuration.IConfigurationManager>();
+            configurationManager.DefaultMessageBufferSize = 600;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.ServiceProcess;
+
+namespace SharpPerfCounterRebuilder
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            var a = new SharpPerfCounterRebuilder();
+            a.Rebuild();
+        }
+    }
+}
