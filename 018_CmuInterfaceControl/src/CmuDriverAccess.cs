@@ -53,7 +53,7 @@ namespace CmuInterfaceControl
 
         public unsafe void SetBootloaderMode(McuTarget mcuTarget, bool enabled)
         {
-            var code = DriverInterface.CtlCode(7, (uint)(mcuTarget == McuTarget.Cpu ? 2051 : 2055), 0, 0);
+            var code = DriverInterface.CtlCode(7, (uint)(mcuTarget == McuTarget.Cmu ? 2051 : 2055), 0, 0);
             int result = m_driverInterface.SetCommand(code, new IntPtr(&enabled), (uint)Marshal.SizeOf(enabled));
             if (result != 0)
             {
@@ -63,7 +63,7 @@ namespace CmuInterfaceControl
 
         public unsafe bool GetBootloaderModeEnabled(McuTarget mcuTarget)
         {
-            var code = DriverInterface.CtlCode(7, (uint)(mcuTarget == McuTarget.Cpu ? 2052 : 2056), 0, 0);
+            var code = DriverInterface.CtlCode(7, (uint)(mcuTarget == McuTarget.Cmu ? 2052 : 2056), 0, 0);
             bool enabled;
             int result = m_driverInterface.GetCommand(code, new IntPtr(&enabled), (uint)Marshal.SizeOf(enabled));
             if (result != 0)
@@ -76,7 +76,7 @@ namespace CmuInterfaceControl
         public void SendMessage(McuTarget mcuTarget, byte[] inputData, out byte[] outputData)
         {
             int result;
-            var code = DriverInterface.CtlCode(7, (uint)(mcuTarget == McuTarget.Cpu ? 2050 : 2054), 0, 0);
+            var code = DriverInterface.CtlCode(7, (uint)(mcuTarget == McuTarget.Cmu ? 2050 : 2054), 0, 0);
 
             IntPtr inputDataPtr = Marshal.AllocHGlobal(inputData.Length);
             IntPtr outputDataPtr = Marshal.AllocHGlobal(1024);

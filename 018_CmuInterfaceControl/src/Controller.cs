@@ -30,7 +30,7 @@ namespace CmuInterfaceControl
         {
             byte[] inputData = inputMessage.GetBytes();
             byte[] outputData;
-            McuTarget mcu = inputMessage is PmuCommMessage ? McuTarget.Pmu : McuTarget.Cpu;
+            McuTarget mcu = inputMessage is PmuCommMessage ? McuTarget.Pmu : McuTarget.Cmu;
             CmuDriverAccess.SendMessage(mcu, inputData, out outputData);
 
             if (AckNackMessageBase.IsNack(outputData))
@@ -45,7 +45,7 @@ namespace CmuInterfaceControl
         {
             byte[] inputData = inputMessage.GetBytes();
             byte[] outputData;
-            McuTarget mcu = (inputMessage is PmuCommMessage) || (inputMessage is FirmwareUpdateStartMessage) ? McuTarget.Pmu : McuTarget.Cpu;
+            McuTarget mcu = (inputMessage is PmuCommMessage) || (inputMessage is FirmwareUpdateStartMessage) ? McuTarget.Pmu : McuTarget.Cmu;
             CmuDriverAccess.SendMessage(mcu, inputData, out outputData);
 
             AckNackReply ack = new AckNackReply(outputData, inputMessage);

@@ -32,7 +32,7 @@ namespace CmuInterfaceControl
             // The original CPU revision A, doesn't support bootloader command set.  Needs a pin toggle.
             try
             {
-                if (mcuTarget == McuTarget.Cpu)
+                if (mcuTarget == McuTarget.Cmu)
                 {
                     CmuDriverAccess.SetBootPins(3);
                     Thread.Sleep(100);
@@ -55,7 +55,7 @@ namespace CmuInterfaceControl
             // The original CPU revision, doesn't support bootloader command set.  Needs a pin toggle.
             try
             {
-                if (mcuTarget == McuTarget.Cpu)
+                if (mcuTarget == McuTarget.Cmu)
                 {
                     CmuDriverAccess.SetBootPins(2);
                     Thread.Sleep(100);

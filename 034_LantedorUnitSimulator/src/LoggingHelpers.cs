@@ -61,7 +61,7 @@ namespace Lantedor.UnitSimulator
         /// Holds a combination of flags; Debug is left out by default, so LogDebug output is
         /// dropped until OnLogLevelChanged supplies a set that includes it.
         /// </summary>
-        private static LogSeverity EnabledLogSeverities = LogSeverity.Info | LogSeverity.Warning | LogSeverity.Error | LogSeverity.Fatal;
+        private static LogSeverity EnabledLogSeverities = LogSeverity.Information | LogSeverity.Warning | LogSeverity.Error | LogSeverity.Fatal;
         public static void OnLogLevelChanged(LogSeverity newLogSeverity)
         {
             // Replaces the whole set rather than adding to it, so the caller must pass every
@@ -107,7 +107,7 @@ namespace Lantedor.UnitSimulator
 
         private static void Log(LogSeverity logSeverity, String message)
         {
-            if (EnabledLogSeverities.IsFlagSet(logSeverity) == false)
+            if (EnabledLogSeverities.HasFlag(logSeverity) == false)
                 return;
 
             if (UseSafeLogging)
@@ -126,7 +126,7 @@ namespace Lantedor.UnitSimulator
 
         public static void LogInfo(String message)
         {
-            Log(LogSeverity.Info, message);
+            Log(LogSeverity.Information, message);
         }
 
         public static void LogDebug(String message)

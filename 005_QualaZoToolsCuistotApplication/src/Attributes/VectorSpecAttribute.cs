@@ -36,12 +36,17 @@ namespace QualaZo.Tools.Cuistot.Application.Attributes
         /// <param name="description">The description of the variable to be created.</param>
         /// <param name="name">The name of the variable to be created.</param>
         /// <param name="notAssignable">Specifies that the property should not be assignable.</param>
-        public VectorSpecAttribute(string description, [CallerMemberName] string name = null,bool notAssignable = false)
+        /// <param name="mandatory">False makes the variable optional.</param>
+        /// <param name="valuePlaceholderName">Another name for <paramref name="name"/>; wins when set.</param>
+        /// <param name="defaultValue">Set the default value of the variable; a default makes it optional.</param>
+        /// <param name="isOptional">Set the variable to be optional.</param>
+        public VectorSpecAttribute(string description, [CallerMemberName] string name = null,bool notAssignable = false,
+            bool mandatory = true, string valuePlaceholderName = null, string defaultValue = null, bool isOptional = false)
         {
-            Name = name;
+            Name = valuePlaceholderName ?? name;
             Description = description;
-            Optional = false;
-            DefaultValue = string.Empty;
+            Optional = isOptional || !mandatory || defaultValue != null;
+            DefaultValue = defaultValue ?? string.Empty;
             NotAssignable = notAssignable;
         }
         /// <summary>
@@ -52,7 +57,7 @@ namespace QualaZo.Tools.Cuistot.Application.Attributes
         /// <param name="optional">Set the variable to be optional.</param>
         /// <param name="defaultValue">Set the default value of the variable.</param>
         /// <param name="notAssignable">Specifies that the property should not be assignable.</param>
-        public VectorSpecAttribute(string description, bool optional,string defaultValue, bool notAssignable = false, [CallerMemberName] string name=null)
+        public VectorSpecAttribute(string description, bool optional,string defaultValue = "", bool notAssignable = false, [CallerMemberName] string name=null)
         {
             Name = name;
             Description = description;

@@ -41,7 +41,7 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
         {
             if (!await m_cookbookRepository.DoesCookbookExistAsync(request.CookbookId).ConfigureAwait(false))
             {
-                throw new ApiErrorException(ApiErrorType.NotFound, 
+                throw new ApiErrorException(ApiErrorType.EntityNotFound, 
                     $"The repository does not contains a cookbook with this ID '{request.CookbookId}'.",
                     request);
             }

@@ -33,7 +33,7 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
 
             if (packageTransferModel == null)
             {
-                throw new ApiErrorException(ApiErrorType.NotFound, "Could not determine a valid package transfer entity. Entity not found.");
+                throw new ApiErrorException(ApiErrorType.EntityNotFound, "Could not determine a valid package transfer entity. Entity not found.");
             }
 
             return await m_packageArchiveService.ExpandPackageArchiveAsync(packageTransferModel.LocalUri, request.PackageId, cancellationToken).ConfigureAwait(false);

@@ -52,11 +52,11 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
 
       // There should only be one transfer per package id
       // Success / Bypassed are a safe status that can allow download a new file
-      var transferModel = transfers.FirstOrDefault(e => e.Status != TransferStatus.Success || e.Status == TransferStatus.Bypassed);
+      var transferModel = transfers.FirstOrDefault(e => e.Status == TransferStatus.Success || e.Status == TransferStatus.Bypassed);
 
       if (transferModel == null)
       {
-        throw new ApiErrorException(ApiErrorType.Internal, "Failed to get package transfer entity", request.PackageId);
+        throw new ApiErrorException(ApiErrorType.UnexpectedFatalError, "Failed to get package transfer entity", request.PackageId);
       }
 
       var executionModel = (await m_packageExecutionRepository.GetPackageExecutionsAsync(request.PackageId).ConfigureAwait(false)).FirstOrDefault(e => e.Status != ExecutionStatus.Success || e.Status == ExecutionStatus.Skipped);
@@ -170,7 +170,7 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
 
       if (result == null)
       {
-        throw new ApiErrorException(ApiErrorType.Internal, $"Failed to get package execution entity from id '{packageExecutionId}'", request.PackageId);
+        throw new ApiErrorException(ApiErrorType.UnexpectedFatalError, $"Failed to get package execution entity from id '{packageExecutionId}'", request.PackageId);
       }
 
       return result;

@@ -38,7 +38,7 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
     {
       if (!await m_cookbookRepository.DoesCookbookExistAsync(request.CookbookId).ConfigureAwait(false))
       {
-        throw new ApiErrorException(ApiErrorType.Internal, $"The repository does not contains a cookbook with this ID '{request.CookbookId}'!", request);
+        throw new ApiErrorException(ApiErrorType.UnexpectedFatalError, $"The repository does not contains a cookbook with this ID '{request.CookbookId}'!", request);
       }
 
       var modifiedCookbookModel = await m_cookbookRepository.GetCookbookAsync(request.CookbookId).ConfigureAwait(false);
@@ -50,7 +50,7 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
         var success = await m_cookbookRepository.CanCookbookDownloadRescheduledAsync(request.CookbookId, modifiedCookbookModel.ScheduledDownloadTimeUtc).ConfigureAwait(false);
         if (!success)
         {
-          throw new ApiErrorException(ApiErrorType.UnableToCookbookDownloadRescheduled, $"The specified cookbook '{request.CookbookId}' cannot be rescheduled to the new download time specified.", request);
+          throw new ApiErrorException(ApiErrorType.CookbookDownloadCannotBeRescheduled, $"The specified cookbook '{request.CookbookId}' cannot be rescheduled to the new download time specified.", request);
         }
       }
 
@@ -59,7 +59,7 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
         var success = await m_cookbookRepository.CanCookbookExecutionRescheduledAsync(request.CookbookId, modifiedCookbookModel.ScheduledExecutionTimeUtc).ConfigureAwait(false);
         if (!success)
         {
-          throw new ApiErrorException(ApiErrorType.UnableToCookbookExecutionRescheduled, $"The specified cookbook '{request.CookbookId}' cannot be rescheduled to the new execution time specified.", request);
+          throw new ApiErrorException(ApiErrorType.CookbookExecutionCannotBeRescheduled, $"The specified cookbook '{request.CookbookId}' cannot be rescheduled to the new execution time specified.", request);
         }
       }
 

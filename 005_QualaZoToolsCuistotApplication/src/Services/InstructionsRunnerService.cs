@@ -120,7 +120,7 @@ namespace QualaZo.Tools.Cuistot.Application.Services
                         await wrapper.SetProgressAsync(instruction, 0.0).ConfigureAwait(false);
                         await instruction.CheckupAsync(wrapper).ConfigureAwait(true);
 
-                        if (context.Mode != RunMode.Resolve)
+                        if (context.Mode != RunMode.DryRun)
                         {
                             await instruction.ExecuteAsync(wrapper).ConfigureAwait(true);
                         }
@@ -211,7 +211,7 @@ namespace QualaZo.Tools.Cuistot.Application.Services
                         {
                             await section.CheckupAsync(wrapper).ConfigureAwait(true);
 
-                            if (context.Mode != RunMode.Resolve)
+                            if (context.Mode != RunMode.DryRun)
                             {
                                 await section.ExecuteAsync(wrapper).ConfigureAwait(true);
                             }

@@ -55,6 +55,21 @@ namespace QualaZo.Tools.Cuistot.Common.Enumerations
         TokenExpired = 14,
         
         [ApiErrorTypeMetadata((HttpStatusCode)907)]
-        TokenSignatureInvalid = 15
+        TokenSignatureInvalid = 15,
+
+        [ApiErrorTypeMetadata(HttpStatusCode.Conflict)]
+        Conflict = 16,
+
+        [ApiErrorTypeMetadata((HttpStatusCode)422)]
+        UnprocessableEntity = 17,
+
+        [ApiErrorTypeMetadata(HttpStatusCode.InternalServerError)]
+        DatabaseError = 18,
+
+        [ApiErrorTypeMetadata(HttpStatusCode.InternalServerError)]
+        RepositoryOperation = 19,
+
+        [ApiErrorTypeMetadata(HttpStatusCode.InternalServerError)]
+        InstructionLogicError = 20
     }
 }

@@ -10,7 +10,7 @@ namespace QualaZo.Tools.Cuistot.Common.Helpers
         /// <param name="value">The value to format and truncate.</param>
         /// <param name="maxLength">The maximum length.</param>
         /// <returns>The quoted value, with a notice when it has been truncated.</returns>
-        public static string FormatAndTruncate(string value, int maxLength)
+        public static string FormatAndTruncate(this string value, int maxLength = 50)
         {
             if (value == null)
             {

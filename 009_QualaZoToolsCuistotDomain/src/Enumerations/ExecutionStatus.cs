@@ -8,6 +8,10 @@ namespace QualaZo.Tools.Cuistot.Domain.Enumerations
         Pending,
         Running,
         Succeeded,
-        Failed
+        Failed,
+        Skipped,
+        Paused,
+        Terminated,
+        Success = Succeeded
     }
 }

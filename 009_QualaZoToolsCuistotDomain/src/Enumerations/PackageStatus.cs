@@ -13,6 +13,16 @@ namespace QualaZo.Tools.Cuistot.Domain.Enumerations
         Executing,
         Skipped,
         Succeeded,
-        Failed
+        Failed,
+        // A failed transfer: after every success state, as the schedule service's ">=" tests expect.
+        FailedPull,
+        // Other names of the same states (one integer column holds them all).
+        Loaded = AwaitingTransfer,
+        Pulled = Transferring,
+        Ready = AwaitingExecution,
+        Download_Completed = AwaitingExecution,
+        Execution_Scheduled = AwaitingExecution,
+        Executed = Succeeded,
+        Completed = Succeeded
     }
 }

@@ -8,6 +8,9 @@ namespace QualaZo.Tools.Cuistot.Domain.Enumerations
         Pending,
         Active,
         Succeeded,
-        Failed
+        Failed,
+        Bypassed,
+        Success = Succeeded,
+        Successful = Succeeded
     }
 }

@@ -186,7 +186,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 			if (!recipeExists)
 			{
 				throw new ApiErrorException(
-					ApiErrorType.NotFound, $"Recipe '{type}' was not found for package '{packageId}'.");
+					ApiErrorType.EntityNotFound, $"Recipe '{type}' was not found for package '{packageId}'.");
 			}
 
 			var recipeContent = await m_mediator

@@ -30,7 +30,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Implementations
 
                 if (packExec == null)
                 {
-                    throw new ApiErrorException(ApiErrorType.EntityNotFoundInDb, "Failed to get package execution entity", packageExecutionId);
+                    throw new ApiErrorException(ApiErrorType.EntityNotFound, "Failed to get package execution entity", packageExecutionId);
                 }
 
                 string currentScope = packExec.PackageInstructionExecutionEntity.CurrentScope;

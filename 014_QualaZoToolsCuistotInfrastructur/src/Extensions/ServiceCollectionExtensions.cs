@@ -79,11 +79,11 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Extensions
                             {
                                 if (c.Exception.GetType() == typeof(SecurityTokenExpiredException))
                                 {
-                                    throw new ApiErrorException(ApiErrorType.ExpiredToken);
+                                    throw new ApiErrorException(ApiErrorType.TokenExpired);
                                 }
                                 else if (c.Exception.GetType() == typeof(SecurityTokenInvalidSignatureException))
                                 {
-                                    throw new ApiErrorException(ApiErrorType.InvalidTokenSignature);
+                                    throw new ApiErrorException(ApiErrorType.TokenSignatureInvalid);
                                 }
                                 return Task.CompletedTask;
                             },

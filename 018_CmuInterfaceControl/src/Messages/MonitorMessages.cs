@@ -1,5 +1,4 @@
 using CmuInterfaceControl;
-using CmuInterfaceControl.Transport;
 using System.Runtime.InteropServices;
 
 namespace CmuInterfaceControl.Messages {

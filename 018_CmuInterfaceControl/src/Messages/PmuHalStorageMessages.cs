@@ -1,5 +1,4 @@
 using CmuInterfaceControl;
-using CmuInterfaceControl.Transport;
 
 namespace CmuInterfaceControl.Messages {
     public class PmuHalStorageMessage : PmuCommMessage {

@@ -19,7 +19,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Factories
         /// <returns>A new execution context.</returns>
         public IRunnerContext Create(Guid requestPackageId, Guid packageExecutionId, PackageManifestModel manifest, IInstructionSection root, int resumeIndex)
         {
-            return new RunnerContext(RunMode.Normal, requestPackageId, packageExecutionId, manifest, root, root.CountChildrenRecursive(), resumeIndex);
+            return new RunnerContext(RunMode.Execution, requestPackageId, packageExecutionId, manifest, root, root.CountChildrenRecursive(), resumeIndex);
         }
 
         /// <inheritdoc />

@@ -4,7 +4,7 @@
 using QualaZo.Tools.Cuistot.Application.Interfaces;
 using QualaZo.Tools.Cuistot.Application.Models.Wrappers;
 using QualaZo.Tools.Cuistot.Common.Helpers;
-using QualaZo.Tools.Cuistot.Common.Log;
+using QualaZo.Tools.Cuistot.Common.Helpers;
 using System;
 using System.Threading.Tasks;
 

@@ -9,6 +9,9 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Section
 {
     public class ConditionalSection: InstructionSection
     {
+        public const string SectionName = "Section";
+        public const string ConditionArgumentName = "Condition";
+
         public readonly List<string> Arguments;
         public readonly ConditionType Type;
 

@@ -35,7 +35,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Handlers.Package
 
                 if (packageExecEntity == null)
                 {
-                    throw new ApiErrorException(ApiErrorType.EntityNotFoundInDb, "Failed to get package execution entity", notification);
+                    throw new ApiErrorException(ApiErrorType.EntityNotFound, "Failed to get package execution entity", notification);
                 }
 
                 packageExecEntity.ProgressPercentage = notification.NewProgress;

@@ -40,7 +40,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Handlers.Package
 
                 if (packageEntity == null)
                 {
-                    throw new ApiErrorException(ApiErrorType.EntityNotFoundInDb, "Failed to get package execution entity", notification);
+                    throw new ApiErrorException(ApiErrorType.EntityNotFound, "Failed to get package execution entity", notification);
                 }
 
                 packageEntity.Status = PackageStatus.Failed;

@@ -39,7 +39,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Handlers.Package
 
                 if (cookbookEntity == null)
                 {
-                    throw new ApiErrorException(ApiErrorType.AddToDbFailed, "Failed to update cookbook entity", notification);
+                    throw new ApiErrorException(ApiErrorType.EntityInsertionFailed, "Failed to update cookbook entity", notification);
                 }
 
                 PackageEntity packageEntity = m_mapper.Map<PackageEntity>(notification);

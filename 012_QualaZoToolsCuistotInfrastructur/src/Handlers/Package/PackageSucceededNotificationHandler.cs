@@ -44,7 +44,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Handlers.Package
 
                 if (executionEntity == null)
                 {
-                    throw new ApiErrorException(ApiErrorType.ResourceNotFound,
+                    throw new ApiErrorException(ApiErrorType.EntityNotFound,
                         "Failed to get package execution entity", notification);
                 }
 

@@ -39,7 +39,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Handlers.Package
 
                 if (packageEntity == null)
                 {
-                    throw new ApiErrorException(ApiErrorType.ResourceNotFound,
+                    throw new ApiErrorException(ApiErrorType.EntityNotFound,
                         "Failed to get package entity", notification);
                 }
 

@@ -39,7 +39,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Handlers.PackageTrans
 
                 if (transferEntity == null)
                 {
-                    throw new ApiErrorException(ApiErrorType.ResourceNotFound,
+                    throw new ApiErrorException(ApiErrorType.EntityNotFound,
                         "Failed to get package transfer entity", notification);
                 }
 

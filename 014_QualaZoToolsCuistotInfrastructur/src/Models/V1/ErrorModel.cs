@@ -37,7 +37,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Models.V1
         /// <returns>A new Error 500 with <paramref name="message"/> as description.</returns>
         public static ErrorModel AsInternalServerError(string message)
         {
-            return new ErrorModel(ApiErrorType.InternalServerError, null, message);
+            return new ErrorModel(ApiErrorType.UnexpectedFatalError, null, message);
         }
     }
 }

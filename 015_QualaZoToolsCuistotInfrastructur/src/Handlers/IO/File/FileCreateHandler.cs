@@ -35,7 +35,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.IO.File
                 const string errorMessage = "Unable to allocate disk space on the device.";
 
                 m_log.Error(errorMessage, e);
-                throw new ApiErrorException(ApiErrorType.InsufficientDiskSpace, errorMessage, request, e);
+                throw new ApiErrorException(ApiErrorType.DiskSpaceException, errorMessage, request, e);
             }
         }
     }

@@ -8,22 +8,22 @@ namespace QualaZo.Common.Utilities.Assemblies
 {
     public static class AssemblyUtil
     {
-        public static string AssemblyDirectory(Assembly assembly)
+        public static string AssemblyDirectory(this Assembly assembly)
         {
             return Path.GetDirectoryName(AssemblyCodeBase(assembly)) ?? ".";
         }
 
-        public static string FullPath(Assembly assembly, string relativePath)
+        public static string FullPath(this Assembly assembly, string relativePath)
         {
             return Path.Combine(AssemblyDirectory(assembly), relativePath);
         }
 
-        public static string AssemblyCodeBase(Assembly assembly)
+        public static string AssemblyCodeBase(this Assembly assembly)
         {
             return new Uri(assembly.GetName().CodeBase).LocalPath;
         }
 
-        public static FileVersionInfo AssemblyFileVersion(Assembly assembly)
+        public static FileVersionInfo AssemblyFileVersion(this Assembly assembly)
         {
             return FileVersionInfo.GetVersionInfo(AssemblyCodeBase(assembly));
         }

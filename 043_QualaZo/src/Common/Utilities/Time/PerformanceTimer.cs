@@ -1,6 +1,7 @@
 namespace QualaZo.Common.Utilities.Time
 {
     using System;
+    using System.Diagnostics;
     using System.Runtime.InteropServices;
     using System.Security;
 
@@ -95,11 +96,11 @@ namespace QualaZo.Common.Utilities.Time
             get
             {
                 long ticks;
-                QueryPerformanceCounter(out ticks);
+                QueryCounter(out ticks);
                 if (ticks < _ticksMax)
                 {
                     long freq;
-                    QueryPerformanceFrequency(out freq);
+                    QueryFrequency(out freq);
                     throw new Exception(string.Format("QueryPerformanceCounter roll-over; _ticksMax = {0} Frequency = {1}", _ticksMax, freq));
                 }
                 _ticksMax = ticks;
@@ -116,7 +117,7 @@ namespace QualaZo.Common.Utilities.Time
             get
             {
                 long frequency;
-                if (QueryPerformanceFrequency(out frequency) == false)
+                if (QueryFrequency(out frequency) == false)
                     throw new Exception("QueryPerformanceFrequency failed");
                 if (frequency == 1000)
                     throw new Exception("QueryPerformanceFrequency emulated");
@@ -131,6 +132,46 @@ namespace QualaZo.Common.Utilities.Time
         [DllImport("Kernel32.dll")]
         [SuppressUnmanagedCodeSecurity]
         private static extern bool QueryPerformanceFrequency(out long pFrequency);
+
+        /// <summary>
+        /// Set once kernel32 is found missing (Mono on Linux): Stopwatch, which reads the same
+        /// counter on Windows, then gives the ticks and the frequency.
+        /// </summary>
+        private static bool s_noKernel32;
+
+        private static bool QueryCounter(out long pTicks)
+        {
+            if (!s_noKernel32)
+            {
+                try
+                {
+                    return QueryPerformanceCounter(out pTicks);
+                }
+                catch (Exception exception) when (exception is DllNotFoundException || exception is EntryPointNotFoundException)
+                {
+                    s_noKernel32 = true;
+                }
+            }
+            pTicks = Stopwatch.GetTimestamp();
+            return true;
+        }
+
+        private static bool QueryFrequency(out long pFrequency)
+        {
+            if (!s_noKernel32)
+            {
+                try
+                {
+                    return QueryPerformanceFrequency(out pFrequency);
+                }
+                catch (Exception exception) when (exception is DllNotFoundException || exception is EntryPointNotFoundException)
+                {
+                    s_noKernel32 = true;
+                }
+            }
+            pFrequency = Stopwatch.Frequency;
+            return true;
+        }
 
         /// <summary>
         /// Initialize the timer but do no start measuring the time.

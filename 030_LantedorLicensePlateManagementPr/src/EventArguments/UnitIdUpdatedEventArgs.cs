@@ -1,0 +1,14 @@
+using System;
+
+namespace Lantedor.LicensePlateManagement.Protocol.Client.Net.EventArguments
+{
+    public class UnitIdUpdatedEventArgs : EventArgs
+    {
+        public Guid UnitId { get; }
+
+        public UnitIdUpdatedEventArgs(Guid unitId)
+        {
+            UnitId = unitId;
+        }
+    }
+}

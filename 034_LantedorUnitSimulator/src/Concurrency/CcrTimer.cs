@@ -1,0 +1,102 @@
+/*
+ * One-shot timers whose callbacks run on a CCR dispatcher queue. EnqueueTimer arms the timer with
+ * a delay; when it elapses the callback is queued with the time it fired. Arming again before it
+ * fired replaces the pending tick. After Dispose no further tick is delivered.
+ */
+using System;
+using System.Threading;
+using Microsoft.Ccr.Core;
+
+namespace Lantedor.Concurrency.Tools
+{
+    public delegate void TimerTick(DateTime dateTime);
+
+    public interface ICcrTimer : IDisposable
+    {
+        void EnqueueTimer(int milliseconds, TimerTick callback);
+
+        void EnqueueTimer(TimeSpan delay, TimerTick callback);
+    }
+
+    public static class CcrTimer
+    {
+        public enum CcrTimerType
+        {
+            HighPrecisionCcrTimer,
+            OneShot,
+            Interleave,
+            Pooling,
+            UniqueThread,
+            Wait
+        }
+
+        public static ICcrTimer CreateTimer(DispatcherQueue queue, Dispatcher dispatcher)
+        {
+            return CreateTimer(queue, dispatcher, CcrTimerType.OneShot);
+        }
+
+        public static ICcrTimer CreateTimer(DispatcherQueue queue, Dispatcher dispatcher, CcrTimerType timerType)
+        {
+            return new QueuedTimer(queue);
+        }
+
+        private sealed class QueuedTimer : ICcrTimer
+        {
+            private readonly object m_lock = new object();
+            private readonly DispatcherQueue m_queue;
+            private readonly Timer m_timer;
+            private TimerTick m_callback;
+            private bool m_disposed;
+
+            public QueuedTimer(DispatcherQueue queue)
+            {
+                m_queue = queue;
+                m_timer = new Timer(OnElapsed, null, Timeout.Infinite, Timeout.Infinite);
+            }
+
+            public void EnqueueTimer(int milliseconds, TimerTick callback)
+            {
+                EnqueueTimer(TimeSpan.FromMilliseconds(Math.Max(0, milliseconds)), callback);
+            }
+
+            public void EnqueueTimer(TimeSpan delay, TimerTick callback)
+            {
+                lock (m_lock)
+                {
+                    if (m_disposed)
+                    {
+                        return;
+                    }
+                    m_callback = callback;
+                    m_timer.Change(delay < TimeSpan.Zero ? TimeSpan.Zero : delay, Timeout.InfiniteTimeSpan);
+                }
+            }
+
+            private void OnElapsed(object state)
+            {
+                TimerTick callback;
+                lock (m_lock)
+                {
+                    callback = m_callback;
+                    m_callback = null;
+                    if (m_disposed || callback == null)
+                    {
+                        return;
+                    }
+                }
+                DateTime now = DateTime.Now;
+                m_queue.Enqueue(() => callback(now));
+            }
+
+            public void Dispose()
+            {
+                lock (m_lock)
+                {
+                    m_disposed = true;
+                    m_callback = null;
+                    m_timer.Dispose();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for Mapster's Adapt<TDestination>() (Mapster is not served for net48).
+// Maps an object to another type by member name through a JSON round-trip (Newtonsoft.Json).
+using Newtonsoft.Json.Linq;
+
+namespace Mapster
+{
+    public static class TypeAdapterExtensions
+    {
+        public static TDestination Adapt<TDestination>(this object source)
+        {
+            if (source == null)
+            {
+                return default(TDestination);
+            }
+
+            return JToken.FromObject(source).ToObject<TDestination>();
+        }
+    }
+}
