@@ -39,6 +39,22 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api
     /// <summary>Main class that describes and configures the API.</summary>
     public class Startup
     {
+        /// <summary>The Cuistot assemblies whose AutoMapper profiles and MediatR handlers are registered.</summary>
+        private static readonly Assembly[] CuistotAssemblies =
+        {
+            typeof(Common.Extensions.ServiceCollectionExtensions).Assembly,
+            typeof(Domain.Extensions.ServiceCollectionExtensions).Assembly,
+            typeof(Application.Extensions.ServiceCollectionExtensions).Assembly,
+            typeof(Application.Windows.Extensions.ServiceCollectionExtensions).Assembly,
+            typeof(Application.Sharp.Extensions.ServiceCollectionExtensions).Assembly,
+            typeof(Infrastructure.Extensions.ServiceCollectionExtensions).Assembly,
+            typeof(Infrastructure.Gpack.Extensions.ServiceCollectionExtensions).Assembly,
+            typeof(Infrastructure.Persistence.Extensions.ServiceCollectionExtensions).Assembly,
+            typeof(Infrastructure.SharpV.Extensions.ServiceCollectionExtensions).Assembly,
+            typeof(Infrastructure.Windows.Extensions.ServiceCollectionExtensions).Assembly,
+            typeof(Startup).Assembly
+        };
+
         private readonly ILogger m_loggerFactory;
 
         /// <summary>The configuration information pulled from the json file.</summary>
@@ -83,7 +99,6 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api
             {
                 log.Warning($"Failing HTTP requests will use the Developer Exception Page because the environment is '{env.EnvironmentName}'.");
 
-                app.UseBrowserLink();
                 app.UseDeveloperExceptionPage();
             }
             else
@@ -121,7 +136,9 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api
                 }
             }
 
-            app.UseSignalR(route =>
+            app.UseRouting();
+            app.UseAuthorization();
+            app.UseEndpoints(route =>
             {
                 route.MapHub<UpdateHub>("/v1/updatehub", options =>
                 {
@@ -145,7 +162,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api
             log.Information($"PackageDownloadTransferPath: {Configuration.GetSection("CuistotCore").GetValue<string>("PackageDownloadTransferPath")}.");
             log.Information($"PackageStoragePath: {Configuration.GetSection("CuistotCore").GetValue<string>("PackageStoragePath")}.");
             log.Information($"ExtractZombieFiles: {Configuration.GetSection("CuistotCore").GetValue<string>("ExtractZombieFiles")}.");
-            log.Information($"PackageCachePath: {Configuration.GetSection("CuistotCore").GetValue<string>("PackageCacheFile")}.");
+            log.Information($"PackageCachePath: {Configuration.GetSection("CuistotCore").GetValue<string>("PackageCachePath")}.");
         }
 
         /// <summary>This method gets called by the runtime. Use this method to add services to the container.</summary>
@@ -161,7 +178,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api
                 });
             }
 
-            services.AddAutoMapper();
+            services.AddAutoMapper(CuistotAssemblies);
             services.ConfigureSettings(Configuration);
 
             // Parts of the solution
@@ -177,10 +194,14 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api
             services.AddInfrastructureWebApiLayer();
             services.AddSingleton<ICertificateProvider, CertificateProvider>();
 
-            services.AddDbContext<CuistotDbContext>(options => options.UseSqlite(Configuration.GetConnectionString("CuistotDatabase")));
+            services.AddDbContext<CuistotDbContext>(options => options.UseSqlite(Configuration.GetConnectionString("CuistotDatabase"))
+                // The repositories include back-navigations (package -> its executions -> package), which EF Core 3+ ignores with this warning.
+                .ConfigureWarnings(w => w.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.CoreEventId.NavigationBaseIncludeIgnored)));
 
             services.AddMvc(options =>
                 {
+                    // Controllers keep the MVC router (UseMvc), so their filters apply as before.
+                    options.EnableEndpointRouting = false;
                     if (Configuration.GetValue<bool>("SkipAuthentication"))
                     {
                         var log = m_loggerFactory.GetLog("Cuistot");
@@ -189,13 +210,14 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api
                     }
                 })
                 .SetCompatibilityVersion(CompatibilityVersion.Version_2_1)
+                .AddNewtonsoftJson()
                 .AddFluentValidation(c =>
                 {
                     // Stop at the first failing rule.
-                    FluentValidation.ValidatorOptions.CascadeMode = FluentValidation.CascadeMode.StopOnFirstFailure;
+                    FluentValidation.ValidatorOptions.Global.CascadeMode = FluentValidation.CascadeMode.StopOnFirstFailure;
                 });
 
-            services.AddMediatR();
+            services.AddMediatR(CuistotAssemblies);
             
             services.AddApiVersioning();
 
@@ -204,7 +226,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api
             {
                 options.AddPolicy("DefaultPolicy", builder =>
                 {
-                    builder.AllowAnyMethod().AllowAnyHeader().AllowAnyOrigin().AllowCredentials();
+                    builder.AllowAnyMethod().AllowAnyHeader().SetIsOriginAllowed(origin => true).AllowCredentials();
                 });
             });
 

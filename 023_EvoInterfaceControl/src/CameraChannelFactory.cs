@@ -1,8 +1,6 @@
 using EvoInterfaceControl.ContextControl;
 using EvoInterfaceControl.LprControl;
 using Quanevik;
-using Sharp.Hal.Client;
-using Sharp.Hal.Io.LightingDriver;
 
 namespace EvoInterfaceControl
 {

@@ -93,7 +93,7 @@ namespace EvoInterfaceControl
 		{
 		    ColorAdaptationMatrix result;
 
-		    if (preset == ColorAdaptationMatrixPreset.CustomMatrix)
+		    if (preset == ColorAdaptationMatrixPreset.Custom)
 		    {
 		        result = customMatrix;
 		    }

@@ -3,8 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using EvoInterfaceControl.Utilities;
 using Lantedor.CameraExposureUtilities;
-using Sharp.Hal.Io;
-using Log = EvoInterfaceControl.Shared.Log.Log;
 
 namespace EvoInterfaceControl
 {
@@ -693,7 +691,7 @@ namespace EvoInterfaceControl
             var extraGain = colorPipelineParameters.ExtraGain;
             if (Math.Abs(extraGain.ScaleFactor - m_currentExtraGain.ScaleFactor) < Epsilon)
             {
-                if (currentColorMatrix == ContextControl.ColorAdaptationMatrixPreset.None)
+                if (currentColorMatrix == ContextControl.ColorAdaptationMatrixPreset.Custom)
                 {
                     if (ReferenceEquals(colorPipelineParameters.CustomColorMatrix, m_currentColorAdaptationMatrix))
                         return;

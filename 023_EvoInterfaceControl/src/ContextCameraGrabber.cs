@@ -75,7 +75,7 @@ namespace EvoInterfaceControl
         {
             m_gpioAccess = gpioAccess;
             m_timebaseController = timebaseController;
-            m_controller = new AptinaController(fpgaMemoryAccess, gpioAccess, fpgaI2cBaseAddress: 327680U, fpgaRxBaseAddress: 393216U, sensorSpiBase: 16777216U, sensorSpiRegisterSize: 2097152U);
+            m_controller = new AptinaController(fpgaMemoryAccess, gpioAccess, i2CControllerBaseAddress: 327680U, aptinaReceiverBaseAddress: 393216U, gpioSensorResetPin: 16777216U, gpioEnablePin: 2097152U);
             m_fixedPatternNoiseRemoverFpgaController = new FixedPatternNoiseRemoverFpgaController(fpgaMemoryAccess, new Size(Width, Height));
             m_colorProcessorController = new ColorProcessorController(fpgaMemoryAccess, gpioAccess, m_fixedPatternNoiseRemoverFpgaController, colorAdaptationMatrices);
             m_vdmaController = new ContextVdmaController(fpgaMemoryAccess, new VdmaController.ImageSize
@@ -240,7 +240,7 @@ namespace EvoInterfaceControl
 
         private void ApplyColorPipelineParametersToFpga(ColorPipelineParametersExtended colorPipelineParameters)
         {
-            m_colorProcessorController.ApplyColorPipelineParametersToFpga(colorPipelineParameters, forceIgnorePipelineBypass: false);
+            m_colorProcessorController.ApplyColorPipelineParametersToFpga(colorPipelineParameters);
         }
 
         private unsafe void ExtractContextHistogram(byte[] dataBytes, AptinaImageFooter aptinaImageFooter, bool isFpgaPipelineisFpgaPipelineBypassed, IContextImageMetaData metadata)

@@ -89,9 +89,9 @@ namespace EvoInterfaceControl
         {
             m_i2CSequencerAccessStartedLpr =
                 m_i2CSequencerAccessStartedLpr || commands.Any(
-                    c => c.CommandType == SequencerCommandType.LensI2CWritePythonSensor);
+                    c => c.CommandType == SequencerCommandType.LprI2C);
             m_i2CSequencerAccessStartedCtx = m_i2CSequencerAccessStartedCtx || commands.Any(
-                c => c.CommandType == SequencerCommandType.LensI2CWriteCtxSensor);
+                c => c.CommandType == SequencerCommandType.CtxI2C);
         }
     }
 }

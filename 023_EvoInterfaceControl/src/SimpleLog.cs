@@ -68,7 +68,7 @@ namespace EvoInterfaceControl
             s_iLog.LogDebug(LogSource, message, exception: null);
         }
 
-        public static void LogError(string message, Exception exception)
+        public static void LogError(string message, Exception exception = null)
         {
             AllocateIfNecessary();
 
@@ -82,7 +82,7 @@ namespace EvoInterfaceControl
             s_iLog.LogInformation(LogSource, message);
         }
 
-        public static void LogWarning(string message, Exception exception)
+        public static void LogWarning(string message, Exception exception = null)
         {
             AllocateIfNecessary();
 

@@ -6,7 +6,6 @@ using EvoInterfaceControl.ContextControl;
 using EvoInterfaceControl.LprControl;
 using EvoInterfaceControl.Utilities;
 using Lantedor.CameraExposureUtilities;
-using Lantedor.Sharp.Hal.Io.Spi;
 using Math = System.Math;
 
 namespace EvoInterfaceControl
@@ -270,8 +269,8 @@ namespace EvoInterfaceControl
 
             return new[]
             {
-                new SequencerCommand( SequencerCommandType.WRITE8, (byte) delay, m_fpgaMemoryAccess.FullAddress( DELAY_1_ADDR ), delayCycles ),     // Setting delay
-                new SequencerCommand( SequencerCommandType.WRITE8, (byte) delay, m_fpgaMemoryAccess.FullAddress( DURATION_1_ADDR ), flashCycles )      // Setting duration
+                new SequencerCommand( SequencerCommandType.FpgaBar0, (byte) delay, m_fpgaMemoryAccess.FullAddress( DELAY_1_ADDR ), delayCycles ),     // Setting delay
+                new SequencerCommand( SequencerCommandType.FpgaBar0, (byte) delay, m_fpgaMemoryAccess.FullAddress( DURATION_1_ADDR ), flashCycles )      // Setting duration
             };
         }
 

@@ -30,7 +30,7 @@ namespace Lantedor
             if (!detailed)
                 return ToString();
 
-            return $"{StartTime.ToLogTime(detailed: true)} -> {EndTime.ToLogTime(detailed: true)}";
+            return $"{StartTime.ToLogTime(writeCompleteDate: true)} -> {EndTime.ToLogTime(writeCompleteDate: true)}";
         }
 
         public override string ToString()

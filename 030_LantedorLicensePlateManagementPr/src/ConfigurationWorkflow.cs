@@ -145,22 +145,22 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
 
                 switch (notification.NotificationType)
                 {
-                    case NotificationType.Gps:
+                    case NotificationType.GpsCoordinatesUpdated:
 
                         await NotifyCoordinatesUpdated(sourceLpmServer);
                         break;
 
-                    case NotificationType.Server:
+                    case NotificationType.ServerInformationUpdated:
 
                         await NotifyServerInformationUpdated(sourceLpmServer);
                         break;
 
-                    case NotificationType.Register:
+                    case NotificationType.ReregisterRequired:
 
                         NotifyReregister();
                         break;
 
-                    case NotificationType.WatchItems:
+                    case NotificationType.WatchItemsChanged:
 
                         await NotifyWatchItems(sourceLpmServer);
                         break;

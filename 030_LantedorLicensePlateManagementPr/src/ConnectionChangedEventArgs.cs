@@ -1,8 +1,6 @@
 using System;
 
 using Lantedor.LicensePlateManagement.Protocol.Client.Net.Versioning;
-using Lantedor.LicensePlateManagement.Protocol.Common.Enums;
-using Lantedor.LicensePlateManagement.Protocol.Common.Locations;
 using Lantedor.LicensePlateManagement.Protocol.Common.Runtime;
 
 namespace Lantedor.LicensePlateManagement.Protocol.Client.Net

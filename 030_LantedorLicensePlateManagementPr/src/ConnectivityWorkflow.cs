@@ -11,7 +11,6 @@ using Lantedor.LicensePlateManagement.Protocol.Client.Net.EventArguments;
 using Lantedor.LicensePlateManagement.Protocol.Client.Net.Versioning;
 using Lantedor.LicensePlateManagement.Protocol.Client.Net.Versioning.Configuration;
 using Lantedor.LicensePlateManagement.Protocol.Client.Net.Versioning.Connection;
-using Lantedor.LicensePlateManagement.Protocol.Common.Locations;
 using Lantedor.LicensePlateManagement.Protocol.Common.Models;
 using Lantedor.LicensePlateManagement.Protocol.Common.Models.CurrentVersion;
 using Lantedor.LicensePlateManagement.Protocol.Common.Runtime;

@@ -5,7 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 
 using Lantedor.LicensePlateManagement.Protocol.Client.Logger;
 using Lantedor.LicensePlateManagement.Protocol.Client.Logger.Interfaces;
-using Lantedor.LicensePlateManagement.Protocol.Common.Locations;
 using Lantedor.LicensePlateManagement.Protocol.Common.Models;
 using Lantedor.LicensePlateManagement.Protocol.Common.Runtime;
 

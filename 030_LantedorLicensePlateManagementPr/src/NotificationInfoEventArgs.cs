@@ -1,6 +1,5 @@
 using System;
 
-using Lantedor.LicensePlateManagement.Protocol.Common.Locations;
 using Lantedor.LicensePlateManagement.Protocol.Common.Models.Types;
 using Lantedor.LicensePlateManagement.Protocol.Common.Runtime;
 

@@ -406,7 +406,7 @@ namespace Lantedor.UnitSimulator
         public bool SetValue(ParameterPair pair)
         {
             var result = false;
-            var node = FindNode(pair.Param, m_unitConfig.ChildNodes[1]);
+            var node = FindNode(pair.Parameter, m_unitConfig.ChildNodes[1]);
             if (node != null)
             {
                 var child = node.FirstChild;

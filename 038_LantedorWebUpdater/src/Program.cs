@@ -10,7 +10,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Lantedor.Updater.Shared.Configuration;
-using Lantedor.Updater.Shared.Constants;
+using static Lantedor.Updater.Shared.Constants;
 using Lantedor.Updater.Shared.Diagnostics;
 using Lantedor.Updater.Shared.Environment;
 using Lantedor.Updater.Shared.Services;
@@ -39,6 +39,7 @@ namespace Lantedor.WebUpdater
             CompletedEvent = new AutoResetEvent(initialState: false);
 
             m_webUpdaterApp = new WebUpdaterApp();
+            m_webUpdaterApp.Completed += (sender, e) => ((AutoResetEvent)CompletedEvent).Set();
         }
 
         #endregion

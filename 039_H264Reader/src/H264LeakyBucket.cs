@@ -12,7 +12,6 @@ using System.Linq;
 using Microsoft.Ccr.Core;
 using Lantedor.Concurrency.Tools;
 using Lantedor.Net.Streaming.Rtp;
-using Lantedor.VideoSurveillance.Common;
 using System.Threading;
 using H264Reader;
 using System.Diagnostics;

@@ -10,7 +10,6 @@ using System.IO;
 using System.IO.MemoryMappedFiles;
 using Lantedor;
 using Lantedor.Memory;
-using Lantedor.Media;
 
 namespace H264Reader
 {

@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 /// Managed owner of one native encoder. Every encoder call goes through pH264SimpleEncoder, so the
 /// object is unusable once it has been disposed.
 /// </summary>
-public class H264EncoderWrapper : IEncoderWrapper
+public partial class H264EncoderWrapper : IEncoderWrapper
 {
 	private EncoderWrapperNewImageDelegate newImageEvent;
 
@@ -46,6 +46,7 @@ public class H264EncoderWrapper : IEncoderWrapper
 
 	private unsafe void DisposeNative()
 	{
+		this.StopDelivery();
 		if (this.pH264SimpleEncoder != null)
 		{
 			*(long*)this.pH264SimpleEncoder = 0L;
@@ -87,7 +88,7 @@ public class H264EncoderWrapper : IEncoderWrapper
 		defaultSettings.pFrameInterval = 1;
 		defaultSettings.frameRateN = 30;
 		defaultSettings.frameRateD = 1;
-		defaultSettings.encoderProfile = EncoderProfile.H264_HIGH;
+		defaultSettings.encoderProfile = EncoderProfile.High;
 		defaultSettings.monoChrome = false;
 	}
 

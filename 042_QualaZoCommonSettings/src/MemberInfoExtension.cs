@@ -117,5 +117,23 @@ namespace QualaZo.Common.Settings
             }
             throw new Exception("Should be a field or a property info.");
         }
+
+        /// <summary>
+        /// Whether a type or a property carries [Obfuscation(Exclude = true)].
+        /// </summary>
+        public static bool HasObfuscationExclude(this MemberInfo memberInfo)
+        {
+            Type type = memberInfo as Type;
+            if (type != null)
+            {
+                return Utilities.Reflection.ReflectionUtilities.HasObfuscationExclude(type);
+            }
+            return Utilities.Reflection.ReflectionUtilities.HasObfuscationExclude((PropertyInfo)memberInfo);
+        }
+
+        public static SettingsAttribute GetSettingAttribute(this MemberInfo memberInfo)
+        {
+            return ReflectionUtilities.GetSettingAttribute(memberInfo);
+        }
     }
 }

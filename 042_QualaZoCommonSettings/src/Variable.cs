@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Windows.Forms;
 using QualaZo.Common.Utilities.Reflection;
 using QualaZo.Common.Utilities.RegexUtilities;
 using QualaZo.Common.Utilities.Messages;
@@ -669,6 +670,63 @@ namespace QualaZo.Common.Settings
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// The name of a setting type as the form shows it.
+        /// </summary>
+        public static string TypeName(Type type)
+        {
+            return type.Name;
+        }
+
+        /// <summary>
+        /// The control that edits this variable on the settings form: an array, a check box, a
+        /// list of enum members (or of config scopes), a group of struct members, or a text box.
+        /// </summary>
+        public Control GetControl(SettingsForm settingsForm)
+        {
+            if (IsArray)
+            {
+                return new ArrayPanel(settingsForm, this);
+            }
+            if (Type == typeof(bool))
+            {
+                return new BoolPanel(settingsForm, this);
+            }
+            if (Type.IsEnum && Type.IsDefined(typeof(FlagsAttribute), false))
+            {
+                return new FlagsEnumPanel(settingsForm, this);
+            }
+            if (Type.IsEnum || IsConfigScope)
+            {
+                return new EnumPanel(settingsForm, this);
+            }
+            if (IsStructOrClass && !ReflectionUtilities.IsTime(Type))
+            {
+                return new StructPanel(settingsForm, this);
+            }
+            return new ValuePanel(settingsForm, this);
+        }
+
+        public Label CreateTypeLabel()
+        {
+            return CreateLabel(TypeName(Type));
+        }
+
+        public Label CreateNameLabel()
+        {
+            return CreateLabel(LabelName);
+        }
+
+        public Label CreateArrayElementNameLabel()
+        {
+            return CreateLabel(LabelName);
+        }
+
+        private Label CreateLabel(string text)
+        {
+            return new Label { Text = text, AutoSize = true, Dock = DockStyle.Top, Visible = !Invisible };
         }
 
         private static bool HasSettingAttribute(MemberInfo fieldInfo)

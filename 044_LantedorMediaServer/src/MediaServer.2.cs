@@ -1,10 +1,7 @@
 #pragma warning disable 1591
 using System.Net.Sockets;
 using Lantedor.Net.Streaming.Rtsp;
-using Lantedor.Net.Streaming.Rtsp.Rtp.Rtcp;
 using Lantedor.UnitSimulator.Common.Http;
-using Lantedor.UnitSimulator.Common.Workarounds;
-using Lantedor.VideoSurveillance.Common.SharedObjects.Rtsp;
 
 namespace Lantedor.MediaServer
 {

@@ -5,7 +5,6 @@
 namespace Lantedor.MediaServer
 {
     using Lantedor.Memory;
-    using Lantedor.Streaming.Rtsp.Media;
     using System;
 
     public class MediaSourceArgs : EventArgs, IReferencableData
@@ -21,6 +20,11 @@ namespace Lantedor.MediaServer
         /// once for every holder.
         /// </summary>
         private int m_referenceCount = 1;
+
+        public int ReferenceCount
+        {
+            get { return m_referenceCount; }
+        }
 
         /// <summary>Initializes a new instance of the <see cref="MediaSourceArgs"/> class.</summary>
         /// <param name="buffer">Buffer to work with.</param>

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 namespace Lantedor.MediaServer
 {
     using Lantedor.Memory;
-    using Lantedor.Streaming.Rtsp.Media;
     using Lantedor.UnitSimulator.Common;
 
     /// <summary>

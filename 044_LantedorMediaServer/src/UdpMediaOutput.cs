@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using Lantedor.Configuration;
 using Lantedor.UnitSimulator.Common;
-using Lantedor.VideoSurveillance.Common;
 
 namespace Lantedor.MediaServer
 {

@@ -32,7 +32,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
         /// Read once, when the type is first used, from the hardware abstraction factory's current
         /// file settings; Load always reads this path.
         /// </summary>
-        public static string DefaultFilePath = Sharp.Hal.Emulator.HardwareAbstractionFactory.Current.Files.HardwareConfigurationPath;
+        public static string DefaultFilePath = global::Sharp.Hal.Emulator.HardwareAbstractionFactory.Current.Files.HardwareConfigurationPath;
         #endregion
 
         #region Properties

@@ -66,7 +66,7 @@ namespace Lantedor.Sharp.Hal {
                 throw new BadReplyException("Resource busy.");
             }
             try {
-                m_clientPipeWriter.WriteLine("HoldReboot({0})", requesterName);
+                m_clientPipeWriter.WriteLine("CancelHoldReboot({0})", requesterName);
                 string reply = m_clientPipeReader.ReadLine(); //grab but ignore reply.
                 ValidateLine(reply);
             }

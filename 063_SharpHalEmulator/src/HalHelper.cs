@@ -1,6 +1,6 @@
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.Sharp.Hal;
-using Lantedor.Sharp.Hal.Client;
+using static Lantedor.Sharp.Hal.Client;
 using Lantedor.Sharp.Hal.Factory;
 using System;
 

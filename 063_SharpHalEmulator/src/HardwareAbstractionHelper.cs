@@ -23,7 +23,8 @@ namespace Sharp.Hal.Emulator
                 drivePath = @"D:\";   //If no E drive select d drive else select default
                 if (DriveInfo.GetDrives().Any(info => info.Name == drivePath && info.DriveType == DriveType.Fixed) == false)
                 {
-                    drivePath = @"C:\";
+                    // C: under Windows; Mono has no drive letters, its one fixed root is "/".
+                    drivePath = Path.DirectorySeparatorChar == '\\' ? @"C:\" : "/";
                 }
             }
 
@@ -36,7 +37,8 @@ namespace Sharp.Hal.Emulator
             {
                 return false;
             }
-            var cDriveInfo = new DriveInfo("C:\\");
+            // Drive C: under Windows; Mono has no drive letters and throws on "C:\", its root is "/".
+            var cDriveInfo = new DriveInfo(Path.DirectorySeparatorChar == '\\' ? "C:\\" : "/");
             //if we have less than 32 GB storage, we are sure that it is not a workstation.
             if (cDriveInfo.TotalSize <= 34359738368)
             {

@@ -44,7 +44,7 @@ namespace Sharp.Hal.Emulator
 
         protected readonly List<ComponentLocation> ListSbc = new List<ComponentLocation>();    
 
-        public TimeSource TimeSource { get; set; } = TimeSource.ComputerTime;
+        public TimeSource TimeSource { get; set; } = TimeSource.TimeSourceDisabled;
 
         public double WheelTickEventPeriod { get; set; } = 500;
 
@@ -87,7 +87,7 @@ namespace Sharp.Hal.Emulator
         public string[] GetIpAddresses()
         {
             var list = new List<string>();
-            list.Add($"{BladeRack.A}|{BladeSlot.Slot2}|{BladeComponent.AlprCamera}|{DevicePosition.Primary}|{GetMacAddressMasterLpr1()}|true" +
+            list.Add($"{BladeRack.Master}|{BladeSlot.LPR_1}|{BladeComponent.LPR_uC}|{DevicePosition.Internal}|{GetMacAddressMasterLpr1()}|true" +
                 $"|{GetIpAddressMasterLpr1()}");
 
             return list.ToArray();
@@ -147,7 +147,7 @@ namespace Sharp.Hal.Emulator
 
             SetAccessoryConnectivityList();
 
-            return ResourceRequestResult.ResourceRequestGranted;
+            return ResourceRequestResult.ResourceAccepted;
         }
 
         public void SetCurrentTime(DateTimeOffset dateTimeOffset)
@@ -214,26 +214,26 @@ namespace Sharp.Hal.Emulator
         {
             ComponentLocation locationCpu1 = new ComponentLocation()
             {
-                BladeComponent = BladeComponent.Cpu,
-                BladeRack = BladeRack.A,
-                BladeSlot = BladeSlot.Slot2,
-                DevicePosition = DevicePosition.Primary
+                BladeComponent = BladeComponent.AP_CPU,
+                BladeRack = BladeRack.Master,
+                BladeSlot = BladeSlot.LPR_1,
+                DevicePosition = DevicePosition.Internal
             };
 
             var locationCam1 = new ComponentLocation()
             {
-                BladeComponent = BladeComponent.AlprCamera,
-                BladeRack = BladeRack.A,
-                BladeSlot = BladeSlot.Slot2,
-                DevicePosition = DevicePosition.Primary
+                BladeComponent = BladeComponent.LPR_uC,
+                BladeRack = BladeRack.Master,
+                BladeSlot = BladeSlot.LPR_1,
+                DevicePosition = DevicePosition.Internal
             };
 
             var locationIo1 = new ComponentLocation()
             {
                 BladeComponent = BladeComponent.IoBoard,
-                BladeRack = BladeRack.A,
-                BladeSlot = BladeSlot.Slot8,
-                DevicePosition = DevicePosition.Primary,
+                BladeRack = BladeRack.Master,
+                BladeSlot = BladeSlot.IO,
+                DevicePosition = DevicePosition.Internal,
             };
 
             ListSbc.Add(locationCpu1);
@@ -245,7 +245,7 @@ namespace Sharp.Hal.Emulator
             ListAccessories.Add(new AccessoryConnectivity(
                 locationIo1,
                 2,
-                BladeSlot.Slot2,
+                BladeSlot.LPR_1,
                 HalResourceType.None));
 
             SetAccessoryConnectivityList();

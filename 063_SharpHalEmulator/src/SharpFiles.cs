@@ -1,4 +1,3 @@
-using Sharp.Logger.Common;
 
 namespace Sharp.Hal.Emulator
 {

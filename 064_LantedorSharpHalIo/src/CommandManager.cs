@@ -19,6 +19,20 @@ namespace Lantedor.Sharp.Hal.Io
             Covert_mode,
             Normal_mode,
             Camera_startup,
+
+            // Names of the later LED set, used by the HAL service (065), its client (062) and the emulator (063).
+            LedOff,
+            LiveReady,
+            OverTemperatureShutdown,
+            PoePlusVoltageBelowSpecifictation,
+            ComponentFailure,
+            ServiceDown,
+            FirmwareUpdate,
+            Locate,
+            Focus,
+            RunningPlateRecognitionCovert,
+            RunningPlateRecognition,
+            Starting,
         }
 
         public enum IllumIDType
@@ -33,7 +47,21 @@ namespace Lantedor.Sharp.Hal.Io
             Wavelength590nmLongRange = 6,
             Wavelength940nmShortRange = 23,
             Wavelength940nmLongRange = 24,
-            InvalidId = 32
+            InvalidId = 32,
+
+            // Names of the later illuminator id set (063 emulator, 053 portal); the module ids below
+            // are not given anywhere in the code and only need to be distinct from the ids above.
+            IllumIDInvalid = InvalidId,
+            IllumID_NoIllum = NoneInstalled,
+            IllumID_Modul750V2 = 33,
+            IllumID_Modul750V3,
+            IllumID_Modul760,
+            IllumID_Modul900,
+            IllumID_Modul900TEK,
+            IllumID_Modul950TS,
+            IllumID_ModulA901,
+            IllumID_ModulB9,
+            IllumID_ModulC,
         }
 
         public static T ConvertReply<T>(string input)

@@ -43,7 +43,7 @@ namespace Lantedor.LicensePlateManagement.Logger
             return LogClient.IsSourceActive(source);
         }
 
-        public static void LogDebug(string source, string message, Exception exception)
+        public static void LogDebug(string source, string message, Exception exception = null)
         {
             LogClient.LogDebug(source, message, exception);
         }
@@ -53,7 +53,7 @@ namespace Lantedor.LicensePlateManagement.Logger
             LogClient.LogEntry(entry);
         }
 
-        public static void LogError(string source, string message, Exception exception)
+        public static void LogError(string source, string message, Exception exception = null)
         {
             LogClient.LogError(source, message, exception);
         }
@@ -68,7 +68,7 @@ namespace Lantedor.LicensePlateManagement.Logger
             LogClient.LogPerformance(source, message);
         }
 
-        public static void LogWarning(string source, string message, Exception exception)
+        public static void LogWarning(string source, string message, Exception exception = null)
         {
             LogClient.LogWarning(source, message, exception);
         }

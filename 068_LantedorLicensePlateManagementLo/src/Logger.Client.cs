@@ -9,6 +9,7 @@ using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.Threading.Tasks;
 using Lantedor.LicensePlateManagement.Logger.Internals;
+using Sharp.Hal.Emulator;
 
 namespace Lantedor.LicensePlateManagement.Logger
 {
@@ -124,7 +125,7 @@ namespace Lantedor.LicensePlateManagement.Logger
 
         public string ExportToFile(SearchCriteria searchCriteria)
         {
-            var filePath = Path.Combine(DiskHelper.GetFirstFixedDrive(), "Logs.xml");
+            var filePath = Path.Combine(HardwareAbstractionHelper.GetFirstFixedDrive(), "Logs.xml");
             try
             {
                 this.CheckChannelState();
@@ -268,7 +269,7 @@ namespace Lantedor.LicensePlateManagement.Logger
                 if (m_service == null)
                     throw new NullReferenceException("Service not initialized");
 
-                return await m_service.SelectAsync(searchCriteria);
+                return await Task.Factory.FromAsync(m_service.BeginSelect, m_service.EndSelect, searchCriteria, null);
             }
             catch (Exception)
             {

@@ -12,6 +12,10 @@ namespace Lantedor.LicensePlateManagement.Logger
         void InsertLog(LogEntry entry);
 
         [OperationContract(AsyncPattern = true)]
+        IAsyncResult BeginSelect(SearchCriteria searchCriteria, AsyncCallback callback, object asyncState);
+
+        Collection<LogEntry> EndSelect(IAsyncResult result);
+
         Task<Collection<LogEntry>> SelectAsync(SearchCriteria searchCriteria);
 
         [OperationContract]

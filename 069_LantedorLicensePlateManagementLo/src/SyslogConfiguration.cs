@@ -11,6 +11,7 @@ namespace Lantedor.LicensePlateManagement.Logger
     using System;
     using System.Globalization;
     using System.IO;
+    using QualaZo.Common.Utilities.Files;
     using System.Text;
     using System.Xml.Serialization;
 

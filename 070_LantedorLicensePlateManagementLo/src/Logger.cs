@@ -94,7 +94,7 @@ namespace Lantedor.LicensePlateManagement.Logger
 
         #region Logs Manipulation
 
-        private IAsyncResult BeginSelect(SearchCriteria searchCriteria, AsyncCallback callback, object asyncState)
+        public IAsyncResult BeginSelect(SearchCriteria searchCriteria, AsyncCallback callback, object asyncState)
         {
             var result = new SelectAsyncResult(callback, asyncState);
             Action task = new Action(() =>
@@ -135,7 +135,7 @@ namespace Lantedor.LicensePlateManagement.Logger
             return  m_persistence.DeleteAllEntries();
         }
 
-        private Collection<LogEntry> EndSelect(IAsyncResult result)
+        public Collection<LogEntry> EndSelect(IAsyncResult result)
         {
             result.AsyncWaitHandle.WaitOne();
             var res = result as SelectAsyncResult;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.ServiceProcess;
 using System.Threading;
+using Sharp.Hal.Emulator;
 
 namespace Lantedor.LicensePlateManagement.Logger
 {
@@ -11,7 +12,7 @@ namespace Lantedor.LicensePlateManagement.Logger
 
         static void Main(string[] args)
         {
-            string firstFixedDrive = DiskHelper.GetFirstFixedDrive();
+            string firstFixedDrive = HardwareAbstractionHelper.GetFirstFixedDrive();
             string logsPath = Path.Combine(firstFixedDrive, "Logs");
             Logger = new Logger(logsPath);
 

@@ -31,7 +31,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Configurations
 
 		internal class InformationLogConfig : LogConfigBase
 		{
-			public override LogLevel GetLogLevel() => LogLevel.Information;
+			public override LogLevel GetLogLevel() => LogLevel.Informational;
 		}
 
 		internal class VerboseLogConfig : LogConfigBase

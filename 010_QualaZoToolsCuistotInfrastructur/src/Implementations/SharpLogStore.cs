@@ -33,7 +33,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Implementations
 			var sb = new StringBuilder();
 			sb.AppendLine(FormatLine(source, criticalMessage));
 
-			LogToUdp(sb.ToString(), exception, SeverityLevels.Critical);
+			LogToUdp(sb.ToString(), exception, SeverityLevels.Error);
 		}
 
 		public void ErrorProduced(
@@ -49,7 +49,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Implementations
 			var sb = new StringBuilder();
 			sb.AppendLine(FormatLine(source, errorMessage));
 
-			LogToUdp(sb.ToString(), exception, SeverityLevels.Critical);
+			LogToUdp(sb.ToString(), exception, SeverityLevels.Error);
 		}
 
 		public void InformationProduced(
@@ -64,7 +64,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Implementations
 			var sb = new StringBuilder();
 			sb.AppendLine(FormatLine(source, informativeMessage));
 
-			LogToUdp(sb.ToString(), null, SeverityLevels.Positive);
+			LogToUdp(sb.ToString(), null, SeverityLevels.Information);
 		}
 
 		public void PerformanceProduced(

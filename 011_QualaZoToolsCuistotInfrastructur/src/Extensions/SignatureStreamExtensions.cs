@@ -57,7 +57,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Extensions
             var serializedFormat = Encoding.ASCII.GetString(formatBytes);
             var format = (SigningFormat)EnumHelper.MapEnumFromAttributeValue<SigningValueAttribute>(typeof(SigningFormat), serializedFormat);
 
-            if (format == SigningFormat.Unknown)
+            if (format == SigningFormat.None)
             {
                 throw new InvalidDataException("Invalid signature format.");
             }

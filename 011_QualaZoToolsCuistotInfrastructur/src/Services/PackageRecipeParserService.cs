@@ -140,12 +140,12 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                         {
                             sEndIndex = textLength;
                             classified.Add(new ClassifiedSpan(currentIndex + offset, sEndIndex + offset,
-                                RecipeClassification.NotSure));
+                                RecipeClassification.IncompleteString));
                         }
                         else
                         {
                             classified.Add(new ClassifiedSpan(currentIndex + offset, sEndIndex + offset,
-                                RecipeClassification.Text));
+                                RecipeClassification.String));
                         }
 
                         break;
@@ -160,12 +160,12 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                             // Variable declaration keyword
                             case var _ when subText.Equals("var", StringComparison.InvariantCultureIgnoreCase):
                                 classified.Add(new ClassifiedSpan(currentIndex + offset, sEndIndex + offset,
-                                    RecipeClassification.Variable));
+                                    RecipeClassification.VarKeyword));
                                 break;
                             // Variable
                             case var _ when subText.StartsWith("$"):
                                 classified.Add(new ClassifiedSpan(currentIndex + offset, sEndIndex + offset,
-                                    RecipeClassification.SetVariable));
+                                    RecipeClassification.Variable));
                                 break;
                             // Assignation argument
                             case var _ when subText == "=":
@@ -183,17 +183,17 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                             // Section keyword
                             case var _ when subText.StartsWith("Section", StringComparison.InvariantCultureIgnoreCase):
                                 classified.Add(new ClassifiedSpan(currentIndex + offset, sEndIndex + offset,
-                                    RecipeClassification.Section));
+                                    RecipeClassification.SectionKeyword));
                                 break;
                             // Section Start
                             case var _ when subText.Equals("{"):
                                 classified.Add(new ClassifiedSpan(currentIndex + offset, sEndIndex + offset,
-                                    RecipeClassification.SectionStart));
+                                    RecipeClassification.SectionOpen));
                                 break;
                             // Section End
                             case var _ when subText.Equals("}"):
                                 classified.Add(new ClassifiedSpan(currentIndex + offset, sEndIndex + offset,
-                                    RecipeClassification.SectionEnd));
+                                    RecipeClassification.SectionClose));
                                 break;
                             // Number
                             case var _ when int.TryParse(subText, out _):
@@ -203,7 +203,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                             // Known unknown function like IfAll
                             case var _ when unknownSubTextToFunctions.Any(c => c.Equals(subText, StringComparison.OrdinalIgnoreCase)):
                                 classified.Add(new ClassifiedSpan(currentIndex + offset, sEndIndex + offset,
-                                    RecipeClassification.PartialFunction));
+                                    RecipeClassification.SectionCondition));
                                 break;
                             default:
 
@@ -212,7 +212,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                                     if (subText.Length == 1)
                                     {
                                         classified.Add(new ClassifiedSpan(currentIndex + offset, sEndIndex + offset,
-                                            RecipeClassification.Semicolon));
+                                            RecipeClassification.ArgumentSeparator));
                                     }
                                     else
                                     {
@@ -222,12 +222,12 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                                         {
                                             classified.Add(new ClassifiedSpan(currentIndex + offset,
                                                 currentIndex + offset + semicolonIndex,
-                                                RecipeClassification.ArgumentTag));
+                                                RecipeClassification.ArgumentName));
                                         }
 
                                         classified.Add(new ClassifiedSpan(currentIndex + offset + semicolonIndex,
                                             currentIndex + offset + semicolonIndex + 1,
-                                            RecipeClassification.Semicolon));
+                                            RecipeClassification.ArgumentSeparator));
 
                                         sEndIndex = currentIndex + semicolonIndex + 1;
                                     }
@@ -244,7 +244,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                                         (nextNewLineIndex == -1 || nextNonSpaceIndex < nextNewLineIndex))
                                     {
                                         classified.Add(new ClassifiedSpan(currentIndex + offset, sEndIndex + offset,
-                                            RecipeClassification.ArgumentTag));
+                                            RecipeClassification.ArgumentName));
                                     }
                                     else
                                     { 
@@ -322,7 +322,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
             classifiedIndex++;
 
             // Only functions with direct string as descriptions are allowed
-            if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.Text)
+            if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.String)
             {
                 throw new ParserException("Expected a string after a Function declaration.", classified[classifiedIndex].GetLineNumber(normalizedText), classified[classifiedIndex].GetSubstring(normalizedText));
             }
@@ -340,7 +340,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
             classifiedIndex++;
 
             // Parse all arguments for the final instruction
-            while (classifiedIndex < classified.Count && classified[classifiedIndex].ClassifiedAs == RecipeClassification.ArgumentTag)
+            while (classifiedIndex < classified.Count && classified[classifiedIndex].ClassifiedAs == RecipeClassification.ArgumentName)
             {
                 // arg tag
                 var argNameValue = classified[classifiedIndex].GetSubstring(normalizedText);
@@ -348,7 +348,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                 classifiedIndex++;
 
                 // semicolon
-                if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.Semicolon)
+                if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.ArgumentSeparator)
                 {
                     throw new ParserException("No argument name-value semicolon separator found (:)", classified[classifiedIndex].GetLineNumber(normalizedText), classified[classifiedIndex].GetSubstring(normalizedText));
                 }
@@ -356,7 +356,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                 classifiedIndex++;
 
                 // arg value (string, number or variable)
-                if (classifiedIndex >= classified.Count || (classified[classifiedIndex].ClassifiedAs != RecipeClassification.Number && classified[classifiedIndex].ClassifiedAs != RecipeClassification.SetVariable && classified[classifiedIndex].ClassifiedAs != RecipeClassification.Text))
+                if (classifiedIndex >= classified.Count || (classified[classifiedIndex].ClassifiedAs != RecipeClassification.Number && classified[classifiedIndex].ClassifiedAs != RecipeClassification.Variable && classified[classifiedIndex].ClassifiedAs != RecipeClassification.String))
                 {
                     throw new ParserException("Invalid argument value found", classified[classifiedIndex].GetLineNumber(normalizedText), classified[classifiedIndex].GetSubstring(normalizedText));
                 }
@@ -396,14 +396,14 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                 var types = new List<string>();
                 var condition = "";
 
-                if (classified[classifiedIndex].ClassifiedAs != RecipeClassification.Section)
+                if (classified[classifiedIndex].ClassifiedAs != RecipeClassification.SectionKeyword)
                 {
                     return false;
                 }
 
                 classifiedIndex += 1;
 
-                if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.Text)
+                if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.String)
                 {
                     throw new ParserException("Expected Section name", sectionLine, sectionSyntax);
                 }
@@ -412,14 +412,14 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                 classifiedIndex += 1;
 
                 // Conditional section ?
-                if (classifiedIndex < classified.Count && classified[classifiedIndex].ClassifiedAs == RecipeClassification.PartialFunction)
+                if (classifiedIndex < classified.Count && classified[classifiedIndex].ClassifiedAs == RecipeClassification.SectionCondition)
                 {
                     // If yes put all the strings in a list
                     condition = classified[classifiedIndex].GetSubstring(normalizedText);
                     classifiedIndex += 1;
 
 
-                    while (classifiedIndex < classified.Count && (classified[classifiedIndex].ClassifiedAs == RecipeClassification.Text || classified[classifiedIndex].ClassifiedAs == RecipeClassification.SetVariable || classified[classifiedIndex].ClassifiedAs == RecipeClassification.Number))
+                    while (classifiedIndex < classified.Count && (classified[classifiedIndex].ClassifiedAs == RecipeClassification.String || classified[classifiedIndex].ClassifiedAs == RecipeClassification.Variable || classified[classifiedIndex].ClassifiedAs == RecipeClassification.Number))
                     {
                         // Strip quotes and add
                         types.Add(classified[classifiedIndex].GetSubstring(normalizedText).Trim('\"'));
@@ -428,7 +428,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 
                 }
 
-                if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.SectionStart)
+                if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.SectionOpen)
                 {
                     throw new ParserException("Expected Section Start", sectionLine, sectionSyntax);
                 }
@@ -491,7 +491,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                     !ParseComment(normalizedText, classified, ref classifiedIndex, ref section) &&
                     !ParseSection(normalizedText, classified, ref id, ref classifiedIndex, ref section))
                 {
-                    if (!isRoot && classified[classifiedIndex].ClassifiedAs == RecipeClassification.SectionEnd)
+                    if (!isRoot && classified[classifiedIndex].ClassifiedAs == RecipeClassification.SectionClose)
                     {
                         classifiedIndex += 1;
                         return true;
@@ -526,7 +526,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                 return false;
             }
 
-            if (classified[classifiedIndex].ClassifiedAs != RecipeClassification.SetVariable)
+            if (classified[classifiedIndex].ClassifiedAs != RecipeClassification.Variable)
             {
                 return false;
             }
@@ -550,7 +550,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
             classifiedIndex += 1;
 
             // Value must either be a string, a number or a variable to reassign
-            if (classifiedIndex >= classified.Count || (classified[classifiedIndex].ClassifiedAs != RecipeClassification.Text && classified[classifiedIndex].ClassifiedAs != RecipeClassification.SetVariable && classified[classifiedIndex].ClassifiedAs != RecipeClassification.Number && classified[classifiedIndex].ClassifiedAs != RecipeClassification.Function))
+            if (classifiedIndex >= classified.Count || (classified[classifiedIndex].ClassifiedAs != RecipeClassification.String && classified[classifiedIndex].ClassifiedAs != RecipeClassification.Variable && classified[classifiedIndex].ClassifiedAs != RecipeClassification.Number && classified[classifiedIndex].ClassifiedAs != RecipeClassification.Function))
             {
                 throw new ParserException("Expected string, number or variable assignation", classified[classifiedIndex].GetLineNumber(normalizedText), classified[classifiedIndex].GetSubstring(normalizedText));
             }
@@ -590,7 +590,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                 return false;
             }
 
-            if (classified[classifiedIndex].ClassifiedAs != RecipeClassification.Variable)
+            if (classified[classifiedIndex].ClassifiedAs != RecipeClassification.VarKeyword)
             {
                 return false;
             }
@@ -598,7 +598,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
             classifiedIndex += 1;
 
             // Expect new variable identifier
-            if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.SetVariable)
+            if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.Variable)
             {
                 throw new ParserException("Expected variable declaration", classified[classifiedIndex].GetLineNumber(normalizedText), classified[classifiedIndex].GetSubstring(normalizedText));
             }

@@ -115,7 +115,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 				// Expanding its contents from the archive.
 				m_log.Trace($"Expanding package '{packageId}' from source archive '{sourcePath}'.");
 				manifest = await m_packageManifestService
-					.ExtractPackageAsync(archivePath: sourcePath, extractionPath, cancellationToken)
+					.ExtractPackageAsync(sourcePackageArchivePath: sourcePath, extractionPath, cancellationToken)
 					.ConfigureAwait(false);
 			}
 

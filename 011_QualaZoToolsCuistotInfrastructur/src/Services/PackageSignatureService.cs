@@ -7,6 +7,7 @@ using QualaZo.Tools.Cuistot.Infrastructure.Gpack.Streams;
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -153,10 +154,10 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 
 				Stream concatenatedStream = new ConcatenatedStream(new Stream[] { fileNameStream, stream });
 
-				var rsaPrivate = m_certificateProvider.PackageSignatureCertificate.PrivateKey as RSACng;
+				var rsaPrivate = m_certificateProvider.PackageSignatureCertificate.GetRSAPrivateKey();
 				if (rsaPrivate == default)
 				{
-					throw new Exception("The given certificate private part cannot be used to sign the file. Invalid RSACng.");
+					throw new Exception("The given certificate private part cannot be used to sign the file. Invalid RSA key.");
 				}
 
 				m_log.Trace($"About to create signature for '{fileName}' using the GS01 signature format and using certificate with thumbprint='{m_certificateProvider.PackageSignatureCertificate.Thumbprint}'.");
@@ -181,10 +182,10 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 				throw new Exception("The given certificate public part cannot be used to verify signature of the file. Key is null.");
 			}
 
-			var rsaPublic = m_certificateProvider.PackageSignatureCertificate.PublicKey.Key as RSACng;
+			var rsaPublic = m_certificateProvider.PackageSignatureCertificate.GetRSAPublicKey();
 			if (rsaPublic == null)
 			{
-				throw new Exception("The given certificate public part cannot be used to verify signature of the file. Invalid RSACng.");
+				throw new Exception("The given certificate public part cannot be used to verify signature of the file. Invalid RSA key.");
 			}
 
 			return rsaPublic.VerifyHash(

@@ -8,6 +8,7 @@ using AutoMapper;
 
 using QualaZo.Tools.Cuistot.Application.Repositories;
 using QualaZo.Tools.Cuistot.Common.BasicProviders;
+using QualaZo.Tools.Cuistot.Domain.Enumerations;
 using QualaZo.Tools.Cuistot.Domain.Models;
 using QualaZo.Tools.Cuistot.Infrastructure.Persistence.DatabaseObjects;
 using QualaZo.Tools.Cuistot.Infrastructure.Persistence.Interfaces;

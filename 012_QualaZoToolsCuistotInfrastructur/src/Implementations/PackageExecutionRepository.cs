@@ -55,7 +55,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Implementations {
 
         var packageExecutions = await db
         .PackageExecutionEntities
-        .Where(execution => execution.PackageId == packageId)
+        .Where(execution => execution.PackageEntity.PackageId == packageId)
         .Include(execution => execution.PackageEntity)
           .ThenInclude(pe => pe.PackageTransferEntities)
         .Include(execution => execution.PackageEntity)

@@ -39,7 +39,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Mappings
                 .ForMember(a => a.PackageId, opt => opt.MapFrom(p => p.EntityId))
                 .ForMember(a => a.Name, opt => opt.MapFrom(p => p.Name))
                 .ForMember(a => a.SourceUri, opt => opt.MapFrom(p => p.SourceUri))
-                .ForMember(a => a.Status, opt => opt.UseValue(1));
+                .ForMember(a => a.Status, opt => opt.MapFrom(p => 1));
 
             CreateMap<CookbookRequestedNotification, CookbookEntity>()
                 .ForMember(a => a.CookbookId, opt => opt.MapFrom(p => p.EntityId))

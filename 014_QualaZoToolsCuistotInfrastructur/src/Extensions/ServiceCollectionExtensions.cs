@@ -16,7 +16,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
-using Swashbuckle.AspNetCore.Swagger;
+using Microsoft.OpenApi.Models;
 using Unit = MediatR.Unit;
 
 namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Extensions
@@ -145,22 +145,22 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Extensions
         {
             services.AddSwaggerGen(c =>
             {
-                c.SwaggerDoc("v1", new Info { Title = "Cuistot API", Version = "1", Description = "Cuistot Web API" });
+                c.SwaggerDoc("v1", new OpenApiInfo { Title = "Cuistot API", Version = "1", Description = "Cuistot Web API" });
 
                 var skipAuthentication = configuration.GetValue<bool>("SkipAuthentication");
                 if (!skipAuthentication)
                 {
-                    var security = new Dictionary<string, IEnumerable<string>>
+                    var security = new OpenApiSecurityRequirement
                     {
-                        { "Bearer", new string[] { } },
+                        { new OpenApiSecurityScheme { Reference = new OpenApiReference { Type = ReferenceType.SecurityScheme, Id = "Bearer" } }, new string[] { } },
                     };
 
-                    c.AddSecurityDefinition("Bearer", new ApiKeyScheme
+                    c.AddSecurityDefinition("Bearer", new OpenApiSecurityScheme
                     {
                         Description = "JWT Authorization header using the Bearer scheme. Example: \" Bearer {token}\"",
                         Name = "Authorization",
-                        In = "header",
-                        Type = "apiKey"
+                        In = ParameterLocation.Header,
+                        Type = SecuritySchemeType.ApiKey
                     });
                     c.AddSecurityRequirement(security);
                 }

@@ -18,9 +18,9 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Helpers
         {
             switch (osBitsPlatform)
             {
-                case OsBitsPlatform.x86:
+                case OsBitsPlatform.X86:
                     return Path.Combine(baseExtractionPath, "x86_devcon.exe");
-                case OsBitsPlatform.x64:
+                case OsBitsPlatform.X64:
                     return Path.Combine(baseExtractionPath, "x64_devcon.exe");
                 default:
                     throw new ArgumentOutOfRangeException();

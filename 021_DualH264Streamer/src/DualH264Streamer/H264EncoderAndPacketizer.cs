@@ -264,7 +264,7 @@ namespace DualH264Streamer
             {
                 // create session description
                 m_sessionDescription =
-                        "v=0" +
+                        "v=0" + Environment.NewLine +
                         "o=- 0 0 IN" + Environment.NewLine +
                         "s=IP CAMERA - Cam - 01" + Environment.NewLine +
                         "t=0 0" + Environment.NewLine +

@@ -1,6 +1,5 @@
 namespace EvoInterfaceControl.AptinaControl
 {
-    using EvoInterfaceControl.CmuControl;
 
     class AptinaReceiverFpga
     {

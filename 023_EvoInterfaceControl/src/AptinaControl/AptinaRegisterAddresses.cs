@@ -2,6 +2,7 @@ namespace EvoInterfaceControl.AptinaControl
 {
     internal enum AptinaRegisterAddresses
     {
+        None = 0,
         ChipVersionReg = 0x3000, // 12288d
         Y_ADDR_START = 0x3002, // 12290d
         X_ADDR_START = 0x3004, // 12292d

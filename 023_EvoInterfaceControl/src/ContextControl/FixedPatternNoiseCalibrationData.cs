@@ -41,7 +41,7 @@ namespace EvoInterfaceControl.ContextControl
             short[] decompressionLut,
             Gain referenceGainForOffsets,
             Gain referenceGainForUncompressed,
-            short? overridenOffsetMultiplier)
+            short? overridenOffsetMultiplier = null)
         {
             Offsets = offsets;
             CompressedOffsets = compressedOffsets;

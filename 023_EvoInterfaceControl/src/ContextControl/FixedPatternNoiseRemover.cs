@@ -74,14 +74,14 @@ namespace EvoInterfaceControl.ContextControl
         throw new Exception("Unexpected image data length.");
       }
 
-      if (calibrationData.DecompressionLut.Length > FpgaOffsetCompressionConstants.KillIndex)
+      if (calibrationData.DecompressionLut.Length > FixedPatternNoiseCalibrationData.Kill)
       {
         throw new Exception("Clash with kill!");
       }
 
       var decompressionLut = new short[16];
       Array.Copy(calibrationData.DecompressionLut, decompressionLut, calibrationData.DecompressionLut.Length);
-      decompressionLut[FpgaOffsetCompressionConstants.KillIndex] = 0;
+      decompressionLut[FixedPatternNoiseCalibrationData.Kill] = 0;
       var gainAdapter = new FixedPatternNoiseGainAdapter(calibrationData);
       var gainFactor = gainAdapter.GetGainFactor(gain);
       fixed (byte* ptrTargetPixels = needsSpatialCorrection.Pixels, ptrFpnOffsets = calibrationData.CompressedOffsets.Pixels)
@@ -93,7 +93,7 @@ namespace EvoInterfaceControl.ContextControl
           var imagePixel = ptrSourcePixels[i];
           var fpnOffset = ptrFpnOffsets[i];
           var offset = ptrDecompressionLut[fpnOffset];
-          if (fpnOffset == FpgaOffsetCompressionConstants.KillIndex)
+          if (fpnOffset == FixedPatternNoiseCalibrationData.Kill)
           {
             ptrTargetPixels[i] = 0xFF;
             offset = 0;

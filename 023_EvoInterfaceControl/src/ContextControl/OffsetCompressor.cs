@@ -32,7 +32,7 @@ namespace EvoInterfaceControl.ContextControl
     {
       if (offset <= m_inclusiveThresholdForLowKill)
       {
-        return FpgaOffsetCompressionConstants.KillIndex;
+        return FixedPatternNoiseCalibrationData.Kill;
       }
 
       for (var i = 0; i < m_inclusiveHighThresholdIntensities.Length; i++)
@@ -43,7 +43,7 @@ namespace EvoInterfaceControl.ContextControl
         }
       }
 
-      return FpgaOffsetCompressionConstants.KillIndex;
+      return FixedPatternNoiseCalibrationData.Kill;
     }
 
     public unsafe void Compress(Mono32Image offsets, Mono8Image compressedOffsets)
@@ -87,7 +87,7 @@ namespace EvoInterfaceControl.ContextControl
         }
       }
 
-      if (inclusiveHighThresholdIntensities.Length - 1 >= FpgaOffsetCompressionConstants.KillIndex)
+      if (inclusiveHighThresholdIntensities.Length - 1 >= FixedPatternNoiseCalibrationData.Kill)
       {
         throw new ArgumentException("Too many thresholds.");
       }

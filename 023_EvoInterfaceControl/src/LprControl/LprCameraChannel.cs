@@ -9,7 +9,7 @@ using Lantedor.CameraExposureUtilities;
 
 namespace EvoInterfaceControl.LprControl
 {
-    internal class LprCameraChannel: ILprCameraChannel
+    internal class LprCameraChannel: ILprCameraChannel, ICmosVersionProvider
     {
         private readonly ILprSensorController m_controller;
         private readonly IFpgaMemoryAccess m_fpgaMemoryAccess;
@@ -123,7 +123,7 @@ namespace EvoInterfaceControl.LprControl
             var commands = GetSequencerCommands(new ExposureTimeGainFlashTag(exposureTime, gain, flashFraction, tag), true, 0);
 
             StopRepeatedCommands();
-            m_sequencerAccess.SetSequencerRunOnceCommands(commands.ToList(), addFirmwareVersionToCommands: false);
+            m_sequencerAccess.SetSequencerRunOnceCommands(commands.ToList(), append: false);
         }
 
         public void SetRepeatedManualExposureGainAndFlashUsingSequencer(int frameIndex, int frameCount, TimeSpan exposureTime, Gain gain, double flashFraction, int tag)
@@ -134,7 +134,7 @@ namespace EvoInterfaceControl.LprControl
 
             var commands = GetSequencerCommands(new ExposureTimeGainFlashTag(exposureTime, gain, flashFraction, tag), false, 0);
 
-            m_sequencerAccess.SetSequencerRepeatedCommands(frameIndex, commands.ToList(), addFirmwareVersionToCommands: false);
+            m_sequencerAccess.SetSequencerRepeatedCommands(frameIndex, commands.ToList(), append: false);
             m_sequencerAccess.EnableSequencerRepeatedCommands(frameCount);
             m_repeatedCommandsAreRunning = true;
         }
@@ -162,7 +162,7 @@ namespace EvoInterfaceControl.LprControl
             if (stopRepeatedCommands)
                 StopRepeatedCommands();
 
-            m_sequencerAccess.SetSequencerRunOnceCommands(commands, addFirmwareVersionToCommands: false);
+            m_sequencerAccess.SetSequencerRunOnceCommands(commands, append: false);
         }
 
         public double ReadTemperatureCelcius()

@@ -13,7 +13,7 @@ namespace EvoInterfaceControl.LprControl
 
         public LprCameraChannelDependencyInjectionFactory()
         {
-            LensControllerSupplier = () => new LensController(LensType.LprLens);
+            LensControllerSupplier = () => new LensController(LensType.Lpr);
         }
     }
 }

@@ -5,7 +5,6 @@ namespace Lantedor.Concurrency
     using System.Diagnostics.CodeAnalysis;
     using System.Runtime.ExceptionServices;
     using System.Threading;
-    using Lantedor.Dispatcher;
     using Lantedor.Diagnostics;
     using Lantedor.Diagnostics.Logging;
 

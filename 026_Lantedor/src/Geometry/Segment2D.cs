@@ -13,7 +13,7 @@ namespace Lantedor.Geometry
         /// <summary>
         /// Construct from start point and heading and length
         /// </summary>
-        public Segment2D(Point2D pFrom, Heading pHeading, double pLength)
+        public Segment2D(Point2D pFrom, Angle pHeading, double pLength)
         {
             this.m_from = pFrom;
             this.m_to = pFrom + new Vector2D(pHeading, pLength);
@@ -55,7 +55,7 @@ namespace Lantedor.Geometry
         /// <summary>
         /// Return Heading
         /// </summary>
-        public Heading Heading
+        public Angle Heading
         {
             get
             {

@@ -15,7 +15,7 @@ namespace Lantedor.Geometry
         /// <summary>
         /// Return or set (preserving length) the heading of the vector
         /// </summary>
-        public Heading Heading
+        public Angle Heading
         {
             get
             {
@@ -25,7 +25,7 @@ namespace Lantedor.Geometry
                     angle = 0;
                 }
 
-                return new Heading( angle, AngleUnit.Radian );
+                return new Angle( angle, AngleUnit.Radian );
             }
             set
             {
@@ -122,7 +122,7 @@ namespace Lantedor.Geometry
         /// <summary>
         /// Construct from polar representation
         /// </summary>
-        public Vector2D(Heading pHeading, double pLength)
+        public Vector2D(Angle pHeading, double pLength)
         {
             this.m_x = pLength * pHeading.Cos;
             this.m_y = pLength * pHeading.Sin;

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
-using Lantedor.Diagnostic.Glog;
 using Lantedor.Interop.PInvoke;
 using Lantedor.Utils;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Lantedor.Specifications;
 
 namespace Lantedor.Security
 {

@@ -18,7 +18,7 @@ namespace Lantedor.Threading
         {
             var asyncResult = new AsyncResult(callback, state);
 
-            if (mode == ExecutionMode.Background)
+            if (mode == ExecutionMode.BackgroundThread)
             {
                 ExecuteInBackgroundThread(action, asyncResult);
             }

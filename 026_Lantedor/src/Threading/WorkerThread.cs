@@ -17,7 +17,6 @@ namespace Lantedor.Threading
     using System.Threading;
 
     using Lantedor.Collections;
-    using Lantedor.Common.Utilities;
     using Lantedor.Concurrency;
     using Lantedor.Threading.Tasks;
 

@@ -1,4 +1,3 @@
-using Lantedor.Dispatch;
 using Lantedor.Interop.PInvoke;
 using System;
 using System.Collections;
@@ -1469,7 +1468,7 @@ namespace Lantedor.Utils
             return true;
         }
 
-        public static byte[] FromHexString(string hex)
+        public static byte[] FromHexString(this string hex)
         {
             if (hex.Length == 0)
                 return EmptyArray.Empty<byte>();
@@ -1504,7 +1503,7 @@ namespace Lantedor.Utils
             return ToHexString(bytes, 0, bytes.Length, upperCase);
         }
 
-        public static string ToHexString(byte[] bytes, int offset, int count, bool upperCase = true)
+        public static string ToHexString(this byte[] bytes, int offset, int count, bool upperCase = true)
         {
             if (count == 0)
                 return "";

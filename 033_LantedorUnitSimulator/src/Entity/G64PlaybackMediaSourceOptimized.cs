@@ -257,7 +257,7 @@ namespace Lantedor.UnitSimulator.Entity
                 //PLAYBACKMEDIASOURCE MAIN FILE, WE WONT HAVE TO DO ANYTHING. BUT IF THAT HAS NOT BEEN DONE, WE DO THAT HERE.
                 if (!this.IsFileLoaded())
                 {
-                    OpenFile();
+                    OpenFile(null);
                 }
 
                 while (!this.IsFileLoaded())

@@ -131,7 +131,7 @@ namespace Lantedor.UnitSimulator.Entity
         {
             if (!this.IsFileLoaded())
             {
-                OpenFile();
+                OpenFile(null);
             }
 
             while (!this.IsFileLoaded())

@@ -27,7 +27,6 @@ namespace Lantedor.UnitSimulator.Entity
     using Lantedor.UnitSimulator.Common;
 
     using Lantedor.MediaServer;
-    using Lantedor.VideoSurveillance.Common;
     #endregion
 
     public class H264VideoSource : IMediaSource, IDisposable
@@ -149,7 +148,7 @@ namespace Lantedor.UnitSimulator.Entity
                 // Rebuilt on every read so the a=X-FrameRate line reflects the current FrameRate;
                 // the rtpmap line declares payload type 96 as H.264 with a 90000 Hz clock.
                 m_sessionDescription =
-                      "v=0o=- 0 0 IN" + Environment.NewLine
+                      "v=0" + Environment.NewLine + "o=- 0 0 IN" + Environment.NewLine
                     + "s=IP CAMERA - Cam - 01" + Environment.NewLine
                     + "t=0 0" + Environment.NewLine
                     + "c=IN IP4 0.0.0.0" + Environment.NewLine

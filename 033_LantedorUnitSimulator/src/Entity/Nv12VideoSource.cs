@@ -17,7 +17,6 @@ using Lantedor.Memory;
 using Lantedor.Net.Streaming.Rtp;
 using Lantedor.UnitSimulator.Utilities;
 using Lantedor.Video.IO;
-using Lantedor.VideoSurveillance.Common.Extensions;
 using H264Reader;
 using Microsoft.Ccr.Core;
 using Lantedor.MediaServer;
@@ -34,7 +33,7 @@ namespace Lantedor.UnitSimulator.Entity
 		{
 			get
 			{
-				m_sessionDescription = @"v=0" +
+				m_sessionDescription = @"v=0" + Environment.NewLine +
 									   @"o=- 0 0 IN" + Environment.NewLine +
 									   @"s=IP CAMERA - Cam - 01" + Environment.NewLine +
 									   @"t=0 0" + Environment.NewLine +

@@ -15,7 +15,6 @@ using Lantedor.Memory;
 using Lantedor.Net.Streaming.Rtp;
 using Lantedor.UnitSimulator.Utilities;
 using Lantedor.Video.IO;
-using Lantedor.VideoSurveillance.Common.Extensions;
 using Microsoft.Ccr.Core;
 using PcapReader;
 using PcapReader.Headers;
@@ -225,7 +224,7 @@ namespace Lantedor.UnitSimulator.Entity
 					// Check IPHeaders Selected
 					var packetHeader = currentPacket.NetworkPacketHeaders;
 					bool istIpHeader = true;
-					if ((IpHeader.IpProtocol)packetHeader.Protocol == IpHeader.IpProtocol.None)
+					if ((IpHeader.IpProtocol)packetHeader.Protocol == IpHeader.IpProtocol.Unknown)
 					{
 						istIpHeader = false;
 					}
@@ -236,7 +235,7 @@ namespace Lantedor.UnitSimulator.Entity
 						 packetHeader.Source.Equals(m_ipConversation.Source) &&
 						 packetHeader.Destination.Equals(m_ipConversation.Destination) &&
 						 currentPacket.NetworkPacketDataSize > 0 &&
-						 (IpHeader.IpProtocol)packetHeader.Protocol == IpHeader.IpProtocol.Udp)
+						 (IpHeader.IpProtocol)packetHeader.Protocol == IpHeader.IpProtocol.UDP)
 					{
 						SendPacket(currentPacket);
 					}

@@ -7,7 +7,6 @@ using Lantedor.UnitSimulator.Common;
 using Lantedor.UnitSimulator.Common.Http;
 using Lantedor.UnitSimulator.Http;
 using Lantedor.UnitSimulator.Http.Commands;
-using Lantedor.UnitSimulator.Http.Requests;
 using Lantedor.UnitSimulator.Utilities;
 
 namespace Lantedor.UnitSimulator.Entity

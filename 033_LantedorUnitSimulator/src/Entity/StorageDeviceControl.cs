@@ -37,7 +37,7 @@ namespace Lantedor.UnitSimulator.Entity
             {
                 switch (cmd.Type)
                 {
-                    case StorageDeviceControlCommand.CommandType.Format:
+                    case StorageDeviceControlCommand.CommandType.FormatStorage:
                         isSuccess = OnFormatStorageCommand(cmd, out responseText);
                         break;
                 }

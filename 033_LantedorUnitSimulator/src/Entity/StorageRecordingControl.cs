@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Lantedor.UnitSimulator.Common;
 using Lantedor.UnitSimulator.Http.Commands;
-using Lantedor.UnitSimulator.Http.Requests;
 
 namespace Lantedor.UnitSimulator.Entity
 {

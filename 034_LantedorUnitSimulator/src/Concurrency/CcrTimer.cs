@@ -99,4 +99,32 @@ namespace Lantedor.Concurrency.Tools
             }
         }
     }
+
+    /// <summary>
+    /// Process-wide one-shot timers keyed by an id: EnqueueTimer(id, ms, callback) runs the callback
+    /// on a pool thread after ms milliseconds; arming an id again replaces its pending tick.
+    /// </summary>
+    public sealed class MultimediaTimerService
+    {
+        public static readonly MultimediaTimerService Instance = new MultimediaTimerService();
+
+        private readonly System.Collections.Generic.Dictionary<int, Timer> m_timers = new System.Collections.Generic.Dictionary<int, Timer>();
+
+        private MultimediaTimerService()
+        {
+        }
+
+        public void EnqueueTimer(int timerId, int milliseconds, TimerTick callback)
+        {
+            lock (m_timers)
+            {
+                Timer timer;
+                if (m_timers.TryGetValue(timerId, out timer))
+                {
+                    timer.Dispose();
+                }
+                m_timers[timerId] = new Timer(_ => callback(DateTime.Now), null, Math.Max(0, milliseconds), Timeout.Infinite);
+            }
+        }
+    }
 }

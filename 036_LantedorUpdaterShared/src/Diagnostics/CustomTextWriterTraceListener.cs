@@ -200,7 +200,7 @@ namespace Lantedor.Updater.Shared.Diagnostics
         private string PadMessageLines(string message)
         {
             // Separate lines
-            var lines = message.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            var lines = message.Split(new[] { System.Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
             if (lines.Length == 0)
                 return message;
@@ -215,7 +215,7 @@ namespace Lantedor.Updater.Shared.Diagnostics
                 // Pad + space
                 var padding = string.Format("{{0,{0}}}", m_padding + line.Length + 11);
 
-                buildMessage = buildMessage + Environment.NewLine + string.Format(padding, line);
+                buildMessage = buildMessage + System.Environment.NewLine + string.Format(padding, line);
             }
 
             return buildMessage;

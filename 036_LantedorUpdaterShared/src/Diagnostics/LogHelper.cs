@@ -13,12 +13,12 @@ namespace Lantedor.Updater.Shared.Diagnostics
         public static StringBuilder BuildHostApplicationsDetails(Host host)
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append(Environment.NewLine);
+            sb.Append(System.Environment.NewLine);
             sb.AppendLine(string.Format("---------------- [{0} {1}] ----------------", host.Type, host.Name));
             LogApplications(host.Applications, sb);
             foreach (var subHost in host.AttachedHosts)
             {
-                sb.Append(Environment.NewLine);
+                sb.Append(System.Environment.NewLine);
                 sb.AppendLine(string.Format("---------------- [{0} {1}] ----------------", subHost.Type, subHost.Name));
                 LogApplications(subHost.Applications, sb);
             }
@@ -83,7 +83,7 @@ namespace Lantedor.Updater.Shared.Diagnostics
                 sb.Append(string.Format(" {0} {1} {2} will receive {3} {4}", target.Host.Type, target.Host.Name, version, target.Manifest.Metadata.UpdateType, target.Manifest.Metadata.PackageName));
             }
 
-            Logger.Instance.WriteDebug(string.Format("{3}>>> {0} for {1} is ready to be installed <<< {2}", update.Scope.UpdateType, update.Scope.ApplicationType, sb, Environment.NewLine));
+            Logger.Instance.WriteDebug(string.Format("{3}>>> {0} for {1} is ready to be installed <<< {2}", update.Scope.UpdateType, update.Scope.ApplicationType, sb, System.Environment.NewLine));
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace Lantedor.Updater.Shared.Diagnostics
         /// <param name="host">Host to list.</param>
         public static void LogSubscription(Host host)
         {
-            Logger.Instance.WriteInfo(TraceSourceType.Provider, String.Format(" ****** Subscription received ******{0}{1}", Environment.NewLine, BuildHostApplicationsDetails(host)));
+            Logger.Instance.WriteInfo(TraceSourceType.Provider, String.Format(" ****** Subscription received ******{0}{1}", System.Environment.NewLine, BuildHostApplicationsDetails(host)));
         }
 
         private static void BuildDescriptionLog(Application application, StringBuilder logMsg)

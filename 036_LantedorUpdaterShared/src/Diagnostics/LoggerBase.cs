@@ -181,11 +181,11 @@ namespace Lantedor.Updater.Shared.Diagnostics
             // Build the exception string
             var builder = new StringBuilder();
             builder.Append(exception.Message);
-            builder.Append(Environment.NewLine);
+            builder.Append(System.Environment.NewLine);
             builder.Append(exception.StackTrace);
             if (!string.IsNullOrEmpty(innerException))
             {
-                builder.Append(Environment.NewLine);
+                builder.Append(System.Environment.NewLine);
                 builder.Append(innerException);
             }
 

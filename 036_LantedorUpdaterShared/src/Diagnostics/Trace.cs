@@ -24,7 +24,28 @@ namespace Lantedor.Updater.Shared.Diagnostics
         /// <summary>
         /// Declares a trace source that is, a sharpsimulator.
         /// </summary>
-        AppSimulator      
+        AppSimulator,
+
+        // Trace sources of the updater's handlers and of the web updater.
+        Application,
+        Debug,
+        FileStore,
+        FileTransfer,
+        Handler,
+        Handlers,
+        Host,
+        KeyHandler,
+        LogicalMessages,
+        Management,
+        Manifest,
+        RemoteUpdater,
+        ServerOperation,
+        SoftwarePackagingService,
+        Transceiver,
+        UpdateHandlerRequest,
+        Updater,
+        UpdaterManager,
+        WebUpdaterRest
     }
 
     /// <summary>
@@ -35,6 +56,8 @@ namespace Lantedor.Updater.Shared.Diagnostics
         /// <summary>
         /// Pairing broadcasting
         /// </summary>
-        PairingBroadcasting = 1
+        PairingBroadcasting = 1,
+
+        Management
     }
 }

@@ -49,6 +49,11 @@ namespace Lantedor.Updater.Shared.Enumerations
         /// would change this number for any peer that stores or exchanges the raw integer, so new
         /// members go after it.
         /// </summary>
-        [EnumMember(Value = "SharpOS")] SharpOS
+        [EnumMember(Value = "SharpOS")] SharpOS,
+
+        // Packages the web updater installs (their cache holds "<name>.bin").
+        [EnumMember(Value = "HostWindows")] HostWindows,
+        [EnumMember(Value = "PlateManager")] PlateManager,
+        [EnumMember(Value = "FixedInstaller")] FixedInstaller
     }
 }

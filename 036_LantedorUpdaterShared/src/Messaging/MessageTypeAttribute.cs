@@ -5,6 +5,6 @@ namespace Lantedor.Updater.Shared.Messaging
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
     public sealed class MessageTypeAttribute : Attribute
     {
-        public int Id { get; set; }
+        public uint Id { get; set; }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
-using Lantedor.Updater.Shared.Net.Events;
 
 namespace Lantedor.Updater.Shared.Net
 {

@@ -12,7 +12,6 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Xml;
 using Lantedor.Updater.Shared.Communication.Services;
-using Lantedor.Updater.Shared.Communication.Services.Callback;
 using Lantedor.Updater.Shared.Configuration;
 
 namespace Lantedor.Updater.Shared.Services

@@ -18,6 +18,7 @@ using Lantedor.WebUpdater.DataContracts;
 using Lantedor.WebUpdater.DataContracts.Events;
 using Lantedor.WebUpdater.Services;
 using Lantedor.WebUpdater.Workflows;
+using EventInfo = Lantedor.WebUpdater.DataContracts.Events.EventInfo;
 
 namespace Lantedor.WebUpdater.Controllers
 {

@@ -18,6 +18,11 @@ namespace Lantedor.WebUpdater.DataContracts
         /// None is returned.
         /// </summary>
         None = 0,
+
+        /// <summary>
+        /// In progress: the code 0 the deployer sends for a step that has started.
+        /// </summary>
+        InProgress = None,
         /// <summary>
         /// Success.
         /// </summary>

@@ -9,7 +9,9 @@ namespace Lantedor.Sharp.Hal.BladeRunner
         CAM_uC,
         NAV_uC,
         POE_uC,
-        COM_uC
+        COM_uC,
+        // The I/O board, as the emulator (063) lists it.
+        IoBoard
     }
 
     public enum BladeRack
@@ -45,7 +47,9 @@ namespace Lantedor.Sharp.Hal.BladeRunner
         ResourceTypePCIe = 0,
         ResourceTypeSATA = 1,
         ResourceTypeUSB3 = 2,
-        ResourceTypeUSB2 = 3
+        ResourceTypeUSB2 = 3,
+        // No shared resource (the emulator's I/O board accessory).
+        None = -1
     }
 
     public enum HardwareChangeType

@@ -12,5 +12,7 @@ namespace QualaZo.Tools.Cuistot.Application.Notifications.PackageTransfer
         public string TemporaryUri { get; set; }
 
         public Guid PackageId { get; set; }
+
+        public string OriginalFileName { get; set; }
     }
 }

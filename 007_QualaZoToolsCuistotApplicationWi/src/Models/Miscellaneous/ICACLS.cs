@@ -106,39 +106,39 @@ namespace QualaZo.Tools.Cuistot.Application.Windows.Models.Miscellaneous
 
                 switch (command)
                 {
-                    case Command.GrantRightsAdd:
+                    case Enumerations.Command.GrantRightsAdd:
                         commandOption = "/grant";
                         break;
 
-                    case Command.GrantRightsReplace:
+                    case Enumerations.Command.GrantRightsReplace:
                         commandOption = "/grant:r";
                         break;
 
-                    case Command.Deny:
+                    case Enumerations.Command.Deny:
                         commandOption = "/deny";
                         break;
 
-                    case Command.RemoveGrantedRights:
+                    case Enumerations.Command.RemoveGrantedRights:
                         commandOption = "/remove:g";
                         break;
 
-                    case Command.RemoveDeniedRights:
+                    case Enumerations.Command.RemoveDeniedRights:
                         commandOption = "/remove:d";
                         break;
 
-                    case Command.EnableInheritance:
+                    case Enumerations.Command.EnableInheritance:
                         commandOption = "/inheritance:e";
                         break;
 
-                    case Command.DisableInheritance:
+                    case Enumerations.Command.DisableInheritance:
                         commandOption = "/inheritance:d";
                         break;
 
-                    case Command.RemoveAllInheritedAces:
+                    case Enumerations.Command.RemoveAllInheritedAces:
                         commandOption = "/inheritance:r";
                         break;
 
-                    case Command.Setintegritylevel:
+                    case Enumerations.Command.Setintegritylevel:
                         commandOption = "/setintegritylevel";
                         integrityLevelOptionsOption = !string.IsNullOrEmpty(integrityLevelOptions) ? $" {integrityLevelOptions}" : "";
                         integrityLevelOption = $" {integrityLevel}";

@@ -51,6 +51,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Handlers.PackageTrans
                     Status = (int)EPackageTransferStatus.InProgress,
                     StartTime = notification.TimeStampUtc,
                     LocalUri = notification.TemporaryUri,
+                    OriginalFileName = notification.OriginalFileName,
                     ProgressPercentage = 0,
                     PackageTransferId = notification.EntityId
                 };

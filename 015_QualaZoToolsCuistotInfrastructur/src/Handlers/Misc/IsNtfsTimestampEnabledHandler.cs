@@ -21,7 +21,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.Misc
         {
             object rawNtfsSetting;
 
-            using (var hive = m_hiveFactory.Create(Hive.HKEY_LOCAL_MACHINE))
+            using (var hive = m_hiveFactory.Create(Hive.LocalMachine))
             using (var key = hive.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\FileSystem"))
             {
                 rawNtfsSetting = key?.GetValue("NtfsDisableLastAccessUpdate");

@@ -22,7 +22,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.Misc
         {
             m_log.Trace($"SetNtfsTimestamp. enabled='{request.Enabled}'.");
 
-            using (var hive = m_hiveFactory.Create(Hive.HKEY_LOCAL_MACHINE))
+            using (var hive = m_hiveFactory.Create(Hive.LocalMachine))
             using (var key = hive.CreateSubKey(@"SYSTEM\CurrentControlSet\Control\FileSystem", true))
             {
                 key.SetValue("NtfsDisableLastAccessUpdate", request.Enabled ? 0 : 1, RegistryValueKind.DWord);

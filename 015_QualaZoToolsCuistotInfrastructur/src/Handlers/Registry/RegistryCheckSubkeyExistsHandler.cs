@@ -1,6 +1,6 @@
-using QualaZo.Tools.Cuistot.Application.Models.Registry;
+
 using QualaZo.Tools.Cuistot.Application.Windows.Requests.Registry;
-using QualaZo.Tools.Cuistot.Application.Windows.Requests.Service;
+using QualaZo.Tools.Cuistot.Application.Requests.Service;
 using QualaZo.Tools.Cuistot.Infrastructure.Windows.Interfaces;
 using MediatR;
 

@@ -32,7 +32,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.Service
             {
                 if (ex.Message.Contains("not found on computer"))
                 {
-                    return ServiceState.Invalid;
+                    return ServiceState.Uninstalled;
                 }
                 throw;
             }

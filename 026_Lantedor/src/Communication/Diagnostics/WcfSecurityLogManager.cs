@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
+using Lantedor.Diagnostics.Logging.Core;
 
 namespace Lantedor.Communication.Diagnostics
 {

@@ -1,5 +1,3 @@
-using Lantedor.Specifications;
-using Lantedor.Specifications.PasswordSpecifications;
 
 namespace Lantedor.Security.PasswordStrengthEstimation
 {

@@ -215,7 +215,7 @@ namespace Lantedor.Serialization.Memory
                 => ((SerializedBytes)value).Serialize(context);
 
             protected override object DeserializeData(DeserializerContext context)
-                => Deserialize(context);
+                => SerializedBytes.Deserialize(context);
         }
     }
 }

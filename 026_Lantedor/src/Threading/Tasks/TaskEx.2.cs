@@ -1005,7 +1005,7 @@ namespace Lantedor.Threading.Tasks
       /// Exposes the given task as an <see cref="IAsyncResult"></see>, suitable for consumption in calls
       /// to BeginX/EndX from the CCR or old style programming.
       /// </summary>
-      public static IAsyncResult ToVoidApm(Task task, AsyncCallback callback, object state)
+      public static IAsyncResult ToVoidApm(this Task task, AsyncCallback callback, object state)
       {
          return ToApm(
                       task
@@ -1029,7 +1029,7 @@ namespace Lantedor.Threading.Tasks
       /// Exposes the given task as an <see cref="IAsyncResult"/>, suitable for consumption in calls
       /// to BeginX/EndX from the CCR or old style programming.
       /// </summary>
-      public static IAsyncResult ToApm<TResult>(Task<TResult> task, AsyncCallback callback, object state)
+      public static IAsyncResult ToApm<TResult>(this Task<TResult> task, AsyncCallback callback, object state)
       {
          if (task.Status == TaskStatus.RanToCompletion)
          {

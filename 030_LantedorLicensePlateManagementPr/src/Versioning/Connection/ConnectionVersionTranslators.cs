@@ -77,7 +77,7 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net.Versioning.Connect
             var maxVersion = m_translators.Keys.Max();
 
             var matchedVersion =
-                m_capabilitiesMatcher.Match(Controller.Connection, maxVersion, m_serverCapabilities.Capabilities);
+                m_capabilitiesMatcher.Match(Controller.Connectivity, maxVersion, m_serverCapabilities.Capabilities);
 
             return GetVersionTranslator(matchedVersion);
         }

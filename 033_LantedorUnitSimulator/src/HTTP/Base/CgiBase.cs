@@ -36,6 +36,11 @@ namespace Lantedor.UnitSimulator.Http.Base
             }
         }
 
+        protected void Log(string text)
+        {
+            Log(text, LogArgumentSeverity.Information);
+        }
+
         protected void Log(string text, LogArgumentSeverity severity)
         {
             Log(text, string.Empty, severity, null);

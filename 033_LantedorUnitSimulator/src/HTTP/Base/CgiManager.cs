@@ -18,13 +18,13 @@ namespace Lantedor.UnitSimulator.Http.Base
     {
         private readonly Dictionary<string, ICgi> m_cgis = new Dictionary<string, ICgi>();
         private readonly ICommandHandler m_commandHandler;
-        private readonly HttpServer m_httpServer;
+        private readonly Common.Http.HttpServer m_httpServer;
         private bool m_isDisposed;
         private DateTime m_lastRequestTime;
 
         public event EventHandler<LogArgument> LogEvent;
 
-        public CgiManager(ICommandHandler commandHandler, HttpServer httpServer)
+        public CgiManager(ICommandHandler commandHandler, Common.Http.HttpServer httpServer)
         {
             m_commandHandler = commandHandler;
             m_httpServer = httpServer;

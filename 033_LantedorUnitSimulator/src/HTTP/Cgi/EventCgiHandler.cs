@@ -158,7 +158,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
             string query = url.Query.Substring(1);
             var paramList = new ParameterPairList(query, "&");
             foreach (ParameterPair cgiParam in paramList)
-                switch (cgiParam.Param)
+                switch (cgiParam.Parameter)
                 {
                     case "id":
                         eventStreamId = int.Parse(cgiParam.Value);
@@ -169,7 +169,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                         break;
 
                     default:
-                        string[] param = cgiParam.Param.Split(':');
+                        string[] param = cgiParam.Parameter.Split(':');
                         switch (param[0])
                         {
                             case "VideoSignal":
@@ -232,7 +232,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
             //
             // Extract entities (eg. physical IDs)
             //
-            string[] split = cgiParamPair.Param.Split(':');
+            string[] split = cgiParamPair.Parameter.Split(':');
             int[] entities = null;
             if (split.Length == 1 || split[1] == "all")
             {

@@ -42,7 +42,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
             string query = url.Query.Substring(1);
             var paramList = new ParameterPairList(query, "&");
             foreach (ParameterPair cgiParam in paramList)
-                switch (cgiParam.Param)
+                switch (cgiParam.Parameter)
                 {
                     case "InputNumber":
                         inputNumber = int.Parse(cgiParam.Value);

@@ -63,7 +63,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
             {
                 foreach (ParameterPair param in queryParams)
                 {
-                    switch (param.Param)
+                    switch (param.Parameter)
                     {
                         case PANSPEED_PARAMNAME:
                             cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.PanSpeed, Int32.Parse(param.Value)));
@@ -93,25 +93,25 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                             switch (param.Value)
                             {
                                 case MENU_VALUE_ON:
-                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.ActionParamEnumValues.Menu_On));
+                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.MenuCommand.MENU_ON));
                                     break;
                                 case MENU_VALUE_OFF:
-                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.ActionParamEnumValues.Menu_Off));
+                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.MenuCommand.MENU_OFF));
                                     break;
                                 case MENU_VALUE_ENTER:
-                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.ActionParamEnumValues.Menu_Enter));
+                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.MenuCommand.MENU_ENTER));
                                     break;
                                 case MENU_VALUE_UP:
-                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.ActionParamEnumValues.Menu_Up));
+                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.MenuCommand.MENU_UP));
                                     break;
                                 case MENU_VALUE_DOWN:
-                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.ActionParamEnumValues.Menu_Down));
+                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.MenuCommand.MENU_DOWN));
                                     break;
                                 case MENU_VALUE_LEFT:
-                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.ActionParamEnumValues.Menu_Left));
+                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.MenuCommand.MENU_LEFT));
                                     break;
                                 case MENU_VALUE_RIGHT:
-                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.ActionParamEnumValues.Menu_Right));
+                                    cmd.ActionList.Add(new PtzAction(PtzAction.ActionType.Menu, (int)PtzAction.MenuCommand.MENU_RIGHT));
                                     break;
                             }
                             break;

@@ -219,7 +219,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
             }
             // For an upgrade, the package is installed when the names of the installed and
             // manifest packages match, ignoring case. Any mismatch falls through to Entitled.
-            if (manifestMetadata.UpdateType == UpdateType.Upgrade)
+            if (manifestMetadata.UpdateType == UpdateType.Release)
             {
                 if (string.Equals(app.LatestPackageInstalled.PackageName, manifestMetadata.PackageName, StringComparison.CurrentCultureIgnoreCase))
                 {

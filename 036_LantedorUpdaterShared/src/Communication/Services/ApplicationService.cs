@@ -270,7 +270,7 @@ namespace Lantedor.Updater.Shared.Communication.Services
             CheckForDisposedInstance();
             try
             {
-                Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                System.Configuration.Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 m_serviceHost = ApplicationServiceHostBuilder.BuildHost(this,configuration);
                 m_serviceHost.Faulted += OnServiceHostFaulted;
                 m_serviceHost.Open();

@@ -1,12 +1,10 @@
 #region
 
 using Lantedor.Updater.Shared.Enumerations;
-using Lantedor.Updater.Shared.Properties;
 
 using System;
 using System.Diagnostics.CodeAnalysis;
 
-using GlobalResources = Lantedor.Updater.Shared.Resources.Strings;
 
 #endregion
 

@@ -168,7 +168,7 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
                 foreach (var type in classesWithMessageIdAttr)
                 {
                     var msgTypeAttr = type.GetCustomAttributes(typeof(MessageTypeAttribute), false).Select(attr => attr as MessageTypeAttribute).First();
-                    RegisterMessage(type, msgTypeAttr.Id);
+                    RegisterMessage(type, (int)msgTypeAttr.Id);
                 }
             }
             // Normal exceptions should not happen, unless a serious error is encountered.

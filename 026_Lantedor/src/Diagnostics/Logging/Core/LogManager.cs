@@ -14,7 +14,6 @@ namespace Lantedor.Diagnostics.Logging.Core
     using System.Linq;
     using System.Text.RegularExpressions;
     using System.Threading;
-    using EPS.LPR6.Log;
     using Lantedor.Diagnostics.Logging.Targets.Core;
 
     /// <summary>

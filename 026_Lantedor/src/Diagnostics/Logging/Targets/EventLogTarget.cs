@@ -1,6 +1,5 @@
 using System.Text;
 using Lantedor.Diagnostics.Logging.Core;
-using Lantedor.Diagnostics.Logging.EventLogging;
 using Lantedor.Diagnostics.Logging.Targets.Core;
 
 namespace Lantedor.Diagnostics.Logging.Targets
@@ -39,7 +38,7 @@ namespace Lantedor.Diagnostics.Logging.Targets
             switch (logEntry.LogSeverity)
             {
                 case LogSeverity.Debug:
-                case LogSeverity.Verbose:
+                case LogSeverity.Performance:
                 case LogSeverity.Information:
                     EventLogService.WriteInformationEntry(message);
                     break;

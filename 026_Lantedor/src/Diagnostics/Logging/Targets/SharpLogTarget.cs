@@ -13,6 +13,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using Lantedor.LicensePlateManagement.Logger;
+using LogEntry = Lantedor.Diagnostics.Logging.Core.LogEntry;
 
 namespace Lantedor.Diagnostics.Logging.Targets
 {

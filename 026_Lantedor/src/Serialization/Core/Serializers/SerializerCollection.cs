@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Lantedor.Reflection;
 using Lantedor.Serialization.Memory;
 
 namespace Lantedor.Serialization.Core.Serializers

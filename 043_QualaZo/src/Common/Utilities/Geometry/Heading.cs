@@ -17,11 +17,6 @@ namespace QualaZo.Common.Utilities.Geometry
             m_degrees = degrees;
         }
 
-        public double Degrees
-        {
-            get { return m_degrees; }
-        }
-
         public override string ToString()
         {
             return m_degrees.ToString("R", CultureInfo.InvariantCulture);

@@ -47,6 +47,11 @@ namespace QualaZo.Common.Utilities.Geometry
             return new Vector2d(a.m_x - b.m_x, a.m_y - b.m_y);
         }
 
+        public static Point2d operator +(Point2d point, Vector2d vector)
+        {
+            return new Point2d(point.m_x + vector.X, point.m_y + vector.Y);
+        }
+
         /// <summary>
         /// Applies a linear transform to the point (row vector times the transform).
         /// </summary>

@@ -36,11 +36,6 @@ namespace QualaZo.Common.Utilities.Geometry
             return new Vector2d(a.m_x + b.m_x, a.m_y + b.m_y);
         }
 
-        public static Vector2d operator -(Vector2d a, Vector2d b)
-        {
-            return new Vector2d(a.m_x - b.m_x, a.m_y - b.m_y);
-        }
-
         public static Vector2d operator *(Vector2d vector, double factor)
         {
             return new Vector2d(vector.m_x * factor, vector.m_y * factor);

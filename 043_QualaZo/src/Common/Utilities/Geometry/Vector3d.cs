@@ -63,11 +63,6 @@ namespace QualaZo.Common.Utilities.Geometry
             return new Vector3d(a.m_x - b.m_x, a.m_y - b.m_y, a.m_z - b.m_z);
         }
 
-        public static Vector3d operator -(Vector3d vector)
-        {
-            return new Vector3d(-vector.m_x, -vector.m_y, -vector.m_z);
-        }
-
         public static Vector3d operator *(double factor, Vector3d vector)
         {
             return new Vector3d(factor * vector.m_x, factor * vector.m_y, factor * vector.m_z);
@@ -76,6 +71,11 @@ namespace QualaZo.Common.Utilities.Geometry
         public static Vector3d operator *(Vector3d vector, double factor)
         {
             return factor * vector;
+        }
+
+        public static Vector3d operator /(Vector3d vector, double divisor)
+        {
+            return new Vector3d(vector.m_x / divisor, vector.m_y / divisor, vector.m_z / divisor);
         }
 
         public override string ToString()

@@ -134,41 +134,37 @@ namespace QualaZo.Common.Utilities.Time
         private static extern bool QueryPerformanceFrequency(out long pFrequency);
 
         /// <summary>
-        /// Set once kernel32 is found missing (Mono on Linux): Stopwatch, which reads the same
+        /// False where kernel32 is missing (Mono on Linux): Stopwatch, which reads the same
         /// counter on Windows, then gives the ticks and the frequency.
         /// </summary>
-        private static bool s_noKernel32;
+        private static readonly bool s_hasKernel32 = HasKernel32();
+
+        private static bool HasKernel32()
+        {
+            try
+            {
+                long frequency;
+                QueryPerformanceFrequency(out frequency);
+                return true;
+            }
+            catch (Exception exception) when (exception is DllNotFoundException || exception is EntryPointNotFoundException)
+            {
+                return false;
+            }
+        }
 
         private static bool QueryCounter(out long pTicks)
         {
-            if (!s_noKernel32)
-            {
-                try
-                {
-                    return QueryPerformanceCounter(out pTicks);
-                }
-                catch (Exception exception) when (exception is DllNotFoundException || exception is EntryPointNotFoundException)
-                {
-                    s_noKernel32 = true;
-                }
-            }
+            if (s_hasKernel32)
+                return QueryPerformanceCounter(out pTicks);
             pTicks = Stopwatch.GetTimestamp();
             return true;
         }
 
         private static bool QueryFrequency(out long pFrequency)
         {
-            if (!s_noKernel32)
-            {
-                try
-                {
-                    return QueryPerformanceFrequency(out pFrequency);
-                }
-                catch (Exception exception) when (exception is DllNotFoundException || exception is EntryPointNotFoundException)
-                {
-                    s_noKernel32 = true;
-                }
-            }
+            if (s_hasKernel32)
+                return QueryPerformanceFrequency(out pFrequency);
             pFrequency = Stopwatch.Frequency;
             return true;
         }

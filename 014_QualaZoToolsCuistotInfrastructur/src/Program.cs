@@ -1,0 +1,51 @@
+/*
+ * Builds and runs the web host for the launcher (004): configuration from appsettings.json (and
+ * appsettings.{environment}.json, environment variables, command line), the launcher's logger
+ * handed to Startup, Kestrel on the endpoints of the "Kestrel" configuration section.
+ */
+using System.Threading.Tasks;
+using QualaZo.Tools.Cuistot.Common.Logging;
+using QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Extensions;
+using Microsoft.AspNetCore;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api
+{
+    public static class Program
+    {
+        public static void BuildConfiguration(IConfigurationBuilder builder, string basePath, string environmentName)
+        {
+            builder.SetBasePath(basePath)
+                .AddJsonFile("appsettings.json", optional: false, reloadOnChange: false)
+                .AddJsonFile($"appsettings.{environmentName}.json", optional: true, reloadOnChange: false)
+                .AddEnvironmentVariables();
+        }
+
+        public static IWebHost BuildWebHost(ILogger logger, string[] args, string baseDirectory)
+        {
+            return WebHost.CreateDefaultBuilder(args)
+                .UseContentRoot(baseDirectory)
+                .ConfigureAppConfiguration((context, builder) =>
+                {
+                    builder.Sources.Clear();
+                    BuildConfiguration(builder, baseDirectory, context.HostingEnvironment.EnvironmentName);
+                    builder.AddCommandLine(args);
+                })
+                .ConfigureServices(services => services.AddSingleton(logger))
+                .UseStartup<Startup>()
+                .Build();
+        }
+
+        public static void RunAsService(ILogger logger, string[] args, string baseDirectory)
+        {
+            BuildWebHost(logger, args, baseDirectory).RunAsCuistotService();
+        }
+
+        public static Task RunInteractive(ILogger logger, string[] args, string baseDirectory)
+        {
+            return BuildWebHost(logger, args, baseDirectory).RunAsync();
+        }
+    }
+}

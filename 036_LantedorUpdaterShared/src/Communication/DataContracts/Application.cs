@@ -1,0 +1,93 @@
+/*
+ * Base of every application the updater tracks on a host: where it is installed, how it is
+ * started (a command line, or a service name when it runs as a service), its running process,
+ * its version and the latest package installed. Each kind names its ApplicationType and clones
+ * itself. UpgradeVersion takes the version from the "<application>.version" file the deployer
+ * leaves in the installation folder.
+ */
+using System;
+using System.Diagnostics;
+using System.Runtime.Serialization;
+using Lantedor.Updater.Shared.Diagnostics;
+using Lantedor.Updater.Shared.Enumerations;
+using Lantedor.Updater.Shared.Services;
+
+namespace Lantedor.Updater.Shared.Communication.DataContracts
+{
+    [Serializable]
+    [KnownType(typeof(PatrollerApplication))]
+    [KnownType(typeof(PlateReaderApplication))]
+    [KnownType(typeof(PlateReaderSecurityCenterApplication))]
+    [KnownType(typeof(SharpOSApplication))]
+    [KnownType(typeof(SharpFirmwareApplication))]
+    [KnownType(typeof(UpdaterServiceApplication))]
+    [KnownType(typeof(UnsupportedApplication))]
+    [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/Lantedor.Updater.Shared.Entities", Name = "Application")]
+    public abstract class Application : ICloneable
+    {
+        [DataMember]
+        public string CommandLine { get; set; }
+
+        [DataMember]
+        public bool EnforceUserTokenCheck { get; set; }
+
+        [DataMember]
+        public string InstallationPath { get; set; }
+
+        [DataMember]
+        public ManifestMetadata LatestPackageInstalled { get; set; }
+
+        [DataMember]
+        public int ProcessId { get; set; }
+
+        [DataMember]
+        public bool RunAsService { get; set; }
+
+        [DataMember]
+        public string ServicesDependencies { get; set; }
+
+        [DataMember]
+        public string Version { get; set; }
+
+        public abstract ApplicationType Type { get; }
+
+        /// <summary>An installation of this application can be rolled back while its transcript is kept.</summary>
+        public bool CanRollback
+        {
+            get { return TranscriptManager.Exists(this); }
+        }
+
+        public abstract object Clone();
+
+        public virtual uint GetProcessId()
+        {
+            return (uint)ProcessId;
+        }
+
+        public bool IsRunning()
+        {
+            try
+            {
+                return !Process.GetProcessById((int)GetProcessId()).HasExited;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
+
+        public void UpgradeVersion()
+        {
+            var upgradeVersion = UpdateFile.FindUpgradeVersion(InstallationPath, Type);
+            if (!string.IsNullOrEmpty(upgradeVersion))
+            {
+                Version = upgradeVersion;
+            }
+        }
+
+        protected static uint FindServiceProcessId(string serviceName)
+        {
+            return new ProcessHelper().FindServiceProcessId(serviceName);
+        }
+    }
+}

@@ -1,0 +1,44 @@
+/*
+ * The application of type PlateReaderServer: the plate reader of a mobile Sharp.
+ */
+using System;
+using System.Runtime.Serialization;
+using Lantedor.Updater.Shared.Enumerations;
+
+namespace Lantedor.Updater.Shared.Communication.DataContracts
+{
+    [Serializable]
+    [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/Lantedor.Updater.Shared.Entities", Name = "PlateReaderApplication")]
+    public sealed class PlateReaderApplication : Application
+    {
+        public override ApplicationType Type
+        {
+            get
+            {
+                return ApplicationType.PlateReaderServer;
+            }
+        }
+
+        public override object Clone()
+        {
+            return new PlateReaderApplication
+            {
+                CommandLine = CommandLine,
+                EnforceUserTokenCheck = EnforceUserTokenCheck,
+                InstallationPath = InstallationPath,
+                ProcessId = ProcessId,
+                Version = Version,
+                RunAsService = RunAsService,
+                ServicesDependencies = ServicesDependencies,
+                LatestPackageInstalled = (ManifestMetadata)LatestPackageInstalled?.Clone()
+            };
+        }
+
+        public override uint GetProcessId()
+        {
+            if (RunAsService)
+                return FindServiceProcessId(CommandLine);
+            return (uint)ProcessId;
+        }
+    }
+}

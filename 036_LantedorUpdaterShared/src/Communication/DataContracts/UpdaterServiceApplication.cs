@@ -1,0 +1,44 @@
+/*
+ * The application of type UpdaterService: the updater service itself.
+ */
+using System;
+using System.Runtime.Serialization;
+using Lantedor.Updater.Shared.Enumerations;
+
+namespace Lantedor.Updater.Shared.Communication.DataContracts
+{
+    [Serializable]
+    [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/Lantedor.Updater.Shared.Entities", Name = "UpdaterServiceApplication")]
+    public sealed class UpdaterServiceApplication : Application
+    {
+        public override ApplicationType Type
+        {
+            get
+            {
+                return ApplicationType.UpdaterService;
+            }
+        }
+
+        public override object Clone()
+        {
+            return new UpdaterServiceApplication
+            {
+                CommandLine = CommandLine,
+                EnforceUserTokenCheck = EnforceUserTokenCheck,
+                InstallationPath = InstallationPath,
+                ProcessId = ProcessId,
+                Version = Version,
+                RunAsService = RunAsService,
+                ServicesDependencies = ServicesDependencies,
+                LatestPackageInstalled = (ManifestMetadata)LatestPackageInstalled?.Clone()
+            };
+        }
+
+        public override uint GetProcessId()
+        {
+            if (RunAsService)
+                return FindServiceProcessId(CommandLine);
+            return (uint)ProcessId;
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Owin;
+
+namespace Lantedor.LicensePlateManagement.OwinMiddlewares.Extensions
+{
+    public static class AppBuilderExtensions
+    {
+        /// <summary>
+        /// When the host also listens over https, a request that arrives over http is redirected
+        /// (307, method kept) to the same path and query on the https address.
+        /// </summary>
+        public static IAppBuilder UseHttpsRedirect(this IAppBuilder app)
+        {
+            var addresses = app.Properties.TryGetValue("host.Addresses", out var value)
+                ? value as IList<IDictionary<string, object>>
+                : null;
+            var https = addresses?.FirstOrDefault(a => a.TryGetValue("scheme", out var scheme) && "https".Equals(scheme as string, StringComparison.OrdinalIgnoreCase));
+            if (https == null)
+            {
+                return app;
+            }
+
+            https.TryGetValue("port", out var port);
+            return app.Use(async (context, next) =>
+            {
+                if (context.Request.IsSecure)
+                {
+                    await next();
+                    return;
+                }
+
+                var target = new UriBuilder(context.Request.Uri) { Scheme = "https", Port = int.Parse((string)port ?? "443") };
+                context.Response.StatusCode = 307;
+                context.Response.Headers.Set("Location", target.Uri.AbsoluteUri);
+            });
+        }
+    }
+}

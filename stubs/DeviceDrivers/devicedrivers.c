@@ -1,0 +1,372 @@
+/*
+ * Stand-in for the unit's kernel drivers \\.\Cmu and \\.\FpgaFlash and the boards behind them,
+ * reached from 020 DriverHelper through the dllmap in DriverHelper.dll.config (kernel32.dll ->
+ * libDeviceDrivers.so on Mono). It exports the kernel32 calls DriverHelper imports (CreateFile,
+ * CloseHandle, DeviceIoControl, ReadFile, WriteFile) and answers the IOCTLs 018, 024 and 065 send:
+ *  - \\.\Cmu: the CMU and PMU microcontrollers. Messages ('e' 'v', class, type, length16, payload,
+ *    Fletcher checksum) are checked (sync, length, checksum) and answered as the MCU firmware
+ *    would: a Set stores its payload and is ACKed, a Get returns the stored state, an unknown
+ *    class/type or a bad frame gets a NACK. Boot pins, production ID pins, bootloader mode and the
+ *    CPU thermal status (from /sys/class/thermal) are served too.
+ *  - \\.\FpgaFlash: a NOR flash kept in a file (FPGAFLASH_FILE, default FpgaFlash.bin in the
+ *    current directory), erased to 0xFF in erase-size blocks, programmed by clearing bits.
+ * Failures return FALSE and leave a Win32 error code in errno (Mono's GetLastWin32Error).
+ */
+#include <errno.h>
+#include <fcntl.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <time.h>
+#include <unistd.h>
+
+#define ERROR_INVALID_FUNCTION 1
+#define ERROR_FILE_NOT_FOUND 2
+#define ERROR_INVALID_HANDLE 6
+#define ERROR_GEN_FAILURE 31
+#define ERROR_INVALID_PARAMETER 87
+#define ERROR_INSUFFICIENT_BUFFER 122
+#define ERROR_IO_DEVICE 1117
+
+#define HANDLE_CMU ((intptr_t)0x4D430001)
+#define HANDLE_FLASH ((intptr_t)0x4D430002)
+
+#define FILE_DEVICE_CMU 7
+
+static int fail(int code) { errno = code; return 0; }
+
+/* ---------------------------------------------------------------- CMU / PMU boards */
+
+enum { CLS_ACK = 1, CLS_IO = 2, CLS_ILLUM = 3, CLS_LENS = 4, CLS_MONITOR = 5, CLS_FIRMWARE = 6,
+       CLS_LED = 7, CLS_KEEPALIVE = 8, CLS_PWRDELAY = 9, CLS_HALMEMORY = 10, CLS_HUMIDITY = 11 };
+
+/* The firmware this stand-in board carries: major, minor, scm build, unstable flag. */
+static const uint8_t CmuFirmware[5] = { 3, 2, 0x39, 0x01, 0 };   /* 3.2.313.0 */
+static const uint8_t PmuFirmware[5] = { 1, 7, 0x2A, 0x00, 0 };   /* 1.7.42.0 */
+static const uint8_t PmuBootVersion[5] = { 0, 1, 0, 1, 0 };      /* running app; factory 1.0; boot 1.0 */
+static const uint32_t ProductionIdPins = 0x05;                   /* PCB 1.1 */
+
+static struct {
+    uint8_t illum_state[2];
+    uint8_t frame_rate;
+    uint8_t illum_id;
+    uint8_t io_state[256], io_trigger[256];
+    uint8_t led_state;
+    uint8_t led_config[16][21];
+    int iris_position[2];
+    uint8_t heater;
+    uint8_t boot_pins;
+    uint8_t bootloader[2];
+    uint8_t pmu_keepalive, pmu_led;
+    uint8_t pmu_hal_storage[32];
+    uint16_t pmu_restart_delay;
+    time_t started;
+} board = { .illum_id = 17 };
+
+static void checksum(const uint8_t *msg, int len, uint8_t *a, uint8_t *b)
+{
+    uint8_t ck_a = 0, ck_b = 0;
+    for (int i = 2; i < 6 + len; i++) { ck_a += msg[i]; ck_b += ck_a; }
+    *a = ck_a; *b = ck_b;
+}
+
+static int frame(uint8_t *out, uint8_t cls, uint8_t type, const void *payload, int len)
+{
+    out[0] = 'e'; out[1] = 'v'; out[2] = cls; out[3] = type;
+    out[4] = (uint8_t)(len & 0xFF); out[5] = (uint8_t)(len >> 8);
+    if (len) memcpy(out + 6, payload, len);
+    checksum(out, len, &out[6 + len], &out[7 + len]);
+    return 8 + len;
+}
+
+static int ack(uint8_t *out, uint8_t ok, uint8_t cls, uint8_t type)
+{
+    uint8_t body[2] = { cls, type };
+    return frame(out, CLS_ACK, ok, body, 2);
+}
+
+static int16_t board_temperature(void)
+{
+    /* Board temperature in C*256, from the host's first thermal zone (25 C when there is none). */
+    long milli = 25000;
+    FILE *f = fopen("/sys/class/thermal/thermal_zone0/temp", "r");
+    if (f) { if (fscanf(f, "%ld", &milli) != 1) milli = 25000; fclose(f); }
+    return (int16_t)(milli * 256 / 1000);
+}
+
+/* Returns the reply length, or -1 for a NACK. */
+static int cmu_reply(const uint8_t *p, int len, uint8_t cls, uint8_t type, uint8_t *out)
+{
+    uint8_t r[64];
+    switch (cls) {
+    case CLS_ILLUM:
+        switch (type) {
+        case 0: if (len != 2 || p[0] > 1) return -1; board.illum_state[p[0]] = p[1]; return ack(out, 1, cls, type);
+        case 1: if (len != 1 || p[0] > 1) return -1; r[0] = p[0]; r[1] = board.illum_state[p[0]]; return frame(out, cls, type, r, 2);
+        case 2: {
+            uint16_t flags = (board.illum_state[0] ? 0x0080 : 0) | (board.illum_state[1] ? 0x0100 : 0);
+            return frame(out, cls, type, &flags, 2);
+        }
+        case 3: if (len != 1) return -1; board.frame_rate = p[0]; return ack(out, 1, cls, type);
+        case 4: return frame(out, cls, type, &board.frame_rate, 1);
+        case 5: return frame(out, cls, type, &board.illum_id, 1);
+        case 6: { int16_t max = 1000; return frame(out, cls, type, &max, 2); }
+        case 7: { int16_t max = 1600; return frame(out, cls, type, &max, 2); }
+        }
+        return -1;
+    case CLS_IO:
+        if (len < 1) return -1;
+        switch (type) {
+        case 0: if (len != 2) return -1; board.io_state[p[0]] = p[1]; return ack(out, 1, cls, type);
+        case 1: r[0] = p[0]; r[1] = board.io_state[p[0]]; return frame(out, cls, type, r, 2);
+        case 2: if (len != 2) return -1; board.io_trigger[p[0]] = p[1]; return ack(out, 1, cls, type);
+        case 3: r[0] = p[0]; r[1] = board.io_trigger[p[0]]; return frame(out, cls, type, r, 2);
+        }
+        return -1;
+    case CLS_LENS:
+        if (len < 1 || p[0] > 1) return -1;
+        if (type == 0 && len == 2) { board.iris_position[p[0]] += (int8_t)p[1]; return ack(out, 1, cls, type); }
+        if (type == 4) { r[0] = 1; return frame(out, cls, type, r, 1); }
+        return -1;
+    case CLS_MONITOR:
+        if (type == 0) {
+            uint16_t v[8] = { board.illum_state[0] ? 900 : 0, board.illum_state[0] ? 900 : 0, 650,
+                              24000, 24000, 24000, 3100, 3100 };
+            return frame(out, cls, type, v, sizeof v);
+        }
+        if (type == 1) { int16_t t[3] = { board_temperature(), board_temperature(), board_temperature() }; return frame(out, cls, type, t, sizeof t); }
+        if (type == 2) { int16_t faults = 0; return frame(out, cls, type, &faults, 2); }
+        return -1;
+    case CLS_FIRMWARE:
+        if (type == 0) return frame(out, cls, type, CmuFirmware, 5);
+        return -1;
+    case CLS_LED:
+        switch (type) {
+        case 0: if (len != 21 || p[0] >= 16) return -1; memcpy(board.led_config[p[0]], p, 21); return ack(out, 1, cls, type);
+        case 1: if (len != 1 || p[0] >= 16) return -1; memcpy(r, board.led_config[p[0]], 21); r[0] = p[0]; return frame(out, cls, type, r, 21);
+        case 2: if (len != 1) return -1; board.led_state = p[0]; return ack(out, 1, cls, type);
+        case 3: return frame(out, cls, type, &board.led_state, 1);
+        }
+        return -1;
+    case CLS_HUMIDITY:
+        switch (type) {
+        case 0: if (len != 1) return -1; return ack(out, 1, cls, type);
+        case 1: {
+            /* HDC1080 raw readings: temperature = raw * 165 / 65536 - 40, humidity = raw * 100 / 65536. */
+            if (len != 1) return -1;
+            int16_t raw = p[0] == 0 ? (int16_t)((board_temperature() / 256.0 + 40) * 65536 / 165) : (int16_t)(40 * 65536 / 100);
+            return frame(out, cls, type, &raw, 2);
+        }
+        case 2: if (len != 1) return -1; board.heater = p[0]; return ack(out, 1, cls, type);
+        case 3: { uint16_t id = 0x1050; return frame(out, cls, type, &id, 2); }
+        }
+        return -1;
+    }
+    return -1;
+}
+
+static int pmu_reply(const uint8_t *p, int len, uint8_t cls, uint8_t type, uint8_t *out)
+{
+    switch (cls) {
+    case CLS_FIRMWARE:
+        if (type == 0) return frame(out, cls, type, PmuFirmware, 5);
+        if (type == 1) return ack(out, 1, cls, type);
+        if (type == 2) return frame(out, cls, type, PmuBootVersion, 5);
+        return -1;
+    case CLS_HALMEMORY:
+        if (type == 0 && len == 32) { memcpy(board.pmu_hal_storage, p, 32); return ack(out, 1, cls, type); }
+        if (type == 1) return frame(out, cls, type, board.pmu_hal_storage, 32);
+        return -1;
+    case CLS_KEEPALIVE:
+        if (type == 0 && len == 1) { board.pmu_keepalive = p[0]; return ack(out, 1, cls, type); }
+        if (type == 1) return frame(out, cls, type, &board.pmu_keepalive, 1);
+        return -1;
+    case CLS_LED:
+        if (type == 0 && len == 1) { board.pmu_led = p[0]; return ack(out, 1, cls, type); }
+        if (type == 1) return frame(out, cls, type, &board.pmu_led, 1);
+        return -1;
+    case CLS_PWRDELAY:
+        if (type == 0 && len == 2) { memcpy(&board.pmu_restart_delay, p, 2); return ack(out, 1, cls, type); }
+        return -1;
+    case CLS_MONITOR:
+        if (type == 0) {
+            uint16_t v[20] = { 650, 640, 900, 400, 950, 650, 3000, 12000, 3300, 5000, 1000, 1800, 1000, 1200,
+                               2500, 1350, 900, 0, 1050, 1500 };
+            return frame(out, cls, type, v, sizeof v);
+        }
+        if (type == 1) { uint8_t f[11] = { 1, 4, 0x00, 0x12, 0x7A, 0x00, 0x00, 0x0E, 0x27, 0x07, 0 }; return frame(out, cls, type, f, 11); }
+        if (type == 2) { uint32_t up = (uint32_t)(time(NULL) - board.started); return frame(out, cls, type, &up, 4); }
+        if (type == 3) { uint32_t info = 1; return frame(out, cls, type, &info, 4); }
+        return -1;
+    }
+    return -1;
+}
+
+static int cmu_message(int mcu, const uint8_t *in, uint32_t inLen, uint8_t *out, uint32_t outSize, uint32_t *returned)
+{
+    uint8_t reply[1100];
+    int n;
+    if (board.bootloader[mcu]) return fail(ERROR_IO_DEVICE);   /* the MCU's application is not running */
+    if (inLen < 8 || in[0] != 'e' || in[1] != 'v') return fail(ERROR_INVALID_PARAMETER);
+    int len = in[4] | (in[5] << 8);
+    uint8_t a, b;
+    if ((uint32_t)len + 8 != inLen) n = -1;
+    else {
+        checksum(in, len, &a, &b);
+        if (a != in[6 + len] || b != in[7 + len]) n = -1;
+        else n = mcu == 0 ? cmu_reply(in + 6, len, in[2], in[3], reply) : pmu_reply(in + 6, len, in[2], in[3], reply);
+    }
+    if (n < 0) n = ack(reply, 0, in[2], in[3]);
+    if ((uint32_t)n > outSize) return fail(ERROR_INSUFFICIENT_BUFFER);
+    memcpy(out, reply, n);
+    *returned = n;
+    return 1;
+}
+
+static int cmu_ioctl(uint32_t function, void *in, uint32_t inLen, void *out, uint32_t outSize, uint32_t *returned)
+{
+    switch (function) {
+    case 2048: if (outSize < 4) return fail(ERROR_INSUFFICIENT_BUFFER); memcpy(out, &ProductionIdPins, 4); *returned = 4; return 1;
+    case 2049: if (inLen < 1) return fail(ERROR_INVALID_PARAMETER); board.boot_pins = *(uint8_t *)in; return 1;
+    case 2050: return cmu_message(0, in, inLen, out, outSize, returned);
+    case 2054: return cmu_message(1, in, inLen, out, outSize, returned);
+    case 2051: case 2055:
+        if (inLen < 1) return fail(ERROR_INVALID_PARAMETER);
+        board.bootloader[function == 2051 ? 0 : 1] = *(uint8_t *)in != 0; return 1;
+    case 2052: case 2056:
+        if (outSize < 1) return fail(ERROR_INSUFFICIENT_BUFFER);
+        *(uint8_t *)out = board.bootloader[function == 2052 ? 0 : 1]; *returned = 1; return 1;
+    case 2053: {
+        /* IA32_THERM_STATUS: digital readout (bits 22:16) = degrees below TjMax (110 C). */
+        if (outSize < 8) return fail(ERROR_INSUFFICIENT_BUFFER);
+        long readout = 110 - board_temperature() / 256;
+        if (readout < 0) readout = 0;
+        uint64_t status = ((uint64_t)(readout & 0x7F) << 16) | 0x80000000u;
+        memcpy(out, &status, 8); *returned = 8; return 1;
+    }
+    }
+    return fail(ERROR_INVALID_FUNCTION);
+}
+
+/* ---------------------------------------------------------------- NOR flash */
+
+#define FLASH_SIZE (16 * 1024 * 1024)
+#define FLASH_PAGE 256
+#define FLASH_ERASE (64 * 1024)
+
+static int flash_fd = -1;
+
+static int flash_open(void)
+{
+    if (flash_fd >= 0) return 1;
+    const char *path = getenv("FPGAFLASH_FILE");
+    if (!path || !*path) path = "FpgaFlash.bin";
+    int fd = open(path, O_RDWR | O_CREAT, 0644);
+    if (fd < 0) return 0;
+    off_t size = lseek(fd, 0, SEEK_END);
+    if (size < FLASH_SIZE) {
+        /* A new device comes erased. */
+        static uint8_t erased[FLASH_ERASE];
+        memset(erased, 0xFF, sizeof erased);
+        for (off_t o = size - size % FLASH_ERASE; o < FLASH_SIZE; o += FLASH_ERASE)
+            if (pwrite(fd, erased, FLASH_ERASE, o) != FLASH_ERASE) { close(fd); return 0; }
+    }
+    flash_fd = fd;
+    return 1;
+}
+
+static int flash_range(int32_t address, int32_t length)
+{
+    return address >= 0 && length >= 0 && (int64_t)address + length <= FLASH_SIZE;
+}
+
+static int flash_ioctl(uint32_t function, void *in, uint32_t inLen, void *out, uint32_t outSize, uint32_t *returned)
+{
+    int32_t rw[2];
+    if (function != 2048) {
+        if (inLen < 8) return fail(ERROR_INVALID_PARAMETER);
+        memcpy(rw, in, 8);
+        if (!flash_range(rw[0], rw[1])) return fail(ERROR_INVALID_PARAMETER);
+    }
+    switch (function) {
+    case 2048: {
+        struct { char name[16]; int32_t size, page, addr_width; uint32_t read_op, erase_op, program_op; int32_t erase_size; uint32_t flags; } scan;
+        if (outSize < sizeof scan) return fail(ERROR_INSUFFICIENT_BUFFER);
+        memset(&scan, 0, sizeof scan);
+        strncpy(scan.name, "n25q128a13", sizeof scan.name);
+        scan.size = FLASH_SIZE; scan.page = FLASH_PAGE; scan.addr_width = 3;
+        scan.read_op = 0x03; scan.erase_op = 0xD8; scan.program_op = 0x02; scan.erase_size = FLASH_ERASE;
+        memcpy(out, &scan, sizeof scan); *returned = sizeof scan; return 1;
+    }
+    case 2049: {
+        if (rw[0] % FLASH_ERASE || rw[1] % FLASH_ERASE) return fail(ERROR_INVALID_PARAMETER);
+        static uint8_t erased[FLASH_ERASE];
+        memset(erased, 0xFF, sizeof erased);
+        for (int32_t o = rw[0]; o < rw[0] + rw[1]; o += FLASH_ERASE)
+            if (pwrite(flash_fd, erased, FLASH_ERASE, o) != FLASH_ERASE) return fail(ERROR_GEN_FAILURE);
+        return 1;
+    }
+    case 2050:
+        if (outSize < (uint32_t)rw[1]) return fail(ERROR_INSUFFICIENT_BUFFER);
+        if (pread(flash_fd, out, rw[1], rw[0]) != rw[1]) return fail(ERROR_GEN_FAILURE);
+        *returned = rw[1]; return 1;
+    case 2051: {
+        /* Programming can only clear bits: new = old AND data. */
+        if (inLen < 8 + (uint32_t)rw[1]) return fail(ERROR_INVALID_PARAMETER);
+        uint8_t *cells = malloc(rw[1] ? rw[1] : 1);
+        if (pread(flash_fd, cells, rw[1], rw[0]) != rw[1]) { free(cells); return fail(ERROR_GEN_FAILURE); }
+        for (int32_t i = 0; i < rw[1]; i++) cells[i] &= ((uint8_t *)in)[8 + i];
+        int ok = pwrite(flash_fd, cells, rw[1], rw[0]) == rw[1];
+        free(cells);
+        return ok ? 1 : fail(ERROR_GEN_FAILURE);
+    }
+    }
+    return fail(ERROR_INVALID_FUNCTION);
+}
+
+/* ---------------------------------------------------------------- kernel32 exports */
+
+intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, uint32_t security, uint32_t disposition,
+                    uint32_t flags, int templateFile)
+{
+    if (name && strcmp(name, "\\\\.\\Cmu") == 0) {
+        if (!board.started) board.started = time(NULL);
+        return HANDLE_CMU;
+    }
+    if (name && strcmp(name, "\\\\.\\FpgaFlash") == 0) {
+        if (!flash_open()) { errno = ERROR_GEN_FAILURE; return -1; }
+        return HANDLE_FLASH;
+    }
+    errno = ERROR_FILE_NOT_FOUND;
+    return -1;
+}
+
+int CloseHandle(intptr_t handle)
+{
+    if (handle == HANDLE_CMU || handle == HANDLE_FLASH) return 1;
+    return fail(ERROR_INVALID_HANDLE);
+}
+
+int DeviceIoControl(intptr_t handle, uint32_t code, void *in, uint32_t inLen, void *out, uint32_t outSize,
+                    uint32_t *returned, uint32_t overlapped)
+{
+    *returned = 0;
+    if (code >> 16 != FILE_DEVICE_CMU) return fail(ERROR_INVALID_FUNCTION);
+    uint32_t function = (code >> 2) & 0xFFF;
+    if (handle == HANDLE_CMU) return cmu_ioctl(function, in, inLen, out, outSize, returned);
+    if (handle == HANDLE_FLASH) return flash_ioctl(function, in, inLen, out, outSize, returned);
+    return fail(ERROR_INVALID_HANDLE);
+}
+
+int ReadFile(intptr_t handle, void *buffer, uint32_t size, uint32_t *read, uint32_t overlapped)
+{
+    *read = 0;
+    return fail(handle == HANDLE_CMU || handle == HANDLE_FLASH ? ERROR_INVALID_FUNCTION : ERROR_INVALID_HANDLE);
+}
+
+int WriteFile(intptr_t handle, const void *buffer, uint32_t size, uint32_t *written, uint32_t overlapped)
+{
+    *written = 0;
+    return fail(handle == HANDLE_CMU || handle == HANDLE_FLASH ? ERROR_INVALID_FUNCTION : ERROR_INVALID_HANDLE);
+}

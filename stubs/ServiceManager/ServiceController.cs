@@ -1,0 +1,164 @@
+/*
+ * Stand-in for System.ServiceProcess.ServiceController (the Windows service manager), which
+ * Mono 6.8 does not implement. Services are plain files in one folder, the LANTEDOR_SERVICES
+ * environment variable (default: <temp>/lantedor-services):
+ *   <name>.service  the command line that starts the service (its presence means "installed");
+ *   <name>.pid      the process id while the service runs (written by Start, removed by Stop).
+ * A service with no .service file is unknown: Status throws InvalidOperationException, like
+ * Windows for a service that does not exist.
+ */
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+namespace System.ServiceProcess
+{
+    public enum ServiceControllerStatus
+    {
+        Stopped = 1,
+        StartPending = 2,
+        StopPending = 3,
+        Running = 4,
+        ContinuePending = 5,
+        PausePending = 6,
+        Paused = 7
+    }
+
+    public class TimeoutException : SystemException
+    {
+        public TimeoutException(string message) : base(message)
+        {
+        }
+    }
+
+    public class ServiceController : IDisposable
+    {
+        public ServiceController(string name)
+        {
+            ServiceName = name;
+        }
+
+        public string ServiceName { get; set; }
+
+        public string DisplayName
+        {
+            get { return ServiceName; }
+        }
+
+        public static string ServicesFolder
+        {
+            get
+            {
+                var folder = Environment.GetEnvironmentVariable("LANTEDOR_SERVICES");
+                return string.IsNullOrEmpty(folder) ? Path.Combine(Path.GetTempPath(), "lantedor-services") : folder;
+            }
+        }
+
+        private string CommandFile
+        {
+            get { return Path.Combine(ServicesFolder, ServiceName + ".service"); }
+        }
+
+        private string PidFile
+        {
+            get { return Path.Combine(ServicesFolder, ServiceName + ".pid"); }
+        }
+
+        public ServiceControllerStatus Status
+        {
+            get
+            {
+                if (!File.Exists(CommandFile))
+                {
+                    throw new InvalidOperationException(string.Format("Service {0} was not found on computer '.'.", ServiceName));
+                }
+
+                return GetProcess() != null ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+            }
+        }
+
+        public void Start()
+        {
+            if (Status == ServiceControllerStatus.Running)
+            {
+                throw new InvalidOperationException(string.Format("Service {0} is already running.", ServiceName));
+            }
+
+            var commandLine = File.ReadAllText(CommandFile).Trim();
+            var process = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"exec " + commandLine.Replace("\"", "\\\"") + "\"") { UseShellExecute = false });
+            File.WriteAllText(PidFile, process.Id.ToString());
+        }
+
+        public void Stop()
+        {
+            if (Status != ServiceControllerStatus.Running)
+            {
+                throw new InvalidOperationException(string.Format("Service {0} is not running.", ServiceName));
+            }
+
+            var process = GetProcess();
+            if (process != null)
+            {
+                process.Kill();
+                process.WaitForExit(30000);
+            }
+
+            File.Delete(PidFile);
+        }
+
+        public void Refresh()
+        {
+        }
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus)
+        {
+            WaitForStatus(desiredStatus, TimeSpan.MaxValue);
+        }
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (Status != desiredStatus)
+            {
+                if (stopwatch.Elapsed > timeout)
+                {
+                    throw new TimeoutException("Time out has expired and the operation has not been completed.");
+                }
+
+                Thread.Sleep(250);
+            }
+        }
+
+        public void Close()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private Process GetProcess()
+        {
+            if (!File.Exists(PidFile))
+            {
+                return null;
+            }
+
+            int pid;
+            if (!int.TryParse(File.ReadAllText(PidFile).Trim(), out pid))
+            {
+                return null;
+            }
+
+            try
+            {
+                var process = Process.GetProcessById(pid);
+                return process.HasExited ? null : process;
+            }
+            catch (ArgumentException)
+            {
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using Lantedor.Concurrency;
+using Xunit;
+
+namespace Core.Tests
+{
+    public class CallflowTests
+    {
+        private static IEnumerator<IContinuation> AddAfterSleep(int a, int b, List<string> steps)
+        {
+            steps.Add("start");
+            yield return Callflow.Sleep(20);
+            steps.Add("woken");
+            yield return new CallFlowReturn(a + b);
+        }
+
+        private static IEnumerator<IContinuation> Failing()
+        {
+            yield return Callflow.Sleep(1);
+            throw new InvalidOperationException("boom");
+        }
+
+        [Fact]
+        public void CallflowRunsToCompletionWithItsResult()
+        {
+            var steps = new List<string>();
+
+            var result = AddAfterSleep(2, 3, steps).Execute();
+
+            Assert.Equal(5, result);
+            Assert.Equal(new[] { "start", "woken" }, steps);
+        }
+
+        [Fact]
+        public void ExceptionOfCallflowReachesEndExecute()
+        {
+            var asyncResult = Failing().BeginExecute(null, null);
+
+            var ex = Assert.Throws<InvalidOperationException>(() => asyncResult.EndExecute());
+            Assert.Equal("boom", ex.Message);
+        }
+
+        [Fact]
+        public void CallflowTimesOut()
+        {
+            var ex = Record.Exception(() => AddAfterSleep(1, 1, new List<string>()).Execute(1));
+            Assert.IsType<TimeoutException>(ex);
+        }
+    }
+}

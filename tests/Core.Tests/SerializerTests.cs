@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using Lantedor.Serialization;
+using Xunit;
+
+namespace Core.Tests
+{
+    public enum NodeKind
+    {
+        Leaf,
+        Branch = 7
+    }
+
+    [DataContract(IsReference = true)]
+    public class Node
+    {
+        [DataMember] public string Name { get; set; }
+        [DataMember] public NodeKind Kind { get; set; }
+        [DataMember] public Node Parent { get; set; }
+        [DataMember] public List<Node> Children { get; set; }
+        [DataMember] public Dictionary<string, int> Counts { get; set; }
+        [DataMember] public DateTime When { get; set; }
+        [DataMember] public double[] Values { get; set; }
+        [DataMember] public object Tag { get; set; }
+    }
+
+    public class SerializerTests
+    {
+        private static T RoundTrip<T>(T graph)
+        {
+            var serializer = new BinarySerializer();
+            using (var stream = new MemoryStream())
+            {
+                serializer.Serialize(stream, graph);
+                stream.Position = 0;
+                return serializer.Deserialize<T>(stream);
+            }
+        }
+
+        [Fact]
+        public void ObjectGraphRoundTripsWithSharedReferencesAndCycles()
+        {
+            var root = new Node { Name = "root", Kind = NodeKind.Branch, Children = new List<Node>(), Counts = new Dictionary<string, int> { { "a", 1 }, { "b", 2 } }, When = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc), Values = new[] { 1.5, -2.25 } };
+            var child = new Node { Name = "child", Parent = root, Tag = "text" };
+            root.Children.Add(child);
+            root.Children.Add(child);
+            root.Tag = child;
+
+            var copy = RoundTrip(root);
+
+            Assert.Equal("root", copy.Name);
+            Assert.Equal(NodeKind.Branch, copy.Kind);
+            Assert.Equal(root.When, copy.When);
+            Assert.Equal(DateTimeKind.Utc, copy.When.Kind);
+            Assert.Equal(new[] { 1.5, -2.25 }, copy.Values);
+            Assert.Equal(2, copy.Counts["b"]);
+            Assert.Equal(2, copy.Children.Count);
+            Assert.Same(copy.Children[0], copy.Children[1]);
+            Assert.Same(copy, copy.Children[0].Parent);
+            Assert.Same(copy.Children[0], copy.Tag);
+            Assert.Equal("text", copy.Children[0].Tag);
+            Assert.Null(copy.Children[0].Children);
+        }
+
+        [Fact]
+        public void ExceptionTravelsAsRemoteException()
+        {
+            var copy = RoundTrip<Exception>(RemoteException.ToRemoteException(new InvalidOperationException("bad", new ArgumentException("inner"))));
+
+            var remote = Assert.IsType<RemoteException>(copy);
+            Assert.Equal("bad", remote.Message);
+            Assert.Equal(typeof(InvalidOperationException), (Type)remote.OriginalExceptionType);
+            Assert.Equal("inner", remote.InnerException.Message);
+        }
+
+        [Fact]
+        public void TypeWithoutContractIsRefused()
+        {
+            Assert.Throws<SerializationFailedException>(() => RoundTrip<object>(new Uri("http://localhost/")));
+        }
+    }
+}

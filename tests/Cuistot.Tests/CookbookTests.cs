@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cuistot.Tests
+{
+    public class CookbookTests : IClassFixture<CuistotHost>
+    {
+        private readonly CuistotHost m_host;
+
+        public CookbookTests(CuistotHost host)
+        {
+            m_host = host;
+        }
+
+        private async Task<JObject> PostCookbookAsync(string sourceUri, DateTimeOffset download, DateTimeOffset execution)
+        {
+            var body = new JObject
+            {
+                ["description"] = "test cookbook",
+                ["scheduledDownloadTimeUtc"] = download,
+                ["scheduledExecutionTimeUtc"] = execution,
+                ["packages"] = new JArray(new JObject { ["name"] = "demo", ["version"] = "1.0.0", ["sourceUri"] = sourceUri })
+            };
+            var response = await m_host.Client.PostAsync("api/v1/cookbooks", new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
+            var text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.StatusCode == HttpStatusCode.Created, text);
+            return JObject.Parse(text);
+        }
+
+        private async Task<JObject> GetCookbookAsync(string id)
+        {
+            return JObject.Parse(await m_host.Client.GetStringAsync($"api/v1/cookbooks/{id}"));
+        }
+
+        [Fact]
+        public async Task Cookbook_DueNow_IsPulledFromItsFileSource_ThenRun()
+        {
+            var target = Path.Combine(m_host.Root, "written-by-recipe.txt");
+            var recipe = "// writes one file\nvar $target = \"" + target + "\"\nWriteFile \"Write the target\" Path: $target Content: \"cooked\"\n";
+            var package = m_host.CreateSignedPackage("demo_1.0.0.gpack", "demo", "1.0.0", recipe);
+
+            var cookbook = await PostCookbookAsync(new Uri(package).AbsoluteUri, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddSeconds(1));
+            var id = (string)cookbook["cookbookId"];
+
+            JObject current = null;
+            for (var i = 0; i < 60 && !File.Exists(target); i++)
+            {
+                await Task.Delay(500);
+            }
+
+            current = await GetCookbookAsync(id);
+            Assert.True(File.Exists(target), current.ToString());
+            Assert.Equal("cooked", File.ReadAllText(target));
+        }
+    }
+}

@@ -1,0 +1,122 @@
+using System;
+using System.IdentityModel.Tokens.Jwt;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.IdentityModel.Tokens;
+using QualaZo.Tools.Cuistot.Common.Logging;
+using QualaZo.Tools.Cuistot.Infrastructure.Configurations;
+using QualaZo.Tools.Cuistot.Infrastructure.Implementations;
+using WebApiProgram = QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Program;
+
+namespace Cuistot.Tests
+{
+    /// <summary>
+    /// The web host as the launcher starts it (shipped appsettings.json), on a free loopback port, with
+    /// its paths, JWT key and package signing certificate pointed at a temporary folder.
+    /// </summary>
+    public sealed class CuistotHost : IDisposable
+    {
+        public const string JwtKey = "a shared key of the tests, long enough for HMAC-SHA256";
+
+        private readonly IWebHost m_host;
+
+        public CuistotHost()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "cuistot-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Root);
+            File.WriteAllText(Path.Combine(Root, "jwt.key"), JwtKey);
+
+            SigningKey = RSA.Create(2048);
+            var certificate = new CertificateRequest("CN=Cuistot test signer", SigningKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            File.WriteAllBytes(Path.Combine(Root, "signer.cer"), certificate.Export(X509ContentType.Cert));
+
+            var args = new[]
+            {
+                "--Kestrel:Endpoints:Http:Url=http://127.0.0.1:0",
+                $"--ConnectionStrings:CuistotDatabase=Data Source={Path.Combine(Root, "cuistot.db")}",
+                $"--JWTKeyPath={Path.Combine(Root, "jwt.key")}",
+                $"--CuistotCore:PackageUploadTransferPath={Path.Combine(Root, "upload")}",
+                $"--CuistotCore:PackageDownloadTransferPath={Path.Combine(Root, "download")}",
+                $"--CuistotCore:PackageStoragePath={Path.Combine(Root, "storage")}",
+                $"--CuistotCore:PackageCachePath={Path.Combine(Root, "inventory.json")}",
+                "--CuistotCore:OverridePublicSignature=true",
+                $"--CuistotCore:OverridePublicSignatureCertificatePath={Path.Combine(Root, "signer.cer")}"
+            };
+
+            // As the launcher does: a readable log file (here in the temporary folder).
+            var logger = new LoggerManager();
+            logger.RegisterLogStore(new ReadableFileLogStore(Path.Combine(Root, "Cuistot")), GenericLogConfig.VerboseLog);
+
+            m_host = WebApiProgram.BuildWebHost(logger, args, AppContext.BaseDirectory);
+            m_host.Start();
+            var address = m_host.ServerFeatures.Get<IServerAddressesFeature>().Addresses.First();
+            Client = new HttpClient { BaseAddress = new Uri(address), Timeout = TimeSpan.FromSeconds(60) };
+            Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", CreateToken(JwtKey));
+        }
+
+        public string Root { get; }
+
+        public RSA SigningKey { get; }
+
+        /// <summary>A client that sends a valid bearer token.</summary>
+        public HttpClient Client { get; }
+
+        public static string CreateToken(string key)
+        {
+            var credentials = new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key)), SecurityAlgorithms.HmacSha256);
+            var token = new JwtSecurityToken(claims: new[] { new Claim("userId", "tester") },
+                expires: DateTime.UtcNow.AddHours(1), signingCredentials: credentials);
+            return new JwtSecurityTokenHandler().WriteToken(token);
+        }
+
+        /// <summary>
+        /// Writes a .gpack (zip of manifest.json and Update.recipe) signed in the GS01 format:
+        /// the signature of (lower-case file name + archive) followed by its length and "GS01".
+        /// </summary>
+        public string CreateSignedPackage(string fileName, string packageName, string version, string recipe)
+        {
+            var path = Path.Combine(Root, fileName);
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                using (var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
+                {
+                    writer.Write($"{{\"PackageName\":\"{packageName}\",\"PackageVersion\":\"{version}\",\"PackageDescription\":\"test package\",\"Payloads\":[]}}");
+                }
+
+                using (var writer = new StreamWriter(zip.CreateEntry("Update.recipe").Open()))
+                {
+                    writer.Write(recipe);
+                }
+            }
+
+            var data = File.ReadAllBytes(path);
+            var signature = SigningKey.SignData(Encoding.UTF8.GetBytes(fileName.ToLowerInvariant()).Concat(data).ToArray(),
+                HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using (var stream = new FileStream(path, FileMode.Append))
+            {
+                stream.Write(signature, 0, signature.Length);
+                stream.Write(BitConverter.GetBytes(signature.Length), 0, 4);
+                stream.Write(Encoding.ASCII.GetBytes("GS01"), 0, 4);
+            }
+
+            return path;
+        }
+
+        public void Dispose()
+        {
+            Client.Dispose();
+            m_host.StopAsync().GetAwaiter().GetResult();
+            m_host.Dispose();
+        }
+    }
+}
