@@ -452,16 +452,19 @@ namespace Lantedor.UnitSimulator
         {
             var body = new StringBuilder();
             bool isSet = command.Context.Request.Method == HttpMethodTypes.Post;
+            // A GET names each parameter in a "req" pair (param.cgi?req=A.B&req=C); a POST body
+            // holds "name=value" lines.
             foreach (var pair in command.Param)
             {
-                if (pair.Parameter.Length == 0)
+                string name = isSet ? pair.Parameter : (pair.Parameter == "req" ? pair.Value : null);
+                if (string.IsNullOrEmpty(name))
                 {
                     continue;
                 }
                 string answer = isSet
-                    ? (XMLConfig.SetValue(pair) ? XMLConfig.GetValue(pair.Parameter, true) : null)
-                    : XMLConfig.GetValue(pair.Parameter, true);
-                body.Append(answer ?? string.Format(ParamError, pair.Parameter)).Append(SimulatorHelper.CRLF);
+                    ? (XMLConfig.SetValue(pair) ? XMLConfig.GetValue(name, true) : null)
+                    : XMLConfig.GetValue(name, true);
+                body.Append(answer ?? string.Format(ParamError, name)).Append(SimulatorHelper.CRLF);
             }
             command.Context.Response.Status = HttpResponseStatusCodes.OK;
             command.Context.Response.SetBody(SimulatorHelper.ContentTypeTextPlain, body.ToString());

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Lantedor.Sharp.Hal.Io.CommandManager;
+using static Lantedor.Sharp.Hal.Io.CommandManager;
 
 namespace Lantedor.Sharp.Hal
 {

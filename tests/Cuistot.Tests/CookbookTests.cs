@@ -58,5 +58,30 @@ namespace Cuistot.Tests
             Assert.True(File.Exists(target), current.ToString());
             Assert.Equal("cooked", File.ReadAllText(target));
         }
+
+        [Fact]
+        public async Task Cookbook_IsListedRescheduledAndCanceled_ThroughTheApi()
+        {
+            var download = DateTimeOffset.UtcNow.AddHours(1);
+            var cookbook = await PostCookbookAsync("file:///nowhere/later.gpack", download, download.AddHours(1));
+            var id = (string)cookbook["cookbookId"];
+
+            Assert.Contains(id, await m_host.Client.GetStringAsync("api/v1/cookbooks"));
+
+            var later = download.AddHours(5);
+            var patch = new JArray(new JObject { ["op"] = "replace", ["path"] = "/scheduledExecutionTimeUtc", ["value"] = later });
+            var patched = await m_host.Client.PatchAsync($"api/v1/cookbooks/{id}", new StringContent(patch.ToString(), Encoding.UTF8, "application/json-patch+json"));
+            Assert.Equal(HttpStatusCode.NoContent, patched.StatusCode);
+            Assert.Equal(later, (DateTimeOffset)(await GetCookbookAsync(id))["scheduledExecutionTimeUtc"]);
+
+            // An execution before the download is refused.
+            patch[0]["value"] = download.AddMinutes(-1);
+            var refused = await m_host.Client.PatchAsync($"api/v1/cookbooks/{id}", new StringContent(patch.ToString(), Encoding.UTF8, "application/json-patch+json"));
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+
+            var deleted = await m_host.Client.DeleteAsync($"api/v1/cookbooks/{id}");
+            Assert.Equal(HttpStatusCode.NoContent, deleted.StatusCode);
+            Assert.Equal(5 /* PackageStatus.Skipped */, (int)(await GetCookbookAsync(id))["packages"][0]["status"]);
+        }
     }
 }

@@ -96,7 +96,8 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Helpers
                     OverrideSpecifiedNames = true
                 }
             },
-            TypeNameHandling = TypeNameHandling.All,
+            // Auto: the collections of the manifest are not in the binder's table, so "All" could never save one.
+            TypeNameHandling = TypeNameHandling.Auto,
             SerializationBinder = new KnownTypeNameSerializationBinder(typeLookupTable),
             Converters = { new StringEnumConverter(), new VersionConverter(), new ByteArrayConverter() },
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore

@@ -24,6 +24,8 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Mappings
                     opt => opt.MapFrom(c => c.PackageInstructionExecutionEntity))
                 .ForMember(a => a.PackageId, opt => opt.MapFrom(p => p.PackageEntity.PackageId));
 
+            CreateMap<PackageInstructionExecutionEntity, PackageInstructionExecutionModel>();
+
             CreateMap<PackageTransferEntity, PackageTransferModel>()
                 .ForMember(a => a.Status, opt => opt.MapFrom(p => (TransferStatus) p.Status))
                 .ForMember(a => a.PackageId, opt => opt.MapFrom(p => p.PackageEntity.PackageId));

@@ -53,7 +53,7 @@ namespace EvoInterfaceControl.ContextControl
             MaxExposureTime = TimeSpanUtilities.FromMillisecondsAccurate(20);
             MinGainDecibels = 0;
             MaxGainDecibels = 24;
-            TargetMeanLuma = 400;
+            TargetMeanLuma = 1000;
             ExposureStepFactor = 1.1;
             ExposureStepFactorLimit = 2.0;
             KFactorIntegral = 0.3;

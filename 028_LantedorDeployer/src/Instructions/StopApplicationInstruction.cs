@@ -5,6 +5,7 @@
  */
 using System;
 using System.Diagnostics;
+using System.Threading;
 using Lantedor.Deployer.Enumerations;
 using Lantedor.Deployer.Runtime;
 
@@ -47,11 +48,37 @@ namespace Lantedor.Deployer.Instructions
             {
                 state[m_applicationName] = process.MainModule.FileName;
                 process.Kill();
-                return process.WaitForExit(30000);
+                return WaitUntilGone(m_processId, TimeSpan.FromSeconds(30));
             }
             catch (Exception ex)
             {
                 ExceptionThrown = ex;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Polls for the process to be gone: WaitForExit can only wait for a process this one started.
+        /// </summary>
+        private static bool WaitUntilGone(int processId, TimeSpan timeout)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (stopwatch.Elapsed < timeout)
+            {
+                try
+                {
+                    if (Process.GetProcessById(processId).HasExited)
+                    {
+                        return true;
+                    }
+                }
+                catch (ArgumentException)
+                {
+                    return true;
+                }
+
+                Thread.Sleep(100);
             }
 
             return false;

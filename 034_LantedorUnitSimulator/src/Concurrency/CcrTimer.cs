@@ -1,7 +1,7 @@
 /*
- * One-shot timers whose callbacks run on a CCR dispatcher queue. EnqueueTimer arms the timer with
- * a delay; when it elapses the callback is queued with the time it fired. Arming again before it
- * fired replaces the pending tick. After Dispose no further tick is delivered.
+ * One-shot timers whose callbacks run on a CCR dispatcher queue. Each EnqueueTimer schedules a tick
+ * after its delay; when it elapses the callback is queued with the time it fired. Ticks still
+ * pending are independent of later ones. After Dispose no further tick is delivered.
  */
 using System;
 using System.Threading;
@@ -44,14 +44,12 @@ namespace Lantedor.Concurrency.Tools
         {
             private readonly object m_lock = new object();
             private readonly DispatcherQueue m_queue;
-            private readonly Timer m_timer;
-            private TimerTick m_callback;
+            private readonly System.Collections.Generic.HashSet<Timer> m_pending = new System.Collections.Generic.HashSet<Timer>();
             private bool m_disposed;
 
             public QueuedTimer(DispatcherQueue queue)
             {
                 m_queue = queue;
-                m_timer = new Timer(OnElapsed, null, Timeout.Infinite, Timeout.Infinite);
             }
 
             public void EnqueueTimer(int milliseconds, TimerTick callback)
@@ -59,6 +57,7 @@ namespace Lantedor.Concurrency.Tools
                 EnqueueTimer(TimeSpan.FromMilliseconds(Math.Max(0, milliseconds)), callback);
             }
 
+            /// <summary>Each call schedules its own tick; earlier ones still pending are kept.</summary>
             public void EnqueueTimer(TimeSpan delay, TimerTick callback)
             {
                 lock (m_lock)
@@ -67,23 +66,23 @@ namespace Lantedor.Concurrency.Tools
                     {
                         return;
                     }
-                    m_callback = callback;
-                    m_timer.Change(delay < TimeSpan.Zero ? TimeSpan.Zero : delay, Timeout.InfiniteTimeSpan);
+                    Timer timer = null;
+                    timer = new Timer(_ => OnElapsed(timer, callback));
+                    m_pending.Add(timer);
+                    timer.Change(delay < TimeSpan.Zero ? TimeSpan.Zero : delay, Timeout.InfiniteTimeSpan);
                 }
             }
 
-            private void OnElapsed(object state)
+            private void OnElapsed(Timer timer, TimerTick callback)
             {
-                TimerTick callback;
                 lock (m_lock)
                 {
-                    callback = m_callback;
-                    m_callback = null;
-                    if (m_disposed || callback == null)
+                    if (timer == null || !m_pending.Remove(timer) || m_disposed)
                     {
                         return;
                     }
                 }
+                timer.Dispose();
                 DateTime now = DateTime.Now;
                 m_queue.Enqueue(() => callback(now));
             }
@@ -93,8 +92,11 @@ namespace Lantedor.Concurrency.Tools
                 lock (m_lock)
                 {
                     m_disposed = true;
-                    m_callback = null;
-                    m_timer.Dispose();
+                    foreach (Timer timer in m_pending)
+                    {
+                        timer.Dispose();
+                    }
+                    m_pending.Clear();
                 }
             }
         }

@@ -35,7 +35,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Variable
 
         public override async Task ExecuteAsync(IInstructionExecutionContext executionContext)
         {
-            var name = await Name.GetValueAsync(executionContext).ConfigureAwait(false);
+            var name = Name.ValueAtRest;
             var newValue = await NewValue.GetValueAsync(executionContext).ConfigureAwait(false);
 
             var currentValue = await executionContext.GetVariableValueAsync(name).ConfigureAwait(false);
