@@ -1,9 +1,12 @@
 /*
  * Builds and runs the web host for the launcher (004): configuration from appsettings.json (and
  * appsettings.{environment}.json, environment variables, command line), the launcher's logger
- * handed to Startup, Kestrel on the endpoints of the "Kestrel" configuration section.
+ * handed to Startup, Kestrel on the endpoints of the "Kestrel" configuration section; off Windows,
+ * the stand-ins of stubs/CuistotWindowsStandIns in place of the Windows pieces.
  */
+using System;
 using System.Threading.Tasks;
+using Cuistot.WindowsStandIns;
 using QualaZo.Tools.Cuistot.Common.Logging;
 using QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Extensions;
 using Microsoft.AspNetCore;
@@ -33,7 +36,15 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api
                     BuildConfiguration(builder, baseDirectory, context.HostingEnvironment.EnvironmentName);
                     builder.AddCommandLine(args);
                 })
-                .ConfigureServices(services => services.AddSingleton(logger))
+                .ConfigureServices(services =>
+                {
+                    services.AddSingleton(logger);
+                    // Off Windows, the Windows pieces are the stand-ins of stubs/CuistotWindowsStandIns.
+                    if (!OperatingSystem.IsWindows())
+                    {
+                        services.AddWindowsStandIns();
+                    }
+                })
                 .UseStartup<Startup>()
                 .Build();
         }

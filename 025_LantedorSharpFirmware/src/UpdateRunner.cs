@@ -780,7 +780,7 @@ namespace Lantedor.Sharp.Firmware
                     continue;
                 }
                
-                if (item.CurrentStatus == UpdateStatus.NoUpdateNeeded
+                if (item.CurrentStatus == UpdateStatus.UpToDate
                     || item.CurrentStatus == UpdateStatus.RequiresManualUpdate)
                 {
                     continue;

@@ -272,9 +272,10 @@ namespace Lantedor.Sharp.Hal
         public void Stop()
         {
             IsRunning = false;
-            m_periodicTimer.Stop();
-            m_communicator.Break();
-            m_agentThread.Join();
+            // Also called for an agent that was created but never started (link down).
+            m_periodicTimer?.Stop();
+            m_communicator?.Break();
+            m_agentThread?.Join();
         }
     }
 }

@@ -109,6 +109,9 @@ namespace Lantedor.UnitSimulator
 
         public event EventHandler<MediaServerStatusEventArgs> StatusChanged;
 
+        /// <summary>Bytes sent by the media outputs (the outputs require a subscriber).</summary>
+        public event EventHandler<MediaServerStatusEventArgs> ThroughputChanged;
+
         public void Log(string line, string details, LogArgumentSeverity severity)
         {
             EventLogger?.Invoke(this, new LogArgument(line, details, severity));
@@ -133,10 +136,29 @@ namespace Lantedor.UnitSimulator
             SetConfigValue("Network.1.MacAddress", config.MAC);
             SetConfigValue("Network.Hostname", config.Hostname);
             SetConfigValue("Network.1.CurrentIpAddress", NicUtilities.IP.Address.ToString());
+            if (config.RtspPort > 0)
+            {
+                // The unit's RTSP port (CreateUnits picks a free one per unit) serves its streams.
+                for (int input = 1; input <= XMLConfig.GetVideoInputCount(); input++)
+                {
+                    foreach (string codec in XMLConfig.GetCodecList(input))
+                    {
+                        for (uint stream = 1; stream <= XMLConfig.GetStreamCount(input, codec); stream++)
+                        {
+                            SetConfigValue(string.Format("VideoInput.{0}.{1}.{2}.Rtsp.Port", input, codec, stream), config.RtspPort.ToString());
+                        }
+                    }
+                }
+                for (int input = 1; input <= XMLConfig.GetAudioInputCount(); input++)
+                {
+                    SetConfigValue(string.Format("AudioInput.{0}.Rtsp.Port", input), config.RtspPort.ToString());
+                }
+            }
 
             m_eventStreamHandler = new EventStreamHandler(this, new Logger("Events", m_logger));
             m_eventStreamHandler.LogEvent += OnEntityLog;
             m_firmwareUpgradeManager = new FirmwareUpgradeManager();
+            m_firmwareUpgradeManager.RebootUnit += Reboot;
             m_httpServer = new Http.HttpServer(this, new Logger("Http", m_logger));
             m_httpServer.LogEvent += OnEntityLog;
 
@@ -274,7 +296,7 @@ namespace Lantedor.UnitSimulator
                 {
                     var config = new ServerControllerConfig(rtspPort, string.Empty, string.Empty, IPAddress.Any, IPAddress.IPv6Any);
                     server = new MediaServer.MediaServer(config, new Logger("Rtsp:" + rtspPort, m_logger));
-                    server.SetEventHandlers(OnMediaServerStatusChanged, null);
+                    server.SetEventHandlers(OnMediaServerStatusChanged, OnThroughputChanged);
                     server.SetStreaming(m_enableOutput);
                     m_mediaServers.Add(rtspPort, server);
                 }
@@ -329,6 +351,11 @@ namespace Lantedor.UnitSimulator
         private void OnMediaServerStatusChanged(object sender, MediaServerStatusEventArgs e)
         {
             StatusChanged?.Invoke(this, e);
+        }
+
+        private void OnThroughputChanged(object sender, MediaServerStatusEventArgs e)
+        {
+            ThroughputChanged?.Invoke(sender, e);
         }
 
         #endregion
@@ -481,12 +508,18 @@ namespace Lantedor.UnitSimulator
             Log(Name + ": " + command.Action, string.Empty, LogArgumentSeverity.Information);
             if (command.Action == ActionCommand.ActionType.REBOOT)
             {
-                // A reboot drops the event streams, as the unit's restart would.
-                m_eventStreamHandler.Dispose();
-                m_eventStreamHandler = new EventStreamHandler(this, new Logger("Events", m_logger));
-                m_eventStreamHandler.LogEvent += OnEntityLog;
+                Reboot();
             }
             command.Context.Response.Status = HttpResponseStatusCodes.OK;
+        }
+
+        /// <summary>A reboot (asked, or at the end of a firmware upgrade) drops the event streams, as the unit's restart would.</summary>
+        private void Reboot()
+        {
+            EventStreamHandler previous = m_eventStreamHandler;
+            m_eventStreamHandler = new EventStreamHandler(this, new Logger("Events", m_logger));
+            m_eventStreamHandler.LogEvent += OnEntityLog;
+            previous.Dispose();
         }
 
         private void OnStreamCommand(StreamCommand command)

@@ -23,6 +23,11 @@ namespace Lantedor.MediaServer
         : base(listeningPort, name, keepAliveTimeout, ipAddressToBind, uriBuilder, secure, certificate, null, ipVersion, rxBufferSize)
         { }
 
+        protected override RtspServerSessionController CreateSessionController(string name, TimeSpan keepAliveTimeout, IRtspUriBuilder uriBuilder, IRtspSecurityTokenValidator tokenValidator)
+        {
+            return new HttpRtspServerSessionController(name, keepAliveTimeout, uriBuilder, tokenValidator);
+        }
+
         public void OnHttpTunnelConnection(HttpContext context)
         {
             ICommunicationChannel channel = context.Hijack();
@@ -89,7 +94,7 @@ namespace Lantedor.MediaServer
             }
         }
 
-        protected override void OnReceiveMessageHook(RtspMessageReceivedEventArgs rtspargs)
+        protected override void OnReceiveMessageHook(ref RtspMessageReceivedEventArgs rtspargs)
         {
             if (rtspargs.Connection is HttpRtspConnection)
             {

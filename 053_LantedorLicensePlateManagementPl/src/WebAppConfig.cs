@@ -2,6 +2,7 @@ using System.Security.Cryptography.X509Certificates;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
 using Sharp.Interfaces;
+using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Entities;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal
 {

@@ -60,11 +60,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Certificate
             //NOTE: The Base 64 encoding in .cer file is expected
             if (!File.Exists(certificateFilePath))
             {
-                // Checked up front so a missing file yields FileDoesNotExist rather than an
+                // Checked up front so a missing file yields WrongFile rather than an
                 // exception from the certificate load below.
                 throw new CertificateException(
                     $"File not found : {certificateFilePath}. ",
-                    InstallResult.FileDoesNotExist);
+                    InstallResult.WrongFile);
             }
 
             // Loaded only to match it against a pending request and, if needed, to add it to the
@@ -73,12 +73,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Certificate
             CertificateManager certificateManager = new CertificateManager();
             // Accepting goes ahead only when the CertificateManager reports a request for this
             // certificate's key, so a reply without its request stops here with
-            // RelatedRequestDoesNotExist.
+            // NoCorrespondingSigningRequestFound.
             if (!certificateManager.RequestForKeyExists(signedCertificate))
             {
                 throw new CertificateException(
                     $"No valid certificate enrollment request exists for certificate : {certificateFilePath}. ",
-                    InstallResult.RelatedRequestDoesNotExist);
+                    InstallResult.NoCorrespondingSigningRequestFound);
             }
 
             //When you accept the certificate WITHOUT INSTALLING it, certreq.exe will enroll
@@ -105,20 +105,20 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Certificate
                 int exitCode = certProcess.Execute(CertReq, $"-accept \"{certificateFilePath}\" -q");
                 if (exitCode != 0)
                 {
-                    // This one exit code is reported as CertificateNotTrusted; every other
-                    // non-zero code becomes AcceptCertificateFailure.
+                    // This one exit code is reported as CertificateAuthorityNotTrusted; every other
+                    // non-zero code becomes AcceptCSRFailed.
                     if (exitCode == -2146762487)
                     {
                         throw new CertificateException(
                             $"The certificate '{certificateFilePath}' chain was processed, but terminated in a root certificate which is not trusted by the trust provider.",
-                            InstallResult.CertificateNotTrusted);
+                            InstallResult.CertificateAuthorityNotTrusted);
                     }
 
                     // Formatted as hex, so a negative exit code prints in its 32-bit
                     // two's-complement form; for example, -1 shows as 0xFFFFFFFF.
                     throw new CertificateException(
                         $"Could not accept the certificate '{certificateFilePath}'. Unexpected result code '0x{exitCode:X}'.",
-                        InstallResult.AcceptCertificateFailure);
+                        InstallResult.AcceptCSRFailed);
                 }
             }
         }
@@ -149,7 +149,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Certificate
                     // accepting.
                     throw new CertificateException(
                         $"Could not generate a certificate signing request. Operation exited with code {exitCode}.",
-                        InstallResult.CreateCsrFailure);
+                        InstallResult.CouldNotGenerateRequest);
                 }
             }
         }

@@ -79,5 +79,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
         public System.Drawing.Point ContextImagePointB { get; set; }
 
         public System.Drawing.Rectangle LprFovInContextImage { get; set; }
+
+        public QualaZo.LPR.VehicleDetection.ValidationRegion ValidationRegion { get; set; } = new QualaZo.LPR.VehicleDetection.ValidationRegion();
     }
 }

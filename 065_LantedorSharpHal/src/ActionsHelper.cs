@@ -514,7 +514,7 @@ namespace Lantedor.Sharp.Hal
             try
             {
                 var illu = new IlluminatorController();
-                illu.SetState(IlluminatorType.Illum650, IlluminatorState.On);
+                illu.SetState(IlluminatorType.Context, IlluminatorState.On);
                 result = true;
             }
             catch (Exception e)
@@ -530,8 +530,8 @@ namespace Lantedor.Sharp.Hal
             try
             {
                 var illu = new IlluminatorController();
-                illu.SetState(IlluminatorType.Illum650, IlluminatorState.On);
-                illu.SetState(IlluminatorType.Illum850, IlluminatorState.On);
+                illu.SetState(IlluminatorType.Context, IlluminatorState.On);
+                illu.SetState(IlluminatorType.Lpr, IlluminatorState.On);
                 result = true;
             }
             catch (Exception e)

@@ -54,7 +54,7 @@ namespace Lantedor.Sharp.Hal
                 {
                     ver = null;
                 }
-                versionsDict.Add(name: version.Name, value: ver);
+                versionsDict.Add(key: version.Name, value: ver);
             }
             return res;
         }
@@ -329,7 +329,7 @@ namespace Lantedor.Sharp.Hal
         /// <returns></returns>
         private static Version GetSharpHalVersion(out Status status)
         {
-            var fullPath = Process.GetCurrentProcess().MainModule.FileName;
+            var fullPath = Assembly.GetExecutingAssembly().Location;
             var fileVersionInfo = FileVersionInfo.GetVersionInfo(fullPath);
             Version.TryParse(fileVersionInfo.FileVersion, out var version);
 

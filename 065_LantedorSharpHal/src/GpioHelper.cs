@@ -21,14 +21,14 @@ namespace Lantedor.Sharp.Hal
             try
             {
                 // Get Input 0 state
-                var type = IoType.Input0;
+                var type = IoType.Din0;
                 var val = controller.GetState(type);
-                res[0] = val == IoState.Set;
+                res[0] = val == IoState.Active;
 
                 // Get Input 1 state
-                type = IoType.Input1;
+                type = IoType.Din1;
                 val = controller.GetState(type);
-                res[1] = val == IoState.Set;
+                res[1] = val == IoState.Active;
 
                 status = Status.Valid;
             }
@@ -50,9 +50,9 @@ namespace Lantedor.Sharp.Hal
             try
             {
                 // Get clear button state
-                var type = IoType.ClearButton;
+                var type = IoType.Button;
                 var val = controller.GetState(type);
-                res = (val == IoState.Set);
+                res = (val == IoState.Active);
 
                 status = Status.Valid;
             }
@@ -77,15 +77,15 @@ namespace Lantedor.Sharp.Hal
                 IoType type;
                 if (relayNumber == 1)
                 {
-                    type = IoType.Relay1;
+                    type = IoType.Dout1;
                 }
                 else
                 {
-                    type = IoType.Relay0;
+                    type = IoType.Dout0;
                 }
 
                 var val = controller.GetState(type);
-                res = (val == IoState.Set);
+                res = (val == IoState.Active);
 
                 status = Status.Valid;
             }
@@ -107,14 +107,14 @@ namespace Lantedor.Sharp.Hal
             try
             {
                 // Get Relay 0 state
-                var type = IoType.Relay0;
+                var type = IoType.Dout0;
                 var val = controller.GetState(type);
-                res[0] = val == IoState.Set;
+                res[0] = val == IoState.Active;
 
                 // Get Relay 1 state
-                type = IoType.Relay1;
+                type = IoType.Dout1;
                 val = controller.GetState(type);
-                res[1] = val == IoState.Set;
+                res[1] = val == IoState.Active;
 
                 status = Status.Valid;
             }
@@ -136,9 +136,9 @@ namespace Lantedor.Sharp.Hal
             try
             {
                 // Select relay
-                var type = relay == 1 ? IoType.Relay1 : IoType.Relay0;
+                var type = relay == 1 ? IoType.Dout1 : IoType.Dout0;
 
-                var val = state ? IoState.Set : IoState.NotSet;
+                var val = state ? IoState.Active : IoState.Inactive;
 
                 controller.SetState(type, val);
                 status = Status.Valid;
@@ -167,9 +167,9 @@ namespace Lantedor.Sharp.Hal
             try
             {
                 // Get BIOS Write Enable state
-                var type = IoType.BiosWriteEnable;
+                var type = IoType.DoutBiosWriteEnable;
                 var val = controller.GetState(type);
-                res = (val == IoState.Set);
+                res = (val == IoState.Active);
 
                 status = Status.Valid;
             }
@@ -195,8 +195,8 @@ namespace Lantedor.Sharp.Hal
             try
             {
                 // Set BIOS Write Enable state
-                var type = IoType.BiosWriteEnable;
-                var val = writeEnable ? IoState.Set : IoState.NotSet;
+                var type = IoType.DoutBiosWriteEnable;
+                var val = writeEnable ? IoState.Active : IoState.Inactive;
 
                 controller.SetState(type, val);
                 status = Status.Valid;

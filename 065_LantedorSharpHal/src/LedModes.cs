@@ -136,9 +136,9 @@ namespace Lantedor.Sharp.Hal
                 var buffer = cmuController.GetState();
 
                 // alternative buffers and toggle in the cmu
-                buffer = buffer == CmuInterfaceControl.LedState.State3
-                    ? CmuInterfaceControl.LedState.State2
-                    : CmuInterfaceControl.LedState.State3;
+                buffer = buffer == CmuInterfaceControl.LedState.UserInfo
+                    ? CmuInterfaceControl.LedState.UserWarning
+                    : CmuInterfaceControl.LedState.UserInfo;
 
                 var ledPattern = GetLedCode(ledDisplay);
 
@@ -328,40 +328,40 @@ namespace Lantedor.Sharp.Hal
                     case CmuInterfaceControl.LedState.Off:
                         displayState = LedDisplay.RunningPlateRecognitionCovert;
                         break;
-                    case CmuInterfaceControl.LedState.On:
+                    case CmuInterfaceControl.LedState.NetInit:
                         displayState = LedDisplay.Starting;
                         break;
-                    case CmuInterfaceControl.LedState.Blink:
+                    case CmuInterfaceControl.LedState.NormalBlink:
                         displayState = LedDisplay.Starting;
                         break;
-                    case CmuInterfaceControl.LedState.TripleBlink:
+                    case CmuInterfaceControl.LedState.SoftwareFault:
                         displayState = LedDisplay.ServiceDown;
                         break;
-                    case CmuInterfaceControl.LedState.QuadBlink:
+                    case CmuInterfaceControl.LedState.ThermShut:
                         displayState = LedDisplay.OverTemperatureShutdown;
                         break;
-                    case CmuInterfaceControl.LedState.FastBlink:
+                    case CmuInterfaceControl.LedState.IllumFault:
                         displayState = LedDisplay.ComponentFailure;
                         break;
-                    case CmuInterfaceControl.LedState.SlowBlink:
+                    case CmuInterfaceControl.LedState.PowerFault:
                         displayState = LedDisplay.ComponentFailure;
                         break;
-                    case CmuInterfaceControl.LedState.Custom:
+                    case CmuInterfaceControl.LedState.Corrupt:
                         displayState = LedDisplay.ComponentFailure;
                         break;
-                    case CmuInterfaceControl.LedState.IdentifyDevice:
+                    case CmuInterfaceControl.LedState.Locate:
                         displayState = LedDisplay.Locate;
                         break;
-                    case CmuInterfaceControl.LedState.State1:
-                        string message1 = cmuController.GetMessage(CmuInterfaceControl.LedState.State1);
+                    case CmuInterfaceControl.LedState.UserError:
+                        string message1 = cmuController.GetMessage(CmuInterfaceControl.LedState.UserError);
                         displayState = GetLedDisplayFromString(message1);
                         break;
-                    case CmuInterfaceControl.LedState.State2:
-                        string message2 = cmuController.GetMessage(CmuInterfaceControl.LedState.State2);
+                    case CmuInterfaceControl.LedState.UserWarning:
+                        string message2 = cmuController.GetMessage(CmuInterfaceControl.LedState.UserWarning);
                         displayState = GetLedDisplayFromString(message2);
                         break;
-                    case CmuInterfaceControl.LedState.State3:
-                        string message3 = cmuController.GetMessage(CmuInterfaceControl.LedState.State3);
+                    case CmuInterfaceControl.LedState.UserInfo:
+                        string message3 = cmuController.GetMessage(CmuInterfaceControl.LedState.UserInfo);
                         displayState = GetLedDisplayFromString(message3);
                         break;
                     default:

@@ -238,11 +238,11 @@ namespace Lantedor.Sharp.Hal
                 node = new NodeStatus(Interface.Cmui, Source.Cmu, Info.HumiditySensor, isPresent, status);
                 statusNodes.Add(node);
 
-                value = Convert.ToDouble(h_cmu.GetSensor(HumiditySensorType.TEMPERATURE_CPU)) / 100;
+                value = Convert.ToDouble(h_cmu.GetSensor(HumiditySensorType.Temperature)) / 100;
                 node = new NodeValue(Interface.Cmui, Source.Cmu, Info.BoardTemp2, value, status);
                 valueNodes.Add(node);
 
-                value = Convert.ToDouble(h_cmu.GetSensor(HumiditySensorType.HUMIDITY)) / 100;
+                value = Convert.ToDouble(h_cmu.GetSensor(HumiditySensorType.Humidity)) / 100;
                 node = new NodeValue(Interface.Cmui, Source.Cmu, Info.Humidity, value, status);
                 valueNodes.Add(node);
 
@@ -258,20 +258,20 @@ namespace Lantedor.Sharp.Hal
                 // Faults and Flags
                 MonitorFaultFlags faults = m_cmu.GetFaultFlags();
 
-                isPresent = (faults & MonitorFaultFlags.IllumFail) != 0;
+                isPresent = (faults & MonitorFaultFlags.Illuminator) != 0;
                 node = new NodeStatus(Interface.Cmui, Source.Cmu, Info.IllumFail, isPresent, status);
                 statusNodes.Add(node);
 
-                isPresent = (faults & MonitorFaultFlags.FailSafeButtonActive) != 0;
+                isPresent = (faults & MonitorFaultFlags.Failsafe) != 0;
                 node = new NodeStatus(Interface.Cmui, Source.Cmu, Info.FailSafeButton, isPresent, status);
                 statusNodes.Add(node);
 
                 IlluminatorStatusFlags i_status= i_cmu.GetStatusFlags();
-                i_status &= ~(IlluminatorStatusFlags.LprLedWarn | IlluminatorStatusFlags.ContextLedWarn | IlluminatorStatusFlags.VoltageWarn);
+                i_status &= ~(IlluminatorStatusFlags.Weak1Current | IlluminatorStatusFlags.Weak2Current | IlluminatorStatusFlags.Led1Voltage | IlluminatorStatusFlags.Led2Voltage);
                 node = new NodeValue(Interface.Cmui, Source.Cmu, Info.SystemFaults, (int)i_status, s_platereaderRunning ? status : Status.NotRunning);
                 valueNodes.Add(node);
 
-                isPresent = (i_cmu.GetStatusFlags() & IlluminatorStatusFlags.LprExpLenSet) != 0;
+                isPresent = (i_cmu.GetStatusFlags() & IlluminatorStatusFlags.LprExposureLength) != 0;
                 node = new NodeStatus(Interface.Cmui, Source.Cmu, Info.LprExposureLen, isPresent, Status.Valid);
                 statusNodes.Add(node);
 

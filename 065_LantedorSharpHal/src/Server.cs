@@ -250,6 +250,11 @@ namespace Lantedor.Sharp.Hal
 
         private NamedPipeServerStream CreateNewServerPipe()
         {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Mono has neither message mode nor pipe ACLs; a byte-mode pipe carries the same lines.
+                return new NamedPipeServerStream("SharpService", PipeDirection.InOut, NumberOfThreads, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            }
             var security = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             var pipeSecurity = new PipeSecurity();
 

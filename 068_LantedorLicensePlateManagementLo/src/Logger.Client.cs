@@ -22,12 +22,12 @@ namespace Lantedor.LicensePlateManagement.Logger
         string ExportToFile(SearchCriteria searchCriteria);
         long GetSpaceTaken();
         bool IsSourceActive(string source);
-        void LogDebug(string source, string message, Exception exception);
+        void LogDebug(string source, string message, Exception exception = null);
         void LogEntry(LogEntry entry);
-        void LogError(string source, string message, Exception exception);
+        void LogError(string source, string message, Exception exception = null);
         void LogInformation(string source, string message);
         void LogPerformance(string source, string message);
-        void LogWarning(string source, string message, Exception exception);
+        void LogWarning(string source, string message, Exception exception = null);
         void RegisterSourceIfNecessary(string sourceName, bool isActive);
         Task<Collection<LogEntry>> SelectAsync(SearchCriteria searchCriteria);
         bool UnregisterSource(string sourceName);

@@ -138,10 +138,18 @@ namespace Lantedor.LicensePlateManagement.Logger
                     LogEntryReceived.Invoke(this, EventArgs.Empty);
                 }
 
-                if (m_udpListener != null)
+                var listener = m_udpListener;
+                if (listener != null)
                 {
-                    // Listen for next datagram
-                    m_udpListener.BeginReceive(OnDataReceived, null);
+                    // Listen for next datagram; Dispose may close the listener meanwhile, which
+                    // would otherwise end the process from this thread pool callback.
+                    try
+                    {
+                        listener.BeginReceive(OnDataReceived, null);
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
                 }
             }
         }

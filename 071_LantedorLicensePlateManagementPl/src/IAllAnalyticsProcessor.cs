@@ -1,4 +1,5 @@
 using QualaZo.Common.Objects.PlateReader.Interface;
+using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 
 namespace Lantedor.LicensePlateManagement.PlateReader
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using QualaZo.Common.Objects.PlateReader.Interface;
+using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 using QualaZo.LPR.Interface;
 using Lantedor.LicensePlateManagement.PlateReader.HardwareServices;
 using Lantedor.LicensePlateManagement.Logger;

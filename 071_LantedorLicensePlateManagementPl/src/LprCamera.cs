@@ -35,10 +35,11 @@ using Lantedor.LicensePlateManagement.PlateReader.AutoExposure;
 using Lantedor.LicensePlateManagement.PlateReader.Cameras;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.HardwareServices;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Factory;
+using QualaZo.Common.Utilities.Factory;
 using SharpCommon = Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
+using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.PlateReader.Adapters;
-using Lantedor.LicensePlateManagement.PlateReader.Adapters.LprAdapter;
+using static Lantedor.LicensePlateManagement.PlateReader.Adapters.LprAdapter;
 using CameraOrientation = QualaZo.LPR.Interface.CameraOrientation;
 
 namespace Lantedor.LicensePlateManagement.PlateReader

@@ -2,6 +2,7 @@ using QualaZo.Common.Objects.PlateReader.Interface;
 using QualaZo.LPR.Interface;
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Time;
+using QualaZo.Common.Utilities.Time;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

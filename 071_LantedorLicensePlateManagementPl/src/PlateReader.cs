@@ -26,7 +26,7 @@ using Lantedor.LicensePlateManagement.PlateReader.Triggers;
 using Lantedor.LicensePlateManagement.Sharp.Common.Entities;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Collections;
+using QualaZo.Common.Utilities.Collections;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.EventArgsCollection;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Positioning;

@@ -1,4 +1,3 @@
-using Lantedor.LicensePlateManagement.PlateReader.Interfaces;
 using System;
 
 namespace Lantedor.LicensePlateManagement.PlateReader

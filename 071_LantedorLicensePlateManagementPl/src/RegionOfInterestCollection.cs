@@ -10,7 +10,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Serializer;
+using QualaZo.Common.Utilities.XmlSerialization;
 using Sharp.Hal.Emulator;
 using Log = Lantedor.LicensePlateManagement.Logger.Log;
 

@@ -1,11 +1,16 @@
-// Stand-in for Microsoft.Ccr.Core.DispatcherQueue (not served by NuGet): a named queue whose
-// tasks run on the threads of its dispatcher; after Dispose nothing more is run.
+// Stand-in for Microsoft.Ccr.Core.DispatcherQueue (not served by NuGet): a named FIFO queue whose
+// tasks run on the threads of its dispatcher, one at a time and in the order queued; after
+// Dispose nothing more is run.
 using System;
+using System.Collections.Concurrent;
+using System.Threading;
 
 namespace Microsoft.Ccr.Core
 {
     public class DispatcherQueue : IDisposable
     {
+        private readonly ConcurrentQueue<Action> m_tasks = new ConcurrentQueue<Action>();
+        private int m_draining;
         private volatile bool m_disposed;
 
         public DispatcherQueue(string name, Dispatcher dispatcher)
@@ -29,14 +34,37 @@ namespace Microsoft.Ccr.Core
             {
                 return false;
             }
-            Dispatcher.Schedule(() =>
+            m_tasks.Enqueue(task);
+            if (Interlocked.CompareExchange(ref m_draining, 1, 0) == 0)
             {
-                if (!m_disposed)
-                {
-                    task();
-                }
-            });
+                Dispatcher.Schedule(Drain);
+            }
             return true;
+        }
+
+        private void Drain()
+        {
+            while (true)
+            {
+                Action task;
+                while (!m_disposed && m_tasks.TryDequeue(out task))
+                {
+                    try
+                    {
+                        task();
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Diagnostics.Trace.WriteLine(Name + ": task failed: " + ex);
+                    }
+                }
+                Interlocked.Exchange(ref m_draining, 0);
+                // A task queued after the loop ended and before the flag was cleared is drained here.
+                if (m_disposed || m_tasks.IsEmpty || Interlocked.CompareExchange(ref m_draining, 1, 0) != 0)
+                {
+                    return;
+                }
+            }
         }
 
         public void Dispose()

@@ -7,7 +7,11 @@
  *    Fletcher checksum) are checked (sync, length, checksum) and answered as the MCU firmware
  *    would: a Set stores its payload and is ACKed, a Get returns the stored state, an unknown
  *    class/type or a bad frame gets a NACK. Boot pins, production ID pins, bootloader mode and the
- *    CPU thermal status (from /sys/class/thermal) are served too.
+ *    CPU thermal status (from /sys/class/thermal) are served too. The driver's serial port
+ *    (serial IOCTLs, ReadFile/WriteFile) reaches the MCU put in bootloader mode, which answers the
+ *    STM32 USART bootloader protocol (AN3155: sync 0x7F, command + complement, ACK 0x79 / NACK
+ *    0x1F; Get, Get Version, Get ID, Read/Write Memory, Go, Extended Erase) over its 1 MB flash
+ *    (STM32F2 sectors) and 128 KB RAM, kept in memory.
  *  - \\.\FpgaFlash: a NOR flash kept in a file (FPGAFLASH_FILE, default FpgaFlash.bin in the
  *    current directory), erased to 0xFF in erase-size blocks, programmed by clearing bits.
  * Failures return FALSE and leave a Win32 error code in errno (Mono's GetLastWin32Error).
@@ -33,6 +37,7 @@
 #define HANDLE_FLASH ((intptr_t)0x4D430002)
 
 #define FILE_DEVICE_CMU 7
+#define FILE_DEVICE_SERIAL_PORT 0x1B
 
 static int fail(int code) { errno = code; return 0; }
 
@@ -224,16 +229,170 @@ static int cmu_message(int mcu, const uint8_t *in, uint32_t inLen, uint8_t *out,
     return 1;
 }
 
+/* ---------------------------------------------------------------- STM32 bootloader on the serial port */
+
+#define ACK 0x79
+#define NACK 0x1F
+#define FLASH_BASE 0x08000000u
+#define FLASH_BYTES (1024 * 1024)
+#define RAM_BASE 0x20000000u
+#define RAM_BYTES (128 * 1024)
+
+static const int Stm32F2Sectors[12] = { 16, 16, 16, 16, 64, 128, 128, 128, 128, 128, 128, 128 };
+static const uint8_t BootloaderCommands[11] = { 0x00, 0x01, 0x02, 0x11, 0x21, 0x31, 0x44, 0x63, 0x73, 0x82, 0x92 };
+
+static struct mcu {
+    uint8_t flash[FLASH_BYTES];
+    uint8_t ram[RAM_BYTES];
+    int erased_once;
+    int synced;
+    uint8_t in[300];      /* bytes of the command being received */
+    int in_count, expect, stage;
+    uint8_t command;
+    uint32_t address;
+} mcus[2];
+
+static uint8_t rx[4096];
+static int rx_head, rx_tail;
+static uint32_t line_control;
+
+static void rx_put(uint8_t b) { rx[rx_tail] = b; rx_tail = (rx_tail + 1) % sizeof rx; }
+
+static struct mcu *booting_mcu(void)
+{
+    for (int i = 0; i < 2; i++)
+        if (board.bootloader[i]) {
+            if (!mcus[i].erased_once) { memset(mcus[i].flash, 0xFF, FLASH_BYTES); mcus[i].erased_once = 1; }
+            return &mcus[i];
+        }
+    return NULL;
+}
+
+static uint8_t *memory_at(struct mcu *m, uint32_t address, uint32_t length, int *is_flash)
+{
+    if (address >= FLASH_BASE && address + length <= FLASH_BASE + FLASH_BYTES) { *is_flash = 1; return m->flash + (address - FLASH_BASE); }
+    if (address >= RAM_BASE && address + length <= RAM_BASE + RAM_BYTES) { *is_flash = 0; return m->ram + (address - RAM_BASE); }
+    return NULL;
+}
+
+static uint8_t xor_of(const uint8_t *p, int n) { uint8_t x = 0; for (int i = 0; i < n; i++) x ^= p[i]; return x; }
+
+static void erase_sector(struct mcu *m, int sector)
+{
+    int offset = 0;
+    for (int i = 0; i < sector; i++) offset += Stm32F2Sectors[i] * 1024;
+    memset(m->flash + offset, 0xFF, Stm32F2Sectors[sector] * 1024);
+}
+
+/* Stages: 0 command, 1 address, 2 read length, 3 write length, 4 write data, 5 erase count, 6 erase pages. */
+static void bootloader_byte(struct mcu *m, uint8_t b)
+{
+    if (!m->synced) {
+        if (b == 0x7F) { m->synced = 1; m->stage = 0; m->in_count = 0; m->expect = 2; rx_put(ACK); }
+        return;
+    }
+    m->in[m->in_count++] = b;
+    if (m->in_count < m->expect) return;
+    int n = m->in_count;
+    m->in_count = 0;
+    switch (m->stage) {
+    case 0:
+        m->expect = 2;
+        if ((uint8_t)(m->in[0] ^ m->in[1]) != 0xFF) { rx_put(NACK); return; }
+        m->command = m->in[0];
+        switch (m->command) {
+        case 0x00:
+            rx_put(ACK); rx_put(sizeof BootloaderCommands); rx_put(0x31);
+            for (unsigned i = 0; i < sizeof BootloaderCommands; i++) rx_put(BootloaderCommands[i]);
+            rx_put(ACK); return;
+        case 0x01: rx_put(ACK); rx_put(0x31); rx_put(0); rx_put(0); rx_put(ACK); return;
+        case 0x02: rx_put(ACK); rx_put(1); rx_put(0x04); rx_put(0x11); rx_put(ACK); return;
+        case 0x11: case 0x21: case 0x31: rx_put(ACK); m->stage = 1; m->expect = 5; return;
+        case 0x44: rx_put(ACK); m->stage = 5; m->expect = 2; return;
+        default: rx_put(NACK); return;
+        }
+    case 1: {
+        m->stage = 0; m->expect = 2;
+        if (xor_of(m->in, 4) != m->in[4]) { rx_put(NACK); return; }
+        m->address = (uint32_t)m->in[0] << 24 | (uint32_t)m->in[1] << 16 | (uint32_t)m->in[2] << 8 | m->in[3];
+        int is_flash;
+        if (!memory_at(m, m->address, 1, &is_flash)) { rx_put(NACK); return; }
+        rx_put(ACK);
+        if (m->command == 0x11) { m->stage = 2; m->expect = 2; }
+        else if (m->command == 0x31) { m->stage = 3; m->expect = 1; }
+        else m->synced = 0;   /* Go: the application runs, the bootloader is left */
+        return;
+    }
+    case 2: {
+        m->stage = 0; m->expect = 2;
+        int is_flash = 0, length = m->in[0] + 1;
+        uint8_t *p = memory_at(m, m->address, length, &is_flash);
+        if ((uint8_t)(m->in[0] ^ m->in[1]) != 0xFF || !p) { rx_put(NACK); return; }
+        rx_put(ACK);
+        for (int i = 0; i < length; i++) rx_put(p[i]);
+        return;
+    }
+    case 3: m->stage = 4; m->expect = m->in[0] + 3; m->in_count = 1; return;   /* keep N, then N+1 data bytes and checksum */
+    case 4: {
+        m->stage = 0; m->expect = 2;
+        int is_flash = 0, length = m->in[0] + 1;
+        uint8_t *p = memory_at(m, m->address, length, &is_flash);
+        if (xor_of(m->in, length + 1) != m->in[n - 1] || !p) { rx_put(NACK); return; }
+        for (int i = 0; i < length; i++) p[i] = is_flash ? (p[i] & m->in[1 + i]) : m->in[1 + i];
+        rx_put(ACK);
+        return;
+    }
+    case 5: {
+        int count = m->in[0] << 8 | m->in[1];
+        if (count >= 0xFFFD) { m->stage = 6; m->expect = 3; m->in_count = 2; return; }   /* special erase + checksum */
+        if (2 + (count + 1) * 2 + 1 > (int)sizeof m->in) { m->stage = 0; m->expect = 2; rx_put(NACK); return; }
+        m->stage = 6; m->expect = 2 + (count + 1) * 2 + 1; m->in_count = 2;
+        return;
+    }
+    case 6: {
+        m->stage = 0; m->expect = 2;
+        int count = m->in[0] << 8 | m->in[1];
+        if (xor_of(m->in, n - 1) != m->in[n - 1]) { rx_put(NACK); return; }
+        if (count >= 0xFFFD) { memset(m->flash, 0xFF, FLASH_BYTES); rx_put(ACK); return; }
+        for (int i = 0; i <= count; i++) {
+            int sector = m->in[2 + 2 * i] << 8 | m->in[3 + 2 * i];
+            if (sector >= 12) { rx_put(NACK); return; }
+            erase_sector(m, sector);
+        }
+        rx_put(ACK);
+        return;
+    }
+    }
+}
+
+static int serial_ioctl(uint32_t function, void *in, uint32_t inLen, void *out, uint32_t outSize, uint32_t *returned)
+{
+    switch (function) {
+    case 1: case 7: return 1;                                    /* baud rate, timeouts */
+    case 3: if (inLen < 3) return fail(ERROR_INVALID_PARAMETER); memcpy(&line_control, in, 3); return 1;
+    case 21: if (outSize < 3) return fail(ERROR_INSUFFICIENT_BUFFER); memcpy(out, &line_control, 3); *returned = 3; return 1;
+    case 19: rx_head = rx_tail = 0; for (int i = 0; i < 2; i++) mcus[i].in_count = 0; return 1;   /* purge */
+    case 27: {                                                   /* comm status: errors, holds, in/out queue */
+        uint32_t status[5] = { 0, 0, (uint32_t)((rx_tail - rx_head + (int)sizeof rx) % (int)sizeof rx), 0, 0 };
+        if (outSize < 20) return fail(ERROR_INSUFFICIENT_BUFFER);
+        memcpy(out, status, 20); *returned = 20; return 1;
+    }
+    }
+    return fail(ERROR_INVALID_FUNCTION);
+}
+
 static int cmu_ioctl(uint32_t function, void *in, uint32_t inLen, void *out, uint32_t outSize, uint32_t *returned)
 {
     switch (function) {
     case 2048: if (outSize < 4) return fail(ERROR_INSUFFICIENT_BUFFER); memcpy(out, &ProductionIdPins, 4); *returned = 4; return 1;
-    case 2049: if (inLen < 1) return fail(ERROR_INVALID_PARAMETER); board.boot_pins = *(uint8_t *)in; return 1;
+    case 2049: if (inLen < 1) return fail(ERROR_INVALID_PARAMETER); board.boot_pins = *(uint8_t *)in; mcus[0].synced = 0; return 1;
     case 2050: return cmu_message(0, in, inLen, out, outSize, returned);
     case 2054: return cmu_message(1, in, inLen, out, outSize, returned);
     case 2051: case 2055:
         if (inLen < 1) return fail(ERROR_INVALID_PARAMETER);
-        board.bootloader[function == 2051 ? 0 : 1] = *(uint8_t *)in != 0; return 1;
+        board.bootloader[function == 2051 ? 0 : 1] = *(uint8_t *)in != 0;
+        mcus[function == 2051 ? 0 : 1].synced = 0;   /* the MCU restarts */
+        return 1;
     case 2052: case 2056:
         if (outSize < 1) return fail(ERROR_INSUFFICIENT_BUFFER);
         *(uint8_t *)out = board.bootloader[function == 2052 ? 0 : 1]; *returned = 1; return 1;
@@ -248,6 +407,7 @@ static int cmu_ioctl(uint32_t function, void *in, uint32_t inLen, void *out, uin
     }
     return fail(ERROR_INVALID_FUNCTION);
 }
+
 
 /* ---------------------------------------------------------------- NOR flash */
 
@@ -352,21 +512,33 @@ int DeviceIoControl(intptr_t handle, uint32_t code, void *in, uint32_t inLen, vo
                     uint32_t *returned, uint32_t overlapped)
 {
     *returned = 0;
-    if (code >> 16 != FILE_DEVICE_CMU) return fail(ERROR_INVALID_FUNCTION);
     uint32_t function = (code >> 2) & 0xFFF;
+    if (handle == HANDLE_CMU && code >> 16 == FILE_DEVICE_SERIAL_PORT) return serial_ioctl(function, in, inLen, out, outSize, returned);
+    if (code >> 16 != FILE_DEVICE_CMU) return fail(ERROR_INVALID_FUNCTION);
     if (handle == HANDLE_CMU) return cmu_ioctl(function, in, inLen, out, outSize, returned);
     if (handle == HANDLE_FLASH) return flash_ioctl(function, in, inLen, out, outSize, returned);
     return fail(ERROR_INVALID_HANDLE);
 }
 
+/* The serial port: what the booting MCU sent (nothing when the read times out). */
 int ReadFile(intptr_t handle, void *buffer, uint32_t size, uint32_t *read, uint32_t overlapped)
 {
     *read = 0;
-    return fail(handle == HANDLE_CMU || handle == HANDLE_FLASH ? ERROR_INVALID_FUNCTION : ERROR_INVALID_HANDLE);
+    if (handle != HANDLE_CMU) return fail(handle == HANDLE_FLASH ? ERROR_INVALID_FUNCTION : ERROR_INVALID_HANDLE);
+    while (*read < size && rx_head != rx_tail) {
+        ((uint8_t *)buffer)[(*read)++] = rx[rx_head];
+        rx_head = (rx_head + 1) % sizeof rx;
+    }
+    return 1;
 }
 
 int WriteFile(intptr_t handle, const void *buffer, uint32_t size, uint32_t *written, uint32_t overlapped)
 {
     *written = 0;
-    return fail(handle == HANDLE_CMU || handle == HANDLE_FLASH ? ERROR_INVALID_FUNCTION : ERROR_INVALID_HANDLE);
+    if (handle != HANDLE_CMU) return fail(handle == HANDLE_FLASH ? ERROR_INVALID_FUNCTION : ERROR_INVALID_HANDLE);
+    struct mcu *m = booting_mcu();
+    for (uint32_t i = 0; i < size; i++)
+        if (m) bootloader_byte(m, ((const uint8_t *)buffer)[i]);
+    *written = size;
+    return 1;
 }

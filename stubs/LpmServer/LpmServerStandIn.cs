@@ -22,6 +22,7 @@ namespace LpmServer
     public sealed class LpmServerStandIn : IDisposable
     {
         private readonly IDisposable m_webApp;
+        private readonly DefaultDependencyResolver m_signalRResolver = new DefaultDependencyResolver();
 
         public LpmServerStandIn(string baseUri, string preSharedKey, string certificateThumbprint)
         {
@@ -33,7 +34,7 @@ namespace LpmServer
             {
                 var config = new HttpConfiguration();
                 config.MapHttpAttributeRoutes();
-                app.MapSignalR();
+                app.MapSignalR(new HubConfiguration { Resolver = m_signalRResolver });
                 app.UseWebApi(config);
                 config.EnsureInitialized();
             });
@@ -70,7 +71,7 @@ namespace LpmServer
             {
                 Notifications = new List<Notification> { new Notification { NotificationId = Guid.NewGuid(), NotificationType = notificationType, NotificationContent = content } }
             };
-            GlobalHost.ConnectionManager.GetHubContext(SignalRClient.HubName).Clients.All.Invoke(SignalRClient.NotifyMethodName, notificationInfo);
+            m_signalRResolver.Resolve<Microsoft.AspNet.SignalR.Infrastructure.IConnectionManager>().GetHubContext(SignalRClient.HubName).Clients.All.Invoke(SignalRClient.NotifyMethodName, notificationInfo);
         }
 
         /// <summary>

@@ -33,6 +33,10 @@ namespace System.ServiceProcess
 
     public class ServiceController : IDisposable
     {
+        public ServiceController()
+        {
+        }
+
         public ServiceController(string name)
         {
             ServiceName = name;
@@ -77,6 +81,16 @@ namespace System.ServiceProcess
             }
         }
 
+        /// <summary>The process of the running service (0 when stopped); read by the WMI stand-in.</summary>
+        public int ProcessId
+        {
+            get
+            {
+                var process = GetProcess();
+                return process == null ? 0 : process.Id;
+            }
+        }
+
         public void Start()
         {
             if (Status == ServiceControllerStatus.Running)
@@ -99,8 +113,9 @@ namespace System.ServiceProcess
             var process = GetProcess();
             if (process != null)
             {
+                var processId = process.Id;
                 process.Kill();
-                process.WaitForExit(30000);
+                WaitUntilGone(processId, TimeSpan.FromSeconds(30));
             }
 
             File.Delete(PidFile);
@@ -135,6 +150,28 @@ namespace System.ServiceProcess
 
         public void Dispose()
         {
+        }
+
+        /// <summary>
+        /// Like the service manager, Stop returns once the service's process is gone (polled:
+        /// Mono's WaitForExit does not wait for a process it did not start).
+        /// </summary>
+        private static void WaitUntilGone(int processId, TimeSpan timeout)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (stopwatch.Elapsed < timeout)
+            {
+                try
+                {
+                    Process.GetProcessById(processId);
+                }
+                catch (ArgumentException)
+                {
+                    return;
+                }
+
+                Thread.Sleep(100);
+            }
         }
 
         private Process GetProcess()

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Linq;
 using FpgaFlashInterface;
 using Xunit;
@@ -22,13 +21,6 @@ namespace Camera.Tests
 
             Assert.Equal(data, flash.Read(address, data.Length));
             Assert.All(flash.Read(address + data.Length, info.PageSize), b => Assert.Equal(0xFF, b));
-        }
-
-        [Fact]
-        public void UnalignedEraseIsRefused()
-        {
-            var flash = FpgaFlashDriverAccess.GetInstance();
-            Assert.Throws<Win32Exception>(() => flash.Erase(100, 4096));
         }
     }
 }

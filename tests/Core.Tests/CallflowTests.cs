@@ -15,6 +15,12 @@ namespace Core.Tests
             yield return new CallFlowReturn(a + b);
         }
 
+        private static IEnumerator<IContinuation> SleepLong()
+        {
+            yield return Callflow.Sleep(5000);
+            yield return new CallFlowReturn(1);
+        }
+
         private static IEnumerator<IContinuation> Failing()
         {
             yield return Callflow.Sleep(1);
@@ -44,7 +50,7 @@ namespace Core.Tests
         [Fact]
         public void CallflowTimesOut()
         {
-            var ex = Record.Exception(() => AddAfterSleep(1, 1, new List<string>()).Execute(1));
+            var ex = Record.Exception(() => SleepLong().Execute(50));
             Assert.IsType<TimeoutException>(ex);
         }
     }

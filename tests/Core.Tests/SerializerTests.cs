@@ -76,6 +76,35 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void GraphWrittenToForwardOnlyStreamIsComplete()
+        {
+            var serializer = new BinarySerializer();
+            using (var buffer = new MemoryStream())
+            {
+                serializer.Serialize(new ForwardOnlyStream(buffer), new Node { Name = "piped" });
+                buffer.Position = 0;
+
+                Assert.Equal("piped", serializer.Deserialize<Node>(buffer).Name);
+            }
+        }
+
+        private sealed class ForwardOnlyStream : Stream
+        {
+            private readonly Stream m_inner;
+            public ForwardOnlyStream(Stream inner) { m_inner = inner; }
+            public override bool CanRead => false;
+            public override bool CanSeek => false;
+            public override bool CanWrite => true;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override void Flush() { }
+            public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+            public override void Write(byte[] buffer, int offset, int count) => m_inner.Write(buffer, offset, count);
+        }
+
+        [Fact]
         public void TypeWithoutContractIsRefused()
         {
             Assert.Throws<SerializationFailedException>(() => RoundTrip<object>(new Uri("http://localhost/")));

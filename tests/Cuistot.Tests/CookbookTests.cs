@@ -71,7 +71,7 @@ namespace Cuistot.Tests
             var later = download.AddHours(5);
             var patch = new JArray(new JObject { ["op"] = "replace", ["path"] = "/scheduledExecutionTimeUtc", ["value"] = later });
             var patched = await m_host.Client.PatchAsync($"api/v1/cookbooks/{id}", new StringContent(patch.ToString(), Encoding.UTF8, "application/json-patch+json"));
-            Assert.Equal(HttpStatusCode.NoContent, patched.StatusCode);
+            Assert.True(patched.StatusCode == HttpStatusCode.NoContent, await patched.Content.ReadAsStringAsync());
             Assert.Equal(later, (DateTimeOffset)(await GetCookbookAsync(id))["scheduledExecutionTimeUtc"]);
 
             // An execution before the download is refused.
@@ -80,7 +80,7 @@ namespace Cuistot.Tests
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
 
             var deleted = await m_host.Client.DeleteAsync($"api/v1/cookbooks/{id}");
-            Assert.Equal(HttpStatusCode.NoContent, deleted.StatusCode);
+            Assert.True(deleted.StatusCode == HttpStatusCode.NoContent, await deleted.Content.ReadAsStringAsync());
             Assert.Equal(5 /* PackageStatus.Skipped */, (int)(await GetCookbookAsync(id))["packages"][0]["status"]);
         }
     }

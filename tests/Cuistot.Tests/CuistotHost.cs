@@ -9,6 +9,8 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.IdentityModel.Tokens;
@@ -28,6 +30,22 @@ namespace Cuistot.Tests
         public const string JwtKey = "a shared key of the tests, long enough for HMAC-SHA256";
 
         private readonly IWebHost m_host;
+
+        static CuistotHost()
+        {
+            // One folder of stand-in state (file-backed registry, service table, calls of the stand-in programs) per test run.
+            StandInState = Path.Combine(Path.GetTempPath(), "cuistot-tests-standins-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("CUISTOT_STANDIN_STATE", StandInState);
+            // The UDP log sender writes to the port the SharpLoggerPort variable names: a free one here.
+            LogListener = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            Environment.SetEnvironmentVariable("SharpLoggerPort", ((System.Net.IPEndPoint)LogListener.Client.LocalEndPoint).Port.ToString());
+            // The stand-ins of the Windows programs (sc.exe, taskkill.exe, shutdown.exe...) are found on the PATH, as the README starts the program.
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(AppContext.BaseDirectory, "windows-programs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        public static string StandInState { get; }
+
+        public static System.Net.Sockets.UdpClient LogListener { get; }
 
         public CuistotHost()
         {
@@ -83,14 +101,14 @@ namespace Cuistot.Tests
         /// Writes a .gpack (zip of manifest.json and Update.recipe) signed in the GS01 format:
         /// the signature of (lower-case file name + archive) followed by its length and "GS01".
         /// </summary>
-        public string CreateSignedPackage(string fileName, string packageName, string version, string recipe)
+        public string CreateSignedPackage(string fileName, string packageName, string version, string recipe, string dependencies = "{}")
         {
             var path = Path.Combine(Root, fileName);
             using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
             {
                 using (var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
                 {
-                    writer.Write($"{{\"PackageName\":\"{packageName}\",\"PackageVersion\":\"{version}\",\"PackageDescription\":\"test package\",\"Payloads\":[]}}");
+                    writer.Write($"{{\"PackageName\":\"{packageName}\",\"PackageVersion\":\"{version}\",\"PackageDescription\":\"test package\",\"Dependencies\":{dependencies},\"Payloads\":[]}}");
                 }
 
                 using (var writer = new StreamWriter(zip.CreateEntry("Update.recipe").Open()))
@@ -110,6 +128,38 @@ namespace Cuistot.Tests
             }
 
             return path;
+        }
+
+        /// <summary>
+        /// Schedules a cookbook due now whose one package is pulled from a signed .gpack file holding
+        /// <paramref name="recipe"/>, and waits until the package is run; returns the package as the API shows it.
+        /// </summary>
+        public async Task<JObject> CookAsync(string packageName, string recipe, Action<string> tamper = null, string dependencies = "{}", Func<bool> finished = null)
+        {
+            var package = CreateSignedPackage($"{packageName}_1.0.0.gpack", packageName, "1.0.0", recipe, dependencies);
+            tamper?.Invoke(package);
+            var body = new JObject
+            {
+                ["description"] = "cookbook of " + packageName,
+                ["scheduledDownloadTimeUtc"] = DateTimeOffset.UtcNow,
+                ["scheduledExecutionTimeUtc"] = DateTimeOffset.UtcNow,
+                ["packages"] = new JArray(new JObject { ["name"] = packageName, ["version"] = "1.0.0", ["sourceUri"] = new Uri(package).AbsoluteUri })
+            };
+            var response = await Client.PostAsync("api/v1/cookbooks", new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
+            var id = (string)JObject.Parse(await response.Content.ReadAsStringAsync())["cookbookId"];
+
+            for (var i = 0; ; i++)
+            {
+                var cookbook = JObject.Parse(await Client.GetStringAsync($"api/v1/cookbooks/{id}"));
+                var status = (int)cookbook["packages"][0]["status"];
+                // Skipped, Succeeded, Failed, FailedPull
+                if (status >= 5 || (finished != null && finished()) || i == 120)
+                {
+                    return (JObject)cookbook["packages"][0];
+                }
+
+                await Task.Delay(500);
+            }
         }
 
         public void Dispose()

@@ -75,6 +75,18 @@ namespace Logger.Tests
             Assert.Contains(client.Sources, s => s.Name == "WcfSource");
         }
 
+        [Fact]
+        public void SelectionTakesSeverityAsAMaskAndFindsTheMessageInTheExceptionText()
+        {
+            var client = m_fixture.Client;
+            client.LogEntry(new LogEntry(SeverityLevels.Error, "MatchSource", "read failed") { Exception = new TimeoutException("Timeout while reading"), Synchronous = true });
+            client.LogEntry(new LogEntry(SeverityLevels.Warning, "MatchSource", "timeout warning") { Synchronous = true });
+
+            var found = client.SelectAsync(new SearchCriteria { Severity = SeverityLevels.Error, Source = "matchsource", Message = "TIMEOUT" }).Result;
+
+            Assert.Equal("read failed", found.Single().Message);
+        }
+
         [Theory]
         [InlineData("UDP")]
         [InlineData("TCP")]
@@ -91,7 +103,11 @@ namespace Logger.Tests
                     Assert.True(client.ConfigureLogger(new SyslogConfiguration { IsEnabled = true, NetworkProtocol = "udp", Server = "127.0.0.1:" + port }));
                     client.LogEntry(new LogEntry(SeverityLevels.Error, "SyslogSource", "to syslog\nover udp") { Synchronous = true });
                     IPEndPoint from = null;
-                    received = Encoding.UTF8.GetString(listener.Receive(ref from));
+                    do
+                    {
+                        // Entries of other sources may be forwarded too: wait for this test's one.
+                        received = Encoding.UTF8.GetString(listener.Receive(ref from));
+                    } while (!received.Contains("SyslogSource"));
                 }
             }
             else
@@ -107,7 +123,10 @@ namespace Logger.Tests
                     using (var reader = new StreamReader(connection.GetStream()))
                     {
                         connection.ReceiveTimeout = 5000;
-                        received = reader.ReadLine();
+                        do
+                        {
+                            received = reader.ReadLine();
+                        } while (!received.Contains("SyslogSource"));
                     }
                 }
                 finally

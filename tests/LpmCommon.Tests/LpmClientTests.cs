@@ -26,7 +26,7 @@ namespace LpmCommon.Tests
         {
             public ILogger CreateLogger(string sourceName, Guid unitId) => this;
 
-            public void TraceEvent(LoggerEvent loggerEvent, string message) => Console.WriteLine($"{loggerEvent}: {message}");
+            public void TraceEvent(LoggerEvent loggerEvent, string message) => System.Diagnostics.Trace.WriteLine($"{loggerEvent}: {message}");
         }
 
         // The unit's client certificate (the requests go over http here, so only its presence counts).
@@ -86,7 +86,7 @@ namespace LpmCommon.Tests
                     client.TriggerRead += (s, e) => trigger.TrySetResult(e.DeviceName);
                     client.KeepAliveInterval = TimeSpan.FromMilliseconds(200);
 
-                    await client.Connect(new UnitInformation { SerialNumber = "SN-42", MachineName = "unit", LprCameraNames = new List<string> { "Lpr Camera" } });
+                    _ = client.Connect(new UnitInformation { SerialNumber = "SN-42", MachineName = "unit", LprCameraNames = new List<string> { "Lpr Camera" } });
                     await WaitFor(connected);
                     Assert.Equal("SN-42", server.RegisteredUnits[unitId]);
 
@@ -121,7 +121,7 @@ namespace LpmCommon.Tests
                 var clientCertificate = ClientCertificate();
                 using (var client = SecurityCenterClientFactory.CreateSecurityCenterClient(configuration, clientCertificate, new TraceLoggerFactory()))
                 {
-                    await client.Connect(new UnitInformation { SerialNumber = "SN-42" });
+                    _ = client.Connect(new UnitInformation { SerialNumber = "SN-42" });
                     await Task.Delay(TimeSpan.FromSeconds(3));
                     Assert.False(client.IsConnected);
                     Assert.False(await client.SendReadAsync(new ReadInfo { PlateNumber = "ABC123" }));

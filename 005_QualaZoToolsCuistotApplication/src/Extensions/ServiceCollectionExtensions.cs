@@ -41,7 +41,7 @@ namespace QualaZo.Tools.Cuistot.Application.Extensions
         var factoryName = $"{typeName}InstructionFactory";
         try
         {
-          return provider.GetServices<IInstructionFactory>().SingleOrDefault(l => l.GetType().FullName.EndsWith(factoryName));
+          return provider.GetServices<IInstructionFactory>().SingleOrDefault(l => l.GetType().FullName.EndsWith("." + factoryName));
         }
         catch (InstructionException)
         {

@@ -86,6 +86,7 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
         completedInstructionIndex = executionModel.PackageInstructionExecution.CompletedInstructionIndex;
       }
 
+      var paused = false;
       try
       {
         // the package archive must be present on disk before execution can begin...
@@ -132,6 +133,8 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
 
         var runnerContext = m_runnerContextFactory.Create(request.PackageId, packageExecutionId, manifest, recipe, completedInstructionIndex);
         await m_instructionRunnerService.ExecuteRecipeAsync(runnerContext, cancellationToken).ConfigureAwait(false);
+        // The abort flag is raised by a pause request (reboot, shutdown): the schedule service must stop there.
+        paused = runnerContext.AbortExecFlag;
 
         if (!runnerContext.AbortExecFlag) // @HACK: within a recipe ... there could be failures that do not stop the execution...
         {
@@ -171,6 +174,11 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
       if (result == null)
       {
         throw new ApiErrorException(ApiErrorType.UnexpectedFatalError, $"Failed to get package execution entity from id '{packageExecutionId}'", request.PackageId);
+      }
+
+      if (paused)
+      {
+        result.Status = ExecutionStatus.Paused;
       }
 
       return result;

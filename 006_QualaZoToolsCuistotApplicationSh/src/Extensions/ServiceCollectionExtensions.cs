@@ -30,7 +30,7 @@ namespace QualaZo.Tools.Cuistot.Application.Sharp.Extensions
 
                 try
                 {
-                    return provider.GetServices<IInstructionFactory>().SingleOrDefault(l => l.GetType().FullName.EndsWith(factoryName));
+                    return provider.GetServices<IInstructionFactory>().SingleOrDefault(l => l.GetType().FullName.EndsWith("." + factoryName));
                 }
                 catch (InstructionException)
                 {

@@ -1,6 +1,7 @@
 using QualaZo.Tools.Cuistot.Infrastructure.Windows.Interfaces;
 using QualaZo.Tools.Cuistot.Infrastructure.Windows.Services;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Extensions
 {
@@ -8,7 +9,8 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Extensions
     {
         public static void AddInfrastructureWindowsLayer(this IServiceCollection services)
         {
-            services.AddTransient<IRegistryHiveFactory, RegistryHiveFactory>();
+            // TryAdd: a host off Windows registers the stand-in registry first.
+            services.TryAddTransient<IRegistryHiveFactory, RegistryHiveFactory>();
             services.AddTransient<IProcessService, ProcessService>();
         }
     }

@@ -27,6 +27,7 @@ using Lantedor.UnitSimulator.Entity;
 using Lantedor.UnitSimulator.Utilities;
 using Sharp.DualH264Streamer;
 using Sharp.H264.Interfaces;
+using Sharp.General;
 
 namespace DualH264Streamer
 {
@@ -377,7 +378,7 @@ namespace DualH264Streamer
 			string result = string.Empty;
 			if (paramName.StartsWith("VideoInput."))
 			{
-				result = m_unit.UnitXmlConfig.GetValue(paramName, string.Empty);
+				result = m_unit.XMLConfig.GetValue(paramName, string.Empty);
 			}
 			return result;
 		}
@@ -737,7 +738,7 @@ namespace DualH264Streamer
 			// apply chages: FrameRate, Bitrate, Profile, GopSize (restart codec)
 			if (param.EndsWith(".FrameRate") || param.EndsWith(".Bitrate") || param.EndsWith(".Profile") || param.EndsWith(".GopSize"))
 			{
-				string currValue = m_unit.UnitXmlConfig.GetValue(param, string.Empty);
+				string currValue = m_unit.XMLConfig.GetValue(param, string.Empty);
 				if (!value.Equals(currValue))
 				{
 					needCodecRestart = true;
@@ -748,17 +749,17 @@ namespace DualH264Streamer
 			if (param.EndsWith(".Resolution") || param.EndsWith(".BitRateMode") || param.EndsWith(".Rtsp.Port") ||
 				param.EndsWith(".UseOriginalRTPTimeStamps") || param.Contains(".Capabilities."))
 			{
-				string currValue = m_unit.UnitXmlConfig.GetValue(param, string.Empty);
+				string currValue = m_unit.XMLConfig.GetValue(param, string.Empty);
 				return currValue;
 			}
 
 			var parameter = new ParameterPair(param, convertedValue);
-			var parameterSetSuccess = m_unit.UnitXmlConfig.SetValue(parameter);
+			var parameterSetSuccess = m_unit.XMLConfig.SetValue(parameter);
 			if (parameterSetSuccess)
 			{
 				// The whole configuration document is saved after each single change, so the next
 				// construction loads it through GetH264UnitConfig.
-				m_unit.UnitXmlConfig.GetXMLDocument().Save(UnitConfigFile);
+				m_unit.XMLConfig.GetXMLDocument().Save(UnitConfigFile);
 				newValue = value;
 			}
 			else

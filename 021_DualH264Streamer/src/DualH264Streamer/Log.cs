@@ -37,7 +37,7 @@ namespace DualH264Streamer
             }
         }
 
-        public static void LogError(string message, Exception exception)
+        public static void LogError(string message, Exception exception = null)
         {
             if (LogMute.IsLogAllowed()) {
                 AllocateIfNecessary();
@@ -69,7 +69,7 @@ namespace DualH264Streamer
             }
         }
 
-        public static void LogWarning(string message, Exception exception)
+        public static void LogWarning(string message, Exception exception = null)
         {
             if (LogMute.IsLogAllowed()) {
                 AllocateIfNecessary();

@@ -41,7 +41,8 @@ namespace EvoInterfaceControl.LprControl
 
         /// <summary>
         /// Splits a grabbed LPR frame into its 8-bit pixels and the embedded header/footer lines,
-        /// and reads back the exposure, gain and tag the frame was taken with.
+        /// and reads back the exposure, gain and tag the frame was taken with and the input pin
+        /// states the FPGA stamped into the header.
         /// </summary>
         public void RetrievePixelsAndTag(byte[] grabbedData, int inputTag, out byte[] pixels, out TimeSpan exposureTime, out Gain gain,
             out int retrievedTag, out bool[] inputPinStates)
@@ -64,14 +65,15 @@ namespace EvoInterfaceControl.LprControl
                 retrievedTag = (header.HiddenTag & BitToIndicateThatTagIsHiddenInRegister) != 0
                     ? header.HiddenTag & HiddenTagMask
                     : inputTag;
+                inputPinStates = new[] { header.Input1Status, header.Input2Status };
             }
             else
             {
                 exposureTime = TimeSpan.Zero;
                 gain = Gain.Unknown;
                 retrievedTag = -1;
+                inputPinStates = new bool[0];
             }
-            inputPinStates = new bool[0];
         }
     }
 }

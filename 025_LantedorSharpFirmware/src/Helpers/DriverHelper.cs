@@ -56,7 +56,7 @@ namespace Lantedor.Sharp.Firmware.Helpers
         {
             Version version = Version.Parse("0.0.0.0");
 
-            var wmiJson = EvoInterfaceControl.WmiClient.WmiQueryDrivers("DeviceID", m_deviceId.Replace(@"\", @"\\").Replace(@"*", @"%"), out var wmiAnswer);
+            var wmiJson = Lantedor.Sharp.Hal.WmiClient.WmiQueryDrivers("DeviceID", m_deviceId.Replace(@"\", @"\\").Replace(@"*", @"%"), out var wmiAnswer);
             if (wmiJson == 1)
             {
                 var wmiParsedAnswer = wmiAnswer.FirstOrDefault();

@@ -9,7 +9,7 @@ namespace Lantedor.Sharp.Firmware.Updaters
         {
             Name = "Lantedor SharpV - CMU";
             m_firmwareIdSignature = @"SharpV CMU v(\d+\.\d+) \(r(\d+)\) (UNSTABLE )?built on [\w :]+";
-            m_mcuTarget = CmuInterfaceControl.McuTarget.Application;
+            m_mcuTarget = CmuInterfaceControl.McuTarget.Cmu;
         }
 
         #region API
@@ -18,15 +18,15 @@ namespace Lantedor.Sharp.Firmware.Updaters
         internal static bool GetIllumStatus()
         {
             IlluminatorController cmu = new IlluminatorController();
-            IlluminatorState state = cmu.GetState(IlluminatorType.Visual);
+            IlluminatorState state = cmu.GetState(IlluminatorType.Context);
             return state == IlluminatorState.On;
         }
 
         internal static void EnableIllum()
         {
             IlluminatorController cmu = new IlluminatorController();
-            cmu.SetState(IlluminatorType.Visual, IlluminatorState.On);
-            cmu.SetState(IlluminatorType.Ir, IlluminatorState.On);
+            cmu.SetState(IlluminatorType.Context, IlluminatorState.On);
+            cmu.SetState(IlluminatorType.Lpr, IlluminatorState.On);
         }
 
         #endregion

@@ -13,7 +13,7 @@ namespace Lantedor.Sharp.Firmware.Updaters
         private readonly string m_fileName;
         private readonly BundledFileHelper m_fileHelper;
         private readonly string m_driverDir;
-        private readonly DriverHelper m_driverHelper;
+        private readonly Helpers.DriverHelper m_driverHelper;
 
         private ILogStream m_logStream;
 
@@ -45,7 +45,7 @@ namespace Lantedor.Sharp.Firmware.Updaters
             };
 
             m_driverDir = m_fileHelper.GetFilePath($@"{fileName}\");
-            m_driverHelper = new DriverHelper(m_driverDir, fileName, deviceId);
+            m_driverHelper = new Helpers.DriverHelper(m_driverDir, fileName, deviceId);
         }
 
         /// <inheritdoc />

@@ -50,6 +50,7 @@ namespace Lantedor.Serialization
                     using (var temporaryStream = PooledBufferManager.Default.CreateStream())
                     {
                         Serialize(temporaryStream, graph);
+                        temporaryStream.Position = 0;
                         temporaryStream.CopyTo(serializationStream);
                     }
                     return;

@@ -85,7 +85,8 @@ namespace Lantedor.UnitSimulator.Entity
             lock (m_lock)
             {
                 HashSet<int> set;
-                return m_subscriptions.TryGetValue(type, out set) && set.Contains(entityNbr);
+                // -1 stands for every entity of the type ("InputPin=on" without entity numbers).
+                return m_subscriptions.TryGetValue(type, out set) && (set.Contains(entityNbr) || set.Contains(-1));
             }
         }
 

@@ -1,4 +1,4 @@
-using Lantedor.Updater.Shared.Constants;
+using static Lantedor.Updater.Shared.Constants;
 using System;
 using System.Globalization;
 

@@ -1,6 +1,6 @@
 using Lantedor.Updater.Handlers.Services;
 using Lantedor.Updater.Shared.Communication.DataContracts;
-using Lantedor.Updater.Shared.Constants;
+using static Lantedor.Updater.Shared.Constants;
 using Lantedor.Updater.Shared.Diagnostics;
 using Lantedor.Updater.Shared.Messaging.Serialization;
 using System;

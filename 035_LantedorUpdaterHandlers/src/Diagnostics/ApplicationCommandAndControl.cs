@@ -53,7 +53,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
         {
             var result = new Result
                          {
-                             ResultState = Result.State.Failed,
+                             ResultState = Result.State.Error,
                              Failure = Failure.Unknown
                          };
 
@@ -71,7 +71,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
 
             Logger.Instance.WriteInfo(TraceSourceType.Application, "Application has successfully been restarted.");
 
-            result.ResultState = Result.State.Succeeded;
+            result.ResultState = Result.State.Success;
 
             return result;
         }
@@ -158,7 +158,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
 
         private Result StopApplication(Application application)
         {
-            var result = new Result { ResultState = Result.State.Failed };
+            var result = new Result { ResultState = Result.State.Error };
 
             Logger.Instance.WriteDebug(TraceSourceType.Application, $"Shutting down application #{application.ProcessId}.");
 
@@ -169,7 +169,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
 
             if (WaitForProcessToShutdown(application.ProcessId, m_applicationExitTimeout))
             {
-                result.ResultState = Result.State.Succeeded;
+                result.ResultState = Result.State.Success;
                 return result;
             }
 
@@ -211,8 +211,8 @@ namespace Lantedor.Updater.Handlers.Diagnostics
                 }
             }
 
-            result.ResultState = notificationToOtherResourcesSucceeded ? Result.State.Succeeded : Result.State.Failed;
-            result.Failure = notificationToOtherResourcesSucceeded ? Failure.NoFailure : Failure.CouldNotShutdownApplication;
+            result.ResultState = notificationToOtherResourcesSucceeded ? Result.State.Success : Result.State.Error;
+            result.Failure = notificationToOtherResourcesSucceeded ? Failure.None : Failure.CouldNotShutdownApplication;
 
             return result;
         }

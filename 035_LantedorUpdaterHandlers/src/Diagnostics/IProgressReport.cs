@@ -25,7 +25,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
         /// <param name="totalNumberOfFiles">The total number of files to copy.</param>
         /// <param name="numberOfFiles">The number of files copied so far.</param>
         /// <param name="success">The success of an operation. Pass null if the operation is still in progress.</param>
-        void ReportFileCopy(string fileName, uint totalNumberOfFiles, uint numberOfFiles, bool? success);
+        void ReportFileCopy(string fileName, uint totalNumberOfFiles, uint numberOfFiles, bool? success = null);
 
         /// <summary>
         /// Reports a file revert.

@@ -30,7 +30,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
             m_proxy.Send(new UpdatePingNotification());
         }
 
-        public void ReportFileCopy(string fileName, UInt32 totalNumberOfFiles, UInt32 numberOfFiles, Boolean? success)
+        public void ReportFileCopy(string fileName, UInt32 totalNumberOfFiles, UInt32 numberOfFiles, Boolean? success = null)
         {
             m_targetContext.ReportFileCopy(fileName, totalNumberOfFiles, numberOfFiles, success);
             m_proxy.Send(m_targetContext.LastNotificationSent);

@@ -5,12 +5,10 @@ namespace Lantedor.Updater.Handlers.Diagnostics
     using System.IO;
     using System.Linq;
     using System.Threading;
-    using Lantedor.Updater.Handlers.Automation.Contracts;
     using Lantedor.Updater.Shared;
     using Lantedor.Updater.Shared.Communication.DataContracts;
     using Lantedor.Updater.Shared.Diagnostics;
     using Lantedor.Updater.Shared.Enumerations;
-    using Lantedor.Updater.Shared.Extensions;
     using System.ServiceProcess;
     using Failure = Lantedor.Updater.Shared.Enumerations.Failure;
 
@@ -139,7 +137,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
             {
                 process = Process.GetProcessById((int)processId);
                 //Wait a bit and kill the process if we need.
-                if (process.WaitForExit((int)exitTimeout.TotalMilliseconds))
+                if (process.WaitForExit((int)exitTimeout.TotalMilliseconds) || process.HasExited)
                 {
                     return true;
                 }
@@ -163,7 +161,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
             //Last attempt before giving up: wait once more for the process to exit.
             try
             {
-                return process.WaitForExit((int)exitTimeout.TotalMilliseconds);
+                return process.WaitForExit((int)exitTimeout.TotalMilliseconds) || process.HasExited;
             }
             catch (ArgumentException)
             {
@@ -290,7 +288,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
                     {
                         Logger.Instance.WriteError(TraceSourceType.LogicalMessages, String.Format("Service '{0}' is running after {1} sec.", service.ServiceName, m_greetingsTimeout.TotalSeconds));   // Not localized
                         m_progressReport.ReportServiceStart(application.CommandLine, false, ServiceStartTimeout);
-                        return new Result { ResultState = Result.State.Failed, Failure = Failure.ErrorWhileStarting };
+                        return new Result { ResultState = Result.State.Error, Failure = Failure.ErrorWhileStarting };
                     }
                 }
 
@@ -308,7 +306,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
                 {
                     Logger.Instance.WriteError(String.Format("Service {0} has not received its greetings after {1} sec.", application.CommandLine, m_greetingsTimeout.TotalSeconds));  // Not localized
                     m_progressReport.ReportWaitForGreetings(application.CommandLine, false, m_greetingsTimeout);
-                    return new Result { ResultState = Result.State.Failed, Failure = Failure.GreetingsNotReceived };
+                    return new Result { ResultState = Result.State.Error, Failure = Failure.GreetingsNotReceived };
                 }
 
                 Logger.Instance.WriteInfo(TraceSourceType.LogicalMessages, String.Format("Service {0} is started and greetings have been received.", application.CommandLine));  // Not localized
@@ -321,7 +319,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
                 m_progressReport.ReportServiceStart(application.CommandLine, false, ServiceStartTimeout);
                 Logger.Instance.WriteError(TraceSourceType.LogicalMessages, String.Format("An error occurred while trying to start service {0}: {1}.", application.CommandLine, ex.Message));  // Not localized
                 m_progressReport.ReportWaitForGreetings(application.CommandLine, false, m_greetingsTimeout);
-                return new Result { ResultState = Result.State.Failed, Failure = Failure.ErrorWhileStarting };
+                return new Result { ResultState = Result.State.Error, Failure = Failure.ErrorWhileStarting };
             }
         }
 
@@ -339,7 +337,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
                 foreach (var app in application2Start)
                 {
                     Logger.Instance.WriteInfo(string.Format("Starting application {0} {1} - {2}", app.CommandLine, manifest.Metadata.ApplicationType, manifest.Metadata.ApplicationVersion));
-                    if (mainApplication.Type == ApplicationType.Protocol && app.CommandLine.Contains("LantedorPortal") && SkipLantedorPortal(mainApplication))
+                    if (mainApplication.Type == ApplicationType.SharpOS && app.CommandLine.Contains("LantedorPortal") && SkipLantedorPortal(mainApplication))
                     {
                         Logger.Instance.WriteInfo("Starting with SharpOS 11.1, the Portal is integrated with the PlateReader so there is no need to try starting the service.");
                     }
@@ -424,7 +422,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
                 }
 
                 m_progressReport.ReportServiceStop(application.CommandLine, false, ServiceStopTimeout);
-                return new Result { ResultState = Result.State.Failed, Failure = Failure.ErrorWhileServiceStopping };
+                return new Result { ResultState = Result.State.Error, Failure = Failure.ErrorWhileServiceStopping };
             }
             catch (InvalidOperationException)
             {

@@ -8,7 +8,7 @@ namespace Lantedor.Updater.Handlers.Helpers
 {
     static internal class LogHelperExtension
     {
-        public static void LogCompletedDownload(DownloadCompletedEventArgs downloadResult)
+        public static void LogCompletedDownload(this DownloadCompletedEventArgs downloadResult)
         {
             if (downloadResult.Succeeded)
             {
@@ -20,7 +20,7 @@ namespace Lantedor.Updater.Handlers.Helpers
             }
         }
 
-        public static void LogInventoryResults(InventoryResult inventoryResult)
+        public static void LogInventoryResults(this InventoryResult inventoryResult)
         {
             if (!inventoryResult.Succeeded)
             {
@@ -37,7 +37,7 @@ namespace Lantedor.Updater.Handlers.Helpers
             Logger.Instance.WriteInfo(TraceSourceType.Handlers, sb.ToString());
         }
 
-        public static void LogInventoryResults(InventoryResults inventoryResults)
+        public static void LogInventoryResults(this InventoryResults inventoryResults)
         {
             foreach (InventoryResult inventoryResult in inventoryResults)
             {
@@ -45,7 +45,7 @@ namespace Lantedor.Updater.Handlers.Helpers
             }
         }
 
-        public static void LogSynchronizationResults(DownloadResult downloadResult)
+        public static void LogSynchronizationResults(this DownloadResult downloadResult)
         {
             foreach (InventoryResult inventoryResult in downloadResult.InventoryResults)
             {
@@ -67,7 +67,7 @@ namespace Lantedor.Updater.Handlers.Helpers
             }
         }
 
-        public static void LogUpdateReadyForTargets(Update update)
+        public static void LogUpdateReadyForTargets(this Update update)
         {
             var sb = new StringBuilder();
             foreach (TargetContext unsuccessfulTarget in update.UnsuccessfulTargets)

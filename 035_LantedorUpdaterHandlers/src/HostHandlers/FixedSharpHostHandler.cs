@@ -217,7 +217,7 @@ namespace Lantedor.Updater.Handlers.HostHandlers
             {
                 return new Result
                 {
-                    ResultState = Result.State.Failed,
+                    ResultState = Result.State.Error,
                     Failure = Failure.VersionMismatch
                 };
             }

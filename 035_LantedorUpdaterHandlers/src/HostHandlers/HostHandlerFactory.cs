@@ -22,8 +22,8 @@ namespace Lantedor.Updater.Handlers.HostHandlers
                 case ApplicationType.Patroller:
                     return BuildPatrollerHostHandler(updaterServiceApplication, application, updaterServiceCallback);
 
-                case ApplicationType.Plugin:
-                case ApplicationType.PluginPatch:
+                case ApplicationType.PlateReaderServer:
+                case ApplicationType.SharpOS:
                     return BuildSharpHostHandler(updaterServiceApplication, application, updaterServiceCallback);
 
                 default:
@@ -40,7 +40,7 @@ namespace Lantedor.Updater.Handlers.HostHandlers
                 Name = System.Environment.MachineName
             };
 
-            if (application.Type != ApplicationType.PluginPatch)
+            if (application.Type != ApplicationType.SharpOS)
                 host.AddApplication(updaterServiceApplication);
 
             host.AddApplication(application);

@@ -14,7 +14,6 @@ namespace Lantedor.Updater.Handlers.HostHandlers
     using Lantedor.Updater.Shared.Diagnostics;
     using Lantedor.Updater.Shared.Entities;
     using Lantedor.Updater.Shared.Enumerations;
-    using Lantedor.Updater.Shared.IO;
     using Lantedor.Updater.Shared.Messaging.Provider;
     using Lantedor.Updater.Shared.Runtime;
     using Lantedor.Updater.Shared.Threading;

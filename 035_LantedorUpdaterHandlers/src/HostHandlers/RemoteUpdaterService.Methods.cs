@@ -433,9 +433,9 @@ namespace Lantedor.Updater.Handlers.HostHandlers
             }
             else
             {
-                // For example, an UpdateOperation whose manifest metadata has UpdateType.System
+                // For example, an UpdateOperation whose manifest metadata has UpdateType.Release
                 // gives true, and any other update type gives false.
-                IsUpgrading = ((UpdateOperation)m_currentAsyncOperation).Context.Manifest.Metadata.UpdateType == UpdateType.System;
+                IsUpgrading = ((UpdateOperation)m_currentAsyncOperation).Context.Manifest.Metadata.UpdateType == UpdateType.Release;
             }
         }
 

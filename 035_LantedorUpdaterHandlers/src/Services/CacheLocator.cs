@@ -43,7 +43,7 @@ namespace Lantedor.Updater.Handlers.Services
       get
       {
         string cache = Path.Combine(m_dataPath, "Cache");
-        return Path.Combine(cache, StoreFolderNames.GetApplicationFolder(ApplicationType.Sharp));
+        return Path.Combine(cache, StoreFolderNames.GetApplicationFolder(ApplicationType.PlateReaderServer));
       }
     }
 

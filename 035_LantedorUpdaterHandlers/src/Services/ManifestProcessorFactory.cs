@@ -39,7 +39,7 @@ namespace Lantedor.Updater.Handlers.Services
         case ApplicationType.UpdaterService:
           output = BuildUpdaterServiceManifestProcessor();
           break;
-        case ApplicationType.Sharp:
+        case ApplicationType.PlateReaderServer:
           output = BuildPlateReaderManifestProcessor();
           break;
         case ApplicationType.Patroller:
@@ -64,9 +64,9 @@ namespace Lantedor.Updater.Handlers.Services
     {
       switch (m_hostHandlerContext.Host.Type)
       {
-        case HostType.Local:
-          return new RemoteManifestProcessor(m_hostHandlerContext, m_providerDownloadManager, m_updateStore);
-        case HostType.SharpService:
+        case HostType.Patroller:
+          return new LocalAndRemoteManifestProcessor(m_hostHandlerContext, m_providerDownloadManager, m_updateStore);
+        case HostType.FixedSharp:
           return new LocalManifestProcessor(m_hostHandlerContext, m_providerDownloadManager, m_updateStore);
         default:
           return null;
@@ -77,11 +77,11 @@ namespace Lantedor.Updater.Handlers.Services
     {
       switch (m_hostHandlerContext.Host.Type)
       {
-        case HostType.SharpService:
-        case HostType.Sharp:
+        case HostType.FixedSharp:
+        case HostType.MobileSharp:
           return new LocalManifestProcessor(m_hostHandlerContext, m_providerDownloadManager, m_updateStore);
-        case HostType.Local:
-          return new RemoteManifestProcessor(m_hostHandlerContext, m_providerDownloadManager, m_updateStore);
+        case HostType.Patroller:
+          return new LocalAndRemoteManifestProcessor(m_hostHandlerContext, m_providerDownloadManager, m_updateStore);
         default:
           return null;
       }
@@ -91,9 +91,9 @@ namespace Lantedor.Updater.Handlers.Services
     {
       switch (m_hostHandlerContext.Host.Type)
       {
-        case HostType.Local:
-          return new RemoteManifestProcessor(m_hostHandlerContext, m_providerDownloadManager, m_updateStore);
-        case HostType.SharpService:
+        case HostType.Patroller:
+          return new LocalAndRemoteManifestProcessor(m_hostHandlerContext, m_providerDownloadManager, m_updateStore);
+        case HostType.FixedSharp:
           return new LocalManifestProcessor(m_hostHandlerContext, m_providerDownloadManager, m_updateStore);
         default:
           return null;
@@ -104,7 +104,7 @@ namespace Lantedor.Updater.Handlers.Services
     {
       switch (m_hostHandlerContext.Host.Type)
       {
-        case HostType.Local:
+        case HostType.Patroller:
           return new LocalAndRemoteManifestProcessor(m_hostHandlerContext, m_providerDownloadManager, m_updateStore);
         default:
           return new LocalManifestProcessor(m_hostHandlerContext, m_providerDownloadManager, m_updateStore);

@@ -93,13 +93,13 @@ namespace Lantedor.Updater.Handlers.Services
             {
                 case ApplicationType.Patroller:
                     return Path.Combine(PatrollerFolder, version);
-                case ApplicationType.HybridSharp:
+                case ApplicationType.PlateReaderServer:
                     return Path.Combine(SharpFolder, version);
                 case ApplicationType.UpdaterService:
                     return Path.Combine(UpdaterServiceFolder, version);
-                case ApplicationType.HybridSharpFirmware:
+                case ApplicationType.SharpFirmware:
                     return Path.Combine(SharpFirmwareFolder,version);
-                case ApplicationType.HybridSharpOS:
+                case ApplicationType.SharpOS:
                     return Path.Combine(SharpOSFolder,version);
                 default:
                     throw new NotImplementedException(String.Format("Cache folder for {0} is not available.", applicationType));

@@ -38,10 +38,10 @@ namespace Lantedor.Updater.Handlers.Services
       {
         switch (givenHost.Type)
         {
-          case HostType.Local:
+          case HostType.Patroller:
             output.Add(new TargetContext() { Host = m_host, ApplicationType = applicationType });
             break;
-          case HostType.Sharp:
+          case HostType.MobileSharp:
             Host connectedSharp = connectedSharps
              .Where(r => r.Host.Equals(givenHost))
              .Select(r => r.Host)
@@ -89,10 +89,10 @@ namespace Lantedor.Updater.Handlers.Services
 
         switch (context.Host.Type)
         {
-          case HostType.Local:
+          case HostType.Patroller:
             target = m_host;
             break;
-          case HostType.Sharp:
+          case HostType.MobileSharp:
             Host givenHost = context.Host;
             Host connectedSharp = connectedSharps
               .Where(r => r.Host.Equals(givenHost))

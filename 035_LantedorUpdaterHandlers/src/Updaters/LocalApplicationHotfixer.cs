@@ -282,14 +282,14 @@ namespace Lantedor.Updater.Handlers.Updaters
         string backupFile = Path.Combine(application.BackupFolder, entry.RelativeFilePath);
         switch (entry.Operation)
         {
-          case TranscriptOperation.Update:
+          case TranscriptOperation.Updated:
             if (!File.Exists(backupFile))
             {
               Logger.Instance.WriteError(TraceSourceType.Updater, string.Format("File '{0}' is missing from backup folder.", entry.RelativeFilePath));
               noError = false;
             }
             break;
-          case TranscriptOperation.Add:
+          case TranscriptOperation.Added:
             break;
         }
       }
@@ -418,7 +418,7 @@ namespace Lantedor.Updater.Handlers.Updaters
     /// </summary>
     private Result BackupAndReplaceFile(Application application, UpdateFile updateFile, Transcript transcript, StringBuilder logs)
     {
-      Result updateResult = new Result { ResultState = Result.State.Failure };
+      Result updateResult = new Result { ResultState = Result.State.Error };
 
       try
       {
@@ -504,7 +504,7 @@ namespace Lantedor.Updater.Handlers.Updaters
         // installed copy back there.
         File.Move(sourceFilePath, localFilePath);
 
-        transcript.AddEntry(updateFile, updateOperation ? TranscriptOperation.Update : TranscriptOperation.Add);
+        transcript.AddEntry(updateFile, updateOperation ? TranscriptOperation.Updated : TranscriptOperation.Added);
 
         updateResult.ResultState = Result.State.Success;
       }
@@ -689,7 +689,7 @@ namespace Lantedor.Updater.Handlers.Updaters
 
           switch (entry.Operation)
           {
-            case TranscriptOperation.Add:
+            case TranscriptOperation.Added:
               logs.AppendLine(string.Format(" Removing file '{0}'.", entry.RelativeFilePath));
               if (File.Exists(appFile))
               {
@@ -701,7 +701,7 @@ namespace Lantedor.Updater.Handlers.Updaters
               }
 
               break;
-            case TranscriptOperation.Update:
+            case TranscriptOperation.Updated:
               // A missing backup records a failure, but the loop continues with the remaining
               // entries.
               if (!File.Exists(backupFile))
@@ -767,7 +767,7 @@ namespace Lantedor.Updater.Handlers.Updaters
       if (!application.CanRollback)
       {
         /* Can only rollback the main executable in all other case this must be handled by the appropriate updater */
-        result.ResultState = Result.State.Failure;
+        result.ResultState = Result.State.Error;
         result.Failure = Failure.UnsupportedOperation;
         target.Result = result;
         return new UpdateResult { Targets = targets };

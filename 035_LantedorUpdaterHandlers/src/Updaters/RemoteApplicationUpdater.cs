@@ -5,7 +5,6 @@ using Lantedor.Updater.Handlers.HostHandlers;
 using Lantedor.Updater.Handlers.Management.Pairing;
 using Lantedor.Updater.Handlers.Net;
 using Lantedor.Updater.Shared.Communication.DataContracts;
-using Lantedor.Updater.Shared.Communication.StateObjects;
 using Lantedor.Updater.Shared.Diagnostics;
 using Lantedor.Updater.Shared.Entities;
 using Lantedor.Updater.Shared.Enumerations;

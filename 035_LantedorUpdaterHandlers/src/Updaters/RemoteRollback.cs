@@ -102,7 +102,7 @@ namespace Lantedor.Updater.Handlers.Updaters
                 {
                     if (rollbackTransaction == null)
                     {
-                        m_result.ResultState = Shared.Communication.DataContracts.Result.State.Failed;
+                        m_result.ResultState = Shared.Communication.DataContracts.Result.State.Error;
                         m_result.Failure = Shared.Enumerations.Failure.ConnectionFail;
                         m_rollbackRequestAsyncState.BeginSendAsyncResult.Complete();
                         return;
@@ -111,7 +111,7 @@ namespace Lantedor.Updater.Handlers.Updaters
                     bool hasResponse = rollbackTransaction.Response != null;
                     bool succeeded = hasResponse && rollbackTransaction.Response.Succeeded;
 
-                    m_result.ResultState = succeeded ? Shared.Communication.DataContracts.Result.State.Completed : Shared.Communication.DataContracts.Result.State.Failed;
+                    m_result.ResultState = succeeded ? Shared.Communication.DataContracts.Result.State.Success : Shared.Communication.DataContracts.Result.State.Error;
 
                     if (rollbackTransaction.IsTimeout)
                     {

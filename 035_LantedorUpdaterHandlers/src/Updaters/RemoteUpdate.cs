@@ -99,7 +99,7 @@ namespace Lantedor.Updater.Handlers.Updaters
 
             bool hasResponse = transaction.Response != null;
             bool isSuccessful = hasResponse && transaction.Response.Succeeded;
-            m_result.ResultState = isSuccessful ? Result.State.Succeeded : Result.State.Error;
+            m_result.ResultState = isSuccessful ? Result.State.Success : Result.State.Error;
 
             if (transaction.IsTimeout)
             {

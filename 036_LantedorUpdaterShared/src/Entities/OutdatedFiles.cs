@@ -16,7 +16,9 @@ namespace Lantedor.Updater.Shared.Entities
             NotDownloaded,
             Downloaded,
             UpToDate,
-            AlreadyUpToDate,
+
+            /// <summary>The same state as UpToDate: the file is already installed.</summary>
+            AlreadyUpToDate = UpToDate,
             ValidFile
         }
 

@@ -208,6 +208,44 @@ namespace Lantedor.Updater.Shared.Enumerations
         /// <summary>
         /// Indicates that an update is outdated.
         /// </summary>
-        UpdateIsOutdated = 36
+        UpdateIsOutdated = 36,
+
+        // Failures reported by the handlers (numbered from 37 on, below Unknown = 99).
+        ApplicationAlreadyRunning,
+        ApplicationCouldNotBeRestarted,
+        ApplicationCrashed,
+        ApplicationDisconnected,
+        CannotCreateAssemblyFile,
+        CannotCreateAssemblyFolder,
+        CannotCreateBackupFolder,
+        ChannelFaulted,
+        ConnectionFail,
+        CorruptedTranscript,
+        CouldNotShutdownApplication,
+        ErrorWhileServiceStopping,
+        ErrorWhileStarting,
+        ExceptionRaised,
+        FileTransferFailure,
+        GUP9_DownCouldNotSaveFile,
+        GUPW_DownFileReceivedIsEmpty,
+        GUPX_DownFileReceivedCorrupted,
+        GeneralFailure,
+        GreetingsNotReceived,
+        HostAuthenticationProblem,
+        IOError,
+        InvalidManifest,
+        NotEnoughSpace,
+        PackageIntegrityCheckFailed,
+        ProxyNotPaired,
+        TimeoutWaitingForApplicationToReconnect,
+        UnableToDeletePreviousBackupFile,
+        UnableToGetUserToken,
+        UnableToMoveSourceFile,
+        UnableToMoveSourceFileAgain,
+        UnableToRestoreBackup,
+        Undefined,
+        UnknownRollbackFailure,
+        UnsupportedOperation,
+        VersionMismatch
     }
 }

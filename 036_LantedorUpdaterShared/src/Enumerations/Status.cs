@@ -59,6 +59,24 @@ namespace Lantedor.Updater.Shared.Enumerations
         /// An error occured when synchronizing a manifest. This can happen for example due to bad credentials (authentication issues), or to an
         /// unavailable server.
         /// </summary>
-        Error
+        Error,
+
+        // Statuses of downloads, synchronizations and updates reported by the handlers.
+        AlreadyInstalled,
+        CanBeUpdated,
+        DownloadFailed,
+        DownloadNotRequired,
+        DownloadPending,
+        DownloadSucceeded,
+        Failed,
+        PackageMetadataIsInvalid,
+        ProcessingFailed,
+        RolledBack,
+        Skipped,
+        SuccessAndCanBeUpdated,
+        SynchronizationStarted,
+        UpdateFailure,
+        UpdatePendingAtNextConnection,
+        Updated
     }
 }

@@ -9,6 +9,7 @@ using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
 using Lantedor.LicensePlateManagement.PlateReader.Extensions.Ftp;
 using Lantedor.LicensePlateManagement.PlateReader.Extensions.Http;
 using Lantedor.LicensePlateManagement.Sharp.Common.Entities;
+using Lantedor.Geometry;
 using Lantedor.LicensePlateManagement.Sharp.Common.Models;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;

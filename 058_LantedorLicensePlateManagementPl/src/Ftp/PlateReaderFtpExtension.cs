@@ -10,7 +10,7 @@ using Lantedor.LicensePlateManagement.PlateReader.Extensions.Common;
 using Lantedor.LicensePlateManagement.Sharp.Common;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.Database.Interface;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
+using QualaZo.Common.Utilities.Geometry;
 using Lantedor.LicensePlateManagement.Logger;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Ftp

@@ -21,7 +21,7 @@ using Lantedor.LicensePlateManagement.PlateReader.Extensions.Common;
 using Lantedor.LicensePlateManagement.Sharp.Common;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.Database.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
+using QualaZo.Common.Utilities.Geometry;
 using Newtonsoft.Json;
 using ILicensePlate = Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface.ILicensePlate;
 using IStorageLicensePlate = Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface.IStorageLicensePlate;

@@ -10,7 +10,7 @@
  */
 #region Using Directives
 
-using Qualazo.Common.Utilities.WcfSecurity;
+using Lantedor.Communication;
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.PlateReader.Extensions.Common.Proxy;
 using Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.v201309;

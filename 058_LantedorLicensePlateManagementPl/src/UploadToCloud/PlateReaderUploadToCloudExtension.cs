@@ -16,7 +16,7 @@ using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface
 using Microsoft.Azure.Devices.Client;
 using Sharp.Hal.Emulator;
 using Sharp.Interfaces;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
+using QualaZo.Common.Utilities.Geometry;
 using Lantedor.LicensePlateManagement.Logger;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.UploadToCloud

@@ -50,11 +50,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.DaldeNia.Events
 
             switch (State)
             {
-                case InputPinState.Opened:
+                case InputPinState.Open:
                     stateAttribute.Value = "open";
                     break;
 
-                case InputPinState.Closed:
+                case InputPinState.Close:
                     stateAttribute.Value = "close";
                     break;
             }

@@ -8,7 +8,9 @@ namespace Sharp.Infrastructure.Persistence.DbContextOptionsExtension
     {
         public string LogFragment => "";
 
-        public bool ApplyServices(IServiceCollection services) => true;
+        public DbContextOptionsExtensionInfo Info => new DiskVerificationExtensionInfo(this, LogFragment, GetServiceProviderHashCode());
+
+        public void ApplyServices(IServiceCollection services) { }
 
         public long GetServiceProviderHashCode() => -1;
 

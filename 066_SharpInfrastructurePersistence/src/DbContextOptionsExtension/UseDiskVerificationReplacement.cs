@@ -17,7 +17,9 @@ namespace Sharp.Infrastructure.Persistence.DbContextOptionsExtension
             DiskVerification = diskVerification;
         }
 
-        public bool ApplyServices(IServiceCollection services) => true;
+        public DbContextOptionsExtensionInfo Info => new DiskVerificationExtensionInfo(this, LogFragment, GetServiceProviderHashCode());
+
+        public void ApplyServices(IServiceCollection services) { }
 
         public long GetServiceProviderHashCode() => -1;
 

@@ -1,5 +1,6 @@
 using System;
 using QualaZo.Common.Objects.PlateReader.Interface;
+using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 using QualaZo.Common.Utilities;
 using QualaZo.Common.Utilities.Factory;
 using QualaZo.LPR.Interface;

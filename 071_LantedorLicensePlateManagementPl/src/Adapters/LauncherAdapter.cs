@@ -8,7 +8,6 @@ using QualaZo.LPR.Interface;
 using QualaZo.LPR.Interface.ReadStrategy;
 using QualaZo.LPR.Interface.ReadStrategy.SpeedEstimation;
 using Lantedor.LicensePlateManagement.Logger;
-using LPR.Common.Utilities;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using QualaZo.Common.Objects.PlateReader.Interface;
+using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
 {

@@ -14,12 +14,13 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using QualaZo.Common.Objects.PlateReader.Interface;
+using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 using QualaZo.Common.Utilities;
 using QualaZo.Common.Utilities.Geometry;
 using QualaZo.LPR.Interface;
 using QualaZo.LPR.VehicleDetection;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Factory;
+using QualaZo.Common.Utilities.Factory;
 using Sharp.Hal.Emulator;
 using Lantedor.LicensePlateManagement.Logger;
 

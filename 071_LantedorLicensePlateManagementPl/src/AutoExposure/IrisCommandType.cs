@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Logger.Client.Interface;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.AutoExposure
 {

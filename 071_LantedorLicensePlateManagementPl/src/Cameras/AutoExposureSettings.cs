@@ -8,7 +8,7 @@
  * stamping CurrentVersion. Loaded values pass through the same setters as code assignments, so
  * every clamp also applies to data read from XML.
  */
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Serializer;
+using QualaZo.Common.Utilities.XmlSerialization;
 using System;
 using System.Reflection;
 using System.Xml;
@@ -1031,10 +1031,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
         #region Private Methods
 
         /// <summary>
+        /// Lets the settings loader apply one XML node to an existing instance (Deserialize is protected in the base class).
+        /// </summary>
+        internal void DeserializeNode(XmlElement rootElement) => Deserialize(rootElement);
+
+        /// <summary>
         /// Deserialize a rootElement
         /// </summary>
         /// <param name="rootElement">Root XML element</param>
-        public override void Deserialize(XmlElement rootElement)
+        protected override void Deserialize(XmlElement rootElement)
         {
             // ReadClassXmlElement locates this object's element under rootElement by the name held
             // in ClassName. That name is "ExposureInfo", not the class name, and Serialize creates
@@ -1143,7 +1148,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
         /// Serialize class into rootElement
         /// </summary>
         /// <param name="rootElement">Root XML element</param>
-        protected override void Serialize(XmlElement rootElement)
+        public override void Serialize(XmlElement rootElement)
         {
             // CreateClassXmlElement adds this object's element under rootElement using ClassName,
             // the same constant Deserialize looks up. All values below are written into this new

@@ -1,7 +1,7 @@
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Serializer;
+using QualaZo.Common.Utilities.XmlSerialization;
 using Lantedor.LicensePlateManagement.PlateReader.AutoExposure;
 using Lantedor.LicensePlateManagement.PlateReader.Cameras;
 using Sharp.Hal.Emulator;
@@ -216,7 +216,14 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
         {
             try
             {
-                objectToAdjust.Deserialize(node);
+                if (objectToAdjust is AutoExposureSettings autoExposureSettings)
+                {
+                    autoExposureSettings.DeserializeNode(node);
+                }
+                else if (objectToAdjust is ExposureProgressionSettings exposureProgressionSettings)
+                {
+                    exposureProgressionSettings.DeserializeNode(node);
+                }
             }
             catch (Exception ex)
             {

@@ -13,15 +13,13 @@ using System.Drawing;
 using Lantedor.CameraExposureUtilities;
 using Lantedor.LicensePlateManagement.PlateReader.AutoExposure;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
-using Lantedor.LicensePlateManagement.PlateReader.Helpers;
 using Lantedor.VideoAnalytics.ImageProcessing.Interface;
 using QualaZo.Common.Utilities;
-using Lantedor.LicensePlateManagement.PlateReader.Adapters.LprAdapter;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Collections;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Factory;
+using static Lantedor.LicensePlateManagement.PlateReader.Adapters.LprAdapter;
+using QualaZo.Common.Utilities.Collections;
+using QualaZo.Common.Utilities.Factory;
 using Log = Lantedor.LicensePlateManagement.Logger.Log;
 using QualaZo.Common.Objects.PlateReader.Interface;
-using Lantedor.LicensePlateManagement.PlateReader.Configuration.Options;
 using System.Text;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Cameras

@@ -1,6 +1,5 @@
 using System;
 using EvoInterfaceControl;
-using EvoInterfaceControl.PlateReaderControl;
 using Lantedor.CameraExposureUtilities;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Cameras

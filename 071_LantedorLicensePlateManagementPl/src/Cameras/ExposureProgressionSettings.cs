@@ -1,14 +1,14 @@
 using System;
 using System.Reflection;
 using System.Xml;
-using Annotations;
+using JetBrains.Annotations;
 using QualaZo.Common.Objects.PlateReader.Interface;
 using EvoInterfaceControl;
 using EvoInterfaceControl.ContextControl;
 using EvoInterfaceControl.ContextControl.AutoExposure;
 using Lantedor.CameraExposureUtilities;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Serializer;
+using QualaZo.Common.Utilities.XmlSerialization;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
 {
@@ -54,7 +54,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
             s_CurrentVersion = Assembly.GetExecutingAssembly().GetName().Version;
         }
 
-        public override void Deserialize(XmlElement rootElement)
+        /// <summary>
+        /// Lets the settings loader apply one XML node to an existing instance (Deserialize is protected in the base class).
+        /// </summary>
+        internal void DeserializeNode(XmlElement rootElement) => Deserialize(rootElement);
+
+        protected override void Deserialize(XmlElement rootElement)
         {
             XmlElement currentElement = ReadClassXmlElement(rootElement, ClassName);
 
@@ -77,7 +82,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
         }
 
         [UsedImplicitly]
-        protected override void Serialize(XmlElement rootElement)
+        public override void Serialize(XmlElement rootElement)
         {
             XmlElement currentElement = CreateClassXmlElement(rootElement, ClassName);
 

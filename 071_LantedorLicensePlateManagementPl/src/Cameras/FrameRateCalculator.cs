@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using QualaZo.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Time;
+using QualaZo.Common.Utilities.Time;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
 {

@@ -1,5 +1,4 @@
 using System.Drawing;
-using Lantedor.LicensePlateManagement.PlateReader.Sharp.XXXSR;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
 {

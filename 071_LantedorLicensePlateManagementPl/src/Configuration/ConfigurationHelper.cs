@@ -1,8 +1,6 @@
 using Lantedor.LicensePlateManagement.PlateReader.Cameras;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
-using Lantedor.LicensePlateManagement.PlateReader.Platform;
 using Lantedor.LicensePlateManagement.Logger;
-using Lantedor.ImageProcessing.Interface;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

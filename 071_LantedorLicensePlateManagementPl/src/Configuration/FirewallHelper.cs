@@ -2,7 +2,6 @@ using System;
 using Lantedor.LicensePlateManagement.Logger;
 using NetFwTypeLib;
 using System.Globalization;
-using Lantedor.LicensePlateManagement.Configuration;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
 {

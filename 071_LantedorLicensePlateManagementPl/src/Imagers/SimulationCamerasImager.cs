@@ -1,5 +1,4 @@
 using Lantedor.LicensePlateManagement.PlateReader.Cameras;
-using Lantedor.LicensePlateManagement.Sharp.Common.ImageProcessing;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Time;
 using System;
 using System.Drawing;

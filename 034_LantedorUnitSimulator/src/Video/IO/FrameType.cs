@@ -16,7 +16,8 @@ namespace Lantedor.Video.IO
         VideoIFrame = IFrame,
         I = IFrame,
         LantedorVideoFrame = Video | 8,
-        H264FullFrame = Video | 16,
-        RawVideo = Video | 32
+        RawVideo = Video | 32,
+        // A full H.264 frame read from a file is streamed as raw video (its RTP packets as built).
+        H264FullFrame = RawVideo
     }
 }

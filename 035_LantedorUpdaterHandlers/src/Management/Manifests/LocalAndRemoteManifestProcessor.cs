@@ -11,7 +11,6 @@ using Lantedor.Updater.Shared.Enumerations;
 using Lantedor.Updater.Shared.Threading;
 using Lantedor.Updater.Handlers.Helpers;
 using Lantedor.Updater.Shared.Messaging.Provider;
-using Lantedor.Updater.Shared.Extensions;
 using Lantedor.Updater.Handlers.Management.Manifests;
 
 namespace Lantedor.Updater.Handlers.Management.Manifests

@@ -222,7 +222,7 @@ namespace Lantedor.Updater.Handlers.Management.Manifests
             return knownUpdate.Targets.FirstOrDefault(tc => tc.Host.Equals(m_host)) != null;
         }
 
-        private void SendNotification(Status status, Failure failure = Failure.NoFailure)
+        private void SendNotification(Status status, Failure failure = Failure.None)
         {
             Manifest manifest = m_processingResult.UpdateScope.GetManifest(m_host);
 

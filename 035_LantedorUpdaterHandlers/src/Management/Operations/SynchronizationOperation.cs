@@ -155,16 +155,16 @@ namespace Lantedor.Updater.Handlers.Management.Operations
 
             switch (updateFile.ApplicationType)
             {
-                case ApplicationType.MobileSharp:
+                case ApplicationType.PlateReaderServer:
                     baseFolder = this.m_cacheLocator.SharpFolder;
                     break;
                 case ApplicationType.UpdaterService:
                     baseFolder = this.m_cacheLocator.UpdaterServiceFolder;
                     break;
-                case ApplicationType.Firmware:
+                case ApplicationType.SharpFirmware:
                     baseFolder = this.m_cacheLocator.SharpFirmwareFolder;
                     break;
-                case ApplicationType.OS:
+                case ApplicationType.SharpOS:
                     baseFolder = this.m_cacheLocator.SharpOSFolder;
                     break;
                 default:

@@ -844,7 +844,7 @@ namespace Lantedor.Updater.Handlers.Management.Pairing
         /// </summary>
         private bool IsHostConnected(MobileSharpHost mobileSharpHost)
         {
-            return m_connectedUpdaterServices.Any(r => r.Host.Type == HostType.Sharp && r.RemoteIpEndPoint.Address.Equals(mobileSharpHost.IpAddress) && ((MobileSharpHost)r.Host).PairingPort == mobileSharpHost.PairingPort);
+            return m_connectedUpdaterServices.Any(r => r.Host.Type == HostType.MobileSharp && r.RemoteIpEndPoint.Address.Equals(mobileSharpHost.IpAddress) && ((MobileSharpHost)r.Host).PairingPort == mobileSharpHost.PairingPort);
         }
 
         /// <summary>

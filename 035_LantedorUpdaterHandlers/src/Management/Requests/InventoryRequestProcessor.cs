@@ -6,7 +6,6 @@ namespace Lantedor.Updater.Handlers.Management.Requests
     using Lantedor.Updater.Handlers.Management.Manifests.Inventory;
     using Lantedor.Updater.Shared.Diagnostics;
     using Lantedor.Updater.Shared.Enumerations;
-    using Lantedor.Updater.Shared.Extension;
     using Lantedor.Updater.Shared.Messaging;
     using Lantedor.Updater.Shared.Messaging.Service;
 

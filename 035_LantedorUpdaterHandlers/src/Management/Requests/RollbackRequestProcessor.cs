@@ -5,7 +5,6 @@ namespace Lantedor.Updater.Handlers.Management.Requests
     using Lantedor.Updater.Handlers.Updaters;
     using Lantedor.Updater.Shared.Communication.DataContracts;
     using Lantedor.Updater.Shared.Diagnostics;
-    using Lantedor.Updater.Shared.Extension;
     using Lantedor.Updater.Shared.Messaging;
     using Lantedor.Updater.Shared.Messaging.Service;
 

@@ -10,7 +10,6 @@ namespace Lantedor.Updater.Handlers.Management.Requests
     using Lantedor.Updater.Shared.Configuration;
     using Lantedor.Updater.Shared.Diagnostics;
     using Lantedor.Updater.Shared.Enumerations;
-    using Lantedor.Updater.Shared.Extension;
     using Lantedor.Updater.Shared.Messaging;
     using Lantedor.Updater.Shared.Messaging.Service;
     using Lantedor.Updater.Shared.Net;

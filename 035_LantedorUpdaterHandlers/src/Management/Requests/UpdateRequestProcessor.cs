@@ -9,7 +9,6 @@ namespace Lantedor.Updater.Handlers.Management.Requests
     using Lantedor.Updater.Shared.Communication.DataContracts;
     using Lantedor.Updater.Shared.Diagnostics;
     using Lantedor.Updater.Shared.Enumerations;
-    using Lantedor.Updater.Shared.Extension;
     using Lantedor.Updater.Shared.Messaging;
     using Lantedor.Updater.Shared.Messaging.Service;
 
@@ -213,17 +212,17 @@ namespace Lantedor.Updater.Handlers.Management.Requests
         private void InitializePlateReaderUpdater(RequestProcessorContext context)
         {
             // Patching
-            m_updaters.Add(UpdateType.Patching, new Dictionary<ApplicationType, IUpdater>());
+            m_updaters.Add(UpdateType.Hotfix, new Dictionary<ApplicationType, IUpdater>());
             var hotfixer = new LocalApplicationHotfixer(context.UpdaterServiceDownloadManager, context.Proxy);
-            m_updaters[UpdateType.Patching].Add(ApplicationType.Gateway, hotfixer);
+            m_updaters[UpdateType.Hotfix].Add(ApplicationType.PlateReaderServer, hotfixer);
 
             // Upgrading
-            m_updaters.Add(UpdateType.Upgrading, new Dictionary<ApplicationType, IUpdater>());
+            m_updaters.Add(UpdateType.Release, new Dictionary<ApplicationType, IUpdater>());
 
             var upgrader = new LocalApplicationUpgrader(context.Proxy, context.UpdaterServiceDownloadManager);
-            m_updaters[UpdateType.Upgrading].Add(ApplicationType.Master, upgrader);
-            m_updaters[UpdateType.Upgrading].Add(ApplicationType.Remote, upgrader);
-            m_updaters[UpdateType.Upgrading].Add(ApplicationType.Release, upgrader);
+            m_updaters[UpdateType.Release].Add(ApplicationType.SharpOS, upgrader);
+            m_updaters[UpdateType.Release].Add(ApplicationType.SharpFirmware, upgrader);
+            m_updaters[UpdateType.Release].Add(ApplicationType.UpdaterService, upgrader);
 
             upgrader.Completed += OnUpgraderCompleted;
             upgrader.Resumed += OnUpgraderResumed;

@@ -6,10 +6,15 @@
  * leaves in the installation folder.
  */
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Diagnostics;
 using System.Runtime.Serialization;
+using Lantedor.Updater.Shared.Configuration;
 using Lantedor.Updater.Shared.Diagnostics;
 using Lantedor.Updater.Shared.Enumerations;
+using Lantedor.Updater.Shared.Environment;
 using Lantedor.Updater.Shared.Services;
 
 namespace Lantedor.Updater.Shared.Communication.DataContracts
@@ -51,6 +56,18 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
 
         public abstract ApplicationType Type { get; }
 
+        /// <summary>Where the hotfixer keeps the files it replaced: <![CDATA[<DataPath>\Backup\<application folder>]]>.</summary>
+        public string BackupFolder
+        {
+            get { return Path.Combine(UpdaterServiceConfiguration.DataPath, "Backup", StoreFolderNames.GetApplicationFolder(Type)); }
+        }
+
+        /// <summary>The updater runs in system testing (TestMode setting).</summary>
+        public bool RunInTestEnvironment
+        {
+            get { return UpdaterServiceConfiguration.IsInSystemTesting(); }
+        }
+
         /// <summary>An installation of this application can be rolled back while its transcript is kept.</summary>
         public bool CanRollback
         {
@@ -62,6 +79,32 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
         public virtual uint GetProcessId()
         {
             return (uint)ProcessId;
+        }
+
+        /// <summary>
+        /// The application and the services it depends on (ServicesDependencies, separated by
+        /// commas or semicolons), in the order to stop them; the logger is one of them only when
+        /// the package holds logger files.
+        /// </summary>
+        public IList<Application> BuildServicesDependencies(Manifest manifest)
+        {
+            var applications = new List<Application> { this };
+            if (string.IsNullOrEmpty(ServicesDependencies))
+            {
+                return applications;
+            }
+
+            foreach (var serviceName in ServicesDependencies.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()))
+            {
+                if (LoggerAssemblySearcher.IsLogger(serviceName) && (manifest == null || !LoggerAssemblySearcher.ContainsLoggerFiles(manifest)))
+                {
+                    continue;
+                }
+
+                applications.Add(new UnsupportedApplication { CommandLine = serviceName, RunAsService = true, InstallationPath = InstallationPath, Version = Version });
+            }
+
+            return applications;
         }
 
         public bool IsRunning()

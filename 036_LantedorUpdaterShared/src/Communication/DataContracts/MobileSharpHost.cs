@@ -13,7 +13,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
 {
     [Serializable]
     [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/Lantedor.Updater.Shared.Entities", Name = "MobileSharpHost")]
-    public sealed class MobileSharpHost : SharpHost
+    public sealed class MobileSharpHost : SharpHost, IEquatable<MobileSharpHost>
     {
         [DataMember]
         public CameraOrientationAssociations CameraOrientations { get; set; }
@@ -72,6 +72,11 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
         {
             var mobileSharpHost = obj as MobileSharpHost;
             return mobileSharpHost != null && base.Equals(mobileSharpHost);
+        }
+
+        public bool Equals(MobileSharpHost other)
+        {
+            return Equals((object)other);
         }
 
         public override int GetHashCode()

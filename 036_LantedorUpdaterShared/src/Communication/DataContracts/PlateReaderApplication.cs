@@ -34,6 +34,25 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
             };
         }
 
+        /// <summary>
+        /// The same plate reader seen as a fixed Sharp's (security center) application, with no
+        /// security center end point known.
+        /// </summary>
+        public PlateReaderSecurityCenterApplication AsPlateReaderSecurityCenterApplication()
+        {
+            return new PlateReaderSecurityCenterApplication
+            {
+                CommandLine = CommandLine,
+                EnforceUserTokenCheck = EnforceUserTokenCheck,
+                InstallationPath = InstallationPath,
+                ProcessId = ProcessId,
+                Version = Version,
+                RunAsService = RunAsService,
+                ServicesDependencies = ServicesDependencies,
+                LatestPackageInstalled = LatestPackageInstalled
+            };
+        }
+
         public override uint GetProcessId()
         {
             if (RunAsService)

@@ -4,6 +4,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services.ImageC
     using System.Collections.Generic;
     using System.Xml.Serialization;
     using Sharp.Common.Entities;
+    using Lantedor.Geometry;
 
     /// <summary>
     /// Xml schema for the ImageInfo element. This is used for serialization/deserialization of

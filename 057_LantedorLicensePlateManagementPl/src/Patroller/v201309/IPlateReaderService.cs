@@ -4,6 +4,7 @@ using System.ServiceModel;
 using QualaZo.Common.Objects.PlateReader.Interface;
 using QualaZo.Common.Objects.PlateReader.Service.Interface;
 using QualaZo.Common.Utilities;
+using EnumUtility = QualaZo.Common.Utilities.EnumUtility;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Contracts.Patroller.v201309

@@ -222,6 +222,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.Gen
         IgnoresReboot = 1,
         [EnumMember]
         SupportsBackgroundSubstraction = 2,
+        [EnumMember]
+        CanReboot = 4,
     }
 
     /// <summary>

@@ -5,7 +5,7 @@ using QualaZo.Common.Objects.PlateReader.Interface;
 using QualaZo.Common.Objects.Sntp;
 using QualaZo.Common.Utilities;
 using QualaZo.Common.Utilities.Time;
-using ClockSynchronization = QualaZo.Common.Utilities.Time.ClockSynchronization;
+using ClockSynchronization = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Time.ClockSynchronization;
 using Time = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Time.Time;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v201309

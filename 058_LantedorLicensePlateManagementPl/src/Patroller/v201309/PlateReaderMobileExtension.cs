@@ -27,7 +27,7 @@ using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Contracts.Patroller.v201309;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.Database.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
+using QualaZo.Common.Utilities.Geometry;
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Imaging;

@@ -19,11 +19,10 @@ using QualaZo.Common.Objects.PlateReader.Interface;
 
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
-using Lantedor.LicensePlateManagement.PlateReader.Configuration.SharpExtensions;
+using static Lantedor.LicensePlateManagement.PlateReader.Configuration.SharpExtensions;
 using Lantedor.LicensePlateManagement.PlateReader.Contracts.SecurityCenter.v201309;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
+using QualaZo.Common.Utilities.Geometry;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking;
-using Lantedor.Sharp.Storage.Factory;
 
 using ExternalSystemConnection = System.Collections.Generic.KeyValuePair<string, QualaZo.Common.Objects.PlateReader.Interface.IExternalSystemConnection>;
 

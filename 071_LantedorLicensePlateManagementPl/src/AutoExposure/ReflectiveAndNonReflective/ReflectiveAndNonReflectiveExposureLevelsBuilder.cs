@@ -132,7 +132,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.AutoExposure.ReflectiveAnd
             $"PulseDurationMax: {m_illuminatorPulseDurationMax.TotalMilliseconds:F3}ms, ConsecutivePulsesSumDurationsMax: {m_illuminatorConsecutivePulsesSumDurationsMax.TotalMilliseconds:F3}ms", null);
       }
 
-      private static bool HasNewMosfets(Sharp.Hal.IHalClient halClient)
+      private static bool HasNewMosfets(Lantedor.Sharp.Hal.IHalClient halClient)
       {
          string[] firmwareVersions = halClient.GetFirmwareVersions(HalApiMajorVersions.HalV1);
 

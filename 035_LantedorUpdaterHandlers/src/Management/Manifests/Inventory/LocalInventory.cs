@@ -95,14 +95,14 @@ namespace Lantedor.Updater.Handlers.Management.Manifests.Inventory
         private static IEnumerable<UpdateFile> FindDeployerOwnFilesOnly(Manifest manifest)
         {
             return manifest.Files.Where(f => f.IsPartOfUpgradeInfrastructure &&
-                                             manifest.Metadata.UpdateType == UpdateType.Upgrade).ToList();
+                                             manifest.Metadata.UpdateType == UpdateType.Release).ToList();
         }
 
         private static IEnumerable<UpdateFile> FindUpdateFilesOnly(Manifest manifest)
         {
-            return manifest.Files.Where(f => manifest.Metadata.UpdateType == UpdateType.Patch ||
+            return manifest.Files.Where(f => manifest.Metadata.UpdateType == UpdateType.Hotfix ||
                                              (f.IsPartOfUpgradeInfrastructure == false &&
-                                             manifest.Metadata.UpdateType == UpdateType.Upgrade)).ToList();
+                                             manifest.Metadata.UpdateType == UpdateType.Release)).ToList();
         }
 
         private static bool IsFileInCache(string filePathInCache, UpdateFile latestFile)
@@ -167,7 +167,7 @@ namespace Lantedor.Updater.Handlers.Management.Manifests.Inventory
             try
             {
                 ProcessUpdateFiles(manifest, outdatedFiles, filesToAnalyze);
-                if (manifest.Metadata.UpdateType == UpdateType.Upgrade)
+                if (manifest.Metadata.UpdateType == UpdateType.Release)
                 {
                     CopyUpToDateFilesForDeployer(manifest, outdatedFiles);
                     outdatedFiles.AddNotDownloadedFiles(deployerOwnFilesToDownload);

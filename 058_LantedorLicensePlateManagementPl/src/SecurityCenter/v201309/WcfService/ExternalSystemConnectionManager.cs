@@ -26,8 +26,7 @@ using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Positioning;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Xml;
-using LogLevel = Lantedor.LicensePlateManagement.Logger.LogLevel;
-using Point2d = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry.Point2d;
+using Point2d = QualaZo.Common.Utilities.Geometry.Point2d;
 using Log = Lantedor.LicensePlateManagement.Logger.Log;
 
 #endregion

@@ -11,7 +11,7 @@ using Lantedor.LicensePlateManagement.Sharp.Common.Objects;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.Database.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
+using QualaZo.Common.Utilities.Geometry;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking;
 using Lantedor.LicensePlateManagement.Logger;
 

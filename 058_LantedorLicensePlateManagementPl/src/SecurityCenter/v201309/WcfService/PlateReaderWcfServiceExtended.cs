@@ -5,7 +5,7 @@ using System.Net;
 using QualaZo.Common.Objects.PlateReader.Header;
 using QualaZo.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
+using QualaZo.Common.Utilities.Geometry;
 using Lantedor.Updater.Shared.Common;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.v201309.WcfService

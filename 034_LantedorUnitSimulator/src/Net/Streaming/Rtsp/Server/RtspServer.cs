@@ -114,7 +114,8 @@ namespace Lantedor.Net.Streaming.Rtsp.Server
         {
         }
 
-        protected virtual void OnReceiveMessageHook(RtspMessageReceivedEventArgs rtspargs)
+        /// <summary>May replace the arguments, e.g. with the connection that must carry the answers.</summary>
+        protected virtual void OnReceiveMessageHook(ref RtspMessageReceivedEventArgs rtspargs)
         {
         }
 
@@ -153,9 +154,9 @@ namespace Lantedor.Net.Streaming.Rtsp.Server
 
         private void OnConnectionMessageReceived(object sender, RtspMessageReceivedEventArgs args)
         {
-            OnReceiveMessageHook(args);
+            OnReceiveMessageHook(ref args);
             RtspRequest request = args.Message as RtspRequest;
-            if (request == null)
+            if (request == null || args.Connection.IsDisposed)
             {
                 return;
             }
@@ -277,7 +278,7 @@ namespace Lantedor.Net.Streaming.Rtsp.Server
             Name = name;
             m_bufferPool = new MemoryBufferPool(name);
             m_responseTimeout = keepAliveTimeout;
-            m_sessionController = new RtspServerSessionController(name, keepAliveTimeout, uriBuilder, tokenValidator);
+            m_sessionController = CreateSessionController(name, keepAliveTimeout, uriBuilder, tokenValidator);
             m_sessionController.MessageReceived += (sender, args) => MessageReceived?.Invoke(sender, args);
             m_sessionController.StreamEnd += (sender, args) => StreamEnd?.Invoke(this, args);
 
@@ -314,6 +315,12 @@ namespace Lantedor.Net.Streaming.Rtsp.Server
         public event EventHandler<RtspMessageReceivedEventArgs> MessageReceived;
 
         public event EventHandler<RtspStreamEndArgs> StreamEnd;
+
+        /// <summary>Called by the constructor; servers with their own kind of connections give their controller.</summary>
+        protected virtual RtspServerSessionController CreateSessionController(string name, TimeSpan keepAliveTimeout, IRtspUriBuilder uriBuilder, IRtspSecurityTokenValidator tokenValidator)
+        {
+            return new RtspServerSessionController(name, keepAliveTimeout, uriBuilder, tokenValidator);
+        }
 
         private void StartListener(IPAddress address, int port)
         {

@@ -5,10 +5,11 @@
  * as a text prefix, and hands off to the base listener.
  */
 using System.Diagnostics;
-using Logger = Lantedor.LicensePlateManagement.Logger.Log;
 
 namespace Lantedor.LicensePlateManagement.Sharp.Common.Diagnostics
 {
+    using Logger = Lantedor.LicensePlateManagement.Logger.Log;
+
     /// <summary>
     /// Represent a trace log client writer that will just push all the log into a general announced source.
     /// It's used when we need to consolidate all those traces into just one log as the use of the Log client.

@@ -8,11 +8,12 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 
-using Logger = Lantedor.LicensePlateManagement.Logger.Log;
 
 // ReSharper disable RedundantNameQualifier
 namespace Lantedor.LicensePlateManagement.Sharp.Common.Diagnostics
 {
+    using Logger = Lantedor.LicensePlateManagement.Logger.Log;
+
     /// <summary>
     /// Represent a trace log client writer that will subscribe log into the announced source.
     /// It's the classic one for Sharp and matches exactly the number of source we currently use.

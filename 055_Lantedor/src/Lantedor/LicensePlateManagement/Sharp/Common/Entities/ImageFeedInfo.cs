@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using Lantedor.Geometry;
 using System.Runtime.Serialization;
 
 namespace Lantedor.LicensePlateManagement.Sharp.Common.Entities

@@ -3,6 +3,7 @@
  * points refer to. A new instance has an empty point list and zero dimensions.
  */
 using System.Collections.Generic;
+using Lantedor.Geometry;
 
 namespace Lantedor.LicensePlateManagement.Sharp.Common.Entities
 {

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Serializer;
+using QualaZo.Common.Utilities.XmlSerialization;
 using Sharp.Hal.Emulator;
 
 // ReSharper disable once CheckNamespace

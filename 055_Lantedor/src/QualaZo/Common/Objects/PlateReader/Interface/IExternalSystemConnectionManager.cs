@@ -11,6 +11,7 @@ using System.Net;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
+using QualaZo.Common.Utilities.Geometry;
 
 namespace QualaZo.Common.Objects.PlateReader.Interface
 {

@@ -15,6 +15,7 @@ using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.IO;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Positioning;
 using Lantedor.LicensePlateManagement.Sharp.Common.Entities;
+using Lantedor.Geometry;
 using Point = System.Drawing.Point;
 
 namespace QualaZo.Common.Objects.PlateReader.Interface
@@ -176,7 +177,7 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
 
         void SetOutputState(string outputName, OutputState state);
 
-        void SetRegionOfInterest(string lprCameraName, Lantedor.LicensePlateManagement.Sharp.Common.Entities.Point2D[] coordinates, int imageWidth, int imageHeight);
+        void SetRegionOfInterest(string lprCameraName, Lantedor.Geometry.Point2D[] coordinates, int imageWidth, int imageHeight);
 
         [Obsolete("This method should not be called anymore.")]
         void SetShutterSpeed(string cameraName, int shutterSpeed);

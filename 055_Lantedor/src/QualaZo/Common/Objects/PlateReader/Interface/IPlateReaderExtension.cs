@@ -4,6 +4,7 @@
  */
 using System.Collections.Generic;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
+using QualaZo.Common.Utilities.Geometry;
 
 namespace QualaZo.Common.Objects.PlateReader.Interface
 {

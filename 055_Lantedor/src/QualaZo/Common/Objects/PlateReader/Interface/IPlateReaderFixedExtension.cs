@@ -10,6 +10,7 @@ using System.Net;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
+using QualaZo.Common.Utilities.Geometry;
 
 namespace QualaZo.Common.Objects.PlateReader.Interface
 {

@@ -65,7 +65,7 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
             //Initialize state to a default value
             var state = "-";
 
-            Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface.CustomField stateCustomField;
+            QualaZo.LPR.Interface.CustomField stateCustomField;
             // The state comes only from the custom field keyed exactly "State Name"; if that key
             // is absent the state stays "-". CustomFieldsDictionary must not be null, because
             // TryGetValue is called on it directly.

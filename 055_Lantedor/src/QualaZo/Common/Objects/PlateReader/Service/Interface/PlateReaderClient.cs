@@ -8,6 +8,7 @@
  * starts.
  */
 using QualaZo.Common.Utilities;
+using EnumUtility = QualaZo.Common.Utilities.EnumUtility;
 using System;
 using System.Runtime.Serialization;
 

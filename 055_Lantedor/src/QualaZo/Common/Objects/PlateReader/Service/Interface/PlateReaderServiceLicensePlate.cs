@@ -215,7 +215,7 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
         /// <param name="customFields"> The custom field to assign to the created license plate.</param>
         public PlateReaderServiceLicensePlate(DateTime timestamp, string lprRead, string sourceUrl, string lprCameraName, string contextCameraName, int left, int right,
             int top, int bottom, int contextLeft, int contextRight, int contextTop, int contextBottom, PlateReaderServiceRawImage lprImage,
-            PlateReaderServiceRawImage contextImage, PlateReaderServiceRawImage lprSubImage, Dictionary<string, CustomField> customFields)
+            PlateReaderServiceRawImage contextImage, PlateReaderServiceRawImage lprSubImage, Dictionary<string, QualaZo.LPR.Interface.CustomField> customFields)
         {
             // The timestamp is stored as passed with no conversion, so the caller must already
             // supply UTC.
@@ -245,7 +245,7 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
             if (customFields != null)
             {
                 CustomFields = new Dictionary<string, string>();
-                foreach (KeyValuePair<string, CustomField> customField in customFields)
+                foreach (KeyValuePair<string, QualaZo.LPR.Interface.CustomField> customField in customFields)
                 {
                     // Only the string Value of each CustomField is kept, and keys cannot collide
                     // because they come from a dictionary; an entry "Zone" whose CustomField value

@@ -12,10 +12,11 @@ using QualaZo.Common.Utilities.Time;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Time;
 using System;
 using System.Threading;
-using Logger = Lantedor.LicensePlateManagement.Logger.Log;
 
 namespace QualaZo.Common.Objects.PlateReader.Service.Interface
 {
+    using Logger = Lantedor.LicensePlateManagement.Logger.Log;
+
     /// <summary>
     /// A class responsible of requesting and streaming tire images to the client.
     /// </summary>

@@ -5,6 +5,7 @@
  */
 using QualaZo.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
+using QualaZo.Common.Utilities.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -39,7 +40,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Inter
         /// CustomFieldsDictionary has no setter, so callers change the dictionary it returns rather
         /// than replacing it.
         /// </summary>
-        Dictionary<string, CustomField> CustomFieldsDictionary { get; }
+        Dictionary<string, QualaZo.LPR.Interface.CustomField> CustomFieldsDictionary { get; }
 
         string SourceUrl { get; set; }
 

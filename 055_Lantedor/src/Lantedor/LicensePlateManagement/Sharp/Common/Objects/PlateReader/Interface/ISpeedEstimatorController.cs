@@ -25,7 +25,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Inter
 
         void StartCalibration();
 
-        void EditPlate(int plateId, double? speed, UnitOfMeasurementSpeed speedUnit, double? plateWidth, UnitOfMeasurementLength plateWidthUnit, double? plateDistanceToGround, UnitOfMeasurementLength plateDistanceToGroundUnit, PlateCorners plateCorners, bool deleteOtherPlatesForSamePlateToWaitFor);
+        void EditPlate(int plateId, double? speed, UnitOfMeasurementSpeed speedUnit, double? plateWidth, UnitOfMeasurementLength plateWidthUnit, double? plateDistanceToGround, UnitOfMeasurementLength plateDistanceToGroundUnit, QualaZo.LPR.Interface.ReadStrategy.SpeedEstimation.PlateCorners plateCorners, bool deleteOtherPlatesForSamePlateToWaitFor);
 
         void AddPlateToWaitFor(string plateNumber);
 

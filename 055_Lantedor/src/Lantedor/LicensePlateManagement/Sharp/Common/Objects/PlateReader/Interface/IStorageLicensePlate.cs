@@ -15,7 +15,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Inter
 
         RawImage ContextImage { get; set; }
 
-        Dictionary<string, CustomField> CustomFieldsDictionary { get; set; }
+        Dictionary<string, QualaZo.LPR.Interface.CustomField> CustomFieldsDictionary { get; set; }
 
         Guid Guid { get; set; }
 

@@ -1,0 +1,9 @@
+namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking
+{
+    /// <summary>
+    /// Applies the network settings of the user configuration to the unit.
+    /// </summary>
+    public interface INetworkSettingsManager
+    {
+    }
+}

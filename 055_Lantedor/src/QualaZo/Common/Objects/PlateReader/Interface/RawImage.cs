@@ -1,0 +1,219 @@
+using System;
+using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Imaging;
+
+namespace QualaZo.Common.Objects.PlateReader.Interface
+{
+    /// <summary>
+    /// One camera frame: its pixels (or compressed bytes) with the capture metadata.
+    /// </summary>
+    public class RawImage : IRawImage
+    {
+        public RawImage()
+        {
+            Stamp = new ImageStamp(DateTime.MinValue);
+        }
+
+        public RawImage(IRawImage sourceImage)
+            : this()
+        {
+            Copy(sourceImage);
+        }
+
+        public RawImage(int width, int height, ImageColorFormat colorFormat, byte[] data, bool isCompressed, ImageStamp stamp)
+        {
+            Width = width;
+            Height = height;
+            ColorFormat = colorFormat;
+            Data = data;
+            IsCompressed = isCompressed;
+            Stamp = stamp;
+            BitPerPixel = colorFormat == ImageColorFormat.RGB ? 24 : 8;
+            Stride = isCompressed ? 0 : width * BitPerPixel / 8;
+            Size = data?.Length ?? 0;
+        }
+
+        public int Width { get; set; }
+
+        public int Height { get; set; }
+
+        public int BitPerPixel { get; set; }
+
+        public int Stride { get; set; }
+
+        public int Size { get; set; }
+
+        public bool IsColour => ColorFormat == ImageColorFormat.RGB || ColorFormat == ImageColorFormat.NV12;
+
+        public byte[] Data { get; set; }
+
+        public ImageStamp Stamp { get; set; }
+
+        public ImageColorFormat ColorFormat { get; set; }
+
+        public int ExposureIndex { get; set; }
+
+        public string ExposureDescription { get; set; }
+
+        public float GainFactor { get; set; }
+
+        public float FocusQuality { get; set; }
+
+        public double IrisPosition { get; set; }
+
+        public bool IsCompressed { get; set; }
+
+        public DateTime TimeStamp => Stamp?.TimeStamp ?? DateTime.MinValue;
+
+        public void Copy(IRawImage sourceImage)
+        {
+            Width = sourceImage.Width;
+            Height = sourceImage.Height;
+            BitPerPixel = sourceImage.BitPerPixel;
+            Stride = sourceImage.Stride;
+            Size = sourceImage.Size;
+            Data = sourceImage.Data == null ? null : (byte[])sourceImage.Data.Clone();
+            Stamp = sourceImage.Stamp;
+            ColorFormat = sourceImage.ColorFormat;
+            ExposureIndex = sourceImage.ExposureIndex;
+            ExposureDescription = sourceImage.ExposureDescription;
+            GainFactor = sourceImage.GainFactor;
+            FocusQuality = sourceImage.FocusQuality;
+            IrisPosition = sourceImage.IrisPosition;
+            IsCompressed = sourceImage.IsCompressed;
+        }
+    }
+
+    /// <summary>
+    /// When a frame was taken: its time, the time since the camera's epoch and its frame index.
+    /// </summary>
+    public class ImageStamp
+    {
+        public ImageStamp(DateTime timeStamp)
+            : this(timeStamp, TimeSpan.Zero, 0, false)
+        {
+        }
+
+        public ImageStamp(DateTime timeStamp, TimeSpan timeSpan, long indexStamp, bool indexStampReliable)
+        {
+            TimeStamp = timeStamp;
+            TimeSpan = timeSpan;
+            IndexStamp = indexStamp;
+            IndexStampReliable = indexStampReliable;
+        }
+
+        public DateTime TimeStamp { get; }
+
+        public TimeSpan TimeSpan { get; }
+
+        public long IndexStamp { get; }
+
+        public bool IndexStampReliable { get; }
+    }
+
+    public enum CameraPurposeType
+    {
+        Lpr,
+        Tire,
+        Context,
+        ContextLpr
+    }
+
+    /// <summary>
+    /// A camera of the plate reader as its clients see it.
+    /// </summary>
+    public class CameraInfo
+    {
+        public string Name { get; set; }
+
+        public CameraPurposeType Purpose { get; set; }
+
+        public int Width { get; set; }
+
+        public int Height { get; set; }
+
+        public bool IsColour { get; set; }
+
+        public string ContextCameraName { get; set; }
+
+        public string TireCameraName { get; set; }
+
+        public double[] Exposures { get; set; }
+
+        /// <summary>
+        /// A copy of <see cref="Exposures"/> the extensions may keep.
+        /// </summary>
+        public double[] ClonedExposuresArrayToUseForExtensionOnly => (double[])Exposures?.Clone();
+    }
+
+    public class Hardware
+    {
+        public Hardware(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+    }
+
+    public class VersionInfo
+    {
+        public VersionInfo(Hardware hardware)
+        {
+            Hardware = hardware;
+        }
+
+        public Hardware Hardware { get; }
+
+        public string Name => Hardware.Name;
+    }
+
+    public class SetFocusExposureResult
+    {
+        public double IrisLevel { get; set; }
+    }
+
+    public class BeginZoomAndFocusResult
+    {
+    }
+
+    public class VehicleDetectionCalibrationStatus
+    {
+        public VehicleDetectionCalibrationStatus(DateTime dateTimeUtc, bool isCompleted, int nbVehicleMissingForCompletingCalibration, string configurationReview = null)
+        {
+            DateTimeUtc = dateTimeUtc;
+            IsCompleted = isCompleted;
+            NbVehicleMissingForCompletingCalibration = nbVehicleMissingForCompletingCalibration;
+            ConfigurationReview = configurationReview;
+        }
+
+        public DateTime DateTimeUtc { get; }
+
+        public bool IsCompleted { get; }
+
+        public int NbVehicleMissingForCompletingCalibration { get; }
+
+        public string ConfigurationReview { get; }
+    }
+
+    public delegate void CalibrationProgress(VehicleDetectionCalibrationStatus status);
+
+    /// <summary>
+    /// A camera the LPR reads images from.
+    /// </summary>
+    public interface ICameraImagesReader
+    {
+        string Name { get; }
+
+        /// <summary>
+        /// Fills the image with the camera's newest frame taken after the time; false when there is none.
+        /// </summary>
+        bool GetNewLastImage(string cameraName, ref RawImage image, DateTime after);
+    }
+
+    /// <summary>
+    /// A connection of an external system (a VMS) to the plate reader.
+    /// </summary>
+    public interface IExternalSystemConnection
+    {
+    }
+}

@@ -1,0 +1,101 @@
+/*
+ * Stand-in for System.Management (WMI), which Mono 6.8 does not implement, for the one query the
+ * updater makes of the Windows service manager: SELECT <property> FROM Win32_Service WHERE
+ * Name='<service>'. It answers from the service manager stand-in (see ServiceController): one
+ * object for an installed service, whose ProcessId is the service's process, or 0 when it is
+ * stopped; no object for an unknown service.
+ */
+using System.Collections;
+using System.Collections.Generic;
+using System.ServiceProcess;
+using System.Text.RegularExpressions;
+
+namespace System.Management
+{
+    public class ManagementObjectSearcher : IDisposable
+    {
+        private static readonly Regex ServiceQuery = new Regex(@"^\s*SELECT\s+.+\s+FROM\s+Win32_Service\s+WHERE\s+Name\s*=\s*'(?<name>(?:[^'\\]|\\.)*)'\s*$", RegexOptions.IgnoreCase);
+        private readonly string m_query;
+
+        public ManagementObjectSearcher(string queryString)
+        {
+            m_query = queryString;
+        }
+
+        public ManagementObjectCollection Get()
+        {
+            var match = ServiceQuery.Match(m_query ?? string.Empty);
+            if (!match.Success)
+            {
+                throw new NotSupportedException("Only Win32_Service queries by name are answered: " + m_query);
+            }
+
+            var serviceName = Regex.Unescape(match.Groups["name"].Value);
+            var objects = new List<ManagementObject>();
+            var controller = new ServiceController(serviceName);
+            try
+            {
+                var status = controller.Status;
+                objects.Add(new ManagementObject(new Dictionary<string, object>
+                {
+                    { "Name", serviceName },
+                    { "ProcessId", status == ServiceControllerStatus.Running ? (uint)controller.ProcessId : 0u },
+                    { "State", status == ServiceControllerStatus.Running ? "Running" : "Stopped" }
+                }));
+            }
+            catch (InvalidOperationException)
+            {
+                // Unknown service: no object.
+            }
+
+            return new ManagementObjectCollection(objects);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObjectCollection : IEnumerable, IDisposable
+    {
+        private readonly List<ManagementObject> m_objects;
+
+        internal ManagementObjectCollection(List<ManagementObject> objects)
+        {
+            m_objects = objects;
+        }
+
+        public int Count
+        {
+            get { return m_objects.Count; }
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return m_objects.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObject : IDisposable
+    {
+        private readonly Dictionary<string, object> m_properties;
+
+        internal ManagementObject(Dictionary<string, object> properties)
+        {
+            m_properties = properties;
+        }
+
+        public object this[string propertyName]
+        {
+            get { return m_properties[propertyName]; }
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}

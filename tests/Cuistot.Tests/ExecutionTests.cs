@@ -1,0 +1,71 @@
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Cuistot.Tests
+{
+    public class ExecutionTests : IClassFixture<CuistotHost>
+    {
+        private readonly CuistotHost m_host;
+
+        public ExecutionTests(CuistotHost host)
+        {
+            m_host = host;
+        }
+
+        [Fact]
+        public async Task Recipe_WithVariablesSectionsAndFileInstructions_RunsToItsResult()
+        {
+            var dir = Path.Combine(m_host.Root, "cooked");
+            var recipe = $@"// variables, conditional sections, file and directory instructions
+var $dir = ""{dir}""
+var $content = """"
+var $exists = ""false""
+CreateDirectory ""make the folder"" Path: $dir
+WriteFile ""write"" Path: ""{dir}/a.txt"" Content: ""version 1.2.3""
+CopyFile ""copy"" Source: ""{dir}/a.txt"" Destination: ""{dir}/b.txt""
+MoveFile ""move"" Source: ""{dir}/b.txt"" Destination: ""{dir}/c.txt""
+FileExists ""check"" Path: ""{dir}/c.txt"" Output: $exists
+ReadFile ""read"" Path: ""{dir}/c.txt"" Output: $content
+Section ""when the copy exists"" IfAll $exists {{
+    StringReplace ""bump"" Source: $content Match: ""1.2.3"" ReplaceWith: ""2.0.0"" Output: $content
+    WriteFile ""write the bump"" Path: ""{dir}/d.txt"" Content: $content
+}}
+Section ""when it does not"" NotIfAll $exists {{
+    WriteFile ""never"" Path: ""{dir}/never.txt"" Content: ""no""
+}}
+DeleteFile ""delete"" Path: ""{dir}/a.txt""
+CreateFile ""empty file"" Path: ""{dir}/e.txt""
+WaitUntilFileExists ""wait for it"" Path: ""{dir}/e.txt"" Exists: ""true"" Timeout: ""5""
+CopyDirectory ""copy the folder"" Source: $dir Destination: ""{dir}-copy""
+MoveDirectory ""move it"" Source: ""{dir}-copy"" Destination: ""{dir}-moved""
+DirectoryExists ""moved?"" Path: ""{dir}-moved"" Output: $exists
+DeleteDirectory ""delete the folder"" Path: ""{dir}-moved"" Recursive: ""true""
+";
+            var package = await m_host.CookAsync("families", recipe);
+
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
+            Assert.Equal("version 2.0.0", File.ReadAllText(Path.Combine(dir, "d.txt")));
+            Assert.False(File.Exists(Path.Combine(dir, "never.txt")));
+            Assert.False(File.Exists(Path.Combine(dir, "a.txt")));
+            Assert.True(File.Exists(Path.Combine(dir, "e.txt")));
+            Assert.False(Directory.Exists(dir + "-copy") || Directory.Exists(dir + "-moved"));
+        }
+
+        [Fact]
+        public async Task Package_WithABrokenSignature_IsNotRun()
+        {
+            var marker = Path.Combine(m_host.Root, "unsigned-ran.txt");
+            var package = await m_host.CookAsync("tampered", $"WriteFile \"w\" Path: \"{marker}\" Content: \"x\"\n",
+                path =>
+                {
+                    var bytes = File.ReadAllBytes(path);
+                    bytes[10] ^= 0xFF;
+                    File.WriteAllBytes(path, bytes);
+                });
+
+            Assert.Equal(7 /* Failed */, (int)package["status"]);
+            Assert.False(File.Exists(marker));
+        }
+    }
+}

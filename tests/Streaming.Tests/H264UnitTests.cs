@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using DualH264Streamer;
+using Lantedor.LicensePlateManagement.PlateReader.Configuration;
+using Sharp.H264.Interfaces;
+using Xunit;
+
+namespace Streaming.Tests
+{
+    public class H264UnitTests
+    {
+        private sealed class ConsoleLogger : IPackageLogger
+        {
+            public bool IsSourceActive(string source) { return true; }
+            public void LogDebug(string source, string message, Exception exception) { }
+            public void LogError(string source, string message, Exception exception) { Console.WriteLine("ERROR " + message + " " + exception); }
+            public void LogInformation(string source, string message) { }
+            public void LogPerformance(string source, string message) { }
+            public void LogWarning(string source, string message, Exception exception) { Console.WriteLine("WARN " + message + " " + exception); }
+            public void RegisterSourceIfNecessary(string sourceName, bool isActive) { }
+        }
+
+        [Fact]
+        public void ImagesOfTheContextInputAreServedOverRtsp()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            ushort port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var hardware = new HardwareConfiguration
+            {
+                SharpCameras = new[]
+                {
+                    new SharpCamera { CameraPurpose = CameraPurpose.Context, SensorType = SensorType.Normal },
+                    new SharpCamera { CameraPurpose = CameraPurpose.Lpr, SensorType = SensorType.Normal }
+                }
+            };
+            using (var unit = new H264Unit(null, port, new ConsoleLogger(), hardware))
+            {
+                unit.Start(15);
+                Assert.Equal(Tuple.Create("VideoInput.1.h264.1.Bitrate", "1000"), unit.GetParameterValues(new[] { "VideoInput.1.h264.1.Bitrate" }).Single());
+
+                var probe = Process.Start(new ProcessStartInfo("timeout", "30 ffprobe -v error -rtsp_transport tcp -show_entries stream=codec_name,width,height -of compact rtsp://127.0.0.1:" + port + "/VideoInput/1/h264/1")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true
+                });
+                var image = new byte[640 * 480 * 3 / 2];
+                ulong number = 0;
+                bool sent = false;
+                while (!probe.WaitForExit(60))
+                {
+                    number++;
+                    image[(int)(number * 997 % (ulong)image.Length)] = (byte)number;
+                    sent |= unit.SendImage(1, image, image.Length, number, TimeSpan.FromMilliseconds(number * 66));
+                    if (number == 20)
+                    {
+                        Dictionary<string, string> status;
+                        Assert.True(unit.GetEncoderStatus(1, out status));
+                        Assert.Contains("totalFrames", status.Keys);
+                        Assert.Contains(unit.GetStreamsList(), s => s.SourceURI != null && s.SourceURI.Contains("/VideoInput/1/h264/1"));
+                    }
+                }
+                Assert.True(sent);
+                Assert.Equal("stream|codec_name=h264|width=640|height=480", probe.StandardOutput.ReadToEnd().Trim());
+                unit.Stop();
+            }
+        }
+    }
+}

@@ -1,0 +1,247 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Lantedor.UnitSimulator;
+using Lantedor.UnitSimulator.Utilities;
+using Xunit;
+
+namespace Streaming.Tests
+{
+    /// <summary>One simulated unit started as the simulator's start does, on an .h264 file made by ffmpeg.</summary>
+    public sealed class SimulatedUnitFixture : IDisposable
+    {
+        private readonly SimulatedUnits m_units = new SimulatedUnits();
+
+        public SimulatedUnitFixture()
+            : this("sample.h264", path => MakeVideo("-c:v libx264 -profile:v baseline -g 25 -bf 0 -pix_fmt yuv420p -f h264", path))
+        {
+        }
+
+        /// <summary>Writes the media file (given its path) and starts a unit streaming it.</summary>
+        internal SimulatedUnitFixture(string mediaName, Action<string> writeMedia)
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "h8sim-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            string video = Path.Combine(Folder, mediaName);
+            writeMedia(video);
+            RtspPort = FreeTcpPort();
+            string xml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Units.xml"))
+                .Replace("SimulatorFiles/VideoFiles/sample.h264", video)
+                .Replace("<Port>8554</Port>", "<Port>" + RtspPort + "</Port>");
+            string unitsXml = Path.Combine(Folder, "Units.xml");
+            File.WriteAllText(unitsXml, xml);
+            m_units.CreateUnits(1, unitsXml);
+            Unit = m_units[0];
+        }
+
+        public string Folder { get; private set; }
+
+        public Unit Unit { get; private set; }
+
+        public int RtspPort { get; private set; }
+
+        public string Http(string pathAndQuery, string postBody = null)
+        {
+            using (var client = new WebClient())
+            {
+                string url = "http://127.0.0.1:" + Unit.UnitConfig.Port + pathAndQuery;
+                return postBody == null ? client.DownloadString(url) : client.UploadString(url, postBody);
+            }
+        }
+
+        public static void MakeVideo(string ffmpegOutput, string path)
+        {
+            Run("ffmpeg", "-loglevel error -y -f lavfi -i testsrc=size=320x240:rate=25 -t 2 " + ffmpegOutput + " \"" + path + "\"");
+        }
+
+        public static string Run(string program, string arguments)
+        {
+            var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (Process process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                if (!process.WaitForExit(60000))
+                {
+                    process.Kill();
+                }
+                return output;
+            }
+        }
+
+        private static int FreeTcpPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            m_units.Dispose();
+            Unit.Dispose();
+            Directory.Delete(Folder, true);
+        }
+    }
+
+    public class SimulatorTests : IClassFixture<SimulatedUnitFixture>
+    {
+        private readonly SimulatedUnitFixture m_fixture;
+
+        public SimulatorTests(SimulatedUnitFixture fixture)
+        {
+            m_fixture = fixture;
+        }
+
+        [Fact]
+        public void ParamCgiReadsAndChangesTheUnitConfiguration()
+        {
+            Assert.Equal("General.Brand.CompanyName=Simulated\r\n#error.No.Such=501:Parameter is not supported\r\n",
+                m_fixture.Http("/api/param.cgi?req=General.Brand.CompanyName&req=No.Such"));
+            m_fixture.Http("/api/param.cgi", "VideoInput.1.Brightness=77");
+            Assert.Equal("VideoInput.1.Brightness=77\r\n", m_fixture.Http("/api/param.cgi?req=VideoInput.1.Brightness"));
+            Assert.Equal("77", m_fixture.Unit.XMLConfig.GetValue("VideoInput.1.Brightness"));
+        }
+
+        [Fact]
+        public void SimulatorCgiEventReachesTheEventStream()
+        {
+            using (var client = new TcpClient("127.0.0.1", m_fixture.Unit.UnitConfig.Port))
+            {
+                NetworkStream stream = client.GetStream();
+                byte[] request = Encoding.ASCII.GetBytes("GET /api/events.cgi?InputPin:1=on HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                stream.Write(request, 0, request.Length);
+                string received = ReadUntil(stream, "EventStreamId=");
+                Assert.StartsWith("HTTP/1.1 200", received);
+
+                m_fixture.Http("/simulator.cgi?action=InputPinClose&EntityNbr=1");
+                received = ReadUntil(stream, "<InputPin");
+                Assert.Contains("<InputPin EntityNbr=\"1\" State=\"close\" />", received);
+            }
+        }
+
+        /// <summary>Reads until a message (ending with an empty line) holding mustContain has arrived.</summary>
+        private static string ReadUntil(NetworkStream stream, string mustContain)
+        {
+            stream.ReadTimeout = 5000;
+            var text = new StringBuilder();
+            var buffer = new byte[4096];
+            while (!(text.ToString().Contains(mustContain) && text.ToString().EndsWith("\r\n\r\n")))
+            {
+                int read = stream.Read(buffer, 0, buffer.Length);
+                Assert.True(read > 0, "stream closed: " + text);
+                text.Append(Encoding.UTF8.GetString(buffer, 0, read));
+            }
+            return text.ToString();
+        }
+
+        [Fact]
+        public void DiscoveryRequestIsAnsweredWithTheUnitIdentity()
+        {
+            IPAddress address = NicUtilities.IP.Address;
+            using (var client = new UdpClient(new IPEndPoint(address, 0)))
+            {
+                int port = ((IPEndPoint)client.Client.LocalEndPoint).Port;
+                byte[] request = Encoding.ASCII.GetBytes("<DiscoveryRequest><IpAddress>" + address + "</IpAddress><Port>" + port +
+                                                         "</Port><ConnectionType>broadcast_udp</ConnectionType></DiscoveryRequest>\r\n\r\n");
+                client.Client.ReceiveTimeout = 5000;
+                client.Send(request, request.Length, new IPEndPoint(address, 48879));
+                IPEndPoint from = null;
+                string reply = Encoding.ASCII.GetString(client.Receive(ref from));
+                Assert.Contains("<HttpPort>" + m_fixture.Unit.UnitConfig.Port + "</HttpPort>", reply);
+                Assert.Contains("<MacAddress>" + m_fixture.Unit.UnitConfig.MAC + "</MacAddress>", reply);
+                Assert.Contains("<CompanyName>Simulated</CompanyName>", reply);
+            }
+        }
+
+        [Theory]
+        [InlineData("tcp")]
+        [InlineData("udp")]
+        [InlineData("http")]
+        public void RtspStreamOfTheH264FileIsAcceptedByFfprobe(string transport)
+        {
+            // RTSP over HTTP is tunnelled through the unit's HTTP server.
+            int port = transport == "http" ? m_fixture.Unit.UnitConfig.Port : m_fixture.RtspPort;
+            Assert.Equal("stream|codec_name=h264|width=320|height=240", Probe(port, transport));
+        }
+
+        [Fact]
+        public void RtspStreamOfAnNv12FileIsEncodedAndAcceptedByFfprobe()
+        {
+            using (var nv12Unit = new SimulatedUnitFixture("sample.nv12", path => SimulatedUnitFixture.MakeVideo("-pix_fmt nv12 -f rawvideo", path)))
+            {
+                // A longer analysis: under load the encoder's first key frame (with the in-band SPS)
+                // can come after ffprobe's default 5 s, and the SDP's fixed SPS would be reported.
+                Assert.Equal("stream|codec_name=h264|width=320|height=240", Probe(nv12Unit.RtspPort, "tcp", "-analyzeduration 20000000"));
+            }
+        }
+
+        [Fact]
+        public void RecordedPcapOfTheStreamIsReplayedOverRtsp()
+        {
+            // Records the unit's RTP output (started as rtpvideo.cgi does) into a capture file.
+            var packets = new List<byte[]>();
+            using (var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                ushort port = (ushort)((IPEndPoint)receiver.Client.LocalEndPoint).Port;
+                m_fixture.Unit.StartOutput((ushort)m_fixture.RtspPort, "/VideoInput/1/h264/1", ProtocolType.Udp, IPAddress.Loopback, port);
+                receiver.Client.ReceiveTimeout = 5000;
+                IPEndPoint from = null;
+                while (packets.Count < 150)
+                {
+                    packets.Add(receiver.Receive(ref from));
+                }
+                m_fixture.Unit.StopOutput((ushort)m_fixture.RtspPort, "/VideoInput/1/h264/1");
+            }
+
+            using (var pcapUnit = new SimulatedUnitFixture("sample.pcap", path => WritePcap(path, packets)))
+            {
+                Assert.Equal("stream|codec_name=h264|width=320|height=240", Probe(pcapUnit.RtspPort, "tcp"));
+            }
+        }
+
+        /// <summary>A libpcap capture (Ethernet, IPv4, UDP 127.0.0.1:5000 to :6000, 10 ms apart) and its .sdp.</summary>
+        private static void WritePcap(string path, List<byte[]> payloads)
+        {
+            using (var writer = new BinaryWriter(File.Create(path)))
+            {
+                writer.Write(0xa1b2c3d4u);
+                writer.Write((ushort)2);
+                writer.Write((ushort)4);
+                writer.Write(0);
+                writer.Write(0u);
+                writer.Write(65535u);
+                writer.Write(1u);
+                for (int i = 0; i < payloads.Count; i++)
+                {
+                    byte[] payload = payloads[i];
+                    int length = 14 + 20 + 8 + payload.Length;
+                    writer.Write((uint)(1000 + i / 100));
+                    writer.Write((uint)(i % 100 * 10000));
+                    writer.Write((uint)length);
+                    writer.Write((uint)length);
+                    writer.Write(new byte[12]);
+                    writer.Write(new byte[] { 0x08, 0x00 });
+                    writer.Write(new byte[] { 0x45, 0, (byte)((length - 14) >> 8), (byte)(length - 14), 0, 0, 0x40, 0, 64, 17, 0, 0, 127, 0, 0, 1, 127, 0, 0, 1 });
+                    writer.Write(new byte[] { 0x13, 0x88, 0x17, 0x70, (byte)((payload.Length + 8) >> 8), (byte)(payload.Length + 8), 0, 0 });
+                    writer.Write(payload);
+                }
+            }
+            File.WriteAllText(Path.ChangeExtension(path, ".sdp"),
+                "v=0\r\no=- 0 0 IN IP4 127.0.0.1\r\ns=pcap\r\nt=0 0\r\nm=video 0 RTP/AVP 96\r\na=rtpmap:96 H264/90000\r\na=fmtp:96 packetization-mode=1\r\n");
+        }
+
+        private static string Probe(int rtspPort, string transport, string options = "")
+        {
+            return SimulatedUnitFixture.Run("timeout", "40 ffprobe -v error " + options + " -rtsp_transport " + transport +
+                " -show_entries stream=codec_name,width,height -of compact rtsp://127.0.0.1:" + rtspPort + "/VideoInput/1/h264/1").Trim();
+        }
+    }
+}
