@@ -31,27 +31,27 @@ namespace Lantedor.LicensePlateManagement.PlateReader
         /// <summary>
         /// m_plateReaderInstanceId
         /// </summary>
-        private readonly Guid m_plateReaderInstanceId;
+        private Guid m_plateReaderInstanceId;
 
         /// <summary>
         /// m_serialNumber
         /// </summary>
-        private readonly string m_serialNumber;
+        private string m_serialNumber;
 
         /// <summary>
         /// m_udpDiscovery
         /// </summary>
-        private readonly UdpClient m_udpDiscovery;
+        private UdpClient m_udpDiscovery;
 
         /// <summary>
         /// WCF port
         /// </summary>
-        private readonly int m_wcfServicePort;
+        private int m_wcfServicePort;
 
         /// <summary>
         /// m_ExtensionName
         /// </summary>
-        private readonly string m_extensionName;
+        private string m_extensionName;
 
         #endregion
 
@@ -82,6 +82,19 @@ namespace Lantedor.LicensePlateManagement.PlateReader
             m_serialNumber = serialNumber;
 
             m_separateTireCameras = separateTireCameras;
+
+            Log.RegisterSourceIfNecessary(SourceName);
+        }
+
+        /// <summary>
+        /// Discovery for the container: the listening settings come with StartListening (IDiscovery),
+        /// as the extensions that start it give them.
+        /// </summary>
+        public Discovery(IPlateReader plateReader)
+        {
+            if (plateReader == null)                        throw new ArgumentNullException("plateReader");
+
+            m_plateReader = plateReader;
 
             Log.RegisterSourceIfNecessary(SourceName);
         }
@@ -197,6 +210,21 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                     Log.LogError(SourceName, "No longer listening for discovery requests.", exception);
                 }
             }
+        }
+
+        /// <summary>
+        /// Takes the listening settings (see the constructor with the same arguments) and starts listening.
+        /// </summary>
+        public void StartListening(int wcfServicePort, string serialNumber, Guid instanceId, int discoveryPort, string extensionName, bool separateTireCameras = true)
+        {
+            m_wcfServicePort = wcfServicePort;
+            m_plateReaderInstanceId = instanceId;
+            m_udpDiscovery = new UdpClient(discoveryPort, AddressFamily.InterNetwork) { EnableBroadcast = true };
+            m_extensionName = extensionName;
+            m_serialNumber = serialNumber;
+            m_separateTireCameras = separateTireCameras;
+
+            StartListening();
         }
 
         /// <summary>

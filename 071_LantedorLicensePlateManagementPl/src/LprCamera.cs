@@ -19,14 +19,12 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
-using QualaZo.Calibration.Interface.Geometry;
 using QualaZo.Common.Objects.PlateReader.Interface;
 using QualaZo.Common.Utilities;
 using QualaZo.Common.Utilities.Calibration;
 using QualaZo.Common.Utilities.Calibration.Interface;
 using QualaZo.Common.Utilities.Geometry;
 using QualaZo.LPR.Interface;
-using QualaZo.LPR.Interface.Access;
 using QualaZo.LPR.Interface.ReadStrategy;
 
 using Lantedor.CameraExposureUtilities;
@@ -740,7 +738,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
          return index;
       }
 
-      private static CameraOrientation ConvertToLprEnum(PlateReader.Configuration.CameraOrientation cameraOrientation)
+      private static CameraOrientation ConvertToLprEnum(Lantedor.LicensePlateManagement.PlateReader.Configuration.CameraOrientation cameraOrientation)
       {
          CameraOrientation orientation;
          // The two enums are matched by member name; an unmatched name falls back to LeftToRight.
@@ -748,7 +746,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
          {
             return orientation;
          }
-         return CameraOrientation.LeftToRight;
+         return CameraOrientation.LeftOriented;
       }
       /// <summary>
       /// LP Processing result callback
@@ -806,7 +804,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
 
          // Only the Successful state counts; any other state skips all post-processing below,
          // including feeding the watchdog.
-         bool bCalibrated = lprResult.State == ProcessResultState.Successful;
+         bool bCalibrated = lprResult.State == ProcessResultState.ProcessingCompleted;
 
          if (m_lprPostProcessingShouldStop)
          {

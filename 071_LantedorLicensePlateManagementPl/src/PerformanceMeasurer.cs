@@ -168,7 +168,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                 NumFramesRead = NumFramesRead == int.MaxValue ? 0 : NumFramesRead + 1;
             }
 
-            if (lprResult.State == ProcessResultState.Success)
+            if (lprResult.State == ProcessResultState.ProcessingCompleted)
             {
                 NumFramesAttempted = NumFramesAttempted == int.MaxValue ? 0 : NumFramesAttempted + 1;
             }

@@ -21,13 +21,11 @@ using Lantedor.LicensePlateManagement.PlateReader.Cameras;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.HardwareServices;
 using Lantedor.LicensePlateManagement.PlateReader.Imagers;
-using Lantedor.LicensePlateManagement.PlateReader.Properties;
 using Lantedor.LicensePlateManagement.PlateReader.Triggers;
 using Lantedor.LicensePlateManagement.Sharp.Common.Entities;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities;
 using QualaZo.Common.Utilities.Collections;
-using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.EventArgsCollection;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Positioning;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Time;
@@ -43,9 +41,10 @@ using System.Reflection;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime;
-using Lantedor.Sharp.Hal.Plateau.Event;
 using Sharp.DualH264Streamer;
 using Sharp.Hal.Emulator;
+using EnumUtility = QualaZo.Common.Utilities.EnumUtility;
+using Point2D = Lantedor.Geometry.Point2D;
 
 namespace Lantedor.LicensePlateManagement.PlateReader
 {
@@ -179,7 +178,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
         /// </summary>
         public Dictionary<string, CameraInfo> CamerasFromName { get; private set; }
 
-        public Gps CurrentGpsCoords
+        public global::Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Positioning.Gps CurrentGpsCoords
         {
             // Each read wraps the adapter's current coordinates in a new Gps object and keeps it
             // in m_currentGps. Returns null when the I/O services failed to connect or report no
@@ -189,7 +188,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                 if (m_ioServicesAdapter == null || m_ioServicesAdapter.CurrentGpsCoords == null)
                     return null;
 
-                m_currentGps = new Gps(m_ioServicesAdapter.CurrentGpsCoords);
+                m_currentGps = new global::Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Positioning.Gps(m_ioServicesAdapter.CurrentGpsCoords);
                 return m_currentGps;
             }
         }
@@ -440,7 +439,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
 
         private bool m_isLprPaused = false;
 
-        private Gps m_currentGps = null;
+        private global::Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Positioning.Gps m_currentGps = null;
 
         #endregion // Private members
 

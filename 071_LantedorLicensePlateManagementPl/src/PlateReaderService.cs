@@ -16,7 +16,6 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
-using QualaZo.Common.Objects.PlateReader.Implementation;
 using QualaZo.Common.Objects.PlateReader.Interface;
 using QualaZo.LPR.Interface;
 using Lantedor.LicensePlateManagement.Logger;
@@ -30,7 +29,6 @@ using Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.IO;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking;
 using Lantedor.Sharp.Hal;
-using Lantedor.Sharp.Hal.Client;
 using Lantedor.Sharp.Hal.Factory;
 using Sharp.Hal.Emulator;
 
@@ -367,7 +365,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                 {
                     // Gives the window the names of the HAL auxiliary inputs; this only happens on
                     // VScan hardware.
-                    MainWindow.SetInputs(halClient.GetAuxInputNames());
+                    SetMainWindowInputs(halClient.GetAuxInputNames());
                 }
             }
             catch (global::Sharp.Interfaces.CertificateNotFoundException ex)
@@ -406,6 +404,17 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                 Thread.Sleep(500);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Hands the HAL auxiliary input names to the WPF main window. A method that names a WPF
+        /// type cannot be compiled by Mono's JIT, so the call stands in its own method and the rest
+        /// of StartService runs where WPF is absent (the failure then stays in this call).
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void SetMainWindowInputs(string[] inputNames)
+        {
+            MainWindow.SetInputs(inputNames);
         }
 
         /// <summary>

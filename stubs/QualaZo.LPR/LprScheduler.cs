@@ -1,7 +1,8 @@
 // Stand-in for the absent LPR engine (QualaZo.LPR.dll): the LPR scheduler of the analytic
 // container. It keeps the engine settings per camera (regions of interest, exposure range,
 // background subtraction), checks regions of interest, splits an image into two lanes, and reads a
-// frame on its agents (BeginLpr/EndLpr) through the PlateRecognizer.
+// frame (plates through the PlateRecognizer, exposure figures through the ExposureEvaluator), on its
+// agents for BeginLpr/EndLpr.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -63,6 +64,7 @@ namespace QualaZo.LPR.Interop
         {
             var start = DateTime.UtcNow;
             var imageInfo = PlateRecognizer.Instance.Recognize(lprArguments.LprImage, lprArguments.TimeStamp, lprArguments.TimeSpan, GetRegions(lprArguments.CameraId));
+            ExposureEvaluator.Evaluate(lprArguments.LprImage, imageInfo);
             imageInfo.ProcessingTime = DateTime.UtcNow - start;
             return imageInfo;
         }

@@ -8,9 +8,11 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Newtonsoft.Json.Linq;
 using QualaZo.Common.Utilities;
 using QualaZo.Common.Utilities.Geometry;
@@ -24,8 +26,12 @@ namespace QualaZo.LPR.Interop
         /// <summary>Samples per side of the grid compared between a frame and an image.</summary>
         private const int GridSize = 32;
 
-        /// <summary>Lowest correlation of the sampled grids for a frame to be that image.</summary>
-        private const double MinimumCorrelation = 0.95;
+        /// <summary>
+        /// Lowest share of the frame's sampled grey levels that a linear mix of the image's red, green
+        /// and blue samples must explain (R squared) for the frame to be that image; the mix fits
+        /// whatever grey conversion, gain and offset the imager applied.
+        /// </summary>
+        private const double MinimumFit = 0.95;
 
         private static readonly TimeSpan RescanPeriod = TimeSpan.FromSeconds(5);
 
@@ -75,21 +81,35 @@ namespace QualaZo.LPR.Interop
                 return imageInfo;
             }
 
+            // The sampled grid shortlists the images the frame may be; when several fit (images that
+            // differ only in a small area, such as the plate), the one whose fitted mix leaves the
+            // smallest error over every pixel is the frame's.
             var samples = Sample(image.Width, image.Height, (x, y) => image.Data[y * image.Stride + x]);
+            var shortlist = new List<Tuple<KnownImage, double[], double>>();
             KnownImage best = null;
-            double bestCorrelation = MinimumCorrelation;
+            double bestFit = 0;
             foreach (var known in GetImages())
             {
                 if (known.Width != image.Width || known.Height != image.Height)
                 {
                     continue;
                 }
-                var correlation = Correlation(samples, known.Samples);
-                if (correlation >= bestCorrelation)
+                var fit = Fit(samples, known, out var weights);
+                if (fit >= MinimumFit)
                 {
-                    best = known;
-                    bestCorrelation = correlation;
+                    shortlist.Add(Tuple.Create(known, weights, fit));
+                    if (fit > bestFit)
+                    {
+                        best = known;
+                        bestFit = fit;
+                    }
                 }
+            }
+            if (shortlist.Count > 1)
+            {
+                var closest = shortlist.OrderBy(c => PixelError(image, c.Item1, c.Item2)).First();
+                best = closest.Item1;
+                bestFit = closest.Item3;
             }
 
             if (best == null || best.Plates.Count == 0)
@@ -100,10 +120,11 @@ namespace QualaZo.LPR.Interop
 
             foreach (var plate in best.Plates)
             {
-                var plateInfo = CreatePlateInfo(plate, (float)bestCorrelation, timeStamp, timeSpan, image.Width, image.Height);
-                plateInfo.RegionOfInterest = FindRegion(regions, plateInfo.Rectangle);
-                if (plateInfo.RegionOfInterest != null)
+                var plateInfo = CreatePlateInfo(plate, (float)bestFit, timeStamp, timeSpan, image.Width, image.Height);
+                var region = FindRegion(regions, plateInfo.Rectangle);
+                if (region != null)
                 {
+                    plateInfo.RegionOfInterest = region;
                     imageInfo.AddOrReplacePlate(plateInfo);
                 }
             }
@@ -213,24 +234,65 @@ namespace QualaZo.LPR.Interop
         {
             using (var bitmap = new Bitmap(file))
             {
+                int width = bitmap.Width, height = bitmap.Height;
                 var known = new KnownImage
                 {
-                    Width = bitmap.Width,
-                    Height = bitmap.Height,
+                    Width = width,
+                    Height = height,
                     ImageTime = imageTime,
                     SidecarTime = sidecarTime,
-                    Samples = Sample(bitmap.Width, bitmap.Height, (x, y) =>
-                    {
-                        var colour = bitmap.GetPixel(x, y);
-                        return (colour.R * 299 + colour.G * 587 + colour.B * 114) / 1000;
-                    }),
+                    RedPixels = new byte[width * height],
+                    GreenPixels = new byte[width * height],
+                    BluePixels = new byte[width * height],
                 };
+                var data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                try
+                {
+                    var row = new byte[data.Stride];
+                    for (int y = 0; y < height; y++)
+                    {
+                        Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, data.Stride);
+                        for (int x = 0; x < width; x++)
+                        {
+                            known.BluePixels[y * width + x] = row[3 * x];
+                            known.GreenPixels[y * width + x] = row[3 * x + 1];
+                            known.RedPixels[y * width + x] = row[3 * x + 2];
+                        }
+                    }
+                }
+                finally
+                {
+                    bitmap.UnlockBits(data);
+                }
+                known.Red = Sample(width, height, (x, y) => known.RedPixels[y * width + x]);
+                known.Green = Sample(width, height, (x, y) => known.GreenPixels[y * width + x]);
+                known.Blue = Sample(width, height, (x, y) => known.BluePixels[y * width + x]);
                 if (sidecarTime != DateTime.MinValue)
                 {
                     known.Plates.AddRange(File.ReadAllLines(sidecar).Select(ParseSidecarLine).Where(p => p != null));
                 }
                 return known;
             }
+        }
+
+        /// <summary>
+        /// Mean squared difference over every pixel between the frame and the image's mix.
+        /// </summary>
+        private static double PixelError(ISimpleImage image, KnownImage known, double[] weights)
+        {
+            double error = 0;
+            for (int y = 0; y < image.Height; y++)
+            {
+                int row = y * image.Stride, knownRow = y * known.Width;
+                for (int x = 0; x < image.Width; x++)
+                {
+                    int i = knownRow + x;
+                    double difference = image.Data[row + x]
+                        - (weights[0] * known.RedPixels[i] + weights[1] * known.GreenPixels[i] + weights[2] * known.BluePixels[i] + weights[3]);
+                    error += difference * difference;
+                }
+            }
+            return error / ((double)image.Width * image.Height);
         }
 
         private static SidecarPlate ParseSidecarLine(string line)
@@ -268,24 +330,94 @@ namespace QualaZo.LPR.Interop
         }
 
         /// <summary>
-        /// Pearson correlation of two sample grids; two flat grids correlate when their levels are close.
+        /// R squared of the least-squares fit grey = a.red + b.green + c.blue + d over the samples.
+        /// A flat frame fits only a flat image of about the same level.
         /// </summary>
-        private static double Correlation(double[] a, double[] b)
+        private static double Fit(double[] grey, KnownImage known, out double[] weights)
         {
-            double meanA = a.Average(), meanB = b.Average();
-            double covariance = 0, varianceA = 0, varianceB = 0;
-            for (int i = 0; i < a.Length; i++)
+            int n = grey.Length;
+            var columns = new[] { known.Red, known.Green, known.Blue, null };
+            var normal = new double[4, 5];
+            for (int i = 0; i < n; i++)
             {
-                covariance += (a[i] - meanA) * (b[i] - meanB);
-                varianceA += (a[i] - meanA) * (a[i] - meanA);
-                varianceB += (b[i] - meanB) * (b[i] - meanB);
+                var row = new[] { known.Red[i], known.Green[i], known.Blue[i], 1.0 };
+                for (int j = 0; j < 4; j++)
+                {
+                    for (int k = 0; k < 4; k++)
+                    {
+                        normal[j, k] += row[j] * row[k];
+                    }
+                    normal[j, 4] += row[j] * grey[i];
+                }
             }
-            const double flat = 1.0;
-            if (varianceA / a.Length < flat || varianceB / b.Length < flat)
+            for (int j = 0; j < 4; j++)
             {
-                return varianceA / a.Length < flat && varianceB / b.Length < flat && Math.Abs(meanA - meanB) < 4 ? 1.0 : 0.0;
+                // A small ridge keeps the system solvable when channels are equal (grey images) or flat.
+                normal[j, j] += 1e-6 * n;
             }
-            return covariance / Math.Sqrt(varianceA * varianceB);
+            weights = Solve(normal);
+
+            double mean = grey.Average(), total = 0, residual = 0;
+            for (int i = 0; i < n; i++)
+            {
+                double predicted = weights[0] * known.Red[i] + weights[1] * known.Green[i] + weights[2] * known.Blue[i] + weights[3];
+                residual += (grey[i] - predicted) * (grey[i] - predicted);
+                total += (grey[i] - mean) * (grey[i] - mean);
+            }
+            if (total < n)
+            {
+                bool imageFlat = columns.Take(3).All(c => Variance(c) < 1);
+                return imageFlat && Math.Abs(mean - (known.Red.Average() + known.Green.Average() + known.Blue.Average()) / 3) < 8 ? 1.0 : 0.0;
+            }
+            return 1 - residual / total;
+        }
+
+        private static double Variance(double[] values)
+        {
+            double mean = values.Average();
+            return values.Sum(v => (v - mean) * (v - mean)) / values.Length;
+        }
+
+        /// <summary>
+        /// Gauss-Jordan elimination with partial pivoting of a 4x4 system (last column: right-hand side).
+        /// </summary>
+        private static double[] Solve(double[,] system)
+        {
+            const int size = 4;
+            for (int column = 0; column < size; column++)
+            {
+                int pivot = column;
+                for (int row = column + 1; row < size; row++)
+                {
+                    if (Math.Abs(system[row, column]) > Math.Abs(system[pivot, column]))
+                    {
+                        pivot = row;
+                    }
+                }
+                for (int k = 0; k <= size; k++)
+                {
+                    var swap = system[column, k];
+                    system[column, k] = system[pivot, k];
+                    system[pivot, k] = swap;
+                }
+                for (int row = 0; row < size; row++)
+                {
+                    if (row != column && system[column, column] != 0)
+                    {
+                        double factor = system[row, column] / system[column, column];
+                        for (int k = column; k <= size; k++)
+                        {
+                            system[row, k] -= factor * system[column, k];
+                        }
+                    }
+                }
+            }
+            var solution = new double[size];
+            for (int row = 0; row < size; row++)
+            {
+                solution[row] = system[row, row] == 0 ? 0 : system[row, size] / system[row, row];
+            }
+            return solution;
         }
 
         private sealed class KnownImage
@@ -294,7 +426,12 @@ namespace QualaZo.LPR.Interop
             public int Height;
             public DateTime ImageTime;
             public DateTime SidecarTime;
-            public double[] Samples;
+            public byte[] RedPixels;
+            public byte[] GreenPixels;
+            public byte[] BluePixels;
+            public double[] Red;
+            public double[] Green;
+            public double[] Blue;
             public readonly List<SidecarPlate> Plates = new List<SidecarPlate>();
         }
 

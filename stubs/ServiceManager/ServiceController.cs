@@ -164,6 +164,10 @@ namespace System.ServiceProcess
                 try
                 {
                     Process.GetProcessById(processId);
+                    if (IsZombie(processId))
+                    {
+                        return;
+                    }
                 }
                 catch (ArgumentException)
                 {
@@ -171,6 +175,25 @@ namespace System.ServiceProcess
                 }
 
                 Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>A killed process its parent has not reaped yet (state Z in /proc) has ended.</summary>
+        private static bool IsZombie(int processId)
+        {
+            try
+            {
+                var stat = File.ReadAllText("/proc/" + processId + "/stat");
+                var end = stat.LastIndexOf(')');
+                return end > 0 && end + 2 < stat.Length && stat[end + 2] == 'Z';
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return false;
             }
         }
 
@@ -190,7 +213,7 @@ namespace System.ServiceProcess
             try
             {
                 var process = Process.GetProcessById(pid);
-                return process.HasExited ? null : process;
+                return process.HasExited || IsZombie(pid) ? null : process;
             }
             catch (ArgumentException)
             {

@@ -36,12 +36,17 @@ namespace Cuistot.Tests
             // One folder of stand-in state (file-backed registry, service table, calls of the stand-in programs) per test run.
             StandInState = Path.Combine(Path.GetTempPath(), "cuistot-tests-standins-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("CUISTOT_STANDIN_STATE", StandInState);
+            // The native kernel32 stand-in reads the process environment, which SetEnvironmentVariable leaves alone off Windows.
+            setenv("CUISTOT_STANDIN_STATE", StandInState, 1);
             // The UDP log sender writes to the port the SharpLoggerPort variable names: a free one here.
             LogListener = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
             Environment.SetEnvironmentVariable("SharpLoggerPort", ((System.Net.IPEndPoint)LogListener.Client.LocalEndPoint).Port.ToString());
             // The stand-ins of the Windows programs (sc.exe, taskkill.exe, shutdown.exe...) are found on the PATH, as the README starts the program.
             Environment.SetEnvironmentVariable("PATH", Path.Combine(AppContext.BaseDirectory, "windows-programs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int setenv(string name, string value, int overwrite);
 
         public static string StandInState { get; }
 

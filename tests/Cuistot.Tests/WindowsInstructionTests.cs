@@ -73,12 +73,19 @@ WriteFile ""keep installed"" Path: ""{dir}/service-installed.txt"" Content: $ins
             File.Copy("/bin/sleep", sleeper);
             File.SetUnixFileMode(sleeper, (UnixFileMode)0x1ed /* 755 */);
             using var sleeping = System.Diagnostics.Process.Start(sleeper, "300");
+            // A firewall rule and a scheduled task of this machine, as the stand-ins keep them; a directory to rename.
+            var state = CuistotHost.StandInState;
+            Directory.CreateDirectory(state);
+            File.WriteAllText(Path.Combine(state, "firewall.tsv"), "Cuistot test rule\tyes\n");
+            File.WriteAllText(Path.Combine(state, "tasks.tsv"), "\\CuistotTestTask\tTrue\n");
+            Directory.CreateDirectory(Path.Combine(dir, "old"));
 
             var recipe = $@"var $name = """"
 var $startsWith = """"
 var $newer = """"
 ExecuteProcess ""run"" Program: ""/usr/bin/touch"" Arguments: ""{dir}/executed.txt"" ExitCodes: ""0""
 KillProcess ""kill"" ImageName: ""cuistotsleeper.exe""
+SetComputerName ""rename"" NewName: ""cuistot-renamed""
 GetComputerName ""name"" Output: $name
 CompareInput ""compare"" Input: ""abcdef"" Comparing: ""abc"" Type: ""StartsWith"" Output: $startsWith
 VerifyVersion ""version"" Input: ""1.2.3"" ComparedTo: ""1.0.0"" Type: ""HigherThan"" Output: $newer
@@ -86,12 +93,24 @@ WriteFile ""keep"" Path: ""{dir}/misc.txt"" Content: $name
 DeviceRescan ""rescan"" OsBitsPlatform: ""X64""
 DeviceChangeState ""disable"" DeviceId: ""PCI\VEN_1"" Enabled: ""false"" OsBitsPlatform: ""X64""
 TakeOwnership ""own"" Path: ""{dir}""
+SetWriteCache ""no write cache"" DrivePath: ""\\.\C:"" Enabled: ""false""
+EnableFirewallRule ""rule off"" Name: ""Cuistot test rule"" Enabled: ""false""
+MountExt2 ""mount"" DriveIndex: ""1"" PartitionIndex: ""2"" MountLetter: ""F""
+DisableScheduledTask ""task off"" TaskName: ""CuistotTestTask""
+RenameDirectory ""rename dir"" Path: ""{dir}/old"" NewPath: ""{dir}/New""
 ";
             var package = await m_host.CookAsync("misc", recipe);
 
             Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
             Assert.True(File.Exists(Path.Combine(dir, "executed.txt")));
+            // The new computer name is pending until the restart (the running name stays).
             Assert.Equal(System.Environment.MachineName, File.ReadAllText(Path.Combine(dir, "misc.txt")));
+            Assert.Equal("cuistot-renamed\n", File.ReadAllText(Path.Combine(state, "computername.txt")));
+            Assert.Contains("WriteCacheEnabled=0", File.ReadAllText(Path.Combine(state, "diskcache-C.txt")));
+            Assert.Equal("Cuistot test rule\tno\n", File.ReadAllText(Path.Combine(state, "firewall.tsv")));
+            Assert.Equal("F:\t1\t2\n", File.ReadAllText(Path.Combine(state, "mounts.tsv")));
+            Assert.Equal("\\CuistotTestTask\tFalse\n", File.ReadAllText(Path.Combine(state, "tasks.tsv")));
+            Assert.True(Directory.Exists(Path.Combine(dir, "New")));
             Assert.True(sleeping.WaitForExit(5000));
             var calls = File.ReadAllText(Path.Combine(CuistotHost.StandInState, "calls.log"));
             Assert.Contains("x64_devcon.exe rescan", calls);

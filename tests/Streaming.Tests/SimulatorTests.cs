@@ -30,10 +30,8 @@ namespace Streaming.Tests
             Directory.CreateDirectory(Folder);
             string video = Path.Combine(Folder, mediaName);
             writeMedia(video);
-            RtspPort = FreeTcpPort();
             string xml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Units.xml"))
-                .Replace("SimulatorFiles/VideoFiles/sample.h264", video)
-                .Replace("<Port>8554</Port>", "<Port>" + RtspPort + "</Port>");
+                .Replace("SimulatorFiles/VideoFiles/sample.h264", video);
             string unitsXml = Path.Combine(Folder, "Units.xml");
             File.WriteAllText(unitsXml, xml);
             m_units.CreateUnits(1, unitsXml);
@@ -44,7 +42,11 @@ namespace Streaming.Tests
 
         public Unit Unit { get; private set; }
 
-        public int RtspPort { get; private set; }
+        /// <summary>The port CreateUnits gave the unit; its streams are served there.</summary>
+        public int RtspPort
+        {
+            get { return Unit.UnitConfig.RtspPort; }
+        }
 
         public string Http(string pathAndQuery, string postBody = null)
         {
@@ -72,15 +74,6 @@ namespace Streaming.Tests
                 }
                 return output;
             }
-        }
-
-        private static int FreeTcpPort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public void Dispose()

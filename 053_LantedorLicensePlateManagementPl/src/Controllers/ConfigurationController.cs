@@ -32,6 +32,7 @@ using IllumIDType = Lantedor.Sharp.Hal.Io.CommandManager.IllumIDType;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
 {
+    using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics.Logger;
     /// <summary>
     /// Controller responsible for the configuration of the portal.
     /// </summary>

@@ -16,6 +16,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
 {
+    using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics.Logger;
     [RoutePrefix("diskmanagement")]
     public class DiskManagementController : ApiController
     {

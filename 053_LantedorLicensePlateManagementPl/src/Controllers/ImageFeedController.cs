@@ -16,6 +16,7 @@ using System.Net.Http.Formatting;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
 {
+    using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics.Logger;
     [RoutePrefix("portal")]
     public class ImageFeedController : ApiController
     {

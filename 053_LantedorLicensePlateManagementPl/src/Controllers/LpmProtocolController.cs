@@ -9,6 +9,8 @@ using Lantedor.LicensePlateManagement.Protocol.Common.Runtime;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
 {
+    using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics.Logger;
+    using Guard = Lantedor.LicensePlateManagement.Protocol.Common.Runtime.Guard;
     /// <summary>
     /// Configure the LPM protocol of this unit.
     /// </summary>

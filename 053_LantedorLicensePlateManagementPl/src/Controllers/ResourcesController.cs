@@ -16,6 +16,7 @@ using Sharp.Interfaces;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
 {
+    using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics.Logger;
     public class ResourcesController : ApiController
     {
         private readonly ICertificateManager m_certificateManager;

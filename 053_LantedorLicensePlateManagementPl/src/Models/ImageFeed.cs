@@ -18,10 +18,13 @@ using QualaZo.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Transport;
 using Lantedor.LicensePlateManagement.Sharp.Common.Entities;
+using Lantedor.Geometry;
+using QualaZo.LPR.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models
 {
+    using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics.Logger;
     internal class ImageFeed : IImageFeed
     {
         #region Private Variables
@@ -274,7 +277,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models
 
                 // Sent while m_cameraFeeds is held, so the packet reflects the subscription map as
                 // it stands and cannot interleave with a timer tick.
-                PrepareAndSendSubscriptionPacket(licensePlate, ImageFeedType.Event);
+                PrepareAndSendSubscriptionPacket(licensePlate, ImageFeedType.BestReads);
             }
         }
 
@@ -304,7 +307,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models
 
                     if (feedPlates.Count > 0)
                     {
-                        PrepareAndSendSubscriptionPacket(feedPlates, ImageFeedType.Image);
+                        PrepareAndSendSubscriptionPacket(feedPlates, ImageFeedType.LiveImages);
                         wereImagesSent = true;
                     }
                 }
@@ -838,21 +841,21 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models
                 if (m_cameraFeeds.ContainsKey(cameraName))
                 {
                     //Remove image subscription if exists
-                    if ((((int)feedType) & ((int)ImageFeedType.Image) & ((int)m_cameraFeeds[cameraName])) == ((int)ImageFeedType.Image))
+                    if ((((int)feedType) & ((int)ImageFeedType.LiveImages) & ((int)m_cameraFeeds[cameraName])) == ((int)ImageFeedType.LiveImages))
                     {
-                        m_cameraFeeds[cameraName] ^= ImageFeedType.Image;
+                        m_cameraFeeds[cameraName] ^= ImageFeedType.LiveImages;
                     }
 
                     //Remove Event subscription if exists.
-                    if ((((int)feedType) & ((int)ImageFeedType.Event) & ((int)m_cameraFeeds[cameraName])) == ((int)ImageFeedType.Event))
+                    if ((((int)feedType) & ((int)ImageFeedType.BestReads) & ((int)m_cameraFeeds[cameraName])) == ((int)ImageFeedType.BestReads))
                     {
-                        m_cameraFeeds[cameraName] ^= ImageFeedType.Event;
+                        m_cameraFeeds[cameraName] ^= ImageFeedType.BestReads;
                     }
 
                     //Remove subscription if exists - WARNING: This should be the last check assumming its a subscription to all.
-                    if ((((int)feedType) & ((int)ImageFeedType.Both) & ((int)m_cameraFeeds[cameraName])) == ((int)ImageFeedType.Both))
+                    if ((((int)feedType) & ((int)ImageFeedType.AllReads) & ((int)m_cameraFeeds[cameraName])) == ((int)ImageFeedType.AllReads))
                     {
-                        m_cameraFeeds[cameraName] ^= ImageFeedType.Both;
+                        m_cameraFeeds[cameraName] ^= ImageFeedType.AllReads;
                     }
                 }
 

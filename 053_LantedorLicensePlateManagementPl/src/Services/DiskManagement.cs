@@ -8,6 +8,7 @@ using WebDiagnostics = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Di
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
 {
+    using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics.Logger;
     /// <summary>
     /// Frees disk space by deleting logs, persisted plate reads and the updater service cache. It
     /// also reports how much space is still reclaimable.

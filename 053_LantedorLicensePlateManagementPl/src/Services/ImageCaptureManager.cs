@@ -23,6 +23,7 @@ using Microsoft.AspNet.SignalR.Client;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
 {
+   using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics.Logger;
    /// <summary>
    /// This class is not thread safe.
    /// </summary>
@@ -811,7 +812,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
                   PlateState = lprCapture.ImageFeedInfo.State,
                   Analytics = analytics,
                   ThumbnailPoints = (from p in lprCapture.ImageFeedInfo.ThumbnailPoints
-                                     select new Sharp.Common.Entities.Point2D(p.X, p.Y)).ToList()
+                                     select new Lantedor.Geometry.Point2D(p.X, p.Y)).ToList()
                };
 
                var sb = new StringBuilder();

@@ -14,6 +14,7 @@ using Lantedor.LicensePlateManagement.Sharp.Common.Imaging;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Transport
 {
+    using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics.Logger;
     /// <summary>
     /// Http specific transport that serves push live feed.
     /// </summary>

@@ -14,6 +14,7 @@ using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Text;
+using SearchCriteria = Lantedor.LicensePlateManagement.Logger.SearchCriteria;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
 {

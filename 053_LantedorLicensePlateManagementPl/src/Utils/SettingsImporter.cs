@@ -11,6 +11,7 @@ using Lantedor.LicensePlateManagement.Sharp.Common.Entities;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
 {
+	using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics.Logger;
 	public static class SettingsImporter
 	{
         public const string OldPlateReaderName = @"\Qualazo\PlateReader\Lantedor.LicensePlateManagement.PlateReader.exe";

@@ -10,6 +10,7 @@ using Sharp.Hal.Emulator;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
 {
+    using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics.Logger;
     internal static class SettingsZip
     {
         private static readonly string HardwareConfigurationPath = HardwareAbstractionFactory.Current.Files.HardwareConfigurationPath;

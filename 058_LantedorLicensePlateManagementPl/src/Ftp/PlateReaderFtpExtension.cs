@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using QualaZo.Common.Objects.PlateReader.Interface;
+using QualaZo.LPR.Interface;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Extensions.Common;
 using Lantedor.LicensePlateManagement.Sharp.Common;
@@ -118,7 +119,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Ftp
 
         public PlateReaderFtpExtension(IStoreForwardManager storeForwardManager, IHashing hash, IPlateReaderManager plateReaderManager)
         {
-            Logger.Log.RegisterSourceIfNecessary(SourceNameVerbose);
+            Logger.Log.RegisterSourceIfNecessary(SourceNameVerbose, false);
 
             m_storeForwardManager = storeForwardManager;
             m_hash = hash;

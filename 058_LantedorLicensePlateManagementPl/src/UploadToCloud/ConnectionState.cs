@@ -41,5 +41,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.UploadToCloud
         /// Disconnected by user
         /// </summary>
         Disconnected = 7,
+
+        /// <summary>
+        /// No transport yet (the extension is not open)
+        /// </summary>
+        NotSet = 8,
     }
 }

@@ -77,7 +77,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
             m_speedEstimatorController.DeletePlateToWaitFor(plateToWaitForId);
         }
 
-        public void EditPlate(int plateId, double? speed, Api.Portal.Models.UnitOfMeasurementSpeed speedUnit, double? plateWidth, Api.Portal.Models.UnitOfMeasurementLength plateWidthUnit, double? plateDistanceToGround, Api.Portal.Models.UnitOfMeasurementLength plateDistanceToGroundUnit, Api.Portal.Models.PlateCorners plateCorners, bool deleteOtherPlatesForSamePlateToWaitFor)
+        public void EditPlate(int plateId, double? speed, Api.Portal.Models.UnitOfMeasurementSpeed speedUnit, double? plateWidth, Api.Portal.Models.UnitOfMeasurementLength plateWidthUnit, double? plateDistanceToGround, Api.Portal.Models.UnitOfMeasurementLength plateDistanceToGroundUnit, PlateCorners plateCorners, bool deleteOtherPlatesForSamePlateToWaitFor)
         {
             m_speedEstimatorController.EditPlate(plateId, speed, ConvertSpeedUnits(speedUnit), plateWidth, ConvertLengthUnit(plateWidthUnit), plateDistanceToGround, ConvertLengthUnit(plateDistanceToGroundUnit), ConvertCorners(plateCorners), deleteOtherPlatesForSamePlateToWaitFor);
         }
@@ -102,7 +102,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
             m_speedEstimatorController.StartCalibration();
         }
 
-        private static PlateCorners ConvertCorners(Api.Portal.Models.PlateCorners plateCorners)
+        private static PlateCorners ConvertCorners(PlateCorners plateCorners)
         {
             return new PlateCorners
             {
@@ -115,10 +115,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
         {
             switch (plateWidthUnit)
             {
-                case Api.Portal.Models.UnitOfMeasurementLength.Cm:
-                    return UnitOfMeasurementLength.Cm;
-                case Api.Portal.Models.UnitOfMeasurementLength.In:
-                    return UnitOfMeasurementLength.In;
+                case Api.Portal.Models.UnitOfMeasurementLength.Centimeters:
+                    return UnitOfMeasurementLength.Centimeters;
+                case Api.Portal.Models.UnitOfMeasurementLength.Inches:
+                    return UnitOfMeasurementLength.Inches;
                 default:
                     throw new System.Exception($"Unknown length unit {plateWidthUnit}");
             }
@@ -128,10 +128,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
         {
             switch (speedUnit)
             {
-                case Api.Portal.Models.UnitOfMeasurementSpeed.Kph:
-                    return UnitOfMeasurementSpeed.Kph;
-                case Api.Portal.Models.UnitOfMeasurementSpeed.Mph:
-                    return UnitOfMeasurementSpeed.Mph;
+                case Api.Portal.Models.UnitOfMeasurementSpeed.KilometersPerHour:
+                    return UnitOfMeasurementSpeed.KilometersPerHour;
+                case Api.Portal.Models.UnitOfMeasurementSpeed.MilesPerHour:
+                    return UnitOfMeasurementSpeed.MilesPerHour;
                 default:
                     throw new System.Exception($"Unknown speed unit {speedUnit}");
             }

@@ -20,6 +20,7 @@ using QualaZo.Common.Utilities.Geometry;
 using QualaZo.LPR.Interface;
 using QualaZo.LPR.VehicleDetection;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
+using CameraOrientation = QualaZo.LPR.Interface.CameraOrientation;
 using QualaZo.Common.Utilities.Factory;
 using Sharp.Hal.Emulator;
 using Lantedor.LicensePlateManagement.Logger;

@@ -7,7 +7,7 @@ using Lantedor.LicensePlateManagement.Logger;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.AutoExposure
 {
-    class AdaptiveAutoExposure : AutoExposure
+    class AdaptiveAutoExposure : AutoExposure, IAutoExposure
     {
         private readonly DirectInfluenceReadAnalyzer m_directInfluenceReadAnalyzer;
         private readonly IndependenceFromReadTester m_independenceFromReadTester;

@@ -12,7 +12,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.AutoExposure
     /// This auto-exposure policy adapts the exposure based on the quality of the detections
     /// versus the exposure parameters.
     /// </summary>
-    internal class QualityBasedAutoExposure : AutoExposure
+    internal class QualityBasedAutoExposure : AutoExposure, IAutoExposure
     {
         public QualityBasedAutoExposure(IAutoExposureControllableCamera camera, AutoExposureSettings autoExposureSettings,
                                         IList<ExposureAndGain> exposureAndGains, ILogClient logClient,

@@ -1031,6 +1031,13 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
         #region Private Methods
 
         /// <summary>
+        /// Typed forms of the base class readers (value type given by the current value).
+        /// </summary>
+        private static T ReadElementValue<T>(XmlNode node, string key, T defaultValue) => (T)ReadElementValue(node, key, defaultValue, typeof(T));
+
+        private static T[] ReadElementArray<T>(XmlNode node, string key, T[] value) => (T[])ReadElementArray(node, key, value, typeof(T[]));
+
+        /// <summary>
         /// Lets the settings loader apply one XML node to an existing instance (Deserialize is protected in the base class).
         /// </summary>
         internal void DeserializeNode(XmlElement rootElement) => Deserialize(rootElement);

@@ -1,6 +1,7 @@
 namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
 {
     using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Entities;
+    using Lantedor.LicensePlateManagement.PlateReader.Api.Portal;
     using System;
 
     public sealed class PlateReaderWebApp: IWebApp

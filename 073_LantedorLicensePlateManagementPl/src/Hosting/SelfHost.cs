@@ -67,7 +67,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
 
             configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertConverter<System.Collections.Generic.Dictionary<string, byte[]>>());
             configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertConverter<System.Collections.Generic.IDictionary<string, Sharp.Common.Entities.ImageFeedType>>());
-            configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertConverter<System.Collections.Generic.List<Sharp.Common.Entities.Point2D>>());
+            configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertConverter<System.Collections.Generic.List<Lantedor.Geometry.Point2D>>());
             configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertPlateConverter());
             configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertCustomFieldConverter());
             configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new StringEnumConverter());
@@ -114,6 +114,21 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
         /// <param name="services">The <see cref="ServicesContainer"/> to configure</param>
         private static void ConfigureServices(ServicesContainer services)
         {
+            // Web API's own test for a controller type, except that a type that can't be loaded (under
+            // Mono, Lantedor.dll's WPF-using types) is no controller instead of failing the whole scan.
+            services.Replace(typeof(System.Web.Http.Dispatcher.IHttpControllerTypeResolver), new System.Web.Http.Dispatcher.DefaultHttpControllerTypeResolver(type =>
+            {
+                try
+                {
+                    return type != null && type.IsClass && type.IsVisible && !type.IsAbstract
+                        && typeof(IHttpController).IsAssignableFrom(type)
+                        && type.Name.EndsWith("Controller", System.StringComparison.OrdinalIgnoreCase);
+                }
+                catch (System.TypeLoadException)
+                {
+                    return false;
+                }
+            }));
         }
 
         private static void RegisterHubs(IAppBuilder appBuilder, IContainer container)

@@ -19,7 +19,6 @@ using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Hubs;
 using Lantedor.LicensePlateManagement.Sharp.Common.Entities;
 using Lantedor.LicensePlateManagement.Sharp.Common.Models;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.Database.Interface;
-using Lantedor.LicensePlateManagement.Sharp.Common.Services;
 using Microsoft.AspNet.SignalR.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 using Sharp.Infrastructure.Persistence;
@@ -27,6 +26,7 @@ using Timer = System.Timers.Timer;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Models
 {
+    using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics.Logger;
     /// <summary>
     /// The <see cref="PerformanceWatcher"/> class gives the current performance of the system.
     /// </summary>

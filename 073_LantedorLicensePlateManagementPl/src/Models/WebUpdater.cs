@@ -161,7 +161,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Models
             var uploadFolder = GetUploadFolder(updateInfo);
             var webUpdaterCacheFolder = GetUploadFolder(new UpdateInfo
             {
-                Application = ApplicationType.PortalOs
+                Application = ApplicationType.SharpOS
             });
 
             var extractedZipFolders = Directory.EnumerateDirectories(webUpdaterCacheFolder);
@@ -421,13 +421,13 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Models
         {
             switch (updateInfo.Application)
             {
-                case ApplicationType.PlateReader:
+                case ApplicationType.PlateReaderServer:
                     return Path.Combine(m_uploadPath, "Plate Reader", NoVersionFolder);
                 case ApplicationType.UpdaterService:
                     return Path.Combine(m_uploadPath, "Updater Service", NoVersionFolder);
-                case ApplicationType.Firmware:
+                case ApplicationType.SharpFirmware:
                     return Path.Combine(m_uploadPath, "Sharp Firmware", NoVersionFolder);
-                case ApplicationType.PortalOs:
+                case ApplicationType.SharpOS:
                     return Path.Combine(m_uploadPath, "SharpOS", NoVersionFolder);
                 case ApplicationType.WebUpdater:
                     return Path.Combine(m_uploadPath, "Web Updater", NoVersionFolder);

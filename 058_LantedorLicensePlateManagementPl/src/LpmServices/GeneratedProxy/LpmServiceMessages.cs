@@ -128,8 +128,6 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.Gen
     [MessageContract(WrapperName = "PatrollerDisconnectRequest", WrapperNamespace = "http://www.vendor.example/QualaZo/2013/05", IsWrapped = true)]
     public class PatrollerDisconnectRequest
     {
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 0)]
-        public System.Guid PatrollerId;
     }
 
     [DebuggerStepThrough]
@@ -146,11 +144,6 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.Gen
     [MessageContract(WrapperName = "SendOffloadDataRequest", WrapperNamespace = "http://www.vendor.example/QualaZo/2013/05", IsWrapped = true)]
     public class SendOffloadDataRequest
     {
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 0)]
-        public System.Guid SenderId;
-
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 1)]
-        public byte[] Data;
     }
 
     [DebuggerStepThrough]
@@ -226,8 +219,6 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.Gen
     [MessageContract(WrapperName = "GetPatrollerUsersRequest", WrapperNamespace = "http://www.vendor.example/QualaZo/2013/05", IsWrapped = true)]
     public class GetPatrollerUsersRequest
     {
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 0)]
-        public System.Guid PatrollerId;
     }
 
     [DebuggerStepThrough]
@@ -236,8 +227,6 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.Gen
     [MessageContract(WrapperName = "GetPatrollerUsersResponse", WrapperNamespace = "http://www.vendor.example/QualaZo/2013/05", IsWrapped = true)]
     public class GetPatrollerUsersResponse
     {
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 0)]
-        public string Users;
     }
 
     [DebuggerStepThrough]
@@ -246,11 +235,6 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.Gen
     [MessageContract(WrapperName = "GetDataResponse", WrapperNamespace = "http://www.vendor.example/QualaZo/2013/05", IsWrapped = true)]
     public class GetDataResponse
     {
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 0)]
-        public string Data;
-
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 1)]
-        public string Hash;
     }
 
     [DebuggerStepThrough]
@@ -259,11 +243,6 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.Gen
     [MessageContract(WrapperName = "GetDeltaResponse", WrapperNamespace = "http://www.vendor.example/QualaZo/2013/05", IsWrapped = true)]
     public class GetDeltaResponse
     {
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 0)]
-        public string Data;
-
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 1)]
-        public string Hash;
     }
 
     [DebuggerStepThrough]
@@ -272,8 +251,6 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.Gen
     [MessageContract(WrapperName = "KeepAlivePatrollerRequest", WrapperNamespace = "http://www.vendor.example/QualaZo/2013/05", IsWrapped = true)]
     public class KeepAlivePatrollerRequest
     {
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 0)]
-        public System.Guid PatrollerId;
     }
 
     [DebuggerStepThrough]
@@ -290,8 +267,6 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.Gen
     [MessageContract(WrapperName = "GetDateTimeUtcResponse", WrapperNamespace = "http://www.vendor.example/QualaZo/2013/05", IsWrapped = true)]
     public class GetDateTimeUtcResponse
     {
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 0)]
-        public System.DateTime DateTimeUtc;
     }
 
     [DebuggerStepThrough]
@@ -300,8 +275,6 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.Gen
     [MessageContract(WrapperName = "GetSpecificPacketResponse", WrapperNamespace = "http://www.vendor.example/QualaZo/2013/05", IsWrapped = true)]
     public class GetSpecificPacketResponse
     {
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 0)]
-        public byte[] Packet;
     }
 
     [DebuggerStepThrough]
@@ -310,8 +283,6 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.Gen
     [MessageContract(WrapperName = "GetSpecificDeltaPacketResponse", WrapperNamespace = "http://www.vendor.example/QualaZo/2013/05", IsWrapped = true)]
     public class GetSpecificDeltaPacketResponse
     {
-        [MessageBodyMember(Namespace = "http://www.vendor.example/QualaZo/2013/05", Order = 0)]
-        public byte[] Packet;
     }
 
     /// <summary>

@@ -38,6 +38,8 @@ using Sharp.Hal.Emulator;
 using CameraOrientationType = QualaZo.Common.Utilities.EnumUtility.CameraOrientationType;
 using PatrollerExtension201309 = Lantedor.LicensePlateManagement.PlateReader.Configuration.SharpExtensions.PatrollerExtension201309;
 using UpdaterCommunication = Lantedor.Updater.Shared.Communication;
+using WcfHelpers = Lantedor.Communication.Bindings.BindingFactory;
+using ClockSynchronization = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Time.ClockSynchronization;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v201309
 {
@@ -49,7 +51,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
                      ConcurrencyMode = ConcurrencyMode.Multiple,
                      IncludeExceptionDetailInFaults = false,
                      UseSynchronizationContext = false)]
-    public sealed class PlateReaderMobileExtension : IPlateReaderService, IPlateReaderMobileExtension
+    public sealed partial class PlateReaderMobileExtension : IPlateReaderService, IPlateReaderMobileExtension
     {
         #region Constants
 
@@ -225,6 +227,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
             // straight to setting the flag.
             if (disposing)
             {
+                EndAllRecordings();
+
                 // Try to properly release Timer
                 try
                 {
@@ -1951,6 +1955,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
             PlateReaderServiceLicensePlate serviceLicensePlate = DataMapper.ConvertLicensePlateToPlateReaderServiceLicensePlate(bestPlate);
             OnCallbackBestPlateChanged(serviceLicensePlate);
             OnLocalBestPlateServiceChanged(serviceLicensePlate);
+            SavePlateInfo(bestPlate);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.v201309
 {
     using Sharp.Common.Objects;
+    using QualaZo.LPR.Interface;
     using Sharp.Common.Objects.Database.Interface;
     using LpmServices.GeneratedProxy;
     using Sharp.Common.Objects.PlateReader.Interface;

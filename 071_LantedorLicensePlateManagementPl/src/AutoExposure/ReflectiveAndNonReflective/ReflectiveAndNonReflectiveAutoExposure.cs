@@ -11,7 +11,7 @@ using Lantedor.CameraExposureUtilities;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.AutoExposure.ReflectiveAndNonReflective
 {
-   internal class ReflectiveAndNonReflectiveAutoExposure : AutoExposure
+   internal class ReflectiveAndNonReflectiveAutoExposure : AutoExposure, IAutoExposure
    {
       private const double Factor8BitTo12Bit = 16.0;
       private const double FlashIntensity = 1.0;

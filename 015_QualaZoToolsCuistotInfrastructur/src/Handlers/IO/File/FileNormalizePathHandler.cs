@@ -19,7 +19,9 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.IO.File
             var localPath = uri.LocalPath;
             var fullName = Path.GetFullPath(localPath);
 
-            return fullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).ToUpperInvariant();
+            // Upper case names the same path only where the file system ignores case (Windows).
+            var trimmed = fullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            return OperatingSystem.IsWindows() ? trimmed.ToUpperInvariant() : trimmed;
         }
     }
 }

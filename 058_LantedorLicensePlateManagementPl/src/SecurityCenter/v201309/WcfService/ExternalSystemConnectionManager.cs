@@ -18,6 +18,7 @@ using System.Linq;
 using System.Net;
 using QualaZo.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.GeneratedProxy;
+using Lantedor.LicensePlateManagement.PlateReader.Extensions.Common.Proxy;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.Database.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;

@@ -67,6 +67,55 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
         public Dictionary<string, CustomField> CustomFields { get; }
 
         /// <summary>
+        /// Copies the images (into the destination's own buffers) and everything read with them;
+        /// the destination keeps its unique id.
+        /// </summary>
+        public static void Copy(ImagesForAnalytics source, ImagesForAnalytics destination)
+        {
+            destination.LprCameraName = source.LprCameraName;
+            destination.ContextCameraName = source.ContextCameraName;
+            CopyImage(source.LprImage, destination.LprImage);
+            if (ReferenceEquals(source.ContextImage, source.LprImage))
+            {
+                destination.ContextImage = destination.LprImage;
+            }
+            else
+            {
+                if (destination.ContextImage == null || ReferenceEquals(destination.ContextImage, destination.LprImage))
+                {
+                    destination.ContextImage = new RawImage();
+                }
+
+                CopyImage(source.ContextImage, destination.ContextImage);
+            }
+
+            destination.TimeStamp = source.TimeStamp;
+            destination.TimeSpan = source.TimeSpan;
+            destination.ExposureIndex = source.ExposureIndex;
+            destination.IrisPosition = source.IrisPosition;
+            destination.FocusQuality = source.FocusQuality;
+            destination.ExposureInfo = source.ExposureInfo;
+            destination.SourceUrl = source.SourceUrl;
+            destination.IsWaitingForContextImage = source.IsWaitingForContextImage;
+            destination.ContextImageAssociationReliable = source.ContextImageAssociationReliable;
+            destination.ContextBoundary = source.ContextBoundary;
+            destination.UseLprImageAsContextImage = source.UseLprImageAsContextImage;
+            destination.CustomFields.Clear();
+            foreach (var pair in source.CustomFields)
+            {
+                destination.CustomFields[pair.Key] = pair.Value;
+            }
+        }
+
+        private static void CopyImage(RawImage source, RawImage destination)
+        {
+            if (source != null)
+            {
+                destination.Copy(source);
+            }
+        }
+
+        /// <summary>
         /// Copies a new LPR image into this instance and takes over what the image carries (time,
         /// exposure, iris, focus); what a previous use left (exposure info, custom fields) is cleared.
         /// </summary>

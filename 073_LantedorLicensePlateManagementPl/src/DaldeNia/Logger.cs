@@ -1,0 +1,31 @@
+using System.Diagnostics;
+
+namespace Lantedor.LicensePlateManagement.PlateReader.DaldeNia.Diagnostics
+{
+    /// <summary>
+    /// The logger of @Sharp.
+    /// </summary>
+    public static class Logger
+    {
+        #region Properties
+
+        /// <summary>
+        /// Gets the current instance of the default TraceSource.
+        /// </summary>
+        public static TraceSource Current { get; private set; }
+
+        #endregion
+
+        #region Constructors
+
+        /// <summary>
+        /// Create default trace source
+        /// </summary>
+        static Logger()
+        {
+            Current = new TraceSource("PlateReader.DaldeNia", SourceLevels.All);
+        }
+
+        #endregion
+    }
+}

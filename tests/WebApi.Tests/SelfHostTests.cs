@@ -1,0 +1,213 @@
+using System;
+using System.Collections.Generic;
+using System.IdentityModel.Tokens.Jwt;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using Autofac;
+using Autofac.Integration.WebApi;
+using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Entities;
+using Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting;
+using Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities;
+using Lantedor.LicensePlateManagement.Sharp.Common.Objects.Database.Interface;
+using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.IO;
+using Microsoft.AspNet.SignalR;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.IdentityModel.Tokens;
+using Sharp.Infrastructure.Persistence;
+using Sharp.Interfaces;
+using Xunit;
+
+namespace WebApi.Tests
+{
+    // The web host as 071 starts it: the controllers of the three API assemblies registered by name,
+    // SelfHost.Configure(container), then WebAppFactory.CreateWebApp on the configured addresses
+    // (ports above 1024 here), with the plates store on a SQLite file.
+    public sealed class WebHostFixture : IDisposable
+    {
+        public const int Port = 18480;
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "WebApiTests", Guid.NewGuid().ToString("N"));
+        private readonly IContainer m_container;
+        private readonly IWebApp m_webApp;
+
+        public WebHostFixture()
+        {
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText("jwtkey.txt", "the web api tests' shared secret key");
+            File.WriteAllText("ha1.txt", "tester:Sharp:" + SelfHostTests.Md5("tester:Sharp:secret") + Environment.NewLine);
+
+            var database = Path.Combine(Folder, "StoreAndForward.db");
+            var builder = new ContainerBuilder();
+            builder.RegisterApiControllers(Assembly.Load("Sharp.Api.Portal")).PropertiesAutowired();
+            builder.RegisterApiControllers(Assembly.Load("Sharp.Api.DaldeNia")).PropertiesAutowired();
+            builder.RegisterApiControllers(Assembly.Load("Sharp.Api.Integration")).PropertiesAutowired();
+            builder.Register<PlatesContext>(c =>
+            {
+                var context = new PlatesContext(new DbContextOptionsBuilder<PlatesContext>().UseSqlite($"Data Source={database}", null).Options);
+                context.Database.EnsureCreated();
+                return context;
+            });
+            builder.RegisterType<PlatesRepository>().As<IPlatesRepository>().SingleInstance();
+            builder.RegisterType<DiskManagement>().As<IDiskManagement>();
+            builder.RegisterInstance(new DefaultDependencyResolver()).As<IDependencyResolver>();
+            m_container = builder.Build();
+
+            SelfHost.Configure(m_container);
+            m_webApp = WebAppFactory.CreateWebApp(null, null, new Config($"http://+:{Port}/api/", $"http://+:{Port + 1}/api/"));
+        }
+
+        public IPlatesRepository Plates => m_container.Resolve<IPlatesRepository>();
+
+        public void Dispose()
+        {
+            m_webApp.Dispose();
+            m_container.Dispose();
+        }
+
+        private sealed class Config : IWebAppConfig
+        {
+            public Config(string primary, string secondary)
+            {
+                PrimaryHostUrl = primary;
+                SecondaryHostUrl = secondary;
+            }
+
+            public string CertificateThumbprint => null;
+            public string PrimaryHostUrl { get; }
+            public string SecondaryHostUrl { get; }
+            public bool IsSecured => false;
+            public uint PrimaryPort => Port;
+            public string PrimaryScheme => "http";
+            public uint SecondaryPort => Port + 1;
+            public string SecondaryScheme => "http";
+            public ICertificateManager CertificateManager => null;
+            public void Prefer() { }
+        }
+    }
+
+    public class SelfHostTests : IClassFixture<WebHostFixture>
+    {
+        private readonly WebHostFixture m_host;
+
+        public SelfHostTests(WebHostFixture host)
+        {
+            m_host = host;
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AJwtSignedWithTheKeyFileIsAcceptedInTheHeaderOrTheQuery(bool inHeader)
+        {
+            var token = MintToken(File.ReadAllText("jwtkey.txt"));
+            var response = inHeader
+                ? Get("diskmanagement/nbOfReads", "Authorization: Bearer " + token)
+                : Get("diskmanagement/nbOfReads?access_token=" + token);
+
+            Assert.Equal(200, response.Status);
+        }
+
+        [Fact]
+        public void OtherRequestsAreRefusedWithADigestChallengeAndTheSecurityHeaders()
+        {
+            var anonymous = Get("diskmanagement/nbOfReads");
+            var otherKey = Get("diskmanagement/nbOfReads", "Authorization: Bearer " + MintToken("not the key of the key file"));
+
+            Assert.Equal(401, anonymous.Status);
+            Assert.Equal(401, otherKey.Status);
+            Assert.StartsWith("Digest realm=\"Sharp\"", anonymous.Headers["WWW-Authenticate"]);
+            Assert.Equal("nosniff", anonymous.Headers["X-Content-Type-Options"]);
+            Assert.Equal("SAMEORIGIN", anonymous.Headers["X-Frame-Options"]);
+        }
+
+        [Theory]
+        [InlineData("secret", 200)]
+        [InlineData("wrong", 401)]
+        public void DigestIsCheckedAgainstTheHa1File(string password, int expected)
+        {
+            var challenge = Get("diskmanagement/nbOfReads").Headers["WWW-Authenticate"];
+            var nonce = challenge.Split(new[] { "nonce=\"" }, StringSplitOptions.None)[1].Split('"')[0];
+            const string uri = "/api/diskmanagement/nbOfReads";
+            var answer = Md5($"{Md5("tester:Sharp:" + password)}:{nonce}:00000001:abc:auth:{Md5("GET:" + uri)}");
+            var header = $"Authorization: Digest username=\"tester\", realm=\"Sharp\", nonce=\"{nonce}\", uri=\"{uri}\", qop=auth, nc=00000001, cnonce=\"abc\", response=\"{answer}\"";
+
+            Assert.Equal(expected, Get("diskmanagement/nbOfReads", header).Status);
+        }
+
+        [Fact]
+        public void TheUnitCallingItselfNeedsNoCredentials()
+        {
+            Assert.Equal(200, Get("diskmanagement/nbOfReads", null, IPAddress.Loopback).Status);
+        }
+
+        [Fact]
+        public void DiskManagementCountsTheStoredReads()
+        {
+            var before = m_host.Plates.NumberOfStoredPlates();
+            m_host.Plates.AddPlate(new Envelope(new Plate { Id = Guid.NewGuid(), PlateRead = "ABC123", TimeStamp = DateTime.Now }));
+
+            var response = Get("diskmanagement/nbOfReads", "Authorization: Bearer " + MintToken(File.ReadAllText("jwtkey.txt")));
+
+            Assert.Equal((before + 1).ToString(), response.Body);
+        }
+
+        internal static string Md5(string text)
+        {
+            using (var md5 = MD5.Create())
+            {
+                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
+            }
+        }
+
+        private static string MintToken(string key)
+        {
+            var credentials = new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key)), SecurityAlgorithms.HmacSha256);
+            var token = new JwtSecurityToken(claims: new[] { new System.Security.Claims.Claim("name", "tester") },
+                                             expires: DateTime.UtcNow.AddMinutes(5), signingCredentials: credentials);
+            return new JwtSecurityTokenHandler().WriteToken(token);
+        }
+
+        // Plain HTTP/1.1 over a socket bound to a chosen loopback address: from 127.0.0.2 the host sees
+        // another machine's request (its own address is 127.0.0.1); from 127.0.0.1 it sees itself.
+        private static Response Get(string path, string header = null, IPAddress from = null)
+        {
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                socket.Bind(new IPEndPoint(from ?? IPAddress.Parse("127.0.0.2"), 0));
+                socket.Connect(IPAddress.Loopback, WebHostFixture.Port);
+                using (var stream = new NetworkStream(socket))
+                {
+                    var request = $"GET /api/{path} HTTP/1.1\r\nHost: 127.0.0.1:{WebHostFixture.Port}\r\n" + (header == null ? "" : header + "\r\n") + "Connection: close\r\n\r\n";
+                    var bytes = Encoding.ASCII.GetBytes(request);
+                    stream.Write(bytes, 0, bytes.Length);
+                    var text = new StreamReader(stream).ReadToEnd();
+                    var parts = text.Split(new[] { "\r\n\r\n" }, 2, StringSplitOptions.None);
+                    var lines = parts[0].Split(new[] { "\r\n" }, StringSplitOptions.None);
+                    var headers = lines.Skip(1).Select(l => l.Split(new[] { ':' }, 2)).Where(p => p.Length == 2)
+                        .GroupBy(p => p[0].Trim(), StringComparer.OrdinalIgnoreCase)
+                        .ToDictionary(g => g.Key, g => g.First()[1].Trim(), StringComparer.OrdinalIgnoreCase);
+                    return new Response { Status = int.Parse(lines[0].Split(' ')[1]), Headers = headers, Body = parts.Length > 1 ? parts[1] : "" };
+                }
+            }
+        }
+
+        private sealed class Envelope : IPlateEnvelope
+        {
+            public Envelope(Plate plate) { Plate = plate; }
+            public Plate Plate { get; }
+            public void StartUse() { }
+            public void EndUse() { }
+        }
+
+        private sealed class Response
+        {
+            public int Status;
+            public Dictionary<string, string> Headers;
+            public string Body;
+        }
+    }
+}
