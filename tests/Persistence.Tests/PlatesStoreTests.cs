@@ -64,7 +64,7 @@ namespace Persistence.Tests
 
         private static Guid Store(IPlatesRepository repository, string read, DateTime timeStamp)
         {
-            var plate = new Plate { Id = Guid.NewGuid(), PlateRead = read, TimeStamp = timeStamp };
+            var plate = new Plate { Id = Guid.NewGuid(), PlateRead = read, TimeStamp = timeStamp, PlateImage = new byte[100000], PlateImageSize = 100000 };
             repository.AddPlate(new Envelope(plate));
             return plate.Id;
         }

@@ -22,7 +22,7 @@ namespace Updater.Tests
         {
             foreach (var process in new[] { m_updater, m_provider })
             {
-                try { if (process != null && !process.HasExited) process.Kill(); } catch (Exception) { }
+                try { if (process != null) { process.Kill(); process.WaitForExit(5000); } } catch (Exception) { }
             }
             foreach (var pidFile in Directory.GetFiles(m_root, "*.pid", SearchOption.AllDirectories))
             {
