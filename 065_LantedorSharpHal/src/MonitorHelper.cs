@@ -267,7 +267,7 @@ namespace Lantedor.Sharp.Hal
                 statusNodes.Add(node);
 
                 IlluminatorStatusFlags i_status= i_cmu.GetStatusFlags();
-                i_status &= ~(IlluminatorStatusFlags.Weak1Current | IlluminatorStatusFlags.Weak2Current | IlluminatorStatusFlags.Led1Voltage | IlluminatorStatusFlags.Led2Voltage);
+                i_status &= ~(IlluminatorStatusFlags.LprRunning | IlluminatorStatusFlags.ContextRunning | IlluminatorStatusFlags.Led1Voltage | IlluminatorStatusFlags.Led2Voltage);
                 node = new NodeValue(Interface.Cmui, Source.Cmu, Info.SystemFaults, (int)i_status, s_platereaderRunning ? status : Status.NotRunning);
                 valueNodes.Add(node);
 
@@ -651,11 +651,11 @@ namespace Lantedor.Sharp.Hal
                     commStatus = isRunning ? Status.Valid : Status.NotRunning;
                     poeStatus = (isRunning && poePlus) ? Status.Valid : Status.NotRunning;
                 }
-                node = new NodeStatus(Interface.Cmui, Source.Pmu, Info.PoeLowPower, !poeLowPowerFlag, productionStatus);
+                node = new NodeStatus(Interface.Cmui, Source.Pmu, Info.PoeLowPower, poeLowPowerFlag, productionStatus);
                 statusNodes.Add(node);
                 node = new NodeStatus(Interface.Hal, Source.Poe, Info.PoeClassSupported, poePlus, commStatus);
                 statusNodes.Add(node);
-                node = new NodeStatus(Interface.Hal, Source.Poe, Info.PoeLowPower, !poeLowPower, poeStatus);
+                node = new NodeStatus(Interface.Hal, Source.Poe, Info.PoeLowPower, poeLowPower, poeStatus);
                 statusNodes.Add(node);
 
                 bool poeMetric;
@@ -664,7 +664,7 @@ namespace Lantedor.Sharp.Hal
                 else
                     poeMetric = poeLowPowerFlag;
 
-                node = new NodeStatus(Interface.Hal, Source.Hal, Info.PoeLowPower, !poeMetric, productionStatus);
+                node = new NodeStatus(Interface.Hal, Source.Hal, Info.PoeLowPower, poeMetric, productionStatus);
                 statusNodes.Add(node);
 
                 if (!poeLowPowerFlag && !startPoe)

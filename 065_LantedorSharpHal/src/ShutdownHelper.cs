@@ -1,6 +1,7 @@
+extern alias servicemanager;
 using System;
 using System.Collections.Generic;
-using System.ServiceProcess;
+using servicemanager::System.ServiceProcess;
 using System.Threading;
 
 namespace Lantedor.Sharp.Hal

@@ -48,6 +48,9 @@ using Microsoft.AspNet.SignalR.Infrastructure;
 
 namespace Lantedor.LicensePlateManagement.PlateReader
 {
+    // 026's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
+    using Network = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking.Network;
+
     /// <summary>
     /// Container containing all services
     /// </summary>

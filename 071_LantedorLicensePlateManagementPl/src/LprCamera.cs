@@ -340,7 +340,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
          Point2d imageCenter = new Point2d((m_camera.Width - 1) * 0.5, (m_camera.Height - 1) * 0.5);
          CalibrationContext context = new CalibrationContext(
             new CalibrationParameters(pixelsize, imageCenter, 0.0, new Size(m_camera.Width, m_camera.Height))
-            { FocalDistance = -1 });
+            { FocalDistance = -1 }, null);
          return context;
       }
 

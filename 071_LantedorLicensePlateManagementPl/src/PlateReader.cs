@@ -48,6 +48,9 @@ using Point2D = Lantedor.Geometry.Point2D;
 
 namespace Lantedor.LicensePlateManagement.PlateReader
 {
+    // 026's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
+    using Network = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking.Network;
+
     /// <summary>
     /// Most public members look a camera up in a case-insensitive name map and return a neutral
     /// value (null, false, 0, -1 or Estimated) when the name is unknown rather than throwing.
@@ -848,7 +851,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
             Action finishedAutoFocus = () => HalHelper.TryHalOperation(client => client.SetStatusLedFocusMode(false), "Deactivating SetStatusLedFocusMode", LogHeader);
             Action startedAutoFocus = () => HalHelper.TryHalOperation(client => client.SetStatusLedFocusMode(true), "Activating SetStatusLedFocusMode", LogHeader);
 
-            var retVal = camera.BeginZoomAndFocus(timeout, startingAutoFocus: startedAutoFocus ,autoFocusFinished: finishedAutoFocus);
+            var retVal = camera.BeginZoomAndFocus(timeout, actionToPerformOnStart: startedAutoFocus, actionToPerformOnEnd: finishedAutoFocus);
 
             return retVal;
         }
@@ -1292,7 +1295,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                 using (var halClient = HalClientFactory.CreateAndConnect())
                 {
                     bool[] outputStates = halClient.GetRelays();
-                    return outputStates[output] ? OutputState.Enabled : OutputState.Disabled;
+                    return outputStates[output] ? OutputState.On : OutputState.Off;
                 }
             }
             catch (Exception ex)
@@ -1312,7 +1315,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
         {
              // Frame rate comes from the plain camera. Every other rate type comes from the LPR
              // camera. Unknown names yield 0.0 either way.
-             if (rate == RateType.Framerate)
+             if (rate == RateType.Frame)
             {
                 var camera = m_camerasFromName[cameraName];
                 
@@ -1617,7 +1620,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
         public void SetOutputState(string outputName, OutputState state)
         {
             // We accept only Enable or Disable.
-            if (OutputState.Enabled != state && OutputState.Disabled != state)
+            if (OutputState.On != state && OutputState.Off != state)
                 return;
 
             // Any other state is dropped without a log entry. The relay is looked up by exact,
@@ -1628,7 +1631,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                 var output = GetOutputIndex(outputName);
                 using (var halClient = HalClientFactory.CreateAndConnect())
                 {
-                    halClient.SetRelay(output, enabled: (state == OutputState.Enabled));
+                    halClient.SetRelay(output, enabled: (state == OutputState.On));
                 }
             }
             catch (Exception ex)
@@ -1651,7 +1654,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
             var zones = new NamedRegions();
 
             // Compute point that are relative to the image
-            var imagePoints = coordinates?.Select(c => new Point(c.X, c.Y)).ToArray();
+            var imagePoints = coordinates?.Select(c => new Point((int)c.X, (int)c.Y)).ToArray();
             if (lprCamera != null)
             {
                 zones.DefaultRegion = imagePoints;

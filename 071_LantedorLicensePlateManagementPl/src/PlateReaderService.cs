@@ -19,7 +19,6 @@ using Autofac;
 using QualaZo.Common.Objects.PlateReader.Interface;
 using QualaZo.LPR.Interface;
 using Lantedor.LicensePlateManagement.Logger;
-using Lantedor.LicensePlateManagement.PlateReader.Api.Integration.Channels;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Entities;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;

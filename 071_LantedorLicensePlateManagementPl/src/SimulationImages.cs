@@ -55,7 +55,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
             //Convert image file to raw image
             IImage drawableImageForegroundImage = forceToGrayscale ? ImageConverter.ConvertBitmapToGrayScale(bitmap) : ImageConverter.ConvertBitmapToNV12(bitmap);
 
-            var format = forceToGrayscale ? ImageColorFormat.StandardGrayscale : ImageColorFormat.Nv12;
+            var format = forceToGrayscale ? ImageColorFormat.GreyScale : ImageColorFormat.NV12;
 
             var rawImage = new RawImage(drawableImageForegroundImage.Width, drawableImageForegroundImage.Height, format, drawableImageForegroundImage.Data, false, imageStamp) { ExposureIndex = exposureIndex };
 

@@ -47,7 +47,7 @@ enum { CLS_ACK = 1, CLS_IO = 2, CLS_ILLUM = 3, CLS_LENS = 4, CLS_MONITOR = 5, CL
        CLS_LED = 7, CLS_KEEPALIVE = 8, CLS_PWRDELAY = 9, CLS_HALMEMORY = 10, CLS_HUMIDITY = 11 };
 
 /* The firmware this stand-in board carries: major, minor, scm build, unstable flag. */
-static const uint8_t CmuFirmware[5] = { 3, 2, 0x39, 0x01, 0 };   /* 3.2.313.0 */
+static const uint8_t CmuFirmware[5] = { 1, 7, 0xC4, 0x09, 0 };   /* 1.7.2500.0 */
 static const uint8_t PmuFirmware[5] = { 1, 7, 0x2A, 0x00, 0 };   /* 1.7.42.0 */
 static const uint8_t PmuBootVersion[5] = { 0, 1, 0, 1, 0 };      /* running app; factory 1.0; boot 1.0 */
 static const uint32_t ProductionIdPins = 0x05;                   /* PCB 1.1 */
@@ -158,10 +158,11 @@ static int cmu_reply(const uint8_t *p, int len, uint8_t cls, uint8_t type, uint8
         switch (type) {
         case 0: if (len != 1) return -1; return ack(out, 1, cls, type);
         case 1: {
-            /* HDC1080 raw readings: temperature = raw * 165 / 65536 - 40, humidity = raw * 100 / 65536. */
+            /* The CMU converts the sensor's readings: temperature in C * 100, humidity in %RH * 100
+               (the board's air is at 40 %RH). */
             if (len != 1) return -1;
-            int16_t raw = p[0] == 0 ? (int16_t)((board_temperature() / 256.0 + 40) * 65536 / 165) : (int16_t)(40 * 65536 / 100);
-            return frame(out, cls, type, &raw, 2);
+            int16_t value = p[0] == 0 ? (int16_t)(board_temperature() * 100 / 256) : (int16_t)(40 * 100);
+            return frame(out, cls, type, &value, 2);
         }
         case 2: if (len != 1) return -1; board.heater = p[0]; return ack(out, 1, cls, type);
         case 3: { uint16_t id = 0x1050; return frame(out, cls, type, &id, 2); }
@@ -200,7 +201,8 @@ static int pmu_reply(const uint8_t *p, int len, uint8_t cls, uint8_t type, uint8
                                2500, 1350, 900, 0, 1050, 1500 };
             return frame(out, cls, type, v, sizeof v);
         }
-        if (type == 1) { uint8_t f[11] = { 1, 4, 0x00, 0x12, 0x7A, 0x00, 0x00, 0x0E, 0x27, 0x07, 0 }; return frame(out, cls, type, f, 11); }
+        /* Platform, PoE class, HSE clock 25 MHz, system clock 120 MHz, production jumper off. */
+        if (type == 1) { uint8_t f[11] = { 1, 4, 0x40, 0x78, 0x7D, 0x01, 0x00, 0x0E, 0x27, 0x07, 0 }; return frame(out, cls, type, f, 11); }
         if (type == 2) { uint32_t up = (uint32_t)(time(NULL) - board.started); return frame(out, cls, type, &up, 4); }
         if (type == 3) { uint32_t info = 1; return frame(out, cls, type, &info, 4); }
         return -1;

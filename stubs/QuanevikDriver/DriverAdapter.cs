@@ -3,7 +3,8 @@
  * registers, I2C controllers, frame sequencer, DMA buffer manager), which can't be had here.
  * Compiled into 022's assembly (Quanevik.csproj). The FPGA is one register file shared by every
  * adapter of the process, with the few parts that answer on their own: the GPIO inputs and
- * version register describing the board, the two I2C masters with an Aptina AR0134 sensor on
+ * version register describing the board, the monitoring registers of a healthy FPGA (status
+ * bits, clock counters, exposure delta T, XADC temperature), the two I2C masters with an Aptina AR0134 sensor on
  * each, the HiSPI receivers, the VDMA reset and halted bits. The sequencer keeps the commands it
  * is given and plays them at each frame; the buffer manager fills the ring buffers handed to
  * SetRingBuffer with frames (GetPair), 30 a second, synthetic or read from the files of the
@@ -47,10 +48,10 @@ namespace Quanevik
             public uint BufmanEnabled;
         }
 
-        // The board this stand-in carries: FPGA binary 3.7.0123, an LPR camera (chip select high,
+        // The board this stand-in carries: FPGA binary 1.7.2500, an LPR camera (chip select high,
         // assembly 1) and a context camera (chip select low, assembly 1) on the GPIO0 inputs.
         private const uint FpgaVersionAddress = 0x40008;
-        private const uint FpgaVersion = 0x03070123;
+        private const uint FpgaVersion = 0x01072500;
         private const uint Gpio0Address = 0x40000;
         private const uint LprReceiverStatusAddress = 0x7000C;
         private static readonly uint[] VdmaBases = { 0xC0000, 0xE0000, 0xF0000, 0x100000 };
@@ -62,7 +63,27 @@ namespace Quanevik
         private const uint Gpio0Inputs = 0x1000u | (1u << 9) | (1u << 14);
 
         private static readonly object s_lock = new object();
-        private static readonly Dictionary<uint, uint> s_registers = new Dictionary<uint, uint>();
+        // The monitoring registers of a healthy FPGA: status bits (DDR3 calibrated and PLLs locked,
+        // active high; no DMA/PCIe errors), the clock counters (200 MHz and 25 MHz), the exposure
+        // delta T counter and its min/max (2000 us in 62.5 MHz ticks), the XADC die temperature and
+        // its max/min (12-bit readings in the upper bits: about 45, 47 and 42 C). A test writes
+        // these registers to make the board unhealthy.
+        private const uint StatusBitsAddress = 0xD0000;
+        private const uint DeltaTAddress = 0xB0054;
+        private const uint DeltaTMinAddress = 0xB0058;
+        private const uint DeltaTMaxAddress = 0xB005C;
+        private static readonly Dictionary<uint, uint> s_registers = new Dictionary<uint, uint>
+        {
+            { StatusBitsAddress, 0x0F },
+            { 0xB0048, 5078125 },
+            { 0xB004C, 2500000 },
+            { DeltaTAddress, 125000 },
+            { DeltaTMinAddress, 125000 },
+            { DeltaTMaxAddress, 125000 },
+            { 0xC0200, 2585u << 4 },
+            { 0xC0280, 2600u << 4 },
+            { 0xC0290, 2560u << 4 },
+        };
         private static readonly List<SequencerCommand> s_runOnce = new List<SequencerCommand>();
         private static readonly Dictionary<int, List<SequencerCommand>> s_repeated = new Dictionary<int, List<SequencerCommand>>();
         private static GetCountsInfo s_counts;
@@ -117,6 +138,9 @@ namespace Quanevik
                     return bus.Read(address - bus.BaseAddress, value);
                 if (address == Gpio0Address)
                     return (value & ~Gpio0InputMask) | Gpio0Inputs;
+                // Cleared min/max of the exposure delta T take the next frame's measurement.
+                if ((address == DeltaTMinAddress || address == DeltaTMaxAddress) && value == 0)
+                    return s_registers[DeltaTAddress];
                 return value;
             }
         }

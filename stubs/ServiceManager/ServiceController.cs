@@ -101,6 +101,9 @@ namespace System.ServiceProcess
             var commandLine = File.ReadAllText(CommandFile).Trim();
             var process = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"exec " + commandLine.Replace("\"", "\\\"") + "\"") { UseShellExecute = false });
             File.WriteAllText(PidFile, process.Id.ToString());
+
+            // The service's process is this one's child: waiting for it reaps it as soon as it ends.
+            new Thread(() => process.WaitForExit()) { IsBackground = true }.Start();
         }
 
         public void Stop()

@@ -83,7 +83,7 @@ namespace HalService.Tests
                             PcbInfoIsValid = true, LprCmosInfoIsValid = true, CtxCmosInfoIsValid = true
                         }));
                         var versions = client.GetFirmwareVersions(1);
-                        Assert.Contains("Cmui_Cmu_FirmVersion|3.2.313.0", versions);
+                        Assert.Contains("Cmui_Cmu_FirmVersion|1.7.2500.0", versions);
                         Assert.Contains("Evoi_LprCam_CmosVersion|1876.8704", versions);
                         Assert.Equal("True", client.StartCameraLocate(0, 5));
                         Assert.Contains(client.GetMonitorData(1), x => x.StartsWith("Cmui_Pmu_Supply12v0psVoltage|12"));
@@ -117,6 +117,42 @@ namespace HalService.Tests
         }
 
         [Fact]
+        public void ThePlateReaderRestartActionRestartsTheService()
+        {
+            var services = Path.Combine(Path.GetTempPath(), "hal-services-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(services);
+            File.WriteAllText(Path.Combine(services, "LantedorPlateReader.service"), "sleep 300");
+            var pidFile = Path.Combine(services, "LantedorPlateReader.pid");
+            var running = Process.Start("sleep", "300");
+            File.WriteAllText(pidFile, running.Id.ToString());
+            Environment.SetEnvironmentVariable("LANTEDOR_SERVICES", services);
+            int restarted = 0;
+            try
+            {
+                var actions = new ActionsHelper(true, new PoeManager());
+                Assert.True(actions.RunAction(FailAction.RestartPlatereader));
+
+                Assert.True(running.WaitForExit(1000));
+                restarted = int.Parse(File.ReadAllText(pidFile));
+                Assert.NotEqual(running.Id, restarted);
+                Assert.False(Process.GetProcessById(restarted).HasExited);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LANTEDOR_SERVICES", null);
+                if (!running.HasExited)
+                {
+                    running.Kill();
+                }
+                if (restarted != 0)
+                {
+                    Process.Start("kill", restarted.ToString()).WaitForExit();
+                }
+                Directory.Delete(services, true);
+            }
+        }
+
+        [Fact]
         public void SharpEvoRefreshesTheWatchdogAndShowsHealthFailuresOnTheLed()
         {
             var evo = new SharpEvo();
@@ -133,10 +169,9 @@ namespace HalService.Tests
                 Thread.Sleep(12000);
 
                 Assert.Equal(1, keepalive.GetKeepaliveStatus().OnOff);
-                // The stand-in board's readings and versions are out of the limits: the health monitor
-                // shows a failure (no PoE+ without an I210, out-of-range firmware versions...) on the LED.
-                Assert.Contains(evo.GetLedDisplayStatus(), new[] { CommandManager.LedDisplay.OverTemperatureShutdown,
-                    CommandManager.LedDisplay.PoePlusVoltageBelowSpecifictation, CommandManager.LedDisplay.ComponentFailure });
+                // The stand-in board is healthy, but this machine has no I210 and the driver versions
+                // come from WMI, which Mono lacks: the health monitor shows a component failure on the LED.
+                Assert.Equal(CommandManager.LedDisplay.ComponentFailure, evo.GetLedDisplayStatus());
                 var led = new LedController();
                 Assert.StartsWith("RR", led.GetMessage(led.GetState()));
             }

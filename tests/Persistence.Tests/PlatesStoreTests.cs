@@ -5,6 +5,7 @@ using Autofac;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.Database.Interface;
 using Microsoft.EntityFrameworkCore;
 using Sharp.Infrastructure.Persistence;
+using Sharp.Infrastructure.Persistence.DbContextOptionsExtension;
 using Xunit;
 
 namespace Persistence.Tests
@@ -16,6 +17,8 @@ namespace Persistence.Tests
         private readonly string m_folder = Path.Combine(Path.GetTempPath(), "PlatesStoreTests", Guid.NewGuid().ToString("N"));
         private readonly IContainer m_container;
 
+        private bool m_diskRefused;
+
         public PlatesStoreTests()
         {
             Directory.CreateDirectory(m_folder);
@@ -23,7 +26,8 @@ namespace Persistence.Tests
             var builder = new ContainerBuilder();
             builder.Register<PlatesContext>(c =>
             {
-                var options = new DbContextOptionsBuilder<PlatesContext>().UseSqlite($"Data Source={path}", null).Options;
+                var options = new DbContextOptionsBuilder<PlatesContext>().UseSqlite($"Data Source={path}", null)
+                                                                          .UseDiskVerificationReplacement(() => m_diskRefused).Options;
                 var context = new PlatesContext(options);
                 context.Database.EnsureCreated();
                 return context;
@@ -60,6 +64,18 @@ namespace Persistence.Tests
             Assert.True(repository.GetDatabaseSize() > 0);
             Assert.True(repository.Clean() > 0);
             Assert.Equal(0, repository.NumberOfStoredPlates());
+        }
+
+        [Fact]
+        public void ReadIsNotSavedWhenTheDiskVerificationRefuses()
+        {
+            var repository = m_container.Resolve<IPlatesRepository>();
+            m_diskRefused = true;
+            Store(repository, "ABC123", DateTime.Now);
+            m_diskRefused = false;
+            Store(repository, "XYZ789", DateTime.Now);
+
+            Assert.Equal(new[] { "XYZ789" }, repository.GetPlates(q => q).Select(p => p.PlateRead));
         }
 
         private static Guid Store(IPlatesRepository repository, string read, DateTime timeStamp)

@@ -50,7 +50,7 @@ namespace Updater.Tests
             }
             File.WriteAllText(Path.Combine(updater, "Lantedor.UpdaterService.exe.config"),
                 "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataFolder\" value=\"" + data + "\" />" +
-                "<add key=\"GreetingsTimeout\" value=\"30\" /><add key=\"ExitApplicationTimeout\" value=\"10\" /></appSettings></configuration>");
+                "<add key=\"GreetingsTimeout\" value=\"30\" /><add key=\"ExitApplicationTimeout\" value=\"10\" /><add key=\"updaterSwitch\" value=\"All\" /></appSettings></configuration>");
             File.WriteAllText(Path.Combine(app, "Sharp.PlateReader.dll"), "old");
             File.WriteAllText(Path.Combine(app, "Other.dll"), "kept");
             File.WriteAllText(Path.Combine(package, "Sharp.PlateReader.dll"), "new");
@@ -64,6 +64,8 @@ namespace Updater.Tests
             Thread.Sleep(2000);
             var plateReader = Start(hostApplication.Substring(1), app, services, null, quoteFirst: true);
             File.WriteAllText(Path.Combine(services, "LantedorPlateReader.pid"), plateReader.Id.ToString());
+            // Reaps the plate reader as soon as the updater stops it, as its service manager would.
+            new Thread(() => plateReader.WaitForExit()) { IsBackground = true }.Start();
 
             var transcript = Path.Combine(data, "Transcripts", "Plate Reader.transcript");
             var installed = WaitFor(() => File.ReadAllText(Path.Combine(app, "Sharp.PlateReader.dll")) == "new" && File.Exists(transcript), 60);

@@ -6,11 +6,15 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Security.Cryptography;
 using System.Text;
 using Autofac;
 using Autofac.Integration.WebApi;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Entities;
+using Lantedor.LicensePlateManagement.PlateReader.Configuration;
+using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
 using Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting;
 using Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.Database.Interface;
@@ -18,6 +22,7 @@ using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.IO;
 using Microsoft.AspNet.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
+using QualaZo.Common.Objects.PlateReader.Interface;
 using Sharp.Infrastructure.Persistence;
 using Sharp.Interfaces;
 using Xunit;
@@ -53,6 +58,8 @@ namespace WebApi.Tests
             });
             builder.RegisterType<PlatesRepository>().As<IPlatesRepository>().SingleInstance();
             builder.RegisterType<DiskManagement>().As<IDiskManagement>();
+            builder.RegisterType<FileSystem>().As<IFileSystem>();
+            builder.RegisterInstance((IPlateReader)PlateReader.GetTransparentProxy()).As<IPlateReader>();
             builder.RegisterInstance(new DefaultDependencyResolver()).As<IDependencyResolver>();
             m_container = builder.Build();
 
@@ -61,6 +68,8 @@ namespace WebApi.Tests
         }
 
         public IPlatesRepository Plates => m_container.Resolve<IPlatesRepository>();
+
+        public readonly CallRecorder PlateReader = new CallRecorder(typeof(IPlateReader));
 
         public void Dispose()
         {
@@ -86,6 +95,26 @@ namespace WebApi.Tests
             public string SecondaryScheme => "http";
             public ICertificateManager CertificateManager => null;
             public void Prefer() { }
+        }
+    }
+
+    // Stands in for the program's plate reader: records the calls it gets.
+    public sealed class CallRecorder : RealProxy
+    {
+        public readonly List<string> Calls = new List<string>();
+
+        public CallRecorder(Type type)
+            : base(type)
+        {
+        }
+
+        public override IMessage Invoke(IMessage message)
+        {
+            var call = (IMethodCallMessage)message;
+            Calls.Add($"{call.MethodName}({string.Join(",", call.Args)})");
+            var returnType = ((MethodInfo)call.MethodBase).ReturnType;
+            var result = returnType.IsValueType && returnType != typeof(void) ? Activator.CreateInstance(returnType) : null;
+            return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
         }
     }
 
@@ -155,6 +184,22 @@ namespace WebApi.Tests
             Assert.Equal((before + 1).ToString(), response.Body);
         }
 
+        [Theory]
+        [InlineData(false, 410)]
+        [InlineData(true, 200)]
+        public void AnAnonymousReadTriggerIsRefusedUnlessTheUserConfigurationAllowsIt(bool allowed, int expected)
+        {
+            var configuration = UserConfiguration.Default;
+            configuration.SecuritySettings.AllowReadTriggerFromApi = allowed;
+            File.WriteAllText("User.config", configuration.Serialize());
+            m_host.PlateReader.Calls.Clear();
+
+            var response = Send("PUT", "reads/trigger/cameraname/Lpr%20Camera%201");
+
+            Assert.Equal(expected, response.Status);
+            Assert.Equal(allowed ? new[] { "TriggerSingleRead(Lpr Camera 1)" } : new string[0], m_host.PlateReader.Calls);
+        }
+
         internal static string Md5(string text)
         {
             using (var md5 = MD5.Create())
@@ -173,7 +218,9 @@ namespace WebApi.Tests
 
         // Plain HTTP/1.1 over a socket bound to a chosen loopback address: from 127.0.0.2 the host sees
         // another machine's request (its own address is 127.0.0.1); from 127.0.0.1 it sees itself.
-        private static Response Get(string path, string header = null, IPAddress from = null)
+        private static Response Get(string path, string header = null, IPAddress from = null) => Send("GET", path, header, from);
+
+        private static Response Send(string method, string path, string header = null, IPAddress from = null)
         {
             using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {
@@ -181,7 +228,7 @@ namespace WebApi.Tests
                 socket.Connect(IPAddress.Loopback, WebHostFixture.Port);
                 using (var stream = new NetworkStream(socket))
                 {
-                    var request = $"GET /api/{path} HTTP/1.1\r\nHost: 127.0.0.1:{WebHostFixture.Port}\r\n" + (header == null ? "" : header + "\r\n") + "Connection: close\r\n\r\n";
+                    var request = $"{method} /api/{path} HTTP/1.1\r\nHost: 127.0.0.1:{WebHostFixture.Port}\r\n" + (header == null ? "" : header + "\r\n") + (method == "GET" ? "" : "Content-Length: 0\r\n") + "Connection: close\r\n\r\n";
                     var bytes = Encoding.ASCII.GetBytes(request);
                     stream.Write(bytes, 0, bytes.Length);
                     var text = new StreamReader(stream).ReadToEnd();

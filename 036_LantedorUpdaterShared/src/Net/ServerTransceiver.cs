@@ -55,8 +55,6 @@ namespace Lantedor.Updater.Shared.Net
                 }
 
                 m_listener = new TcpListener(IpEndPoint);
-                // A restarted server binds again at once, even with connections of the previous one closing.
-                m_listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 m_listener.Start();
                 IpEndPoint = (IPEndPoint)m_listener.LocalEndpoint;
                 m_listener.BeginAcceptTcpClient(OnClientAccepted, m_listener);

@@ -9,6 +9,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Hubs
     /// Pushes the image feed (NewImageFeedInfo, NewImageChunk, ImageFeedInfoDone, DownloadProgression)
     /// to its clients: a client that connects makes the hub's clients the feed's transport.
     /// </summary>
+    [Authorize]
     public class ImageFeedHub : Hub
     {
         public IImageFeedSubscriptionManager SubscriptionManager { get; set; }

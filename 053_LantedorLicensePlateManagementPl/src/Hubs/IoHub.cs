@@ -8,6 +8,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Hubs
     /// <summary>
     /// Pushes the input and output states that the IoWatcher reads. The watcher runs while at least one client is connected.
     /// </summary>
+    [Authorize]
     public class IoHub : Hub
     {
         private static int s_connections;

@@ -8,6 +8,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Hubs
     /// <summary>
     /// Pushes the plate reader's last activities that the LastActivitiesWatcher reads. The watcher runs while at least one client is connected.
     /// </summary>
+    [Authorize]
     public class LastActivitiesHub : Hub
     {
         private static int s_connections;

@@ -8,6 +8,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Hubs
     /// <summary>
     /// Pushes the system performance (CpusUsage, CpuUsage, RamUsage, drive spaces, StorageInfo) that the PerformanceWatcher measures. The watcher runs while at least one client is connected.
     /// </summary>
+    [Authorize]
     public class PerformanceHub : Hub
     {
         private static int s_connections;

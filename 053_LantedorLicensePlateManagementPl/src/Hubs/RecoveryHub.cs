@@ -8,6 +8,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Hubs
     /// <summary>
     /// Pushes the recovery events (RecoveryBestPlateReceived, RecoveryResetButtonTriggered, RecoveryTimeRemaining). The watcher runs while at least one client is connected.
     /// </summary>
+    [Authorize]
     public class RecoveryHub : Hub
     {
         private static int s_connections;

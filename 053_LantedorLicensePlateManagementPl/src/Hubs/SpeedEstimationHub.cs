@@ -8,6 +8,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Hubs
     /// <summary>
     /// Pushes the speed estimation calibration events (CalibrationPlateReceived, CalibrationFinalized). The watcher runs while at least one client is connected.
     /// </summary>
+    [Authorize]
     public class SpeedEstimationHub : Hub
     {
         private static int s_connections;

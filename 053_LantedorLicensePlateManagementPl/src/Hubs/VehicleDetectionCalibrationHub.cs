@@ -8,6 +8,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Hubs
     /// <summary>
     /// Pushes the vehicle detection calibration progression (Status) that the VehicleDetectionCalibrationWatcher reports. The watcher runs while at least one client is connected.
     /// </summary>
+    [Authorize]
     public class VehicleDetectionCalibrationHub : Hub
     {
         private static int s_connections;

@@ -881,7 +881,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models
             }
 
             double rate = m_plateReaderManager.PlateReader
-                .GetRate(imageFeedInfo.CameraName, RateType.Framerate);
+                .GetRate(imageFeedInfo.CameraName, RateType.Frame);
 
             // update the average FPS every 11 frame.
             if (m_fpsCounter.RefreshFpsCounter % 11 == 0)

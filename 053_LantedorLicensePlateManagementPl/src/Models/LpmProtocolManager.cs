@@ -7,11 +7,13 @@ using Lantedor.LicensePlateManagement.Protocol.Client.Net.EventArguments;
 using Lantedor.LicensePlateManagement.Protocol.Common.Models;
 using Lantedor.LicensePlateManagement.Protocol.Common.Models.CurrentVersion;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers;
+using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models.LpmProtocol;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.Database.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
 using QualaZo.Common.Utilities.Geometry;
+using QualaZo.LPR.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking;
 using Lantedor.LicensePlateManagement.Logger;
 using Newtonsoft.Json;
@@ -211,7 +213,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models
         return;
       }
 
-      m_lpmProtocolMediator.LpmProtocolStatus.ConnectedUri = e.ConnectionResult.TryGetConnectedServerUri(out Uri uri) ? uri.AbsoluteUri : string.Empty;
+      m_lpmProtocolMediator.LpmProtocolStatus.ConnectedUri = e.ConnectionResult.TryGetConnectedServerUri(out Uri uri) ? uri : null;
       m_lpmProtocolMediator.LpmProtocolStatus.IsConnected = e.ConnectionResult.Connected;
     }
 
@@ -386,7 +388,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models
           ExtendedInfo = windowsOs.ToString(),
           FirmwareVersion = m_lpmProtocolMediator.PlateReader.GetComponentFirmwareVersions().First(x => x.ComponentType.Equals("Hal_Hal_FirmVersion")).Version,
           LprCameraNames = new List<string> { m_lpmProtocolMediator.PlateReader.GetLprCameraNameFromId(1) },
-          MacAddress = Network.GetMacAddress(),
+          MacAddress = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking.Network.GetMacAddress(),
           MachineName = Environment.MachineName,
           Manufacturer = "Lantedor",
           Model = m_hardwareConfiguration.HardwareName,

@@ -175,7 +175,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
                 return false;
             }
 
-            if (licensePlate.LprImage.ColorFormat != ImageColorFormat.Grayscale8)
+            if (licensePlate.LprImage.ColorFormat != ImageColorFormat.GreyScale)
             {
                 Log.LogError("Plate Reader", "BeginAnalytic called with lpr non grayscale image");
                 return false;

@@ -70,7 +70,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
             }
 
             var pixels = lprImage.Data;
-            if (lprImage.ColorFormat == ImageColorFormat.Rgb)
+            if (lprImage.ColorFormat == ImageColorFormat.RGB)
             {
                 pixels = lprImage.CombineRgb();
             }

@@ -141,12 +141,13 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
             m_vehicleDetector = ClassFactory<IVehicleDetector>.Create("QualaZo.LPR.VehicleDetection.dll");
             m_vehicleDetector.Initialize(
                 s_CalibrationDir,
-                vehicleDetectionConfiguration.CalibrationGuid,
+                vehicleDetectionConfiguration.CalibrationGuid.ToString(),
                 m_cameraIndex,
                 vehicleDetectionConfiguration.LprFovInContextImage,
                 validationRegion,
                 m_lumaSize,
-                cameraOrientation);
+                cameraOrientation,
+                new LprAdapter.LprLog());
             // OnImageRelinquished returns pairs the detector no longer holds, and OnVehicleLeft
             // turns a finished track into a plate.
             m_vehicleDetector.VehicleLeft += OnVehicleLeft;
@@ -286,8 +287,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
                 // any other value gives "-".
                 string relativeMotion = detectedVehicleDirection switch
                 {
-                    DetectedVehicleDirection.MovingAway => "Moving Away",
-                    DetectedVehicleDirection.Approaching => "Approaching",
+                    DetectedVehicleDirection.Departing => "Moving Away",
+                    DetectedVehicleDirection.Arriving => "Approaching",
                     _ => "-"                        // NA
                 };
 
@@ -369,7 +370,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
                 // Only NV12 context images are passed on. A zero-size frame is skipped silently.
                 // On a virtual machine or workstation the frame is skipped after one information
                 // log. Elsewhere it is logged once and throws on every such frame.
-                if (contextImage.ColorFormat != ImageColorFormat.Nv12)
+                if (contextImage.ColorFormat != ImageColorFormat.NV12)
                 {
                     if (contextImage.Size == 0)
                     {
@@ -505,7 +506,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
                         Log.LogError("Plate Reader", "TriggerRecalibration has been cancelled, unexpected.");
                         m_currentlyRetriggering = false;
                     },
-                    ar => { (ar as IDisposable)?.Dispose(); });
+                    ar => { (ar as IDisposable)?.Dispose(); },
+                    null);
             }
         }
 
@@ -758,7 +760,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
             // released when it completes.
             AsyncCallback asynchronousCallback = ar => { (ar as IDisposable)?.Dispose(); };
 
-            m_processingScheduler.Begin(vehicleDetectionProcessMethod, scheduledProcessEnded, asynchronousCallback);
+            m_processingScheduler.Begin(vehicleDetectionProcessMethod, scheduledProcessEnded, asynchronousCallback, null);
         }
     }
 }

@@ -100,8 +100,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
                 throw new Exception("Unexpected data type received.");
             }
 
-            var imageFormat = m_expectedPixelFormat == PixelFormatEnum.YUV420 ? ImageColorFormat.YUV420 : ImageColorFormat.GRAY8;
-            var expectedBytes = imageFormat == ImageColorFormat.YUV420 ? width * height * 3 / 2 : width * height;
+            var imageFormat = m_expectedPixelFormat == PixelFormatEnum.Nv12 ? ImageColorFormat.NV12 : ImageColorFormat.GreyScale;
+            var expectedBytes = imageFormat == ImageColorFormat.NV12 ? width * height * 3 / 2 : width * height;
 
             if (databytes.Length != expectedBytes)
             {

@@ -27,7 +27,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
 
         #region Methods
         public EvoContextChannelAdapter(IContextCameraChannel contextCameraChannel)
-            : base(contextCameraChannel, PixelFormatEnum.Monochrome8Bits)
+            : base(contextCameraChannel, PixelFormatEnum.Mono8)
         {
             m_contextCameraChannel = contextCameraChannel;
         }

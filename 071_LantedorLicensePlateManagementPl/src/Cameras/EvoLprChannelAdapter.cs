@@ -20,7 +20,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
         #endregion
 
         #region Methods
-        public EvoLprChannelAdapter(ILprCameraChannel lprCameraChannel) : base(lprCameraChannel, PixelFormatEnum.Raw8)
+        public EvoLprChannelAdapter(ILprCameraChannel lprCameraChannel) : base(lprCameraChannel, PixelFormatEnum.Mono8)
         {
             m_lprCameraChannel = lprCameraChannel;
         }
@@ -28,7 +28,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
         public override void ChangeExposure(double exposureTime, double gain, double flashFraction, int exposureIndex)
         {
             // The illuminator as flash fraction.
-            base.ChangeExposure(exposureTime, gain, flashFraction: 1, exposureIndex: exposureIndex);
+            base.ChangeExposure(exposureTime, gain, flashFraction: 1, tag: exposureIndex);
         }
 
         public override void SetLighting(LightingType lighting)
@@ -50,7 +50,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
         {
             //Warning: flashFraction is ignored because we configure the illuminator to be always ON and the led to always be at max intensity
 
-            m_lprCameraChannel.SetRepeatedManualExposureGainAndFlashUsingSequencer(sequencerFrameIndex, sequencerFrameCount, exposureTime, gain, flashFraction: 1, exposureIndex: exposureIndex);
+            m_lprCameraChannel.SetRepeatedManualExposureGainAndFlashUsingSequencer(sequencerFrameIndex, sequencerFrameCount, exposureTime, gain, flashFraction: 1, tag: exposureIndex);
         }
         #endregion
 

@@ -5,6 +5,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
     using System.Web.Http.Filters;
     using Autofac;
     using Autofac.Integration.WebApi;
+    using Microsoft.AspNet.OData.Extensions;
     using Converters;
     using Filters;
     using Microsoft.AspNet.SignalR;
@@ -64,6 +65,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
 
             ConfigureFilters(configuration.Filters);
             configuration.MapHttpAttributeRoutes();
+
+            // OData query options of the [EnableQuery] routes (Integration's reads), as 050's host set them.
+            Microsoft.AspNet.OData.Extensions.HttpConfigurationExtensions.EnableDependencyInjection(configuration);
+            configuration.Count().Filter().OrderBy().Expand().Select().MaxTop(250);
 
             configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertConverter<System.Collections.Generic.Dictionary<string, byte[]>>());
             configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertConverter<System.Collections.Generic.IDictionary<string, Sharp.Common.Entities.ImageFeedType>>());

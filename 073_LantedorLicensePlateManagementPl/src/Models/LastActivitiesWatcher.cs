@@ -71,7 +71,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Models
         {
             // Runs synchronously inside the tick, so a slow check delays that tick's activity
             // push.
-            return Network.CheckForInternetConnection();
+            return Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking.Network.CheckForInternetConnection();
         }
 
         public Sharp.Common.Entities.LastActivities GetLastActivities()

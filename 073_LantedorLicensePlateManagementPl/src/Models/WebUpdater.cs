@@ -15,6 +15,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Models
     using System.Reflection;
     using System.Security.Policy;
     using System.Xml.Serialization;
+    using QualaZo.Common.Utilities.Files;
     using LantedorLogger = Lantedor.LicensePlateManagement.Logger.Log;
 
     /// <summary>

@@ -34,6 +34,9 @@ using Log = Lantedor.LicensePlateManagement.Logger.Log;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.v201309.WcfService
 {
+    // 026's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
+    using Network = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking.Network;
+
     /// <summary>
     /// The connection dictionary doubles as the lock object for almost every operation, so any code
     /// touching Connections should take the same lock.

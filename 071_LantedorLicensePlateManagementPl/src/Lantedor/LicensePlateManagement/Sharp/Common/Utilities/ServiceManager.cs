@@ -74,14 +74,14 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities
                     // here.
                     serviceController = null;
                     displayName = serviceName;
-                    status = Sharp.Common.Entities.ServiceStatus.NotFound;
+                    status = Sharp.Common.Entities.ServiceStatus.NotInstalled;
                 }
                 catch (InvalidOperationException)
                 {
                     //this exception does not appear to be documented, but is nevertheless thrown if the service is not installed in LIN 12 with the requsted service name
                     serviceController = null;
                     displayName = serviceName;
-                    status = Sharp.Common.Entities.ServiceStatus.NotFound;
+                    status = Sharp.Common.Entities.ServiceStatus.NotInstalled;
                 }
                 catch (Exception ex)
                 {
@@ -342,7 +342,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities
             {
                 // Only InvalidOperationException is turned into a value; any other exception from
                 // reading Status passes to the caller.
-                return ServiceStatus.NotFound;
+                return ServiceStatus.NotInstalled;
             }
         }
     }

@@ -1,7 +1,6 @@
 using System;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
+using System.Web.Http;
 using Lantedor.LicensePlateManagement.PlateReader.DaldeNia.Streaming;
 using Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Extensions;
 using Lantedor.LicensePlateManagement.Sharp.Common.DaldeNia.Entities;
@@ -15,9 +14,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 		/// Represents a controller for the mjpegvideo.cgi request.
 		/// </summary>
 		[Route("mjpegvideo.cgi")]
-		[ApiController]
 		[Authorize]
-		public class MjpegVideoController : ControllerBase
+		public class MjpegVideoController : ApiController
 		{
 			private readonly IUnit m_unit;
 			private readonly IHttpContextAccessor m_accessor;
@@ -38,7 +36,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 			/// </summary>
 			/// <param name="inputNumber">The input number.</param>
 			/// <param name="streamNumber">The stream number.</param>
-			public IActionResult Get(int inputNumber, int streamNumber)
+			public IHttpActionResult Get(int inputNumber, int streamNumber)
 			{
 				//Call get overload with 0 for the default fps
 				return Get(inputNumber, streamNumber, 0);
@@ -50,7 +48,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 			/// <param name="inputNumber">The input number.</param>
 			/// <param name="streamNumber">The stream number.</param>
 			/// <param name="frameRate">The desired frame rate.</param>
-			public IActionResult Get(int inputNumber, int streamNumber, int frameRate)
+			public IHttpActionResult Get(int inputNumber, int streamNumber, int frameRate)
 			{
 				Request.TraceRequest();
 

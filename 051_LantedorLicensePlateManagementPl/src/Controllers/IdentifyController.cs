@@ -2,23 +2,20 @@ using System;
 using System.Text;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Extensions;
-using Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Infrastructure;
 using Lantedor.LicensePlateManagement.Sharp.Common.Enumerations;
 using Lantedor.LicensePlateManagement.Sharp.Common.Exceptions;
 using Lantedor.Sharp.Hal.Factory;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Http.Extensions;
-using Microsoft.AspNetCore.Mvc;
+using System.Web.Http;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Controllers.Api.DaldeNia
 {
+	using Logger = Lantedor.LicensePlateManagement.PlateReader.Api.DaldeNia.Diagnostics.Logger;
 	/// <summary>
 	/// Represents a controller for the identify.cgi request.
 	/// </summary>
 	[Route("identify.cgi")]
-	[ApiController]
 	[Authorize]
-	public class IdentifyController : ControllerBase
+	public class IdentifyController : ApiController
 	{
 		private const int DefaultLocateTimeInSeconds = 10;
 		private readonly IHardwareConfiguration m_hardwareConfiguration;
@@ -34,7 +31,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 		/// <summary>
 		/// Handles the GET request for a specific camera number.
 		/// </summary>
-		public IActionResult Get(int cameraNumber)
+		public IHttpActionResult Get(int cameraNumber)
 		{
 			Request.TraceRequest();
 
@@ -67,22 +64,22 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 				}
 
 				if (message.Length == 0)
-					return NoContent();
+					return StatusCode(System.Net.HttpStatusCode.NoContent);
 
-				return Ok(message);
+				return ResponseMessage(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new System.Net.Http.StringContent(message) });
 			}
 			catch (Exception e)
 			{
 				Logger.Current.TraceEvent(System.Diagnostics.TraceEventType.Error, 0, "An exception occured when trying to locate a camera: {0}", e);
 
-				throw new ApiErrorException(ApiErrorType.InternalError, "An exception occured when trying to locate a camera.", Request.GetDisplayUrl(), e);
+				throw new ApiErrorException(ApiErrorType.UnexpectedFatalError, "An exception occured when trying to locate a camera.", Request.RequestUri.ToString(), e);
 			}
 		}
 
 		/// <summary>
 		/// Handles the GET request when no camera number is specified.
 		/// </summary>
-		public IActionResult Get()
+		public IHttpActionResult Get()
 		{
 			Request.TraceRequest();
 
@@ -110,15 +107,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 				}
 
 				if (sb.Length == 0)
-					return NoContent();
+					return StatusCode(System.Net.HttpStatusCode.NoContent);
 
-				return Ok(sb.ToString());
+				return ResponseMessage(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new System.Net.Http.StringContent(sb.ToString()) });
 			}
 			catch (Exception e)
 			{
 				Logger.Current.TraceEvent(System.Diagnostics.TraceEventType.Error, 0, "An exception occured when trying to locate a camera: {0}", e);
 
-				throw new ApiErrorException(ApiErrorType.InternalError, "An exception occured when trying to locate a camera.", Request.GetDisplayUrl(), e);
+				throw new ApiErrorException(ApiErrorType.UnexpectedFatalError, "An exception occured when trying to locate a camera.", Request.RequestUri.ToString(), e);
 			}
 		}
 	}

@@ -1,16 +1,14 @@
+using System.Net.Http;
 using Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Extensions;
-using Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Infrastructure;
+using Lantedor.LicensePlateManagement.PlateReader.Api.Integration.Streaming;
 using Lantedor.LicensePlateManagement.Sharp.Common.IntegrationApi;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Mvc;
+using System.Web.Http;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Controllers.Api.Integration
 {
-    [ApiController]
-    [ApiVersion(Constants.ApiConstants.Versions.V1)]
     [Authorize]
-    [Route("[controller]")]
-    public class LiveController : ControllerBase
+    [Route("live")]
+    public class LiveController : ApiController
     {
         private readonly IReadStreamersManager m_readStreamersManager;
 
@@ -20,12 +18,14 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
         }
 
         [HttpGet]
-        public IActionResult GetLive(uint cameraId, bool noImages, bool cropLprImage)
+        public IHttpActionResult GetLive(uint cameraId, bool noImages, bool cropLprImage)
         {
             Request.TraceRequest();
 
             ReadStreamer readStreamer = (ReadStreamer) m_readStreamersManager.RegisterStreamer(cameraId, noImages, cropLprImage);
-            return readStreamer.SetResponseContent(HttpContext);
+            var response = Request.CreateResponse();
+            readStreamer.SetResponseContent(response);
+            return ResponseMessage(response);
         }
     }
 }

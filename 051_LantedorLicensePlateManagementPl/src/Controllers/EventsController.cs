@@ -3,17 +3,16 @@ using Lantedor.LicensePlateManagement.Sharp.Common.DaldeNia.Commands;
 using Lantedor.LicensePlateManagement.Sharp.Common.DaldeNia.Entities;
 using Lantedor.LicensePlateManagement.Sharp.Common.DaldeNia.Streaming;
 using Lantedor.LicensePlateManagement.Sharp.Common.Streaming;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
+using System.Web.Http;
 using System.Collections.Generic;
+using System.Net.Http;
+using System.Threading;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Controllers.Api.DaldeNia
 {
-    [ApiController]
     [Authorize]
     [Route("events.cgi")]
-    public class EventsController : ControllerBase
+    public class EventsController : ApiController
     {
         private readonly IUnit m_unit;
 
@@ -22,11 +21,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             m_unit = unit;
         }
 
-        public IActionResult Get()
+        public IHttpActionResult Get(CancellationToken requestAborted)
         {
             Request.TraceRequest();
 
-            EventStreamCommand command = CreateCommand(Request.Query);
+            EventStreamCommand command = CreateCommand(Request.GetQueryNameValuePairs());
             if (command == null || command.EventStreamId == -1 && command.SubscribeInputPinEvents == null && command.UnsubscribeInputPinEvents == null)
             {
                 return BadRequest();
@@ -40,11 +39,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 
             string contentType = $"multipart/text, boundary={"event"}";
 
-            HttpContext.Response.ContentType = "text/json";
-            return new PushStreamResult(eventStream.OnStreamAvailable, contentType, HttpContext.RequestAborted);
+            return new PushStreamResult(eventStream.OnStreamAvailable, contentType, requestAborted);
         }
 
-        private static EventStreamCommand CreateCommand(IQueryCollection nameValuePairs)
+        private static EventStreamCommand CreateCommand(IEnumerable<KeyValuePair<string, string>> nameValuePairs)
         {
             int eventId = -1;
             int heartBeat = -1;
@@ -52,7 +50,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             int[] subscribeEntities = null;
             int[] unsubscribeEntities = null;
 
-            foreach (KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues> pair in nameValuePairs)
+            foreach (KeyValuePair<string, string> pair in nameValuePairs)
             {
                 switch (pair.Key)
                 {
@@ -88,7 +86,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             };
         }
 
-        private static void UnserializeEventStreamSingleParam(KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues> pair,
+        private static void UnserializeEventStreamSingleParam(KeyValuePair<string, string> pair,
             out int[] subscribeEntities, out int[] unsubscribeEntities)
         {
             subscribeEntities = null;

@@ -1,8 +1,7 @@
 using Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Extensions;
 using Lantedor.LicensePlateManagement.Sharp.Common.IntegrationApi;
 using Microsoft.AspNet.OData;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Mvc;
+using System.Web.Http;
 using Microsoft.EntityFrameworkCore;
 using Sharp.Infrastructure.Persistence;
 using System;
@@ -11,11 +10,9 @@ using System.Threading.Tasks;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Controllers.Api.Integration
 {
-    [ApiController]
-    [ApiVersion(Constants.ApiConstants.Versions.V1)]
     [Authorize]
-    [Route("[controller]")]
-    public class ReadsController : ODataController
+    [RoutePrefix("reads")]
+    public class ReadsController : ApiController
     {
         private readonly IStorageManager m_storageManager;
         private readonly PlatesContext m_platesContext;
@@ -29,8 +26,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
         /// <summary>
         /// Delete ALL plate.
         /// </summary>
-        [HttpDelete]
-        public IActionResult Delete()
+        [HttpDelete, Route("")]
+        public IHttpActionResult Delete()
         {
             Request.TraceRequest();
 
@@ -40,8 +37,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
         /// <summary>
         /// Delete one plate.
         /// </summary>
-        [HttpDelete("id/{id}")]
-        public async Task<ActionResult> Delete(Guid id)
+        [HttpDelete, Route("id/{id}")]
+        public async Task<IHttpActionResult> Delete(Guid id)
         {
             Request.TraceRequest();
 
@@ -54,14 +51,14 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             m_platesContext.Plates.Remove(plate);
             await m_platesContext.SaveChangesAsync();
 
-            return NoContent();
+            return StatusCode(System.Net.HttpStatusCode.NoContent);
         }
 
         /// <summary>
         /// Delete the first plate read matching that plate.
         /// </summary>
-        [HttpDelete("plate/{plate}")]
-        public async Task<ActionResult> Delete(string plate)
+        [HttpDelete, Route("plate/{plate}")]
+        public async Task<IHttpActionResult> Delete(string plate)
         {
             Request.TraceRequest();
 
@@ -74,52 +71,52 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             m_platesContext.Plates.Remove(plateRes);
             await m_platesContext.SaveChangesAsync();
 
-            return NoContent();
+            return StatusCode(System.Net.HttpStatusCode.NoContent);
         }
 
-        [EnableQuery]
-        public IActionResult Get()
+        [EnableQuery, Route("")]
+        public IHttpActionResult Get()
         {
             Request.TraceRequest();
 
             return Ok(m_platesContext.Plates);
         }
 
-        [HttpGet("id/{id}")]
-        public IActionResult GetById(Guid id)
+        [HttpGet, Route("id/{id}")]
+        public IHttpActionResult GetById(Guid id)
         {
             Request.TraceRequest();
 
             return Ok(m_platesContext.Plates.FirstOrDefault(t => Equals(t.Id, id)));
         }
 
-        [HttpGet("plate/{plate}")]
+        [HttpGet, Route("plate/{plate}")]
         [EnableQuery]
-        public IActionResult GetByPlate(string plate)
+        public IHttpActionResult GetByPlate(string plate)
         {
             Request.TraceRequest();
 
             return Ok(m_platesContext.Plates.FirstOrDefault(t => t.PlateRead.Equals(plate)));
         }
 
-        [HttpGet("store")]
-        public IActionResult GetStore()
+        [HttpGet, Route("store")]
+        public IHttpActionResult GetStore()
         {
             Request.TraceRequest();
 
             return Ok(m_storageManager.StorageActivated);
         }
 
-        [HttpGet("totalcount")]
-        public IActionResult GetTotalCount()
+        [HttpGet, Route("totalcount")]
+        public IHttpActionResult GetTotalCount()
         {
             Request.TraceRequest();
 
             return Ok(m_platesContext.Plates.AsNoTracking().Count());
         }
 
-        [HttpPut("store")]
-        public IActionResult PutStores(bool enable)
+        [HttpPut, Route("store")]
+        public IHttpActionResult PutStores(bool enable)
         {
             Request.TraceRequest();
 

@@ -1,6 +1,5 @@
 using Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Extensions;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Mvc;
+using System.Web.Http;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
 using QualaZo.Common.Objects.PlateReader.Interface;
 
@@ -10,9 +9,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
     /// Represents a controller for the reboot.cgi request.
     /// </summary>
     [Route("reboot.cgi")]
-    [ApiController]
     [Authorize]
-    public class RebootController : ControllerBase
+    public class RebootController : ApiController
     {
         private readonly QualaZo.Common.Objects.PlateReader.Interface.IPlateReaderManager m_plateReaderManager;
 
@@ -27,7 +25,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
         /// <summary>
         /// Handles the GET request.
         /// </summary>
-        public IActionResult Get()
+        public IHttpActionResult Get()
         {
             Request.TraceRequest();
 

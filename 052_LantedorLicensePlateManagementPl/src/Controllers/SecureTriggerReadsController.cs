@@ -1,18 +1,15 @@
 using QualaZo.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Extensions;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Mvc;
+using System.Web.Http;
 using System;
 using System.Threading.Tasks;
 using System.Web;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Controllers.Api.Integration
 {
-    [ApiController]
-    [ApiVersion(Constants.ApiConstants.Versions.V1)]
     [Authorize]
-    [Route("reads/generate")]
-    public class SecureTriggerReadsController : ControllerBase
+    [RoutePrefix("reads/generate")]
+    public class SecureTriggerReadsController : ApiController
     {
         private readonly IPlateReader m_plateReader;
 
@@ -21,8 +18,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             m_plateReader = plateReader;
         }
 
-        [HttpPut("cameraid/{cameraId}")]
-        public async Task<IActionResult> PutTrigger(uint cameraId)
+        [HttpPut, Route("cameraid/{cameraId}")]
+        public async Task<IHttpActionResult> PutTrigger(uint cameraId)
         {
             Request.TraceRequest();
 
@@ -37,8 +34,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             }
         }
 
-        [HttpPut("cameraname/{cameraName}")]
-        public async Task<IActionResult> PutTrigger(string cameraName)
+        [HttpPut, Route("cameraname/{cameraName}")]
+        public async Task<IHttpActionResult> PutTrigger(string cameraName)
         {
             Request.TraceRequest();
 
@@ -51,7 +48,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             }
             catch (ArgumentException e)
             {
-                return NotFound(e.Message);
+                return Content(System.Net.HttpStatusCode.NotFound, e.Message);
             }
             catch (Exception e)
             {
@@ -61,8 +58,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             return Ok();
         }
 
-        [HttpPut("{cameraNameOrId}")]
-        public async Task<IActionResult> PutTriggerDefault(string cameraNameOrId)
+        [HttpPut, Route("{cameraNameOrId}")]
+        public async Task<IHttpActionResult> PutTriggerDefault(string cameraNameOrId)
         {
             Request.TraceRequest();
 

@@ -2,20 +2,16 @@ using QualaZo.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
 using Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Extensions;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
+using System.Web.Http;
 using System;
 using System.Threading.Tasks;
 using System.Web;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Controllers.Api.Integration
 {
-    [ApiController]
-    [ApiVersion(Constants.ApiConstants.Versions.V1)]
     [AllowAnonymous]
-    [Route("reads/trigger")]
-    public class TriggerReadsController : ControllerBase
+    [RoutePrefix("reads/trigger")]
+    public class TriggerReadsController : ApiController
     {
         private const string UnsecureTriggerBlockedMessage = "This anonymous request was purposely blocked by the administrator (to secure the device) and cannot be used anymore.";
 
@@ -37,14 +33,14 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             m_fileSystem = fileSystem;
         }
 
-        [HttpPut("cameraid/{cameraId}")]
-        public async Task<IActionResult> PutTrigger(uint cameraId)
+        [HttpPut, Route("cameraid/{cameraId}")]
+        public async Task<IHttpActionResult> PutTrigger(uint cameraId)
         {
             Request.TraceRequest();
             // ignore the request, client cannot trigger reads from HandlerApi
             if (!AllowReadTriggerFromApi)
             {
-                return StatusCode(StatusCodes.Status410Gone, UnsecureTriggerBlockedMessage);
+                return Content(System.Net.HttpStatusCode.Gone, UnsecureTriggerBlockedMessage);
             }
 
             try
@@ -53,7 +49,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             }
             catch (ArgumentException e)
             {
-                return NotFound(e.Message);
+                return Content(System.Net.HttpStatusCode.NotFound, e.Message);
             }
             catch (Exception e)
             {
@@ -61,15 +57,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             }
         }
 
-        [HttpPut("cameraname/{cameraName}")]
-        public async Task<IActionResult> PutTrigger(string cameraName)
+        [HttpPut, Route("cameraname/{cameraName}")]
+        public async Task<IHttpActionResult> PutTrigger(string cameraName)
         {
             Request.TraceRequest();
 
             // ignore the request, client cannot trigger reads from HandlerApi
             if (!AllowReadTriggerFromApi)
             {
-                return StatusCode(StatusCodes.Status410Gone, UnsecureTriggerBlockedMessage);
+                return Content(System.Net.HttpStatusCode.Gone, UnsecureTriggerBlockedMessage);
             }
 
             try
@@ -78,7 +74,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             }
             catch (ArgumentException e)
             {
-                return NotFound(e.Message);
+                return Content(System.Net.HttpStatusCode.NotFound, e.Message);
             }
             catch (Exception e)
             {
@@ -86,15 +82,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             }
         }
 
-        [HttpPut("{cameraNameOrId}")]
-        public async Task<IActionResult> PutTriggerDefault(string cameraNameOrId)
+        [HttpPut, Route("{cameraNameOrId}")]
+        public async Task<IHttpActionResult> PutTriggerDefault(string cameraNameOrId)
         {
             Request.TraceRequest();
 
             // ignore the request, client cannot trigger reads from HandlerApi
             if (!AllowReadTriggerFromApi)
             {
-                return StatusCode(StatusCodes.Status410Gone, UnsecureTriggerBlockedMessage);
+                return Content(System.Net.HttpStatusCode.Gone, UnsecureTriggerBlockedMessage);
             }
 
             try
@@ -111,7 +107,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             }
             catch (ArgumentException e)
             {
-                return NotFound(e.Message);
+                return Content(System.Net.HttpStatusCode.NotFound, e.Message);
             }
             catch (Exception e)
             {
@@ -119,7 +115,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             }
         }
 
-        private async Task<IActionResult> Trigger(uint cameraId)
+        private async Task<IHttpActionResult> Trigger(uint cameraId)
         {
             string cameraName = m_plateReader.GetLprCameraNameFromId(cameraId);
 
@@ -131,7 +127,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             return await Trigger(cameraName);
         }
 
-        private async Task<IActionResult> Trigger(string cameraName)
+        private async Task<IHttpActionResult> Trigger(string cameraName)
         {
             // Decode the string in case it was url encoded, since we are not sure the admin will pass the camera names with HTTP encoding
             cameraName = HttpUtility.UrlDecode(cameraName);
