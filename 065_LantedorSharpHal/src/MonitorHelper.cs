@@ -651,11 +651,11 @@ namespace Lantedor.Sharp.Hal
                     commStatus = isRunning ? Status.Valid : Status.NotRunning;
                     poeStatus = (isRunning && poePlus) ? Status.Valid : Status.NotRunning;
                 }
-                node = new NodeStatus(Interface.Cmui, Source.Pmu, Info.PoeLowPower, poeLowPowerFlag, productionStatus);
+                node = new NodeStatus(Interface.Cmui, Source.Pmu, Info.PoeLowPower, !poeLowPowerFlag, productionStatus);
                 statusNodes.Add(node);
                 node = new NodeStatus(Interface.Hal, Source.Poe, Info.PoeClassSupported, poePlus, commStatus);
                 statusNodes.Add(node);
-                node = new NodeStatus(Interface.Hal, Source.Poe, Info.PoeLowPower, poeLowPower, poeStatus);
+                node = new NodeStatus(Interface.Hal, Source.Poe, Info.PoeLowPower, !poeLowPower, poeStatus);
                 statusNodes.Add(node);
 
                 bool poeMetric;
@@ -664,7 +664,7 @@ namespace Lantedor.Sharp.Hal
                 else
                     poeMetric = poeLowPowerFlag;
 
-                node = new NodeStatus(Interface.Hal, Source.Hal, Info.PoeLowPower, poeMetric, productionStatus);
+                node = new NodeStatus(Interface.Hal, Source.Hal, Info.PoeLowPower, !poeMetric, productionStatus);
                 statusNodes.Add(node);
 
                 if (!poeLowPowerFlag && !startPoe)

@@ -1631,7 +1631,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                 var output = GetOutputIndex(outputName);
                 using (var halClient = HalClientFactory.CreateAndConnect())
                 {
-                    halClient.SetRelay(output, enabled: (state == OutputState.On));
+                    halClient.SetRelay(output, state: (state == OutputState.On));
                 }
             }
             catch (Exception ex)

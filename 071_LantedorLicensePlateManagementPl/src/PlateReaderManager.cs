@@ -29,6 +29,7 @@ using QualaZo.LPR.Interface;
 using Autofac;
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.PlateReader.Adapters;
+using Lantedor.LicensePlateManagement.PlateReader.Api.Portal;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Entities;
 using Lantedor.LicensePlateManagement.PlateReader.Certificate;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
@@ -48,6 +49,7 @@ using Lantedor.Updater.Shared.Communication;
 using Sharp.DualH264Streamer;
 using Sharp.Hal.Emulator;
 using Sharp.Interfaces;
+using Point2D = Lantedor.Geometry.Point2D;
 using StrategyType = QualaZo.LPR.Interface.ReadStrategy.StrategyType;
 
 namespace Lantedor.LicensePlateManagement.PlateReader
@@ -1552,7 +1554,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
             // We don't use an extension. We should have a Configuration service but as sharps could
             // be really old (and their extension data corrupted), we don't want to always have those
             // service (currently) started by default (without extension).
-            if (extension == null || extension.Type == ExtensionType.NoExtension)
+            if (extension == null || extension.Type == ExtensionType.None)
             {
                 Log.LogInformation("Plate Reader", "No extension defined. Skipping Sharp Configuration service initialization.");
                 return;
@@ -1599,7 +1601,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
             Guid guid = m_userConfiguration.CurrentExtension;
 
             Extension extension = SharpExtensions.GetExtension(guid);
-            if (extension != null && extension.Type != ExtensionType.NoExtension)
+            if (extension != null && extension.Type != ExtensionType.None)
             {
                 LoadedExtension = InitializeExtensionHelper(extension);
             }
@@ -1942,7 +1944,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
         private void UpdateUserConfigurationDependencies()
         {
             Extension extension = SharpExtensions.GetExtension(m_userConfiguration.CurrentExtension);
-            ExtentionType = extension?.Type ?? ExtensionType.NoExtension;
+            ExtentionType = extension?.Type ?? ExtensionType.None;
         }
 
         #endregion

@@ -19,6 +19,7 @@ using Autofac;
 using QualaZo.Common.Objects.PlateReader.Interface;
 using QualaZo.LPR.Interface;
 using Lantedor.LicensePlateManagement.Logger;
+using Lantedor.LicensePlateManagement.PlateReader.Api.Portal;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Entities;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
@@ -28,6 +29,7 @@ using Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.IO;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking;
 using Lantedor.Sharp.Hal;
+using static Lantedor.Sharp.Hal.Client;
 using Lantedor.Sharp.Hal.Factory;
 using Sharp.Hal.Emulator;
 

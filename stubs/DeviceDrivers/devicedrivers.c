@@ -47,7 +47,7 @@ enum { CLS_ACK = 1, CLS_IO = 2, CLS_ILLUM = 3, CLS_LENS = 4, CLS_MONITOR = 5, CL
        CLS_LED = 7, CLS_KEEPALIVE = 8, CLS_PWRDELAY = 9, CLS_HALMEMORY = 10, CLS_HUMIDITY = 11 };
 
 /* The firmware this stand-in board carries: major, minor, scm build, unstable flag. */
-static const uint8_t CmuFirmware[5] = { 1, 7, 0xC4, 0x09, 0 };   /* 1.7.2500.0 */
+static const uint8_t CmuFirmware[5] = { 3, 2, 0x39, 0x01, 0 };   /* 3.2.313.0 */
 static const uint8_t PmuFirmware[5] = { 1, 7, 0x2A, 0x00, 0 };   /* 1.7.42.0 */
 static const uint8_t PmuBootVersion[5] = { 0, 1, 0, 1, 0 };      /* running app; factory 1.0; boot 1.0 */
 static const uint32_t ProductionIdPins = 0x05;                   /* PCB 1.1 */
@@ -201,8 +201,9 @@ static int pmu_reply(const uint8_t *p, int len, uint8_t cls, uint8_t type, uint8
                                2500, 1350, 900, 0, 1050, 1500 };
             return frame(out, cls, type, v, sizeof v);
         }
-        /* Platform, PoE class, HSE clock 25 MHz, system clock 120 MHz, production jumper off. */
-        if (type == 1) { uint8_t f[11] = { 1, 4, 0x40, 0x78, 0x7D, 0x01, 0x00, 0x0E, 0x27, 0x07, 0 }; return frame(out, cls, type, f, 11); }
+        /* Platform, PoE class flag 1 (the full-power supply the HAL's health monitor expects: it then
+           needs no LLDP negotiation), HSE clock 25 MHz, system clock 120 MHz, production jumper off. */
+        if (type == 1) { uint8_t f[11] = { 1, 1, 0x40, 0x78, 0x7D, 0x01, 0x00, 0x0E, 0x27, 0x07, 0 }; return frame(out, cls, type, f, 11); }
         if (type == 2) { uint32_t up = (uint32_t)(time(NULL) - board.started); return frame(out, cls, type, &up, 4); }
         if (type == 3) { uint32_t info = 1; return frame(out, cls, type, &info, 4); }
         return -1;

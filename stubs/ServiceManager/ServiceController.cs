@@ -156,8 +156,8 @@ namespace System.ServiceProcess
         }
 
         /// <summary>
-        /// Like the service manager, Stop returns once the service's process is gone (polled:
-        /// Mono's WaitForExit does not wait for a process it did not start).
+        /// Like the service manager, Stop returns once the service's process is gone, reaped by its
+        /// parent (polled: Mono's WaitForExit does not wait for a process it did not start).
         /// </summary>
         private static void WaitUntilGone(int processId, TimeSpan timeout)
         {
@@ -167,10 +167,6 @@ namespace System.ServiceProcess
                 try
                 {
                     Process.GetProcessById(processId);
-                    if (IsZombie(processId))
-                    {
-                        return;
-                    }
                 }
                 catch (ArgumentException)
                 {

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using CmuInterfaceControl;
 using Lantedor.Sharp.Hal;
 using Xunit;
 
@@ -23,6 +25,27 @@ namespace HalService.Tests
             engine.CheckEngine(nodes, out failing, out action, out overtemp, out _, out _, out _, out _, out _);
             Assert.Equal(FailAction.Shutdown10Min, action);
             Assert.True(overtemp);
+        }
+
+        [Fact]
+        public void LitIlluminatorsAreNoCmuFault()
+        {
+            var illuminators = new IlluminatorController();
+            illuminators.SetState(IlluminatorType.Lpr, IlluminatorState.On);
+            illuminators.SetState(IlluminatorType.Context, IlluminatorState.On);
+            try
+            {
+                Assert.NotEqual(0, (int)illuminators.GetStatusFlags());
+                var monitor = new MonitorHelper(new PoeManager());
+                System.Threading.Thread.Sleep(200);   // the monitor reads the devices at most every 100 ms
+                monitor.GetAllInfo(out List<NodeClass> values, out _);
+                Assert.Equal(0.0, ((NodeValue)values.Single(n => n.Name == "Cmui_Cmu_SystemFaults")).DblValue);
+            }
+            finally
+            {
+                illuminators.SetState(IlluminatorType.Lpr, IlluminatorState.Off);
+                illuminators.SetState(IlluminatorType.Context, IlluminatorState.Off);
+            }
         }
     }
 }

@@ -17,9 +17,16 @@ using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
 using Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting;
 using Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities;
+using Lantedor.LicensePlateManagement.Sharp.Common.IntegrationApi;
 using Lantedor.LicensePlateManagement.Sharp.Common.Objects.Database.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.IO;
+using Autofac.Integration.SignalR;
+using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Hubs;
+using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models;
 using Microsoft.AspNet.SignalR;
+using Microsoft.AspNet.SignalR.Client;
+using Microsoft.AspNet.SignalR.Infrastructure;
+using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 using QualaZo.Common.Objects.PlateReader.Interface;
@@ -60,7 +67,12 @@ namespace WebApi.Tests
             builder.RegisterType<DiskManagement>().As<IDiskManagement>();
             builder.RegisterType<FileSystem>().As<IFileSystem>();
             builder.RegisterInstance((IPlateReader)PlateReader.GetTransparentProxy()).As<IPlateReader>();
-            builder.RegisterInstance(new DefaultDependencyResolver()).As<IDependencyResolver>();
+            builder.RegisterInstance((IPlateReaderManager)PlateReaderManager.GetTransparentProxy()).As<IPlateReaderManager>();
+            builder.RegisterInstance((IStorageManager)new CallRecorder(typeof(IStorageManager)).GetTransparentProxy()).As<IStorageManager>();
+            builder.RegisterType<RecoverySubscriptionManager>().As<IRecoverySubscriptionManager>().PropertiesAutowired().SingleInstance();
+            builder.RegisterType<RecoveryHub>().PropertiesAutowired();
+            builder.RegisterType<AutofacDependencyResolver>().As<IDependencyResolver>().SingleInstance();
+            builder.RegisterType<ConnectionManager>().As<IConnectionManager>().SingleInstance();
             m_container = builder.Build();
 
             SelfHost.Configure(m_container);
@@ -70,6 +82,8 @@ namespace WebApi.Tests
         public IPlatesRepository Plates => m_container.Resolve<IPlatesRepository>();
 
         public readonly CallRecorder PlateReader = new CallRecorder(typeof(IPlateReader));
+
+        public readonly CallRecorder PlateReaderManager = new CallRecorder(typeof(IPlateReaderManager));
 
         public void Dispose()
         {
@@ -103,6 +117,8 @@ namespace WebApi.Tests
     {
         public readonly List<string> Calls = new List<string>();
 
+        public readonly Dictionary<string, Delegate> Handlers = new Dictionary<string, Delegate>();
+
         public CallRecorder(Type type)
             : base(type)
         {
@@ -112,6 +128,10 @@ namespace WebApi.Tests
         {
             var call = (IMethodCallMessage)message;
             Calls.Add($"{call.MethodName}({string.Join(",", call.Args)})");
+            if (call.MethodName.StartsWith("add_"))
+            {
+                Handlers[call.MethodName.Substring(4)] = (Delegate)call.Args[0];
+            }
             var returnType = ((MethodInfo)call.MethodBase).ReturnType;
             var result = returnType.IsValueType && returnType != typeof(void) ? Activator.CreateInstance(returnType) : null;
             return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
@@ -184,6 +204,18 @@ namespace WebApi.Tests
             Assert.Equal((before + 1).ToString(), response.Body);
         }
 
+        [Fact]
+        public void TheReadsRouteAnswersAnODataQueryFromTheStore()
+        {
+            m_host.Plates.AddPlate(new Envelope(new Plate { Id = Guid.NewGuid(), PlateRead = "ODATA1", TimeStamp = DateTime.Now }));
+            m_host.Plates.AddPlate(new Envelope(new Plate { Id = Guid.NewGuid(), PlateRead = "ODATA2", TimeStamp = DateTime.Now }));
+
+            var response = Get("reads?$filter=PlateRead%20eq%20'ODATA2'&$select=PlateRead", "Authorization: Bearer " + MintToken(File.ReadAllText("jwtkey.txt")));
+
+            Assert.Equal(200, response.Status);
+            Assert.Equal("[{\"PlateRead\":\"ODATA2\"}]", response.Body);
+        }
+
         [Theory]
         [InlineData(false, 410)]
         [InlineData(true, 200)]
@@ -198,6 +230,25 @@ namespace WebApi.Tests
 
             Assert.Equal(expected, response.Status);
             Assert.Equal(allowed ? new[] { "TriggerSingleRead(Lpr Camera 1)" } : new string[0], m_host.PlateReader.Calls);
+        }
+
+        [Fact]
+        public async Task TheRecoveryHubPushesThePlateReadersRecoveryEvents()
+        {
+            using (var connection = new HubConnection($"http://127.0.0.1:{WebHostFixture.Port}/api/signalr", false))
+            {
+                var hub = connection.CreateHubProxy("RecoveryHub");
+                var pushed = new TaskCompletionSource<TimeSpan>();
+                hub.On<TimeSpan>("RecoveryTimeRemaining", remaining => pushed.TrySetResult(remaining));
+                await connection.Start();
+
+                // The first client subscribes the hub to the plate reader manager's recovery events.
+                var handler = (Action<TimeSpan>)m_host.PlateReaderManager.Handlers["RecoveryTimeRemaining"];
+                handler(TimeSpan.FromSeconds(42));
+
+                Assert.Same(pushed.Task, await Task.WhenAny(pushed.Task, Task.Delay(10000)));
+                Assert.Equal(TimeSpan.FromSeconds(42), pushed.Task.Result);
+            }
         }
 
         internal static string Md5(string text)

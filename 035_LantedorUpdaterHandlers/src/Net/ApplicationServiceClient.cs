@@ -47,9 +47,18 @@ namespace Lantedor.Updater.Handlers.Net
                 CloseChannel();
                 var configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 var address = new EndpointAddress(ApplicationServiceHostBuilder.BuildEndPoint(applicationId, configuration));
-                m_channelFactory = new DuplexChannelFactory<IApplicationService>(new InstanceContext(this), ApplicationServiceHostBuilder.BuildBinding(configuration), address);
-                m_channel = m_channelFactory.CreateChannel();
                 Logger.Instance.WriteInfo(TraceSourceType.Application, string.Format("Connecting to the application service of {0} at {1}.", host, address.Uri));
+                try
+                {
+                    m_channelFactory = new DuplexChannelFactory<IApplicationService>(new InstanceContext(this), ApplicationServiceHostBuilder.BuildBinding(configuration), address);
+                    m_channel = m_channelFactory.CreateChannel();
+                }
+                catch (Exception e)
+                {
+                    // The application is told nothing until it can be reached (see Call).
+                    Logger.Instance.WriteError(TraceSourceType.Application, "Unable to reach the application service: " + e.Message);
+                    CloseChannel();
+                }
             }
         }
 
@@ -122,7 +131,11 @@ namespace Lantedor.Updater.Handlers.Net
 
             try
             {
-                ((ICommunicationObject)m_channel).Abort();
+                if (m_channel != null)
+                {
+                    ((ICommunicationObject)m_channel).Abort();
+                }
+
                 m_channelFactory.Abort();
             }
             catch (Exception)

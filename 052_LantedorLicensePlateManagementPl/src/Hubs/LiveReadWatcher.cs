@@ -15,6 +15,7 @@ using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Xml;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Infrastructure;
 using Newtonsoft.Json;
+using CustomField = QualaZo.LPR.Interface.CustomField;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Api.Integration.Hubs
 {

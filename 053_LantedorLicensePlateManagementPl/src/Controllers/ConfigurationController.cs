@@ -400,13 +400,13 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
             {
                 if (RetrieveLicense(out string licensePath, out byte[] data))
                 {
-                    status = LicenseStatus.LicenseFound;
+                    status = LicenseStatus.Invalid;
                     if (m_plateReaderManager.PlateReader.IsLicenseValid)
-                        status = LicenseStatus.LicenseLoaded;
+                        status = LicenseStatus.Valid;
                 }
                 else
                 {
-                    status = LicenseStatus.LicenseNotPresent;
+                    status = LicenseStatus.Missing;
                 }
             }
             catch (Exception ex)

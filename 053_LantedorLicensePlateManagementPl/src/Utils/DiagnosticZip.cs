@@ -181,13 +181,13 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
 
         public static LicenseStatus VerifyLicenseStatus()
         {
-            var status = LicenseStatus.NotLoaded;
+            var status = LicenseStatus.Unknown;
 
             try
             {
                 if (!RetrieveLicense(out string licensePath, out var licenseContent))
                 {
-                    return LicenseStatus.NoLicenseFile;
+                    return LicenseStatus.Missing;
                 }
 
                 // Fine otherwise

@@ -9,6 +9,7 @@ using System;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Gps;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
+using QualaZo.Common.Utilities.Geometry;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Time;
 using Lantedor.LicensePlateManagement.Logger;
 using Sharp.Hal.Emulator;

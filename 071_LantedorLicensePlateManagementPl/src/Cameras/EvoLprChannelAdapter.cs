@@ -28,7 +28,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
         public override void ChangeExposure(double exposureTime, double gain, double flashFraction, int exposureIndex)
         {
             // The illuminator as flash fraction.
-            base.ChangeExposure(exposureTime, gain, flashFraction: 1, tag: exposureIndex);
+            base.ChangeExposure(exposureTime, gain, flashFraction: 1, exposureIndex: exposureIndex);
         }
 
         public override void SetLighting(LightingType lighting)

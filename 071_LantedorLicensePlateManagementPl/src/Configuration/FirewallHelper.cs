@@ -41,8 +41,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
                 var extensionInfo = SharpExtensions.GetExtension(userConfig.CurrentExtension);
                 if (extensionInfo != null)
                 {
-                    isPatroller = extensionInfo.Type == ExtensionType.QUALAZO;
-                    isSecurityCenter = extensionInfo.Type == ExtensionType.SC;
+                    isPatroller = extensionInfo.Type == ExtensionType.Patroller;
+                    isSecurityCenter = extensionInfo.Type == ExtensionType.SecurityCenter;
                 }
 
                 PatrollerExtensionSettings patroller = null;

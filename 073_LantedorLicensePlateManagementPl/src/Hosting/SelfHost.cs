@@ -67,7 +67,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
             configuration.MapHttpAttributeRoutes();
 
             // OData query options of the [EnableQuery] routes (Integration's reads), as 050's host set them.
-            Microsoft.AspNet.OData.Extensions.HttpConfigurationExtensions.EnableDependencyInjection(configuration);
+            configuration.EnableDependencyInjection();
             configuration.Count().Filter().OrderBy().Expand().Select().MaxTop(250);
 
             configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new JsonConvertConverter<System.Collections.Generic.Dictionary<string, byte[]>>());

@@ -18,5 +18,14 @@ namespace QualaZo.Common.Utilities.Files
                 stream.Flush(true);
             }
         }
+
+        public static void WriteAllBytes(string path, byte[] bytes)
+        {
+            using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read, 4096, FileOptions.WriteThrough))
+            {
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Flush(true);
+            }
+        }
     }
 }

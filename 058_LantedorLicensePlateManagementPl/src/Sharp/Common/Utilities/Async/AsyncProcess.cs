@@ -18,6 +18,8 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Async
         private readonly DelegateAsync m_handler;
         private readonly Thread m_thread;
         private bool m_disposed;
+        private int m_keepAlivePeriod = Timeout.Infinite;
+        private bool m_useKeepAlive;
 
         public event DelegateArgVoid QueueEmpty;
 
@@ -32,9 +34,17 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Async
         /// <summary>
         /// Milliseconds of an empty queue after which a KeepAliveObject is handled.
         /// </summary>
-        public int KeepAlivePeriod { get; set; } = Timeout.Infinite;
+        public int KeepAlivePeriod
+        {
+            get { return m_keepAlivePeriod; }
+            set { lock (m_queue) { m_keepAlivePeriod = value; Monitor.PulseAll(m_queue); } }
+        }
 
-        public bool UseKeepAlive { get; set; }
+        public bool UseKeepAlive
+        {
+            get { return m_useKeepAlive; }
+            set { lock (m_queue) { m_useKeepAlive = value; Monitor.PulseAll(m_queue); } }
+        }
 
         public int QueueSize
         {
@@ -135,8 +145,8 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Async
                 {
                     while (!m_disposed && m_queue.Count == 0)
                     {
-                        var wait = UseKeepAlive ? KeepAlivePeriod : Timeout.Infinite;
-                        if (!Monitor.Wait(m_queue, wait) && UseKeepAlive && m_queue.Count == 0)
+                        var wait = m_useKeepAlive ? m_keepAlivePeriod : Timeout.Infinite;
+                        if (!Monitor.Wait(m_queue, wait) && m_useKeepAlive && m_queue.Count == 0)
                         {
                             m_queue.AddLast(new KeepAliveObject());
                         }

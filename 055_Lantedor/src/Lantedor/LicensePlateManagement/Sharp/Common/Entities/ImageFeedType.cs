@@ -15,6 +15,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Entities
         None = 0x00,
         LiveImages = 0x01,
         BestReads =  0x02,
-        AllReads = 0x03
+        AllReads = 0x03,
+        Thumbnail = 0x04
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing.Imaging;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Imaging;
 
 namespace QualaZo.Common.Objects.PlateReader.Interface
@@ -8,6 +9,18 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
     /// </summary>
     public class RawImage : IRawImage
     {
+        /// <summary>
+        /// The formats an image is compressed to: PNG for Png, JPEG for the others.
+        /// </summary>
+        public enum CompressedImageFormatType
+        {
+            Compressed,
+            Jpeg,
+            Png,
+            CompressedJpeg,
+            OptimizedForSpeed
+        }
+
         public RawImage()
         {
             Stamp = new ImageStamp(DateTime.MinValue);
@@ -63,6 +76,38 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
         public bool IsCompressed { get; set; }
 
         public DateTime TimeStamp => Stamp?.TimeStamp ?? DateTime.MinValue;
+
+        /// <summary>
+        /// Compresses the pixels in place (with the given compressor, else a new one); true when the
+        /// image holds compressed bytes afterwards, false when it has no data.
+        /// </summary>
+        public bool Compress(CompressedImageFormatType format = CompressedImageFormatType.Compressed, IImageCompressor imageCompressor = null)
+        {
+            if (IsCompressed)
+            {
+                return true;
+            }
+
+            if (Data == null)
+            {
+                return false;
+            }
+
+            var imageFormat = format == CompressedImageFormatType.Png ? ImageFormat.Png : ImageFormat.Jpeg;
+            if (imageCompressor != null)
+            {
+                imageCompressor.Compress(this, imageFormat);
+            }
+            else
+            {
+                using (var compressor = new ImageCompressor())
+                {
+                    compressor.Compress(this, imageFormat);
+                }
+            }
+
+            return IsCompressed;
+        }
 
         public void Copy(IRawImage sourceImage)
         {
