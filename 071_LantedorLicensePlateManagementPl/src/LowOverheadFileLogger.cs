@@ -1,4 +1,5 @@
 using System;
+using QualaZo.Common.Utilities.Files;
 using System.IO;
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;

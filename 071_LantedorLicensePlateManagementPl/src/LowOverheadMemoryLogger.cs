@@ -1,4 +1,5 @@
 using System;
+using QualaZo.Common.Utilities.Files;
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Time;

@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System;
+using QualaZo.Common.Utilities.Files;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -10,7 +11,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
-using QualaZo.Common.Utilities.XmlSerialization;
+using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Serializer;
 using Sharp.Hal.Emulator;
 using Log = Lantedor.LicensePlateManagement.Logger.Log;
 

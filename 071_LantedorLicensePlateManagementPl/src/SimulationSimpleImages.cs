@@ -1,4 +1,5 @@
 using System;
+using QualaZo.Common.Utilities.Files;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;

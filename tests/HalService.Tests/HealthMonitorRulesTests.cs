@@ -28,21 +28,26 @@ namespace HalService.Tests
         }
 
         [Fact]
-        public void LitIlluminatorsAreNoCmuFault()
+        public void TheMonitorSeesAnFpgaFaultButNoCmuFaultInLitIlluminators()
         {
             var illuminators = new IlluminatorController();
+            var fpga = new Quanevik.DriverAdapter();
             illuminators.SetState(IlluminatorType.Lpr, IlluminatorState.On);
             illuminators.SetState(IlluminatorType.Context, IlluminatorState.On);
+            fpga.WriteAddress(0xD0000, 0x0E);   // FPGA status bits (PLL/DDR3 ok active high): DDR3 calibration not complete
             try
             {
                 Assert.NotEqual(0, (int)illuminators.GetStatusFlags());
                 var monitor = new MonitorHelper(new PoeManager());
                 System.Threading.Thread.Sleep(200);   // the monitor reads the devices at most every 100 ms
-                monitor.GetAllInfo(out List<NodeClass> values, out _);
+                monitor.GetAllInfo(out List<NodeClass> values, out List<NodeClass> statuses);
                 Assert.Equal(0.0, ((NodeValue)values.Single(n => n.Name == "Cmui_Cmu_SystemFaults")).DblValue);
+                Assert.True(((NodeStatus)statuses.Single(n => n.Name == "FpgaMon_Fpga_Ddr3CalibNotComplete")).BValue);
+                Assert.False(((NodeStatus)statuses.Single(n => n.Name == "FpgaMon_Fpga_Ddr3PllNotLocked")).BValue);
             }
             finally
             {
+                fpga.WriteAddress(0xD0000, 0x0F);
                 illuminators.SetState(IlluminatorType.Lpr, IlluminatorState.Off);
                 illuminators.SetState(IlluminatorType.Context, IlluminatorState.Off);
             }

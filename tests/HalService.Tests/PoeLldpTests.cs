@@ -19,6 +19,7 @@ namespace HalService.Tests
         [Fact]
         public void TheLldpAgentGetsPoePlusFromTheSwitch()
         {
+            Process.Start("ip", "link delete I210").WaitForExit();   // left by a run that was killed
             Ip("link add I210 type veth peer name " + SwitchPort);
             var manager = new PoeManager();
             LibPcapLiveDevice port = null;

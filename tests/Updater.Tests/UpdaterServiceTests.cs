@@ -8,19 +8,21 @@ using Xunit;
 namespace Updater.Tests
 {
     /// <summary>
-    /// Runs Lantedor.UpdaterService.exe -run with a fixed Sharp's plate reader (stand-in) that
-    /// greets it and an update provider (stand-in) that offers a hotfix of that plate reader.
+    /// Runs Lantedor.UpdaterService.exe -run with the application that greets it (stand-in): a fixed
+    /// Sharp's plate reader with an update provider (stand-in) that offers a hotfix of it; a Patroller
+    /// with its mobile Sharp's updater (stand-in); a mobile Sharp's plate reader with its Patroller's
+    /// updater (stand-in).
     /// </summary>
     public class UpdaterServiceTests : IDisposable
     {
         private readonly string m_root = Path.Combine(Path.GetTempPath(), "updater-" + Guid.NewGuid().ToString("N"));
         private readonly StringBuilder m_providerOutput = new StringBuilder();
-        private Process m_updater;
-        private Process m_provider;
+        private readonly System.Collections.Generic.List<Process> m_processes = new System.Collections.Generic.List<Process>();
+        private readonly int m_port = 19000 + new Random().Next(1000);
 
         public void Dispose()
         {
-            foreach (var process in new[] { m_updater, m_provider })
+            foreach (var process in m_processes)
             {
                 try { if (process != null) { process.Kill(); process.WaitForExit(5000); } } catch (Exception) { }
             }
@@ -35,33 +37,24 @@ namespace Updater.Tests
         public void FixedSharpHotfix_IsDownloadedVerifiedAndAppliedWithBackupAndRestart()
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
-            var updater = Path.Combine(m_root, "updater");
             var data = Path.Combine(m_root, "data");
             var app = Path.Combine(m_root, "app");
             var package = Path.Combine(m_root, "package");
             var services = Path.Combine(m_root, "services");
-            foreach (var folder in new[] { updater, data, app, package, services })
+            foreach (var folder in new[] { app, package, services })
             {
                 Directory.CreateDirectory(folder);
             }
-            foreach (var file in new[] { "Lantedor.UpdaterService.exe", "Lantedor.Updater.Handlers.dll", "Lantedor.Updater.Shared.dll", "ServiceManager.dll", "Newtonsoft.Json.dll" })
-            {
-                File.Copy(Path.Combine(bin, file), Path.Combine(updater, file));
-            }
-            File.WriteAllText(Path.Combine(updater, "Lantedor.UpdaterService.exe.config"),
-                "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataFolder\" value=\"" + data + "\" />" +
-                "<add key=\"GreetingsTimeout\" value=\"30\" /><add key=\"ExitApplicationTimeout\" value=\"10\" /><add key=\"updaterSwitch\" value=\"All\" /></appSettings></configuration>");
             File.WriteAllText(Path.Combine(app, "Sharp.PlateReader.dll"), "old");
             File.WriteAllText(Path.Combine(app, "Other.dll"), "kept");
             File.WriteAllText(Path.Combine(package, "Sharp.PlateReader.dll"), "new");
 
-            var providerPort = 19000 + new Random().Next(1000);
+            var providerPort = m_port;
             var hostApplication = "\"" + Path.Combine(bin, "HostApplication.exe") + "\" \"" + app + "\" 1.0.0 LantedorPlateReader " + providerPort;
             File.WriteAllText(Path.Combine(services, "LantedorPlateReader.service"), "mono " + hostApplication);
 
-            m_provider = Start(Path.Combine(bin, "UpdateProvider.exe") + "\" " + providerPort + " \"" + package + "\" PlateReaderServer 1.0.0 1.0.1 Hotfix", bin, services, m_providerOutput, quoteFirst: true);
-            m_updater = Start("Lantedor.UpdaterService.exe\" -run", updater, services, null, quoteFirst: true);
-            Thread.Sleep(2000);
+            Start(Path.Combine(bin, "UpdateProvider.exe") + "\" " + providerPort + " \"" + package + "\" PlateReaderServer 1.0.0 1.0.1 Hotfix", bin, services, m_providerOutput, quoteFirst: true);
+            StartUpdater(string.Empty);
             var plateReader = Start(hostApplication.Substring(1), app, services, null, quoteFirst: true);
             File.WriteAllText(Path.Combine(services, "LantedorPlateReader.pid"), plateReader.Id.ToString());
             // Reaps the plate reader as soon as the updater stops it, as its service manager would.
@@ -75,6 +68,78 @@ namespace Updater.Tests
             Assert.Equal("kept", File.ReadAllText(Path.Combine(app, "Other.dll")));
             Assert.True(plateReader.WaitForExit(1000), "the plate reader was not stopped");
             Assert.NotEqual(plateReader.Id.ToString(), File.ReadAllText(Path.Combine(services, "LantedorPlateReader.pid")).Trim());
+            Assert.True(WaitFor(() => Output().Contains(" Installed None"), 30), "no final Installed status; provider said: " + Output());
+        }
+
+        [Fact]
+        public void PatrollerHost_PairsWithItsMobileSharpAndNotifiesThePatroller()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var callback = "<add key=\"UpdaterServiceCallbackUseNamedPipe\" value=\"false\" /><add key=\"UpdaterServiceCallbackPort\" value=\"" + (m_port + 1) + "\" />";
+            var services = StartUpdater(callback + "<add key=\"PatrollerPort\" value=\"" + (m_port + 2) + "\" />");
+            var patroller = Path.Combine(m_root, "patroller");
+            Directory.CreateDirectory(patroller);
+            foreach (var file in new[] { "HostApplication.exe", "Lantedor.Updater.Shared.dll", "Newtonsoft.Json.dll" })
+            {
+                File.Copy(Path.Combine(bin, file), Path.Combine(patroller, file));
+            }
+            File.WriteAllText(Path.Combine(patroller, "HostApplication.exe.config"), "<?xml version=\"1.0\"?><configuration><appSettings>" + callback + "</appSettings></configuration>");
+            var sharp = new StringBuilder();
+            var application = new StringBuilder();
+            Start(Path.Combine(bin, "PairingPeer.exe") + "\" mobilesharp " + (m_port + 3) + " Cam1", bin, services, sharp, quoteFirst: true);
+            Start(Path.Combine(patroller, "HostApplication.exe") + "\" \"" + m_root + "\" 1.0.0 LantedorPatroller " + m_port + " patroller:" + (m_port + 3), patroller, services, application, quoteFirst: true);
+
+            Assert.True(WaitFor(() => Read(application).Contains("HOSTS FrontLeft"), 60), "patroller said: " + Read(application) + "; mobile Sharp said: " + Read(sharp) + ReadLog(Path.Combine(m_root, "data")));
+            Assert.Contains("IDENTIFIED Cam1", Read(sharp));
+        }
+
+        [Fact]
+        public void MobileSharpHost_IsPairedByItsPatrollerAndAnswersItsInventoryRequest()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var services = StartUpdater("<add key=\"PairingPort\" value=\"" + (m_port + 3) + "\" />");
+            var app = Path.Combine(m_root, "app");
+            var package = Path.Combine(m_root, "package");
+            Directory.CreateDirectory(package);
+            File.WriteAllText(Path.Combine(app, "Sharp.PlateReader.dll"), "old");
+            File.WriteAllText(Path.Combine(app, "Other.dll"), "kept");
+            File.WriteAllText(Path.Combine(package, "Sharp.PlateReader.dll"), "new");
+            File.WriteAllText(Path.Combine(package, "Other.dll"), "kept");
+            var patroller = new StringBuilder();
+            Start(Path.Combine(bin, "HostApplication.exe") + "\" \"" + app + "\" 1.0.0 LantedorPlateReader " + m_port + " mobilesharp", app, services, null, quoteFirst: true);
+            Start(Path.Combine(bin, "PairingPeer.exe") + "\" patroller " + (m_port + 2) + " " + (m_port + 3) + " \"" + package + "\" PlateReaderServer 1.0.0 1.0.1 Hotfix", bin, services, patroller, quoteFirst: true);
+
+            Assert.True(WaitFor(() => Read(patroller).Contains("INVENTORY"), 60), "patroller said: " + Read(patroller) + ReadLog(Path.Combine(m_root, "data")));
+            Assert.Contains("HOST MobileSharp", Read(patroller));
+            Assert.Contains("INVENTORY True None 1", Read(patroller));
+        }
+
+        /// <summary>Starts the updater service (-run) in its own folder with these appSettings; returns the service manager's folder.</summary>
+        private string StartUpdater(string settings)
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var updater = Path.Combine(m_root, "updater");
+            var data = Path.Combine(m_root, "data");
+            var services = Path.Combine(m_root, "services");
+            foreach (var folder in new[] { updater, data, Path.Combine(m_root, "app"), services })
+            {
+                Directory.CreateDirectory(folder);
+            }
+            foreach (var file in new[] { "Lantedor.UpdaterService.exe", "Lantedor.Updater.Handlers.dll", "Lantedor.Updater.Shared.dll", "ServiceManager.dll", "Newtonsoft.Json.dll" })
+            {
+                File.Copy(Path.Combine(bin, file), Path.Combine(updater, file));
+            }
+            File.WriteAllText(Path.Combine(updater, "Lantedor.UpdaterService.exe.config"),
+                "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataFolder\" value=\"" + data + "\" />" +
+                "<add key=\"GreetingsTimeout\" value=\"30\" /><add key=\"ExitApplicationTimeout\" value=\"10\" /><add key=\"updaterSwitch\" value=\"All\" />" + settings + "</appSettings></configuration>");
+            Start("Lantedor.UpdaterService.exe\" -run", updater, services, null, quoteFirst: true);
+            Thread.Sleep(2000);
+            return services;
+        }
+
+        private static string Read(StringBuilder output)
+        {
+            lock (output) { return output.ToString(); }
         }
 
         private static string ReadLog(string data)
@@ -85,7 +150,7 @@ namespace Updater.Tests
 
         private string Output()
         {
-            lock (m_providerOutput) { return m_providerOutput.ToString(); }
+            return Read(m_providerOutput);
         }
 
         private static bool WaitFor(Func<bool> condition, int seconds)
@@ -111,6 +176,7 @@ namespace Updater.Tests
             };
             psi.EnvironmentVariables["LANTEDOR_SERVICES"] = services;
             var process = Process.Start(psi);
+            m_processes.Add(process);
             if (output != null)
             {
                 process.OutputDataReceived += (sender, e) => { lock (output) { output.AppendLine(e.Data); } };

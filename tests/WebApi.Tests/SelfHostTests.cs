@@ -23,6 +23,13 @@ using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.IO;
 using Autofac.Integration.SignalR;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Hubs;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models;
+using Lantedor.LicensePlateManagement.PlateReader.Api.Integration.Hubs;
+using Lantedor.LicensePlateManagement.PlateReader.DaldeNia;
+using Lantedor.LicensePlateManagement.Sharp.Common.DaldeNia.Entities;
+using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
+using Lantedor.Sharp.Hal.Factory;
+using Sharp.Hal.Emulator;
+using System.Net.Http;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Infrastructure;
@@ -71,9 +78,20 @@ namespace WebApi.Tests
             builder.RegisterInstance((IStorageManager)new CallRecorder(typeof(IStorageManager)).GetTransparentProxy()).As<IStorageManager>();
             builder.RegisterType<RecoverySubscriptionManager>().As<IRecoverySubscriptionManager>().PropertiesAutowired().SingleInstance();
             builder.RegisterType<RecoveryHub>().PropertiesAutowired();
+            builder.RegisterType<LiveReadWatcher>().As<ILiveReadWatcher>().PropertiesAutowired().SingleInstance();
+            builder.RegisterType<LiveReadHub>().PropertiesAutowired();
+            builder.RegisterType<ImageFeedSubscriptionManager>().As<IImageFeedSubscriptionManager>().SingleInstance();
+            builder.RegisterInstance(new HardwareConfiguration()).As<IHardwareConfiguration>();
+            builder.RegisterType<UnitFactory>().As<IUnitFactory>().AsSelf().PropertiesAutowired();
+            builder.RegisterType<Unit>().AsSelf();
+            // The unit the .cgi routes serve is the one the factory builds from the plate reader and the HAL.
+            builder.Register(c => c.Resolve<IUnitFactory>().CreateUnitFromPlateReader()).As<IUnit>().SingleInstance();
             builder.RegisterType<AutofacDependencyResolver>().As<IDependencyResolver>().SingleInstance();
             builder.RegisterType<ConnectionManager>().As<IConnectionManager>().SingleInstance();
             m_container = builder.Build();
+            HalClientFactory.Configure(conf => conf.SetUniqueClientInstance(new SharpEvoEmulatedHalClient()));
+            PlateReaderManager.Returns["get_PlateReader"] = PlateReader.GetTransparentProxy();
+            PlateReader.Returns["get_VersionInfo"] = new VersionInfo(new Hardware("SharpEVO"));
 
             SelfHost.Configure(m_container);
             m_webApp = WebAppFactory.CreateWebApp(null, null, new Config($"http://+:{Port}/api/", $"http://+:{Port + 1}/api/"));
@@ -119,6 +137,8 @@ namespace WebApi.Tests
 
         public readonly Dictionary<string, Delegate> Handlers = new Dictionary<string, Delegate>();
 
+        public readonly Dictionary<string, object> Returns = new Dictionary<string, object>();
+
         public CallRecorder(Type type)
             : base(type)
         {
@@ -130,10 +150,15 @@ namespace WebApi.Tests
             Calls.Add($"{call.MethodName}({string.Join(",", call.Args)})");
             if (call.MethodName.StartsWith("add_"))
             {
-                Handlers[call.MethodName.Substring(4)] = (Delegate)call.Args[0];
+                var name = call.MethodName.Substring(4);
+                Handlers[name] = Delegate.Combine(Handlers.TryGetValue(name, out var others) ? others : null, (Delegate)call.Args[0]);
             }
             var returnType = ((MethodInfo)call.MethodBase).ReturnType;
             var result = returnType.IsValueType && returnType != typeof(void) ? Activator.CreateInstance(returnType) : null;
+            if (Returns.TryGetValue(call.MethodName, out var given))
+            {
+                result = given;
+            }
             return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
         }
     }
@@ -249,6 +274,107 @@ namespace WebApi.Tests
                 Assert.Same(pushed.Task, await Task.WhenAny(pushed.Task, Task.Delay(10000)));
                 Assert.Equal(TimeSpan.FromSeconds(42), pushed.Task.Result);
             }
+        }
+
+        [Fact]
+        public void TheDaldeNiaParamRouteAnswersWithTheUnitBuiltFromThePlateReaderAndTheHal()
+        {
+            var response = Get("param.cgi?req=CompanyName&req=ProductType&req=InputPins", "Authorization: Bearer " + MintToken(File.ReadAllText("jwtkey.txt")));
+
+            Assert.Equal(200, response.Status);
+            Assert.Contains("CompanyName=QualaZo", response.Body);
+            Assert.Contains("ProductType=SharpEVO", response.Body);
+            var inputPins = new SharpEvoEmulatedHalClient().GetAuxInputNames().Length;
+            Assert.Contains("InputPins=" + inputPins, response.Body);
+        }
+
+        [Fact]
+        public async Task TheLiveReadHubPushesEachBestReadAsJson()
+        {
+            using (var connection = new HubConnection($"http://127.0.0.1:{WebHostFixture.Port}/api/signalr", false))
+            {
+                var hub = connection.CreateHubProxy("LiveReadHub");
+                var pushed = new TaskCompletionSource<string>();
+                hub.On<string>("NewLiveRead", json => pushed.TrySetResult(json));
+                await connection.Start();
+
+                RaiseBestPlate(NewPlate("LIVE123"));
+
+                Assert.Same(pushed.Task, await Task.WhenAny(pushed.Task, Task.Delay(10000)));
+                Assert.Contains("\"PlateNumber\":\"LIVE123\"", pushed.Task.Result);
+                Assert.Contains("\"State\":\"QUEBEC\"", pushed.Task.Result);
+            }
+        }
+
+        [Fact]
+        public async Task TheImageFeedStreamsEachBestReadOfASubscribedCameraWithItsJpegImage()
+        {
+            using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) })
+            {
+                var baseUri = $"http://127.0.0.1:{WebHostFixture.Port}/api/portal/";
+                var subscription = new StringContent("{\"Lpr Camera\":\"BestReads\"}", Encoding.UTF8, "application/json");
+                var subscribed = await client.PostAsync(baseUri + "imagefeed?useLosslessCompression=false&filterAccordingToExposureInfoExtra=", subscription);
+                Assert.Equal(HttpStatusCode.OK, subscribed.StatusCode);
+
+                // The host sends the answer's headers with its first frame: best reads come until they arrive.
+                var answer = client.GetAsync(baseUri + "imagefeed", HttpCompletionOption.ResponseHeadersRead);
+                while (answer != await Task.WhenAny(answer, Task.Delay(500)))
+                {
+                    RaiseBestPlate(NewPlate("FEED123"));
+                }
+                var stream = await (await answer).Content.ReadAsStreamAsync();
+
+                var received = new List<byte>();
+                var buffer = new byte[8192];
+                var read = Task.Run(() =>
+                {
+                    while (!Encoding.ASCII.GetString(received.ToArray()).Contains("FEED123") || IndexOfJpeg(received) < 0)
+                    {
+                        int count = stream.Read(buffer, 0, buffer.Length);
+                        if (count == 0)
+                        {
+                            break;
+                        }
+                        received.AddRange(buffer.Take(count));
+                    }
+                });
+
+                Assert.Same(read, await Task.WhenAny(read, Task.Delay(15000)));
+                Assert.Contains("FEED123", Encoding.ASCII.GetString(received.ToArray()));
+                Assert.True(IndexOfJpeg(received) >= 0);
+            }
+        }
+
+        private void RaiseBestPlate(ILicensePlate plate)
+        {
+            var deadline = DateTime.Now.AddSeconds(10);
+            while (!m_host.PlateReaderManager.Handlers.ContainsKey("AsyncBestPlateChanged") && DateTime.Now < deadline)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+
+            m_host.PlateReaderManager.Handlers["AsyncBestPlateChanged"].DynamicInvoke(plate);
+        }
+
+        private static ILicensePlate NewPlate(string read)
+        {
+            var plate = new LicensePlate("Lpr Camera", "Context Camera") { LprRead = read, TimeStamp = DateTime.Now };
+            plate.CustomFieldsDictionary["State Name"] = new QualaZo.LPR.Interface.CustomField("Quebec");
+            plate.LprImage = plate.LprSubImage = new RawImage(8, 4, ImageColorFormat.GreyScale, new byte[32], false, new ImageStamp(DateTime.Now));
+            plate.ContextImage = new RawImage(8, 4, ImageColorFormat.GreyScale, new byte[32], false, new ImageStamp(DateTime.Now));
+            return plate;
+        }
+
+        private static int IndexOfJpeg(List<byte> bytes)
+        {
+            for (int i = 0; i + 2 < bytes.Count; i++)
+            {
+                if (bytes[i] == 0xFF && bytes[i + 1] == 0xD8 && bytes[i + 2] == 0xFF)
+                {
+                    return i;
+                }
+            }
+            return -1;
         }
 
         internal static string Md5(string text)

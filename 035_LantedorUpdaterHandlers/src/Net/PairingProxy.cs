@@ -221,7 +221,8 @@ namespace Lantedor.Updater.Handlers.Net
 
             try
             {
-                var ipEndPoint = new IPEndPoint(IPAddress.Parse(patrollerAddress), patrollerEndPoint.Port);
+                // Mono's net.tcp gives no remote address: the address the Patroller sent is used then.
+                var ipEndPoint = new IPEndPoint(string.IsNullOrEmpty(patrollerAddress) ? patrollerEndPoint.Address : IPAddress.Parse(patrollerAddress), patrollerEndPoint.Port);
 
                 Logger.Instance.WriteInfo(TraceSourceType.KeyHandler, string.Format("Patroller has initiated pairing. Address received: {0}", ipEndPoint));
 

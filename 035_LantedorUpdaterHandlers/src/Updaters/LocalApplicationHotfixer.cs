@@ -180,6 +180,10 @@ namespace Lantedor.Updater.Handlers.Updaters
       // an empty list.
       TargetContext target = targets.First();
       target.Result = InstallHotfix(target);
+      if (target.Manifest != null)
+      {
+        SendStatus(target, target.Result.Succeeded ? Status.Installed : Status.Error, target.Result.Failure);
+      }
       return new UpdateResult { Targets = targets, Update = update };
     }
 
@@ -527,6 +531,8 @@ namespace Lantedor.Updater.Handlers.Updaters
         return Result.BuildMissingManifestFailure();
       }
       Application application = target.Host.MainApplication;
+      // The progress report sends this notification (Installing) again at each step.
+      SendStatus(target, Status.Installing, Failure.None);
       // A fresh transcript is started for this install and travels inside the progress report to
       // ApplyHotfix and RollbackAllFiles.
       ProgressReport progressReport = new ProgressReport(target, m_proxy, TranscriptManager.CreateNew(application, target.Manifest.Metadata));
@@ -628,6 +634,12 @@ namespace Lantedor.Updater.Handlers.Updaters
       }
 
       return result;
+    }
+
+    private void SendStatus(TargetContext target, Status status, Failure failure)
+    {
+      target.LastNotificationSent = new Lantedor.Updater.Shared.Messaging.Provider.ProviderStatusNotification { Host = target.Host, ManifestMetadata = target.Manifest.Metadata, Status = status, Failure = failure };
+      m_proxy.Send(target.LastNotificationSent);
     }
 
     private Result RestartApplication(Application application, Manifest manifest, IntPtr userToken)

@@ -1,11 +1,12 @@
 using System;
-using Microsoft.AspNetCore.Http;
+using System.Configuration;
+using System.Net.Http;
+using System.Threading;
 using System.Web.Http;
 using Lantedor.LicensePlateManagement.PlateReader.DaldeNia.Streaming;
 using Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Extensions;
 using Lantedor.LicensePlateManagement.Sharp.Common.DaldeNia.Entities;
 using Lantedor.LicensePlateManagement.Sharp.Common.Streaming;
-using Microsoft.Extensions.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Controllers.Api.DaldeNia
@@ -18,17 +19,13 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 		public class MjpegVideoController : ApiController
 		{
 			private readonly IUnit m_unit;
-			private readonly IHttpContextAccessor m_accessor;
-			private IConfiguration m_configuration;
 
 			/// <summary>
 			/// Constructor.
 			/// </summary>
-			public MjpegVideoController(IUnit unit, IHttpContextAccessor accessor, IConfiguration configuration)
+			public MjpegVideoController(IUnit unit)
 			{
 				m_unit = unit;
-				m_accessor = accessor;
-				m_configuration = configuration;
 			}
 
 			/// <summary>
@@ -36,10 +33,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 			/// </summary>
 			/// <param name="inputNumber">The input number.</param>
 			/// <param name="streamNumber">The stream number.</param>
-			public IHttpActionResult Get(int inputNumber, int streamNumber)
+			public IHttpActionResult Get(int inputNumber, int streamNumber, CancellationToken requestAborted)
 			{
 				//Call get overload with 0 for the default fps
-				return Get(inputNumber, streamNumber, 0);
+				return Get(inputNumber, streamNumber, 0, requestAborted);
 			}
 
 			/// <summary>
@@ -48,7 +45,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 			/// <param name="inputNumber">The input number.</param>
 			/// <param name="streamNumber">The stream number.</param>
 			/// <param name="frameRate">The desired frame rate.</param>
-			public IHttpActionResult Get(int inputNumber, int streamNumber, int frameRate)
+			public IHttpActionResult Get(int inputNumber, int streamNumber, int frameRate, CancellationToken requestAborted)
 			{
 				Request.TraceRequest();
 
@@ -57,14 +54,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 					return BadRequest("Invalid input or stream number");
 				}
 
-				if (m_configuration.GetValue<RtspEncodingType>("EncodingType") != RtspEncodingType.Mjpeg)
+				Enum.TryParse(ConfigurationManager.AppSettings["EncodingType"], out RtspEncodingType encodingType);
+				if (encodingType != RtspEncodingType.Mjpeg)
 				{
 					return BadRequest("Unit has not been set to stream MJPEG video.");
 				}
 
 				var videoInput = m_unit.VideoInputs[inputNumber-1];
 
-				var videoStreamData = string.Format("{0}: {1} @ {2} FPS MJPEG", m_accessor.HttpContext.Connection.RemoteIpAddress, videoInput.Name, frameRate);
+				var videoStreamData = string.Format("{0}: {1} @ {2} FPS MJPEG", Request.GetOwinContext().Request.RemoteIpAddress, videoInput.Name, frameRate);
 				if (m_unit.MjpegVideoStreams.Contains(videoStreamData))
 				{
 					return BadRequest("Input is already streaming.");
@@ -80,7 +78,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 
 				string contentType = string.Format("multipart/x-mixed-replace, boundary={0}", videoStreamer.VideoAggregator.MultipartBoundary);
 
-				return new PushStreamResult(videoStreamer.OnStreamAvailable, contentType, this.HttpContext.RequestAborted);
+				return new PushStreamResult(videoStreamer.OnStreamAvailable, contentType, requestAborted);
 			}
 
 

@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Diagnostics;
 using System.IO;
+using QualaZo.Common.Utilities.Files;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;

@@ -15,6 +15,7 @@ using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry;
 using QualaZo.Common.Utilities.Geometry;
 using QualaZo.LPR.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking;
+using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Xml;
 using Lantedor.LicensePlateManagement.Logger;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

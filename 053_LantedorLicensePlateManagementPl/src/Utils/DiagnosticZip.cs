@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using QualaZo.Common.Utilities.Files;
 using System.IO.Compression;
 using System.Linq;
 using System.Management;

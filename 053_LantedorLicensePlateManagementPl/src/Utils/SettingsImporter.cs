@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using QualaZo.Common.Utilities.Files;
 using System.Linq;
 using System.Reflection;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics;

@@ -6,6 +6,7 @@ using Lantedor.LicensePlateManagement.PlateReader.AutoExposure;
 using Lantedor.LicensePlateManagement.PlateReader.Cameras;
 using Sharp.Hal.Emulator;
 using System;
+using QualaZo.Common.Utilities.Files;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;

@@ -645,8 +645,8 @@ namespace Lantedor.Updater.Handlers.Management.Pairing
                 m_pairingMonitor.RegisterBroadcast(mobileSharpHost);
 
                 // The address sent is the loopback address, combined with the port the server
-                // transceiver actually listens on.
-                var patrollerEndPoint = new IPEndPoint(IPAddress.Loopback, m_serverTransceiver.IpEndPoint.Port);
+                // transceiver actually listens on. (A copy of IPAddress.Loopback: Mono's is of a subclass that WCF cannot serialize.)
+                var patrollerEndPoint = new IPEndPoint(new IPAddress(IPAddress.Loopback.GetAddressBytes()), m_serverTransceiver.IpEndPoint.Port);
                 m_loggerBoard.LogDebugOnce(TraceSourceType.Management, LoggerTopic.Management, mobileSharpHost, String.Format("[{0} {1}] Communicating port {2} to {3}", mobileSharpHost.Type, mobileSharpHost.Name, patrollerEndPoint.Port, serviceUrl));
 
                 sw.Start();

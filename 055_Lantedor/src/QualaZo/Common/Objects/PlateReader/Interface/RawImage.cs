@@ -7,7 +7,7 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
     /// <summary>
     /// One camera frame: its pixels (or compressed bytes) with the capture metadata.
     /// </summary>
-    public class RawImage : IRawImage
+    public class RawImage : IRawImage, IDisposable
     {
         /// <summary>
         /// The formats an image is compressed to: PNG for Png, JPEG for the others.
@@ -18,7 +18,9 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
             Jpeg,
             Png,
             CompressedJpeg,
-            OptimizedForSpeed
+            OptimizedForSpeed,
+            Jpg = Jpeg,
+            PNG = Png
         }
 
         public RawImage()
@@ -52,6 +54,8 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
         public int BitPerPixel { get; set; }
 
         public int Stride { get; set; }
+
+        public int BytesPerPixel => BitPerPixel / 8;
 
         public int Size { get; set; }
 
@@ -107,6 +111,40 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
             }
 
             return IsCompressed;
+        }
+
+        /// <summary>
+        /// Repeats each line of the uncompressed pixels, so that a field of an interlaced frame (half
+        /// its height) gets the frame's height; compressed bytes are left as they are.
+        /// </summary>
+        public void DoubleUpLines()
+        {
+            if (IsCompressed || Data == null)
+            {
+                return;
+            }
+
+            int lineLength = Width * BytesPerPixel;
+            var doubled = new byte[lineLength * Height * 2];
+            for (int y = 0; y < Height; y++)
+            {
+                Buffer.BlockCopy(Data, y * lineLength, doubled, 2 * y * lineLength, lineLength);
+                Buffer.BlockCopy(Data, y * lineLength, doubled, (2 * y + 1) * lineLength, lineLength);
+            }
+
+            Data = doubled;
+            Height *= 2;
+            Stride = lineLength;
+            Size = doubled.Length;
+        }
+
+        /// <summary>
+        /// Lets go of the pixels.
+        /// </summary>
+        public void Dispose()
+        {
+            Data = null;
+            Size = 0;
         }
 
         public void Copy(IRawImage sourceImage)

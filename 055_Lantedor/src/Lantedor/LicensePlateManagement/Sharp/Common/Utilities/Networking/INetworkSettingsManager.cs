@@ -5,5 +5,8 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking
     /// </summary>
     public interface INetworkSettingsManager
     {
+        NetworkSettings GetNetworkSettings();
+
+        bool ApplyNetworkSettings(NetworkSettings settings, bool allowNone = false);
     }
 }
