@@ -7,11 +7,13 @@
  * installed in that folder, run as that service, whose security center (update provider) is at
  * 127.0.0.1:<provider port>, then stays running until it is killed.
  * With a fifth argument it is another kind of application:
- *   patroller:<pairing port>  the in-vehicle Patroller application: it hosts its application
+ *   patroller:<pairing port>[:rollback]  the in-vehicle Patroller application: it hosts its application
  *       service (IApplicationService, transport and port from this program's exe.config, as the
  *       updater reads them from its own) and greets as a Patroller whose mobile Sharp is at
  *       127.0.0.1:<pairing port>; it prints each notification the updater sends it:
- *       "HOSTS <mobile Sharp names>", "AVAILABLE <update type> <application type>", "RESULT <n> targets", "SHUTDOWN".
+ *       "HOSTS <mobile Sharp names>", "AVAILABLE <update type> <application type>", "RESULT <host>=<failure>...", "SHUTDOWN".
+ *       With "rollback", once its mobile Sharp is paired it asks the updater to roll back that
+ *       Sharp's plate reader ("ROLLBACK <n>"), as its user would.
  *   mobilesharp  the plate reader of a mobile Sharp (it is paired with a Patroller).
  */
 using System;
@@ -38,15 +40,28 @@ namespace HostApplication
             {
                 var id = Guid.NewGuid();
                 applicationService = new ApplicationService(id);
-                applicationService.HostChanged += (sender, e) => Console.WriteLine("HOSTS " + string.Join(" ", applicationService.MobileSharps.Select(h => h.Name)));
+                var options = kind.Split(':');
+                var rollbackAsked = false;
+                applicationService.HostChanged += (sender, e) =>
+                {
+                    var sharps = applicationService.MobileSharps.ToList();
+                    Console.WriteLine("HOSTS " + string.Join(" ", sharps.Select(h => h.Name)));
+                    if (options.Length > 2 && options[2] == "rollback" && sharps.Count > 0 && !rollbackAsked)
+                    {
+                        // As the user would, once the mobile Sharp is there: roll back its plate reader.
+                        rollbackAsked = true;
+                        ThreadPool.QueueUserWorkItem(_ => applicationService.RollbackUpdate(sharps, ApplicationType.PlateReaderServer));
+                        Console.WriteLine("ROLLBACK " + sharps.Count);
+                    }
+                };
                 applicationService.NewUpdateAvailable += (sender, e) => Console.WriteLine("AVAILABLE " + (e.Update == null ? string.Empty : e.Update.Scope.UpdateType + " " + e.Update.Scope.ApplicationType));
-                applicationService.UpdateCompleted += (sender, e) => Console.WriteLine("RESULT " + e.TargetContexts.Count() + " targets");
+                applicationService.UpdateCompleted += (sender, e) => Console.WriteLine("RESULT " + string.Join(" ", e.TargetContexts.Select(t => t.Host.Name + "=" + t.Result.Failure)));
                 applicationService.ShutdownReceived += (sender, e) => Console.WriteLine("SHUTDOWN");
                 applicationService.StartServer();
                 var sharp = new MobileSharpHost
                 {
                     IpAddress = IPAddress.Loopback,
-                    PairingPort = int.Parse(kind.Substring("patroller:".Length)),
+                    PairingPort = int.Parse(options[1]),
                     CameraOrientations = new CameraOrientationAssociations { CameraOrientations = new[] { new CameraOrientationAssociation(Orientation.FrontLeft) } }
                 };
                 application = new PatrollerApplication { Id = id, SharpsAddresses = new List<MobileSharpHost> { sharp }, SecurityCenterEndPoint = securityCenter };

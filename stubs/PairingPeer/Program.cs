@@ -6,14 +6,17 @@
  *     discovery service (IPairingClient, net.tcp://127.0.0.1:<pairing port>/PairingDiscovery). When
  *     a Patroller initiates the pairing, it connects to the end point it was given and identifies
  *     itself (HostNotificationMessage with the pairing token); it prints "PAIRING <end point>",
- *     "IDENTIFIED <name>", then "RECEIVED <message type>" for each message.
+ *     "IDENTIFIED <name>", then "RECEIVED <message type>" for each message. It has installed no
+ *     hotfix, so it answers a rollback request with RollbackNotPossible.
  *   mono PairingPeer.exe patroller <listen port> <pairing port> <package folder> <application type> <version> <package name> <Hotfix|Release>
  *     The updater service of a Patroller, as a mobile Sharp's updater sees it: it listens on
  *     <listen port> and initiates the pairing with the mobile Sharp's discovery service (at this
  *     machine's first IPv4 address that is not loopback, where that updater opens it; retried each
  *     second). Once the mobile Sharp has identified itself ("HOST <type> <token>"), it asks for an
  *     inventory of the package folder's files against the Sharp's application ("INVENTORY
- *     <succeeded> <failure> <outdated count>").
+ *     <succeeded> <failure> <outdated count>"), then a synchronization, serving the files the Sharp
+ *     asks for in chunks ("FILE <name> from <position>", "SYNC <succeeded> <failure>"), then the
+ *     update of the Sharp's application with that package ("UPDATE <succeeded> <failure>").
  */
 using System;
 using System.IO;
@@ -69,6 +72,7 @@ namespace PairingPeer
             var manifest = new Manifest(metadata, Directory.GetFiles(packageFolder, "*", SearchOption.AllDirectories).Select(f => new UpdateFile(metadata, new FileInfo(f), packageFolder)).ToList());
             var token = Guid.NewGuid();
             var identified = new ManualResetEvent(false);
+            MobileSharpHost sharp = null;
 
             using (var server = new ServerTransceiver<IUpdaterMessage>(IPAddress.Any, listenPort))
             {
@@ -77,9 +81,15 @@ namespace PairingPeer
                     var hostNotification = e.Message as HostNotificationMessage;
                     if (hostNotification != null && hostNotification.MobileSharpHost != null && hostNotification.MobileSharpHost.PairingToken == token)
                     {
-                        Console.WriteLine("HOST " + hostNotification.MobileSharpHost.Type + " " + token);
-                        identified.Set();
-                        server.SendMessage(new[] { e.Endpoint }, new InventoryRequest { Manifest = manifest, Id = Guid.NewGuid(), Timestamp = DateTime.UtcNow });
+                        sharp = hostNotification.MobileSharpHost;
+                        // As a Patroller does on identification: the camera orientation it has configured for this Sharp.
+                        sharp.CameraOrientations = new CameraOrientationAssociations { CameraOrientations = new[] { new CameraOrientationAssociation(Orientation.FrontLeft) } };
+                        if (!identified.WaitOne(0))
+                        {
+                            Console.WriteLine("HOST " + sharp.Type + " " + token);
+                            identified.Set();
+                            server.SendMessage(new[] { e.Endpoint }, new InventoryRequest { Manifest = manifest, Id = Guid.NewGuid(), Timestamp = DateTime.UtcNow });
+                        }
                         return;
                     }
 
@@ -87,6 +97,40 @@ namespace PairingPeer
                     if (inventory != null)
                     {
                         Console.WriteLine("INVENTORY " + inventory.Succeeded + " " + inventory.Failure + " " + (inventory.Files == null ? 0 : inventory.Files.OutdatedCount));
+                        server.SendMessage(new[] { e.Endpoint }, new SynchronizationRequest { Manifest = manifest, Id = Guid.NewGuid(), Timestamp = DateTime.UtcNow });
+                        return;
+                    }
+
+                    var fileRequest = e.Message as FileRequest;
+                    if (fileRequest != null)
+                    {
+                        Console.WriteLine("FILE " + fileRequest.UpdateFile.RelativeFilePath + " from " + fileRequest.CurrentPosition);
+                        using (var stream = File.OpenRead(Path.Combine(packageFolder, fileRequest.UpdateFile.RelativeFilePath.Replace('\\', '/'))))
+                        {
+                            stream.Position = fileRequest.CurrentPosition;
+                            var data = new byte[64 * 1024];
+                            var length = stream.Read(data, 0, data.Length);
+                            server.SendMessage(new[] { e.Endpoint }, new FileResponse { Data = data, Length = length, NewPosition = stream.Position, Last = stream.Position >= stream.Length, RequestId = fileRequest.Id, Id = Guid.NewGuid(), Timestamp = DateTime.UtcNow });
+                        }
+                        return;
+                    }
+
+                    var synchronization = e.Message as SynchronizationResponse;
+                    if (synchronization != null)
+                    {
+                        Console.WriteLine("SYNC " + synchronization.Succeeded + " " + synchronization.Failure);
+                        if (synchronization.Succeeded)
+                        {
+                            var target = new TargetContext { Host = sharp, ApplicationType = metadata.ApplicationType, Manifest = manifest };
+                            server.SendMessage(new[] { e.Endpoint }, new UpdateRequest { Context = target, Id = Guid.NewGuid(), Timestamp = DateTime.UtcNow });
+                        }
+                        return;
+                    }
+
+                    var update = e.Message as UpdateResponse;
+                    if (update != null)
+                    {
+                        Console.WriteLine("UPDATE " + update.Succeeded + " " + update.Failure);
                     }
                 };
                 server.Connect();
@@ -150,6 +194,14 @@ namespace PairingPeer
                     foreach (var message in e.Messages)
                     {
                         Console.WriteLine("RECEIVED " + message.GetType().Name);
+                        var rollback = message as RollbackRequest;
+                        if (rollback != null)
+                        {
+                            // This Sharp has installed no hotfix: there is nothing to roll back. Its host
+                            // information goes first, as after any rollback.
+                            m_transceiver.Send(new HostNotificationMessage(host) { Id = Guid.NewGuid(), Timestamp = DateTime.UtcNow });
+                            m_transceiver.Send(new RollbackResponse { RequestId = rollback.Id, Succeeded = false, Failure = Failure.RollbackNotPossible, Id = Guid.NewGuid(), Timestamp = DateTime.UtcNow });
+                        }
                     }
                 };
                 m_transceiver.Connected += (sender, e) =>

@@ -186,6 +186,15 @@ namespace System.ServiceProcess
                 var end = stat.LastIndexOf(')');
                 return end > 0 && end + 2 < stat.Length && stat[end + 2] == 'Z';
             }
+            catch (DirectoryNotFoundException)
+            {
+                // The process is gone altogether.
+                return true;
+            }
+            catch (FileNotFoundException)
+            {
+                return true;
+            }
             catch (IOException)
             {
                 return false;

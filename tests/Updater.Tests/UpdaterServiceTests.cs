@@ -72,7 +72,7 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public void PatrollerHost_PairsWithItsMobileSharpAndNotifiesThePatroller()
+        public void PatrollerHost_PairsWithItsMobileSharpAndCarriesOutThePatrollersRollback()
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
             var callback = "<add key=\"UpdaterServiceCallbackUseNamedPipe\" value=\"false\" /><add key=\"UpdaterServiceCallbackPort\" value=\"" + (m_port + 1) + "\" />";
@@ -87,14 +87,17 @@ namespace Updater.Tests
             var sharp = new StringBuilder();
             var application = new StringBuilder();
             Start(Path.Combine(bin, "PairingPeer.exe") + "\" mobilesharp " + (m_port + 3) + " Cam1", bin, services, sharp, quoteFirst: true);
-            Start(Path.Combine(patroller, "HostApplication.exe") + "\" \"" + m_root + "\" 1.0.0 LantedorPatroller " + m_port + " patroller:" + (m_port + 3), patroller, services, application, quoteFirst: true);
+            var patrollerApplication = Start(Path.Combine(patroller, "HostApplication.exe") + "\" \"" + m_root + "\" 1.0.0 LantedorPatroller " + m_port + " patroller:" + (m_port + 3) + ":rollback", patroller, services, application, quoteFirst: true);
+            File.WriteAllText(Path.Combine(services, "LantedorPatroller.pid"), patrollerApplication.Id.ToString());
 
-            Assert.True(WaitFor(() => Read(application).Contains("HOSTS FrontLeft"), 60), "patroller said: " + Read(application) + "; mobile Sharp said: " + Read(sharp) + ReadLog(Path.Combine(m_root, "data")));
-            Assert.Contains("IDENTIFIED Cam1", Read(sharp));
+            // Paired (net.tcp discovery, identification), told to the Patroller, whose rollback order goes to the Sharp and whose result comes back.
+            Assert.True(WaitFor(() => Read(application).Contains("RESULT FrontLeft=RollbackNotPossible"), 60), "patroller said: " + Read(application) + "; mobile Sharp said: " + Read(sharp) + ReadLog(Path.Combine(m_root, "data")));
+            Assert.Contains("HOSTS FrontLeft", Read(application));
+            Assert.Contains("RECEIVED RollbackRequest", Read(sharp));
         }
 
         [Fact]
-        public void MobileSharpHost_IsPairedByItsPatrollerAndAnswersItsInventoryRequest()
+        public void MobileSharpHost_IsPairedByItsPatrollerAndInstallsItsHotfix()
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
             var services = StartUpdater("<add key=\"PairingPort\" value=\"" + (m_port + 3) + "\" />");
@@ -105,13 +108,20 @@ namespace Updater.Tests
             File.WriteAllText(Path.Combine(app, "Other.dll"), "kept");
             File.WriteAllText(Path.Combine(package, "Sharp.PlateReader.dll"), "new");
             File.WriteAllText(Path.Combine(package, "Other.dll"), "kept");
+            var hostApplication = "\"" + Path.Combine(bin, "HostApplication.exe") + "\" \"" + app + "\" 1.0.0 LantedorPlateReader " + m_port + " mobilesharp";
+            File.WriteAllText(Path.Combine(services, "LantedorPlateReader.service"), "mono " + hostApplication);
+            var plateReader = Start(hostApplication.Substring(1), app, services, null, quoteFirst: true);
+            File.WriteAllText(Path.Combine(services, "LantedorPlateReader.pid"), plateReader.Id.ToString());
+            new Thread(() => plateReader.WaitForExit()) { IsBackground = true }.Start();
             var patroller = new StringBuilder();
-            Start(Path.Combine(bin, "HostApplication.exe") + "\" \"" + app + "\" 1.0.0 LantedorPlateReader " + m_port + " mobilesharp", app, services, null, quoteFirst: true);
             Start(Path.Combine(bin, "PairingPeer.exe") + "\" patroller " + (m_port + 2) + " " + (m_port + 3) + " \"" + package + "\" PlateReaderServer 1.0.0 1.0.1 Hotfix", bin, services, patroller, quoteFirst: true);
 
-            Assert.True(WaitFor(() => Read(patroller).Contains("INVENTORY"), 60), "patroller said: " + Read(patroller) + ReadLog(Path.Combine(m_root, "data")));
-            Assert.Contains("HOST MobileSharp", Read(patroller));
+            // Paired (net.tcp discovery, identification), then the Patroller's inventory, synchronization (file requests) and update.
+            Assert.True(WaitFor(() => Read(patroller).Contains("UPDATE "), 90), "patroller said: " + Read(patroller) + ReadLog(Path.Combine(m_root, "data")));
             Assert.Contains("INVENTORY True None 1", Read(patroller));
+            Assert.Contains("FILE Sharp.PlateReader.dll from 0", Read(patroller));
+            Assert.Contains("UPDATE True None", Read(patroller));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(app, "Sharp.PlateReader.dll")));
         }
 
         /// <summary>Starts the updater service (-run) in its own folder with these appSettings; returns the service manager's folder.</summary>

@@ -78,20 +78,20 @@ namespace WebApi.Tests
             builder.RegisterInstance((IStorageManager)new CallRecorder(typeof(IStorageManager)).GetTransparentProxy()).As<IStorageManager>();
             builder.RegisterType<RecoverySubscriptionManager>().As<IRecoverySubscriptionManager>().PropertiesAutowired().SingleInstance();
             builder.RegisterType<RecoveryHub>().PropertiesAutowired();
-            builder.RegisterType<LiveReadWatcher>().As<ILiveReadWatcher>().PropertiesAutowired().SingleInstance();
+            builder.RegisterType<LiveReadWatcher>().As<ILiveReadWatcher>().PropertiesAutowired();
             builder.RegisterType<LiveReadHub>().PropertiesAutowired();
             builder.RegisterType<ImageFeedSubscriptionManager>().As<IImageFeedSubscriptionManager>().SingleInstance();
             builder.RegisterInstance(new HardwareConfiguration()).As<IHardwareConfiguration>();
-            builder.RegisterType<UnitFactory>().As<IUnitFactory>().AsSelf().PropertiesAutowired();
-            builder.RegisterType<Unit>().AsSelf();
-            // The unit the .cgi routes serve is the one the factory builds from the plate reader and the HAL.
-            builder.Register(c => c.Resolve<IUnitFactory>().CreateUnitFromPlateReader()).As<IUnit>().SingleInstance();
+            builder.RegisterType<UnitFactory>().As<IUnitFactory>().AsSelf().PropertiesAutowired(PropertyWiringOptions.AllowCircularDependencies);
+            builder.RegisterType<Unit>().As<IUnit>().AsSelf().ExternallyOwned().SingleInstance();
             builder.RegisterType<AutofacDependencyResolver>().As<IDependencyResolver>().SingleInstance();
             builder.RegisterType<ConnectionManager>().As<IConnectionManager>().SingleInstance();
             m_container = builder.Build();
             HalClientFactory.Configure(conf => conf.SetUniqueClientInstance(new SharpEvoEmulatedHalClient()));
             PlateReaderManager.Returns["get_PlateReader"] = PlateReader.GetTransparentProxy();
             PlateReader.Returns["get_VersionInfo"] = new VersionInfo(new Hardware("SharpEVO"));
+            // As the plate reader manager's Initialize does: the factory fills the unit the .cgi routes serve.
+            m_container.Resolve<IUnitFactory>().CreateUnitFromPlateReader();
 
             SelfHost.Configure(m_container);
             m_webApp = WebAppFactory.CreateWebApp(null, null, new Config($"http://+:{Port}/api/", $"http://+:{Port + 1}/api/"));

@@ -158,7 +158,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
         {
             try
             {
-                return SharpExtensions.UserSelectableExtensions;
+                return SharpExtensions.UserSelectableExtensions.ToList();
             }
             catch (Exception ex)
             {
@@ -268,7 +268,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
         public IlluminatorRangeType GetIlluminatorRangeType()
         {
             //Default is None, there is no Illuminator installed.
-            IlluminatorRangeType value = IlluminatorRangeType.None;
+            IlluminatorRangeType value = IlluminatorRangeType.Unspecified;
             try
             {
                 var illumId = IllumIDType.IllumID_NoIllum;
@@ -283,19 +283,19 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
                     case IllumIDType.IllumID_ModulA901:
                     case IllumIDType.IllumID_ModulB9:
                     case IllumIDType.IllumID_Modul900TEK:
-                    value = IlluminatorRangeType.Long;
+                    value = IlluminatorRangeType.LongRange;
                     break;
                     //Short range illuminator
                     case IllumIDType.IllumID_Modul750V2:
                     case IllumIDType.IllumID_Modul750V3:
                     case IllumIDType.IllumID_Modul760:
                     case IllumIDType.IllumID_Modul950TS:
-                        value = IlluminatorRangeType.Short;
+                        value = IlluminatorRangeType.StandardRange;
                         break;
                     //Unsupported illuminators
                     case IllumIDType.IllumID_NoIllum:
                     case IllumIDType.IllumID_ModulC:
-                    value = IlluminatorRangeType.None;
+                    value = IlluminatorRangeType.Unspecified;
                     break;
                 }
             }
@@ -1175,7 +1175,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
 
                 if (!config.NetworkConfiguration.NetworkType.Equals(desiredServerSettings.NetworkConfiguration.NetworkType))
                 {
-                    m_plateReaderManager.Reboot();
+                    m_plateReaderManager.Reboot(ClientApplicationType.Portal);
                 }
                 else
                 {
@@ -1320,7 +1320,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
 
                     var networkSettings = NetworkSettings.ConvertToNetworkSettings(userConfiguration.NetworkConfiguration);
 
-                    if (!Network.IsValidIpV4AndSubnetMaskCombination(networkSettings.IpAddress, networkSettings.SubnetMask))
+                    if (!Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking.Network.IsValidIpV4AndSubnetMaskCombination(networkSettings.IpAddress, networkSettings.SubnetMask))
                     {
                         TraceMyEvent(System.Diagnostics.TraceEventType.Error, 0, "The IP address is invalid with respect to the subnet mask.");
                         return Request.CreateResponse(HttpStatusCode.BadRequest);
@@ -1377,7 +1377,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
             plateReaderManager.UpdateUserConfiguration(userConfiguration.Serialize());
             if (needsReboot)
             {
-                plateReaderManager.Reboot();
+                plateReaderManager.Reboot(ClientApplicationType.Portal);
             }
             else
             {

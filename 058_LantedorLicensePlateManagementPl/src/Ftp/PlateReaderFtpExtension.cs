@@ -461,7 +461,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Ftp
 
                 foreach (CameraInfo cam in pr.CamerasFromName.Values)
                 {
-                    if (cam.Purpose == CameraPurposeType.ContextOnly)
+                    if (cam.Purpose == CameraPurposeType.Context)
                     {
                         using (var image = new RawImage())
                         {

@@ -567,7 +567,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.UploadToCloud
         private async Task UploadLastImage()
         {
             var LaneList = from kvp in m_plateReaderManager.PlateReader.CamerasFromName
-                           where kvp.Value.Purpose == CameraPurposeType.PAIR || kvp.Value.Purpose == CameraPurposeType.MMPR
+                           where kvp.Value.Purpose == CameraPurposeType.Lpr || kvp.Value.Purpose == CameraPurposeType.ContextLpr
                            select kvp.Key;
             foreach (string lane in LaneList)
             {

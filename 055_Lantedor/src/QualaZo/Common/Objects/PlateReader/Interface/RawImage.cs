@@ -34,6 +34,17 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
             Copy(sourceImage);
         }
 
+        /// <summary>
+        /// An image of the given bytes, as they are (compressed or not).
+        /// </summary>
+        public RawImage(byte[] data, bool isCompressed)
+            : this()
+        {
+            Data = data;
+            Size = data?.Length ?? 0;
+            IsCompressed = isCompressed;
+        }
+
         public RawImage(int width, int height, ImageColorFormat colorFormat, byte[] data, bool isCompressed, ImageStamp stamp)
         {
             Width = width;
@@ -298,5 +309,14 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
     /// </summary>
     public interface IExternalSystemConnection
     {
+        bool Disposed { get; }
+
+        bool HasPlateEventWatchItem { get; }
+
+        string IpAddress { get; }
+
+        bool IsConnected { get; }
+
+        int WcfPort { get; }
     }
 }

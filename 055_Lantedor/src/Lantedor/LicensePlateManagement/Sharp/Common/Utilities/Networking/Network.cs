@@ -30,7 +30,19 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking
         /// </summary>
         public static string GetMacAddress()
         {
-            var adapter = GetAdapters().FirstOrDefault();
+            return GetMacAddress(GetAdapters().FirstOrDefault());
+        }
+
+        /// <summary>
+        /// The MAC address of the first adapter of the type that is up; empty when there is none.
+        /// </summary>
+        public static string GetMacAddress(NetworkInterfaceType adapterType)
+        {
+            return GetMacAddress(GetAdapters().FirstOrDefault(adapter => adapter.NetworkInterfaceType == adapterType));
+        }
+
+        private static string GetMacAddress(NetworkInterface adapter)
+        {
             if (adapter == null)
             {
                 return string.Empty;
