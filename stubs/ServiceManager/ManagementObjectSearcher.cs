@@ -3,10 +3,12 @@
  * updater makes of the Windows service manager: SELECT <property> FROM Win32_Service WHERE
  * Name='<service>'. It answers from the service manager stand-in (see ServiceController): one
  * object for an installed service, whose ProcessId is the service's process, or 0 when it is
- * stopped; no object for an unknown service.
+ * stopped; no object for an unknown service. It also answers SELECT TotalPhysicalMemory FROM
+ * Win32_ComputerSystem from this machine's /proc/meminfo.
  */
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
 
@@ -15,6 +17,7 @@ namespace System.Management
     public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex ServiceQuery = new Regex(@"^\s*SELECT\s+.+\s+FROM\s+Win32_Service\s+WHERE\s+Name\s*=\s*'(?<name>(?:[^'\\]|\\.)*)'\s*$", RegexOptions.IgnoreCase);
+        private static readonly Regex ComputerSystemQuery = new Regex(@"^\s*SELECT\s+.+\s+FROM\s+Win32_ComputerSystem\s*$", RegexOptions.IgnoreCase);
         private readonly string m_query;
 
         public ManagementObjectSearcher(string queryString)
@@ -24,6 +27,15 @@ namespace System.Management
 
         public ManagementObjectCollection Get()
         {
+            if (ComputerSystemQuery.IsMatch(m_query ?? string.Empty))
+            {
+                var memTotal = Regex.Match(File.ReadAllText("/proc/meminfo"), @"MemTotal:\s+(\d+)\s+kB");
+                return new ManagementObjectCollection(new List<ManagementObject>
+                {
+                    new ManagementObject(new Dictionary<string, object> { { "TotalPhysicalMemory", ulong.Parse(memTotal.Groups[1].Value) * 1024 } })
+                });
+            }
+
             var match = ServiceQuery.Match(m_query ?? string.Empty);
             if (!match.Success)
             {
@@ -94,8 +106,38 @@ namespace System.Management
             get { return m_properties[propertyName]; }
         }
 
+        public PropertyDataCollection Properties
+        {
+            get { return new PropertyDataCollection(m_properties); }
+        }
+
         public void Dispose()
         {
         }
+    }
+
+    public class PropertyDataCollection
+    {
+        private readonly Dictionary<string, object> m_properties;
+
+        internal PropertyDataCollection(Dictionary<string, object> properties)
+        {
+            m_properties = properties;
+        }
+
+        public PropertyData this[string propertyName]
+        {
+            get { return new PropertyData(m_properties[propertyName]); }
+        }
+    }
+
+    public class PropertyData
+    {
+        internal PropertyData(object value)
+        {
+            Value = value;
+        }
+
+        public object Value { get; }
     }
 }
