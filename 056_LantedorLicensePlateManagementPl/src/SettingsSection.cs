@@ -54,6 +54,57 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
     public class ReadModeConfiguration : SettingsSection<ReadModeConfiguration>
     {
         public ReadingMode ReadingMode { get; set; }
+
+        /// <summary>
+        /// The triggers of a single read (ReadingMode.Single), one per source and LPR camera.
+        /// </summary>
+        public System.Collections.Generic.List<SingleReadTriggerConfiguration> SingleReadTriggers { get; set; } = new System.Collections.Generic.List<SingleReadTriggerConfiguration>();
+
+        /// <summary>
+        /// The input that activates the read in ReadingMode.Conditional.
+        /// </summary>
+        public ConditionalReadConfiguration ConditionalReadConfiguration { get; set; } = new ConditionalReadConfiguration();
+    }
+
+    /// <summary>
+    /// Where a single read is triggered from.
+    /// </summary>
+    public enum TriggerSourceType
+    {
+        Input,
+        External
+    }
+
+    /// <summary>
+    /// A single read: what triggers it (an input in a given state, or an external call) and on which LPR camera.
+    /// </summary>
+    public class SingleReadTriggerConfiguration
+    {
+        public TriggerSourceType SourceType { get; set; }
+
+        public string SourceName { get; set; }
+
+        public bool? InputState { get; set; }
+
+        public string LprCameraName { get; set; }
+
+        public int CaptureStartOffset { get; set; } = -500;
+
+        public int CaptureDuration { get; set; } = 1000;
+
+        public int NoPlateFrameTime { get; set; }
+
+        public bool UseLprImageAsContextImage { get; set; }
+    }
+
+    /// <summary>
+    /// The read is active while the named input is in the given state.
+    /// </summary>
+    public class ConditionalReadConfiguration
+    {
+        public string InputName { get; set; }
+
+        public bool InputState { get; set; } = true;
     }
 
     public class TimeSynchronizationSettings : SettingsSection<TimeSynchronizationSettings>

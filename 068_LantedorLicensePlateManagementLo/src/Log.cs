@@ -78,6 +78,11 @@ namespace Lantedor.LicensePlateManagement.Logger
             LogClient.RegisterSourceIfNecessary(sourceName, isActive);
         }
 
+        public static void RegisterSourceIfNecessary(string sourceName)
+        {
+            RegisterSourceIfNecessary(sourceName, true);
+        }
+
         public static Task<Collection<LogEntry>> SelectAsync(SearchCriteria searchCriteria)
         {
             return LogClient.SelectAsync(searchCriteria);

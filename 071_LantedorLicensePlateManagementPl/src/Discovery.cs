@@ -278,7 +278,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                         cameraConnected.Add(camera.Name);
                         break;
 
-                    case CameraPurposeType.TireIllumination:
+                    case CameraPurposeType.Tire:
                     {
                         // Depending on the plate reader application, the tire camera purpose can be reported as Lpr for easy integration,
                         // or as TireIllumination, indicating that this camera has a different purpose.
@@ -294,7 +294,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                     }
 
                     case CameraPurposeType.Lpr:
-                    case CameraPurposeType.LocalizedLpr:
+                    case CameraPurposeType.ContextLpr:
                         cameraLpr.Add(camera.Name);
                         break;
                 }

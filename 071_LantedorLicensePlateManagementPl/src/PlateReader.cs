@@ -962,7 +962,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
             var cameraInfos = new Dictionary<string, CameraInfo>();
             foreach (Camera camera in m_camerasFromName.Values)
             {
-                if (lprOnly && camera.Purpose != CameraPurposeType.LprWithContext && camera.Purpose != CameraPurposeType.LprWithoutContext)
+                if (lprOnly && camera.Purpose != CameraPurposeType.Lpr && camera.Purpose != CameraPurposeType.ContextLpr)
                     continue;
 
                 cameraInfos.Add(camera.Name, GetCameraInfo(camera.Name));
@@ -1446,7 +1446,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
             // Create our LPR camera's and associated LPR components.
             foreach (Camera camera in m_camerasFromName.Values)
             {
-                if (camera.Purpose == CameraPurposeType.LprWithContext || camera.Purpose == CameraPurposeType.LprWithoutContext)
+                if (camera.Purpose == CameraPurposeType.Lpr || camera.Purpose == CameraPurposeType.ContextLpr)
                 {
                     var memoryLogger = new LowOverheadMemoryLogger(LogHeader + " (Verbose)", camera.Name);
 
@@ -1814,11 +1814,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader
         }
         private Camera GetAssociatedContextCamera(Camera camera)
         {
-            if (camera.Purpose == CameraPurposeType.LprWithContext)
+            if (camera.Purpose == CameraPurposeType.Lpr)
             {
                 return m_camerasFromName[camera.ContextCameraName];
             }
-            else if (camera.Purpose == CameraPurposeType.LprWithoutContext)
+            else if (camera.Purpose == CameraPurposeType.ContextLpr)
             {
                 return camera;
             }

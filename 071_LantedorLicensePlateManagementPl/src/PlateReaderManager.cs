@@ -51,6 +51,7 @@ using Sharp.Hal.Emulator;
 using Sharp.Interfaces;
 using Point2D = Lantedor.Geometry.Point2D;
 using StrategyType = QualaZo.LPR.Interface.ReadStrategy.StrategyType;
+using WcfHelpers = Lantedor.Communication.Bindings.BindingFactory;
 
 namespace Lantedor.LicensePlateManagement.PlateReader
 {

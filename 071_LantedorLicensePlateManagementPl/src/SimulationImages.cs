@@ -1,5 +1,7 @@
 using QualaZo.Common.Objects.PlateReader.Interface;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Imaging;
+// System.Drawing has an ImageConverter too: this one turns bitmaps into camera pixels.
+using ImageConverter = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Imaging.ImageConverter;
 using System;
 using System.Drawing;
 using System.IO;

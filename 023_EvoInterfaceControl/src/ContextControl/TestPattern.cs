@@ -8,7 +8,15 @@ namespace EvoInterfaceControl.ContextControl
         Fluorescent,
         Incandescent,
         YellowSpot,
-        WhiteSpot
+        WhiteSpot,
+
+        // The plate reader's (071) names for its LightingType, each on the preset with the nearest light source.
+        Neutral = Sun,
+        DlInverse = Cloud,
+        HighPressureSodium = YellowSpot,
+        Halogen3200 = Incandescent,
+        Halogen4000 = WhiteSpot,
+        IncandescentLightBulb = Incandescent
     }
 
     public enum ContextPipelineType

@@ -209,7 +209,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
         /// </summary>
         public void AttachContextAndTires(SafeDictionary<string, Camera> camerasFromName)
         {
-            if (Purpose != CameraPurposeType.CameraTypeLpr && Purpose != CameraPurposeType.CameraTypeReverse)
+            if (Purpose != CameraPurposeType.Lpr && Purpose != CameraPurposeType.Reverse)
                 return;
             if (m_associatedCameraNames == null || m_associatedCameraNames.Length == 0)
                 return;
@@ -221,7 +221,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
                 if (cameraInfo == null)
                     throw new Exception($"The associated camera {associatedName} is not defined");
 
-                if (cameraInfo.Purpose == CameraPurposeType.CameraTypeContext)
+                if (cameraInfo.Purpose == CameraPurposeType.Context)
                 {
                     // Each plate camera may hold only one context camera; a second context camera
                     // throws.
@@ -231,7 +231,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
                     Log.LogInformation("Plate Reader",
                         $"LPR camera '{Name}' bounds to context camera '{associatedName}'.");
                 }
-                else if (cameraInfo.Purpose == CameraPurposeType.CameraTypeTire)
+                else if (cameraInfo.Purpose == CameraPurposeType.Tire)
                 {
                     // At most one tire camera is allowed per plate camera.
                     if (TireCameraName != null)
@@ -240,7 +240,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
                     Log.LogInformation("Plate Reader",
                         $"LPR camera '{Name}' bounds to tire camera '{associatedName}'.");
                 }
-                else if (cameraInfo.Purpose == CameraPurposeType.CameraTypeReverse)
+                else if (cameraInfo.Purpose == CameraPurposeType.Reverse)
                 {
                     if (ContextCameraName != null)
                         throw new Exception($"More than 1 context camera for camera {Name}");

@@ -144,11 +144,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
 
                 TargetMeanLuma = (ushort)(Math.Max(0, Math.Min(4095, autoExposureSettings.TargetMeanLuma))),
 
-                UseAutoIlluminator = exposureSettings.FlashEnabled,
+                UseFlash = exposureSettings.FlashEnabled,
                 UseAutoIris = autoExposureSettings.UseAutoIris,
             };
-            contextAutoExposureParameters.AutoFlashControllerParameters.GainOverWhichWeIncreaseFlashDuration = Gain.FromDecibels(autoExposureSettings.FlashHighGainThreshold);
-            contextAutoExposureParameters.AutoFlashControllerParameters.GainUnderWhichWeDecreaseFlashDuration = Gain.FromDecibels(autoExposureSettings.FlashLowGainThreshold);
+            contextAutoExposureParameters.FlashControllerParameters.GainOverWhichWeIncreaseFlashDuration = Gain.FromDecibels(autoExposureSettings.FlashHighGainThreshold);
+            contextAutoExposureParameters.FlashControllerParameters.GainUnderWhichWeDecreaseFlashDuration = Gain.FromDecibels(autoExposureSettings.FlashLowGainThreshold);
 
             contextAutoExposureParameters.AutoIrisParameters.ExposureTimeUnderWhichWeCloseIris = TimeSpanUtilities.FromMillisecondsAccurate(autoExposureSettings.ExposureTimeUnderWhichWeCloseIris);
             contextAutoExposureParameters.AutoIrisParameters.GainOverWhichWeOpenIris = Gain.FromDecibels(autoExposureSettings.GainOverWhichWeOpenIris);

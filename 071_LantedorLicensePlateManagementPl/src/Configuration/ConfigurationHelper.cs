@@ -23,7 +23,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
         /// <returns>List of options used to configure a Mobile ID camera.</returns>
         public Dictionary<string, string> GetCameraConfigOptions(IHardwareConfiguration hardwareConfiguration, string lprPlateReflectivity, CameraSetting cameraSetting)
         {
-            SensorType sensorTypeForCameraSetting = (cameraSetting.Purpose == CameraPurposeType.CameraPurposeContext) ? hardwareConfiguration.ContextSensorType : hardwareConfiguration.LprSensorType;
+            SensorType sensorTypeForCameraSetting = (cameraSetting.Purpose == CameraPurposeType.Context) ? hardwareConfiguration.ContextSensorType : hardwareConfiguration.LprSensorType;
             return new Dictionary<string, string>
             {
                 {"PlateReflectivity", lprPlateReflectivity},
@@ -98,7 +98,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
                 {
                     CameraType = CameraType.SimulatorSd,
                     Name = HardwareConfiguration.CameraContextName1,
-                    Purpose = CameraPurposeType.CameraPurposeContext,
+                    Purpose = CameraPurposeType.Context,
                     Channel = 2,
                     GrabModeType = GrabModeType.Colour,
                     FrameRate = frameRate
@@ -111,7 +111,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
                 LprIndex = 1,
                 CameraType = CameraType.SimulatorHd,
                 Name = HardwareConfiguration.CameraLprName1,
-                Purpose = isLprCameraOnly ? CameraPurposeType.CameraPurposeLprColoured : CameraPurposeType.CameraPurposeLpr,
+                Purpose = isLprCameraOnly ? CameraPurposeType.ContextLpr : CameraPurposeType.Lpr,
                 FrameRate = frameRate,
                 AssociatedCameraNames = isLprCameraOnly ? null : new string[] {HardwareConfiguration.CameraContextName1},
                 PositionAndOrientation = userConfiguration.PositionAndOrientation
@@ -127,7 +127,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
                 {
                     CameraType = CameraType.SimulatorSd,
                     Name = HardwareConfiguration.CameraAuxName1,
-                    Purpose = CameraPurposeType.CameraPurposeAux,
+                    Purpose = CameraPurposeType.Tire,
                     GrabModeType = GrabModeType.Colour,
                     FrameRate = frameRate,
                 };
@@ -156,7 +156,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
                 {
                     CameraType = CameraType.QuaneVikContext,
                     Name = HardwareConfiguration.CameraContextName1,
-                    Purpose = CameraPurposeType.CameraPurposeContext,
+                    Purpose = CameraPurposeType.Context,
                     GrabModeType = GrabModeType.Colour,
                     FrameRate = frameRate,
                     Lens = hardwareConfiguration.GetLens(CameraPurpose.Context)
@@ -172,7 +172,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
                 LprIndex = 1,
                 CameraType = CameraType.QuaneVikLpr,
                 Name = "Lpr Camera",
-                Purpose = isLprCameraOnly ? CameraPurposeType.CameraPurposeLprColoured : CameraPurposeType.CameraPurposeLpr,
+                Purpose = isLprCameraOnly ? CameraPurposeType.ContextLpr : CameraPurposeType.Lpr,
                 FrameRate = frameRate,
                 AssociatedCameraNames = isLprCameraOnly ? null : new string[] { HardwareConfiguration.CameraContextName1 },
                 Lens = hardwareConfiguration.GetLens(CameraPurpose.Lpr),

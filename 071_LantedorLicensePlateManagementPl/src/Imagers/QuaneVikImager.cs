@@ -77,7 +77,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Imagers
             ContextCameraChannelStartParameters contextParameters;
             if ( useContextCamera )
             {
-                var sensor = contextSensorType == SensorType.NearInfrared ? ContextCameraChannelStartParameters.SensorType.NearInfrared : ContextCameraChannelStartParameters.SensorType.Normal;
+                var sensor = contextSensorType == SensorType.NearInfrared ? ContextCameraChannelStartParameters.SensorType.Ar0134 : ContextCameraChannelStartParameters.SensorType.Ar0135Color;
                 CameraSetting contextSetting = settingCameras.FirstOrDefault( s => s.Purpose == QualaZo.Common.Objects.PlateReader.Interface.CameraPurposeType.Context );
                 var contextLens = contextSetting.Lens;
                 CameraLensInfo contextLensInfo = new CameraLensInfo( contextLens );
@@ -94,7 +94,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Imagers
             }
 
             CameraSetting setting = settingCameras.FirstOrDefault( s => s.Purpose == QualaZo.Common.Objects.PlateReader.Interface.CameraPurposeType.Lpr ||
-                                                                        s.Purpose == QualaZo.Common.Objects.PlateReader.Interface.CameraPurposeType.Both );
+                                                                        s.Purpose == QualaZo.Common.Objects.PlateReader.Interface.CameraPurposeType.ContextLpr );
             
             var lens = setting.Lens;
             CameraLensInfo lensInfo = new CameraLensInfo( lens );

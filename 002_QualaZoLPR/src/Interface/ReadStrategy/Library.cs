@@ -25,7 +25,9 @@ namespace QualaZo.LPR.Interface.ReadStrategy
         /// <summary>Strategy for multiple cameras that each only have a few frames to capture cars.</summary>
         Triggered,
         /// <summary>Used only for logging purposes. LPR is not being used.</summary>
-        NoStrategy
+        NoStrategy,
+        /// <summary>Optical character recognition only (ReadingMode.OcrOnly).</summary>
+        OCR
     }
 
     public static class Names

@@ -7,6 +7,15 @@ namespace QualaZo.Common.Utilities.Collections
     public class SafeDictionary< TKey, TValue > : Dictionary< TKey, TValue > 
         where TValue : class
     {
+        public SafeDictionary()
+        {
+        }
+
+        public SafeDictionary( IEqualityComparer< TKey > comparer )
+            : base( comparer )
+        {
+        }
+
         public new TValue this[ TKey pKey ]
         {
             get

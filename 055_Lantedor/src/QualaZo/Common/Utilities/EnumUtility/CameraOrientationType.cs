@@ -30,6 +30,7 @@ namespace QualaZo.Common.Utilities.EnumUtility
         FrontCenter = 3,
         RearLeft    = 4,
         RearRight   = 5,
-        RearCenter  = 6
+        RearCenter  = 6,
+        Fixed       = 7
     }
 }

@@ -10,6 +10,15 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
 		TimeStampMismatch,
 		AssociationError,
 		NotSupported,
-		NotRequested
+		NotRequested,
+		ExactTimeStamp,
+		NotExactIndexStamp,
+		EmptyCtx,
+		AfterCtx,
+		Error,
+		VeryGood,
+		NotGoodAsLastTime,
+		Estimated,
+		Unknown
 	}
 }

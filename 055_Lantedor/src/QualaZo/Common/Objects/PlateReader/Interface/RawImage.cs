@@ -150,6 +150,46 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
         }
 
         /// <summary>
+        /// Decodes compressed bytes in place to pixels (RGB, or grey scale when every pixel is grey); the capture metadata stays.
+        /// </summary>
+        public void Uncompress()
+        {
+            if (!IsCompressed || Data == null)
+            {
+                return;
+            }
+
+            var decoded = ImageCompressor.Uncompress(Data, out _);
+            Width = decoded.Width;
+            Height = decoded.Height;
+            ColorFormat = decoded.ColorFormat;
+            BitPerPixel = decoded.BitPerPixel;
+            Stride = decoded.Stride;
+            Data = decoded.Data;
+            Size = decoded.Size;
+            IsCompressed = false;
+        }
+
+        /// <summary>
+        /// The RGB pixels combined into one grey byte per pixel (the mean of the three channels); other formats give their data as it is.
+        /// </summary>
+        public byte[] CombineRgb()
+        {
+            if (ColorFormat != ImageColorFormat.RGB || IsCompressed || Data == null)
+            {
+                return Data;
+            }
+
+            var grey = new byte[Width * Height];
+            for (int i = 0; i < grey.Length; i++)
+            {
+                grey[i] = (byte)((Data[3 * i] + Data[3 * i + 1] + Data[3 * i + 2]) / 3);
+            }
+
+            return grey;
+        }
+
+        /// <summary>
         /// Lets go of the pixels.
         /// </summary>
         public void Dispose()
@@ -187,6 +227,15 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
         {
         }
 
+        /// <summary>
+        /// A stamp whose index may be missing (null).
+        /// </summary>
+        public ImageStamp(DateTime timeStamp, TimeSpan timeSpan, long? indexStamp, bool indexStampReliable)
+            : this(timeStamp, timeSpan, 0, indexStampReliable)
+        {
+            IndexStamp = indexStamp;
+        }
+
         public ImageStamp(DateTime timeStamp, TimeSpan timeSpan, long indexStamp, bool indexStampReliable)
         {
             TimeStamp = timeStamp;
@@ -199,7 +248,10 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
 
         public TimeSpan TimeSpan { get; }
 
-        public long IndexStamp { get; }
+        /// <summary>
+        /// The frame's index; null when the camera gives none.
+        /// </summary>
+        public long? IndexStamp { get; }
 
         public bool IndexStampReliable { get; }
     }
@@ -209,7 +261,11 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
         Lpr,
         Tire,
         Context,
-        ContextLpr
+        ContextLpr,
+        // A camera facing the other way: an LPR camera associated with it takes it as its context camera.
+        Reverse,
+        // A camera reported only as connected (071's Discovery).
+        Connectivity
     }
 
     /// <summary>
@@ -236,7 +292,29 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
         /// <summary>
         /// A copy of <see cref="Exposures"/> the extensions may keep.
         /// </summary>
-        public double[] ClonedExposuresArrayToUseForExtensionOnly => (double[])Exposures?.Clone();
+        public double[] ClonedExposuresArrayToUseForExtensionOnly
+        {
+            get => (double[])Exposures?.Clone();
+            set => Exposures = value;
+        }
+
+        /// <summary>
+        /// A copy of what clients see of the camera (not the live camera).
+        /// </summary>
+        public CameraInfo Clone()
+        {
+            return new CameraInfo
+            {
+                Name = Name,
+                Purpose = Purpose,
+                Width = Width,
+                Height = Height,
+                IsColour = IsColour,
+                ContextCameraName = ContextCameraName,
+                TireCameraName = TireCameraName,
+                Exposures = (double[])Exposures?.Clone()
+            };
+        }
     }
 
     public class Hardware
@@ -268,6 +346,11 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
 
     public class BeginZoomAndFocusResult
     {
+        public double ExposureLevel { get; set; }
+
+        public bool FlashEnabled { get; set; }
+
+        public SetFocusExposureResult SetFocusExposureResult { get; set; }
     }
 
     public class VehicleDetectionCalibrationStatus
@@ -279,6 +362,17 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
             NbVehicleMissingForCompletingCalibration = nbVehicleMissingForCompletingCalibration;
             ConfigurationReview = configurationReview;
         }
+
+        /// <summary>
+        /// A status that also tells whether the detector waits for its configuration (no LPR field of view in the context image).
+        /// </summary>
+        public VehicleDetectionCalibrationStatus(DateTime dateTimeUtc, bool isCompleted, int nbVehicleMissingForCompletingCalibration, bool waitingForConfiguration)
+            : this(dateTimeUtc, isCompleted, nbVehicleMissingForCompletingCalibration)
+        {
+            WaitingForConfiguration = waitingForConfiguration;
+        }
+
+        public bool WaitingForConfiguration { get; }
 
         public DateTime DateTimeUtc { get; }
 
@@ -302,6 +396,16 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
         /// Fills the image with the camera's newest frame taken after the time; false when there is none.
         /// </summary>
         bool GetNewLastImage(string cameraName, ref RawImage image, DateTime after);
+
+        /// <summary>
+        /// Raised with each new frame of the camera.
+        /// </summary>
+        event Action<RawImage> NewImageHandler;
+
+        /// <summary>
+        /// Copies into the image the stored frame closest to the stamp, and tells how good the match is.
+        /// </summary>
+        ImageAssociationQuality GetClosestImage(RawImage image, ImageStamp imageStamp, bool resize);
     }
 
     /// <summary>

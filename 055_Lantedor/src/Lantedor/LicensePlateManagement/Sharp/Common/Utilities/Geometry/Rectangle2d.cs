@@ -16,5 +16,10 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Geometry
         public Point2d P1 { get; }
 
         public Point2d P2 { get; }
+
+        /// <summary>
+        /// The rectangle with both corners at the origin (no boundary).
+        /// </summary>
+        public static Rectangle2d Empty => new Rectangle2d(new Point2d(0, 0), new Point2d(0, 0));
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using QualaZo.Common.Utilities.Geometry;
 
 namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Positioning
@@ -12,11 +13,31 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Positioning
             Location = location;
         }
 
+        /// <summary>
+        /// A fix from the receiver: its time, position, heading, speed and the satellites it was computed from.
+        /// </summary>
+        public Gps(DateTime timeStamp, Point2d location, Heading heading, double speed, int satellites)
+            : this(location)
+        {
+            TimeStamp = timeStamp;
+            Heading = heading;
+            Speed = speed;
+            Satellites = satellites;
+        }
+
         public Gps(Gps gps)
-            : this(gps.Location)
+            : this(gps.TimeStamp, gps.Location, gps.Heading, gps.Speed, gps.Satellites)
         {
         }
 
         public Point2d Location { get; }
+
+        public DateTime TimeStamp { get; }
+
+        public Heading Heading { get; }
+
+        public double Speed { get; }
+
+        public int Satellites { get; }
     }
 }

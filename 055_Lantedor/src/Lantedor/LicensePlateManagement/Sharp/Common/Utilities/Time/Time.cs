@@ -33,6 +33,16 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Time
             }
         }
 
+        /// <summary>
+        /// Moves the clock by the offset (in seconds) and returns the time it was set to.
+        /// </summary>
+        public static DateTime SynchronizeDateTime(double offset)
+        {
+            var time = DateTime.Now.AddSeconds(offset);
+            SetWindowsDateTime(time);
+            return time;
+        }
+
         [StructLayout(LayoutKind.Sequential)]
         private struct SystemTime
         {

@@ -7,6 +7,8 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Inter
     {
         DaldeNia,
         Portal,
-        Extension
+        Extension,
+        PlateReader,
+        Configuration
     }
 }

@@ -17,6 +17,11 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Inter
         public Coordinates Coordinates { get; set; }
 
         public List<ServerInformation> ServerInformations { get; set; }
+
+        /// <summary>
+        /// The name the unit's activity report gives this connection (in place of an extension's name).
+        /// </summary>
+        public string Name => "LpmProtocol";
     }
 
     public class ThumbprintUpdateEventArgs : EventArgs
