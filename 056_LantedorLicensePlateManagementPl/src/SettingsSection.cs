@@ -78,7 +78,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
     /// <summary>
     /// A single read: what triggers it (an input in a given state, or an external call) and on which LPR camera.
     /// </summary>
-    public class SingleReadTriggerConfiguration
+    public class SingleReadTriggerConfiguration : SettingsSection<SingleReadTriggerConfiguration>
     {
         public TriggerSourceType SourceType { get; set; }
 
@@ -100,7 +100,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
     /// <summary>
     /// The read is active while the named input is in the given state.
     /// </summary>
-    public class ConditionalReadConfiguration
+    public class ConditionalReadConfiguration : SettingsSection<ConditionalReadConfiguration>
     {
         public string InputName { get; set; }
 

@@ -13,6 +13,7 @@ using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
 using Lantedor.LicensePlateManagement.PlateReader.Contracts.SecurityCenter.v201309;
 using Lantedor.LicensePlateManagement.PlateReader.Extensions;
+using Lantedor.LicensePlateManagement.PlateReader.Extensions.Common.Proxy;
 using Lantedor.LicensePlateManagement.PlateReader.Extensions.Ftp;
 using Lantedor.LicensePlateManagement.PlateReader.Extensions.Http;
 using Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller;
@@ -92,19 +93,19 @@ namespace Lantedor.LicensePlateManagement.PlateReader
             builder.RegisterType<TcpClientAdapter>().As<ITcpClient>();
             builder.RegisterType<WebUpdater>().As<IWebUpdater>().SingleInstance();
             builder.RegisterType<ReadStreamersManager>().As<IReadStreamersManager>().SingleInstance();
-            builder.RegisterType<SpeedEstimationSubscriptionManager>().As<ISpeedEstimationSubscriptionManager>().PropertiesAutowired();
+            builder.RegisterType<SpeedEstimationSubscriptionManager>().As<ISpeedEstimationSubscriptionManager>().PropertiesAutowired().SingleInstance();
             builder.RegisterType<SpeedEstimationHub>().PropertiesAutowired();
-            builder.RegisterType<VehicleDetectionCalibrationWatcher>().As<IVehicleDetectionCalibrationWatcher>().PropertiesAutowired();
+            builder.RegisterType<VehicleDetectionCalibrationWatcher>().As<IVehicleDetectionCalibrationWatcher>().PropertiesAutowired().SingleInstance();
             builder.RegisterType<VehicleDetectionCalibrationHub>().PropertiesAutowired();
             builder.RegisterType<PerformanceWatcher>().As<IPerformanceWatcher>().PropertiesAutowired().SingleInstance();
             builder.RegisterType<PerformanceHub>().PropertiesAutowired();
-            builder.RegisterType<LastActivitiesWatcher>().As<ILastActivitiesWatcher>().PropertiesAutowired();
+            builder.RegisterType<LastActivitiesWatcher>().As<ILastActivitiesWatcher>().PropertiesAutowired().SingleInstance();
             builder.RegisterType<LastActivitiesHub>().PropertiesAutowired();
-            builder.RegisterType<IoWatcher>().As<IIoWatcher>().PropertiesAutowired();
+            builder.RegisterType<IoWatcher>().As<IIoWatcher>().PropertiesAutowired().SingleInstance();
             builder.RegisterType<IoHub>().PropertiesAutowired();
-            builder.RegisterType<RecoverySubscriptionManager>().As<IRecoverySubscriptionManager>().PropertiesAutowired();
+            builder.RegisterType<RecoverySubscriptionManager>().As<IRecoverySubscriptionManager>().PropertiesAutowired().SingleInstance();
             builder.RegisterType<RecoveryHub>().PropertiesAutowired();
-            builder.RegisterType<LiveReadWatcher>().As<ILiveReadWatcher>().PropertiesAutowired();
+            builder.RegisterType<LiveReadWatcher>().As<ILiveReadWatcher>().PropertiesAutowired().SingleInstance();
             builder.RegisterType<LiveReadHub>().PropertiesAutowired();
             builder.RegisterType<ImageFeedHub>().PropertiesAutowired();
 
@@ -194,8 +195,6 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                 var unit = new DualH264Streamer.H264Unit(macAddress, 554, c.Resolve<IPackageLogger>(), c.Resolve<IHardwareConfiguration>());
                 return unit;
             }).As<IH264Unit>().ExternallyOwned();
-
-            builder.RegisterType<ReadStreamersManager>().As<IReadStreamersManager>();
 
             return builder;
         }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Lantedor.LicensePlateManagement.PlateReader;
+using Lantedor.LicensePlateManagement.PlateReader.Api.Portal;
 using Lantedor.LicensePlateManagement.PlateReader.Certificate;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
 using Sharp.Hal.Emulator;
@@ -23,6 +24,9 @@ namespace PlateReader.Tests
             var simPath = Path.Combine(HardwareAbstractionHelper.GetFirstFixedDrive(), "SIMPATH");
             Directory.CreateDirectory(simPath);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SIMPATH", "simpath.json"), Path.Combine(simPath, "simpath.json"), true);
+
+            // The web host listens on 80/443 by default; ports above 1024 let the test run without root.
+            WebAppConfig.SetPortAndScheme(18080, 18443);
 
             // Every log entry is also written to the console.
             var console = Console.Out;

@@ -9,6 +9,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.HardwareServices
     public static class InputPinHelper
     {
         /// <summary>
+        /// The auxiliary inputs, by name.
+        /// </summary>
+        public enum AuxInputs
+        {
+            A,
+            B
+        }
+
+        /// <summary>
         /// Converts an input pin name to a number.
         /// </summary>
         /// <param name="name">Name of the input pin</param>
