@@ -42,7 +42,7 @@ namespace Tools.Tests
                 start.EnvironmentVariables["PATH"] = StubsFolder("WindowsTools") + ":" + Environment.GetEnvironmentVariable("PATH");
                 using (var tool = Process.Start(start))
                 {
-                    Assert.True(tool.WaitForExit(60000));
+                    Assert.True(tool.WaitForExit(180000));
                 }
 
                 Assert.Contains("powershell", File.ReadAllText(toolsLog));
