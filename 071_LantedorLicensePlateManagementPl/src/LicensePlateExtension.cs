@@ -175,12 +175,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader
 		private static void AddInputPinStatesInformation(this ImagesForAnalytics imagesForAnalytics, IInputPinStateHistoryHolder inputPinStateHistoryHolder)
 		{
 			var imageStamp = imagesForAnalytics.LprImage?.Stamp ?? imagesForAnalytics.ContextImage?.Stamp;
-			if (imageStamp == null)
+			if (!imageStamp.HasValue)
 			{
 				return;
 			}
 
-			var statesAtCaptureTime = inputPinStateHistoryHolder.GetStatesAtPreviousTime(imageStamp);
+			var statesAtCaptureTime = inputPinStateHistoryHolder.GetStatesAtPreviousTime(imageStamp.Value);
 			if (statesAtCaptureTime == null)
 			{
 				return;
@@ -197,12 +197,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader
 		private static void AddInputPinStatesInformation(this LicensePlate licensePlate, IInputPinStateHistoryHolder inputPinStateHistoryHolder)
 		{
 			var imageStamp = licensePlate.LprImage?.Stamp ?? licensePlate.ContextImage?.Stamp;
-			if (imageStamp == null)
+			if (!imageStamp.HasValue)
 			{
 				return;
 			}
 
-			var statesAtCaptureTime = inputPinStateHistoryHolder.GetStatesAtPreviousTime(imageStamp);
+			var statesAtCaptureTime = inputPinStateHistoryHolder.GetStatesAtPreviousTime(imageStamp.Value);
 			if (statesAtCaptureTime == null)
 			{
 				return;

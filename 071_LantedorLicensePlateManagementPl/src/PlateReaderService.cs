@@ -365,8 +365,14 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                 if (halClient != null)
                 {
                     // Gives the window the names of the HAL auxiliary inputs; this only happens on
-                    // VScan hardware.
-                    SetMainWindowInputs(halClient.GetAuxInputNames());
+                    // VScan hardware. Where WPF is absent (Mono) the window's type can't load: there is no window.
+                    try
+                    {
+                        SetMainWindowInputs(halClient.GetAuxInputNames());
+                    }
+                    catch (TypeLoadException)
+                    {
+                    }
                 }
             }
             catch (global::Sharp.Interfaces.CertificateNotFoundException ex)
@@ -410,7 +416,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
         /// <summary>
         /// Hands the HAL auxiliary input names to the WPF main window. A method that names a WPF
         /// type cannot be compiled by Mono's JIT, so the call stands in its own method and the rest
-        /// of StartService runs where WPF is absent (the failure then stays in this call).
+        /// of StartService runs where WPF is absent (the failure then stays in this call, and StartService catches it).
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void SetMainWindowInputs(string[] inputNames)

@@ -415,7 +415,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
                     existingClient.PatrollerSntpPort = newClient.PatrollerSntpPort;
 
                     // Since time synchronization is done asynchronously on client connection, always try to perform, service will handle ignoring unnecessary synchs.
-                    if (existingClient.Application == ApplicationType.MobileForPatroller)
+                    if (existingClient.Application == ApplicationType.Mobile)
                     {
                         StartTimeSynch(ip, existingClient.PatrollerSntpPort);
                     }
@@ -441,7 +441,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
                     // Verify that Sharp is already hosting a viewer to determine
                     // if a viewer must be started by add-ins that depend on it
                     // (i.e. smart alert) for this Sharp solution.
-                    if (newClient.Application == ApplicationType.Viewer)
+                    if (newClient.Application == ApplicationType.IMMViewer)
                     {
                         // Set whenever a viewer connects; RemoveClient clears it again once the
                         // last client with Application Viewer leaves.
@@ -452,7 +452,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
                         string.Format("AddClient: WCF client added. ClientName: {0}; StartTime: {1}", newClient.ClientName, newClient.StartTime));
 
                     // Synch time of client and server by using local Patroller SNTP port.
-                    if (newClient.Application == ApplicationType.MobileForPatroller)
+                    if (newClient.Application == ApplicationType.Mobile)
                     {
                         // Only patroller mobile clients drive time synchronization. A client
                         // reporting port 0 stops any running synchronization instead of starting
@@ -654,12 +654,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
                     }
                 }
 
-                return CameraOrientationType.Unknown;
+                return CameraOrientationType.None;
             }
             catch (Exception ex)
             {
                 Log.LogWarning(SourceName, "Exception in GetCameraOrientation", ex);
-                return CameraOrientationType.Unknown;
+                return CameraOrientationType.None;
             }
         }
 
@@ -967,13 +967,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
                 // Get raw image from camera.
                 PlateReader.GetLastImage(cameraName, rawImage, getLpr);
                 byte[] buffer;
-                // Only Raw frames are compressed; afterwards ColorFormat is set to Jpeg so the
-                // returned image no longer reports Raw.
-                if (rawImage.ColorFormat == ImageColorFormat.Raw)
+                // Only uncompressed frames are compressed; the returned image then reports IsCompressed.
+                if (!rawImage.IsCompressed)
                 {
                     ImageCompressor compressor = AllocateCompressorIfNeeded();
                     rawImage.Compress(RawImage.CompressedImageFormatType.OptimizedForSpeed, compressor);
-                    rawImage.ColorFormat = ImageColorFormat.Jpeg;
                 }
 
                 // Same trimming as in GetLastImage: with Size 500 in a 600-byte array, 500 bytes
@@ -1096,7 +1094,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
             foreach (CameraInfo info in PlateReader.CamerasFromName.Values)
             {
                 CameraPurposeType purpose = info.Purpose;
-                if (purpose == CameraPurposeType.Lpr || purpose == CameraPurposeType.LprAndContext)
+                if (purpose == CameraPurposeType.Lpr || purpose == CameraPurposeType.ContextLpr)
                 {
                     cameraNames.Add(info.Name);
                 }
@@ -1443,7 +1441,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
                         // Counts the remaining clients whose Application is Viewer. If this
                         // removal took the last one, the immediate viewer support that AddClient
                         // switched on is switched off again.
-                        if (m_clients.Count(c => c.Application == ApplicationType.Viewer) == 0)
+                        if (m_clients.Count(c => c.Application == ApplicationType.IMMViewer) == 0)
                         {
                             m_plateReaderManager.SupportImmViewer = false;
                         }
@@ -1681,7 +1679,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
                         }
 
                         // Restart the tire streamer
-                        Log.LogInformation(SourceName, string.Format("Client '{0}' requested starting/continuing grabbing '{1}' tire images{2}.", currentClient.ClientName, cameraName, (currentClient.CameraOrientation != CameraOrientationType.Unknown ? string.Format(" ({0} side)", currentClient.CameraOrientation) : "")));
+                        Log.LogInformation(SourceName, string.Format("Client '{0}' requested starting/continuing grabbing '{1}' tire images{2}.", currentClient.ClientName, cameraName, (currentClient.CameraOrientation != CameraOrientationType.None ? string.Format(" ({0} side)", currentClient.CameraOrientation) : "")));
 
                         // Uses the plate reader that is current at call time; interval is the
                         // delay between frames in milliseconds.
@@ -1836,7 +1834,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
                     string.Format(
                         "Client '{0}' requested to stop grabbing tire images for current camera '{1}'{2}.",
                         client.ClientName, client.CurrentTireImagesStreamer.CameraName, 
-                        (client.CameraOrientation != CameraOrientationType.Unknown ? string.Format(" ({0} side)", client.CameraOrientation) : "")));
+                        (client.CameraOrientation != CameraOrientationType.None ? string.Format(" ({0} side)", client.CameraOrientation) : "")));
 
                 // Clearing the flag pauses the stream but keeps the streamer, so
                 // StartGrabbingTireImages can restart it later.

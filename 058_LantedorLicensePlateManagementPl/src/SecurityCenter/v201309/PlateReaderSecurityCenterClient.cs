@@ -277,12 +277,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
                 return;
             }
 
-            if (!WatchItems.Contains(PlateReaderWatchItems.LicensePlateOverview))
+            if (!WatchItems.Contains(PlateReaderWatchItems.ContextImageWithPlateEvent))
             {
                 lprUnitReadData.ContextImage = null;
             }
 
-            if (!WatchItems.Contains(PlateReaderWatchItems.LicensePlateCropImage))
+            if (!WatchItems.Contains(PlateReaderWatchItems.PlateImageWithPlateEvent))
             {
                 lprUnitReadData.LprImage = null;
             }

@@ -32,7 +32,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
             get
             {
                 if (m_client != null) {
-                    return m_client.WatchItems.Any(x => x == PlateReaderWatchItems.Platereads);
+                    return m_client.WatchItems.Any(x => x == PlateReaderWatchItems.PlateEvent);
                 }
 
                 return false;

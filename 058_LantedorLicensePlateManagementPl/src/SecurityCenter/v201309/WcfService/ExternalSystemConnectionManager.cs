@@ -242,7 +242,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
                 externalSystemConnection = existingConnection;
             }
 
-            // Context and Both cameras are announced as context cameras, PlateRecognition and
+            // Context and ContextLpr cameras are announced as context cameras, Lpr and
             // Undefined ones as LPR cameras; any other purpose appears in neither list.
             var camerasName = new List<string>();
             var lpmCamerasName = new List<string>();
@@ -251,11 +251,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
                 switch (cameraInfo.Purpose)
                 {
                     case CameraPurposeType.Context:
-                    case CameraPurposeType.Both:
+                    case CameraPurposeType.ContextLpr:
                         camerasName.Add(cameraInfo.Name);
                         break;
 
-                    case CameraPurposeType.PlateRecognition:
+                    case CameraPurposeType.Lpr:
                     case CameraPurposeType.Undefined:
                         lpmCamerasName.Add(cameraInfo.Name);
                         break;
@@ -312,7 +312,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
             Log.LogInformation("Security Center Extension", "Automatically enrolling Plate watch items upon connection.");
             // These three items are enrolled on every call, reused connection included.
             dummyConnection.AddWatchItem(PlateReaderWatchItems.Mmr);
-            dummyConnection.AddWatchItem(PlateReaderWatchItems.Reads);
+            dummyConnection.AddWatchItem(PlateReaderWatchItems.PlateEvent);
             dummyConnection.AddWatchItem(PlateReaderWatchItems.Status);
 
             return externalSystemConnection;

@@ -289,7 +289,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
             if (m_acceptReboot)
             {
                 Log.LogWarning("Security Center Extension", "Reboot command received from Security Center...");
-                m_plateReaderManager.Reboot(ClientApplicationType.SecurityCenterExtension);
+                m_plateReaderManager.Reboot(ClientApplicationType.Extension);
             }
         }
 

@@ -1,5 +1,5 @@
 /*
- * What to send with a plate event, with explicit values 0 to 2.
+ * What an external system watches: plate events and their images (0 to 2), MMR and status.
  */
 namespace Lantedor.LicensePlateManagement.Sharp.Common.Objects
 {
@@ -9,6 +9,10 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Objects
 
 		ContextImageWithPlateEvent = 1,
 
-		PlateImageWithPlateEvent = 2
+		PlateImageWithPlateEvent = 2,
+
+		Mmr = 3,
+
+		Status = 4
 	}
 }

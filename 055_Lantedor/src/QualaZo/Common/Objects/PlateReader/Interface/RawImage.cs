@@ -90,7 +90,7 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
 
         public bool IsCompressed { get; set; }
 
-        public DateTime TimeStamp => Stamp?.TimeStamp ?? DateTime.MinValue;
+        public DateTime TimeStamp => Stamp.TimeStamp;
 
         /// <summary>
         /// Compresses the pixels in place (with the given compressor, else a new one); true when the
@@ -220,7 +220,7 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
     /// <summary>
     /// When a frame was taken: its time, the time since the camera's epoch and its frame index.
     /// </summary>
-    public class ImageStamp
+    public struct ImageStamp
     {
         public ImageStamp(DateTime timeStamp)
             : this(timeStamp, TimeSpan.Zero, 0, false)
@@ -265,7 +265,9 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
         // A camera facing the other way: an LPR camera associated with it takes it as its context camera.
         Reverse,
         // A camera reported only as connected (071's Discovery).
-        Connectivity
+        Connectivity,
+        // A camera whose purpose is not known (announced as an LPR camera to a security center).
+        Undefined
     }
 
     /// <summary>

@@ -127,8 +127,8 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
             }
 
             LprImage.Copy(image);
-            TimeStamp = image.Stamp?.TimeStamp ?? DateTime.MinValue;
-            TimeSpan = image.Stamp?.TimeSpan ?? TimeSpan.Zero;
+            TimeStamp = image.Stamp.TimeStamp;
+            TimeSpan = image.Stamp.TimeSpan;
             ExposureIndex = image.ExposureIndex;
             IrisPosition = image.IrisPosition;
             FocusQuality = image.FocusQuality;
