@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Threading.Tasks;
 using Lantedor.LicensePlateManagement.PlateReader;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal;
 using Lantedor.LicensePlateManagement.PlateReader.Certificate;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
+using Lantedor.Sharp.Hal.Factory;
 using Sharp.Hal.Emulator;
 using Xunit;
 
@@ -15,6 +17,7 @@ namespace PlateReader.Tests
         /// <summary>
         /// The service's start (StartService, as OnStart queues it) with the shipped Hardware.config,
         /// User.config and simulated images, on the emulated HAL, reaches READY; StopService ends it.
+        /// On a workstation the service selects the HAL emulator (063), which then serves the web API.
         /// </summary>
         [Fact]
         public void TheServiceStartsWithTheShippedConfigurationAndStops()
@@ -37,6 +40,13 @@ namespace PlateReader.Tests
                 var service = new PlateReaderService(false, new FileSystem(), new CertificateManager());
                 service.StartService();
                 Assert.Contains("PlateReader is READY", output.ToString());
+
+                // A relay that the HAL the service selected reports closed shows in the web API's outputs.
+                HalClientFactory.Create().SetRelay(2, true);
+                using (var web = new WebClient())
+                {
+                    Assert.Contains("\"3\":true", web.DownloadString("http://localhost:18080/api/portal/outputs"));
+                }
 
                 var exited = Task.Run(() => service.WaitForExit());
                 service.StopService();

@@ -8,15 +8,16 @@ namespace Lantedor.LicensePlateManagement.OwinMiddlewares.Extensions
     public static class AppBuilderExtensions
     {
         /// <summary>
-        /// When the host also listens over https, a request that arrives over http is redirected
-        /// (307, method kept) to the same path and query on the https address.
+        /// When the host's first (primary) address is https, as in 053's WebAppConfig once the web app
+        /// is secured, a request that arrives over http is redirected (307, method kept) to the same
+        /// path and query on that address; an unsecured host (http first) answers over http.
         /// </summary>
         public static IAppBuilder UseHttpsRedirect(this IAppBuilder app)
         {
             var addresses = app.Properties.TryGetValue("host.Addresses", out var value)
                 ? value as IList<IDictionary<string, object>>
                 : null;
-            var https = addresses?.FirstOrDefault(a => a.TryGetValue("scheme", out var scheme) && "https".Equals(scheme as string, StringComparison.OrdinalIgnoreCase));
+            var https = addresses?.Take(1).FirstOrDefault(a => a.TryGetValue("scheme", out var scheme) && "https".Equals(scheme as string, StringComparison.OrdinalIgnoreCase));
             if (https == null)
             {
                 return app;

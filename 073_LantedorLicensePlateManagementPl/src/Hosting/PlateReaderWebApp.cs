@@ -8,6 +8,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
     {
         private readonly IDisposable m_host;
 
+        private System.Net.HttpListener m_listener;
+
         private bool m_disposed;
 
         public static uint BasePort => WebAppConfig.BasePort;
@@ -36,7 +38,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
             options.Urls.Add(Config.PrimaryHostUrl);
             options.Urls.Add(Config.SecondaryHostUrl);
 
-            m_host = Microsoft.Owin.Hosting.WebApp.Start<SelfHost>(options);
+            m_host = Microsoft.Owin.Hosting.WebApp.Start(options, app =>
+            {
+                m_listener = (System.Net.HttpListener)app.Properties[typeof(System.Net.HttpListener).FullName];
+                new SelfHost().Configuration(app);
+            });
         }
 
         public void Dispose()
@@ -46,7 +52,18 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
                 return;
             }
 
-            m_host.Dispose();
+            // OWIN 3.0.1's accept loop stops on the ObjectDisposedException of a closed listener, but a
+            // loop that checked IsListening just before a Stop dies on BeginGetContext's InvalidOperationException
+            // and ends the process: the listener is closed first, so a late accept sees it disposed.
+            m_listener.Close();
+            try
+            {
+                m_host.Dispose();
+            }
+            catch (ObjectDisposedException)
+            {
+                // Mono: OWIN's Stop of the already closed listener.
+            }
             m_disposed = true;
         }
     }
