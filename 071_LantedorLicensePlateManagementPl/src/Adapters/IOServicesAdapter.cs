@@ -63,6 +63,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
                 var gpsSettings = GpsSettings.Default;
                 gpsSettings.ComPort = gpsPort;
                 m_gpsModule = new GpsModule(gpsSettings);
+                m_gpsModule.PositionChanged += OnPositionChanged;
             }
         }
 

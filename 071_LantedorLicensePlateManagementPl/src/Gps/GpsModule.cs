@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.IO.Ports;
+using System.Text;
 using System.Threading;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Time;
@@ -21,6 +23,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Gps
         private DateTime m_lastUpdate = DateTime.MinValue;
         private SerialPort m_gpsSerialPort;
         private bool m_isActive;
+
+        /// <summary>
+        /// Under Mono on Unix, SerialPort lists devices by path (/dev/ttyS0...), never raises
+        /// DataReceived and fails to open a device without modem lines (a pseudo-terminal); there
+        /// the port COMn is the device file of that name, opened as Mono's SerialPort opens a port
+        /// name (from the working directory), and read on a thread of its own.
+        /// </summary>
+        private static readonly bool s_isUnix = Environment.OSVersion.Platform == PlatformID.Unix;
+        private FileStream m_unixPort;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="GpsModule"/> class.
@@ -76,6 +87,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Gps
                     found = true;
                     break;
                 }
+            }
+
+            if (!found && s_isUnix)
+            {
+                found = File.Exists(portName);
             }
 
             if (found)
@@ -305,6 +321,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Gps
                     {
                         m_filter.ResetErrorCount();
 
+                        if (s_isUnix)
+                        {
+                            OpenUnixPort();
+                            return true;
+                        }
+
                         if (m_gpsSerialPort == null)
                         {
                             m_gpsSerialPort = new SerialPort();
@@ -334,6 +356,13 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Gps
         {
             lock (this)
             {
+                if (m_unixPort != null)
+                {
+                    Log.LogDebug(ModuleName, "StopGps");
+                    m_unixPort.Dispose();
+                    m_unixPort = null;
+                }
+
                 if (m_gpsSerialPort == null)
                 {
                     return;
@@ -359,6 +388,39 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Gps
                 }
 
                 Thread.Sleep(250);
+            }
+        }
+
+        private void OpenUnixPort()
+        {
+            var port = new FileStream($"COM{m_settings.ComPort}", FileMode.Open, FileAccess.ReadWrite);
+            var initialization = Encoding.ASCII.GetBytes(m_settings.InitializationString);
+            port.Write(initialization, 0, initialization.Length);
+            port.Flush();
+            m_unixPort = port;
+
+            var reader = new Thread(() => ReadUnixPort(port)) { Name = ModuleName, IsBackground = true };
+            reader.Start();
+        }
+
+        private void ReadUnixPort(FileStream port)
+        {
+            var buffer = new byte[1024];
+            try
+            {
+                int count;
+                while ((count = port.Read(buffer, 0, buffer.Length)) > 0 && port == m_unixPort)
+                {
+                    m_filter.Enqueue(Encoding.ASCII.GetString(buffer, 0, count));
+                }
+            }
+            catch (Exception e)
+            {
+                // A port closed by StopGps ends its reader quietly.
+                if (port == m_unixPort)
+                {
+                    Log.LogError(ModuleName, "Read error.", e);
+                }
             }
         }
     }

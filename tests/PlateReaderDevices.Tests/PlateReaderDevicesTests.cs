@@ -1,0 +1,127 @@
+using System;
+using QualaZo.Common.Objects.PlateReader.Interface;
+using Xunit;
+
+namespace PlateReaderDevices.Tests
+{
+    /// <summary>
+    /// The started plate reader's devices: relays, inputs and LEDs on the emulated HAL, the GPS on its serial
+    /// port, password recovery by plate and by reset button, and the LPR camera's performance figures.
+    /// </summary>
+    public class PlateReaderDevicesTests : IClassFixture<PlateReaderFixture>
+    {
+        private readonly PlateReaderFixture m_fixture;
+
+        public PlateReaderDevicesTests(PlateReaderFixture fixture)
+        {
+            m_fixture = fixture;
+        }
+
+        [Fact]
+        public void RelaysInputsAndLedsGoThroughTheHal()
+        {
+            var reader = m_fixture.Manager.PlateReader;
+            var hal = m_fixture.Hal;
+
+            // The relays are the HAL's; setting one by name switches it.
+            Assert.Equal(new[] { "1", "2", "3", "4" }, reader.OutputNames);
+            reader.SetOutputState("3", OutputState.On);
+            Assert.True(hal.GetRelay(2));
+            Assert.Equal(OutputState.On, reader.GetOutputState("3"));
+            reader.SetOutputState("3", OutputState.Off);
+            Assert.False(hal.GetRelay(2));
+
+            // An input raised on the HAL is polled and reported by its 1-based number.
+            var raised = 0;
+            reader.InputPinStateChanged += (sender, e) =>
+            {
+                if (e.Number == 4 && e.State)
+                {
+                    raised++;
+                }
+            };
+            hal.SetInputState(3, true);
+            Assert.True(PlateReaderFixture.WaitUntil(() => raised == 1, 5));
+            Assert.True(reader.GetInputPinState(4));
+            Assert.True(reader.GetInputPinDictionary()["D"]);
+            hal.SetInputState(3, false);
+            Assert.True(PlateReaderFixture.WaitUntil(() => !reader.GetInputPinState(4), 5));
+
+            // The status LED shows the running plate reader; the focus LED is off.
+            Assert.True(hal.StatusPlatereader);
+            Assert.False(hal.GetStatusLedFocusMode());
+        }
+
+        [Fact]
+        public void TheGpsPositionReachesTheReadsAndAsksForTimeSync()
+        {
+            var reader = m_fixture.Manager.PlateReader;
+            reader.SynchronizeTimeWithGps = true;
+
+            m_fixture.SendGps("$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,*47");
+
+            Assert.True(PlateReaderFixture.WaitUntil(() => reader.CurrentGpsCoords != null));
+            var position = reader.CurrentGpsCoords;
+            Assert.Equal(48.1173, position.Location.Y, 4);
+            Assert.Equal(11.516667, position.Location.X, 4);
+            Assert.Equal(8, position.Satellites);
+
+            // Every read from now on carries the position.
+            double latitude = 0, longitude = 0;
+            m_fixture.Manager.AsyncBestPlateChanged += plate =>
+            {
+                latitude = plate.LatitudeY;
+                longitude = plate.LongitudeX;
+            };
+            Assert.True(PlateReaderFixture.WaitUntil(() => latitude != 0));
+            Assert.Equal(48.1173, latitude, 4);
+            Assert.Equal(11.516667, longitude, 4);
+
+            // A fix with 4 satellites or more sets the clock, which this workstation platform refuses.
+            Assert.Contains("Local clock synchronization skipped on this platform.", m_fixture.Output);
+        }
+
+        [Fact]
+        public void PasswordRecoveryByPlateAndByResetButton()
+        {
+            var manager = m_fixture.Manager;
+            var reader = manager.PlateReader;
+
+            // The recovery plate is found among the reads (one character may differ).
+            string read = null;
+            manager.AsyncBestPlateChanged += plate => read = read ?? plate.LprRead;
+            Assert.True(PlateReaderFixture.WaitUntil(() => read != null));
+            var plateReceived = false;
+            manager.RecoveryBestPlateReceived += (sender, e) => plateReceived = true;
+            reader.RecoveryPlateNumber = read.Substring(0, read.Length - 1);
+            Assert.True(PlateReaderFixture.WaitUntil(() => plateReceived));
+            Assert.Null(reader.RecoveryPlateNumber);
+
+            // The reset button pressed on the HAL while it is watched.
+            var buttonTriggered = false;
+            manager.RecoveryResetButtonTriggered += (sender, e) => buttonTriggered = true;
+            reader.RecoveryResetButton = true;
+            m_fixture.Hal.SetResetButtonState(true);
+            try
+            {
+                Assert.True(PlateReaderFixture.WaitUntil(() => buttonTriggered, 5));
+                Assert.False(reader.RecoveryResetButton);
+            }
+            finally
+            {
+                m_fixture.Hal.SetResetButtonState(false);
+            }
+        }
+
+        [Fact]
+        public void TheLprCameraMeasuresItsRates()
+        {
+            var reader = m_fixture.Manager.PlateReader;
+
+            // Rates are computed every 50 analysed frames (5 images a second in SIMPATH).
+            Assert.True(PlateReaderFixture.WaitUntil(() => reader.GetRate("Lpr Camera", RateType.Attempted) > 0, 60));
+            Assert.True(PlateReaderFixture.WaitUntil(() => reader.GetRate("Lpr Camera", RateType.Read) > 0, 60));
+            Assert.True(reader.GetRate("Lpr Camera", RateType.Frame) > 0);
+        }
+    }
+}
