@@ -41,7 +41,8 @@ namespace Sharp.Infrastructure.Persistence
                 throw new Exception("Custom Disk verification was refused");
             }
 
-            string drivename = Path.GetPathRoot(Database.GetDbConnection().DataSource);
+            // A relative store path (set in the program's settings) has its drive in the full path.
+            string drivename = Path.GetPathRoot(Path.GetFullPath(Database.GetDbConnection().DataSource));
             GetDriveInfo(drivename, out System.IO.DriveInfo driveInfo);
 
             if (driveInfo != null)

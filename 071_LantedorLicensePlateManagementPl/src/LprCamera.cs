@@ -802,7 +802,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
             Log.LogError(SourceName, "LprResult should not be disposed before completion");
          }
 
-         // Only the Successful state counts; any other state skips all post-processing below,
+         // Only the ProcessingCompleted state counts; any other state skips all post-processing below,
          // including feeding the watchdog.
          bool bCalibrated = lprResult.State == ProcessResultState.ProcessingCompleted;
 

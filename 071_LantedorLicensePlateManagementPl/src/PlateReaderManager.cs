@@ -1635,11 +1635,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader
         {
             Log.LogDebug("Plate Reader", string.Format("Initializing extension '{0}' (GUID={1}).", ext.Name, ext.Guid));
 
-            // Create the extension
-            IPlateReaderExtension extension = ExtensionFactory.CreateExtension(ext, m_fileSystem, "Plate Reader");
-
+            IPlateReaderExtension extension = null;
             try
             {
+                // Create the extension (the container has none for SmartFusion or LpmProtocol: it throws, and null is returned)
+                extension = ExtensionFactory.CreateExtension(ext, m_fileSystem, "Plate Reader");
+
                 // Retreive the configuration string, null if it's not set
                 m_userConfiguration.Extension.TryGetValue(ext.Guid, out var configuration);
                 extension.Open(configuration, m_userConfiguration.AcceptReboot);

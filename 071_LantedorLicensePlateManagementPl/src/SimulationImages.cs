@@ -12,7 +12,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader
     {
         public abstract float Fps { get; }
 
-        protected ImageStamp CurrentImageStamp { get; private set; }
+        // The first frame has index 0 (GoNext numbers the next ones).
+        protected ImageStamp CurrentImageStamp { get; private set; } = new ImageStamp(DateTime.UtcNow, DateTime.UtcNow - new DateTime(2000, 1, 1), 0L, true);
 
         protected int CurrentIndexInSequence { get; private set; }
 

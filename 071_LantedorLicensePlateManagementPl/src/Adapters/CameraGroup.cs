@@ -199,9 +199,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
 			switch (imageAssociationQuality)
 			{
 				case ImageAssociationQuality.ExactTimeStamp:
+				case ImageAssociationQuality.VeryGood: // CameraImageStorage: same frame index, both stamps reliable.
 					imagesForAnalytics.ContextImageAssociationReliable = true;
 					break;
 				case ImageAssociationQuality.NotSupported:
+				case ImageAssociationQuality.Unknown: // CameraImageStorage: frames without index, closest time taken.
 					if (!m_unsupportedImageAssociationLogged)
 					{
 						Log.LogInformation("Plate Reader (Verbose)", "Context image exact association is not supported on these cameras.");
@@ -213,9 +215,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
 					Log.LogError(SourceName, "Error during context image association.", null);
 					break;
 				case ImageAssociationQuality.NotExactIndexStamp:
+				case ImageAssociationQuality.NotGoodAsLastTime: // CameraImageStorage: index not found, closest time taken.
 					m_lprLogger.LogWarning("IndexStampMismatch for  " + LogString(imagesForAnalytics), null);
 					break;
 				case ImageAssociationQuality.AfterCtx:
+				case ImageAssociationQuality.Reliable: // CameraImageStorage: same frame index, a stamp not reliable.
 					break;
 				default:
 					Log.LogError(SourceName, "Unexpected imageAssociationQuality: " + imageAssociationQuality, null);

@@ -112,7 +112,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Inter
         private PlateInfo m_plateInfo;
 
         /// <summary>
-        /// Takes the engine's read: the text, its confidence, its place in the LPR image, its custom fields and trigger context.
+        /// Takes the engine's read: the text, its time, its confidence, its place in the LPR image, its custom fields and trigger context.
         /// A null read empties them.
         /// </summary>
         public void Copy(PlateInfo plateInfo)
@@ -126,6 +126,11 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Inter
             Top = plateInfo?.Top ?? 0;
             Bottom = plateInfo?.Bottom ?? 0;
             TriggerContext = plateInfo?.TriggerContext;
+            if (plateInfo != null)
+            {
+                TimeStamp = plateInfo.TimeStamp;
+                TimeSpan = plateInfo.TimeSpan;
+            }
             if (plateInfo?.CustomFieldsDictionary != null)
             {
                 foreach (var field in plateInfo.CustomFieldsDictionary)
