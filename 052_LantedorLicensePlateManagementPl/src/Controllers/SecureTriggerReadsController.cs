@@ -13,9 +13,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
     {
         private readonly IPlateReader m_plateReader;
 
-        public SecureTriggerReadsController(IPlateReader plateReader)
+        // The plate reader the manager initialized (071 resolves IPlateReader anew in each lifetime scope).
+        public SecureTriggerReadsController(IPlateReaderManager plateReaderManager)
         {
-            m_plateReader = plateReader;
+            m_plateReader = plateReaderManager.PlateReader;
         }
 
         [HttpPut, Route("cameraid/{cameraId}")]

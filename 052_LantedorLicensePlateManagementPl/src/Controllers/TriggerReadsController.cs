@@ -27,9 +27,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             }
         }
 
-        public TriggerReadsController(IPlateReader plateReader, IFileSystem fileSystem)
+        // The plate reader the manager initialized (071 resolves IPlateReader anew in each lifetime scope,
+        // so a request's own scope would give one without cameras).
+        public TriggerReadsController(IPlateReaderManager plateReaderManager, IFileSystem fileSystem)
         {
-            m_plateReader = plateReader;
+            m_plateReader = plateReaderManager.PlateReader;
             m_fileSystem = fileSystem;
         }
 

@@ -681,7 +681,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
          if (m_hubConnection == null)
          {
             var route = "/api/signalr";
-            var host = String.Format("https://{0}", m_plateReaderHost);
+            // The web app's secure port (443 unless WebAppConfig.SetPortAndScheme set another).
+            var host = String.Format("https://{0}:{1}", m_plateReaderHost, WebAppConfig.SecureBasePort);
 
             m_hubConnection = new HubConnection(host + route);
             m_imageFeedHubProxy = m_hubConnection.CreateHubProxy("ImageFeedHub");

@@ -1,0 +1,234 @@
+using System;
+using System.Collections.Generic;
+using System.IdentityModel.Tokens.Jwt;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
+using Lantedor.LicensePlateManagement.PlateReader;
+using Lantedor.LicensePlateManagement.PlateReader.Api.Portal;
+using Lantedor.LicensePlateManagement.PlateReader.Certificate;
+using Lantedor.LicensePlateManagement.PlateReader.Configuration;
+using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
+using Microsoft.AspNet.SignalR.Client;
+using Microsoft.IdentityModel.Tokens;
+using Sharp.Hal.Emulator;
+using Xunit;
+
+namespace PlateReaderWeb.Tests
+{
+    // The PlateReader program started as its service starts it (StartService), once for all the tests of
+    // this assembly: web host on ports above 1024 (WebAppConfig.SetPortAndScheme), secured with a
+    // self-signed certificate of its own certificate manager (User.config: UseHttps and its thumbprint),
+    // the JWT key and HA1 files at the paths of its settings, and the anonymous read trigger allowed.
+    public sealed class StartedPlateReader : IDisposable
+    {
+        public const int HttpPort = 18680;
+        public const int HttpsPort = 19043;
+        public const string JwtKey = "the plate reader web tests' shared secret key";
+        public readonly StringWriter Output = new StringWriter();
+        public readonly X509Certificate2 Certificate;
+        private readonly TextWriter m_console = Console.Out;
+        private readonly PlateReaderService m_service;
+
+        public StartedPlateReader()
+        {
+            var simPath = Path.Combine(HardwareAbstractionHelper.GetFirstFixedDrive(), "SIMPATH");
+            Directory.CreateDirectory(simPath);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SIMPATH", "simpath.json"), Path.Combine(simPath, "simpath.json"), true);
+
+            var files = HardwareAbstractionFactory.Current.Files;
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(files.JWTKeyPath)));
+            File.WriteAllText(files.JWTKeyPath, JwtKey);
+            File.WriteAllText(files.HA1Path, "admin:Sharp:" + Md5("admin:Sharp:secret") + Environment.NewLine);
+
+            Certificate = new CertificateManager().GenerateNewSelfSignedCertificate();
+            var fileSystem = new FileSystem();
+            var configuration = UserConfiguration.Load(fileSystem);
+            configuration.PortalSecurityConfiguration.UseHttps = true;
+            configuration.PortalSecurityConfiguration.CertificateType = CertificateType.SelfSigned;
+            configuration.PortalSecurityConfiguration.ActiveCertificateThumbprint = Certificate.Thumbprint;
+            configuration.SecuritySettings.AllowReadTriggerFromApi = true;
+            configuration.ReadModeConfiguration.ReadingMode = ReadingMode.Single;
+            // Reads are kept for the Integration API's reads route on the SmartFusion extension with API storage on.
+            configuration.CurrentExtension = SharpExtensions.SmartFusionExtension.Guid;
+            configuration.UseApiStorage = true;
+            configuration.Save(fileSystem);
+
+            // Where http.sys takes the certificate bound to a port, Mono's HttpListener takes
+            // <config>/.mono/httplistener/<port>.cer and .pvk (the private key as a PVK blob).
+            var listenerStore = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+            Directory.CreateDirectory(listenerStore);
+            File.WriteAllBytes(Path.Combine(listenerStore, HttpsPort + ".cer"), Certificate.Export(X509ContentType.Cert));
+            var key = ((RSACryptoServiceProvider)Certificate.PrivateKey).ExportCspBlob(true);
+            using (var pvk = new BinaryWriter(File.Create(Path.Combine(listenerStore, HttpsPort + ".pvk"))))
+            {
+                foreach (var value in new uint[] { 0xb0b5f11e, 0, 1, 0, 0, (uint)key.Length })
+                {
+                    pvk.Write(value);
+                }
+                pvk.Write(key);
+            }
+
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            WebAppConfig.SetPortAndScheme(HttpPort, HttpsPort);
+            Console.SetOut(TextWriter.Synchronized(Output));
+            m_service = new PlateReaderService(false, fileSystem, new CertificateManager());
+            m_service.StartService();
+        }
+
+        public void Dispose()
+        {
+            m_service.StopService();
+            Console.SetOut(m_console);
+        }
+
+        internal static string Md5(string text)
+        {
+            using (var md5 = MD5.Create())
+            {
+                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
+            }
+        }
+    }
+
+    public class WebHostTests : IClassFixture<StartedPlateReader>
+    {
+        private readonly StartedPlateReader m_program;
+
+        public WebHostTests(StartedPlateReader program)
+        {
+            m_program = program;
+        }
+
+        [Fact]
+        public void HttpGoesToHttpsWhereTheConfiguredCertificateServesAndOnlyAJwtOfTheKeyFileOrTheUnitItselfGetsIn()
+        {
+            var overHttp = Send("GET", "portal/properties", null, false);
+            var anonymous = Send("GET", "portal/properties");
+            var withToken = Send("GET", "portal/properties", Bearer());
+            var otherKey = Send("GET", "portal/properties", Bearer("not the key of the key file"));
+            var fromItself = Send("GET", "portal/properties", null, true, IPAddress.Loopback);
+
+            Assert.Equal(307, overHttp.Status);
+            Assert.Equal($"https://127.0.0.1:{StartedPlateReader.HttpsPort}/api/portal/properties", overHttp.Headers["Location"]);
+            Assert.Equal(m_program.Certificate.Thumbprint, anonymous.CertificateThumbprint);
+            Assert.Equal(401, anonymous.Status);
+            Assert.StartsWith("Digest realm=\"Sharp\"", anonymous.Headers["WWW-Authenticate"]);
+            Assert.Equal("max-age=31536000", anonymous.Headers["Strict-Transport-Security"]);
+            Assert.Equal("nosniff", anonymous.Headers["X-Content-Type-Options"]);
+            Assert.Equal("SAMEORIGIN", anonymous.Headers["X-Frame-Options"]);
+            Assert.Equal(401, otherKey.Status);
+            Assert.Equal(200, withToken.Status);
+            Assert.Equal(200, fromItself.Status);
+        }
+
+        [Fact]
+        public void ThePortalDescribesTheStartedUnitAndHandsOutItsCertificate()
+        {
+            var properties = Send("GET", "portal/properties", Bearer());
+            var certificate = Send("GET", "portal/certificate.cer?thumbprint=" + m_program.Certificate.Thumbprint);
+
+            Assert.Contains("\"SerialNumber\":\"SIM0001\"", properties.Body);
+            Assert.Contains("\"Lpr Camera, 320x240, -\"", properties.Body);
+            Assert.Equal(200, certificate.Status);
+            Assert.Equal(m_program.Certificate.RawData, certificate.BodyBytes);
+        }
+
+        [Fact]
+        public void AnAnonymousTriggerReadsWithTheStartedPlateReadersCameraAndTheReadsRouteServesTheRead()
+        {
+            var before = DateTime.Now;
+            var triggered = Send("PUT", "reads/trigger/cameraname/Lpr%20Camera");
+
+            Assert.Equal(200, triggered.Status);
+            var deadline = DateTime.Now.AddSeconds(30);
+            string reads;
+            do
+            {
+                System.Threading.Thread.Sleep(500);
+                reads = Send("GET", "reads?$orderby=TimeStamp%20desc&$top=1&$select=PlateRead,TimeStamp", Bearer()).Body;
+            }
+            while (reads == "[]" && DateTime.Now < deadline);
+            Assert.Matches("^\\[\\{\"PlateRead\":\"[A-Z0-9]+\"", reads);
+        }
+
+        [Fact]
+        public async Task ThePerformanceHubPushesTheMachinesMemoryToTheUnitsOwnPortal()
+        {
+            using (var connection = new HubConnection($"https://127.0.0.1:{StartedPlateReader.HttpsPort}/api/signalr", false))
+            {
+                var hub = connection.CreateHubProxy("PerformanceHub");
+                var pushed = new TaskCompletionSource<Newtonsoft.Json.Linq.JToken>();
+                hub.On<Newtonsoft.Json.Linq.JToken>("RamUsage", ram => pushed.TrySetResult(ram));
+                await connection.Start();
+
+                Assert.Same(pushed.Task, await Task.WhenAny(pushed.Task, Task.Delay(15000)));
+                var ram = await pushed.Task;
+                Assert.True((long)ram["TotalSpace"] > 0, ram.ToString());
+            }
+        }
+
+        private static string Bearer(string key = StartedPlateReader.JwtKey)
+        {
+            var credentials = new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key)), SecurityAlgorithms.HmacSha256);
+            var token = new JwtSecurityToken(claims: new[] { new System.Security.Claims.Claim("name", "tester") },
+                                             expires: DateTime.UtcNow.AddMinutes(5), signingCredentials: credentials);
+            return "Authorization: Bearer " + new JwtSecurityTokenHandler().WriteToken(token);
+        }
+
+        // Plain HTTP/1.1 (over TLS on the https port) from a chosen loopback address: from 127.0.0.2 the
+        // program sees another machine's request (its own address is 127.0.0.1).
+        private static Response Send(string method, string path, string header = null, bool secure = true, IPAddress from = null)
+        {
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                socket.Bind(new IPEndPoint(from ?? IPAddress.Parse("127.0.0.2"), 0));
+                var port = secure ? StartedPlateReader.HttpsPort : StartedPlateReader.HttpPort;
+                socket.Connect(IPAddress.Loopback, port);
+                Stream stream = new NetworkStream(socket, true);
+                if (secure)
+                {
+                    var ssl = new SslStream(stream, false, (sender, certificate, chain, errors) => true);
+                    ssl.AuthenticateAsClient("127.0.0.1");
+                    stream = ssl;
+                }
+                using (stream)
+                {
+                    var request = $"{method} /api/{path} HTTP/1.1\r\nHost: 127.0.0.1:{port}\r\n" + (header == null ? "" : header + "\r\n") + (method == "GET" ? "" : "Content-Length: 0\r\n") + "Connection: close\r\n\r\n";
+                    var bytes = Encoding.ASCII.GetBytes(request);
+                    stream.Write(bytes, 0, bytes.Length);
+                    var received = new MemoryStream();
+                    stream.CopyTo(received);
+                    var text = Encoding.UTF8.GetString(received.ToArray());
+                    var parts = text.Split(new[] { "\r\n\r\n" }, 2, StringSplitOptions.None);
+                    var lines = parts[0].Split(new[] { "\r\n" }, StringSplitOptions.None);
+                    var headers = lines.Skip(1).Select(l => l.Split(new[] { ':' }, 2)).Where(p => p.Length == 2)
+                        .GroupBy(p => p[0].Trim(), StringComparer.OrdinalIgnoreCase)
+                        .ToDictionary(g => g.Key, g => g.First()[1].Trim(), StringComparer.OrdinalIgnoreCase);
+                    var all = received.ToArray();
+                    var bodyStart = Encoding.ASCII.GetString(all).IndexOf("\r\n\r\n") + 4;
+                    return new Response
+                    {
+                        Status = int.Parse(lines[0].Split(' ')[1]), Headers = headers, Body = parts.Length > 1 ? parts[1] : "",
+                        BodyBytes = all.Skip(bodyStart).ToArray(), CertificateThumbprint = (stream as SslStream)?.RemoteCertificate?.GetCertHashString()
+                    };
+                }
+            }
+        }
+
+        private sealed class Response
+        {
+            public int Status;
+            public Dictionary<string, string> Headers;
+            public string Body;
+            public byte[] BodyBytes;
+            public string CertificateThumbprint;
+        }
+    }
+}
