@@ -1,4 +1,9 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Lantedor.LicensePlateManagement.Logger;
+using Lantedor.LicensePlateManagement.PlateReader;
 using QualaZo.Common.Objects.PlateReader.Interface;
 using Xunit;
 
@@ -6,7 +11,7 @@ namespace PlateReaderDevices.Tests
 {
     /// <summary>
     /// The started plate reader's devices: relays, inputs and LEDs on the emulated HAL, the GPS on its serial
-    /// port, password recovery by plate and by reset button, and the LPR camera's performance figures.
+    /// port, password recovery by plate and by reset button, the LPR camera's performance figures and its verbose log.
     /// </summary>
     public class PlateReaderDevicesTests : IClassFixture<PlateReaderFixture>
     {
@@ -122,6 +127,51 @@ namespace PlateReaderDevices.Tests
             Assert.True(PlateReaderFixture.WaitUntil(() => reader.GetRate("Lpr Camera", RateType.Attempted) > 0, 60));
             Assert.True(PlateReaderFixture.WaitUntil(() => reader.GetRate("Lpr Camera", RateType.Read) > 0, 60));
             Assert.True(reader.GetRate("Lpr Camera", RateType.Frame) > 0);
+
+            // It also counts into the performance counters (the category the fixture made).
+            Assert.True(m_fixture.Manager.SetupBestPlatePerSecondCounter() > 0);
+            Assert.True(PlateReaderPerformanceCounterFactory.GetFpsCounter(false, "Lpr Camera").RawValue > 0);
+        }
+
+        [Fact]
+        public void TheVerboseLprLoggerRecordsOnlyWhileItsSourceIsActive()
+        {
+            // The source registered active at the start: CameraGroup records each frame it hands to the engine.
+            Assert.True(PlateReaderFixture.WaitUntil(() => LastBeginLpr("Active") != null, 30));
+
+            // Switched off as the log viewer does it (Log.UpdateSource): nothing more is recorded.
+            Log.UpdateSource(VerboseSource, TimeSpan.MinValue);
+            string last;
+            try
+            {
+                Thread.Sleep(3000);
+                last = LastBeginLpr("Off");
+                Thread.Sleep(2000);
+                Assert.Equal(last, LastBeginLpr("StillOff"));
+            }
+            finally
+            {
+                Log.UpdateSource(VerboseSource, TimeSpan.MaxValue);
+            }
+
+            // Active again: it records again.
+            Thread.Sleep(3000);
+            Assert.NotEqual(last, LastBeginLpr("On"));
+        }
+
+        private const string VerboseSource = "Plate Reader (Verbose)";
+
+        /// <summary>
+        /// The program's backup of every low-overhead logger (as LprCamera's watchdog makes it), to
+        /// "[message]Plate Reader (Verbose)LprCamera.log": its last "BeginLpr" entry.
+        /// </summary>
+        private static string LastBeginLpr(string message)
+        {
+            typeof(PlateReaderService).Assembly.GetType("Lantedor.LicensePlateManagement.PlateReader.LowOverheadLogger")
+                .GetMethod("BackupAll").Invoke(null, new object[] { message });
+            var file = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.log", SearchOption.AllDirectories)
+                .FirstOrDefault(f => Path.GetFileName(f) == "[" + message + "]" + VerboseSource + "LprCamera.log");
+            return file == null ? null : File.ReadAllLines(file).LastOrDefault(line => line.Contains("BeginLpr"));
         }
     }
 }

@@ -1,10 +1,14 @@
 using System;
+using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
+using Lantedor.LicensePlateManagement.Logger;
+using Lantedor.LicensePlateManagement.Logger.Internals;
 using Lantedor.LicensePlateManagement.PlateReader;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal;
 using Lantedor.LicensePlateManagement.PlateReader.Certificate;
@@ -12,6 +16,8 @@ using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
 using Lantedor.Sharp.Hal.Factory;
 using QualaZo.Common.Objects.PlateReader.Interface;
 using Sharp.Hal.Emulator;
+using LoggerService = Lantedor.LicensePlateManagement.Logger.Logger;
+using LoggerProgram = Lantedor.LicensePlateManagement.Logger.Program;
 
 namespace PlateReaderDevices.Tests
 {
@@ -19,6 +25,8 @@ namespace PlateReaderDevices.Tests
     /// Starts the plate reader service once for the device tests: simulated cameras, the emulated HAL,
     /// web ports 18280/18643, and a GPS on port COM7, a pseudo-terminal whose device the program opens
     /// by that name from the working directory (this test's bin folder, where its Config/ copy is).
+    /// The logger service (070) runs in this process at the App.config's LoggerServiceUri, and the
+    /// program's log client is pointed at it; the performance counter category is made beforehand.
     /// </summary>
     public sealed class PlateReaderFixture : IDisposable
     {
@@ -28,9 +36,37 @@ namespace PlateReaderDevices.Tests
         private readonly TextWriter m_console = Console.Out;
         private readonly PlateReaderService m_service;
         private readonly int m_gps;
+        private readonly string m_logDir = Path.Combine(Path.GetTempPath(), "PlateReaderDevicesLogs" + Guid.NewGuid().ToString("N"));
+        private readonly LoggerService m_logger;
+        private readonly Service m_loggerService;
 
         public PlateReaderFixture()
         {
+            // On a unit, 075's script makes the category machine-wide; Mono keeps a custom category only in
+            // the process that made it, so it is made here, in the process the program runs in.
+            if (!PerformanceCounterCategory.Exists(PlateReaderPerformanceCounterFactory.CategoryName))
+            {
+                var counters = new CounterCreationDataCollection();
+                foreach (var name in new[] { "BestPlatePerSecond", "ExposureSetPerSecond", "FPS", "GrabbedImagePerSecond", "LiveReadPerSecond", "ProcessingStartedPerSecond", "SyncsPerSecond" })
+                {
+                    counters.Add(new CounterCreationData(name, name, PerformanceCounterType.RateOfCountsPerSecond32));
+                }
+
+                PerformanceCounterCategory.Create(PlateReaderPerformanceCounterFactory.CategoryName, "Plate reader", PerformanceCounterCategoryType.MultiInstance, counters);
+            }
+
+            // The logger service, as its Program builds it, over a temporary log directory; the program logs to it.
+            Directory.CreateDirectory(m_logDir);
+            m_logger = new LoggerService(m_logDir);
+            LoggerProgram.Logger = m_logger;
+            m_loggerService = new Service(m_logger);
+            m_loggerService.StartServiceAsync().Wait();
+            Log.LogClient = new LogClient(ConfigurationManager.AppSettings["LoggerServiceUri"], Constants.UdpLoggerListeningPort);
+
+            // The verbose LPR log switched on, as from the log viewer, before the start: an LPR camera's
+            // LowOverheadMemoryLogger keeps entries only if its source is active when it is made.
+            Log.UpdateSource("Plate Reader (Verbose)", TimeSpan.MaxValue);
+
             // The simulated cameras read <first fixed drive>/SIMPATH/simpath.json.
             var simPath = Path.Combine(HardwareAbstractionHelper.GetFirstFixedDrive(), "SIMPATH");
             Directory.CreateDirectory(simPath);
@@ -113,6 +149,9 @@ namespace PlateReaderDevices.Tests
                 File.WriteAllText("PlateReaderDevices.log", Output);
                 close(m_gps);
                 File.Delete("COM" + GpsPort);
+                m_loggerService.StopService();
+                m_logger.Dispose();
+                Directory.Delete(m_logDir, true);
             }
         }
 
