@@ -15,9 +15,11 @@ using Lantedor.LicensePlateManagement.PlateReader.Api.Portal;
 using Lantedor.LicensePlateManagement.PlateReader.Certificate;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
+using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.IdentityModel.Tokens;
 using Sharp.Hal.Emulator;
+using Sharp.Interfaces;
 using Xunit;
 
 namespace PlateReaderWeb.Tests
@@ -33,6 +35,8 @@ namespace PlateReaderWeb.Tests
         public const string JwtKey = "the plate reader web tests' shared secret key";
         public readonly StringWriter Output = new StringWriter();
         public readonly X509Certificate2 Certificate;
+        public static readonly string OwnAddress = Network.GetIpAddress(AddressFamily.InterNetwork).Equals(IPAddress.None)
+            ? IPAddress.Loopback.ToString() : Network.GetIpAddress(AddressFamily.InterNetwork).ToString();
         private readonly TextWriter m_console = Console.Out;
         private readonly PlateReaderService m_service;
 
@@ -47,7 +51,15 @@ namespace PlateReaderWeb.Tests
             File.WriteAllText(files.JWTKeyPath, JwtKey);
             File.WriteAllText(files.HA1Path, "admin:Sharp:" + Md5("admin:Sharp:secret") + Environment.NewLine);
 
-            Certificate = new CertificateManager().GenerateNewSelfSignedCertificate();
+            // The unit's own certificate names the address it calls itself on (image capture's hub
+            // connection); Mono's TLS checks an address against the certificate's DNS names only.
+            Certificate = new CertificateManager().GenerateSelfSignedCertificate(new SelfSignedCertificationRequest
+            {
+                ServerName = OwnAddress, IPv4Address = OwnAddress, IPv6Addresses = new string[0], FriendlyName = "SelfSigned", Validity = 1
+            });
+            // This machine trusts it as a root, as a Windows unit's Trusted Root store would: Mono's TLS
+            // takes its roots from Mono's own trust store (what cert-sync --user fills), not X509Store Root.
+            UseMonoTrustStore("Import");
             var fileSystem = new FileSystem();
             var configuration = UserConfiguration.Load(fileSystem);
             configuration.PortalSecurityConfiguration.UseHttps = true;
@@ -75,7 +87,6 @@ namespace PlateReaderWeb.Tests
                 pvk.Write(key);
             }
 
-            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
             WebAppConfig.SetPortAndScheme(HttpPort, HttpsPort);
             Console.SetOut(TextWriter.Synchronized(Output));
             m_service = new PlateReaderService(false, fileSystem, new CertificateManager());
@@ -85,7 +96,17 @@ namespace PlateReaderWeb.Tests
         public void Dispose()
         {
             m_service.StopService();
+            UseMonoTrustStore("Remove");
             Console.SetOut(m_console);
+        }
+
+        private void UseMonoTrustStore(string method)
+        {
+            const string assembly = ", Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756";
+            var certificateType = Type.GetType("Mono.Security.X509.X509Certificate" + assembly, true);
+            var stores = Type.GetType("Mono.Security.X509.X509StoreManager" + assembly, true).GetProperty("NewCurrentUser").GetValue(null);
+            var trustedRoot = stores.GetType().GetProperty("TrustedRoot").GetValue(stores);
+            trustedRoot.GetType().GetMethod(method, new[] { certificateType }).Invoke(trustedRoot, new[] { Activator.CreateInstance(certificateType, Certificate.RawData) });
         }
 
         internal static string Md5(string text)
@@ -161,7 +182,7 @@ namespace PlateReaderWeb.Tests
         [Fact]
         public async Task ThePerformanceHubPushesTheMachinesMemoryToTheUnitsOwnPortal()
         {
-            using (var connection = new HubConnection($"https://127.0.0.1:{StartedPlateReader.HttpsPort}/api/signalr", false))
+            using (var connection = new HubConnection($"https://{StartedPlateReader.OwnAddress}:{StartedPlateReader.HttpsPort}/api/signalr", false))
             {
                 var hub = connection.CreateHubProxy("PerformanceHub");
                 var pushed = new TaskCompletionSource<Newtonsoft.Json.Linq.JToken>();
@@ -171,6 +192,38 @@ namespace PlateReaderWeb.Tests
                 Assert.Same(pushed.Task, await Task.WhenAny(pushed.Task, Task.Delay(15000)));
                 var ram = await pushed.Task;
                 Assert.True((long)ram["TotalSpace"] > 0, ram.ToString());
+            }
+        }
+
+        [Fact]
+        public async Task AnImageCaptureRecordsTheLprCamerasFramesIntoTheZipItDownloads()
+        {
+            var jwt = Bearer().Substring("Authorization: Bearer ".Length);
+            var url = $"https://{StartedPlateReader.OwnAddress}:{StartedPlateReader.HttpsPort}/api/portal/";
+            string token;
+            using (var register = new WebClient())
+            {
+                register.Headers[HttpRequestHeader.ContentType] = "application/json";
+                register.Headers[HttpRequestHeader.Authorization] = "Bearer " + jwt;
+                token = register.UploadString(url + "registerImageCapture?feedType=LiveImages&minutesToRecord=1", "[\"Lpr Camera\"]");
+            }
+
+            var download = new WebClient().DownloadDataTaskAsync(url + $"downloadCapturedImages?bearer={jwt}&token={token}");
+            await Task.Delay(3000);
+            var stopped = Send("POST", "portal/stopImageCapture/" + token, Bearer());
+
+            Assert.Equal(200, stopped.Status);
+            using (var zip = new System.IO.Compression.ZipArchive(new MemoryStream(await download)))
+            {
+                var frame = zip.GetEntry("00001 - LPR.png");
+                Assert.NotNull(frame);
+                var png = new byte[4];
+                using (var stream = frame.Open())
+                {
+                    stream.Read(png, 0, 4);
+                }
+                Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png);
+                Assert.Contains(zip.Entries, e => e.Name == "00001 - Description.xml" && e.Length > 0);
             }
         }
 

@@ -693,7 +693,9 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
          m_handlerStart = m_imageFeedHubProxy.On<ImageFeedInfo>("NewImageFeedInfo", OnImageFeedModuleReceivedStart);
          m_handlerChunk = m_imageFeedHubProxy.On<ImageChunk>("NewImageChunk", OnImageFeedModuleReceivedNextImageChunk);
          m_handlerEnd = m_imageFeedHubProxy.On<ImageFeedInfo>("ImageFeedInfoDone", OnImageFeedModuleReceivedDone);
-         m_hubConnection.Start(new Microsoft.AspNet.SignalR.Client.Transports.WebSocketTransport()).Wait();
+         // WebSockets first, as the unit's own host offers them; the other transports where the host has
+         // none (Mono's HttpListener accepts no WebSocket).
+         m_hubConnection.Start().Wait();
 
       }
 

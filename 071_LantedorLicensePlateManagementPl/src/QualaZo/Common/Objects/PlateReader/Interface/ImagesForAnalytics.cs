@@ -29,6 +29,8 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
             ContextCameraName = contextCameraName;
             LprImage = new RawImage();
             ContextImage = new RawImage();
+            // A read takes this boundary (LicensePlateExtension), which the image feed and the data mapper use.
+            ContextBoundary = Rectangle2d.Empty;
             CustomFields = new Dictionary<string, CustomField>();
         }
 

@@ -57,13 +57,15 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking
         }
 
         /// <summary>
-        /// The unit's first address of the family; null when it has none.
+        /// The unit's first address of the family; IPAddress.None (IPv6None for IPv6) when it has none,
+        /// as its callers (image capture) test.
         /// </summary>
         public static IPAddress GetIpAddress(AddressFamily addressFamily)
         {
             return GetLocalIPAddressInformations().SelectMany(addresses => addresses)
                 .Select(information => information.Address)
-                .FirstOrDefault(address => address.AddressFamily == addressFamily);
+                .FirstOrDefault(address => address.AddressFamily == addressFamily)
+                ?? (addressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6None : IPAddress.None);
         }
 
         /// <summary>
