@@ -88,13 +88,14 @@ namespace Lantedor.LicensePlateManagement.PlateReader
 
         /// <summary>
         /// Discovery for the container: the listening settings come with StartListening (IDiscovery),
-        /// as the extensions that start it give them.
+        /// as the extensions that start it give them. It answers for the manager's running plate reader
+        /// (the container's IPlateReader is one per lifetime scope, a new one in the extension's scope).
         /// </summary>
-        public Discovery(IPlateReader plateReader)
+        public Discovery(IPlateReaderManager plateReaderManager)
         {
-            if (plateReader == null)                        throw new ArgumentNullException("plateReader");
+            if (plateReaderManager == null)                 throw new ArgumentNullException("plateReaderManager");
 
-            m_plateReader = plateReader;
+            m_plateReader = plateReaderManager.PlateReader;
 
             Log.RegisterSourceIfNecessary(SourceName);
         }

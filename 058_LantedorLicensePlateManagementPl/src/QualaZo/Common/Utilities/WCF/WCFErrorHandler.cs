@@ -57,7 +57,9 @@ namespace QualaZo.Common.Utilities.WCF
         /// <param name="fault">The <see cref="T:System.ServiceModel.Channels.Message" /> object that is returned to the client, or service, in the duplex case.</param>
         public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
         {
-            var faultException = new FaultException(error.Message);
+            // FaultException(string) takes the code "Sender" on .NET; Mono gives it an empty code, which it then
+            // fails to write (ArgumentException on the dispatcher thread ends the process): name the code.
+            var faultException = new FaultException(new FaultReason(error.Message), new FaultCode("Sender"));
             var messageFault = faultException.CreateMessageFault();
             fault = Message.CreateMessage(version, messageFault, faultException.Action);
         }
