@@ -16,14 +16,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions
         /// <summary>
         /// Builds an <see cref="UpdaterServiceClient"/>.
         /// </summary>
+        /// <param name="mobile">true for the plate reader of a mobile Sharp (the Patroller extension), which its Patroller pairs with.</param>
         /// <returns>The built <see cref="UpdaterServiceClient"/>.</returns>
-        public static UpdaterServiceClient BuildUpdaterServiceClient()
+        public static UpdaterServiceClient BuildUpdaterServiceClient(bool mobile = false)
         {
             UpdaterServiceClient updaterServiceClient = null;
 
             try
             {
-                var sharpOsApplication = BuildSharpOSApplication(new IPEndPoint(IPAddress.None, 0));
+                var sharpOsApplication = mobile ? BuildMobilePlateReaderApplication() : BuildSharpOSApplication(new IPEndPoint(IPAddress.None, 0));
 
                 updaterServiceClient = new UpdaterServiceClient(sharpOsApplication);
                 updaterServiceClient.Start();

@@ -1389,7 +1389,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
             m_discovery.StartListening(m_port, m_serialNumber, Guid.NewGuid(), discoveryPort, ExtensionName, true);
 
             //Allocate clients for updater service
-            m_updaterServiceClient = UpdaterServiceClientBuilder.BuildUpdaterServiceClient();
+            m_updaterServiceClient = UpdaterServiceClientBuilder.BuildUpdaterServiceClient(true);
         }
 
         /// <summary>
