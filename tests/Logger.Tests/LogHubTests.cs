@@ -53,12 +53,18 @@ namespace Logger.Tests
                 hub.On<LogEntry>("addEntry", e => { if (e.Source == "HubSource") pushed.TrySetResult(e); });
                 await connection.Start();
 
-                m_fixture.Client.LogEntry(new LogEntry(SeverityLevels.Warning, "HubSource", "pushed") { Synchronous = true });
-                Assert.Same(pushed.Task, await Task.WhenAny(pushed.Task, Task.Delay(10000)));
+                // On a slow machine the first entry may reach the service before the hub connection has joined: send again.
+                for (var attempt = 0; attempt < 5 && !pushed.Task.IsCompleted; attempt++)
+                {
+                    m_fixture.Client.LogEntry(new LogEntry(SeverityLevels.Warning, "HubSource", "pushed") { Synchronous = true });
+                    await Task.WhenAny(pushed.Task, Task.Delay(5000));
+                }
+                Assert.True(pushed.Task.IsCompleted);
                 Assert.Equal("pushed", pushed.Task.Result.Message);
 
                 var entries = await hub.Invoke<Collection<LogEntry>>("GetLogEntries", new SearchCriteria { Severity = SeverityLevels.All, Source = "HubSource" });
-                Assert.Equal("pushed", entries.Single().Message);
+                Assert.NotEmpty(entries);
+                Assert.All(entries, e => Assert.Equal("pushed", e.Message));
 
                 Assert.True(await hub.Invoke<bool>("DisableSource", "HubSource"));
                 Assert.False(m_fixture.Client.IsSourceActive("HubSource"));

@@ -27,8 +27,8 @@ namespace Tools.Tests
             var toolsLog = Path.Combine(services, "windows-tools.log");
             Directory.CreateDirectory(services);
             Environment.SetEnvironmentVariable("LANTEDOR_SERVICES", services);
-            File.WriteAllText(Path.Combine(services, "SharpHal.service"), "sleep 120");
-            File.WriteAllText(Path.Combine(services, "LantedorPlateReader.service"), "sleep 120");
+            File.WriteAllText(Path.Combine(services, "SharpHal.service"), "sleep 900");
+            File.WriteAllText(Path.Combine(services, "LantedorPlateReader.service"), "sleep 900");
             var script = Path.Combine(BinFolder, "SharpPerfcounterCreation.ps1");
             File.WriteAllText(script, "# made-up counter script");
             var hal = new ServiceController("SharpHal");
