@@ -1,15 +1,14 @@
-/*
- * Installs the SharpPortal folder from its zip in the SharpOS package (the old folder is kept as
- * SharpPortal.old until cleanup or rollback). A null return of UnzipAndInstallApplication means success.
- */
-using System;
+/* Installs the SharpPortal folder from its zip in the SharpOS package. */
 using Lantedor.Deployer.Enumerations;
-using Lantedor.Deployer.Runtime;
 
 namespace Lantedor.Deployer.Instructions
 {
-    internal class InstallSharpPortalInstruction : Instruction
+    internal class InstallSharpPortalInstruction : InstallApplicationInstruction
     {
+        public InstallSharpPortalInstruction() : base("SharpPortal")
+        {
+        }
+
         public override string ActionText
         {
             get { return "Installing Sharp Portal"; }
@@ -18,28 +17,6 @@ namespace Lantedor.Deployer.Instructions
         public override InstructionType Type
         {
             get { return InstructionType.InstallSharpPortal; }
-        }
-
-        public override bool Execute(ContextState state)
-        {
-            try
-            {
-                var workingDirectory = (string)state[KnownState.WorkingDirectory];
-                var installationPath = (string)state[KnownState.InstallationPath];
-                var ex = UnzipAndInstallApplication.Execute(workingDirectory, installationPath, "SharpPortal", "SharpPortal");
-                if (ex == null)
-                {
-                    return true;
-                }
-
-                ExceptionThrown = ex;
-            }
-            catch (Exception ex)
-            {
-                ExceptionThrown = ex;
-            }
-
-            return false;
         }
     }
 }

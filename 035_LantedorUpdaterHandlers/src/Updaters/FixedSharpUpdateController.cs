@@ -6,22 +6,18 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Threading;
-using Lantedor.Updater.Handlers.Deployer;
 using Lantedor.Updater.Handlers.Net;
 using Lantedor.Updater.Handlers.Services;
 using Lantedor.Updater.Shared.Communication.DataContracts;
-using Lantedor.Updater.Shared.Diagnostics;
 using Lantedor.Updater.Shared.Enumerations;
 
 namespace Lantedor.Updater.Handlers.Updaters
 {
-    internal sealed class FixedSharpUpdateController : HostUpdateController
+    internal sealed class FixedSharpUpdateController : BackgroundUpdateController
     {
         private readonly Host m_host;
         private readonly LocalApplicationHotfixer m_hotfixer;
         private readonly LocalApplicationUpgrader m_upgrader;
-        private readonly ManualResetEvent m_idleEvent = new ManualResetEvent(true);
 
         public FixedSharpUpdateController(Host host, IProxy proxy, ICacheLocator cacheLocator)
         {
@@ -43,17 +39,6 @@ namespace Lantedor.Updater.Handlers.Updaters
             return Run(() => updater.Update(update, targets), asyncCallback, state);
         }
 
-        public override UpdateResult EndRollback(IAsyncResult asyncResult)
-        {
-            return EndUpdate(asyncResult);
-        }
-
-        public override UpdateResult EndUpdate(IAsyncResult asyncResult)
-        {
-            asyncResult.AsyncWaitHandle.WaitOne();
-            return ((UpdateControllerAsyncResult)asyncResult).Result;
-        }
-
         /// <summary>An upgrade or a hotfix left unfinished when the service stopped is taken up again.</summary>
         public void FindExistingUpdate()
         {
@@ -72,11 +57,6 @@ namespace Lantedor.Updater.Handlers.Updaters
             m_upgrader.HandleApplicationReconnection(application);
         }
 
-        public override bool WaitForUpdateCompletion(TimeSpan timeSpan)
-        {
-            return m_idleEvent.WaitOne(timeSpan);
-        }
-
         protected override void Dispose(bool disposing)
         {
             if (!Disposed && disposing)
@@ -88,39 +68,6 @@ namespace Lantedor.Updater.Handlers.Updaters
             }
 
             base.Dispose(disposing);
-        }
-
-        private void OnUpgraderCompleted(object sender, UpgradeStatusChangedEventArgs e)
-        {
-            RaiseUpdateCompleted(e);
-        }
-
-        private void OnUpgraderResumed(object sender, EventArgs e)
-        {
-            RaiseUpdateResumed();
-        }
-
-        private IAsyncResult Run(Func<UpdateResult> operation, AsyncCallback asyncCallback, object state)
-        {
-            var asyncResult = new UpdateControllerAsyncResult(asyncCallback, state);
-            m_idleEvent.Reset();
-            ThreadPool.QueueUserWorkItem(_ =>
-            {
-                try
-                {
-                    asyncResult.Result = operation();
-                }
-                catch (Exception e)
-                {
-                    Logger.Instance.WriteError(TraceSourceType.Updater, "The update operation failed: " + e);
-                }
-                finally
-                {
-                    m_idleEvent.Set();
-                    asyncResult.Complete();
-                }
-            });
-            return asyncResult;
         }
     }
 }

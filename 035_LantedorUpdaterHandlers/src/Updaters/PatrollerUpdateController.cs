@@ -7,23 +7,19 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
-using Lantedor.Updater.Handlers.Deployer;
 using Lantedor.Updater.Handlers.Management.Pairing;
 using Lantedor.Updater.Handlers.Net;
 using Lantedor.Updater.Handlers.Services;
 using Lantedor.Updater.Shared.Communication.DataContracts;
-using Lantedor.Updater.Shared.Diagnostics;
 using Lantedor.Updater.Shared.Enumerations;
 
 namespace Lantedor.Updater.Handlers.Updaters
 {
-    internal sealed class PatrollerUpdateController : HostUpdateController
+    internal sealed class PatrollerUpdateController : BackgroundUpdateController
     {
         private readonly LocalApplicationHotfixer m_localHotfixer;
         private readonly RemoteApplicationUpdater m_remoteUpdater;
         private readonly RemoteAndLocalApplicationUpgrader m_upgrader;
-        private readonly ManualResetEvent m_idleEvent = new ManualResetEvent(true);
 
         public PatrollerUpdateController(ApplicationServiceClient applicationServiceClient, IProxy proxy, ICacheLocator cacheLocator, PairingService pairingService)
         {
@@ -54,17 +50,6 @@ namespace Lantedor.Updater.Handlers.Updaters
             }, asyncCallback, state);
         }
 
-        public override UpdateResult EndRollback(IAsyncResult asyncResult)
-        {
-            return EndUpdate(asyncResult);
-        }
-
-        public override UpdateResult EndUpdate(IAsyncResult asyncResult)
-        {
-            asyncResult.AsyncWaitHandle.WaitOne();
-            return ((UpdateControllerAsyncResult)asyncResult).Result;
-        }
-
         /// <summary>The patroller itself is being upgraded by the deployer.</summary>
         public bool IsLocalUpgrade
         {
@@ -85,11 +70,6 @@ namespace Lantedor.Updater.Handlers.Updaters
             base.PostponeGreetings(application, additionalApplications);
             m_localHotfixer.HandleApplicationReconnection(application);
             m_upgrader.HandleApplicationReconnection(application);
-        }
-
-        public override bool WaitForUpdateCompletion(TimeSpan timeSpan)
-        {
-            return m_idleEvent.WaitOne(timeSpan);
         }
 
         protected override void Dispose(bool disposing)
@@ -123,39 +103,6 @@ namespace Lantedor.Updater.Handlers.Updaters
             }
 
             return result;
-        }
-
-        private void OnUpgraderCompleted(object sender, UpgradeStatusChangedEventArgs e)
-        {
-            RaiseUpdateCompleted(e);
-        }
-
-        private void OnUpgraderResumed(object sender, EventArgs e)
-        {
-            RaiseUpdateResumed();
-        }
-
-        private IAsyncResult Run(Func<UpdateResult> operation, AsyncCallback asyncCallback, object state)
-        {
-            var asyncResult = new UpdateControllerAsyncResult(asyncCallback, state);
-            m_idleEvent.Reset();
-            ThreadPool.QueueUserWorkItem(_ =>
-            {
-                try
-                {
-                    asyncResult.Result = operation();
-                }
-                catch (Exception e)
-                {
-                    Logger.Instance.WriteError(TraceSourceType.Updater, "The update operation failed: " + e);
-                }
-                finally
-                {
-                    m_idleEvent.Set();
-                    asyncResult.Complete();
-                }
-            });
-            return asyncResult;
         }
     }
 }

@@ -1,5 +1,3 @@
-using System.Threading;
-using System.Threading.Tasks;
 using Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models;
 using Microsoft.AspNet.SignalR;
 
@@ -9,28 +7,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Hubs
     /// Pushes the recovery events (RecoveryBestPlateReceived, RecoveryResetButtonTriggered, RecoveryTimeRemaining). The watcher runs while at least one client is connected.
     /// </summary>
     [Authorize]
-    public class RecoveryHub : Hub
+    public class RecoveryHub : WatcherHub<RecoveryHub>
     {
-        private static int s_connections;
-
         public IRecoverySubscriptionManager SubscriptionManager { get; set; }
 
-        public override Task OnConnected()
-        {
-            Interlocked.Increment(ref s_connections);
-            SubscriptionManager?.Subscribe();
-            return base.OnConnected();
-        }
+        protected override void StartWatcher() => SubscriptionManager?.Subscribe();
 
-        public override Task OnDisconnected(bool stopCalled)
-        {
-            if (Interlocked.Decrement(ref s_connections) <= 0)
-            {
-                s_connections = 0;
-                SubscriptionManager?.Unsubscribe();
-            }
-
-            return base.OnDisconnected(stopCalled);
-        }
+        protected override void StopWatcher() => SubscriptionManager?.Unsubscribe();
     }
 }

@@ -174,12 +174,18 @@ namespace Lantedor.UnitSimulator.Common.Http
 
         public byte[] ToByteArray()
         {
-            byte[] body = string.IsNullOrEmpty(Body) ? new byte[0] : Encoding.UTF8.GetBytes(Body);
+            return ToByteArray(StartLine, Header.HeaderFields, field => field.Name, Body, Encoding.ASCII);
+        }
+
+        /// <summary>Start line, header fields (Content-Length from the UTF-8 body), blank line, body; RtspMessage writes the same.</summary>
+        internal static byte[] ToByteArray<TField>(string startLine, IEnumerable<TField> fields, Func<TField, string> nameOf, string bodyText, Encoding headEncoding)
+        {
+            byte[] body = string.IsNullOrEmpty(bodyText) ? new byte[0] : Encoding.UTF8.GetBytes(bodyText);
             var builder = new StringBuilder();
-            builder.Append(StartLine).Append("\r\n");
-            foreach (HttpHeaderField field in Header.HeaderFields)
+            builder.Append(startLine).Append("\r\n");
+            foreach (TField field in fields)
             {
-                if (!string.Equals(field.Name, "Content-Length", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(nameOf(field), "Content-Length", StringComparison.OrdinalIgnoreCase))
                 {
                     builder.Append(field).Append("\r\n");
                 }
@@ -189,7 +195,7 @@ namespace Lantedor.UnitSimulator.Common.Http
                 builder.Append("Content-Length: ").Append(body.Length).Append("\r\n");
             }
             builder.Append("\r\n");
-            byte[] head = Encoding.ASCII.GetBytes(builder.ToString());
+            byte[] head = headEncoding.GetBytes(builder.ToString());
             byte[] all = new byte[head.Length + body.Length];
             Buffer.BlockCopy(head, 0, all, 0, head.Length);
             Buffer.BlockCopy(body, 0, all, head.Length, body.Length);

@@ -1,9 +1,9 @@
 /*
  * Base of every application the updater tracks on a host: where it is installed, how it is
  * started (a command line, or a service name when it runs as a service), its running process,
- * its version and the latest package installed. Each kind names its ApplicationType and clones
- * itself. UpgradeVersion takes the version from the "<application>.version" file the deployer
- * leaves in the installation folder.
+ * its version and the latest package installed. Each kind names its ApplicationType; a clone
+ * copies every member and the latest package installed. UpgradeVersion takes the version from
+ * the "<application>.version" file the deployer leaves in the installation folder.
  */
 using System;
 using System.Collections.Generic;
@@ -74,7 +74,13 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
             get { return TranscriptManager.Exists(this); }
         }
 
-        public abstract object Clone();
+        /// <summary>A copy of the application with its own copy of the latest package installed.</summary>
+        public virtual object Clone()
+        {
+            var clone = (Application)MemberwiseClone();
+            clone.LatestPackageInstalled = (ManifestMetadata)LatestPackageInstalled?.Clone();
+            return clone;
+        }
 
         public virtual uint GetProcessId()
         {

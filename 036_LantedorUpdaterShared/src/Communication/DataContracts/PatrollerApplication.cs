@@ -35,20 +35,9 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
 
         public override object Clone()
         {
-            return new PatrollerApplication
-            {
-                CommandLine = CommandLine,
-                EnforceUserTokenCheck = EnforceUserTokenCheck,
-                InstallationPath = InstallationPath,
-                ProcessId = ProcessId,
-                Version = Version,
-                RunAsService = RunAsService,
-                ServicesDependencies = ServicesDependencies,
-                SecurityCenterEndPoint = SecurityCenterEndPoint,
-                Id = Id,
-                SharpsAddresses = SharpsAddresses.Select(h => (MobileSharpHost)h.Clone()).ToList(),
-                LatestPackageInstalled = (ManifestMetadata)LatestPackageInstalled?.Clone()
-            };
+            var clone = (PatrollerApplication)base.Clone();
+            clone.SharpsAddresses = SharpsAddresses.Select(h => (MobileSharpHost)h.Clone()).ToList();
+            return clone;
         }
     }
 }

@@ -19,21 +19,6 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
             }
         }
 
-        public override object Clone()
-        {
-            return new PlateReaderApplication
-            {
-                CommandLine = CommandLine,
-                EnforceUserTokenCheck = EnforceUserTokenCheck,
-                InstallationPath = InstallationPath,
-                ProcessId = ProcessId,
-                Version = Version,
-                RunAsService = RunAsService,
-                ServicesDependencies = ServicesDependencies,
-                LatestPackageInstalled = (ManifestMetadata)LatestPackageInstalled?.Clone()
-            };
-        }
-
         /// <summary>
         /// The same plate reader seen as a fixed Sharp's (security center) application, with no
         /// security center end point known.

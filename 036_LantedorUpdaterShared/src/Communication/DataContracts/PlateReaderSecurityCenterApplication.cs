@@ -20,22 +20,6 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
             }
         }
 
-        public override object Clone()
-        {
-            return new PlateReaderSecurityCenterApplication
-            {
-                CommandLine = CommandLine,
-                EnforceUserTokenCheck = EnforceUserTokenCheck,
-                InstallationPath = InstallationPath,
-                ProcessId = ProcessId,
-                Version = Version,
-                RunAsService = RunAsService,
-                ServicesDependencies = ServicesDependencies,
-                SecurityCenterEndPoint = SecurityCenterEndPoint,
-                LatestPackageInstalled = (ManifestMetadata)LatestPackageInstalled?.Clone()
-            };
-        }
-
         public override uint GetProcessId()
         {
             if (RunAsService)

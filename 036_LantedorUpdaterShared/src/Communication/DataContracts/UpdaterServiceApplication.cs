@@ -19,21 +19,6 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
             }
         }
 
-        public override object Clone()
-        {
-            return new UpdaterServiceApplication
-            {
-                CommandLine = CommandLine,
-                EnforceUserTokenCheck = EnforceUserTokenCheck,
-                InstallationPath = InstallationPath,
-                ProcessId = ProcessId,
-                Version = Version,
-                RunAsService = RunAsService,
-                ServicesDependencies = ServicesDependencies,
-                LatestPackageInstalled = (ManifestMetadata)LatestPackageInstalled?.Clone()
-            };
-        }
-
         public override uint GetProcessId()
         {
             if (RunAsService)

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using Lantedor.LicensePlateManagement.Protocol.Client.LpmProtocolClient.V0.Models;
+using Lantedor.LicensePlateManagement.Protocol.Common.Models.CurrentVersion;
 
 // The data sent and received by version 1 of the LPM protocol REST API.
 namespace Lantedor.LicensePlateManagement.Protocol.Client.LpmProtocolClient.V1.Models
@@ -34,27 +36,9 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.LpmProtocolClient.V1.M
     {
     }
 
-    public class UnitConnectionInfoV1
+    /// <summary>The unit's description: the same fields as the common <see cref="UnitConnectionInfo"/>.</summary>
+    public class UnitConnectionInfoV1 : UnitConnectionInfo
     {
-        public IList<string> ContextCameraNames { get; set; }
-
-        public string ExtendedInfo { get; set; }
-
-        public string FirmwareVersion { get; set; }
-
-        public IList<string> LprCameraNames { get; set; }
-
-        public string MacAddress { get; set; }
-
-        public string MachineName { get; set; }
-
-        public string Manufacturer { get; set; }
-
-        public string Model { get; set; }
-
-        public string SerialNumber { get; set; }
-
-        public string SoftwareVersion { get; set; }
     }
 
     public class RegistrationResponseV1 : ResponseV1
@@ -104,31 +88,10 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.LpmProtocolClient.V1.M
         public bool? TransmitContextImages { get; set; }
     }
 
-    public class ReadInfoV1
+    /// <summary>A read: the fields of version 0 and the watermark check and sending time.</summary>
+    public class ReadInfoV1 : ReadInfoV0
     {
-        public string AnalyticsInformation { get; set; }
-
-        public byte[] ContextImage { get; set; }
-
-        public string DeviceName { get; set; }
-
         public bool? HasValidWatermark { get; set; }
-
-        public double? Latitude { get; set; }
-
-        public double? Longitude { get; set; }
-
-        public byte[] LprImage { get; set; }
-
-        public string PlateNumber { get; set; }
-
-        public Guid? ReadId { get; set; }
-
-        public string SerialNumber { get; set; }
-
-        public string State { get; set; }
-
-        public DateTime? TimeStampUtc { get; set; }
 
         public DateTime? ReadSentTimeStampUtc { get; set; }
     }

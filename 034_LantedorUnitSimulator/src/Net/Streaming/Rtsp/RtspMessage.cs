@@ -8,6 +8,7 @@ using System.Globalization;
 using System.Net;
 using System.Text;
 using Lantedor.Net.Streaming.Rtsp.Header;
+using Lantedor.UnitSimulator.Common.Http;
 
 namespace Lantedor.Net.Streaming.Rtsp
 {
@@ -101,26 +102,7 @@ namespace Lantedor.Net.Streaming.Rtsp
 
         public byte[] ToByteArray()
         {
-            byte[] body = string.IsNullOrEmpty(Body) ? new byte[0] : Encoding.UTF8.GetBytes(Body);
-            var builder = new StringBuilder();
-            builder.Append(StartLine).Append("\r\n");
-            foreach (RtspHeaderField field in Header.HeaderFields)
-            {
-                if (!string.Equals(field.Name, "Content-Length", StringComparison.OrdinalIgnoreCase))
-                {
-                    builder.Append(field.Name).Append(": ").Append(field.Value).Append("\r\n");
-                }
-            }
-            if (body.Length > 0)
-            {
-                builder.Append("Content-Length: ").Append(body.Length).Append("\r\n");
-            }
-            builder.Append("\r\n");
-            byte[] head = Encoding.UTF8.GetBytes(builder.ToString());
-            byte[] all = new byte[head.Length + body.Length];
-            Buffer.BlockCopy(head, 0, all, 0, head.Length);
-            Buffer.BlockCopy(body, 0, all, head.Length, body.Length);
-            return all;
+            return HttpMessage.ToByteArray(StartLine, Header.HeaderFields, field => field.Name, Body, Encoding.UTF8);
         }
 
         public override string ToString()

@@ -1,71 +1,32 @@
-/*
- * Runs the synchronization of a scope's manifest on several remote updater services at once (one
- * RemoteSynchronization each, for the hosts the scope has a manifest for) and gathers their results.
- */
+/* The synchronization of a scope's manifest on the remote updater services: one RemoteSynchronization each. */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Lantedor.Updater.Handlers.HostHandlers;
 using Lantedor.Updater.Handlers.Net;
 using Lantedor.Updater.Shared.Communication.DataContracts;
-using Lantedor.Updater.Shared.Threading;
 
 namespace Lantedor.Updater.Handlers.Management.Manifests.Synchronization
 {
-    internal sealed class RemoteSynchronizationManager : IDisposable
+    internal sealed class RemoteSynchronizationManager : RemoteManifestManager<SynchronizationResult, SynchronizationResults>
     {
-        private readonly IProxy m_providerProxy;
-        private SynchronizationResults m_results;
-
-        public RemoteSynchronizationManager(IProxy providerProxy)
+        public RemoteSynchronizationManager(IProxy providerProxy) : base((results, result) => results.AddResults(result))
         {
-            m_providerProxy = providerProxy;
         }
 
         public IAsyncResult BeginSynchronization(IList<RemoteUpdaterService> updaterServices, UpdateScope updateScope, AsyncCallback callback, object state)
         {
-            var asyncResult = new AsyncResult(callback, state);
-            var results = new SynchronizationResults();
-            m_results = results;
-
-            var pending = updaterServices.Where(s => updateScope.GetManifest(s.Host) != null).ToList();
-            var remaining = pending.Count;
-            if (remaining == 0)
-            {
-                asyncResult.Complete();
-                return asyncResult;
-            }
-
-            foreach (var updaterService in pending)
-            {
-                var remote = new RemoteSynchronization(updaterService.Host);
-                remote.BeginSend(updaterService, updateScope.GetManifest(updaterService.Host), ar =>
-                {
-                    var result = remote.EndSend(ar);
-                    lock (results)
-                    {
-                        results.AddResults(result);
-                        if (--remaining > 0)
-                        {
-                            return;
-                        }
-                    }
-
-                    asyncResult.Complete();
-                }, null);
-            }
-
-            return asyncResult;
+            return BeginSendAll(updaterServices, updateScope, callback, state);
         }
 
         public SynchronizationResults EndSynchronization(IAsyncResult asyncResult)
         {
-            asyncResult.AsyncWaitHandle.WaitOne();
-            return m_results;
+            return EndSendAll(asyncResult);
         }
 
-        public void Dispose()
+        protected override void Send(RemoteUpdaterService updaterService, Manifest manifest, Action<SynchronizationResult> received)
         {
+            var remote = new RemoteSynchronization(updaterService.Host);
+            remote.BeginSend(updaterService, manifest, ar => received(remote.EndSend(ar)), null);
         }
     }
 }

@@ -155,7 +155,6 @@ namespace Lantedor.Net.Streaming.Rtsp.Header
                 int equal = parameter.IndexOf('=');
                 string name = (equal < 0 ? parameter : parameter.Substring(0, equal)).ToLowerInvariant();
                 string argument = equal < 0 ? null : parameter.Substring(equal + 1);
-                int low, high;
                 switch (name)
                 {
                     case "unicast":
@@ -170,24 +169,16 @@ namespace Lantedor.Net.Streaming.Rtsp.Header
                         }
                         break;
                     case "port":
-                        ParseRange(argument, out low, out high);
-                        transport.PortRtp = low;
-                        transport.PortRtcp = high;
+                        (transport.PortRtp, transport.PortRtcp) = ParseRange(argument);
                         break;
                     case "client_port":
-                        ParseRange(argument, out low, out high);
-                        transport.ClientPortRtp = low;
-                        transport.ClientPortRtcp = high;
+                        (transport.ClientPortRtp, transport.ClientPortRtcp) = ParseRange(argument);
                         break;
                     case "server_port":
-                        ParseRange(argument, out low, out high);
-                        transport.ServerPortRtp = low;
-                        transport.ServerPortRtcp = high;
+                        (transport.ServerPortRtp, transport.ServerPortRtcp) = ParseRange(argument);
                         break;
                     case "interleaved":
-                        ParseRange(argument, out low, out high);
-                        transport.InterleavedFirst = low;
-                        transport.InterleavedSecond = high;
+                        (transport.InterleavedFirst, transport.InterleavedSecond) = ParseRange(argument);
                         break;
                     case "ttl":
                         int ttl;
@@ -202,12 +193,12 @@ namespace Lantedor.Net.Streaming.Rtsp.Header
             return transport;
         }
 
-        private static void ParseRange(string argument, out int low, out int high)
+        private static (int Low, int High) ParseRange(string argument)
         {
-            low = high = 0;
+            int low = 0, high = 0;
             if (argument == null)
             {
-                return;
+                return (low, high);
             }
             string[] bounds = argument.Split('-');
             int.TryParse(bounds[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out low);
@@ -219,6 +210,7 @@ namespace Lantedor.Net.Streaming.Rtsp.Header
             {
                 high = low + 1;
             }
+            return (low, high);
         }
     }
 
