@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Lantedor.CameraExposureUtilities;
+using QualaZo.Common.Utilities.Files;
 
 namespace EvoInterfaceControl.Utilities
 {
