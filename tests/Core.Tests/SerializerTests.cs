@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
+using System.Text.RegularExpressions;
+using Lantedor.Diagnostics.Logging.Core;
 using Lantedor.Serialization;
+using Lantedor.Serialization.Memory;
 using Xunit;
 
 namespace Core.Tests
@@ -102,6 +106,25 @@ namespace Core.Tests
             public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
             public override void SetLength(long value) => throw new NotSupportedException();
             public override void Write(byte[] buffer, int offset, int count) => m_inner.Write(buffer, offset, count);
+        }
+
+        [Fact]
+        public void SerializedBytesReadBackAndReleasedGiveTheirChunksBackToThePool()
+        {
+            var data = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
+            var loggerName = "Lantedor.Serialization.Memory.PooledBufferManager#" + LogManager.Instance.GetExistingInstanceLogger(PooledBufferManager.Default).Name;
+            using (var listener = new LogListener())
+            {
+                // The last "Returned=" of the status is the normal pool, the one the streams use.
+                long Returned() => long.Parse(Regex.Matches((string)listener.InvokeDebugMethod(loggerName, "PooledBufferManager_PrintStatus", false), @"Returned=(\d+)").Cast<Match>().Last().Groups[1].Value);
+                var bytes = RoundTrip(SerializedBytes.CreateFromBytes(data));
+                var before = Returned();
+
+                var copy = bytes.DeserializeDataAndRelease(stream => new BinaryReader(stream).ReadBytes(6000));
+
+                Assert.Equal(data, copy);
+                Assert.Equal(before + 2, Returned());
+            }
         }
 
         [Fact]
