@@ -13,17 +13,6 @@ using System.Threading;
 
 namespace System.ServiceProcess
 {
-    public enum ServiceControllerStatus
-    {
-        Stopped = 1,
-        StartPending = 2,
-        StopPending = 3,
-        Running = 4,
-        ContinuePending = 5,
-        PausePending = 6,
-        Paused = 7
-    }
-
     public class TimeoutException : SystemException
     {
         public TimeoutException(string message) : base(message)

@@ -1,89 +1,52 @@
+using System;
+using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
-using QualaZo.Tools.Cuistot.Application.Interfaces;
-using QualaZo.Tools.Cuistot.Application.Notifications.Cookbook;
 using QualaZo.Tools.Cuistot.Application.Repositories;
 using QualaZo.Tools.Cuistot.Application.Requests.Cookbook;
-using QualaZo.Tools.Cuistot.Common.BasicProviders;
 using QualaZo.Tools.Cuistot.Common.Enumerations;
 using QualaZo.Tools.Cuistot.Common.Exceptions;
+using QualaZo.Tools.Cuistot.Domain.Models;
 using MediatR;
+using Microsoft.AspNetCore.JsonPatch;
 
 namespace QualaZo.Tools.Cuistot.Application.Handlers
 {
   /// <summary>
-  /// Moves the download of a cookbook to a new time, under the rules the cookbook patch applies.
+  /// Moves the download or the execution of a cookbook to a new time: refused as the cookbook patch refuses it,
+  /// else applied through the cookbook patch (<see cref="PatchCookbookRequestHandler"/>).
   /// </summary>
-  public class RescheduleCookbookDownloadRequestHandler : AsyncRequestHandler<RescheduleCookbookDownloadRequest>
+  public class RescheduleCookbookRequestHandler : IRequestHandler<RescheduleCookbookDownloadRequest>, IRequestHandler<RescheduleCookbookExecutionRequest>
   {
     private readonly ICookbookRepository m_cookbookRepository;
-    private readonly IDateTimeProvider m_dateTimeProvider;
-    private readonly IScheduleAwaiterService m_scheduleService;
     private readonly IMediator m_mediator;
 
-    public RescheduleCookbookDownloadRequestHandler(IMediator mediator, ICookbookRepository cookbookRepository, IDateTimeProvider dateTimeProvider, IScheduleAwaiterService scheduleService)
+    public RescheduleCookbookRequestHandler(IMediator mediator, ICookbookRepository cookbookRepository)
     {
       m_mediator = mediator;
       m_cookbookRepository = cookbookRepository;
-      m_dateTimeProvider = dateTimeProvider;
-      m_scheduleService = scheduleService;
     }
 
-    protected override async Task Handle(RescheduleCookbookDownloadRequest request, CancellationToken cancellationToken)
+    public async Task<Unit> Handle(RescheduleCookbookDownloadRequest request, CancellationToken cancellationToken)
     {
-      if (!await m_cookbookRepository.CanCookbookDownloadRescheduledAsync(request.CookbookId, request.NewDownloadTime).ConfigureAwait(false))
+      var canReschedule = await m_cookbookRepository.CanCookbookDownloadRescheduledAsync(request.CookbookId, request.NewDownloadTime).ConfigureAwait(false);
+      return await Reschedule(request, request.CookbookId, canReschedule, ApiErrorType.CookbookDownloadCannotBeRescheduled, "download", cookbook => cookbook.ScheduledDownloadTimeUtc, request.NewDownloadTime, cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task<Unit> Handle(RescheduleCookbookExecutionRequest request, CancellationToken cancellationToken)
+    {
+      var canReschedule = await m_cookbookRepository.CanCookbookExecutionRescheduledAsync(request.CookbookId, request.NewExecutionTime).ConfigureAwait(false);
+      return await Reschedule(request, request.CookbookId, canReschedule, ApiErrorType.CookbookExecutionCannotBeRescheduled, "execution", cookbook => cookbook.ScheduledExecutionTimeUtc, request.NewExecutionTime, cancellationToken).ConfigureAwait(false);
+    }
+
+    private Task<Unit> Reschedule(object request, Guid cookbookId, bool canReschedule, ApiErrorType refusal, string moment, Expression<Func<CookbookModel, DateTimeOffset>> time, DateTimeOffset newTime, CancellationToken cancellationToken)
+    {
+      if (!canReschedule)
       {
-        throw new ApiErrorException(ApiErrorType.CookbookDownloadCannotBeRescheduled, $"The specified cookbook '{request.CookbookId}' cannot be rescheduled to the new download time specified.", request);
+        throw new ApiErrorException(refusal, $"The specified cookbook '{cookbookId}' cannot be rescheduled to the new {moment} time specified.", request);
       }
 
-      var cookbook = await m_cookbookRepository.GetCookbookAsync(request.CookbookId).ConfigureAwait(false);
-      await m_mediator.Publish(new CookbookUpdateNotification
-      {
-        EntityId = request.CookbookId,
-        TimeStampUtc = m_dateTimeProvider.UtcNow,
-        ScheduledDownloadTimeUtc = request.NewDownloadTime,
-        ScheduledExecutionTimeUtc = cookbook.ScheduledExecutionTimeUtc
-      }, cancellationToken).ConfigureAwait(false);
-
-      m_scheduleService.Update(request.CookbookId, request.NewDownloadTime, cookbook.ScheduledExecutionTimeUtc);
-    }
-  }
-
-  /// <summary>
-  /// Moves the execution of a cookbook to a new time, under the rules the cookbook patch applies.
-  /// </summary>
-  public class RescheduleCookbookExecutionRequestHandler : AsyncRequestHandler<RescheduleCookbookExecutionRequest>
-  {
-    private readonly ICookbookRepository m_cookbookRepository;
-    private readonly IDateTimeProvider m_dateTimeProvider;
-    private readonly IScheduleAwaiterService m_scheduleService;
-    private readonly IMediator m_mediator;
-
-    public RescheduleCookbookExecutionRequestHandler(IMediator mediator, ICookbookRepository cookbookRepository, IDateTimeProvider dateTimeProvider, IScheduleAwaiterService scheduleService)
-    {
-      m_mediator = mediator;
-      m_cookbookRepository = cookbookRepository;
-      m_dateTimeProvider = dateTimeProvider;
-      m_scheduleService = scheduleService;
-    }
-
-    protected override async Task Handle(RescheduleCookbookExecutionRequest request, CancellationToken cancellationToken)
-    {
-      if (!await m_cookbookRepository.CanCookbookExecutionRescheduledAsync(request.CookbookId, request.NewExecutionTime).ConfigureAwait(false))
-      {
-        throw new ApiErrorException(ApiErrorType.CookbookExecutionCannotBeRescheduled, $"The specified cookbook '{request.CookbookId}' cannot be rescheduled to the new execution time specified.", request);
-      }
-
-      var cookbook = await m_cookbookRepository.GetCookbookAsync(request.CookbookId).ConfigureAwait(false);
-      await m_mediator.Publish(new CookbookUpdateNotification
-      {
-        EntityId = request.CookbookId,
-        TimeStampUtc = m_dateTimeProvider.UtcNow,
-        ScheduledDownloadTimeUtc = cookbook.ScheduledDownloadTimeUtc,
-        ScheduledExecutionTimeUtc = request.NewExecutionTime
-      }, cancellationToken).ConfigureAwait(false);
-
-      m_scheduleService.Update(request.CookbookId, cookbook.ScheduledDownloadTimeUtc, request.NewExecutionTime);
+      return m_mediator.Send(new PatchCookbookRequest { CookbookId = cookbookId, Patches = new JsonPatchDocument<CookbookModel>().Replace(time, newTime) }, cancellationToken);
     }
   }
 }
