@@ -1,9 +1,10 @@
 /*
  * Stand-in for the update provider (the security center side of the updater's messaging), for
  * running the updater service on this machine:
- *   mono UpdateProvider.exe <port> <package folder> <application type> <targeted version> <package name> <Hotfix|Release>
+ *   mono UpdateProvider.exe <port> <package folder> <application type> <targeted version> <package name> <Hotfix|Release> [permission]
  * It listens on 127.0.0.1:<port>. To each connection, at its first subscription, it offers one update
- * scope: the files of the package folder, for the application type at the targeted version. It serves the files it is
+ * scope: the files of the package folder, for the application type at the targeted version (with
+ * "permission", one whose installation waits for the user's permission). It serves the files it is
  * asked for from the requested position, in chunks, and prints each status notification it
  * receives as a line "STATUS <host> <status> <failure>" on its standard output.
  */
@@ -40,7 +41,8 @@ namespace UpdateProvider
                 ApplicationType = (ApplicationType)Enum.Parse(typeof(ApplicationType), args[2]),
                 ApplicationVersion = args[3],
                 PackageName = args[4],
-                UpdateType = (UpdateType)Enum.Parse(typeof(UpdateType), args[5])
+                UpdateType = (UpdateType)Enum.Parse(typeof(UpdateType), args[5]),
+                RequirePermission = args.Length > 6 && args[6] == "permission"
             };
             var files = Directory.GetFiles(packageFolder, "*", SearchOption.AllDirectories)
                 .Where(f => !f.EndsWith(".part", StringComparison.Ordinal))

@@ -10,8 +10,8 @@ namespace Updater.Tests
     /// <summary>
     /// Runs Lantedor.UpdaterService.exe -run with the application that greets it (stand-in): a fixed
     /// Sharp's plate reader with an update provider (stand-in) that offers a hotfix of it; a Patroller
-    /// with its mobile Sharp's updater (stand-in); a mobile Sharp's plate reader with its Patroller's
-    /// updater (stand-in).
+    /// with its mobile Sharp's updater and an update provider (stand-ins); a mobile Sharp's plate
+    /// reader with its Patroller's updater (stand-in).
     /// </summary>
     public class UpdaterServiceTests : IDisposable
     {
@@ -84,9 +84,13 @@ namespace Updater.Tests
                 File.Copy(Path.Combine(bin, file), Path.Combine(patroller, file));
             }
             File.WriteAllText(Path.Combine(patroller, "HostApplication.exe.config"), "<?xml version=\"1.0\"?><configuration><appSettings>" + callback + "</appSettings></configuration>");
+            var package = Path.Combine(m_root, "package");
+            Directory.CreateDirectory(package);
+            File.WriteAllText(Path.Combine(package, "Patroller.dll"), "new");
             var sharp = new StringBuilder();
             var application = new StringBuilder();
             Start(Path.Combine(bin, "PairingPeer.exe") + "\" mobilesharp " + (m_port + 3) + " Cam1", bin, services, sharp, quoteFirst: true);
+            Start(Path.Combine(bin, "UpdateProvider.exe") + "\" " + m_port + " \"" + package + "\" Patroller 1.0.0 1.0.1 Hotfix permission", bin, services, null, quoteFirst: true);
             var patrollerApplication = Start(Path.Combine(patroller, "HostApplication.exe") + "\" \"" + m_root + "\" 1.0.0 LantedorPatroller " + m_port + " patroller:" + (m_port + 3) + ":rollback", patroller, services, application, quoteFirst: true);
             File.WriteAllText(Path.Combine(services, "LantedorPatroller.pid"), patrollerApplication.Id.ToString());
 
@@ -94,6 +98,8 @@ namespace Updater.Tests
             Assert.True(WaitFor(() => Read(application).Contains("RESULT FrontLeft=RollbackNotPossible"), 60), "patroller said: " + Read(application) + "; mobile Sharp said: " + Read(sharp) + ReadLog(Path.Combine(m_root, "data")));
             Assert.Contains("HOSTS FrontLeft", Read(application));
             Assert.Contains("RECEIVED RollbackRequest", Read(sharp));
+            // The provider's hotfix of the Patroller waits for its user's permission: it is announced, not installed.
+            Assert.True(WaitFor(() => Read(application).Contains("AVAILABLE Hotfix Patroller"), 30), "patroller said: " + Read(application));
         }
 
         [Fact]
