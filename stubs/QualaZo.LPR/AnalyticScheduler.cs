@@ -49,46 +49,13 @@ namespace QualaZo.LPR.Interop
             return lprResult.State == ProcessResultState.ProcessingCompleted ? lprResult.CustomField : CustomField.NotProcessedCustomField;
         }
 
-        private sealed class AnalyticResult : IAnalyticResult
+        private sealed class AnalyticResult : SchedulerResult<CustomField>, IAnalyticResult
         {
-            private readonly ManualResetEvent m_done = new ManualResetEvent(false);
-
-            public AnalyticResult(object asyncState)
+            public AnalyticResult(object asyncState) : base(asyncState, CustomField.NotProcessedCustomField)
             {
-                AsyncState = asyncState;
-                State = ProcessResultState.WaitingInQueue;
-                CustomField = CustomField.NotProcessedCustomField;
             }
 
-            public ProcessResultState State { get; private set; }
-
-            public CustomField CustomField { get; private set; }
-
-            public object AsyncState { get; }
-
-            public WaitHandle AsyncWaitHandle => m_done;
-
-            public bool CompletedSynchronously => false;
-
-            public bool IsCompleted => State == ProcessResultState.ProcessingCompleted || State == ProcessResultState.CancelledInQueue;
-
-            public void Complete(CustomField customField)
-            {
-                CustomField = customField;
-                State = ProcessResultState.ProcessingCompleted;
-                m_done.Set();
-            }
-
-            public void Cancel()
-            {
-                State = ProcessResultState.CancelledInQueue;
-                m_done.Set();
-            }
-
-            public void Dispose()
-            {
-                // The wait handle stays open: EndAnalytic may read the result after its callback.
-            }
+            public CustomField CustomField => Value;
         }
     }
 }

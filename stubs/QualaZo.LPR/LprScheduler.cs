@@ -150,19 +150,32 @@ namespace QualaZo.LPR.Interop
     /// <summary>
     /// Result of the reading of one frame.
     /// </summary>
-    internal sealed class FrameLprResult : ILprResult
+    internal sealed class FrameLprResult : SchedulerResult<ImageInfo>, ILprResult
+    {
+        public FrameLprResult(object asyncState) : base(asyncState, null)
+        {
+        }
+
+        public ImageInfo ImageInfo => Value;
+    }
+
+    /// <summary>
+    /// Result of one job of a scheduler (a frame's reading, an analytic): its state and, once processed, its value.
+    /// </summary>
+    internal abstract class SchedulerResult<T> : IAsyncResult, IDisposable
     {
         private readonly ManualResetEvent m_done = new ManualResetEvent(false);
 
-        public FrameLprResult(object asyncState)
+        protected SchedulerResult(object asyncState, T notProcessed)
         {
             AsyncState = asyncState;
             State = ProcessResultState.WaitingInQueue;
+            Value = notProcessed;
         }
 
         public ProcessResultState State { get; private set; }
 
-        public ImageInfo ImageInfo { get; private set; }
+        protected T Value { get; private set; }
 
         public object AsyncState { get; }
 
@@ -172,9 +185,9 @@ namespace QualaZo.LPR.Interop
 
         public bool IsCompleted => State == ProcessResultState.ProcessingCompleted || State == ProcessResultState.CancelledInQueue;
 
-        public void Complete(ImageInfo imageInfo)
+        public void Complete(T value)
         {
-            ImageInfo = imageInfo;
+            Value = value;
             State = ProcessResultState.ProcessingCompleted;
             m_done.Set();
         }
@@ -187,7 +200,8 @@ namespace QualaZo.LPR.Interop
 
         public void Dispose()
         {
-            // The wait handle stays open: the result is read by several listeners after its event.
+            // The wait handle stays open: the result is read by several listeners after its event, and EndAnalytic
+            // may read it after its callback.
         }
     }
 }

@@ -26,7 +26,7 @@ namespace PlateReaderDevices.Tests
         public void RelaysInputsAndLedsGoThroughTheHal()
         {
             var reader = m_fixture.Manager.PlateReader;
-            var hal = m_fixture.Hal;
+            var hal = PlateReaderFixture.Hal;
 
             // The relays are the HAL's; setting one by name switches it.
             Assert.Equal(new[] { "1", "2", "3", "4" }, reader.OutputNames);
@@ -83,7 +83,7 @@ namespace PlateReaderDevices.Tests
             Assert.Equal(11.516667, longitude, 4);
 
             // A fix with 4 satellites or more sets the clock, which this workstation platform refuses.
-            Assert.Contains("Local clock synchronization skipped on this platform.", m_fixture.Output);
+            Assert.Contains("Local clock synchronization skipped on this platform.", m_fixture.Log);
         }
 
         [Fact]
@@ -106,7 +106,7 @@ namespace PlateReaderDevices.Tests
             var buttonTriggered = false;
             manager.RecoveryResetButtonTriggered += (sender, e) => buttonTriggered = true;
             reader.RecoveryResetButton = true;
-            m_fixture.Hal.SetResetButtonState(true);
+            PlateReaderFixture.Hal.SetResetButtonState(true);
             try
             {
                 Assert.True(PlateReaderFixture.WaitUntil(() => buttonTriggered, 5));
@@ -114,7 +114,7 @@ namespace PlateReaderDevices.Tests
             }
             finally
             {
-                m_fixture.Hal.SetResetButtonState(false);
+                PlateReaderFixture.Hal.SetResetButtonState(false);
             }
         }
 

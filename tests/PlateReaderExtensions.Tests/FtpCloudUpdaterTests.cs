@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Sockets;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
+using PlateReaderTesting;
 using Xunit;
 
 namespace PlateReaderExtensions.Tests
@@ -15,7 +16,7 @@ namespace PlateReaderExtensions.Tests
     /// cloud enabled beside it, and the updater service running: the FTP server is Debian's pyftpdlib on loopback,
     /// the cloud is the device client stand-in's folder, the updater service is 037 run from a copy.
     /// </summary>
-    public sealed class FtpCloudUpdaterRun : PlateReaderRun
+    public sealed class FtpCloudUpdaterRun : PlateReaderProgram
     {
         private readonly List<Process> m_processes = new List<Process>();
 
@@ -25,7 +26,7 @@ namespace PlateReaderExtensions.Tests
             FtpFolder = Directory.CreateDirectory(Path.Combine(Root, "ftp")).FullName;
             var ftpPort = FreePort();
             Run("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {ftpPort} -w -d {FtpFolder}", Root);
-            WaitFor(() => IsListening(ftpPort), 10);
+            WaitUntil(() => IsListening(ftpPort), 10);
 
             // The updater service (127.0.0.1:8666) with its data (logs) under Root.
             try
@@ -39,7 +40,7 @@ namespace PlateReaderExtensions.Tests
             }
 
             Hub = "hub-" + Guid.NewGuid().ToString("N");
-            Start(configuration =>
+            Start(18580, 18943, configuration =>
             {
                 configuration.CurrentExtension = SharpExtensions.FtpExtension.Guid;
                 configuration.Extension[SharpExtensions.FtpExtension.Guid] =
@@ -61,7 +62,7 @@ namespace PlateReaderExtensions.Tests
             File.WriteAllText(Path.Combine(updater, "Lantedor.UpdaterService.exe.config"),
                 "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataFolder\" value=\"" + UpdaterData + "\" /><add key=\"updaterSwitch\" value=\"All\" /></appSettings></configuration>");
             Run("mono", "Lantedor.UpdaterService.exe -run", updater);
-            WaitFor(() => IsListening(8666), 30);
+            WaitUntil(() => IsListening(8666), 30);
         }
 
         public string Root { get; }
@@ -124,7 +125,7 @@ namespace PlateReaderExtensions.Tests
         {
             // The data (XML) goes last, after the images.
             Func<string, bool> isRead = f => File.ReadAllText(f).Contains("<Plate>ABC123</Plate>") || File.ReadAllText(f).Contains("<Plate>XYZ789</Plate>");
-            Assert.True(PlateReaderRun.WaitFor(() => Directory.GetFiles(m_run.FtpFolder, "*_lpr.xml").Any(isRead)), "no read uploaded; the program said: " + m_run.Log);
+            Assert.True(PlateReaderProgram.WaitUntil(() => Directory.GetFiles(m_run.FtpFolder, "*_lpr.xml").Any(isRead)), "no read uploaded; the program said: " + m_run.Log);
             Assert.NotEmpty(Directory.GetFiles(m_run.FtpFolder, "*_ctx.jpg"));
             Assert.NotEmpty(Directory.GetFiles(m_run.FtpFolder, "*_lpr.jpg"));
         }
@@ -135,7 +136,7 @@ namespace PlateReaderExtensions.Tests
         {
             var hub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DeviceClient", m_run.Hub);
             string read = null;
-            Assert.True(PlateReaderRun.WaitFor(() => (read = ReadJson(hub)) != null), "no read sent; the program said: " + m_run.Log);
+            Assert.True(PlateReaderProgram.WaitUntil(() => (read = ReadJson(hub)) != null), "no read sent; the program said: " + m_run.Log);
             Assert.True(read.Contains("\"ABC123\"") || read.Contains("\"XYZ789\""), read);
         }
 
@@ -163,7 +164,7 @@ namespace PlateReaderExtensions.Tests
         public void TheProgramGreetsTheUpdaterService()
         {
             var log = Path.Combine(m_run.UpdaterData, "Logs", "UpdaterService.log");
-            Assert.True(PlateReaderRun.WaitFor(() => File.Exists(log) && ReadShared(log).Contains("Plate Reader Server has been connected (Fixed Sharp)")), "no greetings; the updater said: " + (File.Exists(log) ? ReadShared(log) : "nothing"));
+            Assert.True(PlateReaderProgram.WaitUntil(() => File.Exists(log) && ReadShared(log).Contains("Plate Reader Server has been connected (Fixed Sharp)")), "no greetings; the updater said: " + (File.Exists(log) ? ReadShared(log) : "nothing"));
         }
 
         private static string ReadShared(string path)

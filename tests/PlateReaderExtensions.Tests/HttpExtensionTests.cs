@@ -6,6 +6,7 @@ using System.Net;
 using System.Threading;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Newtonsoft.Json.Linq;
+using PlateReaderTesting;
 using Xunit;
 
 namespace PlateReaderExtensions.Tests
@@ -14,7 +15,7 @@ namespace PlateReaderExtensions.Tests
     /// One start of the program with the HTTP extension chosen in User.config (its GUID and settings), posting to a
     /// listener on loopback that keeps each body it receives.
     /// </summary>
-    public sealed class HttpRun : PlateReaderRun
+    public sealed class HttpRun : PlateReaderProgram
     {
         private readonly HttpListener m_listener = new HttpListener();
 
@@ -24,7 +25,7 @@ namespace PlateReaderExtensions.Tests
             m_listener.Prefixes.Add(prefix);
             m_listener.Start();
             new Thread(Receive) { IsBackground = true }.Start();
-            Start(configuration =>
+            Start(18580, 18943, configuration =>
             {
                 configuration.CurrentExtension = SharpExtensions.HttpExtension.Guid;
                 configuration.Extension[SharpExtensions.HttpExtension.Guid] =
@@ -76,7 +77,7 @@ namespace PlateReaderExtensions.Tests
         [Fact]
         public void TheProgramsReadsArePostedToTheEndpoint()
         {
-            Assert.True(PlateReaderRun.WaitFor(() => m_run.Posts.Any()), "no read posted; the program said: " + m_run.Log);
+            Assert.True(PlateReaderProgram.WaitUntil(() => m_run.Posts.Any()), "no read posted; the program said: " + m_run.Log);
             var post = m_run.Posts.First();
             Assert.StartsWith("POST ", post);
             var read = JObject.Parse(post.Substring(5));

@@ -7,6 +7,7 @@ using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.Protocol.Common.Models;
 using LpmServer;
 using Newtonsoft.Json;
+using PlateReaderTesting;
 using Xunit;
 
 namespace PlateReaderExtensions.Tests
@@ -16,7 +17,7 @@ namespace PlateReaderExtensions.Tests
     /// the LPM settings the protocol manager saved, Config/LpmProtocolSettings.json), with the LPM server stand-in on
     /// loopback; the unit's certificate is the portal's active one, made as the program makes it.
     /// </summary>
-    public sealed class LpmRun : PlateReaderRun
+    public sealed class LpmRun : PlateReaderProgram
     {
         private const string PreSharedKey = "unit-shared-key";
         private readonly CertificateManager m_certificates = new CertificateManager();
@@ -33,7 +34,7 @@ namespace PlateReaderExtensions.Tests
                 Servers = new List<ServerInformation> { new ServerInformation { Uri = uri, CertificateThumbprint = Server.CertificateThumbprint } }
             }));
             m_certificate = m_certificates.GenerateNewSelfSignedCertificate();
-            Start(configuration => configuration.PortalSecurityConfiguration.ActiveCertificateThumbprint = m_certificate.Thumbprint);
+            Start(18580, 18943, configuration => configuration.PortalSecurityConfiguration.ActiveCertificateThumbprint = m_certificate.Thumbprint);
         }
 
         public LpmServerStandIn Server { get; }
@@ -64,9 +65,9 @@ namespace PlateReaderExtensions.Tests
         [Fact]
         public void TheProgramRegistersWithTheLpmServerAndSendsItsReads()
         {
-            Assert.True(PlateReaderRun.WaitFor(() => m_run.Server.RegisteredUnits.ContainsKey(m_run.UnitId)), "not registered; the program said: " + m_run.Log);
+            Assert.True(PlateReaderProgram.WaitUntil(() => m_run.Server.RegisteredUnits.ContainsKey(m_run.UnitId)), "not registered; the program said: " + m_run.Log);
             Assert.Equal("SIM0001", m_run.Server.RegisteredUnits[m_run.UnitId]);
-            Assert.True(PlateReaderRun.WaitFor(() => m_run.Server.Reads.Any()), "no read sent; the program said: " + m_run.Log);
+            Assert.True(PlateReaderProgram.WaitUntil(() => m_run.Server.Reads.Any()), "no read sent; the program said: " + m_run.Log);
             var read = m_run.Server.Reads.First();
             Assert.Contains(read.PlateNumber, new[] { "ABC123", "XYZ789" });
             Assert.Equal("SIM0001", read.SerialNumber);

@@ -16,7 +16,7 @@ namespace PlateReaderServices.Tests
     public class PatrollerPlateReader : RunningPlateReader
     {
         public PatrollerPlateReader()
-            : base(SharpExtensions.PatrollerExtensionAuto.Guid.ToString(), "<Settings><DiscoveryPort>15001</DiscoveryPort></Settings>")
+            : base(SharpExtensions.PatrollerExtensionAuto.Guid, "<Settings><DiscoveryPort>15001</DiscoveryPort></Settings>")
         {
         }
     }

@@ -21,7 +21,7 @@ namespace PlateReaderServices.Tests
     public class SecurityCenterPlateReader : RunningPlateReader
     {
         public SecurityCenterPlateReader()
-            : base(SharpExtensions.SecurityCenterExtensionAuto.Guid.ToString(),
+            : base(SharpExtensions.SecurityCenterExtensionAuto.Guid,
                 "<Settings><ConnectToServer>false</ConnectToServer><DiscoveryPort>15000</DiscoveryPort><ControlPort>18001</ControlPort></Settings>")
         {
         }

@@ -10,42 +10,32 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
-using Lantedor.LicensePlateManagement.PlateReader;
-using Lantedor.LicensePlateManagement.PlateReader.Api.Portal;
 using Lantedor.LicensePlateManagement.PlateReader.Certificate;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
-using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
 using Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.IdentityModel.Tokens;
+using PlateReaderTesting;
 using Sharp.Hal.Emulator;
 using Sharp.Interfaces;
 using Xunit;
 
 namespace PlateReaderWeb.Tests
 {
-    // The PlateReader program started as its service starts it (StartService), once for all the tests of
-    // this assembly: web host on ports above 1024 (WebAppConfig.SetPortAndScheme), secured with a
+    // The PlateReader program started once for all the tests of this assembly: its web host secured with a
     // self-signed certificate of its own certificate manager (User.config: UseHttps and its thumbprint),
     // the JWT key and HA1 files at the paths of its settings, and the anonymous read trigger allowed.
-    public sealed class StartedPlateReader : IDisposable
+    public sealed class StartedPlateReader : PlateReaderProgram
     {
         public const int HttpPort = 18680;
         public const int HttpsPort = 19043;
         public const string JwtKey = "the plate reader web tests' shared secret key";
-        public readonly StringWriter Output = new StringWriter();
         public readonly X509Certificate2 Certificate;
         public static readonly string OwnAddress = Network.GetIpAddress(AddressFamily.InterNetwork).Equals(IPAddress.None)
             ? IPAddress.Loopback.ToString() : Network.GetIpAddress(AddressFamily.InterNetwork).ToString();
-        private readonly TextWriter m_console = Console.Out;
-        private readonly PlateReaderService m_service;
 
         public StartedPlateReader()
         {
-            var simPath = Path.Combine(HardwareAbstractionHelper.GetFirstFixedDrive(), "SIMPATH");
-            Directory.CreateDirectory(simPath);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SIMPATH", "simpath.json"), Path.Combine(simPath, "simpath.json"), true);
-
             var files = HardwareAbstractionFactory.Current.Files;
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(files.JWTKeyPath)));
             File.WriteAllText(files.JWTKeyPath, JwtKey);
@@ -60,18 +50,6 @@ namespace PlateReaderWeb.Tests
             // This machine trusts it as a root, as a Windows unit's Trusted Root store would: Mono's TLS
             // takes its roots from Mono's own trust store (what cert-sync --user fills), not X509Store Root.
             UseMonoTrustStore("Import");
-            var fileSystem = new FileSystem();
-            var configuration = UserConfiguration.Load(fileSystem);
-            configuration.PortalSecurityConfiguration.UseHttps = true;
-            configuration.PortalSecurityConfiguration.CertificateType = CertificateType.SelfSigned;
-            configuration.PortalSecurityConfiguration.ActiveCertificateThumbprint = Certificate.Thumbprint;
-            configuration.SecuritySettings.AllowReadTriggerFromApi = true;
-            configuration.ReadModeConfiguration.ReadingMode = ReadingMode.Single;
-            // Reads are kept for the Integration API's reads route on the SmartFusion extension with API storage on.
-            configuration.CurrentExtension = SharpExtensions.SmartFusionExtension.Guid;
-            configuration.UseApiStorage = true;
-            configuration.Save(fileSystem);
-
             // Where http.sys takes the certificate bound to a port, Mono's HttpListener takes
             // <config>/.mono/httplistener/<port>.cer and .pvk (the private key as a PVK blob).
             var listenerStore = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
@@ -87,17 +65,23 @@ namespace PlateReaderWeb.Tests
                 pvk.Write(key);
             }
 
-            WebAppConfig.SetPortAndScheme(HttpPort, HttpsPort);
-            Console.SetOut(TextWriter.Synchronized(Output));
-            m_service = new PlateReaderService(false, fileSystem, new CertificateManager());
-            m_service.StartService();
+            Start(HttpPort, HttpsPort, configuration =>
+            {
+                configuration.PortalSecurityConfiguration.UseHttps = true;
+                configuration.PortalSecurityConfiguration.CertificateType = CertificateType.SelfSigned;
+                configuration.PortalSecurityConfiguration.ActiveCertificateThumbprint = Certificate.Thumbprint;
+                configuration.SecuritySettings.AllowReadTriggerFromApi = true;
+                configuration.ReadModeConfiguration.ReadingMode = ReadingMode.Single;
+                // Reads are kept for the Integration API's reads route on the SmartFusion extension with API storage on.
+                configuration.CurrentExtension = SharpExtensions.SmartFusionExtension.Guid;
+                configuration.UseApiStorage = true;
+            });
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            m_service.StopService();
+            base.Dispose();
             UseMonoTrustStore("Remove");
-            Console.SetOut(m_console);
         }
 
         private void UseMonoTrustStore(string method)

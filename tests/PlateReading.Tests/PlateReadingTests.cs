@@ -77,7 +77,7 @@ namespace PlateReading.Tests
 
             var on = DateTime.UtcNow;
             RunningPlateReader.Hal.SetInputState(1, true);
-            Assert.True(RunningPlateReader.WaitUntil(() => m_reader.ReadsSince(on).Count >= 2, TimeSpan.FromSeconds(10)));
+            Assert.True(RunningPlateReader.WaitUntil(() => m_reader.ReadsSince(on).Count >= 2, 10));
             RunningPlateReader.Hal.SetInputState(1, false);
         }
 
