@@ -183,6 +183,10 @@ namespace Lantedor.UnitSimulator
             if (XMLConfig.GetStorageSupported())
             {
                 Storage = new Storage(this, new Logger("Storage", m_logger));
+                Storage.StorageStatusEventHandler += (sender, e) => RaiseUnitEvent(EventStream.EventType.STORAGESTATUS, Storage.EntityNbr,
+                    new StorageStatusEvent(((StorageStatusEventArgs)e).Status, ((StorageStatusEventArgs)e).Reason));
+                Storage.StorageEnabledEventHandler += (sender, e) => RaiseUnitEvent(EventStream.EventType.STORAGESTATE, Storage.EntityNbr,
+                    new StorageEnabledEvent(((StorageEnabledEventArgs)e).State));
             }
             for (int i = 1; i <= XMLConfig.GetVideoInputCount(); i++)
             {

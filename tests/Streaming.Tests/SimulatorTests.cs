@@ -101,6 +101,9 @@ namespace Streaming.Tests
             m_fixture.Http("/api/param.cgi", "VideoInput.1.Brightness=77");
             Assert.Equal("VideoInput.1.Brightness=77\r\n", m_fixture.Http("/api/param.cgi?req=VideoInput.1.Brightness"));
             Assert.Equal("77", m_fixture.Unit.XMLConfig.GetValue("VideoInput.1.Brightness"));
+            Assert.Equal("VideoInput.1.RecordingState=Started", m_fixture.Http("/api/storagecontrol.cgi?Command=StartRecording&VideoInputNum=1"));
+            Assert.Contains("<SequenceId>1_1</SequenceId>", m_fixture.Http("/api/storage.cgi?req=SequenceSearch",
+                "<SequenceSearchRequest><VideoInputNum>1</VideoInputNum><TimeSpan><StartTime /><EndTime /></TimeSpan><MaxResults /></SequenceSearchRequest>"));
         }
 
         [Fact]
@@ -109,7 +112,7 @@ namespace Streaming.Tests
             using (var client = new TcpClient("127.0.0.1", m_fixture.Unit.UnitConfig.Port))
             {
                 NetworkStream stream = client.GetStream();
-                byte[] request = Encoding.ASCII.GetBytes("GET /api/events.cgi?InputPin:1=on HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                byte[] request = Encoding.ASCII.GetBytes("GET /api/events.cgi?InputPin:1=on&StorageStatus=on HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
                 stream.Write(request, 0, request.Length);
                 string received = ReadUntil(stream, "EventStreamId=");
                 Assert.StartsWith("HTTP/1.1 200", received);
@@ -117,6 +120,9 @@ namespace Streaming.Tests
                 m_fixture.Http("/simulator.cgi?action=InputPinClose&EntityNbr=1");
                 received = ReadUntil(stream, "<InputPin");
                 Assert.Contains("<InputPin EntityNbr=\"1\" State=\"close\" />", received);
+
+                m_fixture.Http("/simulator.cgi?action=StorageStatusEvent&Status=full");
+                Assert.Contains("<StorageStatus Status=\"full\" />", ReadUntil(stream, "<StorageStatus"));
             }
         }
 
