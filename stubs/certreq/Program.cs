@@ -92,10 +92,12 @@ namespace CertReq
             pending.SetNotAfter(DateTime.UtcNow.AddYears(1));
             pending.SetPublicKey(keyPair.Public);
             var pendingCertificate = pending.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keyPair.Private, Random));
-            var pendingPlatformCertificate = ToPlatformCertificate(pendingCertificate, keyPair.Private);
+            var pendingPlatformCertificate = new X509Certificate2(pendingCertificate.GetEncoded());
             Directory.CreateDirectory(PendingKeys);
-            File.WriteAllBytes(Path.Combine(PendingKeys, pendingPlatformCertificate.Thumbprint + ".pfx"), pendingPlatformCertificate.Export(X509ContentType.Pfx, string.Empty));
-            AddToStore(RequestStore, new X509Certificate2(pendingPlatformCertificate.RawData));
+            // Written by BouncyCastle, which reads it back: Mono's export now and then writes a key integer
+            // with a leading zero that BouncyCastle refuses.
+            File.WriteAllBytes(Path.Combine(PendingKeys, pendingPlatformCertificate.Thumbprint + ".pfx"), ToPkcs12(pendingCertificate, keyPair.Private));
+            AddToStore(RequestStore, pendingPlatformCertificate);
             return 0;
         }
 
@@ -139,13 +141,18 @@ namespace CertReq
 
         private static X509Certificate2 ToPlatformCertificate(Org.BouncyCastle.X509.X509Certificate certificate, AsymmetricKeyParameter privateKey)
         {
+            return new X509Certificate2(ToPkcs12(certificate, privateKey), string.Empty, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+        }
+
+        private static byte[] ToPkcs12(Org.BouncyCastle.X509.X509Certificate certificate, AsymmetricKeyParameter privateKey)
+        {
             var pkcs12 = new Pkcs12Store();
             var entry = new X509CertificateEntry(certificate);
             pkcs12.SetKeyEntry("certificate", new AsymmetricKeyEntry(privateKey), new[] { entry });
             using (var stream = new MemoryStream())
             {
                 pkcs12.Save(stream, new char[0], Random);
-                return new X509Certificate2(stream.ToArray(), string.Empty, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+                return stream.ToArray();
             }
         }
 
