@@ -13,7 +13,8 @@ using Xunit;
 
 namespace Logger.Tests
 {
-    public class LogHubTests : IClassFixture<ServiceFixture>
+    [Collection("Logger service")]
+    public class LogHubTests
     {
         private const string HubUrl = "http://localhost:18090/";
         private readonly ServiceFixture m_fixture;

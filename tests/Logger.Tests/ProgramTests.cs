@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.Logger.Internals;
@@ -11,6 +13,15 @@ namespace Logger.Tests
 {
     public class ProgramTests
     {
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         [Theory]
         [InlineData("mono", "Logger.Service.exe -run")]
         [InlineData("mono-service", "-l:logger.lock Logger.Service.exe")]
@@ -22,8 +33,10 @@ namespace Logger.Tests
             Directory.CreateDirectory(dir);
             foreach (var file in Directory.GetFiles(".", "*.dll").Concat(new[] { "Logger.Service.exe" }))
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
-            // This project's settings: the service on ports above 1024.
-            File.Copy("Logger.Tests.dll.config", Path.Combine(dir, "Logger.Service.exe.config"));
+            // This project's settings, on TCP ports of its own: the service of the other tests may still hold theirs.
+            var wcfPort = FreePort().ToString();
+            File.WriteAllText(Path.Combine(dir, "Logger.Service.exe.config"),
+                File.ReadAllText("Logger.Tests.dll.config").Replace("18808", wcfPort).Replace("18090", FreePort().ToString()));
 
             var startInfo = new ProcessStartInfo(host, arguments) { WorkingDirectory = dir, UseShellExecute = false };
             startInfo.EnvironmentVariables["SharpLoggerPort"] = Constants.UdpLoggerListeningPort.ToString();
@@ -31,7 +44,7 @@ namespace Logger.Tests
             try
             {
                 var message = "from another program " + Guid.NewGuid();
-                var client = new LogClient(ServiceFixture.Uri, Constants.UdpLoggerListeningPort);
+                var client = new LogClient(ServiceFixture.Uri.Replace("18808", wcfPort), Constants.UdpLoggerListeningPort);
                 var criteria = new SearchCriteria { Severity = SeverityLevels.All, Message = message };
                 var found = client.SelectAsync(criteria).Result;
                 for (int i = 0; i < 40 && (found == null || found.Count == 0); i++)
@@ -51,6 +64,9 @@ namespace Logger.Tests
                     process = Process.GetProcessById(int.Parse(File.ReadAllText(lockFile).Trim()));
                 process.Kill();
                 process.WaitForExit();
+                // WaitForExit returns at once for a process that is not a child (mono-service's): wait until its UDP port is free.
+                for (int i = 0; i < 100 && !process.HasExited; i++)
+                    Thread.Sleep(100);
                 Directory.Delete(dir, true);
             }
         }

@@ -2,11 +2,18 @@ using System;
 using System.IO;
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.Logger.Internals;
+using Xunit;
 using LoggerService = Lantedor.LicensePlateManagement.Logger.Logger;
 
 namespace Logger.Tests
 {
-    /// <summary>The logger service as Program builds it, in this process, over a temporary log directory.</summary>
+    /// <summary>The logger service as Program builds it, in this process, over a temporary log directory.
+    /// Started once for the tests that share it: each restart on the same ports raced the sockets of the last one.</summary>
+    [CollectionDefinition("Logger service")]
+    public sealed class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+
     public sealed class ServiceFixture : IDisposable
     {
         public const string Uri = "net.tcp://localhost:18808/CompactLogger";
@@ -29,8 +36,8 @@ namespace Logger.Tests
 
         public void Dispose()
         {
+            // The Logger is left open as Program leaves it: a datagram still in its receive callback is stored.
             Service.StopService();
-            Logger.Dispose();
         }
     }
 }

@@ -12,7 +12,8 @@ using Xunit;
 
 namespace Logger.Tests
 {
-    public class ServiceTests : IClassFixture<ServiceFixture>
+    [Collection("Logger service")]
+    public class ServiceTests
     {
         private readonly ServiceFixture m_fixture;
 
