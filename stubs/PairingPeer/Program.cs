@@ -145,6 +145,8 @@ namespace PairingPeer
                         channel.OnPairingInitiated(new IPEndPoint(IPAddress.Parse("127.0.0.1"), (int)listenPort), token);
                         ((ICommunicationObject)channel).Close();
                         Console.WriteLine("INITIATED " + factory.Endpoint.Address.Uri);
+                        // Initiated once: a second initiation would drop the link the updater has just opened.
+                        break;
                     }
                     catch (Exception e)
                     {

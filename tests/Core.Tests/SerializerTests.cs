@@ -117,7 +117,14 @@ namespace Core.Tests
             {
                 // The last "Returned=" of the status is the normal pool, the one the streams use.
                 long Returned() => long.Parse(Regex.Matches((string)listener.InvokeDebugMethod(loggerName, "PooledBufferManager_PrintStatus", false), @"Returned=(\d+)").Cast<Match>().Last().Groups[1].Value);
-                var bytes = RoundTrip(SerializedBytes.CreateFromBytes(data));
+                // The original is released here, not by its finalizer in the middle of the count.
+                SerializedBytes bytes;
+                using (var original = SerializedBytes.CreateFromBytes(data))
+                {
+                    bytes = RoundTrip(original);
+                }
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
                 var before = Returned();
 
                 var copy = bytes.DeserializeDataAndRelease(stream => new BinaryReader(stream).ReadBytes(6000));

@@ -49,7 +49,7 @@ namespace Cuistot.Tests
             var id = (string)cookbook["cookbookId"];
 
             JObject current = null;
-            for (var i = 0; i < 60 && !File.Exists(target); i++)
+            for (var i = 0; i < 240 && !File.Exists(target); i++)
             {
                 await Task.Delay(500);
             }

@@ -70,8 +70,8 @@ WriteFile ""keep installed"" Path: ""{dir}/service-installed.txt"" Content: $ins
         {
             var dir = m_host.Root;
             var sleeper = Path.Combine(dir, "cuistotsleeper");
-            File.Copy("/bin/sleep", sleeper);
-            File.SetUnixFileMode(sleeper, (UnixFileMode)0x1ed /* 755 */);
+            // A link, not a copy: a copy still open for writing when another test's host starts a program cannot be run.
+            File.CreateSymbolicLink(sleeper, "/bin/sleep");
             using var sleeping = System.Diagnostics.Process.Start(sleeper, "300");
             // A firewall rule and a scheduled task of this machine, as the stand-ins keep them; a directory to rename.
             var state = CuistotHost.StandInState;

@@ -165,8 +165,12 @@ namespace HalService.Tests
                 Assert.True(evo.StartLocate(2));
                 Assert.Equal(CommandManager.LedDisplay.Locate, evo.GetLedDisplayStatus());
 
-                // The watchdog refresh (10 s) and the first health monitor pass (10 s).
-                Thread.Sleep(12000);
+                // The watchdog refresh (10 s) and the first health monitor pass (10 s after the start-up).
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (watch.Elapsed < TimeSpan.FromSeconds(40) && (evo.GetLedDisplayStatus() != CommandManager.LedDisplay.ComponentFailure || keepalive.GetKeepaliveStatus().OnOff != 1))
+                {
+                    Thread.Sleep(200);
+                }
 
                 Assert.Equal(1, keepalive.GetKeepaliveStatus().OnOff);
                 // The stand-in board is healthy, but this machine has no I210 and the driver versions

@@ -74,11 +74,12 @@ namespace HalService.Tests
             }
         }
 
-        /// <summary>The 8 information bytes of the next Power via MDI TLV the agent sends (null after 10 s).</summary>
+        /// <summary>The 8 information bytes of the next Power via MDI TLV the agent sends (null after 40 s: past its 30 s period,
+        /// which it falls back to when it was not ready within its initial timeout).</summary>
         private static byte[] NextPowerViaMdi(LibPcapLiveDevice port)
         {
             var stopwatch = Stopwatch.StartNew();
-            while (stopwatch.ElapsedMilliseconds < 10000)
+            while (stopwatch.ElapsedMilliseconds < 40000)
             {
                 if (port.GetNextPacket(out PacketCapture capture) != GetPacketStatus.PacketRead)
                 {

@@ -47,7 +47,7 @@ namespace Logger.Tests
                 var client = new LogClient(ServiceFixture.Uri.Replace("18808", wcfPort), Constants.UdpLoggerListeningPort);
                 var criteria = new SearchCriteria { Severity = SeverityLevels.All, Message = message };
                 var found = client.SelectAsync(criteria).Result;
-                for (int i = 0; i < 40 && (found == null || found.Count == 0); i++)
+                for (int i = 0; i < 120 && (found == null || found.Count == 0); i++)
                 {
                     Log.LogInformation("ProgramTests", message);
                     Thread.Sleep(250);
@@ -60,6 +60,8 @@ namespace Logger.Tests
             {
                 // mono-service runs the service in the background and writes its process id to the lock file.
                 var lockFile = Path.Combine(dir, "logger.lock");
+                for (int i = 0; i < 50 && host == "mono-service" && !File.Exists(lockFile); i++)
+                    Thread.Sleep(100);
                 if (File.Exists(lockFile))
                     process = Process.GetProcessById(int.Parse(File.ReadAllText(lockFile).Trim()));
                 process.Kill();

@@ -100,7 +100,8 @@ namespace PlateReaderDevices.Tests
             manager.RecoveryBestPlateReceived += (sender, e) => plateReceived = true;
             reader.RecoveryPlateNumber = read.Substring(0, read.Length - 1);
             Assert.True(PlateReaderFixture.WaitUntil(() => plateReceived));
-            Assert.Null(reader.RecoveryPlateNumber);
+            // Cleared once the event has been raised.
+            Assert.True(PlateReaderFixture.WaitUntil(() => reader.RecoveryPlateNumber == null, 5));
 
             // The reset button pressed on the HAL while it is watched.
             var buttonTriggered = false;
@@ -110,7 +111,7 @@ namespace PlateReaderDevices.Tests
             try
             {
                 Assert.True(PlateReaderFixture.WaitUntil(() => buttonTriggered, 5));
-                Assert.False(reader.RecoveryResetButton);
+                Assert.True(PlateReaderFixture.WaitUntil(() => !reader.RecoveryResetButton, 5));
             }
             finally
             {

@@ -100,8 +100,8 @@ namespace PlateReaderDevices.Tests
                 File.WriteAllText("PlateReaderDevices.log", Log);
                 close(m_gps);
                 File.Delete("COM" + GpsPort);
+                // The logger is left open as its Program leaves it: a datagram still in its receive callback is stored.
                 m_loggerService.StopService();
-                m_logger.Dispose();
                 Directory.Delete(m_logDir, true);
             }
         }

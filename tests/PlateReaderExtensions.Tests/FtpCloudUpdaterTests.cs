@@ -62,7 +62,11 @@ namespace PlateReaderExtensions.Tests
             File.WriteAllText(Path.Combine(updater, "Lantedor.UpdaterService.exe.config"),
                 "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataFolder\" value=\"" + UpdaterData + "\" /><add key=\"updaterSwitch\" value=\"All\" /></appSettings></configuration>");
             Run("mono", "Lantedor.UpdaterService.exe -run", updater);
-            WaitUntil(() => IsListening(8666), 30);
+            // The program greets it once, at its start.
+            if (!WaitUntil(() => IsListening(8666), 60))
+            {
+                throw new TimeoutException("The updater service does not listen on 8666.");
+            }
         }
 
         public string Root { get; }
@@ -75,13 +79,19 @@ namespace PlateReaderExtensions.Tests
 
         public override void Dispose()
         {
-            base.Dispose();
-            foreach (var process in m_processes)
+            try
             {
-                try { process.Kill(); process.WaitForExit(5000); } catch (Exception) { }
+                base.Dispose();
             }
-            try { Directory.Delete(Root, true); } catch (Exception) { }
-            try { Directory.Delete(Path.Combine(Bin, "DeviceClient", Hub), true); } catch (Exception) { }
+            finally
+            {
+                foreach (var process in m_processes)
+                {
+                    try { process.Kill(); process.WaitForExit(5000); } catch (Exception) { }
+                }
+                try { Directory.Delete(Root, true); } catch (Exception) { }
+                try { Directory.Delete(Path.Combine(Bin, "DeviceClient", Hub), true); } catch (Exception) { }
+            }
         }
 
         private void Run(string program, string arguments, string workingDirectory)

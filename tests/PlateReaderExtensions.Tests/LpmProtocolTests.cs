@@ -45,10 +45,16 @@ namespace PlateReaderExtensions.Tests
 
         public override void Dispose()
         {
-            base.Dispose();
-            Server.Dispose();
-            File.Delete(SettingsPath);
-            m_certificates.RemoveCertificate(m_certificate, CertificateType.SelfSigned);
+            try
+            {
+                base.Dispose();
+                Server.Dispose();
+            }
+            finally
+            {
+                File.Delete(SettingsPath);
+                m_certificates.RemoveCertificate(m_certificate, CertificateType.SelfSigned);
+            }
         }
     }
 

@@ -193,7 +193,8 @@ namespace PlateReaderWeb.Tests
             }
 
             var download = new WebClient().DownloadDataTaskAsync(url + $"downloadCapturedImages?bearer={jwt}&token={token}");
-            await Task.Delay(3000);
+            // The capture starts with the download (its hub connection first): stopped once a frame is in the zip.
+            Assert.True(await Task.Run(() => PlateReaderProgram.WaitUntil(() => m_program.Log.Contains("Writing '00001 - Description.xml'"), 60)), m_program.Log);
             var stopped = Send("POST", "portal/stopImageCapture/" + token, Bearer());
 
             Assert.Equal(200, stopped.Status);

@@ -53,6 +53,7 @@ namespace PlateReading.Tests
             Thread.Sleep(500);
             var trigger = DateTime.UtcNow;
             RunningPlateReader.Hal.SetInputState(0, true);
+            Assert.True(RunningPlateReader.WaitUntil(() => m_reader.ReadsSince(trigger).Any(), 30));
             Thread.Sleep(2000);
             var quiet = DateTime.UtcNow;
             Thread.Sleep(2000);
@@ -71,6 +72,8 @@ namespace PlateReading.Tests
         {
             RunningPlateReader.Hal.SetInputState(1, false);
             Restart("Conditional");
+            // Reads the previous reader had queued may still be raised: wait for a quiet second.
+            Assert.True(RunningPlateReader.WaitUntil(() => m_reader.ReadsSince(DateTime.UtcNow.AddSeconds(-1)).Count == 0, 10));
             var off = DateTime.UtcNow;
             Thread.Sleep(2000);
             Assert.Empty(m_reader.ReadsSince(off));

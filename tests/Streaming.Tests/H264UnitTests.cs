@@ -53,21 +53,23 @@ namespace Streaming.Tests
                 });
                 var image = new byte[640 * 480 * 3 / 2];
                 ulong number = 0;
-                bool sent = false;
+                bool sent = false, checkedStatus = false;
                 while (!probe.WaitForExit(60))
                 {
                     number++;
                     image[(int)(number * 997 % (ulong)image.Length)] = (byte)number;
                     sent |= unit.SendImage(1, image, image.Length, number, TimeSpan.FromMilliseconds(number * 66));
-                    if (number == 20)
+                    // The encoder starts at the probe's PLAY: checked once it has handed on a frame.
+                    Dictionary<string, string> status;
+                    if (!checkedStatus && unit.GetEncoderStatus(1, out status))
                     {
-                        Dictionary<string, string> status;
-                        Assert.True(unit.GetEncoderStatus(1, out status));
+                        checkedStatus = true;
                         Assert.Contains("totalFrames", status.Keys);
                         Assert.Contains(unit.GetStreamsList(), s => s.SourceURI != null && s.SourceURI.Contains("/VideoInput/1/h264/1"));
                     }
                 }
                 Assert.True(sent);
+                Assert.True(checkedStatus, "the encoder never reported a frame");
                 Assert.Equal("stream|codec_name=h264|width=640|height=480", probe.StandardOutput.ReadToEnd().Trim());
                 unit.Stop();
             }

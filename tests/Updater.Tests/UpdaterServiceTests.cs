@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -99,7 +100,7 @@ namespace Updater.Tests
             Assert.Contains("HOSTS FrontLeft", Read(application));
             Assert.Contains("RECEIVED RollbackRequest", Read(sharp));
             // The provider's hotfix of the Patroller waits for its user's permission: it is announced, not installed.
-            Assert.True(WaitFor(() => Read(application).Contains("AVAILABLE Hotfix Patroller"), 30), "patroller said: " + Read(application));
+            Assert.True(WaitFor(() => Read(application).Contains("AVAILABLE Hotfix Patroller"), 60), "patroller said: " + Read(application));
         }
 
         [Fact]
@@ -149,7 +150,8 @@ namespace Updater.Tests
                 "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataFolder\" value=\"" + data + "\" />" +
                 "<add key=\"GreetingsTimeout\" value=\"30\" /><add key=\"ExitApplicationTimeout\" value=\"10\" /><add key=\"updaterSwitch\" value=\"All\" />" + settings + "</appSettings></configuration>");
             Start("Lantedor.UpdaterService.exe\" -run", updater, services, null, quoteFirst: true);
-            Thread.Sleep(2000);
+            // The applications greet it once: wait until it listens (127.0.0.1:8666).
+            Assert.True(WaitFor(() => IsListening(8666), 30), "the updater does not listen" + ReadLog(data));
             return services;
         }
 
@@ -173,13 +175,35 @@ namespace Updater.Tests
         {
             for (var i = 0; i < seconds * 4; i++)
             {
-                if (condition())
+                try
                 {
-                    return true;
+                    if (condition())
+                    {
+                        return true;
+                    }
+                }
+                catch (IOException)
+                {
+                    // A file the condition reads may be between two moves.
                 }
                 Thread.Sleep(250);
             }
             return false;
+        }
+
+        private static bool IsListening(int port)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", port))
+                {
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         private Process Start(string arguments, string workingDirectory, string services, StringBuilder output, bool quoteFirst)

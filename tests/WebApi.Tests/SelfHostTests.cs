@@ -342,6 +342,9 @@ namespace WebApi.Tests
                 Assert.Same(read, await Task.WhenAny(read, Task.Delay(15000)));
                 Assert.Contains("FEED123", Encoding.ASCII.GetString(received.ToArray()));
                 Assert.True(IndexOfJpeg(received) >= 0);
+
+                // An empty subscription stops the feed's refresh, which would go on calling the plate reader in the other tests.
+                await client.PostAsync(baseUri + "imagefeed", new StringContent("{}", Encoding.UTF8, "application/json"));
             }
         }
 
