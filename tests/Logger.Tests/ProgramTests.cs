@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.Logger.Internals;
@@ -13,15 +11,6 @@ namespace Logger.Tests
 {
     public class ProgramTests
     {
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Theory]
         [InlineData("mono", "Logger.Service.exe -run")]
         [InlineData("mono-service", "-l:logger.lock Logger.Service.exe")]
@@ -34,9 +23,8 @@ namespace Logger.Tests
             foreach (var file in Directory.GetFiles(".", "*.dll").Concat(new[] { "Logger.Service.exe" }))
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             // This project's settings, on TCP ports of its own: the service of the other tests may still hold theirs.
-            var wcfPort = FreePort().ToString();
             File.WriteAllText(Path.Combine(dir, "Logger.Service.exe.config"),
-                File.ReadAllText("Logger.Tests.dll.config").Replace("18808", wcfPort).Replace("18090", FreePort().ToString()));
+                File.ReadAllText("Logger.Tests.dll.config").Replace("18808", "18809").Replace("18090", "18091"));
 
             var startInfo = new ProcessStartInfo(host, arguments) { WorkingDirectory = dir, UseShellExecute = false };
             startInfo.EnvironmentVariables["SharpLoggerPort"] = Constants.UdpLoggerListeningPort.ToString();
@@ -44,7 +32,7 @@ namespace Logger.Tests
             try
             {
                 var message = "from another program " + Guid.NewGuid();
-                var client = new LogClient(ServiceFixture.Uri.Replace("18808", wcfPort), Constants.UdpLoggerListeningPort);
+                var client = new LogClient(ServiceFixture.Uri.Replace("18808", "18809"), Constants.UdpLoggerListeningPort);
                 var criteria = new SearchCriteria { Severity = SeverityLevels.All, Message = message };
                 var found = client.SelectAsync(criteria).Result;
                 for (int i = 0; i < 120 && (found == null || found.Count == 0); i++)
