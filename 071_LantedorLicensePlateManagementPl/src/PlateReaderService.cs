@@ -272,13 +272,9 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                 // configuration and HAL client are ready.
                 PlateReaderManager = container.Resolve<IPlateReaderManager>();
 
-                // now start remaining services on new threads to permit launching web requests asynchronously
-                Task.Factory.StartNew(() =>
-                {
-                    // Runs as a fire-and-forget task, so it overlaps with the steps below and any
-                    // exception it throws does not reach the catch blocks of this method.
-                    SelfHost.Configure(container);
-                });
+                // The web app created below resolves through this container: set here, not from a task that could
+                // run after it (the web app then took no container, or the disposed one of an earlier start).
+                SelfHost.Configure(container);
 
 
                 Log.LogInformation(SourceName, "STEP 4. GETTING SOFTWARE CONFIGURATION");

@@ -96,11 +96,9 @@ namespace PlateReaderExtensions.Tests
 
         private void Run(string program, string arguments, string workingDirectory)
         {
-            var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = workingDirectory, RedirectStandardOutput = true, RedirectStandardError = true });
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            // Their output is not redirected: Mono reads a redirected output on a pool thread it holds for good, and
+            // with few CPUs the program's start-up waited for a pool thread that never came.
+            var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = workingDirectory });
             m_processes.Add(process);
         }
 

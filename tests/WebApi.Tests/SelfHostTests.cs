@@ -105,6 +105,9 @@ namespace WebApi.Tests
 
         public void Dispose()
         {
+            // The hubs' last requests end once their clients have gone: on Mono, OWIN's listener ends the process
+            // when a request still running at its close fails.
+            System.Threading.Thread.Sleep(2000);
             m_webApp.Dispose();
             m_container.Dispose();
         }
@@ -344,7 +347,7 @@ namespace WebApi.Tests
                 Assert.True(IndexOfJpeg(received) >= 0);
 
                 // An empty subscription stops the feed's refresh, which would go on calling the plate reader in the other tests.
-                await client.PostAsync(baseUri + "imagefeed", new StringContent("{}", Encoding.UTF8, "application/json"));
+                await client.PostAsync(baseUri + "imagefeed?useLosslessCompression=false&filterAccordingToExposureInfoExtra=", new StringContent("{}", Encoding.UTF8, "application/json"));
             }
         }
 
