@@ -335,7 +335,8 @@ void CaffeBlob_CopyTo(BlobProxy *p, float *destination, int offset, int count)
 
 void CaffeBlob_CopyFrom(BlobProxy *p, const float *source, int length, int offset, int count)
 {
-    if (count <= length && in_range(p, "CaffeBlob_CopyFrom", offset, count)) memcpy(BLOB(p)->data + offset, source, count * sizeof(float));
+    if (count > length) { fail("CaffeBlob_CopyFrom", "count %d is more than the %d values given", count, length); return; }
+    if (in_range(p, "CaffeBlob_CopyFrom", offset, count)) memcpy(BLOB(p)->data + offset, source, count * sizeof(float));
 }
 
 void CaffeBlob_CopyImageFrom(BlobProxy *p, const unsigned char *pixels, int length, int n, int c, float scale, float bias, int subtract_mean)
