@@ -188,8 +188,9 @@ static int parse_model(Network *net, const char *text)
 static int readable(const char *file)
 {
     FILE *f = fopen(file, "rb");
+    int ok = f && (fgetc(f), !ferror(f));  /* a folder opens, but does not read */
     if (f) fclose(f);
-    return f != NULL;
+    return ok;
 }
 
 void CaffeBridge_DisableLogs(void) { logs_disabled = 1; }
