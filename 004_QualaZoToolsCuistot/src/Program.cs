@@ -162,10 +162,10 @@ namespace QualaZo.Tools.Cuistot
                                   .Select(EscapeCommandLineArgument)
                                   .Append(RunAsServiceFlag);
             var exePath = Process.GetCurrentProcess().MainModule.FileName;
-            // When the host is dotnet.exe, the first argument is the application path that dotnet
-            // must load, so it is kept; otherwise it names the executable already in exePath and
-            // is skipped.
-            if (!exePath.EndsWith("dotnet.exe", StringComparison.OrdinalIgnoreCase))
+            // When the host is dotnet (dotnet.exe on Windows), the first argument is the application
+            // path that dotnet must load, so it is kept; otherwise it names the executable already in
+            // exePath and is skipped.
+            if (!Path.GetFileNameWithoutExtension(exePath).Equals("dotnet", StringComparison.OrdinalIgnoreCase))
             {
                 args = args.Skip(1);
             }

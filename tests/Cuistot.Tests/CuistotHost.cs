@@ -52,16 +52,23 @@ namespace Cuistot.Tests
 
         public static System.Net.Sockets.UdpClient LogListener { get; }
 
-        public CuistotHost()
+        public CuistotHost() : this(null)
         {
-            Root = Path.Combine(Path.GetTempPath(), "cuistot-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Root);
-            File.WriteAllText(Path.Combine(Root, "jwt.key"), JwtKey);
+        }
 
-            SigningKey = RSA.Create(2048);
-            var certificate = new CertificateRequest("CN=Cuistot test signer", SigningKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-                .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-            File.WriteAllBytes(Path.Combine(Root, "signer.cer"), certificate.Export(X509ContentType.Cert));
+        /// <summary>A host started again on the folder of <paramref name="earlier"/> (database, storage, key, signer), as after a restart.</summary>
+        internal CuistotHost(CuistotHost earlier)
+        {
+            Root = earlier?.Root ?? Path.Combine(Path.GetTempPath(), "cuistot-tests-" + Guid.NewGuid().ToString("N"));
+            SigningKey = earlier?.SigningKey ?? RSA.Create(2048);
+            if (earlier == null)
+            {
+                Directory.CreateDirectory(Root);
+                File.WriteAllText(Path.Combine(Root, "jwt.key"), JwtKey);
+                var certificate = new CertificateRequest("CN=Cuistot test signer", SigningKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                    .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+                File.WriteAllBytes(Path.Combine(Root, "signer.cer"), certificate.Export(X509ContentType.Cert));
+            }
 
             var args = new[]
             {
@@ -151,8 +158,12 @@ namespace Cuistot.Tests
                 ["packages"] = new JArray(new JObject { ["name"] = packageName, ["version"] = "1.0.0", ["sourceUri"] = new Uri(package).AbsoluteUri })
             };
             var response = await Client.PostAsync("api/v1/cookbooks", new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
-            var id = (string)JObject.Parse(await response.Content.ReadAsStringAsync())["cookbookId"];
+            return await WaitForPackageAsync((string)JObject.Parse(await response.Content.ReadAsStringAsync())["cookbookId"], finished);
+        }
 
+        /// <summary>Waits until the one package of the cookbook <paramref name="id"/> is run; returns it as the API shows it.</summary>
+        public async Task<JObject> WaitForPackageAsync(string id, Func<bool> finished = null)
+        {
             for (var i = 0; ; i++)
             {
                 var cookbook = JObject.Parse(await Client.GetStringAsync($"api/v1/cookbooks/{id}"));

@@ -1,5 +1,7 @@
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Cuistot.Tests
@@ -50,6 +52,29 @@ DeleteDirectory ""delete the folder"" Path: ""{dir}-moved"" Recursive: ""true""
             Assert.False(File.Exists(Path.Combine(dir, "a.txt")));
             Assert.True(File.Exists(Path.Combine(dir, "e.txt")));
             Assert.False(Directory.Exists(dir + "-copy") || Directory.Exists(dir + "-moved"));
+        }
+
+        [Fact]
+        public async Task Package_PausedByAReboot_ResumesWhenCuistotStartsAgain()
+        {
+            var first = new CuistotHost();
+            var after = Path.Combine(first.Root, "after.txt");
+            var log = Path.Combine(first.Root, "Cuistot.log");
+            var recipe = $@"WriteFile ""before"" Path: ""{first.Root}/before.txt"" Content: ""1""
+Reboot ""restart"" Force: ""true"" Timeout: ""0""
+WriteFile ""after"" Path: ""{after}"" Content: ""2""
+";
+            // The reboot pauses the execution and ends the schedule service until Cuistot starts again.
+            await first.CookAsync("resumed", recipe, finished: () => File.Exists(log) && File.ReadAllText(log).Contains("was paused"));
+            first.Dispose();
+            Assert.False(File.Exists(after));
+
+            using var second = new CuistotHost(first);
+            var cookbooks = JObject.Parse(await second.Client.GetStringAsync("api/v1/cookbooks"));
+            var package = await second.WaitForPackageAsync((string)cookbooks["cookbooks"].Single(c => (string)c["description"] == "cookbook of resumed")["cookbookId"]);
+
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
+            Assert.Equal("2", File.ReadAllText(after));
         }
 
         [Fact]

@@ -40,7 +40,6 @@ SetNtfsTimestamp ""no last access time"" Enabled: ""false""
 var $installed = """"
 InstallService ""install a dependency"" Name: ""CuistotTestDep"" Path: ""/usr/bin/true"" StartMode: ""Manual"" DisplayName: ""Cuistot dependency""
 InstallService ""install"" Name: ""CuistotTestSvc"" Path: ""/usr/bin/true"" StartMode: ""Automatic"" DisplayName: ""Cuistot test""
-SetRegistryValue ""start value, as the service manager writes it on Windows"" Hive: ""LocalMachine"" SubKey: ""SYSTEM\CurrentControlSet\Services\CuistotTestSvc"" Name: ""Start"" Value: ""2"" ValueKind: ""DWord""
 SetServiceStartMode ""manual start"" Name: ""CuistotTestSvc"" StartMode: ""Manual""
 SetServiceDescription ""describe"" Name: ""CuistotTestSvc"" NewDescription: ""made by a test""
 SetServiceDisplayName ""rename"" Name: ""CuistotTestSvc"" NewDisplayName: ""Cuistot test service""
@@ -50,8 +49,8 @@ SetServiceStatus ""start"" Name: ""CuistotTestSvc"" WantRunning: ""true"" Servic
 WaitForServiceStatus ""wait"" Name: ""CuistotTestSvc"" ExpectedState: ""Running"" Timeout: ""5""
 GetServiceState ""state"" Name: ""CuistotTestSvc"" Output: $state
 WriteFile ""keep the state"" Path: ""{dir}/service-state.txt"" Content: $state
-UninstallService ""uninstall"" Name: ""CuistotTestSvc""
-IsServiceInstalled ""installed?"" Name: ""CuistotTestSvc"" Output: $installed
+UninstallService ""uninstall"" Name: ""CuistotTestDep""
+IsServiceInstalled ""installed?"" Name: ""CuistotTestDep"" Output: $installed
 WriteFile ""keep installed"" Path: ""{dir}/service-installed.txt"" Content: $installed
 ";
             var package = await m_host.CookAsync("services", recipe);
@@ -62,7 +61,10 @@ WriteFile ""keep installed"" Path: ""{dir}/service-installed.txt"" Content: $ins
             var calls = File.ReadAllText(Path.Combine(CuistotHost.StandInState, "calls.log"));
             Assert.Contains("sc.exe config CuistotTestSvc depend= CuistotTestDep", calls);
             Assert.Contains("sc.exe FAILURE CuistotTestSvc reset= 60 actions= restart/5000", calls);
-            Assert.Matches("CuistotTestSvc[^}]*\"Start\": \\[\\s*\"DWord\",\\s*\"3\"" /* StartMode.Manual */, File.ReadAllText(Path.Combine(CuistotHost.StandInState, "registry.json")));
+            // The service's key, written by the create and changed by the start mode; the uninstalled one's key is gone.
+            var registry = File.ReadAllText(Path.Combine(CuistotHost.StandInState, "registry.json"));
+            Assert.Matches("CuistotTestSvc[^}]*\"Start\": \\[\\s*\"DWord\",\\s*\"3\"" /* StartMode.Manual */, registry);
+            Assert.DoesNotContain("CuistotTestDep", registry);
         }
 
         [Fact]

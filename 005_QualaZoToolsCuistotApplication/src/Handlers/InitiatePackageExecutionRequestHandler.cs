@@ -89,10 +89,17 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
       var paused = false;
       try
       {
+        // a resumed execution finds the archive where the first run's expansion moved it, in the package folder
+        var archivePath = transferModel.LocalUri;
+        if (executionModel != null && !await m_mediator.Send(new FileExistsRequest { Path = archivePath }, cancellationToken))
+        {
+          archivePath = (await m_mediator.Send(new ExpandPackageRequest { PackageId = request.PackageId, LocalUri = archivePath }, cancellationToken).ConfigureAwait(false)).PackageArchivePath;
+        }
+
         // the package archive must be present on disk before execution can begin...
         if (!await m_mediator.Send(new FileExistsRequest
         {
-          Path = transferModel.LocalUri,
+          Path = archivePath,
         }, cancellationToken))
         {
           throw new Exception("The package archive could not be found on disk!");
@@ -101,7 +108,7 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
         // validate to make sure file is valid before it is expanded and executed
         var signed = await m_mediator.Send(new CheckPackageSignatureRequest
         {
-          PackageArchiveUri = transferModel.LocalUri,
+          PackageArchiveUri = archivePath,
           PackageArchiveOriginalName = transferModel.OriginalFileName
         }, cancellationToken).ConfigureAwait(false);
 

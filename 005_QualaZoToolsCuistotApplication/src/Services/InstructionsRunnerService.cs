@@ -154,6 +154,8 @@ namespace QualaZo.Tools.Cuistot.Application.Services
 
                                 InstructionId = instruction.EntityId,
 
+                                InstructionIndex = context.ExecutionIndex,
+
                                 TimeStampUtc = m_dateTimeProvider.UtcNow
                             })
                         .ConfigureAwait(false);
@@ -270,6 +272,8 @@ namespace QualaZo.Tools.Cuistot.Application.Services
                                         PackageExecutionId = context.PackageExecutionId,
 
                                         InstructionId = section.EntityId,
+
+                                        InstructionIndex = context.ExecutionIndex,
 
                                         TimeStampUtc = m_dateTimeProvider.UtcNow
                                     })

@@ -13,6 +13,11 @@ namespace QualaZo.Tools.Cuistot.Application.Notifications.Package
         public int InstructionId { get; set; }
 
         /// <summary>
+        /// Gets or sets the execution index of the instruction, the point from which a paused execution resumes.
+        /// </summary>
+        public int InstructionIndex { get; set; }
+
+        /// <summary>
         /// Gets or sets the identifier of the package execution.
         /// </summary>
         public Guid PackageExecutionId { get; set; }

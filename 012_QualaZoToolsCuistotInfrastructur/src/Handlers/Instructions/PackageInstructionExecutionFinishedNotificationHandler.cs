@@ -42,7 +42,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Handlers.Instructions
                     throw new ApiErrorException(ApiErrorType.DatabaseError, "Failed to get package execution entity", notification);
                 }
 
-                packageExecEntity.PackageInstructionExecutionEntity.CompletedInstructionIndex = notification.InstructionId;
+                packageExecEntity.PackageInstructionExecutionEntity.CompletedInstructionIndex = notification.InstructionIndex;
                 await dbContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
             }
         }
