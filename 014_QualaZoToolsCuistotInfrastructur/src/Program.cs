@@ -51,6 +51,9 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api
 
         public static void RunAsService(ILogger logger, string[] args, string baseDirectory)
         {
+            // A service starts in the system folder: the relative paths of the settings (database, JWT key, package
+            // folders) name files beside the program, where the launcher resolves the database folder.
+            System.IO.Directory.SetCurrentDirectory(baseDirectory);
             BuildWebHost(logger, args, baseDirectory).RunAsCuistotService();
         }
 
