@@ -32,7 +32,7 @@ Shutdown ""power off"" Conditional: ""false"" Force: ""true"" Timeout: ""30""
 ";
             var callsLog = Path.Combine(CuistotHost.StandInState, "calls.log");
             // The shutdown pauses the execution (the package stays executing until the machine restarts).
-            await m_host.CookAsync("host", recipe, finished: () => File.Exists(callsLog) && File.ReadAllText(callsLog).Contains("shutdown.exe"));
+            await m_host.CookAsync("host", recipe, finished: () => File.Exists(callsLog) && File.ReadAllText(callsLog).Contains("shutdown.exe /s"));
 
             // The paused execution stops the schedule service: the cookbook is not completed.
             await Task.Delay(1000);
