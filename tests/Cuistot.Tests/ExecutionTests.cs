@@ -74,6 +74,7 @@ WriteFile ""after"" Path: ""{after}"" Content: ""2""
             var package = await second.WaitForPackageAsync((string)cookbooks["cookbooks"].Single(c => (string)c["description"] == "cookbook of resumed")["cookbookId"]);
 
             Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
+            Assert.Equal(2 /* ExecutionStatus.Success */, (int)package["packageExecution"]["status"]);
             Assert.Equal("2", File.ReadAllText(after));
         }
 
