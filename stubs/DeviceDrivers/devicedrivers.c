@@ -14,8 +14,13 @@
  *    (STM32F2 sectors) and 128 KB RAM, kept in memory.
  *  - \\.\FpgaFlash: a NOR flash kept in a file (FPGAFLASH_FILE, default FpgaFlash.bin in the
  *    current directory), erased to 0xFF in erase-size blocks, programmed by clearing bits.
+ *  - The MCUs' firmware versions: the factory firmware's until the bootloader has written an image
+ *    carrying its version signature ("SharpV CMU v1.8 (r2500) built on ..."), that image's after.
+ *  - The PMU's PoE class flag: PMU_POE_CLASS (default 0, the class a PoE+ port gives before LLDP
+ *    negotiation; 1 is the degraded class of a plain PoE port).
  * Failures return FALSE and leave a Win32 error code in errno (Mono's GetLastWin32Error).
  */
+#define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
 #include <stdint.h>
@@ -47,7 +52,7 @@ enum { CLS_ACK = 1, CLS_IO = 2, CLS_ILLUM = 3, CLS_LENS = 4, CLS_MONITOR = 5, CL
        CLS_LED = 7, CLS_KEEPALIVE = 8, CLS_PWRDELAY = 9, CLS_HALMEMORY = 10, CLS_HUMIDITY = 11 };
 
 /* The firmware this stand-in board carries: major, minor, scm build, unstable flag. */
-static const uint8_t CmuFirmware[5] = { 3, 2, 0x39, 0x01, 0 };   /* 3.2.313.0 */
+static const uint8_t CmuFirmware[5] = { 1, 7, 0xA6, 0x09, 0 };   /* 1.7.2470.0 */
 static const uint8_t PmuFirmware[5] = { 1, 7, 0x2A, 0x00, 0 };   /* 1.7.42.0 */
 static const uint8_t PmuBootVersion[5] = { 0, 1, 0, 1, 0 };      /* running app; factory 1.0; boot 1.0 */
 static const uint32_t ProductionIdPins = 0x05;                   /* PCB 1.1 */
@@ -100,6 +105,8 @@ static int16_t board_temperature(void)
     return (int16_t)(milli * 256 / 1000);
 }
 
+static void firmware_version(int mcu, const uint8_t *factory, uint8_t *version);
+
 /* Returns the reply length, or -1 for a NACK. */
 static int cmu_reply(const uint8_t *p, int len, uint8_t cls, uint8_t type, uint8_t *out)
 {
@@ -144,7 +151,7 @@ static int cmu_reply(const uint8_t *p, int len, uint8_t cls, uint8_t type, uint8
         if (type == 2) { int16_t faults = 0; return frame(out, cls, type, &faults, 2); }
         return -1;
     case CLS_FIRMWARE:
-        if (type == 0) return frame(out, cls, type, CmuFirmware, 5);
+        if (type == 0) { firmware_version(0, CmuFirmware, r); return frame(out, cls, type, r, 5); }
         return -1;
     case CLS_LED:
         switch (type) {
@@ -174,9 +181,10 @@ static int cmu_reply(const uint8_t *p, int len, uint8_t cls, uint8_t type, uint8
 
 static int pmu_reply(const uint8_t *p, int len, uint8_t cls, uint8_t type, uint8_t *out)
 {
+    uint8_t r[5];
     switch (cls) {
     case CLS_FIRMWARE:
-        if (type == 0) return frame(out, cls, type, PmuFirmware, 5);
+        if (type == 0) { firmware_version(1, PmuFirmware, r); return frame(out, cls, type, r, 5); }
         if (type == 1) return ack(out, 1, cls, type);
         if (type == 2) return frame(out, cls, type, PmuBootVersion, 5);
         return -1;
@@ -201,9 +209,13 @@ static int pmu_reply(const uint8_t *p, int len, uint8_t cls, uint8_t type, uint8
                                2500, 1350, 900, 0, 1050, 1500 };
             return frame(out, cls, type, v, sizeof v);
         }
-        /* Platform, PoE class flag 1 (the full-power supply the HAL's health monitor expects: it then
-           needs no LLDP negotiation), HSE clock 25 MHz, system clock 120 MHz, production jumper off. */
-        if (type == 1) { uint8_t f[11] = { 1, 1, 0x40, 0x78, 0x7D, 0x01, 0x00, 0x0E, 0x27, 0x07, 0 }; return frame(out, cls, type, f, 11); }
+        /* Platform, PoE class flag (PMU_POE_CLASS: 0 by default, as on a PoE+ port before the LLDP
+           negotiation; 1 degraded), HSE clock 25 MHz, system clock 120 MHz, production jumper off. */
+        if (type == 1) {
+            const char *poe_class = getenv("PMU_POE_CLASS");
+            uint8_t f[11] = { 1, poe_class ? (uint8_t)atoi(poe_class) : 0, 0x40, 0x78, 0x7D, 0x01, 0x00, 0x0E, 0x27, 0x07, 0 };
+            return frame(out, cls, type, f, 11);
+        }
         if (type == 2) { uint32_t up = (uint32_t)(time(NULL) - board.started); return frame(out, cls, type, &up, 4); }
         if (type == 3) { uint32_t info = 1; return frame(out, cls, type, &info, 4); }
         return -1;
@@ -269,6 +281,25 @@ static struct mcu *booting_mcu(void)
             return &mcus[i];
         }
     return NULL;
+}
+
+/* The version an MCU's firmware reports: that of the image the bootloader wrote, from its signature
+   ("SharpV CMU v<major>.<minor> (r<build>) [UNSTABLE ]built on ..."), else the factory firmware's. */
+static void firmware_version(int mcu, const uint8_t *factory, uint8_t *version)
+{
+    static const char *const signature[2] = { "SharpV CMU v", "SharpV PMU v" };
+    char text[64] = "", unstable[16] = "";
+    unsigned major, minor, build;
+    memcpy(version, factory, 5);
+    if (!mcus[mcu].erased_once) return;
+    const uint8_t *found = memmem(mcus[mcu].flash, FLASH_BYTES, signature[mcu], strlen(signature[mcu]));
+    if (!found) return;
+    size_t left = FLASH_BYTES - (size_t)(found - mcus[mcu].flash);
+    memcpy(text, found, left < sizeof text - 1 ? left : sizeof text - 1);
+    if (sscanf(text + strlen(signature[mcu]), "%u.%u (r%u) %15s", &major, &minor, &build, unstable) < 3) return;
+    version[0] = (uint8_t)major; version[1] = (uint8_t)minor;
+    version[2] = (uint8_t)build; version[3] = (uint8_t)(build >> 8);
+    version[4] = strcmp(unstable, "UNSTABLE") == 0;
 }
 
 static uint8_t *memory_at(struct mcu *m, uint32_t address, uint32_t length, int *is_flash)
