@@ -12,26 +12,33 @@ namespace HalService.Tests
         private static readonly DirectoryInfo s_testDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
         private static readonly string s_repo = s_testDir.Parent.Parent.Parent.Parent.Parent.FullName;
 
-        private static int Run(string dir, string arguments)
+        /// <summary>Runs FWUPDATE in <paramref name="dir"/> on the given processors (taskset: Mono's processor count
+        /// follows the affinity) and returns its exit code and output.</summary>
+        private static int Run(string dir, string arguments, string cpus, out string output)
         {
-            var start = new ProcessStartInfo("mono", "FWUPDATE.EXE " + arguments)
+            var start = new ProcessStartInfo("taskset", "-c " + cpus + " mono FWUPDATE.EXE " + arguments)
             {
                 UseShellExecute = false,
                 WorkingDirectory = dir,
                 RedirectStandardOutput = true
             };
-            // No service of this machine is touched: the service manager's stand-in looks in an empty folder.
+            // No service of this machine is touched: the service manager's stand-in looks in an empty folder,
+            // and the reboot asked for after the FPGA flash goes to the shutdown stand-in, which records it.
             start.EnvironmentVariables["LANTEDOR_SERVICES"] = Path.Combine(dir, "services");
+            start.EnvironmentVariables["PATH"] = Path.Combine(s_repo, "stubs", "HalTools") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            start.EnvironmentVariables["WINDOWS_TOOLS_LOG"] = Path.Combine(dir, "windows-tools.log");
             using (var process = Process.Start(start))
             {
-                process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(60000));
+                output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(120000));
                 return process.ExitCode;
             }
         }
 
+        private static int Run(string dir, string arguments) => Run(dir, arguments, "0", out _);
+
         [Fact]
-        public void FwUpdateRegeneratesTheManifestReportsTheBundleAndRefusesThisPlatform()
+        public void FwUpdateRegeneratesTheManifestReportsTheBundleAndFlashesItOnFourProcessors()
         {
             var dir = Path.Combine(Path.GetTempPath(), "fwupdate-test-" + Guid.NewGuid().ToString("N"));
             var updaterDir = Path.Combine(s_repo, "025_LantedorSharpFirmware", "bin", s_testDir.Parent.Name, "net48");
@@ -57,13 +64,29 @@ namespace HalService.Tests
 
                 Assert.Equal(0, Run(dir, "/R /NOFILELOG"));
                 var versions = File.ReadAllLines(Path.Combine(dir, "Versions.txt"));
-                Assert.Contains("Lantedor SharpV - CMU|Cmu/SharpV_CMU.bin|3.4.420.0|True", versions);
-                Assert.Contains("Lantedor SharpV - FPGA|Fpga/EvoFpga.bin|3.8.0|True", versions);
+                Assert.Contains("Lantedor SharpV - CMU|Cmu/SharpV_CMU.bin|1.8.2500.0|True", versions);
+                Assert.Contains("Lantedor SharpV - FPGA|Fpga/EvoFpga.bin|1.8.2510|True", versions);
 
-                // The updater's own file version is not 12.x: it refuses the platform and says so to the Deployer.
+                // On one processor the platform check refuses, and says so to the Deployer.
                 var status = Path.Combine(dir, "FwUpdate.status");
                 Assert.Equal(1, Run(dir, "/M /noreboot /S:" + status + " /NOFILELOG"));
                 Assert.Equal("FAIL", File.ReadAllText(status));
+
+                // On four (and file version 12), the bundle's images go to the stand-in boards: the MCUs through their
+                // bootloader, which then run the flashed versions, the FPGA image to the NOR flash; the FPGA asks for the
+                // reboot, which is recorded.
+                Assert.Equal(0, Run(dir, "/M /S:" + status + " /NOFILELOG", "0-3", out string output));
+                Assert.Equal("OK", File.ReadAllText(status));
+                Assert.Contains("CmuUpdater: InstalledVersion = 1.8.2500.0", output);
+                Assert.Contains("PmuUpdater: InstalledVersion = 1.8.77.0", output);
+                var image = File.ReadAllBytes(Path.Combine(dir, "Files", "Fpga", "EvoFpga.bin"));
+                using (var flash = File.OpenRead(Path.Combine(dir, "FpgaFlash.bin")))
+                {
+                    var flashed = new byte[image.Length];
+                    Assert.Equal(image.Length, flash.Read(flashed, 0, image.Length));
+                    Assert.Equal(image, flashed);
+                }
+                Assert.Contains("shutdown /s /t 0", File.ReadAllText(Path.Combine(dir, "windows-tools.log")));
             }
             finally
             {

@@ -83,7 +83,7 @@ namespace HalService.Tests
                             PcbInfoIsValid = true, LprCmosInfoIsValid = true, CtxCmosInfoIsValid = true
                         }));
                         var versions = client.GetFirmwareVersions(1);
-                        Assert.Contains("Cmui_Cmu_FirmVersion|3.2.313.0", versions);
+                        Assert.Contains("Cmui_Cmu_FirmVersion|1.7.2470.0", versions);
                         Assert.Contains("Evoi_LprCam_CmosVersion|1876.8704", versions);
                         Assert.Equal("True", client.StartCameraLocate(0, 5));
                         Assert.Contains(client.GetMonitorData(1), x => x.StartsWith("Cmui_Pmu_Supply12v0psVoltage|12"));

@@ -1,28 +1,31 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Lantedor.Sharp.Hal;
-using SharpPcap;
-using SharpPcap.LibPcap;
 using Xunit;
 
 namespace HalService.Tests
 {
     public class PoeLldpTests
     {
-        // The unit's I210 NIC is one end of a veth pair (made with iproute2, which needs root); the
-        // test plays the PoE+ switch (PSE) on the other end.
+        // tests/HalService.Tests/bin/<Configuration>/net48
+        private static readonly DirectoryInfo s_testDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        private static readonly string s_repo = s_testDir.Parent.Parent.Parent.Parent.Parent.FullName;
+
+        // The unit's I210 NIC is one end of a veth pair (made with iproute2, which needs root); the PoE+ switch
+        // stand-in serves the other end.
         private const string SwitchPort = "halpse0";
-        private static readonly byte[] s_ieee8023PowerViaMdi = { 0x00, 0x12, 0x0F, 0x02 };
 
         [Fact]
-        public void TheLldpAgentGetsPoePlusFromTheSwitch()
+        public void TheServiceStartupGetsPoePlusFromTheSwitchOverLldp()
         {
             Process.Start("ip", "link delete I210").WaitForExit();   // left by a run that was killed
             Ip("link add I210 type veth peer name " + SwitchPort);
             var manager = new PoeManager();
-            LibPcapLiveDevice port = null;
+            Process poeSwitch = null;
             try
             {
                 Ip("link set " + SwitchPort + " up");
@@ -32,34 +35,34 @@ namespace HalService.Tests
                 {
                     System.Threading.Thread.Sleep(100);
                 }
-                port = LibPcapLiveDeviceList.New().First(d => d.Name == SwitchPort);
-                port.Open(DeviceModes.Promiscuous, 200);
-                port.Filter = "ether proto 0x88cc";
 
-                Assert.True(manager.StartPoeClient());
-                // The agent speaks first (every second until a PSE answers).
-                Assert.NotNull(NextPowerViaMdi(port));
+                var switchExe = Path.Combine(s_repo, "stubs", "PoeSwitch", "bin", s_testDir.Parent.Name, "net48", "PoeSwitch.exe");
+                poeSwitch = Process.Start(new ProcessStartInfo("mono", switchExe + " " + SwitchPort) { UseShellExecute = false, RedirectStandardOutput = true });
+                var switchLines = new BlockingCollection<string>();
+                poeSwitch.OutputDataReceived += (s, e) => { if (e.Data != null) switchLines.Add(e.Data); };
+                poeSwitch.BeginOutputReadLine();
+                Assert.True(switchLines.TryTake(out string listening, 30000), "the switch stand-in did not start");
 
-                // The switch grants 25.5 W (in 0.1 W) in its Power via MDI TLV.
-                port.SendPacket(PseFrame(255));
-                Assert.True(manager.GetPoeInfo(out bool classification, out bool poePlus));
-                Assert.True(classification);
-                Assert.True(poePlus);
+                // As the service starts: the PMU reports the PoE+ class, so the startup information starts the LLDP
+                // agent on I210 and waits for the switch's answer.
+                new MonitorHelper(manager).GetStartupInfo(out _, out List<NodeClass> statusNodes);
 
-                // The agent answers with its request and the power it was allocated.
-                byte[] reply;
-                do
-                {
-                    reply = NextPowerViaMdi(port);
-                    Assert.NotNull(reply);
-                }
-                while (reply[7] != 255);
-                Assert.Equal(255, reply[4] << 8 | reply[5]);
+                Assert.True(switchLines.TryTake(out string allocation, 30000), "no LLDP request reached the switch");
+                Assert.EndsWith("requested 25.5 W, allocated 25.5 W", allocation);
+                var classification = (NodeStatus)statusNodes.Single(n => n.Name == "Hal_Poe_PoeClassSupported");
+                Assert.Equal(Status.Valid, classification.Status);
+                Assert.True(classification.BValue);
+                // Enough power: the "Power supply is not POE+!" alarm stays at its normal status.
+                Assert.False(((NodeStatus)statusNodes.Single(n => n.Name == "Hal_Hal_PoeLowPower")).BValue);
             }
             finally
             {
                 manager.Dispose();
-                port?.Close();
+                if (poeSwitch != null)
+                {
+                    poeSwitch.Kill();
+                    poeSwitch.WaitForExit();
+                }
                 Process.Start("ip", "link delete I210").WaitForExit();
             }
         }
@@ -72,42 +75,6 @@ namespace HalService.Tests
                 ip.WaitForExit();
                 Assert.True(ip.ExitCode == 0, "ip " + arguments + " (needs root): " + error);
             }
-        }
-
-        /// <summary>The 8 information bytes of the next Power via MDI TLV the agent sends (null after 40 s: past its 30 s period,
-        /// which it falls back to when it was not ready within its initial timeout).</summary>
-        private static byte[] NextPowerViaMdi(LibPcapLiveDevice port)
-        {
-            var stopwatch = Stopwatch.StartNew();
-            while (stopwatch.ElapsedMilliseconds < 40000)
-            {
-                if (port.GetNextPacket(out PacketCapture capture) != GetPacketStatus.PacketRead)
-                {
-                    continue;
-                }
-                byte[] frame = capture.GetPacket().Data;
-                for (int i = 14; i + 4 + 8 <= frame.Length; i++)
-                {
-                    if (frame.Skip(i).Take(4).SequenceEqual(s_ieee8023PowerViaMdi))
-                    {
-                        return frame.Skip(i + 4).Take(8).ToArray();
-                    }
-                }
-            }
-            return null;
-        }
-
-        private static byte[] PseFrame(int allocatedPower)
-        {
-            byte[] mac = { 0x02, 0x00, 0x00, 0x00, 0x00, 0x01 };
-            return new byte[] { 0x01, 0x80, 0xC2, 0x00, 0x00, 0x0E }.Concat(mac).Concat(new byte[] { 0x88, 0xCC })
-                .Concat(new byte[] { 0x02, 0x07, 0x04 }).Concat(mac)              // chassis ID: MAC
-                .Concat(new byte[] { 0x04, 0x07, 0x03 }).Concat(mac)              // port ID: MAC
-                .Concat(new byte[] { 0x06, 0x02, 0x00, 0x78 })                    // TTL 120 s
-                .Concat(new byte[] { 0xFE, 0x0C }).Concat(s_ieee8023PowerViaMdi)  // IEEE 802.3 Power via MDI
-                .Concat(new byte[] { 0x0F, 0x01, 0x05, 0x10, 0x00, 0xFF, (byte)(allocatedPower >> 8), (byte)allocatedPower }) // PSE, class 4, type 2, requested / allocated
-                .Concat(new byte[] { 0x00, 0x00 })                                // end of LLDPDU
-                .ToArray();
         }
     }
 }

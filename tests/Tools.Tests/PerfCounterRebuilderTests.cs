@@ -30,7 +30,6 @@ namespace Tools.Tests
             File.WriteAllText(Path.Combine(services, "SharpHal.service"), "sleep 900");
             File.WriteAllText(Path.Combine(services, "LantedorPlateReader.service"), "sleep 900");
             var script = Path.Combine(BinFolder, "SharpPerfcounterCreation.ps1");
-            File.WriteAllText(script, "# made-up counter script");
             var hal = new ServiceController("SharpHal");
             hal.Start();
             var halPid = File.ReadAllText(Path.Combine(services, "SharpHal.pid"));
@@ -45,7 +44,8 @@ namespace Tools.Tests
                     Assert.True(tool.WaitForExit(180000));
                 }
 
-                Assert.Contains("powershell", File.ReadAllText(toolsLog));
+                // The shipped script, run once: it succeeded, so neither the counter database rebuild nor a second run followed.
+                Assert.Equal(new[] { "powershell -File " + script }, File.ReadAllLines(toolsLog));
                 Assert.Equal(ServiceControllerStatus.Running, hal.Status);
                 Assert.NotEqual(halPid, File.ReadAllText(Path.Combine(services, "SharpHal.pid")));
                 Assert.Equal(ServiceControllerStatus.Stopped, new ServiceController("LantedorPlateReader").Status);
@@ -53,7 +53,6 @@ namespace Tools.Tests
             finally
             {
                 hal.Stop();
-                File.Delete(script);
             }
         }
     }
