@@ -167,15 +167,16 @@ namespace HalService.Tests
 
                 // The watchdog refresh (10 s) and the first health monitor pass (10 s after the start-up).
                 var watch = System.Diagnostics.Stopwatch.StartNew();
-                while (watch.Elapsed < TimeSpan.FromSeconds(40) && (evo.GetLedDisplayStatus() != CommandManager.LedDisplay.ComponentFailure || keepalive.GetKeepaliveStatus().OnOff != 1))
+                while (watch.Elapsed < TimeSpan.FromSeconds(40) && (evo.GetLedDisplayStatus() != CommandManager.LedDisplay.PoePlusVoltageBelowSpecifictation || keepalive.GetKeepaliveStatus().OnOff != 1))
                 {
                     Thread.Sleep(200);
                 }
 
                 Assert.Equal(1, keepalive.GetKeepaliveStatus().OnOff);
-                // The stand-in board is healthy, but this machine has no I210 and the driver versions
-                // come from WMI, which Mono lacks: the health monitor shows a component failure on the LED.
-                Assert.Equal(CommandManager.LedDisplay.ComponentFailure, evo.GetLedDisplayStatus());
+                // The stand-in board is healthy and its PMU reports the PoE+ class, but this machine has no I210, so no
+                // switch grants PoE+ over LLDP: the health monitor shows the PoE+ failure on the LED (it comes before the
+                // component failure that the driver versions give, which come from WMI, which Mono lacks).
+                Assert.Equal(CommandManager.LedDisplay.PoePlusVoltageBelowSpecifictation, evo.GetLedDisplayStatus());
                 var led = new LedController();
                 Assert.StartsWith("RR", led.GetMessage(led.GetState()));
             }
