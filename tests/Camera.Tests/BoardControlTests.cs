@@ -19,7 +19,7 @@ namespace Camera.Tests
             Assert.Equal(IlluminatorStatusFlags.LprRunning, illuminators.GetStatusFlags());
 
             var firmware = new FirmwareController();
-            Assert.Equal(new Version(3, 2, 313, 0), firmware.GetVersion(McuTarget.Cmu));
+            Assert.Equal(new Version(1, 7, 2470, 0), firmware.GetVersion(McuTarget.Cmu));
             Assert.Equal(new Version(1, 7, 42, 0), firmware.GetVersion(McuTarget.Pmu));
             Assert.Equal(new Version(1, 1), firmware.GetCpuPcbVersion());
         }

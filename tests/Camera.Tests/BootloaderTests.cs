@@ -29,7 +29,7 @@ namespace Camera.Tests
 
             bootloader.Go(StBootloader.Stm32CmuAppStartAddress);
             firmware.ExitBootMode(McuTarget.Cmu);
-            Assert.Equal(new System.Version(3, 2, 313, 0), firmware.GetVersion(McuTarget.Cmu));
+            Assert.Equal(new System.Version(1, 7, 2470, 0), firmware.GetVersion(McuTarget.Cmu));
         }
     }
 }
