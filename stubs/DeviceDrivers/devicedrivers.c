@@ -14,10 +14,6 @@
  *    (STM32F2 sectors) and 128 KB RAM, kept in memory.
  *  - \\.\FpgaFlash: a NOR flash kept in a file (FPGAFLASH_FILE, default FpgaFlash.bin in the
  *    current directory), erased to 0xFF in erase-size blocks, programmed by clearing bits.
- *  - The MCUs' firmware versions: the factory firmware's until the bootloader has written an image
- *    carrying its version signature ("SharpV CMU v1.8 (r2500) built on ..."), that image's after.
- *  - The PMU's PoE class flag: PMU_POE_CLASS (default 0, the class a PoE+ port gives before LLDP
- *    negotiation; 1 is the degraded class of a plain PoE port).
  * Failures return FALSE and leave a Win32 error code in errno (Mono's GetLastWin32Error).
  */
 #define _GNU_SOURCE
