@@ -41,7 +41,7 @@ namespace HalService.Tests
                 var switchLines = new BlockingCollection<string>();
                 poeSwitch.OutputDataReceived += (s, e) => { if (e.Data != null) switchLines.Add(e.Data); };
                 poeSwitch.BeginOutputReadLine();
-                Assert.True(switchLines.TryTake(out string listening, 30000), "the switch stand-in did not start");
+                Assert.True(switchLines.TryTake(out _, 30000), "the switch stand-in did not start");
 
                 // As the service starts: the PMU reports the PoE+ class, so the startup information starts the LLDP
                 // agent on I210 and waits for the switch's answer.
