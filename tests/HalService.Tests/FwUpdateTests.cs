@@ -51,7 +51,7 @@ namespace HalService.Tests
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     File.Copy(file, target, true);
                 }
-                File.Copy(Path.Combine(dir, "Sharp.Hal.Server.exe"), Path.Combine(dir, "Files", "Sharp.Hal.Server.exe"));
+                File.Copy(Path.Combine(dir, "Sharp.Hal.Server.exe"), Path.Combine(dir, "Files", "Sharp.Hal.Server.exe"), true);
                 Directory.CreateDirectory(Path.Combine(dir, "services"));
 
                 Assert.Equal(0, Run(dir, "/REGEN /NOFILELOG"));
