@@ -72,6 +72,8 @@ namespace HalService.Tests
                 Assert.Equal(1, Run(dir, "/M /noreboot /S:" + status + " /NOFILELOG"));
                 Assert.Equal("FAIL", File.ReadAllText(status));
 
+                // taskset only narrows the processors: a machine with fewer than four can't pass the platform check.
+                if (Environment.ProcessorCount < 4) return;
                 // On four (and file version 12), the bundle's images go to the stand-in boards: the MCUs through their
                 // bootloader, which then run the flashed versions, the FPGA image to the NOR flash; the FPGA asks for the
                 // reboot, which is recorded.
