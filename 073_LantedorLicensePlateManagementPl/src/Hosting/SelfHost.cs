@@ -52,6 +52,26 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
         /// <param name="appBuilder">Application builder.</param>
         public void Configuration(IAppBuilder appBuilder)
         {
+            // Mono's HttpListener answers a POST or PUT that has neither Content-Length nor a chunked body with
+            // 411 and closes its response and connection, yet hands the request on: it runs as a bodyless request
+            // from an unknown caller, and its own answer goes nowhere (set on the closed response, it would throw
+            // where OWIN ends the request, and end the program).
+            appBuilder.Use(async (context, next) =>
+            {
+                var listenerContext = context.Get<System.Net.HttpListenerContext>(typeof(System.Net.HttpListenerContext).FullName);
+                if (listenerContext?.Response.StatusCode == 411)
+                {
+                    context.Request.RemoteIpAddress = null;
+                    context.Environment["server.IsLocal"] = false;
+                    context.Response.Body = System.IO.Stream.Null;
+                    context.Environment["owin.ResponseHeaders"] = new System.Collections.Generic.Dictionary<string, string[]>(System.StringComparer.OrdinalIgnoreCase);
+                    await next();
+                    context.Response.StatusCode = 0;
+                    context.Response.ReasonPhrase = null;
+                    return;
+                }
+                await next();
+            });
             appBuilder.Use(typeof(JwtAuthenticationMiddleware));
             appBuilder.Use(typeof(DigestAuthenticationMiddleware));
             appBuilder.Use(typeof(LocalHostWithoutAuthMiddleware));
