@@ -37,6 +37,7 @@ namespace PlateReading.Tests
         [Fact]
         public void TheLprCameraRunsTheAutoExposureOfItsExposureFile()
         {
+            Assert.DoesNotContain("Cannot find file VScanLpr", m_reader.Log);
             Assert.Contains("AutoExposure for Lpr Camera initialized with QualityBased", m_reader.Log);
             Assert.DoesNotContain("Error when sending to auto-exposure", m_reader.Log);
         }

@@ -48,7 +48,7 @@ namespace Lantedor.Deployer.Instructions
                     }
                 }
 
-                var sharpConfigPath = Path.Combine((string) state[KnownState.InstallationPath], @"PlateReader\Sharp.config");
+                var sharpConfigPath = Path.Combine((string) state[KnownState.InstallationPath], "PlateReader", "Sharp.config");
                 if (File.Exists(sharpConfigPath))
                 {
                     var sharpConfigFile = new ConfigFileReader(sharpConfigPath);

@@ -165,10 +165,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
 
             long totalSize = 0;
 
-            var gripDirectory = Path.Combine(GripCacheDir, @"LprInformation\");
+            var gripDirectory = Path.Combine(GripCacheDir, "LprInformation");
             totalSize += CalculateSize(gripDirectory, SearchOption.AllDirectories);
 
-            var speedDirectory = Path.Combine(GripCacheDir, @"CalibrationWithEstimatedPose\");
+            var speedDirectory = Path.Combine(GripCacheDir, "CalibrationWithEstimatedPose");
             totalSize += CalculateSize(speedDirectory, SearchOption.AllDirectories);
 
             if (totalSize > 10 * 1024 * 1024)
@@ -834,19 +834,19 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
 
             //GRIP
             var currentDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            var configuration = Path.Combine(currentDir.FullName, @"LPR\Config\");
+            var configuration = Path.Combine(currentDir.FullName, "LPR", "Config");
             Logger.Current.TraceEvent(TraceEventType.Verbose, 0, $"Diagnostic: Extracting LPR context files from '{configuration}'");
             Append(resultFiles, ExtractFiles(@"GRIP\LPR\Config", configuration, "*.config"));
 
             // Get AutoExposure
-            var autoExposure = Path.Combine(currentDir.FullName, @"Config\AutoExposure\");
+            var autoExposure = Path.Combine(currentDir.FullName, "Config", "AutoExposure");
             Logger.Current.TraceEvent(TraceEventType.Verbose, 0, $"Diagnostic: Extracting AutoExposure configuration from '{autoExposure}'");
             Append(resultFiles, ExtractFiles(@"GRIP\Config\AutoExposure", autoExposure, "*.xml"));
 
             Append(resultFiles, ExtractFiles(@"GRIP\Config\AutoExposure\Final", LogsDirectory, "Camera*.xml"));
 
             //LPR
-            var lpr = Path.Combine(currentDir.FullName, @"LPR\");
+            var lpr = Path.Combine(currentDir.FullName, "LPR");
             Logger.Current.TraceEvent(TraceEventType.Verbose, 0, $"Diagnostic: Extracting user changes from '{lpr}'");
             Append(resultFiles, ExtractFiles(@"GRIP\LPR", lpr, "*.config"));
             Append(resultFiles, ExtractFiles(@"GRIP\LPR", lpr, "*.log"));
@@ -855,17 +855,17 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
             Logger.Current.TraceEvent(TraceEventType.Verbose, 0, $"Diagnostic: Extracting extra LPR logs from '{LogsDirectory}'");
             Append(resultFiles, ExtractFiles(@"GRIP\Logs", LogsDirectory, "Auto Exposure*.log"));
 
-            var gripInformation = Path.Combine(GripCacheDir, @"VehicleDetection\");
+            var gripInformation = Path.Combine(GripCacheDir, "VehicleDetection");
             Logger.Current.TraceEvent(TraceEventType.Verbose, 0, $"Diagnostic: Extracting VehicleDetection calibration from {gripInformation}");
             Append(resultFiles, ExtractFiles(@"GRIP\VehicleDetection", gripInformation, @"*.*"));
 
             if (includeBigFiles)
             {
-                var gripDirectory = Path.Combine(GripCacheDir, @"LprInformation\");
+                var gripDirectory = Path.Combine(GripCacheDir, "LprInformation");
                 Logger.Current.TraceEvent(TraceEventType.Verbose, 0, $"Diagnostic: Extracting last 10 issues from '{gripDirectory}'");
                 Append(resultFiles, ExtractFiles(@"GRIP\LprInformation", gripDirectory, @"*.*", SearchOption.AllDirectories));
 
-                var speedDirectory = Path.Combine(GripCacheDir, @"CalibrationWithEstimatedPose\");
+                var speedDirectory = Path.Combine(GripCacheDir, "CalibrationWithEstimatedPose");
                 Logger.Current.TraceEvent(TraceEventType.Verbose, 0, $"Diagnostic: Extracting speed estimation from '{speedDirectory}'");
                 Append(resultFiles, ExtractFiles(@"GRIP\CalibrationWithEstimatedPose", speedDirectory, @"*.*", SearchOption.AllDirectories));
             }
@@ -1012,7 +1012,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
                 return resultFiles;
             }
 
-            var configurationPath = Path.Combine(currentDir.Parent.FullName, @"UpdaterService\");
+            var configurationPath = Path.Combine(currentDir.Parent.FullName, "UpdaterService");
             Logger.Current.TraceEvent(TraceEventType.Verbose, 0, $"Diagnostic: Extracting configuration file of the Updater Service in '{configurationPath}'");
             Append(resultFiles, ExtractFiles(@"UpdaterService\", configurationPath, "*.config"));
 

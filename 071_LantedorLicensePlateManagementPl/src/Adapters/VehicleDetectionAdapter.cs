@@ -66,7 +66,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
         /// Built once per process from the hardware layer's cache directory and shared by every
         /// adapter instance; passed to the detector as its calibration folder.
         /// </summary>
-        static readonly string s_CalibrationDir = Path.Combine(HardwareAbstractionFactory.Current.Directories.GripCacheDir, @"VehicleDetection\");
+        static readonly string s_CalibrationDir = Path.Combine(HardwareAbstractionFactory.Current.Directories.GripCacheDir, "VehicleDetection") + Path.DirectorySeparatorChar;
 
         /// <summary>
         /// Static, so all adapters share one frame counter that paces the detector's periodic state

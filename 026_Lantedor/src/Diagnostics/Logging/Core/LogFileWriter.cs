@@ -260,7 +260,7 @@ namespace Lantedor.Diagnostics.Logging.Core
                 {
                     // A null or empty folder falls back to a Logs subfolder of the application
                     // base directory.
-                    logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs\\");
+                    logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs") + Path.DirectorySeparatorChar;
                 }
                 else if (Directory.Exists(logPath) == false)
                 {
@@ -272,7 +272,7 @@ namespace Lantedor.Diagnostics.Logging.Core
             {
                 // Any exception while checking or creating the given folder also leads to that
                 // default.
-                logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs\\");
+                logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs") + Path.DirectorySeparatorChar;
             }
 
             // Ensure the directory exist.

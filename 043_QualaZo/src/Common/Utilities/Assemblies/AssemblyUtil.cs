@@ -31,7 +31,7 @@ namespace QualaZo.Common.Utilities.Assemblies
         public static string GetAssemblyPath(string assemblyFileName)
         {
             var thisAssembly = Assembly.GetExecutingAssembly();
-            return new[] { FullPath(thisAssembly, assemblyFileName), FullPath(thisAssembly, @"LPR\" + assemblyFileName), FullPath(thisAssembly, @"bin\" + assemblyFileName) }.FirstOrDefault(File.Exists);
+            return new[] { FullPath(thisAssembly, assemblyFileName), FullPath(thisAssembly, Path.Combine("LPR", assemblyFileName)), FullPath(thisAssembly, Path.Combine("bin", assemblyFileName)) }.FirstOrDefault(File.Exists);
         }
     }
 }
