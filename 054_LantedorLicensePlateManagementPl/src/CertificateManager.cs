@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Sharp.Interfaces;
@@ -59,7 +60,39 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Certificate
             }
 
             HttpApi.BindCertificate(certificate, httpPort);
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                BindForMonoHttpListener(thumbprint, httpPort);
+            }
+
             return HttpApi.IsPortBinded(certificate, httpPort);
+        }
+
+        // Mono's HttpListener serves an https port with <ApplicationData>/.mono/httplistener/<port>.cer and .pvk
+        // (the private key as a PVK blob), not with http.sys's binding; Mono's X509Store keeps no private key, so
+        // the key comes from the certificate's copy on disk.
+        private void BindForMonoHttpListener(string thumbprint, uint httpPort)
+        {
+            var certificate = new[] { GetCertificateFromFile(thumbprint) }.Concat(StoreNames.Keys.Select(t => GetCertificateFromFile(t)))
+                .FirstOrDefault(c => c != null && c.HasPrivateKey && c.Thumbprint == thumbprint);
+            if (certificate == null)
+            {
+                return;
+            }
+
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, httpPort + ".cer"), certificate.Export(X509ContentType.Cert));
+            var key = ((RSACryptoServiceProvider)certificate.PrivateKey).ExportCspBlob(true);
+            using (var pvk = new BinaryWriter(File.Create(Path.Combine(folder, httpPort + ".pvk"))))
+            {
+                foreach (var value in new uint[] { 0xb0b5f11e, 0, 1, 0, 0, (uint)key.Length })
+                {
+                    pvk.Write(value);
+                }
+
+                pvk.Write(key);
+            }
         }
 
         public void DeleteCertificate(string thumbprint)
@@ -152,6 +185,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Certificate
                 request.IPv6Addresses ?? new string[0], DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddYears(request.Validity), request.FriendlyName, KeySize);
             AddCertificateToStore(certificate, CertificateType.SelfSigned);
             ExportCertificateToDisk(certificate, CertificateType.SelfSigned);
+            // The unit's generated certificate, as the portal hands it out (generatedcertificate.cer).
+            WriteFile(CertificateType.Generated + ".cer", certificate.Export(X509ContentType.Cert));
             return certificate;
         }
 
