@@ -50,21 +50,6 @@ namespace PlateReaderWeb.Tests
             // This machine trusts it as a root, as a Windows unit's Trusted Root store would: Mono's TLS
             // takes its roots from Mono's own trust store (what cert-sync --user fills), not X509Store Root.
             UseMonoTrustStore("Import");
-            // Where http.sys takes the certificate bound to a port, Mono's HttpListener takes
-            // <config>/.mono/httplistener/<port>.cer and .pvk (the private key as a PVK blob).
-            var listenerStore = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
-            Directory.CreateDirectory(listenerStore);
-            File.WriteAllBytes(Path.Combine(listenerStore, HttpsPort + ".cer"), Certificate.Export(X509ContentType.Cert));
-            var key = ((RSACryptoServiceProvider)Certificate.PrivateKey).ExportCspBlob(true);
-            using (var pvk = new BinaryWriter(File.Create(Path.Combine(listenerStore, HttpsPort + ".pvk"))))
-            {
-                foreach (var value in new uint[] { 0xb0b5f11e, 0, 1, 0, 0, (uint)key.Length })
-                {
-                    pvk.Write(value);
-                }
-                pvk.Write(key);
-            }
-
             Start(HttpPort, HttpsPort, configuration =>
             {
                 configuration.PortalSecurityConfiguration.UseHttps = true;
@@ -138,11 +123,13 @@ namespace PlateReaderWeb.Tests
         {
             var properties = Send("GET", "portal/properties", Bearer());
             var certificate = Send("GET", "portal/certificate.cer?thumbprint=" + m_program.Certificate.Thumbprint);
+            var generated = Send("GET", "portal/generatedcertificate.cer");
 
             Assert.Contains("\"SerialNumber\":\"SIM0001\"", properties.Body);
             Assert.Contains("\"Lpr Camera, 320x240, -\"", properties.Body);
             Assert.Equal(200, certificate.Status);
             Assert.Equal(m_program.Certificate.RawData, certificate.BodyBytes);
+            Assert.Equal(m_program.Certificate.RawData, generated.BodyBytes);
         }
 
         [Fact]
@@ -161,6 +148,17 @@ namespace PlateReaderWeb.Tests
             }
             while (reads == "[]" && DateTime.Now < deadline);
             Assert.Matches("^\\[\\{\"PlateRead\":\"[A-Z0-9]+\"", reads);
+        }
+
+        [Fact]
+        public void ABodylessTriggerGetsTheListenersLengthRequiredYetReadsAndTheProgramKeepsServing()
+        {
+            var before = ReadCount();
+            var triggered = Send("PUT", "reads/trigger/cameraname/Lpr%20Camera", bodyless: true);
+
+            Assert.Equal(411, triggered.Status);
+            Assert.True(PlateReaderProgram.WaitUntil(() => ReadCount() > before, 30), m_program.Log);
+            Assert.Equal(200, Send("GET", "portal/properties", Bearer()).Status);
         }
 
         [Fact]
@@ -220,9 +218,11 @@ namespace PlateReaderWeb.Tests
             return "Authorization: Bearer " + new JwtSecurityTokenHandler().WriteToken(token);
         }
 
+        private static int ReadCount() => Newtonsoft.Json.Linq.JArray.Parse(Send("GET", "reads?$select=PlateRead", Bearer()).Body).Count;
+
         // Plain HTTP/1.1 (over TLS on the https port) from a chosen loopback address: from 127.0.0.2 the
         // program sees another machine's request (its own address is 127.0.0.1).
-        private static Response Send(string method, string path, string header = null, bool secure = true, IPAddress from = null)
+        private static Response Send(string method, string path, string header = null, bool secure = true, IPAddress from = null, bool bodyless = false)
         {
             using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {
@@ -238,7 +238,7 @@ namespace PlateReaderWeb.Tests
                 }
                 using (stream)
                 {
-                    var request = $"{method} /api/{path} HTTP/1.1\r\nHost: 127.0.0.1:{port}\r\n" + (header == null ? "" : header + "\r\n") + (method == "GET" ? "" : "Content-Length: 0\r\n") + "Connection: close\r\n\r\n";
+                    var request = $"{method} /api/{path} HTTP/1.1\r\nHost: 127.0.0.1:{port}\r\n" + (header == null ? "" : header + "\r\n") + (method == "GET" || bodyless ? "" : "Content-Length: 0\r\n") + "Connection: close\r\n\r\n";
                     var bytes = Encoding.ASCII.GetBytes(request);
                     stream.Write(bytes, 0, bytes.Length);
                     var received = new MemoryStream();
