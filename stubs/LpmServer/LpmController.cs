@@ -46,6 +46,7 @@ namespace LpmServer
             }
 
             Server.RegisteredUnits[unitId] = unitConnectionInfo.SerialNumber;
+            Console.WriteLine($"Registered unit {unitId} ({unitConnectionInfo.SerialNumber})");
             return new RegistrationResponseV1 { Failed = false, HttpErrorCode = 200, StopRetrying = false, UnitId = unitId };
         }
 
@@ -58,6 +59,7 @@ namespace LpmServer
             }
 
             Server.KeepAlives.Enqueue(keepAliveInfo.DateTime.GetValueOrDefault());
+            Console.WriteLine($"Keep-alive of unit {unitId} at {keepAliveInfo.DateTime}");
             return Ok(new KeepAliveResponseV1 { Failed = false, HttpErrorCode = 200 });
         }
 
@@ -89,6 +91,7 @@ namespace LpmServer
         [HttpGet, Route("api/v1/units/{unitId}/clock")]
         public ClockSyncResponseV1 GetClock(Guid unitId)
         {
+            Console.WriteLine($"Clock asked by unit {unitId}");
             return new ClockSyncResponseV1 { CurrentServerTimeUtc = DateTime.UtcNow, Failed = false, HttpErrorCode = 200 };
         }
 
@@ -101,6 +104,7 @@ namespace LpmServer
             }
 
             Server.Reads.Enqueue(readInfo);
+            Console.WriteLine($"Read {readInfo.PlateNumber} from unit {unitId} ({readInfo.SerialNumber})");
             return new ReadResponseV1 { Failed = false, HttpErrorCode = 200 };
         }
 
