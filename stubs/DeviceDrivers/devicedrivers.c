@@ -100,6 +100,21 @@ static int16_t board_temperature(void)
     return (int16_t)(milli * 256 / 1000);
 }
 
+/* The inputs Din0 and Din1 as the user sets them: the file $CMU_INPUTS_FILE, read on each query, holds one 0 or 1
+   per input, input 0 first ("1 0": input 0 set). Without the file an input keeps the last state set through the board. */
+static uint8_t input_state(int input)
+{
+    int states[2] = { board.io_state[0], board.io_state[1] };
+    const char *path = getenv("CMU_INPUTS_FILE");
+    FILE *f = path && *path ? fopen(path, "r") : NULL;
+    if (f) {
+        states[0] = states[1] = 0;   /* an input the file leaves out is clear */
+        for (int i = 0; i < 2 && fscanf(f, "%d", &states[i]) == 1; i++) { }
+        fclose(f);
+    }
+    return states[input] ? 1 : 0;
+}
+
 /* Returns the reply length, or -1 for a NACK. */
 static int cmu_reply(const uint8_t *p, int len, uint8_t cls, uint8_t type, uint8_t *out)
 {
@@ -124,7 +139,7 @@ static int cmu_reply(const uint8_t *p, int len, uint8_t cls, uint8_t type, uint8
         if (len < 1) return -1;
         switch (type) {
         case 0: if (len != 2) return -1; board.io_state[p[0]] = p[1]; return ack(out, 1, cls, type);
-        case 1: r[0] = p[0]; r[1] = board.io_state[p[0]]; return frame(out, cls, type, r, 2);
+        case 1: r[0] = p[0]; r[1] = p[0] < 2 ? input_state(p[0]) : board.io_state[p[0]]; return frame(out, cls, type, r, 2);
         case 2: if (len != 2) return -1; board.io_trigger[p[0]] = p[1]; return ack(out, 1, cls, type);
         case 3: r[0] = p[0]; r[1] = board.io_trigger[p[0]]; return frame(out, cls, type, r, 2);
         }
