@@ -1,6 +1,6 @@
 // Stand-in for the absent LPR engine (QualaZo.LPR.dll): no OCR. A frame reaches the engine as bare
 // grey pixels (the simulation imager keeps no file name on the way), so the frame is matched by its
-// pixels against the simulation images (SIMPATH, or the ImageFileDir of its simpath.json, and their
+// pixels against the simulation images (at their size or drawn at a camera sensor's; SIMPATH, or the ImageFileDir of its simpath.json, and their
 // sub-folders). The plate text comes from the sidecar text file beside the matched image
 // ("000001-[LPR].txt" beside "000001-[LPR].jpg"): one plate a line, "TEXT" or
 // "TEXT left top width height" (the plate's place in pixels; without it the plate is the whole
@@ -90,7 +90,8 @@ namespace QualaZo.LPR.Interop
             double bestFit = 0;
             foreach (var known in GetImages())
             {
-                if (known.Width != image.Width || known.Height != image.Height)
+                // A camera's frame may show the image at the sensor's size: the same shape is enough.
+                if (known.Width * image.Height != known.Height * image.Width)
                 {
                     continue;
                 }
@@ -120,7 +121,7 @@ namespace QualaZo.LPR.Interop
 
             foreach (var plate in best.Plates)
             {
-                var plateInfo = CreatePlateInfo(plate, (float)bestFit, timeStamp, timeSpan, image.Width, image.Height);
+                var plateInfo = CreatePlateInfo(plate, (float)bestFit, timeStamp, timeSpan, image.Width, image.Height, (double)image.Width / best.Width);
                 var region = FindRegion(regions, plateInfo.Rectangle);
                 if (region != null)
                 {
@@ -135,9 +136,11 @@ namespace QualaZo.LPR.Interop
             return imageInfo;
         }
 
-        private static PlateInfo CreatePlateInfo(SidecarPlate plate, float score, DateTime timeStamp, TimeSpan timeSpan, int width, int height)
+        private static PlateInfo CreatePlateInfo(SidecarPlate plate, float score, DateTime timeStamp, TimeSpan timeSpan, int width, int height, double scale)
         {
-            var rectangle = plate.Rectangle ?? new Rectangle(0, 0, width, height);
+            var rectangle = plate.Rectangle.HasValue
+                ? Rectangle.Round(new RectangleF((float)(plate.Rectangle.Value.X * scale), (float)(plate.Rectangle.Value.Y * scale), (float)(plate.Rectangle.Value.Width * scale), (float)(plate.Rectangle.Value.Height * scale)))
+                : new Rectangle(0, 0, width, height);
             rectangle.Intersect(new Rectangle(0, 0, width, height));
             var plateInfo = new PlateInfo(plate.Text, plate.Text, plate.Text.Select(c => score).ToArray())
             {
@@ -283,10 +286,10 @@ namespace QualaZo.LPR.Interop
             double error = 0;
             for (int y = 0; y < image.Height; y++)
             {
-                int row = y * image.Stride, knownRow = y * known.Width;
+                int row = y * image.Stride, knownRow = y * known.Height / image.Height * known.Width;
                 for (int x = 0; x < image.Width; x++)
                 {
-                    int i = knownRow + x;
+                    int i = knownRow + x * known.Width / image.Width;
                     double difference = image.Data[row + x]
                         - (weights[0] * known.RedPixels[i] + weights[1] * known.GreenPixels[i] + weights[2] * known.BluePixels[i] + weights[3]);
                     error += difference * difference;

@@ -8,13 +8,17 @@
  * each, the HiSPI receivers, the VDMA reset and halted bits. The sequencer keeps the commands it
  * is given and plays them at each frame; the buffer manager fills the ring buffers handed to
  * SetRingBuffer with frames (GetPair), 30 a second, synthetic or read from the files of the
- * QUANEVIK_FRAMES directory (raw bytes of the ring's buffer size), the LPR frame followed by the
+ * QUANEVIK_FRAMES directory (images, png/jpg/bmp, drawn grey at the sensor's size; other files raw
+ * bytes of the ring's buffer size; text files skipped), the LPR frame followed by the
  * sensor's embedded data lines. Return codes are Win32 error codes, 0 on success.
  */
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace Quanevik
@@ -101,6 +105,7 @@ namespace Quanevik
         private const int SensorMetadataBytes = 4 * 2 * SensorWidth;
         private const int ContextPixelBytes = SensorWidth * SensorHeight * 3 / 2;
         private const double ContextFullScaleExposureLines = 400.0;
+        private static readonly Dictionary<string, Tuple<DateTime, byte[]>> s_images = new Dictionary<string, Tuple<DateTime, byte[]>>();
         private static readonly I2CBus s_lprI2C = new I2CBus(0x80000, s_lprSensorRegisters);
         private static readonly I2CBus s_ctxI2C = new I2CBus(0x50000, s_ctxSensorRegisters);
         private const double FramePeriodTicks = TimeSpan.TicksPerSecond / 30.0;
@@ -381,8 +386,8 @@ namespace Quanevik
 
         /// <summary>
         /// Waits for the next frame (30 per second), writes it into the next buffer of the rings
-        /// and returns that buffer's index. The frame is the next file of QUANEVIK_FRAMES (raw
-        /// bytes, cut or zero-padded to the buffer size), or else a synthetic gradient that moves
+        /// and returns that buffer's index. The frame is the next file of QUANEVIK_FRAMES (an image
+        /// drawn grey, or raw bytes, cut or zero-padded to the buffer size), or else a synthetic gradient that moves
         /// with the frame count.
         /// </summary>
         public int GetPair(out uint bufferIndex, out uint pairId, out uint lag, out int lprTag, out bool didOverrun)
@@ -538,10 +543,12 @@ namespace Quanevik
             string directory = Environment.GetEnvironmentVariable("QUANEVIK_FRAMES");
             if (!string.IsNullOrEmpty(directory) && Directory.Exists(directory))
             {
-                var files = Directory.GetFiles(directory).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+                var files = Directory.GetFiles(directory).Where(f => !f.EndsWith(".txt", StringComparison.OrdinalIgnoreCase))
+                    .OrderBy(f => f, StringComparer.Ordinal).ToArray();
                 if (files.Length > 0)
                 {
-                    byte[] data = File.ReadAllBytes(files[frameNumber % files.Length]);
+                    string file = files[frameNumber % files.Length];
+                    byte[] data = IsImage(file) && buffer.Length >= SensorWidth * SensorHeight ? GreyImage(file) : File.ReadAllBytes(file);
                     Array.Clear(buffer, 0, buffer.Length);
                     Array.Copy(data, buffer, Math.Min(data.Length, buffer.Length));
                     return;
@@ -551,6 +558,45 @@ namespace Quanevik
             {
                 buffer[i] = (byte)(i + frameNumber);
             }
+        }
+
+        private static bool IsImage(string file)
+        {
+            return new[] { ".png", ".jpg", ".jpeg", ".bmp" }.Contains(Path.GetExtension(file).ToLowerInvariant());
+        }
+
+        /// <summary>
+        /// The image of a file as the sensor sees it: drawn at the sensor's size, one grey byte a pixel
+        /// (kept until the file changes).
+        /// </summary>
+        private static byte[] GreyImage(string file)
+        {
+            var time = File.GetLastWriteTimeUtc(file);
+            lock (s_images)
+            {
+                Tuple<DateTime, byte[]> cached;
+                if (s_images.TryGetValue(file, out cached) && cached.Item1 == time)
+                    return cached.Item2;
+            }
+            var grey = new byte[SensorWidth * SensorHeight];
+            using (var image = Image.FromFile(file))
+            using (var bitmap = new Bitmap(SensorWidth, SensorHeight, PixelFormat.Format24bppRgb))
+            {
+                using (var graphics = Graphics.FromImage(bitmap))
+                    graphics.DrawImage(image, 0, 0, SensorWidth, SensorHeight);
+                var data = bitmap.LockBits(new Rectangle(0, 0, SensorWidth, SensorHeight), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                var row = new byte[data.Stride];
+                for (int y = 0; y < SensorHeight; y++)
+                {
+                    Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, data.Stride);
+                    for (int x = 0; x < SensorWidth; x++)
+                        grey[y * SensorWidth + x] = (byte)((29 * row[3 * x] + 150 * row[3 * x + 1] + 77 * row[3 * x + 2]) >> 8);
+                }
+                bitmap.UnlockBits(data);
+            }
+            lock (s_images)
+                s_images[file] = Tuple.Create(time, grey);
+            return grey;
         }
 
         public void SetSequencerRunOnceCommands(IReadOnlyList<SequencerCommand> commands, bool append)

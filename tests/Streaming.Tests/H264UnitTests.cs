@@ -51,7 +51,7 @@ namespace Streaming.Tests
                     UseShellExecute = false,
                     RedirectStandardOutput = true
                 });
-                var image = new byte[640 * 480 * 3 / 2];
+                var image = new byte[1280 * 960 * 3 / 2];
                 ulong number = 0;
                 bool sent = false, checkedStatus = false;
                 while (!probe.WaitForExit(60))
@@ -70,7 +70,7 @@ namespace Streaming.Tests
                 }
                 Assert.True(sent);
                 Assert.True(checkedStatus, "the encoder never reported a frame");
-                Assert.Equal("stream|codec_name=h264|width=640|height=480", probe.StandardOutput.ReadToEnd().Trim());
+                Assert.Equal("stream|codec_name=h264|width=1280|height=960", probe.StandardOutput.ReadToEnd().Trim());
                 unit.Stop();
             }
         }

@@ -60,7 +60,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
                 {
                     throw new Exception("Cannot find directory where to load the exposure settings.");
                 }
-                string exposureDirectory = Path.Combine(executionDirectory, "Config\\AutoExposure");
+                string exposureDirectory = Path.Combine(executionDirectory, "Config", "AutoExposure");
                 configFilePath = Path.Combine(exposureDirectory, configFilename + ".xml");
                 if (!File.Exists(configFilePath))
                 {

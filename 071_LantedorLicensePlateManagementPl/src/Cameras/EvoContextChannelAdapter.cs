@@ -27,7 +27,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
 
         #region Methods
         public EvoContextChannelAdapter(IContextCameraChannel contextCameraChannel)
-            : base(contextCameraChannel, PixelFormatEnum.Mono8)
+            : base(contextCameraChannel, PixelFormatEnum.Nv12)
         {
             m_contextCameraChannel = contextCameraChannel;
         }

@@ -59,6 +59,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
             {
                 switch (hardwareConfiguration.SharpType)
                 {
+                    case SharpType.VScan:
                     case SharpType.QuaneVik:
                         GenerateSharpVCameras(userConfiguration, hardwareConfiguration, ref cameraSettings);
                         break;

@@ -75,7 +75,7 @@ namespace EvoInterfaceControl.ContextControl.AutoExposure
                 }
             }
 
-            VerboseLog?.LogDebug(Log.LogSource, $"[ContextAutoExposure] mean luma {metaData.CorrectedMeanLuma:F1}, change {relativeChange:F3}, next {CurrentExposure}", null);
+            VerboseLog?.LogPerformance(Log.LogSource, $"[ContextAutoExposure] mean luma {metaData.CorrectedMeanLuma:F1}, change {relativeChange:F3}, next {CurrentExposure}");
             RequestExposure(irisCommand);
         }
 
