@@ -10,7 +10,7 @@
  * SetRingBuffer with frames (GetPair), 30 a second, synthetic or read from the files of the
  * QUANEVIK_FRAMES directory (images, png/jpg/bmp, drawn grey at the sensor's size; other files raw
  * bytes of the ring's buffer size; text files skipped), the LPR frame followed by the
- * sensor's embedded data lines. Return codes are Win32 error codes, 0 on success.
+ * sensor's embedded data lines (with the board's inputs of $CMU_INPUTS_FILE). Return codes are Win32 error codes, 0 on success.
  */
 using System;
 using System.Collections.Generic;
@@ -411,7 +411,10 @@ namespace Quanevik
             lock (s_lock)
             {
                 if (lprRing[bufferIndex].Length == SensorWidth * SensorHeight + SensorMetadataBytes)
+                {
                     WriteEmbeddedData(lprRing[bufferIndex], SensorWidth * SensorHeight, s_lprSensorRegisters);
+                    WriteInputPins(lprRing[bufferIndex], SensorWidth * SensorHeight);
+                }
                 if (ctxRing != null && ctxRing[bufferIndex].Length == ContextPixelBytes + SensorMetadataBytes)
                     FillContextFrame(ctxRing[bufferIndex], s_ctxSensorRegisters);
                 else if (ctxRing != null)
@@ -482,6 +485,24 @@ namespace Quanevik
                 WriteEmbeddedByte(frame, metadataOffset + index, (byte)(register.Value >> 8));
                 WriteEmbeddedByte(frame, metadataOffset + index + 4, (byte)register.Value);
             }
+        }
+
+        /// <summary>
+        /// The FPGA stamps the unit's two inputs into the LPR frame's header, active low, in bits 5 and 6
+        /// of its second data byte. They are the board's inputs as its stand-in reads them: the file
+        /// $CMU_INPUTS_FILE, one 0 or 1 per input (input 0 first); without it, both clear.
+        /// </summary>
+        private static void WriteInputPins(byte[] frame, int metadataOffset)
+        {
+            var states = new[] { false, false };
+            string path = Environment.GetEnvironmentVariable("CMU_INPUTS_FILE");
+            if (!string.IsNullOrEmpty(path) && File.Exists(path))
+            {
+                var fields = File.ReadAllText(path).Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < states.Length && i < fields.Length; i++)
+                    states[i] = fields[i] != "0";
+            }
+            frame[metadataOffset + 13] |= (byte)((states[0] ? 0 : 0x20) | (states[1] ? 0 : 0x40));
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace PlateReading.Tests
             var hal = Path.Combine(s_repo, "065_LantedorSharpHal", "bin", s_bin.Parent.Name, "net48");
             var script =
                 "hostname SHARP-TEST && ip link set lo up && ip link add I210 type veth peer name halpse0 && ip link set halpse0 up && ip link set I210 up && " +
-                $"(cd '{hal}' && CMU_INPUTS_FILE='{inputs}' PATH='{s_repo}/stubs/HalTools':$PATH mono-service --no-daemon -l:'{work}/hal.lock' -m:SharpHal Sharp.Hal.Server.exe > '{work}/hal.log' 2>&1 &) && " +
+                $"export CMU_INPUTS_FILE='{inputs}' && (cd '{hal}' && PATH='{s_repo}/stubs/HalTools':$PATH mono-service --no-daemon -l:'{work}/hal.lock' -m:SharpHal Sharp.Hal.Server.exe > '{work}/hal.log' 2>&1 &) && " +
                 $"cd '{s_bin.FullName}' && QUANEVIK_FRAMES='{s_bin.FullName}/SIMPATH/LPR' exec mono-service --no-daemon -d:'{s_bin.FullName}' -l:'{work}/pr.lock' Sharp.PlateReader.exe > '{log}' 2>&1";
             // Own UTS, network and process namespaces: the unit's host name, its ports and I210; everything ends with the unshare.
             var start = new ProcessStartInfo("unshare", "--uts --net --pid --mount --mount-proc --fork --kill-child sh -c \"" + script + "\"")
