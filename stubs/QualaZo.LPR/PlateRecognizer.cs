@@ -1,7 +1,7 @@
 // Stand-in for the absent LPR engine (QualaZo.LPR.dll): no OCR. A frame reaches the engine as bare
 // grey pixels (the simulation imager keeps no file name on the way), so the frame is matched by its
-// pixels against the simulation images (at their size or drawn at a camera sensor's; SIMPATH, or the ImageFileDir of its simpath.json, and their
-// sub-folders). The plate text comes from the sidecar text file beside the matched image
+// pixels against the simulation images, at their size or drawn at a camera sensor's (SIMPATH, or the
+// ImageFileDir of its simpath.json, and their sub-folders). The plate text comes from the sidecar text file beside the matched image
 // ("000001-[LPR].txt" beside "000001-[LPR].jpg"): one plate a line, "TEXT" or
 // "TEXT left top width height" (the plate's place in pixels; without it the plate is the whole
 // image). An image without a sidecar, or a frame that matches no image, gives no plate.
