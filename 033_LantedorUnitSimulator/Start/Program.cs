@@ -2,7 +2,7 @@
  * Starts simulated units: Lantedor.UnitSimulator.Start.exe [count] [units XML]. The units XML
  * defaults to SimulatorFiles/ConfigFiles/Units.xml beside the program (SimulatorHelper makes that
  * folder the current directory, so paths in the XML are relative to the program). Each unit's HTTP
- * and RTSP ports are printed; the units run until Ctrl+C.
+ * and RTSP ports (and its serial ports' TCP ports) are printed; the units run until Ctrl+C.
  */
 using System;
 using System.Threading;
@@ -29,7 +29,8 @@ namespace Lantedor.UnitSimulator.Start
                 foreach (Unit unit in units)
                 {
                     unit.EventLogger += (sender, log) => Console.WriteLine("{0}: {1} {2}", unit.Name, log.Severity, log.Line);
-                    Console.WriteLine("{0}: HTTP port {1}, RTSP port {2}", unit.Name, unit.UnitConfig.Port, unit.UnitConfig.RtspPort);
+                    Console.WriteLine("{0}: HTTP port {1}, RTSP port {2}, serial TCP ports {3}", unit.Name, unit.UnitConfig.Port, unit.UnitConfig.RtspPort,
+                        string.Join(" ", unit.XMLConfig.GetSerialPortTcpPorts()));
                 }
                 Console.WriteLine("Running; Ctrl+C stops.");
                 stop.WaitOne();

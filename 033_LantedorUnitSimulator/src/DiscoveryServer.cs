@@ -31,7 +31,10 @@ namespace Lantedor.UnitSimulator
             lock (m_listenerLock)
             {
                 m_discoveryListen = true;
-                var localAddr = NicUtilities.IP.Address;
+                // Bound to every address: a socket bound to the NIC's own address receives no
+                // broadcast probe on Linux. The units share the port (ReuseAddress), and each
+                // receives a broadcast probe.
+                var localAddr = NicUtilities.UseIPv4 ? IPAddress.Any : IPAddress.IPv6Any;
                 EndPoint ep = new IPEndPoint(localAddr, 48879);
 
                 m_listener = new Socket(NicUtilities.UseIPv4 ? AddressFamily.InterNetwork : AddressFamily.InterNetworkV6,

@@ -51,6 +51,7 @@ namespace Lantedor.UnitSimulator
             InputPins = new List<InputPin>();
             OutputPins = new List<OutputPin>();
             PTZs = new List<PTZ>();
+            SerialPorts = new List<SerialPort>();
         }
 
         public static Dispatcher MasterDispatcher
@@ -79,6 +80,8 @@ namespace Lantedor.UnitSimulator
         public List<OutputPin> OutputPins { get; private set; }
 
         public List<PTZ> PTZs { get; private set; }
+
+        public List<SerialPort> SerialPorts { get; private set; }
 
         public Storage Storage { get; private set; }
 
@@ -154,6 +157,14 @@ namespace Lantedor.UnitSimulator
                     SetConfigValue(string.Format("AudioInput.{0}.Rtsp.Port", input), config.RtspPort.ToString());
                 }
             }
+            if (config.SerialPassTruStartPort > 0)
+            {
+                // The unit's serial ports pass through TCP ports from its start port up.
+                for (int port = 1; port <= XMLConfig.GetSerialPortTcpPorts().Count; port++)
+                {
+                    SetConfigValue(string.Format("SerialPort.{0}.Port", port), (config.SerialPassTruStartPort + port - 1).ToString());
+                }
+            }
 
             m_eventStreamHandler = new EventStreamHandler(this, new Logger("Events", m_logger));
             m_eventStreamHandler.LogEvent += OnEntityLog;
@@ -178,7 +189,20 @@ namespace Lantedor.UnitSimulator
             {
                 var ptz = new PTZ((uint)i, XMLConfig);
                 ptz.EventLogger += OnEntityLog;
+                ptz.PTZPositionEvent += (sender, e) =>
+                {
+                    var position = ((PTZ.PTZPositionEventArgs)e).Position;
+                    RaiseUnitEvent(EventStream.EventType.PTZEVENT, (int)ptz.EntityNumber, new PTZEvent(ptz.EntityNumber, position.Pan, position.Tilt, position.Zoom));
+                };
                 PTZs.Add(ptz);
+            }
+            List<ushort> serialTcpPorts = XMLConfig.GetSerialPortTcpPorts();
+            for (int i = 1; i <= serialTcpPorts.Count; i++)
+            {
+                var serialPort = new SerialPort(i, this, serialTcpPorts[i - 1]);
+                serialPort.SerialPortEvent += (sender, e) =>
+                    RaiseUnitEvent(EventStream.EventType.SERIALPORTEVENT, serialPort.EntityNbr, new SerialPortEvent(serialPort.EntityNbr, ((SerialPort.SerialPortEventArgs)e).State));
+                SerialPorts.Add(serialPort);
             }
             if (XMLConfig.GetStorageSupported())
             {
@@ -200,6 +224,16 @@ namespace Lantedor.UnitSimulator
                     var args = (VideoInput.VideoAnalyticsEventArgs)e;
                     RaiseUnitEvent(EventStream.EventType.VIDEOINPUTANALYTICS, input.EntityNbr, new VideoInputAnalyticsEvent(input.EntityNbr, args.EventType, args.Value));
                 };
+                input.TamperingEventHandler += (sender, e) =>
+                    RaiseUnitEvent(EventStream.EventType.TAMPERING, input.EntityNbr, new TamperingEvent(input.EntityNbr));
+                foreach (Roi roi in input.Rois)
+                {
+                    roi.RoiMotionStateChanged += (sender, e) =>
+                    {
+                        var args = (Roi.MotionEventArgs)e;
+                        RaiseUnitEvent(EventStream.EventType.MOTIONEVENT, input.EntityNbr, new MotionEvent(input.EntityNbr, roi.RoiNbr, args.State, args.Level));
+                    };
+                }
                 input.CustomEvent += OnCustomEvent;
                 VideoInputs.Add(input);
             }
@@ -209,7 +243,10 @@ namespace Lantedor.UnitSimulator
             }
             for (int i = 1; i <= XMLConfig.GetAudioInputCount(); i++)
             {
-                AudioInputs.Add(new AudioInput(i, this));
+                var input = new AudioInput(i, this);
+                input.AudioAlarmEventHandler += (sender, e) =>
+                    RaiseUnitEvent(EventStream.EventType.AUDIOALARM, input.EntityNbr, new AudioAlarmEvent(input.EntityNbr));
+                AudioInputs.Add(input);
             }
             for (int i = 1; i <= XMLConfig.GetAudioOutputCount(); i++)
             {
@@ -234,6 +271,10 @@ namespace Lantedor.UnitSimulator
         public void Start()
         {
             m_httpServer.Start(UnitConfig.Port, XMLConfig.GetHttpsSupported());
+            foreach (var serialPort in SerialPorts)
+            {
+                serialPort.Open();
+            }
             if (m_discoveryServer != null)
             {
                 m_discoveryServer.Start();
@@ -253,6 +294,10 @@ namespace Lantedor.UnitSimulator
                 m_discoveryServer.Stop();
             }
             m_httpServer.Stop();
+            foreach (var serialPort in SerialPorts)
+            {
+                serialPort.Close();
+            }
             m_eventStreamHandler.Stop();
         }
 
@@ -578,6 +623,21 @@ namespace Lantedor.UnitSimulator
                     break;
                 case SimulatorCommand.ActionType.StorageEnabledEvent when Storage != null:
                     Storage.TriggerEnabledEvent(command.StringValue);
+                    break;
+                case SimulatorCommand.ActionType.Motion when index >= 0 && index < VideoInputs.Count && command.Roi >= 0 && command.Roi < VideoInputs[index].Rois.Count:
+                    VideoInputs[index].Rois[command.Roi].Level = command.IntValue;
+                    break;
+                case SimulatorCommand.ActionType.TamperingEvent when index >= 0 && index < VideoInputs.Count:
+                    VideoInputs[index].Tampering = command.IntValue == 1 ? TamperingState.ON : TamperingState.OFF;
+                    break;
+                case SimulatorCommand.ActionType.AudioAlarmEvent when index >= 0 && index < AudioInputs.Count:
+                    AudioInputs[index].AudioAlarm = command.IntValue == 1 ? AudioAlarmState.ON : AudioAlarmState.OFF;
+                    break;
+                case SimulatorCommand.ActionType.SerialPortEvent when index >= 0 && index < SerialPorts.Count:
+                    SerialPorts[index].TriggerSerialPortEvent(command.StringValue);
+                    break;
+                case SimulatorCommand.ActionType.SerialData when index >= 0 && index < SerialPorts.Count:
+                    SerialPorts[index].OnSimulatedSerialData(command.Context);
                     break;
                 default:
                     throw new NotSupportedException("The unit has no entity for " + command.Action);

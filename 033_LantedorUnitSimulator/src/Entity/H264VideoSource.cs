@@ -177,9 +177,31 @@ namespace Lantedor.UnitSimulator.Entity
 
         /// <summary>
         /// Set to 30 in the constructor and used by the reader, the leaky bucket, fixed-rate pacing
-        /// and the delay bounds in PrepareNextFrame.
+        /// and the delay bounds in PrepareNextFrame. Setting it later (the unit's configured rate)
+        /// reopens the reader and re-rates the bucket, so the frame times follow it.
         /// </summary>
-        public override int FrameRate { get; set; }
+        public override int FrameRate
+        {
+            get { return m_frameRate; }
+            set
+            {
+                lock (m_internalLock)
+                {
+                    m_frameRate = value;
+                    if (m_h264File != null)
+                    {
+                        OpenFile();
+                        LeakyBucket.Reconfigure(m_h264File.GetKeyFrameInterval(), m_h264File.GetBitRate(), 1, value);
+                        if (m_isRunning)
+                        {
+                            SetEnumeratorAtBeginningOfFile(true);
+                        }
+                    }
+                }
+            }
+        }
+
+        private int m_frameRate;
 
         public override int SamplingRate { get; set; }
         public override int BitsPerSample { get; set; }
@@ -419,6 +441,7 @@ namespace Lantedor.UnitSimulator.Entity
         {
             if (m_h264File != null)
             {
+                ((IDisposable)m_h264File).Dispose();
                 m_h264File = null;
             }
             if (null != m_memoryBufferPool)

@@ -265,7 +265,7 @@ namespace Lantedor.UnitSimulator.Entity
         private void OnEncoderNewImage(IntPtr framePtr, int framelenth, ulong frameStamp)
         {
             bool success = true;
-            h264Frame = new H264Frame(framePtr, framelenth, new TimeSpan((long)frameStamp), m_memoryBufferPool, FrameRate, 1);
+            h264Frame = new H264Frame(framePtr, framelenth, TimeSpan.FromTicks((long)frameStamp * TimeSpan.TicksPerSecond / FrameRate), m_memoryBufferPool, FrameRate, 1);
             // Converts the image number to 90 kHz RTP time: frame 50 at 25 fps gives 50 * 90000 /
             // 25 = 180000.
             m_rtpTimestamp = (uint)(((ulong)frameStamp * 90000) / Convert.ToUInt64(FrameRate));

@@ -26,6 +26,9 @@ namespace Lantedor.UnitSimulator.Entity {
         // Used for the physical serial COM port connection
         private System.IO.Ports.SerialPort m_serialPort;
 
+        // Under Mono on Unix, the device file when SerialPort can't open the device (a pseudo-terminal has no modem lines)
+        private System.IO.FileStream m_unixPort;
+
         private bool _Closing; //used to determine if the simulator is shuting down or not
 
         public event EventHandler SerialPortEvent;
@@ -55,7 +58,12 @@ namespace Lantedor.UnitSimulator.Entity {
 
                 var availablePorts = new List<string>(System.IO.Ports.SerialPort.GetPortNames());
                 if (availablePorts.Contains(m_serialPort.PortName)) {
-                    m_serialPort.Open();
+                    try {
+                        m_serialPort.Open();
+                    } catch (System.IO.IOException) when (Environment.OSVersion.Platform == PlatformID.Unix) {
+                        OpenUnixPort(m_serialPort.PortName);
+                        return true;
+                    }
                 }
 
             } catch (Exception e) {
@@ -65,6 +73,11 @@ namespace Lantedor.UnitSimulator.Entity {
 
             if (m_serialPort.IsOpen) {
                 m_serialPort.DataReceived += new SerialDataReceivedEventHandler(OnSerialPortDataReceived);
+                if (Environment.OSVersion.Platform == PlatformID.Unix) {
+                    // Mono never raises DataReceived: the same handler polls the port on a thread of its own.
+                    var port = m_serialPort;
+                    new Thread(() => { while (port == m_serialPort && port.IsOpen) OnSerialPortDataReceived(port, null); }) { IsBackground = true }.Start();
+                }
                 return true;
             }
 
@@ -72,10 +85,33 @@ namespace Lantedor.UnitSimulator.Entity {
         }
 
 
+        private void OpenUnixPort(string portName) {
+            var port = new System.IO.FileStream(portName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite, 1);
+            m_unixPort = port;
+            new Thread(() => {
+                byte[] inData = new byte[SERIAL_PORT_READ_BUFFERSIZE];
+                int countRead;
+                try {
+                    while ((countRead = port.Read(inData, 0, inData.Length)) > 0 && port == m_unixPort) {
+                        try {
+                            _ConnectedSocket.Send(inData, 0, countRead, SocketFlags.None);
+                        } catch (Exception) {
+                        }
+                    }
+                } catch (Exception) {
+                    // a port closed by CloseSerialPortConnection ends its reader
+                }
+            }) { IsBackground = true }.Start();
+        }
+
         private bool CloseSerialPortConnection() {
             bool success = true;
 
             try {
+                if (m_unixPort != null) {
+                    m_unixPort.Dispose();
+                    m_unixPort = null;
+                }
                 if (m_serialPort != null && m_serialPort.IsOpen) {
                     //make sure we are no longer listenning any more
                     m_serialPort.DataReceived -= new SerialDataReceivedEventHandler(OnSerialPortDataReceived);
@@ -305,6 +341,8 @@ namespace Lantedor.UnitSimulator.Entity {
                 try {
                     if (m_serialPort != null && m_serialPort.IsOpen)
                         m_serialPort.Write(data, 0, numBytes);
+                    else if (m_unixPort != null)
+                        m_unixPort.Write(data, 0, numBytes);
                 } catch (SocketException) {
                 }
             }

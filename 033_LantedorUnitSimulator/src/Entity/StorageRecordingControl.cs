@@ -47,7 +47,7 @@ namespace Lantedor.UnitSimulator.Entity
 
 			cmd.Context.Response.Status = (bodyResponse.Length > 0) ? Common.Http.HttpResponseStatusCodes.OK : Common.Http.HttpResponseStatusCodes.NoContent;
 			cmd.Context.Response.SetBody(SimulatorHelper.ContentTypeTextPlain, bodyResponse);
-			cmd.Context.Close();
+			// Not closed here: the unit answers 400 on a false result, and the server closes.
 
 			return result;
 		}
