@@ -19,7 +19,7 @@ namespace Streaming.Tests
         private readonly SimulatedUnits m_units = new SimulatedUnits();
 
         public SimulatedUnitFixture()
-            : this("sample.h264", path => MakeVideo("-c:v libx264 -profile:v baseline -g 25 -bf 0 -pix_fmt yuv420p -f h264", path))
+            : this("sample.h264", path => MakeVideo("-c:v libx264 -x264-params aud=1 -profile:v baseline -g 25 -bf 0 -pix_fmt yuv420p -f h264", path))
         {
         }
 
@@ -102,6 +102,8 @@ namespace Streaming.Tests
             Assert.Equal("VideoInput.1.Brightness=77\r\n", m_fixture.Http("/api/param.cgi?req=VideoInput.1.Brightness"));
             Assert.Equal("77", m_fixture.Unit.XMLConfig.GetValue("VideoInput.1.Brightness"));
             Assert.Equal("VideoInput.1.RecordingState=Started", m_fixture.Http("/api/storagecontrol.cgi?Command=StartRecording&VideoInputNum=1"));
+            var noInput = Assert.Throws<WebException>(() => m_fixture.Http("/api/storagecontrol.cgi?Command=StartRecording&VideoInputNum=9"));
+            Assert.Equal(HttpStatusCode.BadRequest, ((HttpWebResponse)noInput.Response).StatusCode);
             Assert.Contains("<SequenceId>1_1</SequenceId>", m_fixture.Http("/api/storage.cgi?req=SequenceSearch",
                 "<SequenceSearchRequest><VideoInputNum>1</VideoInputNum><TimeSpan><StartTime /><EndTime /></TimeSpan><MaxResults /></SequenceSearchRequest>"));
         }
@@ -112,7 +114,7 @@ namespace Streaming.Tests
             using (var client = new TcpClient("127.0.0.1", m_fixture.Unit.UnitConfig.Port))
             {
                 NetworkStream stream = client.GetStream();
-                byte[] request = Encoding.ASCII.GetBytes("GET /api/events.cgi?InputPin:1=on&StorageStatus=on HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                byte[] request = Encoding.ASCII.GetBytes("GET /api/events.cgi?InputPin:1=on&StorageStatus=on&Tampering=on HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
                 stream.Write(request, 0, request.Length);
                 string received = ReadUntil(stream, "EventStreamId=");
                 Assert.StartsWith("HTTP/1.1 200", received);
@@ -123,6 +125,9 @@ namespace Streaming.Tests
 
                 m_fixture.Http("/simulator.cgi?action=StorageStatusEvent&Status=full");
                 Assert.Contains("<StorageStatus Status=\"full\" />", ReadUntil(stream, "<StorageStatus"));
+
+                m_fixture.Http("/simulator.cgi?action=TamperingEvent&EntityNbr=1&State=on");
+                Assert.Contains("<Tampering EntityNbr=\"1\" />", ReadUntil(stream, "<Tampering"));
             }
         }
 
@@ -160,25 +165,72 @@ namespace Streaming.Tests
             }
         }
 
+        [Fact]
+        public void BroadcastDiscoveryRequestIsAnsweredByEveryUnit()
+        {
+            using (var second = new SimulatedUnits())
+            using (var client = new UdpClient(new IPEndPoint(NicUtilities.IP.Address, 0)))
+            {
+                second.CreateUnits(1, Path.Combine(m_fixture.Folder, "Units.xml"));
+                int port = ((IPEndPoint)client.Client.LocalEndPoint).Port;
+                byte[] request = Encoding.ASCII.GetBytes("<DiscoveryRequest><IpAddress>" + NicUtilities.IP.Address + "</IpAddress><Port>" + port +
+                                                         "</Port><ConnectionType>broadcast_udp</ConnectionType></DiscoveryRequest>\r\n\r\n");
+                client.EnableBroadcast = true;
+                client.Client.ReceiveTimeout = 5000;
+                // The loopback's broadcast address: the probe stays on this machine.
+                client.Send(request, request.Length, new IPEndPoint(IPAddress.Parse("127.255.255.255"), 48879));
+                var replies = new List<string>();
+                IPEndPoint from = null;
+                while (replies.Count < 2)
+                {
+                    replies.Add(Encoding.ASCII.GetString(client.Receive(ref from)));
+                }
+                Assert.Contains(replies, reply => reply.Contains("<MacAddress>" + m_fixture.Unit.UnitConfig.MAC + "</MacAddress>"));
+                Assert.Contains(replies, reply => reply.Contains("<MacAddress>" + second[0].UnitConfig.MAC + "</MacAddress>"));
+            }
+        }
+
         [Theory]
         [InlineData("tcp")]
         [InlineData("udp")]
         [InlineData("http")]
-        public void RtspStreamOfTheH264FileIsAcceptedByFfprobe(string transport)
+        public void RtspStreamOfTheH264FileGivesDistinctFramesAtTheUnitsRate(string transport)
         {
             // RTSP over HTTP is tunnelled through the unit's HTTP server.
             int port = transport == "http" ? m_fixture.Unit.UnitConfig.Port : m_fixture.RtspPort;
-            Assert.Equal("stream|codec_name=h264|width=320|height=240", Probe(port, transport));
+            AssertDistinctFramesAt25Fps(port, transport);
         }
 
-        [Fact]
-        public void RtspStreamOfAnNv12FileIsEncodedAndAcceptedByFfprobe()
+        [Theory]
+        [InlineData("tcp")]
+        [InlineData("udp")]
+        public void RtspStreamOfAnNv12FileIsEncodedIntoDistinctFramesAtTheUnitsRate(string transport)
         {
             using (var nv12Unit = new SimulatedUnitFixture("sample.nv12", path => SimulatedUnitFixture.MakeVideo("-pix_fmt nv12 -f rawvideo", path)))
             {
                 // A longer analysis: under load the encoder's first key frame (with the in-band SPS)
                 // can come after ffprobe's default 5 s, and the SDP's fixed SPS would be reported.
-                Assert.Equal("stream|codec_name=h264|width=320|height=240", Probe(nv12Unit.RtspPort, "tcp", "-analyzeduration 20000000"));
+                AssertDistinctFramesAt25Fps(nv12Unit.RtspPort, transport, "-analyzeduration 20000000");
+            }
+        }
+
+        /// <summary>
+        /// Decodes frames of the stream: each picture differs from the others (testsrc moves) and
+        /// their times advance by whole frames of the unit's 25 fps (3600 of the 90 kHz clock; the
+        /// first frame's time may repeat, a frame may be dropped).
+        /// </summary>
+        private static void AssertDistinctFramesAt25Fps(int rtspPort, string transport, string options = "")
+        {
+            string[] frames = SimulatedUnitFixture.Run("timeout", "60 ffmpeg -v error " + options + " -rtsp_transport " + transport +
+                    " -i rtsp://127.0.0.1:" + rtspPort + "/VideoInput/1/h264/1 -frames:v 12 -enc_time_base -1 -fps_mode passthrough -f framemd5 -")
+                .Split('\n').Where(line => line.StartsWith("0,")).ToArray();
+            Assert.Equal(12, frames.Length);
+            Assert.Equal(12, frames.Select(line => line.Split(',')[5]).Distinct().Count());
+            long[] times = frames.Skip(1).Select(line => long.Parse(line.Split(',')[2].Trim())).ToArray();
+            for (int i = 1; i < times.Length; i++)
+            {
+                long step = times[i] - times[i - 1];
+                Assert.True(step >= 3598 && Math.Abs(step - Math.Round(step / 3600.0) * 3600) <= 2, "frame times " + string.Join(" ", times));
             }
         }
 

@@ -373,6 +373,13 @@ namespace Lantedor.UnitSimulator.Entity
         {
             lock (m_internalLock)
             {
+                // The server starts the source on each viewer's PLAY: a running source goes on for
+                // the next viewer (a second frame task chain would double the rate).
+                if (m_isRunning)
+                {
+                    return;
+                }
+
                 // Passing true captures the first frame's RTP timestamp and aligns the stopwatch
                 // reference with that frame's recorded elapsed time.
                 SetEnumeratorAtBeginningOfFile(true);

@@ -323,8 +323,15 @@ namespace Lantedor.UnitSimulator.Entity
         /// </summary>
         public override void Start()
         {
+            lock (m_startStopLock)
             lock (m_internalLock)
             {
+                // The server starts the source on each viewer's PLAY: a running source goes on for
+                // the next viewer (a second encoder handler would send every image twice).
+                if (m_isRunning)
+                {
+                    return;
+                }
                 OpenFile();
 
                 if (useLeakyBucket)
@@ -359,46 +366,49 @@ namespace Lantedor.UnitSimulator.Entity
         /// </summary>
         public override void Stop()
         {
-            for (int i = 0; i < NBuffers * 1000 / FrameRate; i++)
+            // A viewer's PLAY that comes while the last one's stop drains the encoder waits for it.
+            lock (m_startStopLock)
             {
-                int ret = 0; int free = 0;
-                free = h264Encoder.GetFreeBufferCount(out free);
-                if (free == NBuffers)
+                for (int i = 0; i < NBuffers * 1000 / FrameRate; i++)
                 {
-                    break;
+                    int ret = 0; int free = 0;
+                    free = h264Encoder.GetFreeBufferCount(out free);
+                    if (free == NBuffers)
+                    {
+                        break;
+                    }
+                    ulong stamp = 0;
+                    bool bret = h264Encoder.DropFrames(NBuffers - free, out stamp);
+                    if (bret == true)
+                    {
+                        break;
+                    }
+                    Thread.Sleep(1);
                 }
-                ulong stamp = 0;
-                bool bret = h264Encoder.DropFrames(NBuffers - free, out stamp);
-                if (bret == true)
+
+                // Only after draining is the running flag cleared and the encoder stopped,
+                // deconfigured and detached; the buffer pool and bucket are released, so a later Start
+                // rebuilds both.
+                lock (m_internalLock)
                 {
-                    break;
+                    m_isRunning = false;
+                    h264Encoder.StopEncoder();
+                    h264Encoder.DeConfigureEncoder();
+                    h264Encoder.NewImageHandler -= encoderNewImage;
+                    encoderNewImage = null;
+                    if (m_memoryBufferPool != null)
+                    {
+                        m_memoryBufferPool.Dispose();
+                        m_memoryBufferPool = null;
+                    }
+
+                    if (LeakyBucket != null)
+                    {
+                        LeakyBucket.Dispose();
+                        LeakyBucket = null;
+                    }
                 }
-                Thread.Sleep(1);
             }
-
-            // Only after draining is the running flag cleared and the encoder stopped,
-            // deconfigured and detached; the buffer pool and bucket are released, so a later Start
-            // rebuilds both.
-            lock (m_internalLock)
-            {
-                m_isRunning = false;
-                h264Encoder.StopEncoder();
-                h264Encoder.DeConfigureEncoder();
-                h264Encoder.NewImageHandler -= encoderNewImage;
-                encoderNewImage = null;
-                if (m_memoryBufferPool != null)
-                {
-                    m_memoryBufferPool.Dispose();
-                    m_memoryBufferPool = null;
-                }
-
-                if (LeakyBucket != null)
-                {
-                    LeakyBucket.Dispose();
-                    LeakyBucket = null;
-                }
-            }
-
         }
 
         #endregion
@@ -460,6 +470,8 @@ namespace Lantedor.UnitSimulator.Entity
             {
                 m_firstReferenceTimerMilliseconds = stopwatch.ElapsedMilliseconds;
                 imageNumber = 0;
+                // Image 0 comes first again: RTP-Info gives its time, not the last session's.
+                m_rtpTimestamp = 0;
             }
         }
 
@@ -471,7 +483,7 @@ namespace Lantedor.UnitSimulator.Entity
 
         /// <summary>
         /// Produces the RTP-Info value from the URL, the current sequence number and the last RTP
-        /// timestamp, which is 0 until the encoder has returned an image.
+        /// timestamp, which is 0 from a start until the encoder has returned an image.
         /// </summary>
         private void BuildRtpInfo()
         {
@@ -686,6 +698,8 @@ namespace Lantedor.UnitSimulator.Entity
         private string m_rtpInfo;
 
         private readonly object m_internalLock;
+
+        private readonly object m_startStopLock = new object();
         private readonly string m_filePath;
         private readonly string m_rtspUrlPath;
         private readonly int m_sourceId;
