@@ -514,7 +514,7 @@ namespace Lantedor.UnitSimulator.Entity
             int ret = 0;
             // A nonzero PutImage result means the encoder cannot take the image; one queued frame
             // is dropped and the call retried after 1 ms, with each retry counted in
-            // bufferFullCount. DropFrames also writes its returned stamp into imageNumber.
+            // bufferFullCount. The image keeps its number (the dropped frame's stamp is older).
             while (true)
             {
                 lock (m_internalLock)
@@ -525,7 +525,7 @@ namespace Lantedor.UnitSimulator.Entity
                 {
                     break;
                 }
-                bRet = h264Encoder.DropFrames(1, out imageNumber);
+                bRet = h264Encoder.DropFrames(1, out ulong droppedStamp);
                 bufferFullCount++;
                 Thread.Sleep(1);
             }
