@@ -369,6 +369,9 @@ namespace Lantedor.UnitSimulator.Entity
             // A viewer's PLAY that comes while the last one's stop drains the encoder waits for it.
             lock (m_startStopLock)
             {
+                // Nothing is fed or sent from here on: a viewer subscribing while the encoder drains
+                // would otherwise get the tail of this stream before the next one.
+                m_isRunning = false;
                 for (int i = 0; i < NBuffers * 1000 / FrameRate; i++)
                 {
                     int ret = 0; int free = 0;
@@ -386,12 +389,10 @@ namespace Lantedor.UnitSimulator.Entity
                     Thread.Sleep(1);
                 }
 
-                // Only after draining is the running flag cleared and the encoder stopped,
-                // deconfigured and detached; the buffer pool and bucket are released, so a later Start
-                // rebuilds both.
+                // Only after draining is the encoder stopped, deconfigured and detached; the buffer
+                // pool and bucket are released, so a later Start rebuilds both.
                 lock (m_internalLock)
                 {
-                    m_isRunning = false;
                     h264Encoder.StopEncoder();
                     h264Encoder.DeConfigureEncoder();
                     h264Encoder.NewImageHandler -= encoderNewImage;
