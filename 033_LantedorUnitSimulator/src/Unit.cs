@@ -636,9 +636,6 @@ namespace Lantedor.UnitSimulator
                 case SimulatorCommand.ActionType.SerialPortEvent when index >= 0 && index < SerialPorts.Count:
                     SerialPorts[index].TriggerSerialPortEvent(command.StringValue);
                     break;
-                case SimulatorCommand.ActionType.SerialData when index >= 0 && index < SerialPorts.Count:
-                    SerialPorts[index].OnSimulatedSerialData(command.Context);
-                    break;
                 default:
                     throw new NotSupportedException("The unit has no entity for " + command.Action);
             }
