@@ -265,7 +265,7 @@ namespace Lantedor.UnitSimulator.Entity
         private void OnEncoderNewImage(IntPtr framePtr, int framelenth, ulong frameStamp)
         {
             bool success = true;
-            h264Frame = new H264Frame(framePtr, framelenth, new TimeSpan((long)frameStamp), m_memoryBufferPool, FrameRate, 1);
+            h264Frame = new H264Frame(framePtr, framelenth, TimeSpan.FromTicks((long)frameStamp * TimeSpan.TicksPerSecond / FrameRate), m_memoryBufferPool, FrameRate, 1);
             // Converts the image number to 90 kHz RTP time: frame 50 at 25 fps gives 50 * 90000 /
             // 25 = 180000.
             m_rtpTimestamp = (uint)(((ulong)frameStamp * 90000) / Convert.ToUInt64(FrameRate));
@@ -323,8 +323,15 @@ namespace Lantedor.UnitSimulator.Entity
         /// </summary>
         public override void Start()
         {
+            lock (m_startStopLock)
             lock (m_internalLock)
             {
+                // The server starts the source on each viewer's PLAY: a running source goes on for
+                // the next viewer (a second encoder handler would send every image twice).
+                if (m_isRunning)
+                {
+                    return;
+                }
                 OpenFile();
 
                 if (useLeakyBucket)
@@ -359,46 +366,50 @@ namespace Lantedor.UnitSimulator.Entity
         /// </summary>
         public override void Stop()
         {
-            for (int i = 0; i < NBuffers * 1000 / FrameRate; i++)
+            // A viewer's PLAY that comes while the last one's stop drains the encoder waits for it.
+            lock (m_startStopLock)
             {
-                int ret = 0; int free = 0;
-                free = h264Encoder.GetFreeBufferCount(out free);
-                if (free == NBuffers)
-                {
-                    break;
-                }
-                ulong stamp = 0;
-                bool bret = h264Encoder.DropFrames(NBuffers - free, out stamp);
-                if (bret == true)
-                {
-                    break;
-                }
-                Thread.Sleep(1);
-            }
-
-            // Only after draining is the running flag cleared and the encoder stopped,
-            // deconfigured and detached; the buffer pool and bucket are released, so a later Start
-            // rebuilds both.
-            lock (m_internalLock)
-            {
+                // Nothing is fed or sent from here on: a viewer subscribing while the encoder drains
+                // would otherwise get the tail of this stream before the next one.
                 m_isRunning = false;
-                h264Encoder.StopEncoder();
-                h264Encoder.DeConfigureEncoder();
-                h264Encoder.NewImageHandler -= encoderNewImage;
-                encoderNewImage = null;
-                if (m_memoryBufferPool != null)
+                for (int i = 0; i < NBuffers * 1000 / FrameRate; i++)
                 {
-                    m_memoryBufferPool.Dispose();
-                    m_memoryBufferPool = null;
+                    int ret = 0; int free = 0;
+                    free = h264Encoder.GetFreeBufferCount(out free);
+                    if (free == NBuffers)
+                    {
+                        break;
+                    }
+                    ulong stamp = 0;
+                    bool bret = h264Encoder.DropFrames(NBuffers - free, out stamp);
+                    if (bret == true)
+                    {
+                        break;
+                    }
+                    Thread.Sleep(1);
                 }
 
-                if (LeakyBucket != null)
+                // Only after draining is the encoder stopped, deconfigured and detached; the buffer
+                // pool and bucket are released, so a later Start rebuilds both.
+                lock (m_internalLock)
                 {
-                    LeakyBucket.Dispose();
-                    LeakyBucket = null;
+                    h264Encoder.StopEncoder();
+                    h264Encoder.DeConfigureEncoder();
+                    h264Encoder.NewImageHandler -= encoderNewImage;
+                    encoderNewImage = null;
+                    if (m_memoryBufferPool != null)
+                    {
+                        m_memoryBufferPool.Dispose();
+                        m_memoryBufferPool = null;
+                    }
+
+                    if (LeakyBucket != null)
+                    {
+                        LeakyBucket.Dispose();
+                        LeakyBucket = null;
+                    }
                 }
             }
-
         }
 
         #endregion
@@ -460,6 +471,8 @@ namespace Lantedor.UnitSimulator.Entity
             {
                 m_firstReferenceTimerMilliseconds = stopwatch.ElapsedMilliseconds;
                 imageNumber = 0;
+                // Image 0 comes first again: RTP-Info gives its time, not the last session's.
+                m_rtpTimestamp = 0;
             }
         }
 
@@ -471,7 +484,7 @@ namespace Lantedor.UnitSimulator.Entity
 
         /// <summary>
         /// Produces the RTP-Info value from the URL, the current sequence number and the last RTP
-        /// timestamp, which is 0 until the encoder has returned an image.
+        /// timestamp, which is 0 from a start until the encoder has returned an image.
         /// </summary>
         private void BuildRtpInfo()
         {
@@ -502,7 +515,7 @@ namespace Lantedor.UnitSimulator.Entity
             int ret = 0;
             // A nonzero PutImage result means the encoder cannot take the image; one queued frame
             // is dropped and the call retried after 1 ms, with each retry counted in
-            // bufferFullCount. DropFrames also writes its returned stamp into imageNumber.
+            // bufferFullCount. The image keeps its number (the dropped frame's stamp is older).
             while (true)
             {
                 lock (m_internalLock)
@@ -513,7 +526,7 @@ namespace Lantedor.UnitSimulator.Entity
                 {
                     break;
                 }
-                bRet = h264Encoder.DropFrames(1, out imageNumber);
+                bRet = h264Encoder.DropFrames(1, out ulong droppedStamp);
                 bufferFullCount++;
                 Thread.Sleep(1);
             }
@@ -686,6 +699,8 @@ namespace Lantedor.UnitSimulator.Entity
         private string m_rtpInfo;
 
         private readonly object m_internalLock;
+
+        private readonly object m_startStopLock = new object();
         private readonly string m_filePath;
         private readonly string m_rtspUrlPath;
         private readonly int m_sourceId;
