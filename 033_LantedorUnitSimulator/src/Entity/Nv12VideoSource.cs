@@ -193,6 +193,8 @@ namespace Lantedor.UnitSimulator.Entity
 
         private void Dispose(bool disposing)
         {
+            // The locks in Start's order: Stop, called below, takes the start/stop lock first too.
+            lock (m_startStopLock)
             lock (m_internalLock)
             {
                 if (!m_disposed)
