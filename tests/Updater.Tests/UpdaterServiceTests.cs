@@ -12,7 +12,8 @@ namespace Updater.Tests
     /// Runs Lantedor.UpdaterService.exe -run with the application that greets it (stand-in): a fixed
     /// Sharp's plate reader with an update provider (stand-in) that offers a hotfix of it; a Patroller
     /// with its mobile Sharp's updater and an update provider (stand-ins); a mobile Sharp's plate
-    /// reader with its Patroller's updater (stand-in).
+    /// reader with its Patroller's updater (stand-in); a fixed Sharp whose provider offers a release
+    /// of the updater service itself, run by the package's deployer.
     /// </summary>
     public class UpdaterServiceTests : IDisposable
     {
@@ -70,6 +71,43 @@ namespace Updater.Tests
             Assert.True(plateReader.WaitForExit(1000), "the plate reader was not stopped");
             Assert.NotEqual(plateReader.Id.ToString(), File.ReadAllText(Path.Combine(services, "LantedorPlateReader.pid")).Trim());
             Assert.True(WaitFor(() => Output().Contains(" Installed None"), 30), "no final Installed status; provider said: " + Output());
+        }
+
+        [Fact]
+        public void FixedSharpReleaseOfTheUpdater_IsDeployedAndTheRestartedUpdaterReportsItsResult()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var package = Path.Combine(m_root, "package");
+            Directory.CreateDirectory(package);
+            foreach (var file in new[] { "Lantedor.Deployer.exe", "ServiceManager.dll", "Lantedor.UpdaterService.exe", "Lantedor.Updater.Handlers.dll", "Lantedor.Updater.Shared.dll" })
+            {
+                File.Copy(Path.Combine(bin, file), Path.Combine(package, file));
+            }
+            // The new updater: the same assemblies with a byte more (downloaded only when they differ).
+            foreach (var file in new[] { "Lantedor.UpdaterService.exe", "Lantedor.Updater.Handlers.dll", "Lantedor.Updater.Shared.dll" })
+            {
+                using (var stream = File.Open(Path.Combine(package, file), FileMode.Append))
+                {
+                    stream.WriteByte(0);
+                }
+            }
+            File.WriteAllText(Path.Combine(package, "Updater Service.version"), "2.0.0");
+            var updater = Path.Combine(m_root, "updater");
+            Directory.CreateDirectory(updater);
+            File.WriteAllText(Path.Combine(updater, "Updater Service.version"), "1.0.0");
+            var services = StartUpdater(string.Empty);
+            var config = File.ReadAllText(Path.Combine(updater, "Lantedor.UpdaterService.exe.config"));
+            File.WriteAllText(Path.Combine(package, "Lantedor.UpdaterService.exe.config"), config.Replace("<appSettings>", "<appSettings><add key=\"SanityTimeout\" value=\"30\" />"));
+            File.WriteAllText(Path.Combine(services, "LantedorUpdater.service"), "mono \"" + Path.Combine(updater, "Lantedor.UpdaterService.exe") + "\" -run");
+            Start(Path.Combine(bin, "UpdateProvider.exe") + "\" " + m_port + " \"" + package + "\" UpdaterService 1.0.0 2.0.0 Release", bin, services, m_providerOutput, quoteFirst: true);
+            Start(Path.Combine(bin, "HostApplication.exe") + "\" \"" + Path.Combine(m_root, "app") + "\" 1.0.0 LantedorPlateReader " + m_port, bin, services, null, quoteFirst: true);
+
+            // The deployer replaces the updater and restarts it; the restarted updater, greeted again, reports the result.
+            var data = Path.Combine(m_root, "data");
+            Assert.True(WaitFor(() => Output().Contains(" Installed None"), 120), "no Installed status; provider said: " + Output() + ReadLog(data));
+            Assert.Equal("2.0.0", File.ReadAllText(Path.Combine(updater, "Updater Service.version")));
+            Assert.Equal(new FileInfo(Path.Combine(package, "Lantedor.UpdaterService.exe")).Length, new FileInfo(Path.Combine(updater, "Lantedor.UpdaterService.exe")).Length);
+            Assert.Empty(Directory.GetFiles(Path.Combine(data, "Status")));
         }
 
         [Fact]
@@ -149,7 +187,8 @@ namespace Updater.Tests
             File.WriteAllText(Path.Combine(updater, "Lantedor.UpdaterService.exe.config"),
                 "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataFolder\" value=\"" + data + "\" />" +
                 "<add key=\"GreetingsTimeout\" value=\"30\" /><add key=\"ExitApplicationTimeout\" value=\"10\" /><add key=\"updaterSwitch\" value=\"All\" />" + settings + "</appSettings></configuration>");
-            Start("Lantedor.UpdaterService.exe\" -run", updater, services, null, quoteFirst: true);
+            var process = Start("Lantedor.UpdaterService.exe\" -run", updater, services, null, quoteFirst: true);
+            File.WriteAllText(Path.Combine(services, "LantedorUpdater.pid"), process.Id.ToString());
             // The applications greet it once: wait until it listens (127.0.0.1:8666).
             Assert.True(WaitFor(() => IsListening(8666), 30), "the updater does not listen" + ReadLog(data));
             return services;

@@ -3,7 +3,9 @@
  * alternate deployer) is started from the cached package folder with the installation path, the
  * status file the UpgradeStatusMonitor watches, the log file, the deployment type and, for an
  * application that is not a service, the process to stop. Only one upgrade runs at a time.
- * UpgradeCompleted is raised when the monitor reads the end of the upgrade in the status file.
+ * UpgradeCompleted is raised when the monitor reads the end of the upgrade in the status file, and
+ * the result (Installed, or Error) is sent to the provider, kept until the proxy connects when the
+ * status file is read by the restarted service.
  */
 using System;
 using System.Diagnostics;
@@ -14,6 +16,7 @@ using Lantedor.Updater.Handlers.Services;
 using Lantedor.Updater.Shared.Communication.DataContracts;
 using Lantedor.Updater.Shared.Diagnostics;
 using Lantedor.Updater.Shared.Enumerations;
+using Lantedor.Updater.Shared.Messaging.Provider;
 using Lantedor.Updater.Shared.Threading;
 using static Lantedor.Updater.Shared.Constants;
 
@@ -112,6 +115,15 @@ namespace Lantedor.Updater.Handlers.Deployer
 
         private void OnUpgradeStatusMonitorStatusChanged(object sender, UpgradeStatusChangedEventArgs e)
         {
+            var completed = e.UpgradeStatus == UpgradeStatus.Completed;
+            m_proxy.Send(new ProviderStatusNotification
+            {
+                Host = e.Host,
+                ManifestMetadata = e.Metadata,
+                Status = completed ? Status.Installed : Status.Error,
+                Failure = completed ? Failure.None : Failure.UpgradeFailed
+            });
+
             var upgradeCompleted = UpgradeCompleted;
             if (upgradeCompleted != null)
             {

@@ -1,11 +1,13 @@
 /*
  * The application side of the updater service: connects to the updater service on the loopback
  * port 8666 and greets it with the application (main application and none other), again at each
- * reconnection, so that the updater knows the application and can update it.
+ * reconnection, so that the updater knows the application and can update it. A lost or refused
+ * connection (the updater service restarted, say) is tried again every 5 seconds.
  */
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Threading;
 using Lantedor.Updater.Shared.Communication.DataContracts;
 using Lantedor.Updater.Shared.Diagnostics;
 using Lantedor.Updater.Shared.Messaging;
@@ -17,7 +19,10 @@ namespace Lantedor.Updater.Shared.Communication
     {
         public const int UpdaterServicePort = 8666;
 
+        private static readonly TimeSpan ReconnectDelay = TimeSpan.FromSeconds(5);
+
         private readonly ClientTransceiver<IUpdaterMessage> m_transceiver;
+        private readonly Timer m_reconnectTimer;
         private bool m_disposed;
 
         public UpdaterServiceClient(Application mainApplication)
@@ -25,6 +30,8 @@ namespace Lantedor.Updater.Shared.Communication
             MainApplication = mainApplication;
             m_transceiver = new ClientTransceiver<IUpdaterMessage> { IpEndPoint = new IPEndPoint(IPAddress.Loopback, UpdaterServicePort) };
             m_transceiver.Connected += OnTransceiverConnected;
+            m_transceiver.Disconnected += OnTransceiverDisconnected;
+            m_reconnectTimer = new Timer(_ => Reconnect());
         }
 
         public Application MainApplication { get; private set; }
@@ -38,6 +45,8 @@ namespace Lantedor.Updater.Shared.Communication
 
             m_disposed = true;
             m_transceiver.Connected -= OnTransceiverConnected;
+            m_transceiver.Disconnected -= OnTransceiverDisconnected;
+            m_reconnectTimer.Dispose();
             m_transceiver.Dispose();
         }
 
@@ -53,6 +62,25 @@ namespace Lantedor.Updater.Shared.Communication
         public void Start()
         {
             m_transceiver.ConnectAsync();
+        }
+
+        private void OnTransceiverDisconnected(object sender, EventArgs e)
+        {
+            try
+            {
+                m_reconnectTimer.Change(ReconnectDelay, Timeout.InfiniteTimeSpan);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
+
+        private void Reconnect()
+        {
+            if (!m_disposed && !m_transceiver.IsConnected)
+            {
+                Start();
+            }
         }
 
         private void OnTransceiverConnected(object sender, EventArgs e)
