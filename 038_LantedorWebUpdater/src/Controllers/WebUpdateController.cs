@@ -381,7 +381,9 @@ namespace Lantedor.WebUpdater.Controllers
         {
             try
             {
-                string fileName = "D:\\QualaZo\\PlateReader\\Sharp.PlateReader.exe";
+                // The plate reader the deployer installs beside the updater service (D:\QualaZo\PlateReader).
+                string installationPath = UpdaterServiceConfiguration.InstallationPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                string fileName = Path.Combine(Path.GetDirectoryName(installationPath), "PlateReader", "Sharp.PlateReader.exe");
 
                 return FileVersionInfo.GetVersionInfo(fileName).FileVersion;
             }
