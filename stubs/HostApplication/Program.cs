@@ -15,6 +15,8 @@
  *       With "rollback", once its mobile Sharp is paired it asks the updater to roll back that
  *       Sharp's plate reader ("ROLLBACK <n>"), as its user would.
  *   mobilesharp  the plate reader of a mobile Sharp (it is paired with a Patroller).
+ *   sharpos  the plate reader of a fixed Sharp as it greets once paired with its security center
+ *       (058 UpdateAdapter): the Sharp's SharpOS application, installed in that folder.
  */
 using System;
 using System.Collections.Generic;
@@ -65,6 +67,10 @@ namespace HostApplication
                     CameraOrientations = new CameraOrientationAssociations { CameraOrientations = new[] { new CameraOrientationAssociation(Orientation.FrontLeft) } }
                 };
                 application = new PatrollerApplication { Id = id, SharpsAddresses = new List<MobileSharpHost> { sharp }, SecurityCenterEndPoint = securityCenter };
+            }
+            else if (kind == "sharpos")
+            {
+                application = new SharpOSApplication { SecurityCenterEndPoint = securityCenter };
             }
             else if (kind == "mobilesharp")
             {
