@@ -106,6 +106,16 @@ namespace Lantedor.Updater.Handlers.HostHandlers
         private void OnUpdateControllerUpdateCompleted(object sender, EventArgs e)
         {
             EnableUpdateProcessing();
+
+            // Greetings postponed while an upgrade found at start-up ran: the provider is not connected
+            // yet, so they are handled now (which connects to it and sends the upgrade's result).
+            var postponed = m_fixedSharpUpdateController.PostponedApplications.ToList();
+            if (!Proxy.IsConnected && postponed.Count > 0)
+            {
+                HandleGreetings(postponed[0], postponed.Skip(1).ToArray());
+                return;
+            }
+
             UpdateHostAndNotifyProvider();
         }
 
