@@ -153,7 +153,9 @@ namespace PlateReaderWeb.Tests
         [Fact]
         public void ABodylessTriggerGetsTheListenersLengthRequiredYetReadsAndTheProgramKeepsServing()
         {
-            var before = ReadCount();
+            // Until the program's store is ready (and while it writes a read) the route answers an error, counted -1.
+            var before = -1;
+            Assert.True(PlateReaderProgram.WaitUntil(() => (before = ReadCount()) >= 0, 30), m_program.Log);
             var triggered = Send("PUT", "reads/trigger/cameraname/Lpr%20Camera", bodyless: true);
 
             Assert.Equal(411, triggered.Status);
@@ -218,7 +220,11 @@ namespace PlateReaderWeb.Tests
             return "Authorization: Bearer " + new JwtSecurityTokenHandler().WriteToken(token);
         }
 
-        private static int ReadCount() => Newtonsoft.Json.Linq.JArray.Parse(Send("GET", "reads?$select=PlateRead", Bearer()).Body).Count;
+        private static int ReadCount()
+        {
+            var body = Send("GET", "reads?$select=PlateRead", Bearer()).Body;
+            return body.TrimStart().StartsWith("[") ? Newtonsoft.Json.Linq.JArray.Parse(body).Count : -1;
+        }
 
         // Plain HTTP/1.1 (over TLS on the https port) from a chosen loopback address: from 127.0.0.2 the
         // program sees another machine's request (its own address is 127.0.0.1).
