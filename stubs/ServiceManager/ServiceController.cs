@@ -91,8 +91,9 @@ namespace System.ServiceProcess
             var process = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"exec " + commandLine.Replace("\"", "\\\"") + "\"") { UseShellExecute = false });
             File.WriteAllText(PidFile, process.Id.ToString());
 
-            // The service's process is this one's child: waiting for it reaps it as soon as it ends.
-            new Thread(() => process.WaitForExit()) { IsBackground = true }.Start();
+            // The service's process is this one's child: waiting for it reaps it as soon as it ends. The wait is
+            // taken a second at a time: Mono's exit could hang on a background thread in an endless wait.
+            new Thread(() => { while (!process.WaitForExit(1000)) { } }) { IsBackground = true }.Start();
         }
 
         public void Stop()
