@@ -9,6 +9,10 @@ using Lantedor.Communication.Bindings;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Contracts.Service;
 using Lantedor.LicensePlateManagement.PlateReader.Extensions.LpmServices.GeneratedProxy;
+using Lantedor.Updater.Shared.Communication;
+using Lantedor.Updater.Shared.Communication.DataContracts;
+using Lantedor.Updater.Shared.Messaging;
+using Lantedor.Updater.Shared.Net;
 using SecurityCenterStandIn;
 using Xunit;
 
@@ -61,7 +65,8 @@ namespace PlateReaderServices.Tests
 
         /// <summary>
         /// Job 2: the stand-in Security Center hosts its LpmService, asks the unit to connect to it and to watch
-        /// plate events; the unit connects (LprUnitConnect) and sends the simulated cameras' reads to it.
+        /// plate events; the unit connects (LprUnitConnect) and sends the simulated cameras' reads to it. Paired, the
+        /// unit greets the updater service as the Sharp's SharpOS application whose provider is that security center.
         /// </summary>
         [Fact]
         public void AVideoManagementSystemThatSubscribesReceivesTheReads()
@@ -70,13 +75,21 @@ namespace PlateReaderServices.Tests
             var service = new LpmServiceStandIn(folder);
             var reads = new BlockingCollection<LprUnitReadData>();
             service.ReadReceived += reads.Add;
+            var greetings = new BlockingCollection<GreetingsMessage>();
+            using (var updater = new ServerTransceiver<IUpdaterMessage>(IPAddress.Loopback, UpdaterServiceClient.UpdaterServicePort))
             using (SecurityCenterStandIn.Program.Host(service, 18731))
             {
+                updater.MessageReceived += (sender, e) => { if (e.Message is GreetingsMessage message) greetings.Add(message); };
+                updater.Connect();
                 Assert.True(SecurityCenterStandIn.Program.Subscribe(UnitUrl, 18731, true));
                 Assert.True(reads.TryTake(out var read, TimeSpan.FromSeconds(30)));
                 Assert.False(string.IsNullOrEmpty(read.PlateNumber));
                 Assert.Contains(read.LprUnitSerialNumber, service.ConnectedUnits);
                 Assert.NotEmpty(Directory.GetFiles(folder, "*.txt"));
+
+                Assert.True(greetings.TryTake(out var greeting, TimeSpan.FromSeconds(15)), "the updater service was not greeted");
+                var sharpOS = Assert.IsType<SharpOSApplication>(greeting.MainApplication);
+                Assert.Equal(new IPEndPoint(IPAddress.Loopback, 18731), sharpOS.SecurityCenterEndPoint);
             }
         }
 

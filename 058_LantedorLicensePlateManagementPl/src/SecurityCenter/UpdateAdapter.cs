@@ -4,6 +4,7 @@ using Lantedor.Updater.Shared.Communication;
 using Lantedor.Updater.Shared.Communication.DataContracts;
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Reflection;
 
@@ -67,7 +68,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter
 
 			return new SharpOSApplication()
 			{
-				InstallationPath = "D:\\Qualazo",
+				// The folder holding the plate reader's own folder (D:\Qualazo on the unit), where the Deployer installs.
+				InstallationPath = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)),
 				Version = version,
 				SecurityCenterEndPoint = securityCenterIpEndPoint
 			};

@@ -44,6 +44,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
         private Guid m_plateReaderInstanceId;
         private readonly IPlatesRepository m_platesRepository;
         private SecurityCenterExtensionSettings m_settings;
+        private readonly IUpdateAdapter m_updateAdapter;
 
         public ulong ActualDatabaseSize => m_externalSystemConnectionManager.ActualDatabaseSize;
 
@@ -84,8 +85,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
         public PlateReaderWcfService(
             IPlateReaderManager plateReaderManager,
             IExternalSystemConnectionManager externalSystemConnectionManager,
-            IPlatesRepository platesRepository)
+            IPlatesRepository platesRepository,
+            IUpdateAdapter updateAdapter)
         {
+            m_updateAdapter = updateAdapter;
             m_plateReaderManager = plateReaderManager;
             m_externalSystemConnectionManager = externalSystemConnectionManager;
             m_platesRepository = platesRepository;
@@ -115,6 +118,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
                     }
 
                     ((IDisposable) m_externalSystemConnectionManager).Dispose();
+                    m_updateAdapter.Dispose();
                 }
 
                 Disposed = true;
@@ -186,6 +190,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
                                                                    "' and port " + wcfPort + ".");
 
                 var externalSystemConnection = m_externalSystemConnectionManager.AddExternalSystemConnection(externalSystemIpAddress, gatewayClientIp, wcfPort);
+                if (externalSystemConnection != null)
+                    m_updateAdapter.ConnectUpdaterService(new IPEndPoint(externalSystemIpAddress, wcfPort));
                 return (externalSystemConnection!=null);
             }
 
