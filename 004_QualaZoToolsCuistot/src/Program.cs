@@ -196,8 +196,9 @@ namespace QualaZo.Tools.Cuistot
 
         private static void RegisterLogStores(string appBasePath, IConfigurationRoot configuration)
         {
-            // Falls back to the application base directory when LogStorePath is absent.
-            var logStorePath = configuration.GetValue("LogStorePath", appBasePath);
+            // Falls back to the application base directory when LogStorePath is absent; a relative one is taken
+            // from there too, as the service's web host runs from that folder, whatever folder started it.
+            var logStorePath = Path.Combine(appBasePath, configuration.GetValue("LogStorePath", appBasePath));
             // Detailed logging is off unless the setting is present and true.
             var shouldLogDetails = configuration.GetValue("EnableDetailedLogging", false);
 
