@@ -49,6 +49,8 @@ namespace PlateReaderWeb.Tests
             });
             // This machine trusts it as a root, as a Windows unit's Trusted Root store would: Mono's TLS
             // takes its roots from Mono's own trust store (what cert-sync --user fills), not X509Store Root.
+            // A root of the same subject left by a killed run would keep this one out (same file name).
+            UseMonoTrustStore("Remove");
             UseMonoTrustStore("Import");
             Start(HttpPort, HttpsPort, configuration =>
             {

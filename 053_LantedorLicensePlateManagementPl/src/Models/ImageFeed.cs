@@ -287,17 +287,17 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models
         /// <param name="state">Not usable based on windows implementation. It calls the method with null.</param>
         void OnRefreshImageFeed(object state)
         {
-            lock (m_feedTimer)
-            {
-                // Disarm first so the timer does not fire again while this tick is still
-                // collecting and sending frames.
-                m_feedTimer.Change(Timeout.Infinite, Timeout.Infinite);
-            }
-
-            var start = Environment.TickCount;
-
             try
             {
+                lock (m_feedTimer)
+                {
+                    // Disarm first so the timer does not fire again while this tick is still
+                    // collecting and sending frames.
+                    m_feedTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                }
+
+                var start = Environment.TickCount;
+
                 var wereImagesSent = false;
                 lock (m_cameraFeeds)
                 {
@@ -334,7 +334,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models
             }
             catch (InvalidOperationException)
             {
-                // This can happen when we shut down the server while a feed is being sent.
+                // This can happen when we shut down the server while a feed is being sent, or
+                // when the feed is disposed while a tick is queued (ObjectDisposedException).
                 // Nothing to do here. We just bail out because we're shutting down
                 // anyway.
             }
