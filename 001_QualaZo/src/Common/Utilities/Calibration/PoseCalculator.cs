@@ -128,13 +128,19 @@ namespace QualaZo.Common.Utilities.Calibration
                 double p = -Sqr(nc) / 12 - ne;
                 double q = -Cube(nc) / 108 + nc * ne / 3 - Sqr(nd) / 8;
                 double bigD = Sqr(q) / 4 + Cube(p) / 27;
+                double z0;
                 if (bigD < 0)
                 {
-                    // makes sure that if there is a solution, it is real (correspond to real roots of original equation)
-                    return res;
+                    // three real roots of the resolvent cubic: take the largest one with the trigonometric form
+                    double m = 2 * Math.Sqrt(-p / 3);
+                    double cosArg = Math.Max(-1.0, Math.Min(1.0, 3 * q / (p * m)));
+                    z0 = -5 / 6.0 * nc + m * Math.Cos(Math.Acos(cosArg) / 3);
                 }
-                double tPow3 = CubicRoot(-q / 2 + Math.Sqrt(bigD));
-                double z0 = -5 / 6.0 * nc + tPow3 - (tPow3 != 0 ? p / (3 * tPow3) : CubicRoot(q));
+                else
+                {
+                    double tPow3 = CubicRoot(-q / 2 + Math.Sqrt(bigD));
+                    z0 = -5 / 6.0 * nc + tPow3 - (tPow3 != 0 ? p / (3 * tPow3) : CubicRoot(q));
+                }
                 double delta = nc + 2 * z0;
                 if (delta <= 0)
                 {
