@@ -2,8 +2,8 @@
  * Tracks one recognition job through its states: Created, optionally WaitingInQueue, InProcess,
  * then one final state of ProcessingCompleted, CancelledInQueue or MissingInAction. Each internal
  * transition checks the current state and throws when called out of order. The three final
- * transitions share one lock, set the state, run the supplied callback and then signal the
- * manual-reset event that EndLpr blocks on. Cancel and DieOnTheFieldOfHonnor release the image
+ * transitions share one lock, set the state, signal the manual-reset event that EndLpr blocks on
+ * and then run the supplied callback. Cancel and DieOnTheFieldOfHonnor release the image
  * themselves, and after a completed run ReleaseImage does it.
  */
 using System;
@@ -166,6 +166,7 @@ namespace QualaZo.LPR.Interface
 			// This instance starts in a final state, so every internal transition method rejects
 			// it by throwing.
 			State = LprResultState.ProcessingCompleted;
+			m_waitHandle.Set();
 		}
 
 		/// <summary>
@@ -256,16 +257,16 @@ namespace QualaZo.LPR.Interface
 				// Set the state.
 				State = LprResultState.ProcessingCompleted;
 
+				// Notify Lpr.EndLpr to continue.
+				m_waitHandle.Set();
+
 				// Notify caller.
 				if (m_asyncCallback != null)
 				{
-					// The callback runs inside the lock and before the event is set, so a thread
-					// waiting on AsyncWaitHandle is released only after the callback returns.
+					// The callback runs inside the lock and after the event is set, so it may
+					// call EndLpr without blocking.
 					m_asyncCallback(this);
 				}
-
-				// Notify Lpr.EndLpr to continue.
-				m_waitHandle.Set();
 			}
 		}
 
@@ -290,14 +291,14 @@ namespace QualaZo.LPR.Interface
 				// Release the image.
 				m_LprArguments.ReleaseImage();
 
+				// Notify Lpr.EndLpr to continue.
+				m_waitHandle.Set();
+
 				// Notify caller.
 				if (m_asyncCallback != null)
 				{
 					m_asyncCallback(this);
 				}
-
-				// Notify Lpr.EndLpr to continue.
-				m_waitHandle.Set();
 			}
 		}
 
@@ -320,14 +321,14 @@ namespace QualaZo.LPR.Interface
 				// Release the image.
 				m_LprArguments.ReleaseImage();
 
+				// Notify Lpr.EndLpr to continue.
+				m_waitHandle.Set();
+
 				// Notify caller.
 				if (m_asyncCallback != null)
 				{
 					m_asyncCallback(this);
 				}
-
-				// Notify Lpr.EndLpr to continue.
-				m_waitHandle.Set();
 			}
 		}
 
