@@ -158,6 +158,7 @@ namespace QualaZo.LPR.Interface
 			AverageBackground = pPlateInfo.AverageBackground;
 			AverageForeground = pPlateInfo.AverageForeground;
 			PlateRaisedAnEvent = pPlateInfo.PlateRaisedAnEvent;
+			FakePlateInfo = pPlateInfo.FakePlateInfo;
 			NumberOfSamePlates = pPlateInfo.NumberOfSamePlates;
 			NumberOfNoReads = pPlateInfo.NumberOfNoReads;
 			ConfidenceScore = pPlateInfo.ConfidenceScore;
