@@ -90,14 +90,17 @@ namespace QualaZo.LPR.StringsComparator
 
                     // Every pair within one string gets the cost in both directions, so the table
                     // stays symmetric; "abc" sets ab, ac, bc and their reverses. A repeated
-                    // character writes its own diagonal cell, which could overwrite the zero cost
-                    // of a match.
+                    // character is skipped so its diagonal cell keeps the zero cost of a match.
                     for (var i = 0; i < ocrEquivalent.Length; i++)
                     {
                         var value1 = ocrEquivalent[i];
                         for (var j = i + 1; j < ocrEquivalent.Length; j++)
                         {
                             var value2 = ocrEquivalent[j];
+                            if (value1 == value2)
+                            {
+                                continue;
+                            }
                             m_substitutionCostTable[value1, value2] = costByte;
                             m_substitutionCostTable[value2, value1] = costByte;
                         }
