@@ -109,7 +109,7 @@ namespace QualaZo.LPR.StringsComparator
 
             // Assumes the length difference is spent on insertions or deletions, and what remains
             // of the distance on substitutions.
-            var insertionAndDeletion = (longest - shortest) * m_insertionAndDeletionCostForOneCharacter;
+            var insertionAndDeletion = Math.Abs(stringA.Length - stringB.Length) * m_insertionAndDeletionCostForOneCharacter;
             // Permutation represents the amount of letter that were changed
             var permutation = editDistance - insertionAndDeletion;
             if (permutation < 0)
