@@ -87,6 +87,9 @@ namespace QualaZo.LPR.StringsComparator
                     "deletionCost should be greater or equal to 0.");
             }
 
+            Dictionary<char, char> newOcrEquivalents =
+                ocrEquivalents != null ? ConvertToDictionary(ocrEquivalents) : null;
+
             // Costs are stored only after every check passes, so a rejected call leaves the
             // previous costs in place.
             m_insertionCost = insertionCost;
@@ -96,10 +99,9 @@ namespace QualaZo.LPR.StringsComparator
             
             if (ocrEquivalents != null)
             {
-                // A duplicate character throws inside ConvertToDictionary before this assignment,
-                // so the previous equivalents survive a failed call, though the new costs are
-                // already stored.
-                m_ocrEquivalents = ConvertToDictionary(ocrEquivalents);
+                // A duplicate character throws inside ConvertToDictionary before any field is
+                // assigned, so the previous equivalents and costs survive a failed call.
+                m_ocrEquivalents = newOcrEquivalents;
             }
             else
             {
