@@ -170,7 +170,7 @@ namespace QualaZo.Tools.Cuistot
                 args = args.Skip(1);
             }
 
-            string fullServiceCommand = exePath + " " + string.Join(" ", args);
+            string fullServiceCommand = EscapeCommandLineArgument(exePath) + " " + string.Join(" ", args);
 
             // The service name used here must stay equal to the one deleted in UnregisterService.
             var serviceDefinition = new ServiceDefinitionBuilder("LantedorCuistot")
