@@ -23,7 +23,7 @@ namespace QualaZo.Tools.Cuistot.Application.Extensions
         }
 
         await Task.Delay(pollingSpanSeconds * 1000, cancellationToken).ConfigureAwait(false);
-        --remaining;
+        remaining -= Math.Max(pollingSpanSeconds, 1);
       }
 
       throw new TimeoutException($"The condition for packages was not met within specified timeout of '{timeoutSeconds}' seconds.");
@@ -47,7 +47,7 @@ namespace QualaZo.Tools.Cuistot.Application.Extensions
         }
 
         await Task.Delay(pollingSpanSeconds * 1000, cancellationToken).ConfigureAwait(false);
-        --remaining;
+        remaining -= Math.Max(pollingSpanSeconds, 1);
       }
 
       throw new TimeoutException($"The condition for packages was not met within specified timeout of '{timeoutSeconds}' seconds.");
@@ -66,7 +66,7 @@ namespace QualaZo.Tools.Cuistot.Application.Extensions
         }
 
         await Task.Delay(pollingSpanSeconds * 1000, cancellationToken).ConfigureAwait(false);
-        --remaining;
+        remaining -= Math.Max(pollingSpanSeconds, 1);
       }
 
       throw new TimeoutException($"The condition for packages was not met within specified timeout of '{timeoutSeconds}' seconds.");
