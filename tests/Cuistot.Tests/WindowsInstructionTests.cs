@@ -91,6 +91,10 @@ SetComputerName ""rename"" NewName: ""cuistot-renamed""
 GetComputerName ""name"" Output: $name
 CompareInput ""compare"" Input: ""abcdef"" Comparing: ""abc"" Type: ""StartsWith"" Output: $startsWith
 VerifyVersion ""version"" Input: ""1.2.3"" ComparedTo: ""1.0.0"" Type: ""HigherThan"" Output: $newer
+CompareInput ""compare by keyword"" Input: ""abcdef"" NotEndsWith: ""abc"" Output: $startsWith
+Section ""both true"" IfAll $startsWith $newer {{
+    WriteFile ""keep the comparisons"" Path: ""{dir}/compared.txt"" Content: ""true""
+}}
 WriteFile ""keep"" Path: ""{dir}/misc.txt"" Content: $name
 DeviceRescan ""rescan"" OsBitsPlatform: ""X64""
 DeviceChangeState ""disable"" DeviceId: ""PCI\VEN_1"" Enabled: ""false"" OsBitsPlatform: ""X64""
@@ -105,6 +109,7 @@ RenameDirectory ""rename dir"" Path: ""{dir}/old"" NewPath: ""{dir}/New""
 
             Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
             Assert.True(File.Exists(Path.Combine(dir, "executed.txt")));
+            Assert.True(File.Exists(Path.Combine(dir, "compared.txt")));
             // The new computer name is pending until the restart (the running name stays).
             Assert.Equal(System.Environment.MachineName, File.ReadAllText(Path.Combine(dir, "misc.txt")));
             Assert.Equal("cuistot-renamed\n", File.ReadAllText(Path.Combine(state, "computername.txt")));

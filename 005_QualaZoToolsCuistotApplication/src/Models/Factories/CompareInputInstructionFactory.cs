@@ -13,22 +13,22 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Factories
         public override IInstruction CreateInstruction(int id, string instructionDisplayName, IDictionary<string, string> arguments)
         {
             var vectorArgs = InstructionFactoryHelpers.GetVectorSpecifications<CompareInput>();
-            InstructionFactoryHelpers.CheckFactoryArguments<CompareInput>(vectorArgs, arguments);
 
             var input = InstructionFactoryHelpers.GetVariableVector<string, CompareInput>(vectorArgs, arguments, "Input");
 
             // Check Type
             List<string> compType = new List<string>();
-            compType.Add("contains");
-            compType.Add("startswith");
-            compType.Add("endswith");
-            compType.Add("equals");
+            compType.Add("Contains");
+            compType.Add("StartsWith");
+            compType.Add("EndsWith");
+            compType.Add("Equals");
             foreach (var t in compType)
             {
                 var tVal = GetOptionalArgument(t, arguments);
                 if (tVal != null)
                 {
-                    arguments.Add("Type", tVal);
+                    arguments.Add("Type", t);
+                    arguments["Comparing"] = tVal;
                     break;
                 }
 
@@ -36,11 +36,14 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Factories
 
                 if (tVal != null)
                 {
-                    arguments.Add("Type", tVal);
+                    arguments.Add("Type", t);
+                    arguments["Comparing"] = tVal;
                     arguments.Add("Invert", "True");
                     break;
                 }
             }
+
+            InstructionFactoryHelpers.CheckFactoryArguments<CompareInput>(vectorArgs, arguments);
 
             var type = InstructionFactoryHelpers.GetVariableVector<CompareType, CompareInput>(vectorArgs, arguments, "Type");
             var invert = InstructionFactoryHelpers.GetVariableVector<bool, CompareInput>(vectorArgs, arguments, "Invert");
