@@ -92,6 +92,7 @@ GetComputerName ""name"" Output: $name
 CompareInput ""compare"" Input: ""abcdef"" Comparing: ""abc"" Type: ""StartsWith"" Output: $startsWith
 VerifyVersion ""version"" Input: ""1.2.3"" ComparedTo: ""1.0.0"" Type: ""HigherThan"" Output: $newer
 CompareInput ""compare by keyword"" Input: ""abcdef"" NotEndsWith: ""abc"" Output: $startsWith
+VerifyVersion ""between"" Input: ""1.2.3"" LowerBound: ""1.0.0"" HigherBound: ""1.2.3"" Between: ""Higher"" Output: $newer
 Section ""both true"" IfAll $startsWith $newer {{
     WriteFile ""keep the comparisons"" Path: ""{dir}/compared.txt"" Content: ""true""
 }}

@@ -28,7 +28,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Factories
 
 				if (enumArgument == null) continue;
 
-				arguments.Add("Type", enumArgument);
+				arguments.Add("Type", compareType.ToString());
 				break;
 			}
 
