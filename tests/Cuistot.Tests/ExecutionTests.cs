@@ -27,6 +27,7 @@ CreateDirectory ""make the folder"" Path: $dir
 WriteFile ""write"" Path: ""{dir}/a.txt"" Content: ""version 1.2.3""
 CopyFile ""copy"" Source: ""{dir}/a.txt"" Destination: ""{dir}/b.txt""
 MoveFile ""move"" Source: ""{dir}/b.txt"" Destination: ""{dir}/c.txt""
+MoveFile ""move onto itself"" Source: ""{dir}/c.txt"" Destination: ""{dir}/c.txt""
 FileExists ""check"" Path: ""{dir}/c.txt"" Output: $exists
 ReadFile ""read"" Path: ""{dir}/c.txt"" Output: $content
 Section ""when the copy exists"" IfAll $exists {{

@@ -95,8 +95,10 @@ namespace QualaZo.Tools.Cuistot.Application.Models.FileSystem
                 await m_mediator.Send(fileMoveArgs).ConfigureAwait(false);
 
                 //Validate that the source file is moved.
+                StringComparison pathComparison = System.IO.Path.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+                bool samePath = string.Equals(System.IO.Path.GetFullPath(sourcePath), System.IO.Path.GetFullPath(destinationPath), pathComparison);
                 fileExistsArgs = new FileExistsRequest { Path = sourcePath };
-                if (await m_mediator.Send(fileExistsArgs).ConfigureAwait(false))
+                if (!samePath && await m_mediator.Send(fileExistsArgs).ConfigureAwait(false))
                 {
                     fileExistsArgs = new FileExistsRequest { Path = destinationPath };
                     if (await m_mediator.Send(fileExistsArgs).ConfigureAwait(false))

@@ -8,12 +8,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.IO.File
     {
         protected override void Handle(FileMoveRequest request)
         {
-            if (request.Overwrite && System.IO.File.Exists(request.Destination))
-            {
-                System.IO.File.Delete(request.Destination);
-            }
-
-            System.IO.File.Move(request.Source, request.Destination);
+            System.IO.File.Move(request.Source, request.Destination, request.Overwrite);
         }
     }
 }
