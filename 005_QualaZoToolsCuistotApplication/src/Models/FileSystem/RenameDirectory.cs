@@ -84,8 +84,10 @@ namespace QualaZo.Tools.Cuistot.Application.Models.FileSystem
                 throw new InstructionRuntimeException("Path does not exist.");
             }
 
+            bool isCaseOnlyRename = System.IO.Path.DirectorySeparatorChar == '\\' && string.Equals(resolvedPath, resolvedNewPath, StringComparison.OrdinalIgnoreCase)
+                && !string.Equals(resolvedPath, resolvedNewPath, StringComparison.Ordinal);
             directoryExistsArgs = new DirectoryExistsRequest { Path = resolvedNewPath };
-            if (await m_mediator.Send(directoryExistsArgs).ConfigureAwait(false))
+            if (!isCaseOnlyRename && await m_mediator.Send(directoryExistsArgs).ConfigureAwait(false))
             {
                 executionContext.Warning($"New path '{resolvedNewPath}' already exist.");
                 throw new InstructionRuntimeException("Path already exists.");
