@@ -23,11 +23,10 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Section
             m_instructions.Add(instruction);
         }
 
-        public override Task CheckupAsync(IInstructionExecutionContext executionContext)
+        public override async Task CheckupAsync(IInstructionExecutionContext executionContext)
         {
-            var conditionMet = VerifySectionConditionAsync(executionContext).Result;
+            var conditionMet = await VerifySectionConditionAsync(executionContext).ConfigureAwait(false);
             if (conditionMet) throw new ConditionsNotMetInstructionException("Section skipped because of conditions not met.");
-            return Task.CompletedTask;
         }
 
         public override Task ExecuteAsync(IInstructionExecutionContext executionContext)
