@@ -39,7 +39,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Variable
         public override async Task ExecuteAsync(IInstructionExecutionContext executionContext)
         {
             var resolvedName = Name.ValueAtRest;
-            var resolvedValue = await Value.GetValueAsync(executionContext).ConfigureAwait(false);
+            var resolvedValue = Value == null ? null : await Value.GetValueAsync(executionContext).ConfigureAwait(false);
 
             await executionContext.UpdateOrCreateVectorAsync(resolvedName, resolvedValue).ConfigureAwait(false);
             executionContext.Trace($"Variable '{resolvedName}' has been created.");
