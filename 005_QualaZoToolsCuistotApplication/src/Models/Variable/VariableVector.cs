@@ -31,6 +31,11 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Variable
 
         public async Task<T> GetValueAsync(IInstructionExecutionContext instructionExecutionContext)
         {
+            if (ValueAtRest == null)
+            {
+                return default(T);
+            }
+
             var rawValue = ValueAtRest;
             if (ValueAtRest.StartsWith("$"))
             {
@@ -113,10 +118,10 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Variable
                     return string.Format("{0}", value);
 
                 if (type.IsAssignableFrom(typeof(double)))
-                    return string.Format("{0:G}", value);
+                    return string.Format(CultureInfo.InvariantCulture, "{0:G}", value);
 
                 if (type.IsAssignableFrom(typeof(float)))
-                    return string.Format("{0:G}", value);
+                    return string.Format(CultureInfo.InvariantCulture, "{0:G}", value);
 
                 if (type.IsAssignableFrom(typeof(bool)))
                     return string.Format("{0}", value);
