@@ -18,14 +18,14 @@ namespace Cuistot.Tests
             m_host = host;
         }
 
-        private async Task<JObject> PostCookbookAsync(string sourceUri, DateTimeOffset download, DateTimeOffset execution)
+        private async Task<JObject> PostCookbookAsync(string sourceUri, DateTimeOffset download, DateTimeOffset execution, string name = "demo")
         {
             var body = new JObject
             {
                 ["description"] = "test cookbook",
                 ["scheduledDownloadTimeUtc"] = download,
                 ["scheduledExecutionTimeUtc"] = execution,
-                ["packages"] = new JArray(new JObject { ["name"] = "demo", ["version"] = "1.0.0", ["sourceUri"] = sourceUri })
+                ["packages"] = new JArray(new JObject { ["name"] = name, ["version"] = "1.0.0", ["sourceUri"] = sourceUri })
             };
             var response = await m_host.Client.PostAsync("api/v1/cookbooks", new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
             var text = await response.Content.ReadAsStringAsync();
@@ -57,6 +57,27 @@ namespace Cuistot.Tests
             current = await GetCookbookAsync(id);
             Assert.True(File.Exists(target), current.ToString());
             Assert.Equal("cooked", File.ReadAllText(target));
+        }
+
+        [Fact]
+        public async Task Cookbook_WaitingForItsExecution_LetsACookbookDueEarlierRunFirst()
+        {
+            var first = Path.Combine(m_host.Root, "run-first.txt");
+            var later = Path.Combine(m_host.Root, "run-later.txt");
+            var now = DateTimeOffset.UtcNow;
+            var execution = now.AddSeconds(10);
+            var laterPackage = m_host.CreateSignedPackage("later_1.0.0.gpack", "later", "1.0.0", $"WriteFile \"w\" Path: \"{later}\" Content: \"x\"\n");
+            var firstPackage = m_host.CreateSignedPackage("first_1.0.0.gpack", "first", "1.0.0", $"WriteFile \"w\" Path: \"{first}\" Content: \"x\"\n");
+            await PostCookbookAsync(new Uri(laterPackage).AbsoluteUri, now, execution, "later");
+            await PostCookbookAsync(new Uri(firstPackage).AbsoluteUri, now.AddSeconds(3), now.AddSeconds(4), "first");
+
+            for (var i = 0; i < 120 && !(File.Exists(first) && File.Exists(later)); i++)
+            {
+                await Task.Delay(500);
+            }
+
+            Assert.True(File.Exists(first), "the cookbook due first did not run");
+            Assert.True(File.Exists(later) && File.GetLastWriteTimeUtc(later) >= execution.UtcDateTime.AddSeconds(-1), "the other one ran before its time");
         }
 
         [Fact]

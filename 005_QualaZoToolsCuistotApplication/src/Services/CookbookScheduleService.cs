@@ -77,6 +77,7 @@ namespace QualaZo.Tools.Cuistot.Application.Services
                 .ConfigureAwait(false);
 
             m_mainServiceTask = null;
+            m_mainServiceCancellationTokenSource?.Dispose();
             m_mainServiceCancellationTokenSource = null;
 
             m_log.Information("Cookbook schedule service is stopped.");
@@ -220,8 +221,12 @@ namespace QualaZo.Tools.Cuistot.Application.Services
                             continue;
                         }
 
-                        cookbookId = await awaiterService.WaitNextScheduleAsync(cancelTokenSource.Token)
-                            .ConfigureAwait(false);
+                        if (await awaiterService.WaitNextScheduleAsync(cancelTokenSource.Token)
+                            .ConfigureAwait(false) != cookbook.CookbookId)
+                        {
+                            // Another cookbook is due first (or the service stops): it is taken up, this one stays scheduled.
+                            continue;
+                        }
 
                         foreach (var cookbookPackage in cookbook.Packages)
                         {
