@@ -61,6 +61,11 @@ namespace QualaZo.Tools.Cuistot.Application.Services
         private Guid m_soonestId = Guid.Empty;
 
         /// <summary>
+        /// Guards the schedules, the soonest id and the change token source.
+        /// </summary>
+        private readonly object m_lock = new object();
+
+        /// <summary>
         /// Constructor.
         /// </summary>
         /// <param name="logger"></param>
@@ -76,62 +81,84 @@ namespace QualaZo.Tools.Cuistot.Application.Services
         /// <inheritdoc />
         public void Add(Guid id, DateTimeOffset downloadTime, DateTimeOffset executionTime) {
             m_log.Trace($"Scheduling schedule '{id}' for later download at '{downloadTime:O}' and/or execution at '{executionTime:O}'.");
-            m_schedules.Add(id, new Schedule {
-                Download = downloadTime,
-                Execution = executionTime
-            });
-            SetSoonest();
+            lock (m_lock) {
+                m_schedules.Add(id, new Schedule {
+                    Download = downloadTime,
+                    Execution = executionTime
+                });
+                SetSoonest();
+            }
         }
 
         /// <inheritdoc />
         public bool Delete(Guid id) {
-            if (!m_schedules.ContainsKey(id)) {
-                return false;
+            lock (m_lock) {
+                if (!m_schedules.ContainsKey(id)) {
+                    return false;
+                }
+                
+                m_log.Trace($"Deleting schedule '{id}'.");
+                m_schedules.Remove(id);
+                SetSoonest();
+                return true;
             }
-            
-            m_log.Trace($"Deleting schedule '{id}'.");
-            m_schedules.Remove(id);
-            SetSoonest();
-            return true;
         }
 
         /// <inheritdoc />
         public bool SetActive(Guid id) {
-            if (!m_schedules.ContainsKey(id)) {
-                return false;
+            lock (m_lock) {
+                if (!m_schedules.ContainsKey(id)) {
+                    return false;
+                }
+                
+                m_log.Trace($"Marking schedule '{id}' as active, stopping tracking of other schedules until it is deleted.");
+                m_schedules[id].Active = true;
+                SetSoonest();
+                return true;
             }
-            
-            m_log.Trace($"Marking schedule '{id}' as active, stopping tracking of other schedules until it is deleted.");
-            m_schedules[id].Active = true;
-            SetSoonest();
-            return true;
         }
 
         /// <inheritdoc />
         public bool Update(Guid id, DateTimeOffset downloadTime, DateTimeOffset executionTime) {
-            if (!m_schedules.ContainsKey(id)) {
-                return false;
+            lock (m_lock) {
+                if (!m_schedules.ContainsKey(id)) {
+                    return false;
+                }
+                
+                m_log.Trace($"Updating Schedule '{id}' download schedule to '{downloadTime:O}' execution to '{executionTime:O}'.");
+                m_schedules[id].Download = downloadTime;
+                m_schedules[id].Execution = executionTime;
+                SetSoonest();
+                return true;
             }
-            
-            m_log.Trace($"Updating Schedule '{id}' download schedule to '{downloadTime:O}' execution to '{executionTime:O}'.");
-            m_schedules[id].Download = downloadTime;
-            m_schedules[id].Execution = executionTime;
-            SetSoonest();
-            return true;
         }
 
         /// <inheritdoc />
         public async Task<Guid> WaitNextScheduleAsync(CancellationToken externalCancellationToken) {
             // While the user did not request a shutdown.
             do {
+                Guid soonestId;
+                var waitTime = TimeSpan.Zero;
+                CancellationTokenSource changedCts = null;
+                lock (m_lock) {
+                    soonestId = m_soonestId;
+                    if (soonestId != Guid.Empty) {
+                        // Determine when this execution should wake up.
+                        waitTime = m_schedules[soonestId].GetSoonestSchedule().Subtract(DateTimeOffset.UtcNow);
+
+                        // Generate a new cancellation token for the new schedule awaiter.
+                        m_schedulesChangedCancellationToken?.Dispose();
+                        m_schedulesChangedCancellationToken = new CancellationTokenSource();
+                        changedCts = m_schedulesChangedCancellationToken;
+                    }
+                }
+
                 // If there are no schedules, idle until any schedule is added.
-                if (m_soonestId == Guid.Empty) {
+                if (soonestId == Guid.Empty) {
                     await Task.Delay(1000, externalCancellationToken).ConfigureAwait(false);
                     continue;
                 }
 
-                // Determine when this execution should wake up.
-                var waitTime = m_schedules[m_soonestId].GetSoonestSchedule().Subtract(DateTimeOffset.UtcNow);
                 if (waitTime < TimeSpan.Zero) {
                     waitTime = TimeSpan.Zero;
                 }
@@ -141,24 +168,20 @@ namespace QualaZo.Tools.Cuistot.Application.Services
                     waitTime = TimeSpan.FromDays(1);
                 }
 
-                // Generate a new cancellation token for the new schedule awaiter.
                 try {
-                    m_schedulesChangedCancellationToken?.Dispose();
-                    m_schedulesChangedCancellationToken = new CancellationTokenSource();
                     using var linkedCts =
-                        CancellationTokenSource.CreateLinkedTokenSource(m_schedulesChangedCancellationToken.Token,
+                        CancellationTokenSource.CreateLinkedTokenSource(changedCts.Token,
                             externalCancellationToken);
                     // Wait the scheduled amount of time, or until this method is cancelled (deleted, or updated).
-                    m_log.Trace($"Waiting {waitTime} before waking for schedule '{m_soonestId}'.");
+                    m_log.Trace($"Waiting {waitTime} before waking for schedule '{soonestId}'.");
                     await Task.Delay(waitTime, linkedCts.Token).ConfigureAwait(true);
 
                     m_log.Trace(
-                        $"DING! Waking up for update '{m_soonestId}' after waiting {waitTime}.");
+                        $"DING! Waking up for update '{soonestId}' after waiting {waitTime}.");
                     // Time to run this update, send this directive back to the service.
-                    return m_soonestId;
+                    return soonestId;
                 } catch (TaskCanceledException) {
-                    if (m_schedulesChangedCancellationToken != null &&
-                        m_schedulesChangedCancellationToken.IsCancellationRequested) {
+                    if (changedCts.IsCancellationRequested) {
                         m_log.Trace("The list of pending updates was changed, stop waiting and reevaluating which is the next update.");
                     }
                     // Otherwise means the global cancellationtoken has triggered.
