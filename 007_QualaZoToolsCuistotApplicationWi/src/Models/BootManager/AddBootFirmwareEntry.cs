@@ -63,7 +63,7 @@ namespace QualaZo.Tools.Cuistot.Application.Windows.Models.BootManager
           })
         .ConfigureAwait(false);
 
-      var regex = new Regex($@"description[ ]+{entryName}");
+      var regex = new Regex($@"description[ ]+{entryName}[ ]*\r?$", RegexOptions.Multiline);
       if (regex.IsMatch(processResultOld.StdOut))
       {
         executionContext.Information($"The entry '{entryName}' already exists. Will append path.");
