@@ -141,7 +141,7 @@ namespace QualaZo.Tools.Cuistot.Application.Windows.Models.Miscellaneous
                     case Enumerations.Command.Setintegritylevel:
                         commandOption = "/setintegritylevel";
                         integrityLevelOptionsOption = !string.IsNullOrEmpty(integrityLevelOptions) ? $" {integrityLevelOptions}" : "";
-                        integrityLevelOption = $" {integrityLevel}";
+                        integrityLevelOption = string.IsNullOrEmpty(integrityLevelOptionsOption) ? $" {integrityLevel}" : $"{integrityLevel}";
                         break;
 
                     default:
