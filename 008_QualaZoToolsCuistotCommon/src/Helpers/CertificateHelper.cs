@@ -52,16 +52,23 @@ namespace QualaZo.Tools.Cuistot.Common.Helpers
             }
 
             var store = new X509Store(storeNameValue, storeLocationValue);
-            store.Open(OpenFlags.ReadOnly);
-
-            log.Trace($"Found {store.Certificates.Count} certificate(s) in the store.", context);
-            foreach (var cert in store.Certificates)
+            try
             {
-                if (cert.Subject.ToLowerInvariant().Contains(certSubject.ToLowerInvariant()))
+                store.Open(OpenFlags.ReadOnly);
+
+                log.Trace($"Found {store.Certificates.Count} certificate(s) in the store.", context);
+                foreach (var cert in store.Certificates)
                 {
-                    log.Trace("Certificate was found.", context);
-                    return cert;
+                    if (cert.Subject.ToLowerInvariant().Contains(certSubject.ToLowerInvariant()))
+                    {
+                        log.Trace("Certificate was found.", context);
+                        return cert;
+                    }
                 }
+            }
+            finally
+            {
+                store.Close();
             }
 
             throw new Exception($"Could not find a certificate with the subject {certSubject} in computer store.");
@@ -97,14 +104,21 @@ namespace QualaZo.Tools.Cuistot.Common.Helpers
         public static X509Certificate2 GetCertificateFromStore(string certSubject)
         {
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly);
-
-            foreach (var cert in store.Certificates)
+            try
             {
-                if (cert.Subject.ToLowerInvariant().Contains(certSubject.ToLowerInvariant()))
+                store.Open(OpenFlags.ReadOnly);
+
+                foreach (var cert in store.Certificates)
                 {
-                    return cert;
+                    if (cert.Subject.ToLowerInvariant().Contains(certSubject.ToLowerInvariant()))
+                    {
+                        return cert;
+                    }
                 }
+            }
+            finally
+            {
+                store.Close();
             }
 
             throw new Exception($"Could not find a certificate with the subject {certSubject} in computer store.");
