@@ -156,8 +156,8 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Implementations
 		{
 			var sb = new StringBuilder();
 
-			sb.Append($"{timeOfEvent:yyyy-MM-dd hh:mm:ss.fff}");
-			sb.AppendLine($" {messageType} {message}" + (startedAt.HasValue ? $" started at {startedAt:yyyy-MM-dd hh:mm:ss.fff}" : "") + (totalMilliseconds.HasValue ? $" for a duration of {totalMilliseconds:F2} ms" : ""));
+			sb.Append($"{timeOfEvent:yyyy-MM-dd HH:mm:ss.fff}");
+			sb.AppendLine($" {messageType} {message}" + (startedAt.HasValue ? $" started at {startedAt:yyyy-MM-dd HH:mm:ss.fff}" : "") + (totalMilliseconds.HasValue ? $" for a duration of {totalMilliseconds:F2} ms" : ""));
 			sb.AppendLine($"\tThread: [{ThreadName()}]");
 			sb.AppendLine($"\tSource: '{source}'");
 
