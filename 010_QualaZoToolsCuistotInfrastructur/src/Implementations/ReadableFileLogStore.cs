@@ -36,7 +36,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Implementations
 			Exception exception)
 		{
 			var sb = new StringBuilder();
-			sb.AppendLine($"{timeOfEvent:yyyy-MM-dd hh:mm:ss.fff} CRITICAL [{ThreadName()}] ({GetFormattedSource(source)})\t{criticalMessage}");
+			sb.AppendLine($"{timeOfEvent:yyyy-MM-dd HH:mm:ss.fff} CRITICAL [{ThreadName()}] ({GetFormattedSource(source)})\t{criticalMessage}");
 
 			AppendAllText(sb.ToString());
 		}
@@ -52,7 +52,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Implementations
 			Exception exception)
 		{
 			var sb = new StringBuilder();
-			sb.AppendLine($"{timeOfEvent:yyyy-MM-dd hh:mm:ss.fff} ERROR    [{ThreadName()}] ({GetFormattedSource(source)})\t{errorMessage}");
+			sb.AppendLine($"{timeOfEvent:yyyy-MM-dd HH:mm:ss.fff} ERROR    [{ThreadName()}] ({GetFormattedSource(source)})\t{errorMessage}");
 
 			AppendAllText(sb.ToString());
 		}
@@ -77,7 +77,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Implementations
 			IDictionary<string, string> additionalInfo)
 		{
 			var sb = new StringBuilder();
-			sb.AppendLine($"{timeOfEvent:yyyy-MM-dd hh:mm:ss.fff} INFO     [{ThreadName()}] ({GetFormattedSource(source)})\t{informativeMessage}");
+			sb.AppendLine($"{timeOfEvent:yyyy-MM-dd HH:mm:ss.fff} INFO     [{ThreadName()}] ({GetFormattedSource(source)})\t{informativeMessage}");
 
 			AppendAllText(sb.ToString());
 		}
@@ -94,7 +94,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Implementations
 			double elapsedTime)
 		{
 			var sb = new StringBuilder();
-			sb.AppendLine($"{timeOfEvent:yyyy-MM-dd hh:mm:ss.fff} PERF     [{ThreadName()}] ({GetFormattedSource(source)})\tstarted at {startedAt:yyyy-MM-dd hh:mm:ss.fff} for a duration of {elapsedTime:F2} ms");
+			sb.AppendLine($"{timeOfEvent:yyyy-MM-dd HH:mm:ss.fff} PERF     [{ThreadName()}] ({GetFormattedSource(source)})\tstarted at {startedAt:yyyy-MM-dd HH:mm:ss.fff} for a duration of {elapsedTime:F2} ms");
 
 			AppendAllText(sb.ToString());
 		}
@@ -109,7 +109,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Implementations
 			IDictionary<string, string> additionalInfo)
 		{
 			var sb = new StringBuilder();
-			sb.AppendLine($"{timeOfEvent:yyyy-MM-dd hh:mm:ss.fff} TRACE    [{ThreadName()}] ({GetFormattedSource(source)})\t{traceMessage}");
+			sb.AppendLine($"{timeOfEvent:yyyy-MM-dd HH:mm:ss.fff} TRACE    [{ThreadName()}] ({GetFormattedSource(source)})\t{traceMessage}");
 
 			AppendAllText(sb.ToString());
 		}
@@ -124,7 +124,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Implementations
 			IDictionary<string, string> additionalInfo)
 		{
 			var sb = new StringBuilder();
-			sb.AppendLine($"{timeOfEvent:yyyy-MM-dd hh:mm:ss.fff} WARNING  [{ThreadName()}] ({GetFormattedSource(source)})\t{warningMessage}");
+			sb.AppendLine($"{timeOfEvent:yyyy-MM-dd HH:mm:ss.fff} WARNING  [{ThreadName()}] ({GetFormattedSource(source)})\t{warningMessage}");
 
 			AppendAllText(sb.ToString());
 		}

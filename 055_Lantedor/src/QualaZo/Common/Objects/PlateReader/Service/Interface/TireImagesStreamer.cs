@@ -252,8 +252,8 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
                         {
                             LogWarning(string.Format("Unexpectedly large time difference ({0} ms) between requested ({1}) and received ({2}) image timestamps (has clock been adjusted?).",
                                 (long)abs.TotalMilliseconds,
-                                nextFrameTime.ToString("hh:mm:ss.fff"),
-                                tireImage.TimeStamp.ToString("hh:mm:ss.fff")), null);
+                                nextFrameTime.ToString("HH:mm:ss.fff"),
+                                tireImage.TimeStamp.ToString("HH:mm:ss.fff")), null);
                         }
 
                         previousTimestamp = tireImage.TimeStamp;
