@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 
 namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Models
 {
@@ -65,6 +66,6 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Models
         /// Resolve named arguments into string.
         /// </summary>
         /// <returns>The resolved path string.</returns>
-        public string ResolveSourcePath() => SourcePath?.ToLowerInvariant().Replace("{version}", this.Version).Replace("{branch}", this.Branch) ?? string.Empty;
+        public string ResolveSourcePath() => SourcePath == null ? string.Empty : Regex.Replace(Regex.Replace(SourcePath, @"\{version\}", m => this.Version, RegexOptions.IgnoreCase), @"\{branch\}", m => this.Branch, RegexOptions.IgnoreCase);
     }
 }
