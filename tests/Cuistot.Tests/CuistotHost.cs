@@ -110,22 +110,28 @@ namespace Cuistot.Tests
         }
 
         /// <summary>
-        /// Writes a .gpack (zip of manifest.json and Update.recipe) signed in the GS01 format:
+        /// Writes a .gpack (zip of manifest.json, Update.recipe and the <paramref name="entries"/>) signed in the GS01 format:
         /// the signature of (lower-case file name + archive) followed by its length and "GS01".
         /// </summary>
-        public string CreateSignedPackage(string fileName, string packageName, string version, string recipe, string dependencies = "{}")
+        public string CreateSignedPackage(string fileName, string packageName, string version, string recipe, string dependencies = "{}", string payloads = "[]", params (string Name, string Content)[] entries)
         {
             var path = Path.Combine(Root, fileName);
             using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
             {
                 using (var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
                 {
-                    writer.Write($"{{\"PackageName\":\"{packageName}\",\"PackageVersion\":\"{version}\",\"PackageDescription\":\"test package\",\"Dependencies\":{dependencies},\"Payloads\":[]}}");
+                    writer.Write($"{{\"PackageName\":\"{packageName}\",\"PackageVersion\":\"{version}\",\"PackageDescription\":\"test package\",\"Dependencies\":{dependencies},\"Payloads\":{payloads}}}");
                 }
 
                 using (var writer = new StreamWriter(zip.CreateEntry("Update.recipe").Open()))
                 {
                     writer.Write(recipe);
+                }
+
+                foreach (var entry in entries)
+                {
+                    using var writer = new StreamWriter(zip.CreateEntry(entry.Name).Open());
+                    writer.Write(entry.Content);
                 }
             }
 
@@ -146,9 +152,9 @@ namespace Cuistot.Tests
         /// Schedules a cookbook due now whose one package is pulled from a signed .gpack file holding
         /// <paramref name="recipe"/>, and waits until the package is run; returns the package as the API shows it.
         /// </summary>
-        public async Task<JObject> CookAsync(string packageName, string recipe, Action<string> tamper = null, string dependencies = "{}", Func<bool> finished = null)
+        public async Task<JObject> CookAsync(string packageName, string recipe, Action<string> tamper = null, string dependencies = "{}", Func<bool> finished = null, string payloads = "[]", params (string Name, string Content)[] entries)
         {
-            var package = CreateSignedPackage($"{packageName}_1.0.0.gpack", packageName, "1.0.0", recipe, dependencies);
+            var package = CreateSignedPackage($"{packageName}_1.0.0.gpack", packageName, "1.0.0", recipe, dependencies, payloads, entries);
             tamper?.Invoke(package);
             var body = new JObject
             {

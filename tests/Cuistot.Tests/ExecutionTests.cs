@@ -56,6 +56,35 @@ DeleteDirectory ""delete the folder"" Path: ""{dir}-moved"" Recursive: ""true""
         }
 
         [Fact]
+        public async Task Payload_IsExpandedAloneForTheRun_ThenCleanedUp()
+        {
+            var dir = Path.Combine(m_host.Root, "payloads");
+            var recipe = $@"var $payload = """"
+var $sibling = """"
+CreateDirectory ""out"" Path: ""{dir}""
+FileExists ""payload file"" Path: ""data/tool.txt"" Output: $payload
+FileExists ""file of a folder named alike"" Path: ""database/other.txt"" Output: $sibling
+WriteFile ""keep"" Path: ""{dir}/payload.txt"" Content: $payload
+WriteFile ""keep"" Path: ""{dir}/sibling.txt"" Content: $sibling
+";
+            var package = await m_host.CookAsync("payloads", recipe,
+                payloads: "[{\"Path\":\"data\",\"RunTimeExpand\":true,\"RunTimeCleanup\":true}]",
+                entries: new[] { ("Root/data/tool.txt", "tool"), ("Root/database/other.txt", "other") });
+
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
+            Assert.Equal("True", File.ReadAllText(Path.Combine(dir, "payload.txt")), ignoreCase: true);
+            Assert.Equal("False", File.ReadAllText(Path.Combine(dir, "sibling.txt")), ignoreCase: true);
+            // The cookbook's end removes the payload expanded for the run.
+            var expanded = Path.Combine(m_host.Root, "storage", (string)package["packageId"], "Root", "data");
+            for (var i = 0; i < 60 && Directory.Exists(expanded); i++)
+            {
+                await Task.Delay(500);
+            }
+
+            Assert.False(Directory.Exists(expanded));
+        }
+
+        [Fact]
         public async Task Package_PausedByAReboot_ResumesWhenCuistotStartsAgain()
         {
             var first = new CuistotHost();

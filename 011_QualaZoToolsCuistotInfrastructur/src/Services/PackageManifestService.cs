@@ -65,7 +65,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
             var payloads = manifest.Payloads.Where(p => p.RunTimeExpand && p.RunTimeCleanup);
             foreach (var payload in payloads)
             {
-                var path = Path.Combine(packageBasePath, "root", payload.Path);
+                var path = Path.Combine(packageBasePath, "Root", payload.Path);
 
                 m_log.Trace($"Removing payload '{payload.Path}' from archive '{path}'...");
 
