@@ -324,7 +324,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
             // Only functions with direct string as descriptions are allowed
             if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.String)
             {
-                throw new ParserException("Expected a string after a Function declaration.", classified[classifiedIndex].GetLineNumber(normalizedText), classified[classifiedIndex].GetSubstring(normalizedText));
+                throw new ParserException("Expected a string after a Function declaration.", classified[Math.Min(classifiedIndex, classified.Count - 1)].GetLineNumber(normalizedText), classified[Math.Min(classifiedIndex, classified.Count - 1)].GetSubstring(normalizedText));
             }
 
             var instructionDescription = classified[classifiedIndex].GetSubstring(normalizedText).Trim('\"');
@@ -350,7 +350,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                 // semicolon
                 if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.ArgumentSeparator)
                 {
-                    throw new ParserException("No argument name-value semicolon separator found (:)", classified[classifiedIndex].GetLineNumber(normalizedText), classified[classifiedIndex].GetSubstring(normalizedText));
+                    throw new ParserException("No argument name-value semicolon separator found (:)", classified[Math.Min(classifiedIndex, classified.Count - 1)].GetLineNumber(normalizedText), classified[Math.Min(classifiedIndex, classified.Count - 1)].GetSubstring(normalizedText));
                 }
 
                 classifiedIndex++;
@@ -358,10 +358,15 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
                 // arg value (string, number or variable)
                 if (classifiedIndex >= classified.Count || (classified[classifiedIndex].ClassifiedAs != RecipeClassification.Number && classified[classifiedIndex].ClassifiedAs != RecipeClassification.Variable && classified[classifiedIndex].ClassifiedAs != RecipeClassification.String))
                 {
-                    throw new ParserException("Invalid argument value found", classified[classifiedIndex].GetLineNumber(normalizedText), classified[classifiedIndex].GetSubstring(normalizedText));
+                    throw new ParserException("Invalid argument value found", classified[Math.Min(classifiedIndex, classified.Count - 1)].GetLineNumber(normalizedText), classified[Math.Min(classifiedIndex, classified.Count - 1)].GetSubstring(normalizedText));
                 }
 
                 var argValue = classified[classifiedIndex].GetSubstring(normalizedText).Trim('\"');
+
+                if (funcArguments.ContainsKey(argNameValue))
+                {
+                    throw new ParserException($"Argument '{argNameValue}' is defined more than once", classified[classifiedIndex].GetLineNumber(normalizedText), classified[classifiedIndex].GetSubstring(normalizedText));
+                }
 
                 funcArguments.Add(argNameValue, argValue);
 
@@ -542,7 +547,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
             {
                 if (!optionalAssignation)
                 {
-                    throw new ParserException("Expected assignation", classified[classifiedIndex].GetLineNumber(normalizedText), classified[classifiedIndex].GetSubstring(normalizedText));
+                    throw new ParserException("Expected assignation", classified[Math.Min(classifiedIndex, classified.Count - 1)].GetLineNumber(normalizedText), classified[Math.Min(classifiedIndex, classified.Count - 1)].GetSubstring(normalizedText));
                 }
                 return false;
             }
@@ -552,7 +557,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
             // Value must either be a string, a number or a variable to reassign
             if (classifiedIndex >= classified.Count || (classified[classifiedIndex].ClassifiedAs != RecipeClassification.String && classified[classifiedIndex].ClassifiedAs != RecipeClassification.Variable && classified[classifiedIndex].ClassifiedAs != RecipeClassification.Number && classified[classifiedIndex].ClassifiedAs != RecipeClassification.Function))
             {
-                throw new ParserException("Expected string, number or variable assignation", classified[classifiedIndex].GetLineNumber(normalizedText), classified[classifiedIndex].GetSubstring(normalizedText));
+                throw new ParserException("Expected string, number or variable assignation", classified[Math.Min(classifiedIndex, classified.Count - 1)].GetLineNumber(normalizedText), classified[Math.Min(classifiedIndex, classified.Count - 1)].GetSubstring(normalizedText));
             }
 
             // Need to pass a new variable to emit
@@ -600,7 +605,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
             // Expect new variable identifier
             if (classifiedIndex >= classified.Count || classified[classifiedIndex].ClassifiedAs != RecipeClassification.Variable)
             {
-                throw new ParserException("Expected variable declaration", classified[classifiedIndex].GetLineNumber(normalizedText), classified[classifiedIndex].GetSubstring(normalizedText));
+                throw new ParserException("Expected variable declaration", classified[Math.Min(classifiedIndex, classified.Count - 1)].GetLineNumber(normalizedText), classified[Math.Min(classifiedIndex, classified.Count - 1)].GetSubstring(normalizedText));
             }
 
             var variableName = classified[classifiedIndex].GetSubstring(normalizedText);
