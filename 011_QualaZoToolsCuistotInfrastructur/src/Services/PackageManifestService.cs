@@ -176,7 +176,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 
             m_log.Trace($"Extracting zombie files from archive '{archivePath}'...");
             var exclusions = new List<string> {"manifest.json"};
-            exclusions.AddRange(manifest.Payloads.Select(p => Path.Combine("Root", p.Path)));
+            exclusions.AddRange(manifest.Payloads.Select(p => m_zipOperationsService.NormalizeRelativePath(Path.Combine("Root", p.Path)) + Path.DirectorySeparatorChar));
 
             m_zipOperationsService.ExtractAllFilesExceptStartingWith(archivePath,
                 exclusions,

@@ -20,8 +20,11 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 			var normalizedRelative = NormalizeRelativePath(relativePath);
 
 			var entries = archive.Entries.Where(
-				entry => NormalizeRelativePath(entry.FullName).StartsWith(normalizedRelative,
-					StringComparison.OrdinalIgnoreCase));
+				entry => normalizedRelative.Length == 0 ||
+					NormalizeRelativePath(entry.FullName).Equals(normalizedRelative,
+						StringComparison.OrdinalIgnoreCase) ||
+					NormalizeRelativePath(entry.FullName).StartsWith(normalizedRelative + Path.DirectorySeparatorChar,
+						StringComparison.OrdinalIgnoreCase));
 
 			// Extract
 			SafeExtractEntries(entries, extractionPath, overwrite, delete);
@@ -56,7 +59,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 
 				// Match the exceptions so that we do not extract this item.
 				if (exceptions.Any(payload =>
-					normalizedEntry.StartsWith(payload, StringComparison.OrdinalIgnoreCase)))
+					(normalizedEntry + Path.DirectorySeparatorChar).StartsWith(payload, StringComparison.OrdinalIgnoreCase)))
 				{
 					continue;
 				}
@@ -70,7 +73,8 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 			bool overwrite = true)
 		{
 			using var archive = ZipFile.Open(archivePath, ZipArchiveMode.Read);
-			var entry = archive.GetEntry(relativePath);
+			var entry = archive.GetEntry(relativePath) ??
+				throw new FileNotFoundException($"Entry '{relativePath}' was not found in the archive.", relativePath);
 
 			var directory = Path.GetDirectoryName(destinationPath);
 			if (!Directory.Exists(directory))
@@ -97,7 +101,8 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 			var mode = delete ? ZipArchiveMode.Update : ZipArchiveMode.Read;
 			using var archive = ZipFile.Open(archivePath, mode);
 
-			var entries = relativePaths.Select(path => archive.GetEntry(path));
+			var entries = relativePaths.Select(path => archive.GetEntry(path) ??
+				throw new FileNotFoundException($"Entry '{path}' was not found in the archive.", path));
 			SafeExtractEntries(entries, extractionPath, overwrite, delete);
 		}
 
@@ -107,7 +112,8 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 		{
 			var mode = delete ? ZipArchiveMode.Update : ZipArchiveMode.Read;
 			using var archive = ZipFile.Open(archivePath, mode);
-			var entry = archive.GetEntry(relativePath);
+			var entry = archive.GetEntry(relativePath) ??
+				throw new FileNotFoundException($"Entry '{relativePath}' was not found in the archive.", relativePath);
 
 			SafeExtractEntry(entry, extractionPath, overwrite, delete);
 		}
