@@ -56,6 +56,31 @@ DeleteDirectory ""delete the folder"" Path: ""{dir}-moved"" Recursive: ""true""
         }
 
         [Fact]
+        public async Task Variable_OfAnEnclosingScope_IsNotTakenForOneOfASiblingSection()
+        {
+            var dir = Path.Combine(m_host.Root, "scopes");
+            Directory.CreateDirectory(dir);
+            // Section "first" is instruction 1; the fillers make "second" instruction 10, whose scope name starts with the first's.
+            var recipe = $@"Section ""first"" {{
+    var $v = ""first""
+}}
+var $v = ""root""
+var $filler1 = ""x""
+var $filler2 = ""x""
+Section ""second"" {{
+    WriteFile ""read in the sibling"" Path: ""{dir}/seen.txt"" Content: $v
+    $v = ""changed""
+}}
+WriteFile ""read after"" Path: ""{dir}/after.txt"" Content: $v
+";
+            var package = await m_host.CookAsync("scopes", recipe);
+
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
+            Assert.Equal("root", File.ReadAllText(Path.Combine(dir, "seen.txt")));
+            Assert.Equal("changed", File.ReadAllText(Path.Combine(dir, "after.txt")));
+        }
+
+        [Fact]
         public async Task Payload_IsExpandedAloneForTheRun_ThenCleanedUp()
         {
             var dir = Path.Combine(m_host.Root, "payloads");

@@ -5,6 +5,7 @@ using QualaZo.Tools.Cuistot.Application.Repositories;
 using QualaZo.Tools.Cuistot.Common.Enumerations;
 using QualaZo.Tools.Cuistot.Common.Exceptions;
 using QualaZo.Tools.Cuistot.Infrastructure.Persistence.DatabaseObjects;
+using QualaZo.Tools.Cuistot.Infrastructure.Persistence.Handlers.Instructions;
 using QualaZo.Tools.Cuistot.Infrastructure.Persistence.Interfaces;
 using Microsoft.EntityFrameworkCore;
 
@@ -37,7 +38,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Implementations
 
                 return packExec.PackageInstructionExecutionEntity.VectorValueEntities.FirstOrDefault(vector =>
                     string.Equals(vector.Name, variableName, StringComparison.OrdinalIgnoreCase) &&
-                    currentScope.StartsWith(vector.Scope, StringComparison.OrdinalIgnoreCase)
+                    PackageInstructionExecutionVectorValueUpdatedNotificationHandler.IsSameOrEnclosingScope(currentScope, vector.Scope)
                 )?.Value;
             }
         }

@@ -49,7 +49,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Handlers.Instructions
 
                 var currentVector = packageExecEntity.PackageInstructionExecutionEntity.VectorValueEntities.FirstOrDefault(
                     vector => String.Equals(vector.Name, notification.VectorName, StringComparison.OrdinalIgnoreCase)
-                    && currentScope.StartsWith(vector.Scope, StringComparison.OrdinalIgnoreCase));
+                    && IsSameOrEnclosingScope(currentScope, vector.Scope));
 
                 if (currentVector is null)
                 {
@@ -70,6 +70,26 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Handlers.Instructions
 
                 await dbContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
             }
+        }
+
+        internal static bool IsSameOrEnclosingScope(string currentScope, string scope)
+        {
+            if (!currentScope.StartsWith(scope, StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+
+            if (scope.Length == 0 || currentScope.Length == scope.Length)
+            {
+                return true;
+            }
+
+            return !IsScopeNameChar(scope[scope.Length - 1]) || !IsScopeNameChar(currentScope[scope.Length]);
+        }
+
+        private static bool IsScopeNameChar(char c)
+        {
+            return Char.IsLetterOrDigit(c) || c == '_';
         }
     }
 }
