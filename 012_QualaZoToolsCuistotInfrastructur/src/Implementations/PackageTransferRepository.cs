@@ -45,6 +45,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Persistence.Implementations
                 List<PackageTransferEntity> packageTransferEntities = await
                     db.PackageTransferEntities
                         .Where(t => t.PackageEntity.PackageId == packageId)
+                        .Include(packEntity => packEntity.PackageEntity)
                         .ToListAsync()
                         .ConfigureAwait(false);
 
