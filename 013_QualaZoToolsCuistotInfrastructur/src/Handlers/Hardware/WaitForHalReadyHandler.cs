@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using QualaZo.Tools.Cuistot.Application.Sharp.Requests;
 using QualaZo.Tools.Cuistot.Common.Logging;
 using QualaZo.Tools.Cuistot.Infrastructure.SharpV.Interfaces;
@@ -23,6 +24,7 @@ public class WaitForHalReadyHandler : RequestHandler<WaitForHalReadyRequest, boo
         {
             for (int i = 0; i < request.Timeout; ++i)
             {
+                var attemptStart = Environment.TickCount;
                 try
                 {
                     client.Connect(1000);
@@ -41,6 +43,9 @@ public class WaitForHalReadyHandler : RequestHandler<WaitForHalReadyRequest, boo
                 {
                     // Just  swallow exception because we only test here if the HAL is ready to operate.
                 }
+
+                // One attempt a second: a connect that already waited its second does not wait again.
+                Thread.Sleep(Math.Max(0, 1000 - (Environment.TickCount - attemptStart)));
             }
         }
 
