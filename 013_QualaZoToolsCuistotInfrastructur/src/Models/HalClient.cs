@@ -360,6 +360,11 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.SharpV.Models
         /// </summary>
         private void ValidateLine(string line)
         {
+            if (line == null)
+            {
+                throw new BadReplyException("Connection closed.");
+            }
+
             if (line.StartsWith("Error:"))
             {
                 // The prefix Error: is six characters long, so Substring(6) keeps everything after
