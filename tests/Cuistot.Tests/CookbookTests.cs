@@ -30,7 +30,9 @@ namespace Cuistot.Tests
             var response = await m_host.Client.PostAsync("api/v1/cookbooks", new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
             var text = await response.Content.ReadAsStringAsync();
             Assert.True(response.StatusCode == HttpStatusCode.Created, text);
-            return JObject.Parse(text);
+            var cookbook = JObject.Parse(text);
+            Assert.EndsWith("/api/v1/cookbooks/" + (string)cookbook["cookbookId"], response.Headers.Location?.ToString());
+            return cookbook;
         }
 
         private async Task<JObject> GetCookbookAsync(string id)
@@ -99,6 +101,7 @@ namespace Cuistot.Tests
             patch[0]["value"] = download.AddMinutes(-1);
             var refused = await m_host.Client.PatchAsync($"api/v1/cookbooks/{id}", new StringContent(patch.ToString(), Encoding.UTF8, "application/json-patch+json"));
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await m_host.Client.GetAsync("api/v1/cookbooks/not-a-cookbook-id")).StatusCode);
 
             var deleted = await m_host.Client.DeleteAsync($"api/v1/cookbooks/{id}");
             Assert.True(deleted.StatusCode == HttpStatusCode.NoContent, await deleted.Content.ReadAsStringAsync());

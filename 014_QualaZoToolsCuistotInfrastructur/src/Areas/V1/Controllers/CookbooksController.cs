@@ -44,9 +44,14 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Areas.V1.Controllers
         [ProducesResponseType(204)]
         public async Task<IActionResult> DeleteCookbook(string cookbookId)
         {
+            if (!Guid.TryParse(cookbookId, out var parsedCookbookId))
+            {
+                return NotFound();
+            }
+
             var request = new CancelCookbookRequest
             {
-                CookbookId = new Guid(cookbookId),
+                CookbookId = parsedCookbookId,
             };
 
             await m_mediator.Send(request).ConfigureAwait(true);
@@ -79,9 +84,14 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Areas.V1.Controllers
         [ProducesResponseType(404)]
         public async Task<IActionResult> GetById(string cookbookId)
         {
+            if (!Guid.TryParse(cookbookId, out var parsedCookbookId))
+            {
+                return NotFound();
+            }
+
             var request = new GetCookbookRequest
             {
-                CookbookId = new Guid(cookbookId),
+                CookbookId = parsedCookbookId,
             };
 
             var data = await m_mediator.Send(request).ConfigureAwait(true);
@@ -106,7 +116,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Areas.V1.Controllers
             var createCookbookRequest = m_mapper.Map<CreateCookbookRequest>(request);
             var data = await m_mediator.Send(createCookbookRequest).ConfigureAwait(true);
             var viewModel = m_mapper.Map<CookbookViewModel>(data);
-            return CreatedAtAction(nameof(PostCookbook), new { viewModel.CookbookId }, viewModel);
+            return CreatedAtAction(nameof(GetById), new { cookbookId = viewModel.CookbookId }, viewModel);
         }
 
         /// <summary>
@@ -119,9 +129,14 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Areas.V1.Controllers
         [ProducesResponseType(204)]
         public async Task<IActionResult> UpdateCookbook(string cookbookId, JsonPatchDocument<CookbookViewModel> cookbookPatches)
         {
+            if (!Guid.TryParse(cookbookId, out var parsedCookbookId))
+            {
+                return NotFound();
+            }
+
             var updateCuistotCookbookRequest = new PatchCookbookRequest
             {
-                CookbookId = new Guid(cookbookId),
+                CookbookId = parsedCookbookId,
                 Patches =   m_mapper.Map<JsonPatchDocument<CookbookModel>>(cookbookPatches),
             };
 

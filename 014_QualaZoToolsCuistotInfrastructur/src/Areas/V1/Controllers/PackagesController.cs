@@ -62,9 +62,14 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Areas.V1.Controllers
         [ProducesResponseType(StatusCodes.Status204NoContent)]
         public async Task<IActionResult> DeletePackage([FromRoute(Name = RouteConstants.Parameters.PackageId)] string packageTransferId)
         {
+            if (!Guid.TryParse(packageTransferId, out var parsedPackageTransferId))
+            {
+                return NotFound();
+            }
+
             var request = new CancelPackagePushRequest
             {
-                PackageTransferId = new Guid(packageTransferId),
+                PackageTransferId = parsedPackageTransferId,
             };
             await m_mediator.Send(request).ConfigureAwait(true);
             return NoContent();
@@ -84,9 +89,14 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Areas.V1.Controllers
         [ProducesResponseType(StatusCodes.Status404NotFound)]
         public async Task<IActionResult> GetPackageById(string packageId)
         {
+            if (!Guid.TryParse(packageId, out var parsedPackageId))
+            {
+                return NotFound();
+            }
+
             var request = new GetPackageRequest
             {
-                PackageId = new Guid(packageId),
+                PackageId = parsedPackageId,
             };
 
             var package = await m_mediator.Send(request).ConfigureAwait(true);
