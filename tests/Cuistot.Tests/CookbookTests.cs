@@ -101,6 +101,7 @@ namespace Cuistot.Tests
             patch[0]["value"] = download.AddMinutes(-1);
             var refused = await m_host.Client.PatchAsync($"api/v1/cookbooks/{id}", new StringContent(patch.ToString(), Encoding.UTF8, "application/json-patch+json"));
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Equal("CookbookExecutionCannotBeRescheduled", (string)JObject.Parse(await refused.Content.ReadAsStringAsync())["Type"]);
             Assert.Equal(HttpStatusCode.NotFound, (await m_host.Client.GetAsync("api/v1/cookbooks/not-a-cookbook-id")).StatusCode);
 
             var deleted = await m_host.Client.DeleteAsync($"api/v1/cookbooks/{id}");

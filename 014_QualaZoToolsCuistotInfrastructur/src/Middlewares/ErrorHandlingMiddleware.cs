@@ -73,7 +73,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Middlewares
 
             context.Response.ContentType = "application/json";
 
-            return context.Response.WriteAsync(JsonConvert.SerializeObject(result));
+            return context.Response.WriteAsync(JsonConvert.SerializeObject(result.Value));
         }
     }
 }

@@ -69,7 +69,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Middlewares
 
             context.Response.ContentType = "application/json";
 
-            return context.Response.WriteAsync(JsonConvert.SerializeObject(errorResult));
+            return context.Response.WriteAsync(JsonConvert.SerializeObject(errorResult.Value));
         }
     }
 }
