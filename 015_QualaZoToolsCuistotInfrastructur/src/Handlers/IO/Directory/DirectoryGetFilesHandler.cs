@@ -18,7 +18,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.IO.Directory
 
             return request.SearchPattern != null ? 
                 path.GetFiles(request.SearchPattern, request.Recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly).Select(f => f.FullName).ToArray() : 
-                path.GetFiles().Select(f => f.FullName).ToArray();
+                path.GetFiles("*", request.Recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly).Select(f => f.FullName).ToArray();
         }
     }
 }
