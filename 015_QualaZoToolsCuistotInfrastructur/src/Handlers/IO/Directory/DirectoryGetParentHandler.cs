@@ -7,7 +7,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.IO.Directory
     {
         protected override string Handle(DirectoryGetParentRequest request)
         {
-            return System.IO.Directory.GetParent(request.Path).FullName;
+            return System.IO.Directory.GetParent(request.Path)?.FullName;
         }
     }
 }
