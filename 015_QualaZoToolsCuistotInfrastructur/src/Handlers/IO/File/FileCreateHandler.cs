@@ -30,7 +30,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.IO.File
                     fileStream.Flush(true);
                 }
             }
-            catch (IOException e)
+            catch (IOException e) when ((e.HResult & 0xFFFF) == 0x70 || (e.HResult & 0xFFFF) == 0x27 || e.HResult == 28 /* ENOSPC off Windows */)
             {
                 const string errorMessage = "Unable to allocate disk space on the device.";
 
