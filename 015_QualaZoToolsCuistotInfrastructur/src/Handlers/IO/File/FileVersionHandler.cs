@@ -9,7 +9,8 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.IO.File
     {
         protected override System.Version Handle(FileVersionRequest request)
         {
-            return new System.Version(FileVersionInfo.GetVersionInfo(request.Path).FileVersion);
+            var info = FileVersionInfo.GetVersionInfo(request.Path);
+            return new System.Version(info.FileMajorPart, info.FileMinorPart, info.FileBuildPart, info.FilePrivatePart);
         }
     }
 }
