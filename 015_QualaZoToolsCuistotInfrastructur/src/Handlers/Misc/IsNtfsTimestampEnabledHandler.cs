@@ -34,7 +34,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.Misc
             switch (rawNtfsSetting)
             {
                 case uint n when n == 0x80000001 || n == 0x80000003:
-                case int r when r == 1:
+                case int r when r == 1 || r == unchecked((int)0x80000001) || r == unchecked((int)0x80000003):
                     return false;
                 default:
                     return true;
