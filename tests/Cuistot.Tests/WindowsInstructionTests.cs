@@ -60,6 +60,7 @@ WriteFile ""keep installed"" Path: ""{dir}/service-installed.txt"" Content: $ins
             Assert.Equal("False", File.ReadAllText(Path.Combine(dir, "service-installed.txt")), ignoreCase: true);
             var calls = File.ReadAllText(Path.Combine(CuistotHost.StandInState, "calls.log"));
             Assert.Contains("sc.exe config CuistotTestSvc depend= CuistotTestDep", calls);
+            Assert.Contains("sc.exe config CuistotTestSvc DisplayName= Cuistot test service", calls);
             Assert.Contains("sc.exe FAILURE CuistotTestSvc reset= 60 actions= restart/5000", calls);
             // The service's key, written by the create and changed by the start mode; the uninstalled one's key is gone.
             var registry = File.ReadAllText(Path.Combine(CuistotHost.StandInState, "registry.json"));

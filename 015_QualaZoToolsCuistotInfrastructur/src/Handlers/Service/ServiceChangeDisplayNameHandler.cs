@@ -21,7 +21,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.Service
 
         protected override void Handle(ServiceChangeDisplayNameRequest request)
         {
-            string arguments = $@"config {request.ServiceName} DisplayName = ""{request.NewDisplayName}""";
+            string arguments = $@"config {request.ServiceName} DisplayName= ""{request.NewDisplayName}""";
             var result = m_processService.Execute("sc.exe", arguments);
             if (result.ExitCode != 0)
                 throw new System.Exception($"Unexpected exit code from process sc.exe. ExitCode: {result.ExitCode} StdOut: {result.StdOut}.");
