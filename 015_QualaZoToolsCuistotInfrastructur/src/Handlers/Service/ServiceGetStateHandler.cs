@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.ServiceProcess;
 using AutoMapper;
 using QualaZo.Tools.Cuistot.Application.Enumerations;
@@ -30,7 +31,9 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Handlers.Service
             }
             catch (InvalidOperationException ex)
             {
-                if (ex.Message.Contains("not found on computer"))
+                // 1060 is ERROR_SERVICE_DOES_NOT_EXIST, independent of the system language.
+                if ((ex.InnerException is Win32Exception win32Ex && win32Ex.NativeErrorCode == 1060)
+                    || ex.Message.Contains("not found on computer"))
                 {
                     return ServiceState.Uninstalled;
                 }
