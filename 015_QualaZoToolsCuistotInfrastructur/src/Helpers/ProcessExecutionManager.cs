@@ -1,6 +1,7 @@
 /*
- * Runs an external program on a worker thread and blocks the caller until the program finishes or
- * the timeout passes, then returns its exit code. Execute copies its arguments into fields, opens
+ * Runs an external program on a worker thread and blocks the caller until the program finishes
+ * and returns its exit code; when the timeout passes first, it throws a TimeoutException.
+ * Execute copies its arguments into fields, opens
  * a log named after the program file, creates a reset event and starts ProcessThread. The worker
  * launches the process with redirected streams. It logs each output line as trace and each
  * non-blank error line as a warning, and appends output lines to the text that GetStdOut returns.
@@ -40,8 +41,8 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Helpers
         private ManualResetEvent m_wait;
         private string m_workingFolder;
         /// <summary>
-        /// Set only by the worker's catch block; Execute checks it after waiting to move the
-        /// worker's failure onto the calling thread.
+        /// Cleared by each Execute call and set by the worker's catch block; Execute checks it after
+        /// waiting to move the worker's failure onto the calling thread.
         /// </summary>
         private Exception m_threadWrappedException;
 
@@ -52,7 +53,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Helpers
         public ProcessExecutionManager(ILogger logger)
         {
             m_logger = logger;
-            // Execute waits at most this long for the worker to signal before it returns.
+            // Execute waits at most this long for the worker to signal before it throws a TimeoutException.
             TimeOut = TimeSpan.FromHours(1);
         }
 
@@ -126,6 +127,8 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Helpers
             m_arguments = arguments;
             m_workingFolder = workingFolder;
             m_requestPrivilegeElevation = requestPrivilegeElevation;
+            m_stdOut = null;
+            m_threadWrappedException = null;
 
             var fileName = Path.GetFileName(program);
             m_processLog = m_logger.GetLog($"Process-{fileName}");
@@ -138,10 +141,10 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Helpers
 
             m_processThread.Start();
 
-            // The result of WaitOne is not checked. If the timeout passes first, the worker keeps
-            // running and Execute returns whatever the exit code field already holds, which is
-            // zero before any run has completed.
-            m_wait.WaitOne(TimeOut);
+            // If the timeout passes first, the worker keeps running and Execute throws a
+            // TimeoutException instead of returning an exit code.
+            if (!m_wait.WaitOne(TimeOut))
+                throw new TimeoutException($"The process '{fileName}' did not finish within {TimeOut}.");
 
             // The worker's exception becomes the inner exception, so its stack trace is kept.
             if (m_threadWrappedException != null)
@@ -239,7 +242,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Windows.Helpers
             {
                 // Runs on success and on failure alike, so Execute is released before the timeout
                 // whenever the worker finishes.
-                m_wait.Set();
+                try { m_wait.Set(); } catch (ObjectDisposedException) { }
             }
         }
 
