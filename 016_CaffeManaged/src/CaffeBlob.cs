@@ -77,6 +77,7 @@ namespace CaffeManaged
         {
             try
             {
+                m_pBlob?.Dispose();
                 m_pBlob = CreateLayerBlob(pNetwork, blobIndex, layerIndex);
             }
             catch (SEHException)
