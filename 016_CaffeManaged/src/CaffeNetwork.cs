@@ -169,6 +169,13 @@ namespace CaffeManaged
         {
             InputBlobs = null;
             OutputBlobs = null;
+            if (m_blobs != null)
+            {
+                foreach (var blob in m_blobs)
+                {
+                    (blob as IDisposable)?.Dispose();
+                }
+            }
             m_blobs = null;
             m_pNetwork?.Dispose();
             m_pNetwork = null;
