@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using DriverHelper;
 
@@ -54,7 +55,8 @@ namespace CmuInterfaceControl
         public unsafe void SetBootloaderMode(McuTarget mcuTarget, bool enabled)
         {
             var code = DriverInterface.CtlCode(7, (uint)(mcuTarget == McuTarget.Cmu ? 2051 : 2055), 0, 0);
-            int result = m_driverInterface.SetCommand(code, new IntPtr(&enabled), (uint)Marshal.SizeOf(enabled));
+            int value = enabled ? 1 : 0;
+            int result = m_driverInterface.SetCommand(code, new IntPtr(&value), (uint)Marshal.SizeOf(value));
             if (result != 0)
             {
                 throw new System.ComponentModel.Win32Exception(result);
@@ -64,13 +66,13 @@ namespace CmuInterfaceControl
         public unsafe bool GetBootloaderModeEnabled(McuTarget mcuTarget)
         {
             var code = DriverInterface.CtlCode(7, (uint)(mcuTarget == McuTarget.Cmu ? 2052 : 2056), 0, 0);
-            bool enabled;
+            int enabled;
             int result = m_driverInterface.GetCommand(code, new IntPtr(&enabled), (uint)Marshal.SizeOf(enabled));
             if (result != 0)
             {
                 throw new System.ComponentModel.Win32Exception(result);
             }
-            return enabled;
+            return enabled != 0;
         }
 
         public void SendMessage(McuTarget mcuTarget, byte[] inputData, out byte[] outputData)
@@ -155,8 +157,9 @@ namespace CmuInterfaceControl
         {
             // Currently we assume driver will provide all available data with a single Read call.
             byte[] data = Read(1024);
-            while (data.Length == 1024) { data = Read(1024); }
-            return data;
+            var all = new List<byte>(data);
+            while (data.Length == 1024) { data = Read(1024); all.AddRange(data); }
+            return all.ToArray();
         }
 
 
