@@ -24,33 +24,42 @@ namespace CmuInterfaceControl
             {
                 if (DeviceID == 0)
                 {
-                    DeviceID = GetDeviceID();
-                    switch (DeviceID)
-                    {
-                        case TI_HDC1080_DeviceID:
-                            ConversionTime = TI_HDC1080_H14_T14_ConversionTime;
-                            break;
-
-                        case SL_SI7006_DeviceID:
-                            ConversionTime = SL_SI7006_H12_T14_ConversionTime;
-                            break;
-
-                        case TE_HTU21D_DeviceID:
-                            ConversionTime = TE_HTU21D_H11_T11_ConversionTime;
-                            break;
-                    }
+                    ReadDeviceID();
                 }
             }
         }
         
         public bool GetSensorPresence()
         {
-            DeviceID = GetDeviceID();
-            if(DeviceID != 0x0000)
+            lock (m_lock)
             {
-                return true;
+                ReadDeviceID();
+                if(DeviceID != 0x0000)
+                {
+                    return true;
+                }
+                return false;
             }
-            return false;
+        }
+
+        // Called under m_lock: reads the sensor's id and the conversion time that goes with it.
+        private void ReadDeviceID()
+        {
+            DeviceID = GetDeviceID();
+            switch (DeviceID)
+            {
+                case TI_HDC1080_DeviceID:
+                    ConversionTime = TI_HDC1080_H14_T14_ConversionTime;
+                    break;
+
+                case SL_SI7006_DeviceID:
+                    ConversionTime = SL_SI7006_H12_T14_ConversionTime;
+                    break;
+
+                case TE_HTU21D_DeviceID:
+                    ConversionTime = TE_HTU21D_H11_T11_ConversionTime;
+                    break;
+            }
         }
 
         private void MeasureSensor(HumiditySensorType type)
