@@ -49,7 +49,7 @@ namespace CmuInterfaceControl
         {
             {IlluminatorFrameRate.FrameRate30Hz,30},
             {IlluminatorFrameRate.FrameRate25Hz,25},
-            {IlluminatorFrameRate.FrameRate22_5Hz,45}
+            {IlluminatorFrameRate.FrameRate22_5Hz,22.5}
         };
 
         /// <summary>   Gets the illumination identifier. </summary>

@@ -90,6 +90,8 @@ namespace HalService.Tests
 
                         Assert.Equal(25.0, client.SetFrameRate(25));
                         Assert.Equal(25.0, client.GetFrameRate());
+                        Assert.Equal(22.5, client.SetFrameRate(22.5));
+                        Assert.Equal(22.5, client.GetFrameRate());
                         Assert.False(client.GetButtonStatus());
                         Assert.Equal(1000.0, client.GetIlluminatorPulseDurationMax());
                         Assert.Equal(1600.0, client.GetIlluminatorConsecutivePulsesSumDurationsMax());
