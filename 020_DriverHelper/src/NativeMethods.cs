@@ -71,10 +71,10 @@ namespace DriverHelper
             public const uint OpenNoRecall = 0x00100000;
             public const uint OpenRepairsPoint = 0x00200000;
             public const uint Overlapped = 0x40000000;
-            public const uint PosixSemantics = 0x00100000;
-            public const uint RandomAccess = 0x00100000;
+            public const uint PosixSemantics = 0x01000000;
+            public const uint RandomAccess = 0x10000000;
             public const uint SequentialScan = 0x08000000;
-            public const uint WriteThrough = 0x08000000;
+            public const uint WriteThrough = 0x80000000;
             public const uint SessionAware = 0x00800000;
         }
 
