@@ -285,14 +285,14 @@ namespace DriverHelper
 
                     result = m_driverInterface.ReadCommand(buf, 1, out localBytesRead);
 
-                    if (localBytesRead == 0)
-                    {
-                        break;
-                    }
-
                     if (result != 0)
                     {
                         throw new Win32Exception(result);
+                    }
+
+                    if (localBytesRead == 0)
+                    {
+                        break;
                     }
 
                     Marshal.Copy(buf, buffer, offset + bytesRead, (int) localBytesRead);
@@ -353,6 +353,11 @@ namespace DriverHelper
                     if (result != 0)
                     {
                         throw new Win32Exception(result);
+                    }
+
+                    if (localBytesWritten == 0)
+                    {
+                        throw new IOException(@"No bytes were written to the driver.");
                     }
 
                     amountLeftToWrite -= (int) localBytesWritten;
