@@ -47,7 +47,7 @@ namespace DualH264Streamer
     {
         public void LogDebug(string source, string message, Exception exception)
         {
-            Log(TraceEventType.Information, MessageWithException(message, exception));
+            Log(TraceEventType.Verbose, MessageWithException(message, exception));
         }
 
         public void LogError(string source, string message, Exception exception)
