@@ -74,5 +74,48 @@ namespace Streaming.Tests
                 unit.Stop();
             }
         }
+
+        [Fact]
+        public void AnItsUnitServesAndListsItsLprStreamFromACameraSlowerThanTheStream()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            ushort port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            // No context camera: the LPR encoder (input 2) is published as /VideoInput/1.
+            var hardware = new HardwareConfiguration
+            {
+                SharpCameras = new[] { new SharpCamera { CameraPurpose = CameraPurpose.Lpr, SensorType = SensorType.Normal } }
+            };
+            using (var unit = new H264Unit(null, port, new ConsoleLogger(), hardware))
+            {
+                // 10 camera frames a second for a 15 fps stream: every frame is encoded.
+                unit.Start(10);
+                var probe = Process.Start(new ProcessStartInfo("timeout", "30 ffprobe -v error -rtsp_transport tcp -show_entries stream=codec_name -of compact rtsp://127.0.0.1:" + port + "/VideoInput/1/h264/1")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true
+                });
+                var image = new byte[1280 * 960];
+                ulong number = 0;
+                bool listed = false;
+                while (!probe.WaitForExit(60))
+                {
+                    number++;
+                    image[(int)(number * 997 % (ulong)image.Length)] = (byte)number;
+                    unit.SendImage(2, image, image.Length, number, TimeSpan.FromMilliseconds(number * 100));
+                    Dictionary<string, string> status;
+                    if (!listed && unit.GetEncoderStatus(2, out status))
+                    {
+                        listed = true;
+                        Assert.Contains(unit.GetStreamsList(), s => s.SourceURI.Contains("/VideoInput/1/h264/1") && s.Encoder.FrameRate == 15);
+                    }
+                }
+                Assert.True(listed, "the encoder never reported a frame");
+                Assert.Equal("stream|codec_name=h264", probe.StandardOutput.ReadToEnd().Trim());
+                unit.Stop();
+            }
+        }
     }
 }

@@ -231,6 +231,12 @@ namespace DualH264Streamer
 						m_memoryBufferPool.Dispose();
 						m_memoryBufferPool = null;
 					}
+					if (s_PrintDebugTimer != null)
+					{
+						s_PrintDebugTimer.Enabled = false;
+						s_PrintDebugTimer.Elapsed -= PrintDebugEvent;
+						s_PrintDebugTimer.Dispose();
+					}
 				}
 
 				m_disposed = true;
@@ -299,7 +305,7 @@ namespace DualH264Streamer
 			{
 				// Image drop rate (e.g. framerate=5, m_streamFrameRate=15 => drop 2 pictures for 1 send)
 				// Image number starts at 1 with and increment by 1 at every frame
-				if (imgNumber % m_imageDropRate[videoInput - 1] == 0)
+				if (m_imageDropRate[videoInput - 1] <= 1 || imgNumber % m_imageDropRate[videoInput - 1] == 0)
 				{
 					ret = m_h264Source[videoInput - 1].PutImage(image, frmLengh, imgStamp);
 				}
@@ -398,7 +404,7 @@ namespace DualH264Streamer
 				int input = 0;
 				string newValue = string.Empty;
 				bool needRestart = false;
-				if (Int32.TryParse(param.Item1.Split('.')[1], out input))
+				if (param.Item1.Split('.').Length > 1 && Int32.TryParse(param.Item1.Split('.')[1], out input) && input > 0 && input <= Inputs)
 				{
 					newValue = SetValue(param.Item1, param.Item2.Trim("\r\n".ToCharArray()), out needRestart);
 					// Restart needs are merged per input, so one changed rate in a batch is enough
@@ -466,7 +472,7 @@ namespace DualH264Streamer
 					if (ParseUri(item.Item2, out input, out outStreamN))
 					{
 						int bitrate = 0, keyInt = 0, framerate = 0;
-						if (GetEncoderParameters(input, out bitrate, out keyInt, out framerate))
+						if (GetEncoderParameters(UseCtx ? input : LprInput, out bitrate, out keyInt, out framerate))
 
 						{
 							var stream = new RtspStreamInfos
@@ -879,7 +885,7 @@ namespace DualH264Streamer
 
 		#region DebugTimerFunctions
 
-		private static System.Timers.Timer s_PrintDebugTimer;
+		private System.Timers.Timer s_PrintDebugTimer;
 		/// <summary>
 		/// Logs both encoders' load once a minute. Utilization is busy time times 100 over busy
 		/// plus idle time, so 30 busy and 70 idle gives 30.
