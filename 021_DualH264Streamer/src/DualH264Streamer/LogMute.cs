@@ -38,6 +38,8 @@ namespace DualH264Streamer
 
         private static bool s_reentry;
 
+        private static readonly object s_lock = new object();
+
         #endregion
 
         #region Public Methods
@@ -48,9 +50,11 @@ namespace DualH264Streamer
         /// <returns>True : Log is allowed; False : Log has been muted</returns>
         public static bool IsLogAllowed()
         {
-            var wasLogMuted = s_logMuted;
-            CheckLoggingRate();
-            return !wasLogMuted;
+            lock (s_lock) {
+                var wasLogMuted = s_logMuted;
+                CheckLoggingRate();
+                return !wasLogMuted;
+            }
         }
 
         #endregion
