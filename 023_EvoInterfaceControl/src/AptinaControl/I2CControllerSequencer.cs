@@ -128,7 +128,7 @@ namespace EvoInterfaceControl.AptinaControl
                     //Wait for the data transmission to complete
                     //and check if we have any arbitration error
 
-                    //Wait for 15% of the total required time for the transaction
+                    //Wait for 15% of the total required time for the transaction (at least 1 ms)
                     //See if the fifo is already empty. If it is not empty and we haven't waited for the duration of 15% of the
                     //required time, then we keep checking until it empties.
 
@@ -137,7 +137,7 @@ namespace EvoInterfaceControl.AptinaControl
                     var elapsed = stopwatch.Elapsed;
                     var txFifoOccupancy = (int)m_i2CAccess.Read(TransmitFifoOccupancyRegister);
                     var reg = m_i2CAccess.Read(StatusRegister);
-                    while (elapsed.TotalMilliseconds < 0.15 * txFifoOccupancy)
+                    while (elapsed.TotalMilliseconds < Math.Max(1, 0.15 * txFifoOccupancy))
                     {
                         elapsed = stopwatch.Elapsed;
                         reg = m_i2CAccess.Read(StatusRegister);
@@ -145,7 +145,7 @@ namespace EvoInterfaceControl.AptinaControl
                     }
                     stopwatch.Stop();
 
-                    if (elapsed.TotalMilliseconds > 1 && (reg & TX_FIFO_Empty) == 0)
+                    if ((reg & TX_FIFO_Empty) == 0)
                     {
                         throw new Exception($"[WriteStart] Timed out waiting for TX_FIFO_Empty (2), Status: {reg}");
                     }
@@ -224,6 +224,10 @@ namespace EvoInterfaceControl.AptinaControl
                 //Disable tx fifo
                 m_i2CAccess.Write(ControlRegister, 0x2);
                 m_i2CAccess.Write(ControlRegister, 0x0);
+
+                //Clear I2C interrupts
+                uint interruptStatus = m_i2CAccess.Read(InterruptStatusRegister);
+                m_i2CAccess.Write(InterruptStatusRegister, interruptStatus);
 
                 var commands = new uint[6 * addressesAndData.Count];
                 var commandIndex = 0;
@@ -369,10 +373,13 @@ namespace EvoInterfaceControl.AptinaControl
 
         public void Modify(ushort addr, ushort setBits, ushort clrBits)
         {
-            var value = Read(addr);
-            value = (ushort)(value & ~clrBits);
-            value |= setBits;
-            Write(addr, value);
+            lock (m_lock)
+            {
+                var value = Read(addr);
+                value = (ushort)(value & ~clrBits);
+                value |= setBits;
+                Write(addr, value);
+            }
         }
 
         public void Init(int i2CClockKhz, int axiClockKhz)
