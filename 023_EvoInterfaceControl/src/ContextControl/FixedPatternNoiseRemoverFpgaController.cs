@@ -77,7 +77,7 @@ namespace EvoInterfaceControl.ContextControl
     public FixedPatternNoiseRemoverFpgaController(IFpgaMemoryAccess fpgaMemoryAccess, Size size)
     {
       m_fpgaMemoryAccess = fpgaMemoryAccess;
-      if (size.Width != 1280 && size.Height != 960)
+      if (size.Width != 1280 || size.Height != 960)
       {
         throw new Exception("Hardware was only tested for size 1280x960.");
       }
