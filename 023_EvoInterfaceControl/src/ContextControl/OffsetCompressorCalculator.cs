@@ -32,7 +32,7 @@ namespace EvoInterfaceControl.ContextControl
       var maxAbsValue = Math.Max(Math.Abs(inclusiveThresholdForLowKill),
         Math.Abs(inclusiveHighThresholdIntensities[inclusiveHighThresholdIntensities.Length - 1]));
 
-      factor = 32766.0 / maxAbsValue;
+      factor = 32766.0 / Math.Max(maxAbsValue, 1);
 
       referenceGainForUncompressed =
         Gain.FromFactor(referenceGainForOffsets.ScaleFactor * 256.0 * factor);
