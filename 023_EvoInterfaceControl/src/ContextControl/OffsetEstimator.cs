@@ -239,7 +239,8 @@ namespace EvoInterfaceControl.ContextControl
                         for (int i = 0; i < width; ++i)
                         {
                             // 12 bits dynamic range.
-                            int subtract = -offsetPixels[i] * gainScaleFactorQ10 >> 10;
+                            int offset = offsetPixels[i];
+                            int subtract = (offset <= int.MinValue || offset >= int.MaxValue) ? 0 : -offset * gainScaleFactorQ10 >> 10;
                             byte uncorrectedPixel = uncorrectedCalibrationImagePixels[i];
                             int calibrationValue;
 
