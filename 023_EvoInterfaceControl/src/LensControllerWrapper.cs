@@ -175,32 +175,35 @@ namespace EvoInterfaceControl
                 return;
             }
 
-            var index = GetCurrentIndex();
-            var aperture = m_relativeApertureTable[index];
-            var relativeAperture = aperture * relativeFraction;
-
-            if (relativeAperture < 0)
+            lock (m_lock)
             {
-                relativeAperture = 0;
-            }
-            else if (relativeAperture > 1)
-            {
-                relativeAperture = 1;
-            }
+                var index = GetCurrentIndex();
+                var aperture = m_relativeApertureTable[index];
+                var relativeAperture = aperture * relativeFraction;
 
-            var nextStepIndex = FindIndex(relativeAperture);
-            var stepCountDelta = nextStepIndex - index;
+                if (relativeAperture < 0)
+                {
+                    relativeAperture = 0;
+                }
+                else if (relativeAperture > 1)
+                {
+                    relativeAperture = 1;
+                }
 
-            if (relativeFraction > 1)
-            {
-                stepCountDelta = Math.Max(stepCountDelta, 1);
-            }
-            else
-            {
-                stepCountDelta = Math.Min(stepCountDelta, -1);
-            }
+                var nextStepIndex = FindIndex(relativeAperture);
+                var stepCountDelta = nextStepIndex - index;
 
-            MoveRelativeCount(stepCountDelta);
+                if (relativeFraction > 1)
+                {
+                    stepCountDelta = Math.Max(stepCountDelta, 1);
+                }
+                else
+                {
+                    stepCountDelta = Math.Min(stepCountDelta, -1);
+                }
+
+                MoveRelativeCount(stepCountDelta);
+            }
         }
 
         public void Wait()
