@@ -33,7 +33,7 @@ namespace EvoInterfaceControl
         {
             if (smoothStrength < 0.0)
             {
-                return new RawSmootherConfiguration(1, 0, 0);
+                smoothStrength = 0.0;
             }
 
             double factorC0;
