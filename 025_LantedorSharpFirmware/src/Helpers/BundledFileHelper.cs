@@ -247,8 +247,8 @@ namespace Lantedor.Sharp.Firmware.Helpers
                 installedFiles.Add(Path.GetFileName(installedFile));
             }
             List<string> manifestFiles = new List<string>(m_manifest.Keys);
-            List<string> deprecatedFiles = installedFiles.Except(manifestFiles).ToList();
-            deprecatedFiles = deprecatedFiles.Except(exceptedFiles).ToList();
+            List<string> deprecatedFiles = installedFiles.Except(manifestFiles, StringComparer.OrdinalIgnoreCase).ToList();
+            deprecatedFiles = deprecatedFiles.Except(exceptedFiles, StringComparer.OrdinalIgnoreCase).ToList();
             foreach (var deprecatedFile in deprecatedFiles)
             {
                 if (!DeleteFile(deprecatedFile, destDir))
