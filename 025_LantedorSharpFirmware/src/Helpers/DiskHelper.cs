@@ -38,8 +38,8 @@ namespace Lantedor.Sharp.Firmware.Helpers
         private const uint FILE_SHARE_READ = 1;
         private const uint FILE_SHARE_WRITE = 2;
         private const uint FILE_ATTRIBUTE_NORMAL = 128;
-        private const uint IOCTL_DISK_GET_CACHE_INFORMATION = 0x74034;
-        private const uint IOCTL_DISK_SET_CACHE_INFORMATION = 0x7C040;
+        private const uint IOCTL_DISK_GET_CACHE_INFORMATION = 0x740D4;
+        private const uint IOCTL_DISK_SET_CACHE_INFORMATION = 0x7C0D8;
 
         [DllImport("kernel32", SetLastError = true)]
         private static extern IntPtr CreateFile(
@@ -88,7 +88,7 @@ namespace Lantedor.Sharp.Firmware.Helpers
 
         private void OnConsoleWriteLine(object sender, DataReceivedEventArgs e)
         {
-            Log("  " + (e.Data ?? string.Empty));
+            Log("  {0}", e.Data ?? string.Empty);
         }
 
         public int ExecuteProcess(string program, string args, string workingFolder)
@@ -111,16 +111,23 @@ namespace Lantedor.Sharp.Firmware.Helpers
             { 
                 StartInfo = info, 
             };
-            process.OutputDataReceived += OnConsoleWriteLine;
-            process.ErrorDataReceived += OnConsoleWriteLine;
-            process.Start();
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            process.WaitForExit();
-            process.OutputDataReceived -= OnConsoleWriteLine;
-            process.ErrorDataReceived -= OnConsoleWriteLine;
+            try
+            {
+                process.OutputDataReceived += OnConsoleWriteLine;
+                process.ErrorDataReceived += OnConsoleWriteLine;
+                process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                process.WaitForExit();
+                process.OutputDataReceived -= OnConsoleWriteLine;
+                process.ErrorDataReceived -= OnConsoleWriteLine;
 
-            return process.ExitCode;
+                return process.ExitCode;
+            }
+            finally
+            {
+                process.Dispose();
+            }
         }
 
         private void ReleaseIPConnection()
@@ -187,11 +194,11 @@ namespace Lantedor.Sharp.Firmware.Helpers
                 result = ExecuteProcess("ewfmgr.exe", "c: -commitanddisable -live", null);
             }
 
+            m_doIO = false;
             if (result != 0)
             {
                 throw new Exception(string.Format("EWF operation failed with exit code {0}", result));
             }
-            m_doIO = false;
         }
 
         private void StartIOInterop()
@@ -321,6 +328,8 @@ namespace Lantedor.Sharp.Firmware.Helpers
             if (!status)
             {
                 var err = Marshal.GetLastWin32Error();
+                CloseHandle(hDevice);
+                hDevice = IntPtr.Zero;
                 if (err == 50)
                 {
                     // IOCTL_DISK_GET_CACHE_INFORMATION may return Win32 error 50:
@@ -342,6 +351,7 @@ namespace Lantedor.Sharp.Firmware.Helpers
             IntPtr hDevice;
 
             DISK_CACHE_INFORMATION diskCacheInformation = GetDiskCacheInformation(out hDevice);
+            CloseHandle(hDevice);
             
             if (diskCacheInformation.WriteCacheEnabled == 0)
             {
@@ -375,7 +385,9 @@ namespace Lantedor.Sharp.Firmware.Helpers
 
             if (!status)
             {
-                throw new Exception("Set Cache Info: " + Marshal.GetLastWin32Error());
+                var err = Marshal.GetLastWin32Error();
+                CloseHandle(hDevice);
+                throw new Exception("Set Cache Info: " + err);
             }
 
             CloseHandle(hDevice);
@@ -385,19 +397,21 @@ namespace Lantedor.Sharp.Firmware.Helpers
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(NtfsSubkey, true);
-                if (key == null)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(NtfsSubkey, true))
                 {
-                    throw new Exception("Can't access FileSystem registry key");
-                }
+                    if (key == null)
+                    {
+                        throw new Exception("Can't access FileSystem registry key");
+                    }
 
-                if ((int)key.GetValue(NtfsRegKey, 0) == 1)
-                {
-                    Log("File Access Timestamps already disabled.");
-                    return false;
-                }
+                    if ((int)key.GetValue(NtfsRegKey, 0) == 1)
+                    {
+                        Log("File Access Timestamps already disabled.");
+                        return false;
+                    }
 
-                return true;
+                    return true;
+                }
             }
             catch (Exception ex)
             {
@@ -409,14 +423,16 @@ namespace Lantedor.Sharp.Firmware.Helpers
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(NtfsSubkey, true);
-                if (key == null)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(NtfsSubkey, true))
                 {
-                    throw new Exception("Can't access FileSystem registry key");
-                }
+                    if (key == null)
+                    {
+                        throw new Exception("Can't access FileSystem registry key");
+                    }
 
-                Log("Disabling NTFS File Access Timestamps.");
-                key.SetValue(NtfsRegKey, 1, RegistryValueKind.DWord);
+                    Log("Disabling NTFS File Access Timestamps.");
+                    key.SetValue(NtfsRegKey, 1, RegistryValueKind.DWord);
+                }
             }
             catch (Exception ex)
             {
