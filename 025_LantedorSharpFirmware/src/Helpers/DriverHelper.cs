@@ -217,6 +217,7 @@ namespace Lantedor.Sharp.Firmware.Helpers
             })
             {
                 processPayload.Start();
+                processPayload.StandardOutput.ReadToEnd();
                 processPayload.WaitForExit();
                 retVal = processPayload.ExitCode;
             }
