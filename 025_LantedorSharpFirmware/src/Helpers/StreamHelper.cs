@@ -37,10 +37,14 @@ namespace Lantedor.Sharp.Firmware.Helpers
             while (bytesLeft > 0)
             {
                 var currentReadSize = bytesLeft > BufferSize ? BufferSize : bytesLeft;
-                sourceStream.Read(buffer, 0, currentReadSize);
-                destinationStream.Write(buffer, 0, currentReadSize);
-                processedBytes += currentReadSize;
-                bytesLeft -= currentReadSize;
+                var numBytesRead = sourceStream.Read(buffer, 0, currentReadSize);
+                if (numBytesRead == 0)
+                {
+                    break;
+                }
+                destinationStream.Write(buffer, 0, numBytesRead);
+                processedBytes += numBytesRead;
+                bytesLeft -= numBytesRead;
                 LogPercentDone(processedBytes, numBytesToCopy);
             }
         }
@@ -134,7 +138,7 @@ namespace Lantedor.Sharp.Firmware.Helpers
         /// </summary>
         private void LogPercentDone(int processed, int total)
         {
-            var percent = processed * 100 / total;
+            var percent = (int)((long)processed * 100 / total);
             if (percent > m_lastReportedPercent + 5)
             {
                 Log("{0}%", percent);
