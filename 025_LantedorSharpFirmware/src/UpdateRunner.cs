@@ -127,6 +127,7 @@ namespace Lantedor.Sharp.Firmware
                 {
                     m_hasUpdaterOverride = true;
                     var updaterName = arg.Substring(3);
+                    var countBefore = m_activeUpdatersList.Count;
 
                     foreach (var item in m_availUpdatersList)
                     {
@@ -136,7 +137,7 @@ namespace Lantedor.Sharp.Firmware
                         }
                     }
 
-                    if (m_activeUpdatersList.Count != 0)
+                    if (m_activeUpdatersList.Count != countBefore)
                     {
                         continue;
                     }

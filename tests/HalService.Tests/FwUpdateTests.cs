@@ -67,6 +67,9 @@ namespace HalService.Tests
                 Assert.Contains("Lantedor SharpV - CMU|Cmu/SharpV_CMU.bin|1.8.2500.0|True", versions);
                 Assert.Contains("Lantedor SharpV - FPGA|Fpga/EvoFpga.bin|1.8.2510|True", versions);
 
+                // An unknown updater name is refused, also after a known one.
+                Assert.Equal(1, Run(dir, "/J:CmuUpdater /J:NoSuchUpdater /R /NOFILELOG"));
+
                 // On one processor the platform check refuses, and says so to the Deployer.
                 var status = Path.Combine(dir, "FwUpdate.status");
                 Assert.Equal(1, Run(dir, "/M /noreboot /S:" + status + " /NOFILELOG"));
