@@ -170,7 +170,7 @@ namespace Lantedor.Sharp.Firmware.Updaters
                 Log("Driver {0} will need to reboot to complete the installation", m_fileName);
             }
 
-            if (m_updateDone)
+            if (success)
             {
                 m_rebootRequired = rebootRequired;
             }
