@@ -113,7 +113,8 @@ namespace Lantedor.Sharp.Firmware.Updaters
                 try
                 {
                     var firmwarePath = m_fileHelper.GetFilePath(m_firmwareFileName);
-                    UpdateFlash(firmwarePath);
+                    success = UpdateFlash(firmwarePath);
+                    rebootRequired = success;
                 }
                 catch (Exception ex)
                 {
@@ -125,7 +126,7 @@ namespace Lantedor.Sharp.Firmware.Updaters
 
             Log("Update {0}", success ? "successful" : "failed");
 
-            if (m_updateDone)
+            if (success)
             {
                 m_rebootRequired = rebootRequired;
             }
