@@ -168,6 +168,7 @@ namespace Lantedor.Sharp.Firmware.Updaters
                     if (sc.Status == ServiceControllerStatus.Running)
                     {
                         sc.Stop();
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                     }
                     sc.Close();
                     result = true;
@@ -175,17 +176,19 @@ namespace Lantedor.Sharp.Firmware.Updaters
                 else
                 {
                     diskHelper.ExecuteProcess("sc", "create npf type= kernel start= auto error= normal binpath= \"system32\\drivers\\npf.sys\" DisplayName= \"NetGroup Packet Filter Driver\"", "");
-                    RegistryKey key = Registry.LocalMachine.OpenSubKey(NpfRegistryKeyPathPartial, true);
-                    if (key != null)
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(NpfRegistryKeyPathPartial, true))
                     {
-                        key.SetValue("WOW64", 1, RegistryValueKind.DWord);
-                        key.SetValue("TimestampMode", 0, RegistryValueKind.DWord);
-                        result = true;
-                    }
-                    else
-                    {
-                        Log("Could not install service for {0} ", Name);
-                        result = false;
+                        if (key != null)
+                        {
+                            key.SetValue("WOW64", 1, RegistryValueKind.DWord);
+                            key.SetValue("TimestampMode", 0, RegistryValueKind.DWord);
+                            result = true;
+                        }
+                        else
+                        {
+                            Log("Could not install service for {0} ", Name);
+                            result = false;
+                        }
                     }
                 }
 
