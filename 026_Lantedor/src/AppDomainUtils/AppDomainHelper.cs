@@ -23,7 +23,7 @@ namespace Lantedor.AppDomainUtils
                 return newDomain;
             }
 
-            return null;
+            return newDomain;
         }        
     }
 }
