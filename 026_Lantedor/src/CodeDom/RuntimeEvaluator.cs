@@ -134,8 +134,9 @@ namespace Lantedor.CodeDom
 
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                out_strCompilationError = ex.ToString();
             }
 
             return false;
