@@ -302,7 +302,7 @@ namespace Lantedor.Collections
         {
             if (m_size == m_items.Length)
             {
-                SetCapacity(m_size * GrowFactor);
+                SetCapacity(m_size == 0 ? DefaultCapacity : m_size * GrowFactor);
             }
         }
 
