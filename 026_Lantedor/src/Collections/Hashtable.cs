@@ -15,8 +15,9 @@ namespace Lantedor.Collections
             get { return base[key]; }
             set
             {
+                int count = Count;
                 base[key] = value;
-                OnCountChanged();
+                if (Count != count) OnCountChanged();
             }
         }
 
@@ -34,8 +35,9 @@ namespace Lantedor.Collections
 
         public override void Remove(object key)
         {
+            int count = Count;
             base.Remove(key);
-            OnCountChanged();
+            if (Count != count) OnCountChanged();
         }
 
         protected void OnCountChanged()
