@@ -157,9 +157,10 @@ namespace Lantedor.Collections
 
 			foreach (var entityPartitionInfo in relations)
 			{
-				if (!childGroupings.TryGetValue(entityPartitionInfo.ParentsCumulativeHashcode, out var childGroupPossibilities))
+				var parentsHashcode = entityPartitionInfo.Parents.Aggregate(0, (h, p) => h ^ parentComparer.GetHashCode(p));
+				if (!childGroupings.TryGetValue(parentsHashcode, out var childGroupPossibilities))
 				{
-					childGroupings[entityPartitionInfo.ParentsCumulativeHashcode] = childGroupPossibilities = new List<ParentChildrenGroup<TParent, TChild>>();
+					childGroupings[parentsHashcode] = childGroupPossibilities = new List<ParentChildrenGroup<TParent, TChild>>();
 				}
 
 				ParentChildrenGroup<TParent, TChild> group = null;
