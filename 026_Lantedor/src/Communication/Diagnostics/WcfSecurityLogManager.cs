@@ -69,7 +69,7 @@ namespace Lantedor.Communication.Diagnostics
         {
             lock (ThreadCreationLock)
             {
-                if (EnableLogging && s_logThread == null)
+                if (EnableLogging && (s_logThread == null || !s_logThread.IsAlive))
                 {
                     StartLogThread();
                 }
@@ -135,7 +135,7 @@ namespace Lantedor.Communication.Diagnostics
 
         private static void Trace(LogMessage msg)
         {
-            if (EnableLogging && s_logThread == null )
+            if (EnableLogging && (s_logThread == null || !s_logThread.IsAlive))
             {
                 InitializeLogFile();
             }
