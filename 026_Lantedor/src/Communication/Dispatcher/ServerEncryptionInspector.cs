@@ -149,7 +149,8 @@ namespace Lantedor.Communication.Dispatcher
                     }
                     catch (Exception ex)
                     {
-                        CreateFault(reply.Version, "Receive invalid correlation state from service:" + ex.ToString(), reply.Headers.Action);
+                        WcfSecurityLogManager.TraceError("Error in BeforeSendReply " + ex.ToString());
+                        reply = CreateFault(reply.Version, "Receive invalid correlation state from service:" + ex.ToString(), reply.Headers.Action);
                     }
                     finally
                     {
