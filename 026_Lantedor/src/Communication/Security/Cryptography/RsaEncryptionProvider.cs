@@ -258,6 +258,7 @@ namespace Lantedor.Communication.Security.Cryptography
                     {
                         // Returning inside try still runs finally, so waiters are released, but no
                         // completion event is raised after cancellation.
+                        m_rsa.Clear();
                         return;
                     }
                     // Export the public key
@@ -276,7 +277,14 @@ namespace Lantedor.Communication.Security.Cryptography
                 {
                     // Set on every path out of the try block, so waiting callers are released
                     // whether creation succeeded or failed.
-                    m_rsaReadyEvent.Set();
+                    try
+                    {
+                        m_rsaReadyEvent.Set();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // The provider was disposed meanwhile; nobody can wait on the event.
+                    }
                 }
 
                 // Notify caller that the provider is back to life
