@@ -294,18 +294,15 @@ namespace Lantedor.Communication.Security.Cryptography
         // Dispose the specified encryption provider
         private static void DisposeEncryptionProvider(RsaEncryptionProvider encryptionProvider)
         {
-            lock (ClientProviderSyncRoot)
+            // When this security driver has been disposed, just return
+            if (encryptionProvider == null || encryptionProvider.Disposed)
             {
-                // When this security driver has been disposed, just return
-                if (encryptionProvider == null || encryptionProvider.Disposed)
-                {
-                    return;
-                }
-
-                // If the key is still being created, Dispose flags cancellation, so a pending
-                // asynchronous build ends without raising its completion event.
-                encryptionProvider.Dispose();
+                return;
             }
+
+            // If the key is still being created, Dispose flags cancellation, so a pending
+            // asynchronous build ends without raising its completion event.
+            encryptionProvider.Dispose();
         }
 
         private void InitializeClientRsaSecurityKey(TimeSpan duration)
