@@ -226,9 +226,16 @@ namespace Lantedor.Communication.Session
                 m_openSessionResponseReceived.Reset();
 
                 var openSessionRequest = new OpenSessionRequest() { SessionId = Guid.Empty, RsaPublicKey = SourceRsaProvider.PublicKey };
-                BeginSendSecurityMessage(openSessionRequest, OnOpenSessionResponseReceived);
-
                 m_openingSession = true;
+                try
+                {
+                    BeginSendSecurityMessage(openSessionRequest, OnOpenSessionResponseReceived);
+                }
+                catch
+                {
+                    m_openingSession = false;
+                    throw;
+                }
             }
         }
 
