@@ -140,6 +140,8 @@ namespace Lantedor.Concurrency
                     if (DateTime.UtcNow - this.m_failureTime > m_timeout)
                     {
                         this.Failure.RaiseWithExceptionHandling(this, new ActionFailureEventArgs(LastException));
+                        this.m_actionQueue.Clear();
+                        this.m_totalDataSize = 0;
                     }
                     else
                     {
