@@ -176,6 +176,10 @@ namespace Lantedor.Concurrency
         /// </summary>
         protected override void OnDispose()
         {
+            lock (this)
+            {
+                ExitBatchMode();
+            }
             m_timer.Dispose();
 
             base.OnDispose();
