@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Lantedor.Concurrency;
 using Xunit;
 
@@ -45,6 +46,19 @@ namespace Core.Tests
 
             var ex = Assert.Throws<InvalidOperationException>(() => asyncResult.EndExecute());
             Assert.Equal("boom", ex.Message);
+        }
+
+        [Fact]
+        public void RangedPushAfterDisposeDisposesOnlyItsRange()
+        {
+            var batcher = new Batcher2<MemoryStream>(batch => { }) { DisposeIgnoredItems = true };
+            batcher.Dispose();
+            var items = new[] { new MemoryStream(), new MemoryStream() };
+
+            batcher.Push(items, 1, 1);
+
+            Assert.True(items[0].CanRead);
+            Assert.False(items[1].CanRead);
         }
 
         [Fact]

@@ -261,7 +261,7 @@ namespace Lantedor.Concurrency
             if (isDiposingOrDisposed)
             {
                 if (DisposeIgnoredItems)
-                    items.TryDisposeMultiple();
+                    items.Skip(offset).Take(count).ToArray().TryDisposeMultiple();
             }
             else if (sizeBefore == 0)
             {
@@ -485,6 +485,9 @@ namespace Lantedor.Concurrency
                 IsDisposed = true;
                 m_shutdowned = true;
             }
+
+            // Wake the loop if it is idle so that it sees the shutdown flag.
+            PushInvoker.Invoke(m_newItemSignal.Callback);
         }
 
         /// <summary>
@@ -520,6 +523,9 @@ namespace Lantedor.Concurrency
 
             lock (m_lock)
                 m_shutdowned = true;
+
+            // Wake the loop if it is idle so that it sees the shutdown flag.
+            PushInvoker.Invoke(m_newItemSignal.Callback);
         }
 
         private static readonly TimeSpan MinimumTimeToWait = TimeSpan.FromMilliseconds(10);
