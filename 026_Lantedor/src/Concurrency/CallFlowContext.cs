@@ -196,7 +196,7 @@ namespace Lantedor.Concurrency
 
                 // Try to acquire the callflow enumerator. If we cannot, the callflow is currently executing.
                 // In this case, the cancellation is applied when it calls back to the Continue method.
-                if (Monitor.TryEnter(m_callFlowEnumerator))
+                if (!Monitor.IsEntered(m_callFlowEnumerator) && Monitor.TryEnter(m_callFlowEnumerator))
                 {
                     try
                     {
