@@ -62,6 +62,18 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void ClearingQueueReleasesEmptyQueueWaiter()
+        {
+            var queue = new CallflowQueue<int>();
+            queue.Enqueue(1);
+            var waiter = queue.WaitForEmptyQueue().BeginExecuteNow(null);
+
+            queue.ClearAndCancelWaitingContinuations();
+
+            Assert.True(waiter.AsyncWaitHandle.WaitOne(2000));
+        }
+
+        [Fact]
         public void CallflowTimesOut()
         {
             var ex = Record.Exception(() => SleepLong().Execute(50));

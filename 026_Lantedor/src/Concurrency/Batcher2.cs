@@ -167,6 +167,9 @@ namespace Lantedor.Concurrency
                         lock (m_lock)
                             m_buffer.Clear();
                     }
+
+                    // The buffer is empty now: release callers still waiting in FlushCallflow.
+                    m_emptySignal.Set();
                 }));
             }
         }

@@ -152,6 +152,8 @@ namespace Lantedor.Concurrency
                 m_waitingContinuations.Clear();
             }
 
+            m_emptySignal.Set();
+
             foreach (var continuation in waitingContinuations)
             {
                 var c = continuation;
@@ -189,7 +191,10 @@ namespace Lantedor.Concurrency
         /// </returns>
         public IEnumerator<T> GetEnumerator()
         {
-            return m_queue.GetEnumerator();
+            lock (m_queue)
+            {
+                return new List<T>(m_queue).GetEnumerator();
+            }
         }
 
         /// <summary>
