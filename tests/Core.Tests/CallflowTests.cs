@@ -28,6 +28,13 @@ namespace Core.Tests
             throw new InvalidOperationException("boom");
         }
 
+        private static IEnumerator<IContinuation> ReturnsInnerOutcome()
+        {
+            var inner = new CallFlowContinuation(Failing());
+            yield return inner;
+            yield return inner.CallflowReturn;
+        }
+
         [Fact]
         public void CallflowRunsToCompletionWithItsResult()
         {
@@ -46,6 +53,13 @@ namespace Core.Tests
 
             var ex = Assert.Throws<InvalidOperationException>(() => asyncResult.EndExecute());
             Assert.Equal("boom", ex.Message);
+        }
+
+        [Fact]
+        public void FailureOfInnerCallflowReachesItsCallflowReturn()
+        {
+            var ex = Record.Exception(() => ReturnsInnerOutcome().Execute());
+            Assert.IsType<InvalidOperationException>(ex);
         }
 
         [Fact]

@@ -259,7 +259,7 @@ namespace Lantedor.Concurrency
         /// <summary>
         /// Gets the call flow return value
         /// </summary>
-        public CallFlowReturn CallflowReturn { get { return new CallFlowReturn(Result); } }
+        public CallFlowReturn CallflowReturn { get { return GetCallflowResult(); } }
 
         /// <summary>
         /// Creates a new instance of the CallFlowContinuation.
