@@ -56,6 +56,7 @@ namespace Lantedor.Concurrency
             if (IsDisposed)
             {
                 asyncResult.Complete(new ObjectDisposedException("PendingAsyncOperation"));
+                return isFirstOneForThisId;
             }
 
             List<T> list = null;
