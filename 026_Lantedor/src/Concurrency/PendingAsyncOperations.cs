@@ -78,6 +78,7 @@ namespace Lantedor.Concurrency
             if (IsDisposed)
             {
                 asyncResult.Complete(new ObjectDisposedException("PendingAsyncOperation"));
+                return;
             }
 
             m_pendingOperations.Add(operationId, asyncResult);
