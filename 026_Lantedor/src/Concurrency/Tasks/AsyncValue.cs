@@ -31,8 +31,8 @@ namespace Lantedor.Concurrency.Tasks
         }
         public void SetValue(T value)
         {
-            m_completion.TrySetResult(value);
-            Task = System.Threading.Tasks.Task.FromResult(value);
+            if (m_completion.TrySetResult(value))
+                Task = System.Threading.Tasks.Task.FromResult(value);
         }
 
         public void SetException(Exception ex)
