@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Lantedor.Concurrency;
+using Lantedor.Concurrency.Tasks;
 using Xunit;
 
 namespace Core.Tests
@@ -85,6 +86,19 @@ namespace Core.Tests
             queue.ClearAndCancelWaitingContinuations();
 
             Assert.True(waiter.AsyncWaitHandle.WaitOne(2000));
+        }
+
+        [Fact]
+        public void BoundedBatcherTakesFullCapacityAfterDelayedFullBatchRead()
+        {
+            var batcher = new AsyncBatcher<int>(4) { ReadDelay = TimeSpan.FromSeconds(5) };
+            batcher.WriteAsync(1).Wait();
+            var read = batcher.ReadAsync(new int[4], 0, 4);
+
+            Assert.True(batcher.WriteAsync(new[] { 2, 3, 4 }).Wait(2000));
+            Assert.True(read.Wait(2000));
+            Assert.Equal(4, read.Result);
+            Assert.True(batcher.WriteAsync(new[] { 5, 6, 7, 8 }).Wait(2000));
         }
 
         [Fact]

@@ -640,7 +640,7 @@ namespace Lantedor.Concurrency.Tasks
                         {
                             if (DisposeIgnoredItems)
                             {
-                                DisposeItems(items, offset, count);
+                                DisposeItems(items, offset + totalWriteCount, count - totalWriteCount);
                             }
                             throw new TaskCanceledException();
                         }
@@ -751,6 +751,10 @@ namespace Lantedor.Concurrency.Tasks
                                 {
                                     m_items.Read(items, offset + totalReadCount, fullBatchCount);
                                     totalReadCount += fullBatchCount;
+                                }
+                                if (m_inSemaphore.MaximumCount < MaximumCapacityLimit)
+                                {
+                                    m_inSemaphore.Release(fullBatchCount);
                                 }
                             }
                             else if (task == delayTask.Task)
@@ -1238,7 +1242,7 @@ namespace Lantedor.Concurrency.Tasks
         {
             get
             {
-                lock (m_waiters) { return m_isSet; }
+                lock (m_waiters.SyncRoot) { return m_isSet; }
             }
         }
 
