@@ -42,6 +42,8 @@ namespace Core.Tests
         public int Number { get; set; }
     }
 
+    public class TlsPortItem : PortItem { }
+
     public class LoggingTests
     {
         [Fact]
@@ -115,6 +117,31 @@ namespace Core.Tests
                     Assert.Equal(8554, section.Ports.Single().Number);
 
                     Assert.Throws<ArgumentException>(() => manager.GetConfigurationSection<CameraSection>("Missing"));
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void CollectionUpdateReplacesItemsWrittenInOtherCaseAndWritesDerivedItems()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "core-tests-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            try
+            {
+                File.WriteAllText(Path.Combine(folder, "Cameras.gconfig"), "<configuration><camera name=\"front\"><ports><Port number=\"80\" /></ports></camera></configuration>");
+                using (var manager = new ConfigurationManager(folder))
+                {
+                    manager.SetConfigurationSection("Cameras", new CameraSection { Name = "front", Ports = new List<PortItem> { new PortItem { Number = 8554 }, new TlsPortItem { Number = 443 } } });
+                }
+
+                using (var manager = new ConfigurationManager(folder))
+                {
+                    var ports = manager.GetConfigurationSection<CameraSection>("Cameras").Ports;
+                    Assert.Equal(new[] { 8554, 443 }, ports.Select(port => port.Number));
                 }
             }
             finally

@@ -111,7 +111,7 @@ namespace Lantedor.Configuration.Core
                 foreach (var itemInfo in m_allowedItems)
                 {
                     // Remove all of this kind that already exist.
-                    element.Elements(itemInfo.Name).Remove();
+                    element.Elements().Where(e => e.Name.LocalName.Equals(itemInfo.Name, StringComparison.OrdinalIgnoreCase)).Remove();
                 }
             }
             else
@@ -125,7 +125,7 @@ namespace Lantedor.Configuration.Core
                     foreach (var itemInfo in m_allowedItems)
                     {
                         // Remove all of this kind that already exist.
-                        element.Elements(itemInfo.Name).Remove();
+                        element.Elements().Where(e => e.Name.LocalName.Equals(itemInfo.Name, StringComparison.OrdinalIgnoreCase)).Remove();
                     }
                 }
                 else
@@ -181,7 +181,7 @@ namespace Lantedor.Configuration.Core
                 }
             }
 
-            return null;
+            return m_allowedItems.FirstOrDefault(item => item.Type.IsAssignableFrom(t));
         }
     }
 }
