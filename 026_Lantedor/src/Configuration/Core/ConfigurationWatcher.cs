@@ -55,7 +55,14 @@ namespace Lantedor.Configuration.Core
                 }
             }
 
-            m_timer.Change(EventRaisingDelay, Timeout.Infinite);
+            try
+            {
+                m_timer.Change(EventRaisingDelay, Timeout.Infinite);
+            }
+            catch (ObjectDisposedException)
+            {
+                // The watcher is being disposed; no further events are raised.
+            }
         }
 
 
