@@ -84,9 +84,20 @@ namespace Lantedor.Configuration.Core
         {
             int count = 0;
             IEnumerator enumerator = instance.GetEnumerator();
-            while (enumerator.MoveNext())
+            try
             {
-                count++;
+                while (enumerator.MoveNext())
+                {
+                    count++;
+                }
+            }
+            finally
+            {
+                IDisposable disposable = enumerator as IDisposable;
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
             }
             return count;
         }
