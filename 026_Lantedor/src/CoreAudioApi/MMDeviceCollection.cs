@@ -26,7 +26,7 @@ namespace CoreAudioApi
             get
             {
                 IMMDevice result;
-                _MMDeviceCollection.Item((uint)index, out result);
+                Marshal.ThrowExceptionForHR(_MMDeviceCollection.Item((uint)index, out result));
                 return new MMDevice(result);
             }
         }
