@@ -25,6 +25,7 @@ namespace Lantedor.Diagnostics.DeadCodeDebug
         /// Key under which the shared instance is stored with AppDomain.SetData.
         /// </summary>
         private const string AppDomainLoggerCollectionName = "TLoggerCollection";
+        private static readonly object s_aInstanceLock = new object();
         public const string AppDomainIDebuggerName = "IDebuggerName";
 
         private readonly ListDictionary m_aLogger;
@@ -38,13 +39,16 @@ namespace Lantedor.Diagnostics.DeadCodeDebug
         {
             get
             {
-                LoggerCollection aTracers = AppDomain.CurrentDomain.GetData(AppDomainLoggerCollectionName) as LoggerCollection;
-                if (aTracers == null)
+                lock (s_aInstanceLock)
                 {
-                    aTracers = new LoggerCollection();
-                    AppDomain.CurrentDomain.SetData(AppDomainLoggerCollectionName, aTracers);
+                    LoggerCollection aTracers = AppDomain.CurrentDomain.GetData(AppDomainLoggerCollectionName) as LoggerCollection;
+                    if (aTracers == null)
+                    {
+                        aTracers = new LoggerCollection();
+                        AppDomain.CurrentDomain.SetData(AppDomainLoggerCollectionName, aTracers);
+                    }
+                    return aTracers;
                 }
-                return aTracers;
             }
         }
 
