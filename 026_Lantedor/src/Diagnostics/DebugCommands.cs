@@ -137,7 +137,14 @@ namespace Lantedor.Diagnostics
 
             foreach (Process proc in processes)
             {
-                WriteProcessMemoryStatus(proc.Id);
+                try
+                {
+                    WriteProcessMemoryStatus(proc.Id);
+                }
+                catch (Exception ex)
+                {
+                    DebugMethodContext.Output.AppendLine("Exception : " + ex.Message);
+                }
             }
         }
 
@@ -180,7 +187,7 @@ namespace Lantedor.Diagnostics
             {
                 try
                 {
-                    if (Process.GetCurrentProcess().ProcessName.ToLower().IndexOf(connection.ProcessName.ToLower()) > -1)
+                    if (connection.PID.ToString() == Process.GetCurrentProcess().Id.ToString())
                     {
                         DebugMethodContext.Output.AppendLine(connection.PID + ", " + connection.LocalAddress + ", " + connection.RemoteAddress + ", " + connection.Protocol + ", " + connection.State);
                         count++;
@@ -216,13 +223,22 @@ namespace Lantedor.Diagnostics
                 {
                     PerfCounter = new PerformanceCounter("Process", "% Processor Time", pName);
 
-                    PerfCounter.NextValue();
+                    try
+                    {
+                        PerfCounter.NextValue();
 
-                    System.Threading.Thread.Sleep(1000);
+                        System.Threading.Thread.Sleep(1000);
 
-                    DebugMethodContext.Output.AppendFormat("{0}\t{1}\t{2}\r\n", p.Id, Math.Round(PerfCounter.NextValue(), 2), p.ProcessName);
-
-                    PerfCounter.Dispose();
+                        DebugMethodContext.Output.AppendFormat("{0}\t{1}\t{2}\r\n", p.Id, Math.Round(PerfCounter.NextValue(), 2), p.ProcessName);
+                    }
+                    catch (Exception ex)
+                    {
+                        DebugMethodContext.Output.AppendLine(p.Id + "\t" + "Exception : " + ex.Message);
+                    }
+                    finally
+                    {
+                        PerfCounter.Dispose();
+                    }
                 }
             }
         }
