@@ -74,9 +74,15 @@ namespace Lantedor.Diagnostics.Dump
 
             if (hProc != IntPtr.Zero)
             {
-                string appname = Process.GetProcessById(processId).ProcessName;
-                CreateDump(hProc, processId, appname, dumpHeap, askUser, dumpPath, dumpReason);
-                WindowsAPI.CloseHandle(hProc);
+                try
+                {
+                    string appname = Process.GetProcessById(processId).ProcessName;
+                    CreateDump(hProc, processId, appname, dumpHeap, askUser, dumpPath, dumpReason);
+                }
+                finally
+                {
+                    WindowsAPI.CloseHandle(hProc);
+                }
             }
         }
 
@@ -114,9 +120,15 @@ namespace Lantedor.Diagnostics.Dump
 
             if (hProc != IntPtr.Zero)
             {
-                string appname = Process.GetProcessById(processId).ProcessName;
-                CreateDump(hProc, processId, appname, dumpHeap, askUser, path, string.Empty);
-                WindowsAPI.CloseHandle(hProc);
+                try
+                {
+                    string appname = Process.GetProcessById(processId).ProcessName;
+                    CreateDump(hProc, processId, appname, dumpHeap, askUser, path, string.Empty);
+                }
+                finally
+                {
+                    WindowsAPI.CloseHandle(hProc);
+                }
             }
         }
 
@@ -134,10 +146,15 @@ namespace Lantedor.Diagnostics.Dump
 
             if (hProc != IntPtr.Zero)
             {
-                var shouldDump = (bool)Registry.LocalMachine.GetValue(registryPath);
-                CreateDump(hProc, processId, applicationName, shouldDump, askUser, Path.GetTempPath(), dumpReason);
-
-                WindowsAPI.CloseHandle(hProc);
+                try
+                {
+                    var shouldDump = Convert.ToBoolean(Registry.LocalMachine.GetValue(registryPath));
+                    CreateDump(hProc, processId, applicationName, shouldDump, askUser, Path.GetTempPath(), dumpReason);
+                }
+                finally
+                {
+                    WindowsAPI.CloseHandle(hProc);
+                }
             }
         }
 
@@ -158,8 +175,14 @@ namespace Lantedor.Diagnostics.Dump
                     var hProc = GetProcessHandleWithAllAccess(process.Id);
                     if (hProc != IntPtr.Zero)
                     {
-                        CreateDump(hProc, process.Id, process.ProcessName, dumpHeap, askUser, Path.GetTempPath(), dumpReason);
-                        WindowsAPI.CloseHandle(hProc);
+                        try
+                        {
+                            CreateDump(hProc, process.Id, process.ProcessName, dumpHeap, askUser, Path.GetTempPath(), dumpReason);
+                        }
+                        finally
+                        {
+                            WindowsAPI.CloseHandle(hProc);
+                        }
                     }
                 }
             }
@@ -299,7 +322,10 @@ namespace Lantedor.Diagnostics.Dump
 
             try
             {
-                WindowsAPI.MiniDumpWriteDump(hProc, processId, hFile, MiniDumpTypeFlags, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                if (!WindowsAPI.MiniDumpWriteDump(hProc, processId, hFile, MiniDumpTypeFlags, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero))
+                {
+                    throw new InvalidOperationException("Error MiniDumpWriteDump returned hResult: " + WindowsAPI.GetLastError().ToString("X"));
+                }
 
                 if (askUser)
                 {
@@ -332,8 +358,8 @@ namespace Lantedor.Diagnostics.Dump
         {
             var hProc = WindowsAPI.OpenProcess((uint)WindowsAPI.ProcessAccess.AllAccess, false, (uint)dwPID);
 
-            if (hProc == IntPtr.Zero)
-                return IntPtr.Zero;
+            if (hProc != IntPtr.Zero)
+                return hProc;
 
             // enable SeDebugPrivilege
             IntPtr hToken = IntPtr.Zero;
