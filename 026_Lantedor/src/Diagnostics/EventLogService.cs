@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
+using System.Runtime.CompilerServices;
 
 namespace Lantedor.Diagnostics
 {
@@ -258,6 +259,7 @@ namespace Lantedor.Diagnostics
             return message;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void Initialize()
         {
             if (!m_initialized)
