@@ -44,6 +44,8 @@ namespace Core.Tests
 
     public class TlsPortItem : PortItem { }
 
+    public class Formatted { }
+
     public class LoggingTests
     {
         [Fact]
@@ -147,6 +149,21 @@ namespace Core.Tests
             finally
             {
                 Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void MessageWithBadFormatAndNullArgumentFallsBackToTheArguments()
+        {
+            var received = new List<LogEntry>();
+            using (var listener = new LogListener())
+            {
+                listener.LogReceived += (sender, e) => received.Add(e.LogEntry);
+                listener.SubscribeLogger(LogSeverity.All, typeof(Formatted).FullName);
+
+                GlobalLogManager.GetClassLogger(typeof(Formatted)).Info?.Trace("plate {0} at {1", null, "gate");
+
+                Assert.Equal("plate {0} at {1 { gate}", Assert.Single(received).Message);
             }
         }
 

@@ -95,7 +95,7 @@ namespace Lantedor.Diagnostics.Logging.Core
                         }
                         catch
                         {
-                            m_message = Format + " {" + String.Join(" ", FormatArguments.Select(item => item.ToString()).ToArray()) + "}";
+                            m_message = Format + " {" + String.Join(" ", FormatArguments.Select(item => item == null ? String.Empty : item.ToString()).ToArray()) + "}";
                         }
                     }
                 }
@@ -124,7 +124,7 @@ namespace Lantedor.Diagnostics.Logging.Core
                         }
                         catch
                         {
-                            m_detailedMessage = DetailedFormat + " {" + String.Join(" ", DetailedFormatArguments.Select(item => item.ToString()).ToArray()) + "}";
+                            m_detailedMessage = DetailedFormat + " {" + String.Join(" ", DetailedFormatArguments.Select(item => item == null ? String.Empty : item.ToString()).ToArray()) + "}";
                         }
                     }
                 }
