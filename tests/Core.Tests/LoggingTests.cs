@@ -17,6 +17,18 @@ namespace Core.Tests.Subscribed
     public class Child { }
 }
 
+namespace Core.Tests.Debugged
+{
+    public class Gate
+    {
+        [DebugMethod(IsSecured = true)]
+        private static string Open() { return "opened"; }
+
+        [DebugMethod(IsSecured = true)]
+        private static string Open(int lane) { return "opened"; }
+    }
+}
+
 namespace Core.Tests
 {
     [ConfigurationClass(DefaultName = "camera")]
@@ -164,6 +176,16 @@ namespace Core.Tests
                 GlobalLogManager.GetClassLogger(typeof(Formatted)).Info?.Trace("plate {0} at {1", null, "gate");
 
                 Assert.Equal("plate {0} at {1 { gate}", Assert.Single(received).Message);
+            }
+        }
+
+        [Fact]
+        public void SecuredDebugMethodIsInvokedOnceThroughAWildcardName()
+        {
+            GlobalLogManager.GetClassLogger(typeof(Debugged.Gate));
+            using (var listener = new LogListener())
+            {
+                Assert.Equal("opened", listener.InvokeDebugMethod("Core.Tests.Debugged.G*", "Open", true));
             }
         }
 

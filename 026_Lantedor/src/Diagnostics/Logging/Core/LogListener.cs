@@ -259,8 +259,8 @@ namespace Lantedor.Diagnostics.Logging.Core
                 var debugLogger = staticLogger as IDebuggableLogger;
                 if (debugLogger != null)
                 {
-                    var debugMethods = debugLogger.GetDebugMethods(false, loggerName);
-                    foreach (var method in debugMethods.Where(x => x.MethodName == debugMethod))
+                    var debugMethods = debugLogger.GetDebugMethods(secureContext, loggerName);
+                    if (debugMethods.Any(x => x.MethodName == debugMethod))
                     {
                         invocationTargets.Add(debugLogger);
                     }
