@@ -229,8 +229,9 @@ namespace Lantedor.Diagnostics.Logging.Core
                 // The class logger is also registered as a derived logger of its base class logger
                 // when the base type carries LinkDerivedLoggerAttribute or this type carries
                 // LinkBaseLoggerAttribute, with inherited attributes counted in both checks.
-                if (classType.BaseType.IsDefined(typeof(LinkDerivedLoggerAttribute), true) ||
-                    classType.IsDefined(typeof(LinkBaseLoggerAttribute), true))
+                if (classType.BaseType != null &&
+                    (classType.BaseType.IsDefined(typeof(LinkDerivedLoggerAttribute), true) ||
+                    classType.IsDefined(typeof(LinkBaseLoggerAttribute), true)))
                 {
                     // Link the base class logger to the current logger as a derived logger.
                     var parentLogger = (ClassLogger)GetClassLogger(classType.BaseType);
