@@ -16,7 +16,7 @@ namespace Lantedor.Diagnostics.Logging.Core
             Instance,
         }
 
-        [DebuggerDisplay("Text")]
+        [DebuggerDisplay("{Text}")]
         private class Token
         {
             public TransitionType TransitionType { get; private set; }
@@ -41,7 +41,7 @@ namespace Lantedor.Diagnostics.Logging.Core
                 return null; //This feature is not enabled
             }
 
-            string regex = logicalName.Replace(LoggerConstants.WildCardToken.ToString(), ".*");
+            string regex = "^" + Regex.Escape(logicalName).Replace(Regex.Escape(LoggerConstants.WildCardToken.ToString()), ".*") + "$";
 
             //Create a regex for similar operation and case insensitivity.
             Regex regexMatcher = new Regex(regex, RegexOptions.IgnoreCase);
