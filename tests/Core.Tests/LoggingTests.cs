@@ -189,6 +189,19 @@ namespace Core.Tests
             }
         }
 
+        [Fact]
+        public void PayloadAfterAFailedPayloadIsSerialized()
+        {
+            Assert.Contains("PayloadError", PayloadJsonSerializer.Serialize(new ThrowingPayload()));
+
+            Assert.Equal("{\"Plate\":\"ABC123\"}", PayloadJsonSerializer.Serialize(new { Plate = "ABC123" }));
+        }
+
+        private class ThrowingPayload
+        {
+            public string Plate { get { throw new InvalidOperationException("no plate"); } }
+        }
+
         private static string ReadShared(string path)
         {
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))

@@ -39,12 +39,15 @@ namespace Lantedor.Diagnostics.Logging.Core
             catch (Exception ex)
             {
                 sb.Length = 0;
+                t_stringWriter = new StringWriter(sb);
+                t_jsonWriter = new JsonTextWriter(t_stringWriter);
                 try
                 {
                     t_serializer.Serialize(t_jsonWriter, new { PayloadError = ex.ToString() });
                 }
                 catch
                 {
+                    t_lastStringBuilder = null;
                     sb.Length = 0;
                     sb.Append(@"{""PayloadError"":""Unknown""}");
                 }
