@@ -97,7 +97,7 @@ namespace Lantedor.Diagnostics.Logging.Core
 
         protected override void AddEntry(LoggerSubscription rule)
         {
-            string convertedRegex = rule.LoggerName.Replace('*'.ToString(), ".*");
+            string convertedRegex = "^" + Regex.Escape(rule.LoggerName).Replace(@"\*", ".*") + "$";
             var loggerRegex = new Regex(convertedRegex, RegexOptions.Compiled);
 
             m_rules.Add(new Group<LoggerSubscription, Regex>(rule, loggerRegex));
