@@ -50,6 +50,11 @@ namespace Lantedor.Diagnostics.Logging.Etw
         /// <param name="e">The <see cref="EventRecordWrittenEventArgs"/> instance containing the event data.</param>
         private void OnEventRecordWritten(object sender, EventRecordWrittenEventArgs e)
         {
+            if (e.EventRecord == null)
+            {
+                return;
+            }
+
             var eventData = new EtwLogEntry(e.EventRecord);
             LogReceived.Raise(this, new EtwLogReceivedEventArgs(eventData));
         }
