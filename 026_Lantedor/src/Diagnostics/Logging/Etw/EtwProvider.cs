@@ -209,8 +209,11 @@ namespace Lantedor.Diagnostics.Logging.Etw
             }
 
             // Hash it
-            SHA1 sha = SHA1.Create();
-            byte[] hash = sha.ComputeHash(data);
+            byte[] hash;
+            using (SHA1 sha = SHA1.Create())
+            {
+                hash = sha.ComputeHash(data);
+            }
 
             // Create GUID out of first 16 bytes of hash with a few
             // modifications per RFC 4122 Section 4.3.
@@ -299,7 +302,7 @@ namespace Lantedor.Diagnostics.Logging.Etw
         /// <param name="verbose">if set to <c>true</c> output wevtutil steps.</param>
         public static void SetMaxSize(string providerName, int sizeInMB, bool verbose = false)
         {
-            Run(Environment.CurrentDirectory, "wevtutil", string.Format("sl {0} /ms:{1}", Quote(providerName), sizeInMB * 1024 * 1024), verbose);
+            Run(Environment.CurrentDirectory, "wevtutil", string.Format("sl {0} /ms:{1}", Quote(providerName), (long)sizeInMB * 1024 * 1024), verbose);
         }
 
         /// <summary>
@@ -367,6 +370,11 @@ namespace Lantedor.Diagnostics.Logging.Etw
                 };
 
                 p.Start();
+                if (!verbose)
+                {
+                    p.BeginOutputReadLine();
+                    p.BeginErrorReadLine();
+                }
                 p.WaitForExit();
 
                 return p.ExitCode;
