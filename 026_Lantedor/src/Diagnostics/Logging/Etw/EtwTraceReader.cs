@@ -157,16 +157,17 @@ namespace Lantedor.Diagnostics.Logging.Etw
         /// </returns>
         public bool Read(out EtwLogEntry logEntry)
         {
-            var eventRecord = m_reader.ReadEvent();
-
-            if (eventRecord == null)
+            using (var eventRecord = m_reader.ReadEvent())
             {
-                logEntry = null;
-                return false;
-            }
+                if (eventRecord == null)
+                {
+                    logEntry = null;
+                    return false;
+                }
 
-            logEntry = new EtwLogEntry(eventRecord);
-            return true;
+                logEntry = new EtwLogEntry(eventRecord);
+                return true;
+            }
         }
 
         /// <summary>
