@@ -173,6 +173,8 @@ namespace Lantedor.Diagnostics.Logging.Targets.Core
 
         public static void LoadAdditionalConfigFile(string configFile)
         {
+            UnloadAdditionalConfigFile(configFile);
+
             var loader = new LogTargetLoader(configFile);
             loader.Load();
 
@@ -190,6 +192,9 @@ namespace Lantedor.Diagnostics.Logging.Targets.Core
                 if (s_additionalLogTargetLoaders.TryGetValue(configFile, out loader))
                 {
                     s_additionalLogTargetLoaders.Remove(configFile);
+                    GlobalConfigurationManager.Instance.RawConfigurationChanged -= loader.OnAnyConfigurationFileChanged;
+                    if (loader.m_logTargetConfigs != null)
+                        loader.m_logTargetConfigs.Changed -= loader.OnConfigurationChanged;
                     loader.UnloadLogTargets();
                 }
             }
