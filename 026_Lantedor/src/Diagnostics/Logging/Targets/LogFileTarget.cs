@@ -44,7 +44,8 @@ namespace Lantedor.Diagnostics.Logging.Targets
             FilePrefix = string.IsNullOrEmpty(Settings["prefix"]) ? "" : Settings["prefix"];
             LogFolder = string.IsNullOrEmpty(Settings["logFolder"]) ? "" : Settings["logFolder"];
 
-            CreateWriter();
+            if (m_logWriter == null)
+                CreateWriter();
         }
 
         private void CreateWriter()
