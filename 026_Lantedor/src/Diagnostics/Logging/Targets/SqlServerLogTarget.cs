@@ -78,6 +78,7 @@ namespace Lantedor.Diagnostics.Logging.Targets
         private Timer m_cleanupEntriesTimer;
         private Timer m_maxErrorResetTimer;
         private int m_maximumConnectionErrors;
+        private readonly object m_errorCountLock = new object();
         private WorkerThread m_workerThread;
 
         #endregion Private Fields
@@ -159,12 +160,14 @@ namespace Lantedor.Diagnostics.Logging.Targets
         protected override void OnDispose()
         {
             if (m_workerThread != null && !m_workerThread.Disposed) m_workerThread.Dispose();
+            m_cleanupEntriesTimer?.Dispose();
+            m_maxErrorResetTimer?.Dispose();
             base.OnDispose();
         }
 
         protected override void OnLogReceived(Logging.Core.LogEntry logEntry)
         {
-            if (!NumberOfErrorsIsValid)
+            if (!NumberOfErrorsIsValid || m_workerThread == null)
             {
                 return;
             }
@@ -209,7 +212,7 @@ namespace Lantedor.Diagnostics.Logging.Targets
             }
             catch (Exception exception)
             {
-                ++MaximumConnectionErrors;
+                lock (m_errorCountLock) { ++MaximumConnectionErrors; }
 
                 if (!NumberOfErrorsIsValid)
                 {
@@ -326,7 +329,7 @@ namespace Lantedor.Diagnostics.Logging.Targets
             }
             catch (Exception exception)
             {
-                ++MaximumConnectionErrors;
+                lock (m_errorCountLock) { ++MaximumConnectionErrors; }
                 EventLogService.WriteErrorEntryFormat("Failed to delete log entries {0}", exception);
             }
 
@@ -341,8 +344,9 @@ namespace Lantedor.Diagnostics.Logging.Targets
 
         private void ResetMaxErrorTimer(object state)
         {
-            MaximumConnectionErrors = 0;
+            lock (m_errorCountLock) { MaximumConnectionErrors = 0; }
             m_workerThread.ClearWorkItems();
+            m_cleanupEntriesTimer.Change(GetCleanupTimerInterval(), Timeout.Infinite);
         }
 
         #endregion Private Methods
