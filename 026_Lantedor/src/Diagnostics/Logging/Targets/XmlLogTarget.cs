@@ -297,7 +297,11 @@ namespace Lantedor.Diagnostics.Logging.Targets
             {
                 // Any failure ends the purge early and is written to the current file as a
                 // warning.
-                WriteLog(LogSeverity.Warning, "Exception occured while deleting files.", ex);
+                lock (m_lock)
+                {
+                    if (!IsDisposed)
+                        WriteLog(LogSeverity.Warning, "Exception occured while deleting files.", ex);
+                }
             }
             finally
             {
