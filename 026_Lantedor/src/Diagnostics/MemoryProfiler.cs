@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 // ReSharper disable CheckNamespace
 
@@ -25,7 +26,16 @@ namespace Lantedor.Diagnostics
         /// <summary>
         /// Gets an enumarable of all type profiles in the current AppDomain.
         /// </summary>
-        public static IEnumerable<TypeProfile> Profiles => _values.Values;
+        public static IEnumerable<TypeProfile> Profiles
+        {
+            get
+            {
+                lock (_lock)
+                {
+                    return new List<TypeProfile>(_values.Values);
+                }
+            }
+        }
 
         /// <summary>
         /// Gets or sets whether or not to save the call stack for every instance.
@@ -115,8 +125,11 @@ namespace Lantedor.Diagnostics
         /// <returns>The type profile; null if none was found.</returns>
         public static TypeProfile GetProfile(Type type)
         {
-            _values.TryGetValue(type, out TypeProfile profile);
-            return profile;
+            lock (_lock)
+            {
+                _values.TryGetValue(type, out TypeProfile profile);
+                return profile;
+            }
         }
 
         #endregion
@@ -158,7 +171,7 @@ namespace Lantedor.Diagnostics
             /// </summary>
             public InstanceValue(object instance)
             {
-                _hashCode = instance.GetHashCode();
+                _hashCode = RuntimeHelpers.GetHashCode(instance);
                 _type = instance.GetType();
 
                 if (TraceCallStack)
