@@ -65,7 +65,10 @@ namespace Lantedor.Diagnostics.Net
                 double sumsQuantity = m_lastSent + m_lastReceived;
 
                 // Compute usage scaled to 100
-                double usage = sumsQuantity / 1024 / (Network.Speed / 1024) * 1000;
+                long speedKb = Network.Speed / 1024;
+                if (speedKb <= 0)
+                    return 0;
+                double usage = sumsQuantity / 1024 / speedKb * 1000;
 
                 var computedValue = (int)System.Math.Round(usage);
                 return computedValue > 100 ? 100 : computedValue;
