@@ -82,6 +82,7 @@ namespace Lantedor.Diagnostics.Performance
                     m_logger.Debug?.Trace("Could not instantiate the Cpu Tray watcher.");
                     m_processorWatcher.Dispose();
                     m_processorWatcher = null;
+                    m_checkTimer?.Change(RefreshPeriod, Timeout.Infinite);
                     return;
                 }
             }
@@ -195,8 +196,14 @@ namespace Lantedor.Diagnostics.Performance
 
             WaitCallback callback = state =>
             {
+                lock (m_syncRoot)
                 try
                 {
+                    if (m_usageCount == 0)
+                    {
+                        return;
+                    }
+
                     m_processorWatcher = new ManagementObject("Win32_PerfRawData_PerfOS_Processor.Name='_Total'");
 
                     if (m_checkTimer == null)
