@@ -101,7 +101,9 @@ namespace Lantedor.Diagnostics.Performance
         {
             try
             {
-                foreach (ManagementObject queryItem in m_searcher.Get())
+                using (ManagementObjectCollection results = m_searcher.Get())
+                foreach (ManagementObject queryItem in results)
+                using (queryItem)
                 {
                     double rawFreeVirtualMemory = (ulong)queryItem["FreePhysicalMemory"];
                     double rawTotalVisibleMemory = (ulong)queryItem["TotalVisibleMemorySize"];
