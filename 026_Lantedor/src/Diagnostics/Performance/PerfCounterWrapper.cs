@@ -305,7 +305,7 @@ namespace Lantedor.Diagnostics.Performance
         /// <param name="nChronoHandle">Same handle returned by <see cref="Start"/> method.</param>
         public void Stop(long nChronoHandle)
         {
-            long nElapsedTicks = DateTime.Now.Ticks - nChronoHandle;
+            long nElapsedTicks = Math.Max(0, DateTime.Now.Ticks - nChronoHandle);
             long nElapsedUsecs = nElapsedTicks / 10;
 
             lock (m_oSync)
@@ -469,7 +469,11 @@ namespace Lantedor.Diagnostics.Performance
             DateTime datetimeNow = DateTime.UtcNow;
             double dblCurrentSpan = (datetimeNow - m_datetimeLastLevelSet).TotalSeconds * m_nCurrentLevel;
             double dblPreviousSpans = (m_datetimeLastLevelSet - m_datetimeStart).TotalSeconds * m_dblMeanLevel;
-            m_dblMeanLevel = (dblCurrentSpan + dblPreviousSpans) / (datetimeNow - m_datetimeStart).TotalSeconds;
+            double dblTotalSeconds = (datetimeNow - m_datetimeStart).TotalSeconds;
+            if (dblTotalSeconds > 0)
+            {
+                m_dblMeanLevel = (dblCurrentSpan + dblPreviousSpans) / dblTotalSeconds;
+            }
 
             // Prepare next calculation
             m_nCurrentLevel = nLevel;
