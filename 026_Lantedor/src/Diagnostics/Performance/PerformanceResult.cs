@@ -18,22 +18,25 @@ namespace Lantedor.Diagnostics.Performance
             public bool TryGet(string resultName, out PerformanceResult result)
             {
                 resultName = resultName ?? string.Empty;
-                return m_results.TryGetValue(resultName, out result);
+                lock (m_results)
+                {
+                    return m_results.TryGetValue(resultName, out result);
+                }
             }
 
             internal PerformanceResult Get(string resultName)
             {
                 resultName = resultName ?? string.Empty;
-                if (!m_results.TryGetValue(resultName, out PerformanceResult result))
+                lock (m_results)
                 {
-                    lock (m_results)
+                    if (!m_results.TryGetValue(resultName, out PerformanceResult result))
                     {
                         result = new PerformanceResult(resultName);
                         m_results[resultName] = result;
                     }
-                }
 
-                return result;
+                    return result;
+                }
             }
 
             private readonly Dictionary<string, PerformanceResult> m_results = new Dictionary<string, PerformanceResult>();
@@ -61,9 +64,10 @@ namespace Lantedor.Diagnostics.Performance
         public static PerformanceResult Get(string groupName, string resultName)
         {
             groupName = groupName ?? string.Empty;
-            if (!Groups.TryGetValue(groupName, out PerformanceResultGroup group))
+            PerformanceResultGroup group;
+            lock (Groups)
             {
-                lock (Groups)
+                if (!Groups.TryGetValue(groupName, out group))
                 {
                     group = new PerformanceResultGroup();
                     Groups[groupName] = group;
@@ -83,7 +87,13 @@ namespace Lantedor.Diagnostics.Performance
         public static bool TryGet(string groupName, string resultName, out PerformanceResult result)
         {
             groupName = groupName ?? string.Empty;
-            if (Groups.TryGetValue(groupName, out PerformanceResultGroup group))
+            PerformanceResultGroup group;
+            bool found;
+            lock (Groups)
+            {
+                found = Groups.TryGetValue(groupName, out group);
+            }
+            if (found)
             {
                 return group.TryGet(resultName, out result);
             }
