@@ -42,7 +42,12 @@ namespace Lantedor.Diagnostics.Performance
         //===============================================================================
         public static TChronometer[] GetChrono( string strChronoName )
         {
-            return m_oMySelf.GetMeter( strChronoName ) as TChronometer[];
+            TPerfMeter[] arrayMeters = m_oMySelf.GetMeter( strChronoName );
+            if ( arrayMeters == null )
+            {
+                return null;
+            }
+            return Array.ConvertAll<TPerfMeter, TChronometer>( arrayMeters, delegate( TPerfMeter oMeter ) { return oMeter as TChronometer; } );
         }
         //===============================================================================
         //===============================================================================
@@ -73,7 +78,12 @@ namespace Lantedor.Diagnostics.Performance
         //===============================================================================
         public static TChronometerWithDistribution[] GetChronometerWithDistribution( string strChronoName )
         {
-            return m_oMySelf.GetMeter( strChronoName ) as TChronometerWithDistribution[];
+            TPerfMeter[] arrayMeters = m_oMySelf.GetMeter( strChronoName );
+            if ( arrayMeters == null )
+            {
+                return null;
+            }
+            return Array.ConvertAll<TPerfMeter, TChronometerWithDistribution>( arrayMeters, delegate( TPerfMeter oMeter ) { return oMeter as TChronometerWithDistribution; } );
         }
         //===============================================================================
         //===============================================================================
@@ -99,7 +109,12 @@ namespace Lantedor.Diagnostics.Performance
         //===============================================================================
         public static TFlowmeter[] GetFlowmeter( string strFlowmetername )
         {
-            return m_oMySelf.GetMeter( strFlowmetername ) as TFlowmeter[];
+            TPerfMeter[] arrayMeters = m_oMySelf.GetMeter( strFlowmetername );
+            if ( arrayMeters == null )
+            {
+                return null;
+            }
+            return Array.ConvertAll<TPerfMeter, TFlowmeter>( arrayMeters, delegate( TPerfMeter oMeter ) { return oMeter as TFlowmeter; } );
         }
         //===============================================================================
         //===============================================================================
@@ -123,7 +138,12 @@ namespace Lantedor.Diagnostics.Performance
         //===============================================================================
         public static TEventCounter[] GetEventCounter( string strEventCounterName )
         {
-            return m_oMySelf.GetMeter( strEventCounterName ) as TEventCounter[];
+            TPerfMeter[] arrayMeters = m_oMySelf.GetMeter( strEventCounterName );
+            if ( arrayMeters == null )
+            {
+                return null;
+            }
+            return Array.ConvertAll<TPerfMeter, TEventCounter>( arrayMeters, delegate( TPerfMeter oMeter ) { return oMeter as TEventCounter; } );
         }
         //===============================================================================
         //===============================================================================
@@ -148,7 +168,12 @@ namespace Lantedor.Diagnostics.Performance
         //===============================================================================
         public static TLevelmeter[] GetLevelmeter( string strLevelmeterName )
         {
-            return m_oMySelf.GetMeter( strLevelmeterName ) as TLevelmeter[];
+            TPerfMeter[] arrayMeters = m_oMySelf.GetMeter( strLevelmeterName );
+            if ( arrayMeters == null )
+            {
+                return null;
+            }
+            return Array.ConvertAll<TPerfMeter, TLevelmeter>( arrayMeters, delegate( TPerfMeter oMeter ) { return oMeter as TLevelmeter; } );
         }
         //===============================================================================
         //===============================================================================
@@ -200,11 +225,7 @@ namespace Lantedor.Diagnostics.Performance
             {
                 if ( ServerRemotingEnabled )
                 {
-                    ObjRef objRef = RemotingServices.GetObjRefForProxy( oMeter );
-                    if ( objRef != null )
-                    {
-                        RemotingServices.Unmarshal( objRef );
-                    }
+                    RemotingServices.Disconnect( oMeter );
                 }
 
                 // Remove takes this meter out of its name's list. When it was the last one, the
@@ -324,17 +345,25 @@ namespace Lantedor.Diagnostics.Performance
         //===============================================================================
         static private void RegisterRemotingChannel( Guid guidApp )
         {
-            if ( guidApp == Guid.Empty )
+            bool fServer = s_bServerRemotingEnabled && s_oRemotingChannel == null;
+            Hashtable oProperties = new Hashtable();
+            oProperties[ "name" ] = fServer ? "ipcServer" : "ipcClient";
+            if ( guidApp != Guid.Empty )
             {
-                s_oRemotingChannel = new IpcChannel();
+                oProperties[ "portName" ] = guidApp.ToString();
+            }
+            IChannel oChannel = new IpcChannel( oProperties, null, null );
+
+            // The true argument turns on security for the registered channel.
+            ChannelServices.RegisterChannel( oChannel, true );
+            if ( fServer )
+            {
+                s_oRemotingChannel = oChannel;
             }
             else
             {
-                s_oRemotingChannel = new IpcChannel( guidApp.ToString() );
+                s_oClientRemotingChannel = oChannel;
             }
-
-            // The true argument turns on security for the registered channel.
-            ChannelServices.RegisterChannel( s_oRemotingChannel, true );
         }
 
         //===============================================================================
@@ -343,8 +372,17 @@ namespace Lantedor.Diagnostics.Performance
         {
             // The field is cleared before unregistering, so even if UnregisterChannel throws, no
             // stale channel stays referenced.
-            IChannel oChannel = s_oRemotingChannel;
-            s_oRemotingChannel = null;
+            IChannel oChannel;
+            if ( !s_bServerRemotingEnabled && s_oRemotingChannel != null )
+            {
+                oChannel = s_oRemotingChannel;
+                s_oRemotingChannel = null;
+            }
+            else
+            {
+                oChannel = s_oClientRemotingChannel;
+                s_oClientRemotingChannel = null;
+            }
 
             if ( oChannel != null )
             {
@@ -397,7 +435,7 @@ namespace Lantedor.Diagnostics.Performance
                 {
                     if ( m_oMySelf.m_mapPerfMeters.ContainsKey( strName ) )
                     {
-                        listMeters = m_oMySelf.m_mapPerfMeters[ strName ] as List<TPerfMeter>;
+                        listMeters = new List<TPerfMeter>( m_oMySelf.m_mapPerfMeters[ strName ] as List<TPerfMeter> );
                     }
                 }
                 if ( ( listMeters != null ) && ( listMeters.Count > 0 ) )
@@ -455,6 +493,7 @@ namespace Lantedor.Diagnostics.Performance
         static private bool s_bClientRemotingEnabled = false;
         static private Guid s_guidApp = Guid.Empty;
         static private IChannel s_oRemotingChannel = null;
+        static private IChannel s_oClientRemotingChannel = null;
 
         /// <summary>
         /// Created by the static initializer before any static method runs, so every factory and
