@@ -61,16 +61,18 @@ namespace Lantedor
         public static List<DotNetVersion> GetInstalledDotNetVersions()
         {
             var versions = new List<DotNetVersion>();
-            var ndpKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP");
+            using (var ndpKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP"))
             if (ndpKey != null)
             {
                 var subKeyNames = ndpKey.GetSubKeyNames(); 
                 foreach (var subKeyName in subKeyNames)
                 {
-                    var subKey = ndpKey.OpenSubKey(subKeyName);
-                    GetDotNetVersion(subKey, subKeyName, versions, string.Empty);
-                    GetDotNetVersion(subKey, subKeyName, versions, "Client");
-                    GetDotNetVersion(subKey, subKeyName, versions, "Full");
+                    using (var subKey = ndpKey.OpenSubKey(subKeyName))
+                    {
+                        GetDotNetVersion(subKey, subKeyName, versions, string.Empty);
+                        GetDotNetVersion(subKey, subKeyName, versions, "Client");
+                        GetDotNetVersion(subKey, subKeyName, versions, "Full");
+                    }
                 }
             }
             return versions;
@@ -91,20 +93,30 @@ namespace Lantedor
                     return;
                 }
             }
-            var version = Convert.ToString(parentKey.GetValue("Install"));
-            if (version != "1")
+            try
             {
-                return;
+                var version = Convert.ToString(parentKey.GetValue("Install"));
+                if (version != "1")
+                {
+                    return;
+                }
+                version = Convert.ToString(parentKey.GetValue("Version"));
+                if (string.IsNullOrEmpty(version))
+                {
+                    version = subVersionName.StartsWith("v") ? subVersionName.Substring(1) : subVersionName;
+                } 
+                var servicePack = Convert.ToInt32(parentKey.GetValue("SP", 0));
+                var versionInfo = new Version(version);
+                var dotNetVersion = new DotNetVersion(versionInfo, servicePack, profile);
+                versions.Add(dotNetVersion);
             }
-            version = Convert.ToString(parentKey.GetValue("Version"));
-            if (string.IsNullOrEmpty(version))
+            finally
             {
-                version = subVersionName.StartsWith("v") ? subVersionName.Substring(1) : subVersionName;
-            } 
-            var servicePack = Convert.ToInt32(parentKey.GetValue("SP", 0));
-            var versionInfo = new Version(version);
-            var dotNetVersion = new DotNetVersion(versionInfo, servicePack, profile);
-            versions.Add(dotNetVersion);
+                if (!string.IsNullOrEmpty(profile))
+                {
+                    parentKey.Close();
+                }
+            }
         }
     }
 }
