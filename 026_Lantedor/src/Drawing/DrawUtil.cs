@@ -29,6 +29,7 @@ namespace Lantedor.Drawing
 				{
 					MemoryStream stream = new MemoryStream();
 					DrawUtil.SaveImageAsStandardAndJpegAsMaxQuality(stream, currentImage, format);
+					stream.Position = 0;
 					image = Image.FromStream(stream);
 				}
 				else
@@ -156,6 +157,10 @@ namespace Lantedor.Drawing
 						}
 						lowerBound = currentSide;
 					}
+					if (result != image)
+					{
+						image.Dispose();
+					}
 				}
 				finally
 				{
@@ -237,7 +242,7 @@ namespace Lantedor.Drawing
 						double dpiY = sourceDpiY * ((double)resizedBitmap.PixelWidth / (double)bitmapSource.PixelWidth);
 						int width = resizedBitmap.PixelWidth;
 						int height = resizedBitmap.PixelHeight;
-						int stride = width * 4;
+						int stride = (width * resizedBitmap.Format.BitsPerPixel + 7) / 8;
 						byte[] array = new byte[stride * height];
 						resizedBitmap.CopyPixels(array, stride, 0);
 						finalBitmap = BitmapSource.Create(width, height, dpiX, dpiY, resizedBitmap.Format, null, array, stride);
@@ -393,7 +398,7 @@ namespace Lantedor.Drawing
 			{
 				DrawUtil.DrawImageWithMask(graphics, bitmap, new Rectangle(Point.Empty, bitmap.Size), 0.3f, 0.3f, 0.3f, 0.7f, 1f);
 			}
-			return Icon.FromHandle(bitmap.GetHicon());
+			return DrawUtil.CreateOwnedIcon(bitmap);
 		}
 		public static Image GetDisabledImage(Image imgSource)
 		{
@@ -428,8 +433,26 @@ namespace Lantedor.Drawing
 			{
 				DrawUtil.DrawImageWithMask(graphics, bitmap, new Rectangle(Point.Empty, bitmap.Size), 1f, 0.5f, 0.5f, 1f, 1f);
 			}
-			return Icon.FromHandle(bitmap.GetHicon());
+			return DrawUtil.CreateOwnedIcon(bitmap);
 		}
+		private static Icon CreateOwnedIcon(Bitmap bitmap)
+		{
+			IntPtr hIcon = bitmap.GetHicon();
+			try
+			{
+				using (Icon icon = Icon.FromHandle(hIcon))
+				{
+					return (Icon)icon.Clone();
+				}
+			}
+			finally
+			{
+				DrawUtil.DestroyIcon(hIcon);
+				bitmap.Dispose();
+			}
+		}
+		[DllImport("user32.dll")]
+		private static extern bool DestroyIcon(IntPtr hIcon);
 		public static Image GetOverImage(Image imgSource)
 		{
 			if (imgSource == null)
@@ -482,13 +505,13 @@ namespace Lantedor.Drawing
 			{
 				int newHeight = (int)(containerWidth / sourceWidth * sourceHeight);
 				int top = ((int)containerHeight - newHeight) / 2;
-				result = new Rectangle(0, top, (int)containerWidth, newHeight);
+				result = new Rectangle(rectContainer.X, rectContainer.Y + top, (int)containerWidth, newHeight);
 			}
 			else if (sourceRatio < containerRatio)
 			{
 				int newWidth = (int)(containerHeight / sourceHeight * sourceWidth);
 				int left = ((int)containerWidth - newWidth) / 2;
-				result = new Rectangle(left, 0, newWidth, (int)containerHeight);
+				result = new Rectangle(rectContainer.X + left, rectContainer.Y, newWidth, (int)containerHeight);
 			}
 			else
 			{
@@ -546,7 +569,7 @@ namespace Lantedor.Drawing
 			{
 				result.X = rectContainer.X;
 			}
-			else if (ptSource.X > rectContainer.Right)
+			else if (ptSource.X >= rectContainer.Right)
 			{
 				result.X = rectContainer.Right - 1;
 			}
@@ -554,7 +577,7 @@ namespace Lantedor.Drawing
 			{
 				result.Y = rectContainer.Top;
 			}
-			else if (ptSource.Y > rectContainer.Bottom)
+			else if (ptSource.Y >= rectContainer.Bottom)
 			{
 				result.Y = rectContainer.Bottom - 1;
 			}
@@ -785,7 +808,9 @@ namespace Lantedor.Drawing
 				Rectangle srcRect = new Rectangle(0, 0, width, height);
 				graphics.DrawImage(bitmap, srcRect, rectSource, GraphicsUnit.Pixel);
 			}
-			return DrawUtil.CalculateGraphicsPath(croppedBitmap, color);
+			GraphicsPath path = DrawUtil.CalculateGraphicsPath(croppedBitmap, color);
+			croppedBitmap.Dispose();
+			return path;
 		}
 		public static GraphicsPath CalculateGraphicsPath(Bitmap bitmap, Color color)
 		{
@@ -797,13 +822,13 @@ namespace Lantedor.Drawing
 				for (int j = 0; j < bitmap.Width; j++)
 				{
 					Color pixel = bitmap.GetPixel(j, i);
-					if (pixel != color)
+					if (pixel.ToArgb() != color.ToArgb())
 					{
 						startX = j;
 						int endX;
 						for (endX = startX; endX < bitmap.Width; endX++)
 						{
-							if (bitmap.GetPixel(endX, i) == color)
+							if (bitmap.GetPixel(endX, i).ToArgb() == color.ToArgb())
 							{
 								break;
 							}
@@ -1041,7 +1066,7 @@ namespace Lantedor.Drawing
 			{
 				return ImageType.Bmp;
 			}
-			if (array[6] == 74 && array[7] == 70 && array[8] == 73 && array[9] == 70)
+			if ((array[6] == 74 && array[7] == 70 && array[8] == 73 && array[9] == 70) || (array[6] == 69 && array[7] == 120 && array[8] == 105 && array[9] == 102))
 			{
 				return ImageType.Jpeg;
 			}
