@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Lantedor.Geolocation;
 
 namespace Lantedor.Geometry
@@ -164,7 +165,7 @@ namespace Lantedor.Geometry
 
         public override string ToString()
         {
-            return String.Format("({0},{1})", m_x, m_y);
+            return String.Format(CultureInfo.InvariantCulture, "({0},{1})", m_x, m_y);
         }
 
         public Coordinate ToCoordinate()
@@ -184,8 +185,8 @@ namespace Lantedor.Geometry
             if (values.Length != 2)
                 return result;
 
-            result.m_x = Double.Parse(values[0]);
-            result.m_y = Double.Parse(values[1]);
+            result.m_x = Double.Parse(values[0], CultureInfo.InvariantCulture);
+            result.m_y = Double.Parse(values[1], CultureInfo.InvariantCulture);
 
             return result;
         }
