@@ -48,7 +48,7 @@ namespace Lantedor.IO
                         stringBuilder.AppendLine("-------------------------------------------------------------------------------");
                         stringBuilder.AppendLine("Assembly: {0}", executingAssembly.FullName);
                         stringBuilder.AppendLine("Executable: {0} (Assembly created at: {1})", executingAssembly.Location, creationTime.ToString("G"));
-                        stringBuilder.AppendLine("Command line arguments: {0}", process.StartInfo.Arguments);
+                        stringBuilder.AppendLine("Command line arguments: {0}", Environment.CommandLine);
                         stringBuilder.AppendLine("Product name: {0}", executingAssembly.GetName().Name);
                         stringBuilder.AppendLine("Product version: {0}", Application.ProductVersion);
                         stringBuilder.AppendLine("Architecture: {0}", architecture);
@@ -78,9 +78,14 @@ namespace Lantedor.IO
                         stringBuilder.AppendLine("Message: {0}", message);
                         stringBuilder.Append($"Exception:\r\n{ex.ToVerboseString()}");
                         var name = executingAssembly.GetName().Name;
-                        var fileName = DateTime.Now.ToString("s").Replace("T", string.Empty).Replace(":", string.Empty) + ".glog";
+                        var baseName = DateTime.Now.ToString("s").Replace("T", string.Empty).Replace(":", string.Empty);
+                        var fileName = baseName + ".glog";
                         var path = Path.Combine(GlogFolder, name);
                         var text = Path.Combine(path, fileName);
+                        for (var i = 1; System.IO.File.Exists(text); i++)
+                        {
+                            text = Path.Combine(path, baseName + "_" + i + ".glog");
+                        }
                         if (!Directory.Exists(path))
                         {
                             Directory.CreateDirectory(path);
