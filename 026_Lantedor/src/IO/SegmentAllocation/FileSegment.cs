@@ -282,11 +282,13 @@ namespace Lantedor.IO.SegmentAllocation
                 }
                 if (Writer == null)
                 {
+                    var existingLength = File.Exists(FilePath) ? new FileInfo(FilePath).Length : 0L;
                     CreateWriter(MaximumSegmentSize);
                     if (Writer == null)
                     {
                         return false;
                     }
+                    Writer.Position = existingLength;
                 }
                 if (Writer.Position >= MaximumSegmentSize)
                 {
