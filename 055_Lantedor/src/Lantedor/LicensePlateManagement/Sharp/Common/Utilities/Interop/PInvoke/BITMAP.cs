@@ -11,10 +11,10 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Interop.PInvoke
     [StructLayout(LayoutKind.Sequential)]
     public struct BITMAP
     {
-        public long bmType;
-        public long bmWidth;
-        public long bmHeight;
-        public long bmWidthBytes;
+        public int bmType;
+        public int bmWidth;
+        public int bmHeight;
+        public int bmWidthBytes;
         public Int16 bmPlanes;
         public Int16 bmBitsPixel;
         public IntPtr bmBits;
