@@ -66,9 +66,9 @@ namespace Lantedor.Memory
         public BitStream(int length)
         {
             m_bitArray = new BitArray(length);
-            // A stream shorter than seven bits has no position 7. For length 3, both cursors start
+            // A stream shorter than eight bits has no position 7. For length 3, both cursors start
             // at 2, so indexes 0, 1 and 2 map to positions 2, 1 and 0.
-            if (length < m_currentReadByteBitOffset)
+            if (length <= m_currentReadByteBitOffset)
             {
                 m_currentReadByteBitOffset = length - 1;
                 m_currentWriteByteBitOffset = length - 1;
@@ -113,10 +113,10 @@ namespace Lantedor.Memory
             // The read cursor's byte base moves by whole bytes crossed. For example, from offset
             // 0, Skip(10) sees a distance of 8, adds one byte so the base becomes 15, and sets
             // BitOffset to 10. The next Read then maps index 10 to 15 - 2 = 13.
-            int distanceToByteBoundary = 8 - (BitOffset % 8);
+            int distanceToByteBoundary = BitOffset == 0 ? 8 : 7 - ((BitOffset - 1) % 8);
             if (bitCount > distanceToByteBoundary)
             {
-                int byteCount = ((bitCount - distanceToByteBoundary) / 8) + 1;
+                int byteCount = ((bitCount - distanceToByteBoundary - 1) / 8) + 1;
                 m_currentReadByteBitOffset += (byteCount * 8);
             }
             BitOffset += bitCount;
