@@ -58,9 +58,14 @@ namespace Lantedor.Memory
         public bool ReadBit()
         {
             // A new byte is fetched only when none is pending or the last one is used up. At end
-            // of stream, ReadByte returns -1, which the cast turns into 0xFF.
+            // of stream, an EndOfStreamException is thrown.
             if (m_current == null || !m_current.CanRead)
-                m_current = new BitStream(new[]{(byte)BaseStream.ReadByte()});
+            {
+                int next = BaseStream.ReadByte();
+                if (next == -1)
+                    throw new EndOfStreamException();
+                m_current = new BitStream(new[]{(byte)next});
+            }
 
             return m_current.Read();
         }
@@ -72,9 +77,9 @@ namespace Lantedor.Memory
 
             // Throws away any unread bits of the pending byte and starts a fresh byte from the
             // stream.
-            m_current = new BitStream(new[] { (byte)BaseStream.ReadByte() });
+            m_current = null;
 
-            return m_current.Read();
+            return ReadBit();
         }
 
         public BitStream ReadBits(int bitsToRead, bool skipCurrentByte)
@@ -87,7 +92,7 @@ namespace Lantedor.Memory
             // calls.
             var byteCount = GetByteCount(bitsToRead);
             var buffer = new byte[byteCount];
-            BaseStream.Read(buffer, 0, byteCount);
+            ReadFully(buffer, byteCount);
             m_current = new BitStream(buffer);
             return m_current;
         }
@@ -109,9 +114,8 @@ namespace Lantedor.Memory
                     // since it can't read, the next call falls back to the base reader.
                     var byteCount = GetByteCount(bitsToReadLater);
                     var buffer = new byte[byteCount];
-                    // The returned count is not checked. If fewer bytes arrive, the rest of the
-                    // buffer stays zero.
-                    BaseStream.Read(buffer, 0, byteCount);
+                    // Reads until the buffer is full, throwing if the stream ends first.
+                    ReadFully(buffer, byteCount);
                     var temp1 = m_current;
                     m_current = new BitStream(buffer);
                     result.CopyFrom(temp1, bitsToReadNow);
@@ -127,7 +131,7 @@ namespace Lantedor.Memory
             {
                 var byteCount = GetByteCount(bitsToRead);
                 var buffer = new byte[byteCount];
-                BaseStream.Read(buffer, 0, byteCount);
+                ReadFully(buffer, byteCount);
                 m_current = new BitStream(buffer);
                 BitStream result;
                 // A count that isn't a multiple of 8 is copied into a stream of the exact length,
@@ -154,6 +158,18 @@ namespace Lantedor.Memory
         {
             var div = bitCount / 8;
             return (bitCount % 8) != 0 ? (div + 1) : div;
+        }
+
+        private void ReadFully(byte[] buffer, int count)
+        {
+            int offset = 0;
+            while (offset < count)
+            {
+                int read = BaseStream.Read(buffer, offset, count - offset);
+                if (read <= 0)
+                    throw new EndOfStreamException();
+                offset += read;
+            }
         }
 
         public override Boolean ReadBoolean()
@@ -189,7 +205,7 @@ namespace Lantedor.Memory
             if (m_current == null || !m_current.CanRead)
                 return base.ReadChar();
 
-            return (Char)ReadBits(2).ToInt16();
+            return (Char)ReadBits(16).ToInt16();
         }
 
         public override char[] ReadChars(int count)
