@@ -260,8 +260,8 @@ namespace Lantedor.Memory
                             MemoryBuffer buffer = stack.Pop();
                             var notToTouch = buffer.ReferenceCount > 0;
 
-                            if (!notToTouch
-                                && (DateTime.UtcNow - buffer.LastUsed) < UnusedBufferTimeout)
+                            if (notToTouch
+                                || (DateTime.UtcNow - buffer.LastUsed) < UnusedBufferTimeout)
                             {
                                 tempStack.Push(buffer);
                                 continue;
@@ -481,7 +481,7 @@ namespace Lantedor.Memory
             DebugMethodContext.Output.AppendLine(ToString());
             var bufferEntryString = new StringBuilder();
 
-            lock (m_availableBuffers)
+            lock (m_availableBuffersLock)
             {
                 lock (m_usedMemoryBuffers)
                 {
