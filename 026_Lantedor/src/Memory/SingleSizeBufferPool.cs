@@ -293,8 +293,8 @@ namespace Lantedor.Memory
             IBuffer buf = null;
             // The requested size becomes the allocation size when a new buffer must be created.
             int minimumSizeOfTheMemBlock = size; // Legacy from the old memory pool
-            // Only the pop is locked; allocation runs outside, so creating a buffer never blocks
-            // other threads' releases.
+            // Only the pop and the counters are locked; allocation runs outside, so creating a
+            // buffer never blocks other threads' releases.
             lock (m_availableBuffersLock)
             {
                 if (m_availableBuffers.Count > 0)
@@ -310,11 +310,19 @@ namespace Lantedor.Memory
                 {
                     // The id is read before the increment, so ids run 0, 1, 2 and onward within
                     // one pool.
-                    buf = m_allocator.Alloc((IdAssignCount++), minimumSizeOfTheMemBlock);
+                    long newId;
+                    lock (m_availableBuffersLock)
+                    {
+                        newId = IdAssignCount++;
+                    }
+                    buf = m_allocator.Alloc(newId, minimumSizeOfTheMemBlock);
                 }
                 finally
                 {
-                    AllocatedBuffers++;
+                    lock (m_availableBuffersLock)
+                    {
+                        AllocatedBuffers++;
+                    }
                 }
             }
             // New buffers start at zero references, and reused ones are at zero on the stack, so
