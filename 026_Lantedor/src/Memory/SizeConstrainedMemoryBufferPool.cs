@@ -447,6 +447,7 @@ namespace Lantedor.Memory
             }
 
             MemoryBuffer buffer = null;
+            long newId = 0;
             // Example with m_bufferSize 1500 and no secondary pool: a request for 1501 throws
             // ArgumentOutOfRangeException, while 1500 or less goes on.
             if (size > m_bufferSize)
@@ -468,6 +469,7 @@ namespace Lantedor.Memory
                 {
                     //No more buffers in our pool. Let's create a new one.
                     m_totalAllocatedBuffer++;
+                    newId = IdAssignCount++;
                 }
                 ++m_getBufferCount;
             }
@@ -486,7 +488,7 @@ namespace Lantedor.Memory
                     this,
                     m_bufferSize,
                     true,
-                    IdAssignCount++);
+                    newId);
             }
 
             // Owner, DataSize and DataOffset are set on every hand-out because a reused buffer
