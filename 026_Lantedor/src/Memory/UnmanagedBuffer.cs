@@ -371,7 +371,10 @@ namespace Lantedor.Memory
             // Lookup only: it never creates an allocator, and an unknown name yields null.
             string name = GetAllocatorName(key);
             UnmanagedBufferAllocator instance;
-            InstanceByName.TryGetValue(name, out instance);
+            lock (SyncRoot)
+            {
+                InstanceByName.TryGetValue(name, out instance);
+            }
 
             // Log a trace message
             Logger.Debug?.Trace("Requested allocator {0}: {1}", key, instance != null ? "Exist" : "Doesn't exist.");
