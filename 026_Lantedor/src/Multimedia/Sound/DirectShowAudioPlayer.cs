@@ -421,7 +421,7 @@ namespace Lantedor.Multimedia.Sound
                 }
 
                 // Create a completion polling thread
-                m_pollingThread = new Thread(CompletionThreadMethod) { Name = "AudioPlayer" };
+                m_pollingThread = new Thread(CompletionThreadMethod) { Name = "AudioPlayer", IsBackground = true };
                 // The poller starts before RenderFile. If rendering fails, the catch calls
                 // CloseFile, which aborts the thread along with releasing the graph.
                 m_pollingThread.Start();
@@ -460,10 +460,9 @@ namespace Lantedor.Multimedia.Sound
             {
                 if (m_pollingThread != null)
                 {
-                    // Only a thread in the Running state is aborted, waited on for up to one
-                    // second, and cleared. In any other state the reference stays until OpenFile
-                    // replaces it.
-                    if (m_pollingThread.ThreadState == ThreadState.Running)
+                    // A live thread is aborted, waited on for up to one second, and cleared. A
+                    // thread not started yet keeps its reference until OpenFile replaces it.
+                    if (m_pollingThread.IsAlive)
                     {
                         // first stop the completion event thread
                         m_pollingThread.Abort();
@@ -511,9 +510,9 @@ namespace Lantedor.Multimedia.Sound
         }
 
         /// <summary>
-        /// Loops until the player is disposed, the graph reports completion, or m_mediaEvents is
-        /// found null inside the lock. Each pass waits up to 100 ms in GetEvent. The thread ends
-        /// after the first completion it reports.
+        /// Loops until the player is disposed, CloseFile aborts it, or m_mediaEvents is found null
+        /// inside the lock. Each pass waits up to 100 ms in GetEvent. The thread keeps
+        /// polling after a completion, so a later Play on the same graph is reported too.
         /// </summary>
         private void CompletionThreadMethod()
         {
@@ -565,7 +564,7 @@ namespace Lantedor.Multimedia.Sound
                         {
                             Playing = false;
                             FireCompletionEvent();
-                            break;
+                            continue;
                         }
                     }
                 }
