@@ -52,6 +52,11 @@ namespace Lantedor.Multimedia.Twain
         private AsyncResult m_asyncResult;
 
         /// <summary>
+        /// Token returned by GdiplusStartup, released by Finish.
+        /// </summary>
+        private IntPtr m_gdipToken;
+
+        /// <summary>
         /// Mirrors the GDI+ startup input record field for field, and sequential layout keeps the
         /// order that the native call reads.
         /// </summary>
@@ -80,6 +85,12 @@ namespace Lantedor.Multimedia.Twain
         /// </summary>
         [DllImport("gdiplus.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
         private static extern int GdiplusStartup(out IntPtr token, ref StartupInput input, out StartupOutput output);
+
+        [DllImport("gdiplus.dll", ExactSpelling = true)]
+        private static extern void GdiplusShutdown(IntPtr token);
+
+        [DllImport("gdiplus.dll", ExactSpelling = true)]
+        private static extern int GdipDisposeImage(HandleRef image);
 
         [DllImport("gdiplus.dll", ExactSpelling = true)]
         private static extern int GdipCreateBitmapFromGdiDib(IntPtr bminfo, IntPtr pixdat, ref IntPtr image);
@@ -121,7 +132,11 @@ namespace Lantedor.Multimedia.Twain
                 // values.
                 input.GdiplusVersion = 1;
                 StartupOutput output;
-                GdiplusStartup(out gdipToken, ref input, out output);
+                if (m_gdipToken == IntPtr.Zero)
+                {
+                    GdiplusStartup(out gdipToken, ref input, out output);
+                    m_gdipToken = gdipToken;
+                }
                 // The base is initialized with the handle before the hook is added, so it is ready
                 // before WindowProc forwards the first message.
                 Init(m_hwnd);
@@ -211,6 +226,11 @@ namespace Lantedor.Multimedia.Twain
                 m_source.RemoveHook(WindowProc);
             }
             base.Finish();
+            if (m_gdipToken != IntPtr.Zero)
+            {
+                GdiplusShutdown(m_gdipToken);
+                m_gdipToken = IntPtr.Zero;
+            }
         }
 
         private void CompleteAsyncResult()
@@ -349,6 +369,7 @@ namespace Lantedor.Multimedia.Twain
                             if (status == 0)
                             {
                                 GdipCreateHBITMAPFromBitmap(new HandleRef(this, bitmapPtr), out hbmp, 0);
+                                GdipDisposeImage(new HandleRef(this, bitmapPtr));
                                 // The pixels are copied into a new Bgra32 bitmap, so the image no
                                 // longer depends on the HBITMAP deleted in finally and it carries
                                 // the scanner's DPI.
@@ -380,8 +401,8 @@ namespace Lantedor.Multimedia.Twain
                                 WindowsAPI.DeleteObject(hbmp);
                             }
                         }
-                        CloseSrc();
                     }
+                    CloseSrc();
 
                     break;
             }
