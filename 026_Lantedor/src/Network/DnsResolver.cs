@@ -74,13 +74,13 @@ namespace Lantedor.Network
         /// <summary>
         ///     Gets or sets a value indicating whether hostname will be cached.
         /// </summary>
-        public static bool EnableCache { get; set; }
+        public static bool EnableCache { get; set; } = true;
 
         /// <summary>
         ///     Gets or sets a value indicating whether DNS name resolution is enabled or not.
         ///     If not enabled, letters in input hostnameOrAddress won't be modified by this static class.
         /// </summary>
-        public static bool EnableResolveIP { get; set; }
+        public static bool EnableResolveIP { get; set; } = true;
 
         private DnsResolver()
         {
@@ -247,7 +247,7 @@ namespace Lantedor.Network
                 return GetHostNameAsync(ip);
             }
 
-            return Dns.GetHostEntryAsync(host).ContinueWithInline(
+            return Dns.GetHostEntryAsync(host ?? string.Empty).ContinueWithInline(
                 (task, state) =>
                 {
                     string objHost = (string) state;
