@@ -105,7 +105,7 @@ namespace Lantedor.Network.NetworkCapture
                 DateTime currentTime = CaptureStart;
                 string captureFileName = Path.Combine(OutputFolder, string.Format("Lantedor_capture_{0}_{1}_{2}_{3}h{4}m{5}s_{6}.pcap", currentTime.Year, currentTime.Month.ToString("00"), currentTime.Day.ToString("00"), currentTime.Hour.ToString("00"), currentTime.Minute.ToString("00"), currentTime.Second.ToString("00"), m_fileIndex.ToString("0000")));
                 // Make sure we don't overwrite an already existing file.
-                if (m_fileIndex > 1 || !File.Exists(captureFileName))
+                if (!File.Exists(captureFileName))
                 {
                     m_fileIndex++;
                     CurrentCaptureFile = captureFileName;
