@@ -67,6 +67,7 @@ namespace Lantedor.Reflection
             : this(assembly.FullName)
         {
             m_cachedAssembly = assembly;
+            m_isCachedAssemblyPresent = true;
         }
 
         /// <summary>
