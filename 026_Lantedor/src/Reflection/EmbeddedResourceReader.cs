@@ -95,7 +95,7 @@ namespace Lantedor.Reflection
         /// <returns></returns>
         public XmlSchema GetResXmlSchema(string embeddedFileName, ValidationEventHandler handler)
         {
-            return XmlSchema.Read(GetResStream(embeddedFileName), handler);
+            using (Stream stream = GetResStream(embeddedFileName)) return XmlSchema.Read(stream, handler);
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace Lantedor.Reflection
         {
             // ReadToEnd returns the whole resource as one string; an unmatched name gives a null
             // stream, and the StreamReader constructor then throws ArgumentNullException.
-            return new StreamReader(GetResStream(embeddedFileName), encoding).ReadToEnd();
+            using (StreamReader reader = new StreamReader(GetResStream(embeddedFileName), encoding)) return reader.ReadToEnd();
         }
     }
 }
