@@ -2,7 +2,7 @@
  * Describes an event by its declaring type and its name so it can be serialized and later turned
  * back into an EventInfo. Both parts are data members. The EventInfo is kept in non-serialized
  * fields and is looked up on the declaring type, converted from its TypeDefinition, the first time
- * the definition is explicitly cast back. Equality, hashing and the == and != operators all
+ * the definition is explicitly cast back, unless it was supplied at construction. Equality, hashing and the == and != operators all
  * compare the declaring type and the name.
  */
 using System;
@@ -53,7 +53,7 @@ namespace Lantedor.Reflection
                 }
                 if (m_cachedEventInfo == null)
                 {
-                    // A missing or non-public event throws here on every access rather than
+                    // An event not found by the lookup throws here on every access rather than
                     // yielding null.
                     throw new InvalidOperationException(string.Format("Unable to load event '{0}'", Name));
                 }
@@ -78,6 +78,7 @@ namespace Lantedor.Reflection
             : this(eventInfo.DeclaringType, eventInfo.Name)
         {
             m_cachedEventInfo = eventInfo;
+            m_isCachedTypePresent = true;
         }
 
         /// <summary>
