@@ -231,7 +231,7 @@ namespace Lantedor.Reflection
             foreach (var a in m_pluginConfigs.Assemblies)
             {
                 var filename = Path.GetFileNameWithoutExtension(a.AssemblyName);
-                if (!string.IsNullOrEmpty(filename) && pluginType.Assembly.FullName.Contains(filename))
+                if (!string.IsNullOrEmpty(filename) && string.Equals(pluginType.Assembly.GetName().Name, filename, StringComparison.OrdinalIgnoreCase))
                 {
                     return a.PluginAssemblySettings;
                 }
@@ -571,7 +571,19 @@ namespace Lantedor.Reflection
             // ApplyPolicy applies binding redirects and policy to the requested name before
             // ReflectionOnlyLoad loads it into the reflection-only context.
             var name = AppDomain.CurrentDomain.ApplyPolicy(args.Name);
-            return Assembly.ReflectionOnlyLoad(name);
+            try
+            {
+                return Assembly.ReflectionOnlyLoad(name);
+            }
+            catch (FileNotFoundException)
+            {
+                // Falls back to the folder of the assembly that asked for the dependency.
+                var requesting = args.RequestingAssembly;
+                if (requesting == null || string.IsNullOrEmpty(requesting.Location)) throw;
+                var candidate = Path.Combine(Path.GetDirectoryName(requesting.Location), new AssemblyName(name).Name + ".dll");
+                if (!File.Exists(candidate)) throw;
+                return Assembly.ReflectionOnlyLoadFrom(candidate);
+            }
         }
     }
 }
