@@ -58,18 +58,18 @@ namespace Lantedor.Reflection
             if (ctorType.HasFlag(ConstructorOptions.ConstructorWithKeyAsArgument))
             {
                 var ctors = implementation.GetConstructors(lookupFlags);
-                // Matches a one-parameter constructor whose parameter type is TKey or derives from
+                // Matches a one-parameter constructor whose parameter type is TKey or a base type of
                 // it; with TKey string, a ctor(string name) qualifies. The first match in
                 // reflection order wins.
                 var keyCtor = ctors.FirstOrDefault(ctor =>
                                    ctor.GetParameters().Length == 1 &&
-                                   typeof(TKey).IsAssignableFrom(ctor.GetParameters()[0].ParameterType));
+                                   ctor.GetParameters()[0].ParameterType.IsAssignableFrom(typeof(TKey)));
 
                 if (keyCtor != null)
                 {
                     // The key is captured as a constant in the expression, so every instance later
                     // created under this key receives that same key value.
-                    newExpression = Expression.New(keyCtor, Expression.Constant(key));
+                    newExpression = Expression.New(keyCtor, Expression.Constant(key, keyCtor.GetParameters()[0].ParameterType));
                 }
             }
 
