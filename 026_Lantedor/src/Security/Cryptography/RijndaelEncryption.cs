@@ -251,7 +251,13 @@ namespace Lantedor.Security.Cryptography
                         using (var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                         {
                             var result = new byte[length];
-                            int readLength = cryptoStream.Read(result, 0, length);
+                            int readLength = 0;
+                            int bytesRead;
+                            while (readLength < length &&
+                                   (bytesRead = cryptoStream.Read(result, readLength, length - readLength)) > 0)
+                            {
+                                readLength += bytesRead;
+                            }
                             Array.Resize(ref result, readLength);
                             return result;
                         }
