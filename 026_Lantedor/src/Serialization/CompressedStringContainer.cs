@@ -283,7 +283,10 @@ namespace Lantedor.Serialization
                 Container.DeflatedValue != null &&
                 other.Container.DeflatedValue != null)
             {
-                return Utilities.IsBufferEquals(Container.DeflatedValue, other.Container.DeflatedValue);
+                if (Utilities.IsBufferEquals(Container.DeflatedValue, other.Container.DeflatedValue))
+                {
+                    return true;
+                }
             }
 
             // Both instances are materialized or we have no available values. Just forward.
