@@ -135,6 +135,15 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void SliceStaysInsideItsBuffer()
+        {
+            var buffer = new PooledBuffer(new byte[16], 4, 8);
+
+            Assert.Throws<ArgumentOutOfRangeException>(() => buffer.CreateSlice(2, 8));
+            Assert.Same(buffer, buffer.CreateSlice(0, 8));
+        }
+
+        [Fact]
         public void TypeWithoutContractIsRefused()
         {
             Assert.Throws<SerializationFailedException>(() => RoundTrip<object>(new Uri("http://localhost/")));

@@ -354,17 +354,17 @@ namespace Lantedor.Serialization.Memory
         /// </exception>
         public PooledBuffer CreateSlice(int offset, int count)
         {
-            // offset is checked only for sign, and count is compared with the whole outer segment.
+            // offset is checked for sign, and count is compared with the space left after offset.
             if (offset < 0)
                 throw new ArgumentOutOfRangeException(nameof(offset), "Offset must be positive");
             if (count < 0)
                 throw new ArgumentOutOfRangeException(nameof(count), "Count must be positive");
-            if (count > m_segment.Count)
+            if (count > m_segment.Count - offset)
                 throw new ArgumentOutOfRangeException(nameof(count), "Count must be less or equal than the outer buffer's count");
 
             // A slice covering this buffer's own range returns this instance with an extra
             // reference instead of a window.
-            if (offset == m_segment.Offset && count == m_segment.Count)
+            if (offset == 0 && count == m_segment.Count)
             {
                 AddRef();
                 return this;
