@@ -129,6 +129,10 @@ namespace Lantedor.Serialization
                 {
                     Current.m_typeCache.Add(typeToAnalyze, ok);
                 }
+                if (ok == false)
+                {
+                    Current.m_instanceLogger.TraceWarning(string.Format(NotSupportedMessage, typeToAnalyze.FullName, typeof(XmlBackwardCompatibilityCheckAttribute).Name, typeof(BackwardCompatibilityIgnoreAttribute).Name));
+                }
             }
         }
 
