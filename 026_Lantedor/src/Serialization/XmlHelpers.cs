@@ -287,6 +287,12 @@ namespace Lantedor.Serialization
                     case XmlNodeType.EndElement:
                         writer.WriteEndElement();
                         break;
+                    case XmlNodeType.Text:
+                        writer.WriteString(reader.Value);
+                        break;
+                    case XmlNodeType.CDATA:
+                        writer.WriteCData(reader.Value);
+                        break;
                 }
                 writer.Flush();
             }
