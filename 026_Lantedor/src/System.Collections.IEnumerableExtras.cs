@@ -117,7 +117,7 @@ namespace Lantedor
             Guard.ArgumentNotNull(convert, nameof(convert));
 
             int count = enumerable.TryGetCount<TOut>();
-            var output = new List<TOut>(count);
+            var output = new List<TOut>(Math.Max(count, 0));
             foreach (var elem in enumerable)
             {
                 output.Add(convert(elem));
