@@ -42,10 +42,10 @@ namespace Lantedor.Text
         public override void Write(char value)
         {
             DesiredLength++;
-            // The strict less-than lets at most MaxLength minus one characters through. With
-            // MaxLength 5, writing "abcdefg" passes "abcd", leaving ReallyWrittenLength at 4 and
+            // The less-than-or-equal lets at most MaxLength characters through. With
+            // MaxLength 5, writing "abcdefg" passes "abcde", leaving ReallyWrittenLength at 5 and
             // DesiredLength at 7.
-            if (DesiredLength < MaxLength)
+            if (DesiredLength <= MaxLength)
             {
                 ReallyWrittenLength++;
                 InnerWriter.Write(value);
@@ -85,6 +85,15 @@ namespace Lantedor.Text
             if (m_ownWriter)
             {
                 InnerWriter.Close();
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing && m_ownWriter)
+            {
+                InnerWriter.Dispose();
             }
         }
     }
