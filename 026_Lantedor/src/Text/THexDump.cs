@@ -59,7 +59,7 @@ namespace Lantedor.Text
                     }
                     else if (i == aData.Length - 1)
                     {
-                        for (int k = 0; k < 8; k++)
+                        for (int k = j + 1; k < 8; k++)
                         {
                             s += "   ";
                         }
