@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Lantedor.Concurrency;
 using Lantedor.Concurrency.Tasks;
+using Lantedor.Threading.ActiveObject;
 using Xunit;
 
 namespace Core.Tests
@@ -106,6 +109,23 @@ namespace Core.Tests
         {
             var ex = Record.Exception(() => SleepLong().Execute(50));
             Assert.IsType<TimeoutException>(ex);
+        }
+
+        [Fact]
+        public void ActiveObjectEndReturnsAfterItsTimeoutWhileTheWorkerIsBusy()
+        {
+            var busy = new ManualResetEvent(false);
+            var activeObject = new ActiveObject();
+            activeObject.Begin("busy");
+            activeObject.Push(new Action(() => busy.WaitOne()));
+            try
+            {
+                Assert.True(Task.Run(() => activeObject.End(100)).Wait(5000));
+            }
+            finally
+            {
+                busy.Set();
+            }
         }
     }
 }

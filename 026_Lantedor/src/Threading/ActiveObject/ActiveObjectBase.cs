@@ -5,8 +5,8 @@
  * ISynchronizeInvoke, so Invoke and PushAndBlock wait on its event until the worker has run the
  * delegate, then read its return value. Named System.Timers.Timer objects get this object as their
  * SynchronizingObject, so their Elapsed handlers are routed through BeginInvoke onto the same
- * queue and thread. End queues EndImpl and waits for it; EndImpl runs on the worker, clears the
- * running flag and stops the timers, which ends the loop.
+ * queue and thread. End queues EndImpl and waits for it up to its timeout; EndImpl runs on the
+ * worker, clears the running flag and stops the timers, which ends the loop.
  */
 using System;
 using System.Timers;
@@ -285,10 +285,12 @@ namespace Lantedor.Threading.ActiveObject
 
             if (Running) 
             {
-				// EndImpl runs on the worker like any other item, and the caller waits until it
-				// has run. Run then leaves its loop after that item, so any functors still queued
-				// behind it are never run. Calling End from the worker thread waits forever.
-				PushAndBlock(new EndImplDelegate(EndImpl));
+				// EndImpl runs on the worker like any other item, and the caller waits up to the
+				// timeout for it to run. Run then leaves its loop after that item, so any functors still queued
+				// behind it are never run. Calling End from the worker thread waits for the timeout.
+				Functor f = new Functor(new EndImplDelegate(EndImpl));
+				Push(f);
+				f.AsyncWaitHandle.WaitOne(in_nTimeout, false);
             }
 
         } // End
@@ -445,12 +447,17 @@ namespace Lantedor.Threading.ActiveObject
         #region IDisposable methods 
 
         /// <summary>
-        /// Clears and drops the timer table and the queue. It does not clear _continue or stop the
-        /// timers or the thread, so End is the call that stops the work and should come first.
+        /// Stops and disposes the timers, then clears and drops the timer table and the queue. It
+        /// does not clear _continue or stop the thread, so End is the call that stops the work and
+        /// should come first.
         /// </summary>
         public void Dispose ()
         {
             if (_hashTimers != null) {
+                foreach (System.Timers.Timer timer in _hashTimers.Values) {
+                    timer.Stop ();
+                    timer.Dispose ();
+                }
                 _hashTimers.Clear ();
                 _hashTimers = null;
             }
