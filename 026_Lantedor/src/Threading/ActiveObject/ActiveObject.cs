@@ -105,7 +105,7 @@ namespace Lantedor.Threading.ActiveObject
         public object PushAndBlock (System.Delegate function, params object[] args) 
         {
             // Goes through Invoke, which queues a Functor and waits until the worker thread has
-            // run it, so this must not be called from that worker thread.
+            // run it, or runs it at once when called from that worker thread.
             return Invoke(function, args);
         }
 

@@ -152,8 +152,10 @@ namespace Lantedor.Threading.ActiveObject
 		 */ 
         public object Invoke (Delegate function, object[] args)
         {
-            // Blocks until the worker has run the functor, so calling this from the worker thread
-            // itself, including from a timer handler, waits forever.
+            // Blocks until the worker has run the functor; on the worker thread itself, including
+            // from a timer handler, the delegate runs at once instead.
+            if (_thread != null && !InvokeRequired)
+                return function.DynamicInvoke (args);
             IAsyncResult r = BeginInvoke (function, args);
             return EndInvoke (r);
         }

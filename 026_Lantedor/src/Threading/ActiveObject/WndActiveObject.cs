@@ -171,6 +171,7 @@ namespace Lantedor.Threading.ActiveObject
                 }
                 catch (Exception) { }
             }
+            _objEndEvent.Set();
         }
 
         private void OnInternalWindow_WndProc(Message m)
@@ -198,6 +199,10 @@ namespace Lantedor.Threading.ActiveObject
         /// <param name="function">Delegate pointing to method to invoke</param>
         public object Invoke(System.Delegate function, object[] args)
         {
+            if (!InvokeRequired)
+            {
+                return function.DynamicInvoke(args);
+            }
             IAsyncResult result = this.BeginInvoke(function, args);
             return this.EndInvoke(result);
         }
