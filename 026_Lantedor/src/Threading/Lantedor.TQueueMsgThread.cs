@@ -627,7 +627,7 @@ namespace Lantedor.Threading
 		{
             // Checked before the try, so the exception reaches the caller. A pump disposing itself
             // would wait on m_eventDispose, which only the pump sets when it exits.
-            if (m_oThread.ManagedThreadId == Thread.CurrentThread.ManagedThreadId)
+            if (m_oThread != null && m_oThread.ManagedThreadId == Thread.CurrentThread.ManagedThreadId)
             {
                 throw new InvalidOperationException("Cannot dispose the thread from its own thread !!!");
             }
@@ -646,7 +646,11 @@ namespace Lantedor.Threading
 						// Wakes the pump if it is idle. A pump that is busy with a batch sees
 						// m_fDisposed when its loop comes round again.
 						m_eventStopMessage.Set();
-						if (timeout == -1)
+						if (m_oThread == null)
+						{
+						    // No pump was started, so nothing will set m_eventDispose.
+						}
+						else if (timeout == -1)
 						{
 						    // Waits forever, writing an event log report every 30 seconds, but
 						    // never dumps or aborts.
