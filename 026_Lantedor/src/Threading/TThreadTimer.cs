@@ -97,10 +97,9 @@ namespace Lantedor.Threading
                     oWaitHandle[0] = m_eventStopEvent;
                     oWaitHandle[1] = m_eventChangeEvent;
 
-                    if (m_iDueTime != -1)
+                    int iDue = Interlocked.Exchange(ref m_iDueTime, -1);
+                    if (iDue != -1)
                     {
-                        int iDue = m_iDueTime;
-                        m_iDueTime = -1;
                         iResult = WaitHandle.WaitAny(oWaitHandle, iDue, false);
                     }
                     else
