@@ -468,7 +468,7 @@ namespace Lantedor.Threading.Tasks
             return FromException(new TimeoutException(timeoutExceptionMessage));
          }
 
-         var timeoutTask = new TaskTimeout<VoidType>(task, timeout);
+         var timeoutTask = new TaskTimeout<VoidType>(task, timeout, timeoutExceptionMessage);
 
          return timeoutTask.Task;
       }
@@ -497,7 +497,7 @@ namespace Lantedor.Threading.Tasks
             return FromException<T>(new TimeoutException(timeoutExceptionMessage));
          }
 
-         var timeoutTask = new TaskTimeout<T>(task, timeout);
+         var timeoutTask = new TaskTimeout<T>(task, timeout, timeoutExceptionMessage);
 
          return timeoutTask.Task;
       }
@@ -506,17 +506,24 @@ namespace Lantedor.Threading.Tasks
       {
          private readonly TaskCompletionSource<T> m_completion;
          private readonly Timer m_timer;
+         private readonly string m_message;
 
          public Task<T> Task
          {
             get { return m_completion.Task; }
          }
 
-         public TaskTimeout(Task task, TimeSpan timeout)
+         public TaskTimeout(Task task, TimeSpan timeout) : this(task, timeout, null)
+         {
+         }
+
+         public TaskTimeout(Task task, TimeSpan timeout, string message)
          {
             m_completion = new TaskCompletionSource<T>();
+            m_message = message;
 
-            m_timer = new Timer(OnTaskTimeout, this, timeout, Timeout.InfiniteTimeSpan);
+            m_timer = new Timer(OnTaskTimeout, this, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            m_timer.Change(timeout, Timeout.InfiniteTimeSpan);
 
             ContinueWithInline(task, OnTaskCompleted, this);
          }
@@ -536,7 +543,7 @@ namespace Lantedor.Threading.Tasks
          private static void OnTaskTimeout(object state)
          {
             var self = (TaskTimeout<T>)state;
-            self.m_completion.TrySetException(new TimeoutException());
+            self.m_completion.TrySetException(string.IsNullOrEmpty(self.m_message) ? new TimeoutException() : new TimeoutException(self.m_message));
             self.m_timer.Dispose();
          }
       }
