@@ -114,6 +114,10 @@ namespace Lantedor.Updater.Shared.Net
 			{
 				// The AppDomain is being shut down
 			}
+			catch (ObjectDisposedException)
+			{
+				// Disposed while waiting for messages
+			}
 		}
 
 		/// <summary>
