@@ -40,14 +40,22 @@ namespace Lantedor.Diagnostics.Performance
 
         //===============================================================================
         //===============================================================================
-        public static TChronometer[] GetChrono( string strChronoName )
+        private static T[] GetMeters<T>( string strMeterName ) where T : TPerfMeter
         {
-            TPerfMeter[] arrayMeters = m_oMySelf.GetMeter( strChronoName );
+            // GetMeter returns a TPerfMeter[], which an array cast to a derived type never matches.
+            TPerfMeter[] arrayMeters = m_oMySelf.GetMeter( strMeterName );
             if ( arrayMeters == null )
             {
                 return null;
             }
-            return Array.ConvertAll<TPerfMeter, TChronometer>( arrayMeters, delegate( TPerfMeter oMeter ) { return oMeter as TChronometer; } );
+            return Array.ConvertAll<TPerfMeter, T>( arrayMeters, delegate( TPerfMeter oMeter ) { return oMeter as T; } );
+        }
+
+        //===============================================================================
+        //===============================================================================
+        public static TChronometer[] GetChrono( string strChronoName )
+        {
+            return GetMeters<TChronometer>( strChronoName );
         }
         //===============================================================================
         //===============================================================================
@@ -78,12 +86,7 @@ namespace Lantedor.Diagnostics.Performance
         //===============================================================================
         public static TChronometerWithDistribution[] GetChronometerWithDistribution( string strChronoName )
         {
-            TPerfMeter[] arrayMeters = m_oMySelf.GetMeter( strChronoName );
-            if ( arrayMeters == null )
-            {
-                return null;
-            }
-            return Array.ConvertAll<TPerfMeter, TChronometerWithDistribution>( arrayMeters, delegate( TPerfMeter oMeter ) { return oMeter as TChronometerWithDistribution; } );
+            return GetMeters<TChronometerWithDistribution>( strChronoName );
         }
         //===============================================================================
         //===============================================================================
@@ -109,12 +112,7 @@ namespace Lantedor.Diagnostics.Performance
         //===============================================================================
         public static TFlowmeter[] GetFlowmeter( string strFlowmetername )
         {
-            TPerfMeter[] arrayMeters = m_oMySelf.GetMeter( strFlowmetername );
-            if ( arrayMeters == null )
-            {
-                return null;
-            }
-            return Array.ConvertAll<TPerfMeter, TFlowmeter>( arrayMeters, delegate( TPerfMeter oMeter ) { return oMeter as TFlowmeter; } );
+            return GetMeters<TFlowmeter>( strFlowmetername );
         }
         //===============================================================================
         //===============================================================================
@@ -138,12 +136,7 @@ namespace Lantedor.Diagnostics.Performance
         //===============================================================================
         public static TEventCounter[] GetEventCounter( string strEventCounterName )
         {
-            TPerfMeter[] arrayMeters = m_oMySelf.GetMeter( strEventCounterName );
-            if ( arrayMeters == null )
-            {
-                return null;
-            }
-            return Array.ConvertAll<TPerfMeter, TEventCounter>( arrayMeters, delegate( TPerfMeter oMeter ) { return oMeter as TEventCounter; } );
+            return GetMeters<TEventCounter>( strEventCounterName );
         }
         //===============================================================================
         //===============================================================================
@@ -168,12 +161,7 @@ namespace Lantedor.Diagnostics.Performance
         //===============================================================================
         public static TLevelmeter[] GetLevelmeter( string strLevelmeterName )
         {
-            TPerfMeter[] arrayMeters = m_oMySelf.GetMeter( strLevelmeterName );
-            if ( arrayMeters == null )
-            {
-                return null;
-            }
-            return Array.ConvertAll<TPerfMeter, TLevelmeter>( arrayMeters, delegate( TPerfMeter oMeter ) { return oMeter as TLevelmeter; } );
+            return GetMeters<TLevelmeter>( strLevelmeterName );
         }
         //===============================================================================
         //===============================================================================
