@@ -10,6 +10,7 @@ namespace Lantedor.Threading
     {
         private TQueueMsgThread m_queueMsgThread;
         private bool m_isDisposed;
+        private readonly ManualResetEvent m_disposedEvent = new ManualResetEvent(false);
         private ILogger m_logger;
 
         public ThreadedFuncQueue(string name)
@@ -53,7 +54,7 @@ namespace Lantedor.Threading
 
                     home.m_queueMsgThread.QueueMessage(eventManagedAction);
 
-                    completedEvent.WaitOne();
+                    WaitHandle.WaitAny(new WaitHandle[] { completedEvent, home.m_disposedEvent });
                 }
             }
         }
@@ -86,6 +87,7 @@ namespace Lantedor.Threading
             if (dispose && !m_isDisposed)
             {
                 m_isDisposed = true;
+                m_disposedEvent.Set();
 
                 if (m_queueMsgThread != null)
                 {
