@@ -221,8 +221,8 @@ namespace Lantedor.Threading
 
                 WaitContinuation threadExitContinuation = null;
                 // The worker sets ThreadExited and the exit event together while holding this
-                // lock, then disposes the event as it leaves its using block; checking the flag
-                // here avoids building a wait on a thread that has already finished.
+                // lock as it exits; checking the flag here avoids building a wait on a thread
+                // that has already finished.
                 lock (m_workerThreadState.ThreadExitLock)
                 {
                     // Thread might have already exited naturally
@@ -747,7 +747,7 @@ namespace Lantedor.Threading
         /// <summary>
         /// Thread body. It loops, waiting for items and running them in batches until the owner is
         /// stopped or collected, then marks the exit and signals the event that DisposeCallflow
-        /// waits on. The event is disposed when the using block ends, after it has been set.
+        /// waits on, also when the loop fails. The event is left open, so a begun wait stays valid.
         /// </summary>
         private static void InvokerThread(object state)
         {
@@ -757,7 +757,6 @@ namespace Lantedor.Threading
             {
                 // Loop while the worker thread is alive and running
                 using (ThreadDiagnostic.CreateSession())
-                using (workerThreadState.ThreadExitEvent)
                 {
                     // IsWorkerThreadAlive turns false once the WorkerThread object has been
                     // garbage collected, so an instance dropped without Dispose still lets its
@@ -785,15 +784,6 @@ namespace Lantedor.Threading
                         // does nothing.
                         RunDelegate(workerThreadState);
                     }
-
-                    // Release the event so that any waiting caller is released.
-                    lock (workerThreadState.ThreadExitLock)
-                    {
-                        // Setting the flag while holding ThreadExitLock pairs with the check in
-                        // DisposeCallflow, which reads it under the same lock.
-                        workerThreadState.ThreadExited = true;
-                        workerThreadState.ThreadExitEvent.Set();
-                    }
                 }
             }
             catch (Exception ex)
@@ -803,6 +793,17 @@ namespace Lantedor.Threading
                 // goes through the weak reference and is dropped if the owner is gone.
                 workerThreadState.RaiseException(new ExceptionEventArgs(ex));
                 return;
+            }
+            finally
+            {
+                // Release the event so that any waiting caller is released.
+                lock (workerThreadState.ThreadExitLock)
+                {
+                    // Setting the flag while holding ThreadExitLock pairs with the check in
+                    // DisposeCallflow, which reads it under the same lock.
+                    workerThreadState.ThreadExited = true;
+                    workerThreadState.ThreadExitEvent.Set();
+                }
             }
 #pragma warning restore CA1806 // Do not ignore method results. The result of the session is stored somewhere, is not leaked.
         }
@@ -987,7 +988,7 @@ namespace Lantedor.Threading
             public readonly object LockRunning = new object();
             /// <summary>
             /// Signalled by the worker as the last step of its loop and waited on by
-            /// DisposeCallflow; the worker disposes it when the loop exits.
+            /// DisposeCallflow; the worker leaves it open, so a wait already begun stays valid.
             /// </summary>
             public readonly ManualResetEvent ThreadExitEvent = new ManualResetEvent(false);
             public object ThreadExitLock = new object();
