@@ -3,7 +3,7 @@
  * daylight saving time. A single one-shot timer, armed by Start, runs OnDaylightTimerTick. Each
  * tick fires the event for every due entry at the front of a UTC-sorted list. When the list is
  * empty it rebuilds it from transitions in the next 24 hours, then rearms itself for the earliest
- * entry, or for 23:59:59 local time tomorrow if nothing is pending. TimeZoneUtil does the
+ * entry, or for 23:59:59 local time tomorrow (at most 24 hours ahead) if nothing is pending. TimeZoneUtil does the
  * transition math: it picks the adjustment rule covering a date, turns its start or end
  * TransitionTime into a wall-clock moment for a year, and converts that to UTC. It also converts
  * between UTC and a zone's local time. Dispose releases the timer, after which Start and Stop
@@ -29,6 +29,8 @@ namespace Lantedor.TimeZone
         /// </summary>
         private static Timer s_daylightTimer;
         private static readonly object s_timerLock = new object();
+        private static readonly object s_tickLock = new object();
+        private static bool s_running;
         /// <summary>
         /// Pending notifications as (UTC instant, zone) pairs, kept ascending by InsertTimeZone so
         /// the earliest is always at index 0; filled and drained only from the tick path.
@@ -66,6 +68,7 @@ namespace Lantedor.TimeZone
                 }
                 // Due time 0 runs a tick at once on a thread-pool thread; period Infinite makes it
                 // fire once, and the tick itself sets the next due time.
+                s_running = true;
                 s_daylightTimer.Change(0, Timeout.Infinite);
             }
         }
@@ -80,6 +83,7 @@ namespace Lantedor.TimeZone
                 }
                 // Only cancels the pending tick; the notification list is kept, so after a later
                 // Start any entries whose time passed meanwhile fire on the first tick.
+                s_running = false;
                 s_daylightTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
@@ -169,6 +173,7 @@ namespace Lantedor.TimeZone
 
         private static void OnDaylightTimerTick(object state)
         {
+            lock (s_tickLock)
             try
             {
                 // Captured once so every due check and the list rebuild use the same instant.
@@ -223,13 +228,18 @@ namespace Lantedor.TimeZone
                 else
                 {
                     DateTime tomorrow = dtTimerNow.AddDays(1.0);
-                    // With nothing pending, the next wake is 23:59:59 on the following local day;
-                    // at 10:00 on the 5th that is 23:59:59 on the 6th, about 38 hours away.
+                    // With nothing pending, the next wake is 23:59:59 on the following local day,
+                    // but no later than the end of the 24-hour rebuild window; at 10:00 on the 5th
+                    // that gives 10:00 on the 6th.
                     nextTickTime = new DateTime(tomorrow.Year, tomorrow.Month, tomorrow.Day, 23, 59, 59, CultureInfo.InvariantCulture.Calendar);
+                    if (nextTickTime.ToUniversalTime() > dtNow.AddDays(1.0))
+                    {
+                        nextTickTime = dtNow.AddDays(1.0);
+                    }
                 }
 
                 // Converts the gap to whole milliseconds for Timer.Change.
-                int delay = Convert.ToInt32((nextTickTime - dtTimerNow).TotalMilliseconds);
+                int delay = Convert.ToInt32((nextTickTime.ToUniversalTime() - dtTimerNow.ToUniversalTime()).TotalMilliseconds);
 
                 // A target already in the past gives a negative delay; 0 makes the timer fire at
                 // once, whereas -1 would mean never and lower values are rejected by Timer.Change.
@@ -239,7 +249,13 @@ namespace Lantedor.TimeZone
                 }
 
                 // Rearms as one-shot again, so ticks never overlap through the timer itself.
-                s_daylightTimer.Change(delay, Timeout.Infinite);
+                lock (s_timerLock)
+                {
+                    if (s_running && s_daylightTimer != null)
+                    {
+                        s_daylightTimer.Change(delay, Timeout.Infinite);
+                    }
+                }
             }
             catch (Exception)
             {
