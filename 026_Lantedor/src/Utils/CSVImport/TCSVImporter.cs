@@ -51,10 +51,8 @@ namespace Lantedor.Utils.CSVImport
         {
             m_fDisposed = true;
             m_fCancelled = true;
-            if (m_fIsParsing)
-            {
-                m_eventFinished.WaitOne();
-            }
+            // The worker clears the parsing flag before it signals the event, so always wait for the signal
+            m_eventFinished.WaitOne();
             m_eventFinished.Close();
             m_eventFinished = null;
         }
@@ -108,7 +106,7 @@ namespace Lantedor.Utils.CSVImport
         }
         public bool HasErrors
         {
-            get { return m_lstException.Count > 0; }
+            get { return m_lstException != null && m_lstException.Count > 0; }
         }
         public bool IsParsing
         {
@@ -249,6 +247,9 @@ namespace Lantedor.Utils.CSVImport
                                         CSVData objData = ParseValue(objInfo, aszToken[i], iRow, out objException);
                                         if (objData == null)
                                         {
+                                            if (objException == null)
+                                                objException = new CSVException(ESVParseError.E_CSVPARSEERROR_INVALIDDATATYPE, iRow, objInfo.m_nColumnNumber);
+                                            fRowError = true;
                                             m_lstException.Add(objException);
                                             FireOnProgress(iRow, objException);
                                         }
@@ -325,7 +326,7 @@ namespace Lantedor.Utils.CSVImport
                 }
             }
 
-            m_nMinColumnCount = m_dicColumn.Count;
+            m_nMinColumnCount = iMinColumn + 1;
 
             //end method with success
             return true;
