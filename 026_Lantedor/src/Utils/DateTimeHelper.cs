@@ -34,7 +34,7 @@ namespace Lantedor.Utils
         {
             // The pattern is recomputed on every call. The culture's own ShortTimePattern is used
             // only when the long pattern has no usable hour-to-minute span.
-            return dt.ToString(GetShortTimePatternFromLongTimePattern(culture.DateTimeFormat));
+            return dt.ToString(GetShortTimePatternFromLongTimePattern(culture.DateTimeFormat), culture);
         }
 
 
@@ -187,6 +187,11 @@ namespace Lantedor.Utils
                     // ArgumentOutOfRangeException if that would pass DateTime.MaxValue.
                     if (dt.Hour >= 12)
                         ReturnValue = ReturnValue.AddDays(1);
+                    break;
+                case RoundTo.Millisecond:
+                    ReturnValue = new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second, dt.Millisecond, dt.Kind);
+                    if (dt.Ticks % TimeSpan.TicksPerMillisecond >= TimeSpan.TicksPerMillisecond / 2)
+                        ReturnValue = ReturnValue.AddMilliseconds(1);
                     break;
                 default:
                     ReturnValue = default(DateTime);
