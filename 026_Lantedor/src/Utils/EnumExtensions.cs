@@ -25,6 +25,10 @@ namespace Lantedor.Utils
             // GetMember can match non-field members too; only the field is the enum constant that
             // carries the attributes.
             var attr = memInfo.Where(member => member.MemberType == System.Reflection.MemberTypes.Field).FirstOrDefault();
+            if (attr == null)
+            {
+                return default(TExpected);
+            }
             // Passing false means inherited attributes are not searched.
             var atts = attr.GetCustomAttributes(
                 typeof(T), false).Cast<T>();
