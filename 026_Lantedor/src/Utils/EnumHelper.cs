@@ -57,9 +57,9 @@ namespace Lantedor.Utils
                     keyValues = new HashSet<uint>();
                     foreach (T item in entries)
                     {
-                        // Convert.ToUInt32 takes the member's underlying number, so for enum { A =
-                        // 1, B = 2 } the set is {1, 2}.
-                        keyValues.Add(Convert.ToUInt32(item));
+                        // Convert.ToInt64 takes the member's underlying number, kept as its low 32
+                        // bits, so for enum { A = 1, B = 2 } the set is {1, 2}.
+                        keyValues.Add(unchecked((uint)Convert.ToInt64(item)));
                     }
                     s_enumTypes.Add(type, keyValues);
                 }
@@ -67,12 +67,14 @@ namespace Lantedor.Utils
                 // exception free, check Enum type
                 if ((value != null) && Utilities.IsInteger(value.GetType()))
                 {
-                    uint uintValue = Convert.ToUInt32(value);
+                    long longValue = Convert.ToInt64(value);
+                    bool inRange = longValue >= int.MinValue && longValue <= uint.MaxValue;
+                    uint uintValue = inRange ? unchecked((uint)longValue) : 0u;
                     // Only defined values pass. With the set {1, 2}, input 2 returns B while 3
                     // returns defaultValue, and undefined combinations of flag bits are rejected
                     // the same way.
-                    if (keyValues.Contains(uintValue))
-                        return (T) Enum.ToObject(typeof(T), uintValue);
+                    if (inRange && keyValues.Contains(uintValue))
+                        return (T) Enum.ToObject(typeof(T), longValue);
                 }
             }
 
