@@ -31,9 +31,9 @@ namespace Lantedor.Utils
 					tempFilePath += Path.DirectorySeparatorChar;
 				}
 
-				// Path.GetTempFileName supplies a unique name. Only its file name is reused,
+				// Path.GetRandomFileName supplies a random name without creating any file,
 				// joined to the tested folder.
-				tempFilePath += Path.GetFileName(Path.GetTempFileName());
+				tempFilePath += Path.GetRandomFileName();
 				fileStream = File.Create(tempFilePath);
 				byte[] buffer = { 0 };
 				// Writing one byte confirms that data can be written, not only that the file can
