@@ -47,7 +47,10 @@ namespace Lantedor.Utils
             BitmapSource bitmap = null;
             var bmp = GenerateRandomImage(width, height, drawingPixelFormat);
             if (bmp != null)
+            {
                 bitmap = ImageHelper.ToBitmapSource(bmp);
+                bmp.Dispose();
+            }
 
             return bitmap;
         }
@@ -68,8 +71,10 @@ namespace Lantedor.Utils
             {
                 rgbaValues = new byte[1];
             }
-            var provider = new RNGCryptoServiceProvider();
-            provider.GetBytes(rgbaValues);
+            using (var provider = new RNGCryptoServiceProvider())
+            {
+                provider.GetBytes(rgbaValues);
+            }
             return rgbaValues;
         }
     }
