@@ -57,7 +57,7 @@ namespace Lantedor.Utils
 
             var scToLantedor = new Dictionary<Version, Version>();
             var lantedorToSc = new Dictionary<Version, Version>();
-            for (int minor = 0; minor <= CurrentLantedorVersion.Minor; minor++)
+            for (int minor = 0; minor <= CurrentSecurityCenterVersion.Minor; minor++)
             {
                 var scVersion = new Version(5, minor, 0, 0);
                 var lantedorVersion = ConvertScToLantedorVersion(scVersion);
