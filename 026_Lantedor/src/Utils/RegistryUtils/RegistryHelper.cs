@@ -91,9 +91,11 @@ namespace Lantedor.Utils.RegistryUtils
             // CreateSubKey opens the destination if it already exists, so values with the same
             // names are overwritten and all other values are kept. OpenSubKey opens the source
             // read-only.
-            RegistryKey destinationKey = parentKey.CreateSubKey(newKeyName);
-            RegistryKey sourceKey = parentKey.OpenSubKey(keyNameToCopy);
-            RecurseCopyKey(sourceKey, destinationKey);
+            using (RegistryKey destinationKey = parentKey.CreateSubKey(newKeyName))
+            using (RegistryKey sourceKey = parentKey.OpenSubKey(keyNameToCopy))
+            {
+                RecurseCopyKey(sourceKey, destinationKey);
+            }
             // Reached only when nothing threw, so failures show up as exceptions rather than as
             // false.
             return true;
@@ -181,9 +183,11 @@ namespace Lantedor.Utils.RegistryUtils
             }
             foreach (string sourceSubkeyName in sourceKey.GetSubKeyNames())
             {
-                RegistryKey sourceSubkey = sourceKey.OpenSubKey(sourceSubkeyName);
-                RegistryKey destSubkey = destinationKey.CreateSubKey(sourceSubkeyName);
-                RecurseCopyKey(sourceSubkey, destSubkey);
+                using (RegistryKey sourceSubkey = sourceKey.OpenSubKey(sourceSubkeyName))
+                using (RegistryKey destSubkey = destinationKey.CreateSubKey(sourceSubkeyName))
+                {
+                    RecurseCopyKey(sourceSubkey, destSubkey);
+                }
             }
         }
     }
