@@ -173,8 +173,8 @@ namespace Lantedor.Utils
                 var byteReads = new byte[iCount];
                 // Blocks for up to the read timeout. The bytes are then decoded as ASCII, where
                 // values above 127 become '?'.
-                m_objSerial.Read(byteReads, 0, iCount);
-                szReturn = Encoding.ASCII.GetString(byteReads, 0, iCount);
+                var iRead = m_objSerial.Read(byteReads, 0, iCount);
+                szReturn = Encoding.ASCII.GetString(byteReads, 0, iRead);
             }
 
             return szReturn;
@@ -192,8 +192,8 @@ namespace Lantedor.Utils
             if (m_objSerial.IsOpen && (iBytesToRead > 0))
             {
                 var byteReads = new byte[iBytesToRead];
-                m_objSerial.Read(byteReads, 0, iBytesToRead);
-                szReturn = Encoding.ASCII.GetString(byteReads, 0, iBytesToRead);
+                var iRead = m_objSerial.Read(byteReads, 0, iBytesToRead);
+                szReturn = Encoding.ASCII.GetString(byteReads, 0, iRead);
             }
 
             return szReturn;
@@ -217,11 +217,11 @@ namespace Lantedor.Utils
                     m_objSerial.Read(t1, intX, 1);
 
                     // charfound counts consecutive matching bytes. Searching for "OK", the bytes
-                    // 'x', 'O', 'K' move it to 0, 1 and 2, and the method returns on 'K'. Any byte
-                    // that does not match sets it back to zero.
+                    // 'x', 'O', 'K' move it to 0, 1 and 2, and the method returns on 'K'. A byte
+                    // that does not match sets it to one if it equals the first character, else zero.
                     if (t1[0] != t2[charfound])
                     {
-                        charfound = 0;
+                        charfound = (t1[0] == t2[0]) ? 1 : 0;
                     }
                     else
                     {
