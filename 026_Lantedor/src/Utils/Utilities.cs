@@ -214,6 +214,8 @@ namespace Lantedor.Utils
         public static string ToLogSpan(this TimeSpan timeSpan)
         {
             var str = string.Empty;
+            var sign = timeSpan < TimeSpan.Zero ? "-" : string.Empty;
+            timeSpan = timeSpan.Duration();
             if (timeSpan.Days > 0)
             {
                 str = $"{timeSpan.Days}.{timeSpan.Hours:00}:{timeSpan.Minutes:00}:{timeSpan.Seconds:00}";
@@ -225,10 +227,10 @@ namespace Lantedor.Utils
 
             if (timeSpan.Milliseconds != 0)
             {
-                str = string.Format("{0}{1}.{2:000}", (timeSpan < TimeSpan.Zero ? "-" : string.Empty), str, timeSpan.Milliseconds);
+                str = string.Format("{0}.{1:000}", str, timeSpan.Milliseconds);
             }
 
-            return str;
+            return sign + str;
         }
 
         /// <summary>
@@ -424,7 +426,7 @@ namespace Lantedor.Utils
         /// <returns>A byte array representation of the specified BitArray</returns>
         public static byte[] ToByteArray(this BitArray bits)
         {
-            var bitsAsBytes = new byte[bits.Length / 8];
+            var bitsAsBytes = new byte[(bits.Length + 7) / 8];
             bits.CopyTo(bitsAsBytes, 0);
             return bitsAsBytes;
         }
@@ -455,10 +457,20 @@ namespace Lantedor.Utils
                 return ToByteArray(bits); // no partial bytes, so don't adjust
             }
 
-            var f = padLeft ? to : 0;
+            var f = alignBytes && padLeft ? 8 - to : 0;
             var bitsAsBytes = new byte[bits.Length / 8 + 1];
 
-            bits.CopyTo(bitsAsBytes, f);
+            if (f != 0)
+            {
+                var padded = new BitArray(bits.Length + f);
+                for (int i = 0; i < bits.Length; i++)
+                {
+                    padded[i + f] = bits[i];
+                }
+                bits = padded;
+            }
+
+            bits.CopyTo(bitsAsBytes, 0);
             return bitsAsBytes;
         }
 
@@ -630,7 +642,7 @@ namespace Lantedor.Utils
                 if ((buffer[0] == 0xef) && (buffer[1] == 0xbb) && (buffer[2] == 0xbf))
                     encoding = Encoding.UTF8;
                 else if ((buffer[0] == 0xfe) && (buffer[1] == 0xff))
-                    encoding = Encoding.Unicode;
+                    encoding = Encoding.BigEndianUnicode;
                 else if ((buffer[0] == 0) && (buffer[1] == 0) && (buffer[2] == 0xfe) && (buffer[3] == 0xff))
                     encoding = Encoding.UTF32;
                 else if ((buffer[0] == 0x2b) && (buffer[1] == 0x2f) && (buffer[2] == 0x76))
@@ -1163,7 +1175,7 @@ namespace Lantedor.Utils
 
             try
             {
-                using (MemoryStream ms = new MemoryStream())
+                MemoryStream ms = new MemoryStream();
                 {
                     BitmapEncoder jpegEncoder;
                     if (useJpegEncoder)
@@ -1200,7 +1212,7 @@ namespace Lantedor.Utils
 
             try
             {
-                using (MemoryStream ms = new MemoryStream())
+                MemoryStream ms = new MemoryStream();
                 {
                     BitmapEncoder encoder;
                     if (useJpegEncoder)
