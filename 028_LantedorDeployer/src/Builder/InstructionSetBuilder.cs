@@ -53,9 +53,12 @@ namespace Lantedor.Deployer.Builder
 
             // Get original process information before stop.
             int processId = (int) contextState[KnownState.ProcessIdToKill];
-            Process process = Process.GetProcessById(processId);
             string processIdText = processId.ToString(CultureInfo.InvariantCulture);
-            string startArguments = process.StartInfo.Arguments;
+            string startArguments;
+            using (Process process = Process.GetProcessById(processId))
+            {
+                startArguments = process.StartInfo.Arguments;
+            }
 
             // Create the nested Upgrade mock files.
             instructions.Add(new StopApplicationInstruction(processId, processIdText));
@@ -74,9 +77,11 @@ namespace Lantedor.Deployer.Builder
             {
                 // Get original process information before stop.
                 int processId = (int)contextState[KnownState.ProcessIdToKill];
-                Process process = Process.GetProcessById(processId);
                 processIdText = processId.ToString(CultureInfo.InvariantCulture);
-                arguments = process.StartInfo.Arguments;
+                using (Process process = Process.GetProcessById(processId))
+                {
+                    arguments = process.StartInfo.Arguments;
+                }
 
                 // Create the nested Upgrade mock files.
                 if (stopUpdaterService)
@@ -202,9 +207,11 @@ namespace Lantedor.Deployer.Builder
             {
                 // Get original process information before stop.
                 int processId = (int) contextState[KnownState.ProcessIdToKill];
-                Process process = Process.GetProcessById(processId);
                 processIdText = processId.ToString(CultureInfo.InvariantCulture);
-                arguments = process.StartInfo.Arguments;
+                using (Process process = Process.GetProcessById(processId))
+                {
+                    arguments = process.StartInfo.Arguments;
+                }
 
                 // Create the nested Upgrade mock files.
                 if (stopUpdaterService)
