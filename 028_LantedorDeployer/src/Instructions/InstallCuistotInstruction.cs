@@ -49,11 +49,13 @@ namespace Lantedor.Deployer.Instructions
                     // Install Cuistot as Service using built-in Client tool.
                     string cuistotExePath = Path.Combine(cuistotFolder, "QualaZo.Tools.Cuistot.exe");
                     const string arguments = "/i";
-                    var sharpExec = Process.Start(cuistotExePath, arguments);
-                    sharpExec.WaitForExit();
-                    if (sharpExec.ExitCode != 0)
+                    using (var sharpExec = Process.Start(cuistotExePath, arguments))
                     {
-                        result = false;
+                        sharpExec.WaitForExit();
+                        if (sharpExec.ExitCode != 0)
+                        {
+                            result = false;
+                        }
                     }
                 }
 
