@@ -5,7 +5,7 @@
  *   <name>.service  the command line that starts the service (its presence means "installed");
  *   <name>.pid      the process id while the service runs (written by Start, removed by Stop).
  * A service with no .service file is unknown: Status throws InvalidOperationException, like
- * Windows for a service that does not exist.
+ * Windows for a service that does not exist (inner Win32Exception 1060, ERROR_SERVICE_DOES_NOT_EXIST).
  */
 using System.Diagnostics;
 using System.IO;
@@ -63,7 +63,7 @@ namespace System.ServiceProcess
             {
                 if (!File.Exists(CommandFile))
                 {
-                    throw new InvalidOperationException(string.Format("Service {0} was not found on computer '.'.", ServiceName));
+                    throw new InvalidOperationException(string.Format("Service {0} was not found on computer '.'.", ServiceName), new ComponentModel.Win32Exception(1060));
                 }
 
                 return GetProcess() != null ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;

@@ -1,11 +1,11 @@
 /*
  * Stops one named Windows service as a deployment step, and can first clear the service's
  * failure-recovery actions by running sc.exe through PowerShell. Execute returns true when the
- * service is already stopped, when it reaches Stopped within 30 seconds, or when ServiceController
- * raises InvalidOperationException. Any other exception is stored in ExceptionThrown and the step
- * returns false.
+ * service is already stopped, when it reaches Stopped within 30 seconds, or when no service with
+ * that name exists. Any other exception is stored in ExceptionThrown and the step returns false.
  */
 using System;
+using System.ComponentModel;
 using System.ServiceProcess;
 using Lantedor.Deployer.Enumerations;
 using Lantedor.Deployer.Runtime;
@@ -35,9 +35,10 @@ namespace Lantedor.Deployer.Instructions
 
         public override bool Execute(ContextState state)
         {
+            ServiceController ctrl = null;
             try
             {
-                var ctrl = new ServiceController(m_serviceName);
+                ctrl = new ServiceController(m_serviceName);
                 if (m_resetRecoveryOptions)
                 {
                     // The script only touches a service whose name equals m_serviceName and whose
@@ -66,10 +67,16 @@ namespace Lantedor.Deployer.Instructions
                 ctrl.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 return ctrl.Status == ServiceControllerStatus.Stopped;
             }
-            catch (InvalidOperationException)
+            catch (InvalidOperationException ex)
             {
-                // ServiceController raises this, for example, when no service with that name
-                // exists, and the step counts that as already stopped.
+                // ServiceController raises this when no service with that name exists
+                // (ERROR_SERVICE_DOES_NOT_EXIST), and the step counts that as already stopped.
+                var win32 = ex.InnerException as Win32Exception;
+                if (win32 == null || win32.NativeErrorCode != 1060)
+                {
+                    ExceptionThrown = ExceptionThrown == null ? ex : new Exception(ExceptionThrown.Message, ex);
+                    return false;
+                }
                 return true;
             }
             catch (Exception ex)
@@ -83,6 +90,13 @@ namespace Lantedor.Deployer.Instructions
                 else
                 {
                     ExceptionThrown = new Exception(ExceptionThrown.Message, ex);
+                }
+            }
+            finally
+            {
+                if (ctrl != null)
+                {
+                    ctrl.Dispose();
                 }
             }
 
