@@ -93,13 +93,15 @@ namespace Lantedor.Deployer.Instructions
                     string arguments = string.Format("/M /noreboot /S:\"{0}\"", fwUpdateStatusFilePath);
                     // If FWUPDATE.EXE is absent, Process.Start throws, and the outer catch returns
                     // false before the cleanup runs.
-                    Process proc = Process.Start(pathToExec, arguments);
-                    // This waits with no timeout, so the step blocks for as long as the updater
-                    // runs.
-                    proc.WaitForExit();
-                    if (proc.ExitCode != 0)
+                    using (Process proc = Process.Start(pathToExec, arguments))
                     {
-                        result = false;
+                        // This waits with no timeout, so the step blocks for as long as the updater
+                        // runs.
+                        proc.WaitForExit();
+                        if (proc.ExitCode != 0)
+                        {
+                            result = false;
+                        }
                     }
 
                     // Check log if reboot is needed or not.
