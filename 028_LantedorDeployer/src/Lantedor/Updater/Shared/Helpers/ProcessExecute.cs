@@ -44,14 +44,14 @@ namespace Lantedor.Updater.Shared.Helpers
             }
             if (disposing)
             {
-                if (m_wait != null)
-                {
-                    m_wait.Close();
-                }
-
                 if (m_processThread != null && m_processThread.IsAlive)
                 {
                     m_processThread.Join(1000);
+                }
+
+                if (m_wait != null && (m_processThread == null || !m_processThread.IsAlive))
+                {
+                    m_wait.Close();
                 }
             }
             m_disposed = true;
@@ -183,9 +183,9 @@ namespace Lantedor.Updater.Shared.Helpers
                     Logger.WriteLine(string.Format("(ProcessExecute) Process exited at {0}", DateTimeOffset.Now));
 
                     // With timeout request, wait must be called first before reading ExitCode for MONO support.
+                    p.WaitForExit();
                     p.OutputDataReceived -= this.OnConsoleDataReceived;
                     p.ErrorDataReceived -= this.OnConsoleDataErrorReceived;
-                    p.WaitForExit();
                     m_exitCode = p.ExitCode;
                 }
 
