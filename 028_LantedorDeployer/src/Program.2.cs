@@ -135,6 +135,7 @@ namespace Lantedor.Deployer
         {
             // Clearing the listeners stops output to the execution log opened in Main, so later
             // entries go only to the new file.
+            Trace.Close();
             Trace.Listeners.Clear();
             Trace.Listeners.Add(new TextWriterTraceListener(filepath));
         }
