@@ -16,15 +16,22 @@ namespace Lantedor.Deployer.Runtime
             psi.RedirectStandardOutput = true;
             psi.CreateNoWindow = true;
             psi.UseShellExecute = false;
-            var process = new Process() { StartInfo = psi };
-            process.Start();
-            // Standard output is read asynchronously with no handler, so its text is discarded.
-            process.BeginOutputReadLine();
-            output = process.StandardError.ReadToEnd();
-            // The timeout is in milliseconds and defaults to 60000; ReadToEnd above already
-            // returns only when standard error closes.
-            process.WaitForExit(timeout);
-            return process.ExitCode == 0 && string.IsNullOrEmpty(output);
+            using (var process = new Process() { StartInfo = psi })
+            {
+                process.Start();
+                // Standard output is read asynchronously with no handler, so its text is discarded.
+                process.BeginOutputReadLine();
+                var error = process.StandardError.ReadToEndAsync();
+                // The timeout is in milliseconds and defaults to 60000; standard error is read
+                // while waiting, and both the exit and the read are bounded by it.
+                if (!process.WaitForExit(timeout) || !error.Wait(timeout))
+                {
+                    output = string.Empty;
+                    return false;
+                }
+                output = error.Result;
+                return process.ExitCode == 0 && string.IsNullOrEmpty(output);
+            }
         }
     }
 }

@@ -17,14 +17,16 @@ namespace Lantedor.Deployer.Runtime
             psi.RedirectStandardOutput = true;
             psi.CreateNoWindow = true;
             psi.UseShellExecute = false;
-            var process = new Process() { StartInfo = psi };
-            process.Start();
-            process.BeginOutputReadLine();
-            // Reading standard error to its end before waiting keeps the process from stalling on
-            // a full error pipe, and standard output is drained asynchronously and discarded.
-            output = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            return process.ExitCode == 0 && string.IsNullOrEmpty(output);
+            using (var process = new Process() { StartInfo = psi })
+            {
+                process.Start();
+                process.BeginOutputReadLine();
+                // Reading standard error to its end before waiting keeps the process from stalling on
+                // a full error pipe, and standard output is drained asynchronously and discarded.
+                output = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode == 0 && string.IsNullOrEmpty(output);
+            }
         }
     }
 }
