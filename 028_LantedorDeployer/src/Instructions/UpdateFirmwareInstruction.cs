@@ -1,6 +1,6 @@
 /*
  * Applies a firmware update from a package in the working directory. It finds the first
- * subdirectory whose path contains "SharpOS-" and the first FwUpdate*.zip inside it, extracts the
+ * subdirectory whose name contains "SharpOS-" and the first FwUpdate*.zip inside it, extracts the
  * zip through PowerShell into a FwUpdate subfolder, and runs FWUPDATE.EXE from there with a
  * status-file path. If the update succeeds and no web update URL is set, an OK_REBOOT marker in
  * the status file sets NeedsReboot in the shared state. The extraction folder is then deleted, and
@@ -38,9 +38,9 @@ namespace Lantedor.Deployer.Instructions
 
                 // Find Sharp OS directory 
                 string sharpOsDirName = "SharpOS-";
-                // Contains is tested against the full path string returned by GetDirectories, and
-                // the first match in enumeration order wins.
-                var sharpOsDir = Directory.GetDirectories(folder).FirstOrDefault(d => d.Contains(sharpOsDirName));
+                // Contains is tested against the folder's own name, and the first match in
+                // enumeration order wins.
+                var sharpOsDir = Directory.GetDirectories(folder).FirstOrDefault(d => Path.GetFileName(d).Contains(sharpOsDirName));
                 if (sharpOsDir == null)
                 {
                     throw new Exception("Could not find SharpOS directory in these folders: '" + string.Join(" -- ", Directory.GetDirectories(folder)) + "'");

@@ -14,7 +14,7 @@ namespace Lantedor.Deployer.Runtime
             try
             {
                 const string expectedName = "SharpOS-";
-                var sharpOsDirectoryName = Directory.GetDirectories(currentFolder).FirstOrDefault(d => d.Contains(expectedName));
+                var sharpOsDirectoryName = Directory.GetDirectories(currentFolder).FirstOrDefault(d => Path.GetFileName(d).Contains(expectedName));
                 if (sharpOsDirectoryName == null)
                 {
                     exception = new Exception("Could not find SharpOS directory in these folders: '" + string.Join(" -- ", Directory.GetDirectories(currentFolder)) + "'");
