@@ -83,7 +83,14 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
         /// </summary>
         private async void OnClockUpdateScheduled(object sender, EventArgs eventArgs)
         {
-            await UpdateClockAsync();
+            try
+            {
+                await UpdateClockAsync();
+            }
+            catch (Exception)
+            {
+                // The error has already been logged by UpdateClockAsync; the next scheduled update will retry.
+            }
         }
 
         /// <summary>
@@ -131,11 +138,11 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
             }
             catch (HttpOperationException httpOperationException)
             {
-                m_logger.TraceEvent(LoggerEvent.Error, string.Format($"{nameof(HttpOperationException)}: Unable to synchronize clock due to the following error:\n {httpOperationException}"));
+                m_logger.TraceEvent(LoggerEvent.Error, $"{nameof(HttpOperationException)}: Unable to synchronize clock due to the following error:\n {httpOperationException}");
             }
             catch (HttpRequestException httpRequestException)
             {
-                m_logger.TraceEvent(LoggerEvent.Error, string.Format($"{nameof(HttpRequestException)}: Unable to synchronize clock due to the following error:\n {httpRequestException}"));
+                m_logger.TraceEvent(LoggerEvent.Error, $"{nameof(HttpRequestException)}: Unable to synchronize clock due to the following error:\n {httpRequestException}");
             }
             catch (ObjectDisposedException)
             {
@@ -143,7 +150,7 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
             }
             catch (Exception exception)
             {
-                m_logger.TraceEvent(LoggerEvent.Error, string.Format($"Unable to synchronize clock due to the following error:\n {exception}"));
+                m_logger.TraceEvent(LoggerEvent.Error, $"Unable to synchronize clock due to the following error:\n {exception}");
 
                 // Unable to synchronize with the server, we propagate the exception for the integrator to initiate registering.
                 throw;
