@@ -197,6 +197,7 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
                     Guid unitId = m_configuration.UnitId;
 
                     CapabilityResponse serverCapabilities = await connectivityTranslators.GetCapabilitiesAsync(unitId);
+                    versionedClients.ServerCapabilitiesAvailable -= OnServerCapabilitiesAvailable;
                     versionedClients.ServerCapabilitiesAvailable += OnServerCapabilitiesAvailable;
                     versionedClients.UpdateServerCapabilities(serverCapabilities);
                     m_logger.TraceEvent(LoggerEvent.Debug, $"Capabilities received for: {lpmServer.Uri}, continuing with connection.");
