@@ -63,8 +63,11 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
 
         public bool ServerCertificateValidationCallback(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
-            X509Certificate2 cert = new X509Certificate2(certificate);
-            string certThumbprint = cert.Thumbprint;
+            string certThumbprint;
+            using (X509Certificate2 cert = new X509Certificate2(certificate))
+            {
+                certThumbprint = cert.Thumbprint;
+            }
 
             bool thumbprintFoundInConfig = ServerCertificateThumbprints.Contains(certThumbprint, StringComparer.OrdinalIgnoreCase);
 
