@@ -117,6 +117,8 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
             m_configurationWorkflow.WatchItemsChanged -= OnWatchItemsChanged;
             m_clockSyncWorkflow.ClockUpdateScheduled -= OnClockUpdateScheduled;
 
+            m_cancellationTokenSource?.Cancel();
+
             //Dispose everything
             m_connectivityMonitor.Dispose();
             m_connectivityWorkflow.Dispose();
@@ -124,7 +126,6 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
             m_configurationWorkflow.Dispose();
             m_clockSyncWorkflow.Dispose();
 
-            m_cancellationTokenSource?.Cancel();
             IsConnected = false;
             m_disposed = true;
         }
@@ -307,6 +308,7 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
                 if (cancellationTokenSource.IsCancellationRequested)
                 {
                     m_logger.TraceEvent(LoggerEvent.Information, $"Unit: {m_clientConfiguration.UnitId} stopped trying to connect. Cancellation was requested because another connection task has started.");
+                    return;
                 }
 
                 if (!connectionResult.Connected)
@@ -335,7 +337,14 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
             }
             finally
             {
-                m_connectionSemaphore.Release();
+                try
+                {
+                    m_connectionSemaphore.Release();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The client was disposed while this task was running.
+                }
             }
         }
 
