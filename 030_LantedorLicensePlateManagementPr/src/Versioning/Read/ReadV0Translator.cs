@@ -31,7 +31,9 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net.Versioning.Read
             var response =
                 await Client.ReadV0.PostWithHttpMessagesAsync(
                     unitId,
-                    readInfoV0);
+                    readInfoV0,
+                    customHeaders: customHeaders,
+                    cancellationToken: cancellationToken);
 
             var body = response.Body;
 
