@@ -32,7 +32,8 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net.Versioning.Read
                 await Client.ReadV1.PostWithHttpMessagesAsync(
                     unitId,
                     readInfoV1,
-                    customHeaders);
+                    customHeaders,
+                    cancellationToken);
 
             var body = response.Body;
 
