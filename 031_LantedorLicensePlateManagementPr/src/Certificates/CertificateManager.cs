@@ -27,6 +27,7 @@ namespace Lantedor.LicensePlateManagement.Protocol.Common.Certificates
         {
             Guard.CheckForNullArgument(cert, nameof(cert));
 
+            var added = false;
             ModifyStore(storeName, storeLocation, store =>
             {
                 if (IsCertificateInStore(store, cert))
@@ -35,7 +36,13 @@ namespace Lantedor.LicensePlateManagement.Protocol.Common.Certificates
                 }
 
                 store.Add(cert);
+                added = true;
             });
+
+            if (!added)
+            {
+                return;
+            }
 
             m_installedCertificates.Add(new InstalledCertificate
             {
