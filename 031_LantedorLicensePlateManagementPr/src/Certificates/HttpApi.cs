@@ -209,10 +209,10 @@ namespace Lantedor.LicensePlateManagement.Protocol.Common.Certificates
                 inputParam.AppId = Guid.NewGuid();
                 inputParam.DefaultCertCheckMode = 0;
                 // When no client certificate is required, the NoRawFilter flag is set; when one is
-                // required, the flags stay at 0.
+                // required, the NegotiateClientCert flag is set.
                 if (requireClientCertificate)
                 {
-                    inputParam.DefaultFlags = 0;
+                    inputParam.DefaultFlags = HttpServiceConfigSslFlagNegotiateClientCert;
                 }
                 else
                 {
@@ -253,6 +253,7 @@ namespace Lantedor.LicensePlateManagement.Protocol.Common.Certificates
                 }
                 // Runs after the last native call whatever status it returned, freeing memory
                 // first, then the pins, then calling HttpTerminate.
+                Marshal.DestroyStructure(pInputConfigInfo, typeof(HttpServiceConfigSSLSet));
                 Marshal.FreeCoTaskMem(pInputConfigInfo);
                 gcHandleSocketBytes.Free();
                 gcCertHash.Free();
