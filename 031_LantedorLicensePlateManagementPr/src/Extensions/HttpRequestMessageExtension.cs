@@ -51,7 +51,7 @@ namespace Lantedor.LicensePlateManagement.Protocol.Common.Extensions
 
             string mediaType = httpRequest.Content?.Headers?.ContentType?.MediaType;
             httpRequest.Content = new ByteArrayContent(encryptedBody);
-            httpRequest.Content.Headers.ContentType = new MediaTypeHeaderValue(mediaType);
+            httpRequest.Content.Headers.ContentType = mediaType == null ? null : new MediaTypeHeaderValue(mediaType);
 
             return result;
         }
