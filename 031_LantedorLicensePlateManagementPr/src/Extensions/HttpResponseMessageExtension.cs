@@ -137,7 +137,15 @@ namespace Lantedor.LicensePlateManagement.Protocol.Common.Extensions
                 return result;
             }
 
-            encryptedHeader = Convert.FromBase64String(encryptedHeaders.FirstOrDefault());
+            try
+            {
+                encryptedHeader = Convert.FromBase64String(encryptedHeaders.FirstOrDefault());
+            }
+            catch (FormatException)
+            {
+                result.SetErrorMessage("Unable to decode the payload header from the response.");
+            }
+
             return result;
         }
     }
