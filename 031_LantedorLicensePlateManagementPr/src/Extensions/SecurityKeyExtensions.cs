@@ -60,7 +60,18 @@ namespace Lantedor.LicensePlateManagement.Protocol.Common.Extensions
                 D = keyParams.Exponent.ToByteArrayUnsigned(),
                 Exponent = keyParams.PublicExponent.ToByteArrayUnsigned()
             };
-            provider.ImportParameters(rsaParameters);
+            try
+            {
+                provider.ImportParameters(rsaParameters);
+            }
+            catch (CryptographicException)
+            {
+                // The caller retries with a new key pair, so the container made for this one is deleted.
+                provider.PersistKeyInCsp = false;
+                provider.Clear();
+                throw;
+            }
+
             return provider;
         }
     }
