@@ -17,11 +17,13 @@ namespace Lantedor.LicensePlateManagement.Protocol.Common.Models.CurrentVersion
         /// <summary>
         /// Error message received if the request failed.
         /// </summary>
+        [JsonProperty]
         public string ErrorMessage { get; private set; }
 
         /// <summary>
         /// If the request failed or not.
         /// </summary>
+        [JsonProperty]
         public bool Failed { get; private set; }
 
         /// <summary>
