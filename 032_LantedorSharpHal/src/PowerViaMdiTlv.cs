@@ -177,7 +177,7 @@ namespace Lantedor.Sharp.Hal
                 result.m_pdPowerSource  = (PdPowerSource)((info[3] & 0x30) >> 4);
             }
             result.m_powerType      = (PowerType)((info[3] & 0x80) == 0x80 ? 1 : 0);
-            result.m_powerPriority  = PowerPriority.UnknownPriority;
+            result.m_powerPriority  = (PowerPriority)(info[3] & 0x03);
             result.m_pdRequestedPowerValue  = (UInt32)info[4] << 8 | info[5];
             result.m_pseAllocatedPowerValue = (UInt32)info[6] << 8 | info[7];
 
