@@ -15,6 +15,7 @@ namespace Lantedor.UnitSimulator
         public UnitXMLConfig UnitXmlConfig;
 
         private readonly object m_listenerLock = new object();
+        private readonly object m_responseLock = new object();
         private string m_connectionType;
         private IPAddress m_destinationIp;
         private int m_destinationPort;
@@ -55,8 +56,10 @@ namespace Lantedor.UnitSimulator
                     m_listener.BeginReceiveFrom(state.buffer, 0, state.buffer.Length, SocketFlags.None, ref ep,
                         ReceiveDiscoveryConnectionDataCallback, state);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Log(string.Format("An exception occurred while starting the discovery server : {0}", e.Message),
+                        e.StackTrace, LogArgumentSeverity.Error, e);
                 }
             }
         }
@@ -235,11 +238,14 @@ namespace Lantedor.UnitSimulator
                 {
                     request = commands[0].Trim();
 
-                    if (IsValidDiscoveryRequest(request))
+                    lock (m_responseLock)
                     {
-                        Log(string.Format("C->S:\r\nLantedor Protocol Discovery Request\r\n{0}", request),
-                            LogArgumentSeverity.Verbose);
-                        SendDiscoveryResponse();
+                        if (IsValidDiscoveryRequest(request))
+                        {
+                            Log(string.Format("C->S:\r\nLantedor Protocol Discovery Request\r\n{0}", request),
+                                LogArgumentSeverity.Verbose);
+                            SendDiscoveryResponse();
+                        }
                     }
                 }
             }
@@ -256,18 +262,29 @@ namespace Lantedor.UnitSimulator
             // Create a UDP socket.
             var sender = new Socket(NicUtilities.UseIPv4 ? AddressFamily.InterNetwork : AddressFamily.InterNetworkV6,
                 SocketType.Dgram, ProtocolType.Udp);
-            sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-
-            if (m_connectionType == "broadcast_udp")
+            try
             {
-                sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
-                sender.Bind(local);
-                sender.Connect(destination);
-                sender.Send(data);
-            }
+                sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
-            Log(string.Format("S->C:\r\nLantedor Protocol Discovery Reply\r\n{0}", response), LogArgumentSeverity.Verbose);
-            sender.Close();
+                if (m_connectionType == "broadcast_udp")
+                {
+                    sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
+                    sender.Bind(local);
+                    sender.Connect(destination);
+                    sender.Send(data);
+                }
+
+                Log(string.Format("S->C:\r\nLantedor Protocol Discovery Reply\r\n{0}", response), LogArgumentSeverity.Verbose);
+            }
+            catch (Exception e)
+            {
+                Log(string.Format("An exception occurred while sending the discovery reply : {0}", e.Message),
+                    e.StackTrace, LogArgumentSeverity.Error, e);
+            }
+            finally
+            {
+                sender.Close();
+            }
         }
 
         #endregion
