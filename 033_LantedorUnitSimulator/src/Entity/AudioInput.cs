@@ -80,6 +80,7 @@ namespace Lantedor.UnitSimulator.Entity
             ParameterPair parameter = new ParameterPair(param, value);
             UnitXmlConfig.SetValue(parameter);
 
+            Stop();
             InitializeRTSP();
         }
 
