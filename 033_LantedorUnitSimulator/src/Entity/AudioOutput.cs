@@ -74,6 +74,7 @@ namespace Lantedor.UnitSimulator.Entity
             : base(outputNumber, unit)
         {
             m_enabled = false;
+            m_controlConnectionId = System.Guid.NewGuid().ToString();
         }
 
         ///<inherit />
