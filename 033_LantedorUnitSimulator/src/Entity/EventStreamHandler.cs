@@ -220,7 +220,10 @@ namespace Lantedor.UnitSimulator.Entity
                 int[] subscribeAudioAlarmEvents, int[] unsubscribeAudioAlarmEvents,
                 int[] subscribeTamperingEvents, int[] unsubscribeTamperingEvents)
         {
-            eventStream = eventStreamId == -1 ? NewEventStream() : GetEventStream(eventStreamId);
+            lock (m_EventStreams)
+            {
+                eventStream = eventStreamId == -1 ? NewEventStream() : GetEventStream(eventStreamId);
+            }
             if (eventStream == null)
                 return;
 
