@@ -141,6 +141,7 @@ namespace Lantedor.UnitSimulator.Entity
                 // Both timers restart from zero on every Start, so a repeated Start moves the
                 // window. Example: Start at t=0 s means uploads are accepted from t=5 s until t=55
                 // s, and a second Start at t=20 s moves the window to 25–75 s.
+                m_firmwareUpgradeIsAvailable = false;
                 m_delayBeforeUploadTimer.Change(m_timeBeforeUpload, -1);
                 m_startUpgradeLifeTimer.Change(m_startUploadLifeTime, -1);
             }
@@ -209,6 +210,7 @@ namespace Lantedor.UnitSimulator.Entity
             // is signalled.
             lock (timersLock)
             {
+                m_firmwareUpgradeIsAvailable = false;
                 m_delayBeforeUploadTimer.Change(-1, -1);
                 m_startUpgradeLifeTimer.Change(-1, -1);
             }
