@@ -212,7 +212,7 @@ namespace Lantedor.UnitSimulator.Entity
                         }
                         else
                         {
-                            m_sessionDescription = "v=0" +
+                            m_sessionDescription = "v=0" + Environment.NewLine +
                                                    "o=- 0 0 IN" + Environment.NewLine +
                                                    "s=IP CAMERA - Cam - 01" + Environment.NewLine +
                                                    "t=634684682675150000 634684687781750000" + Environment.NewLine +
@@ -350,6 +350,7 @@ namespace Lantedor.UnitSimulator.Entity
                         }
                         if (m_g64File != null)
                         {
+                            m_g64File.Dispose();
                             m_g64File = null;
                         }
                     }
@@ -406,6 +407,7 @@ namespace Lantedor.UnitSimulator.Entity
 
                 if (m_g64File != null)
                 {
+                    m_g64File.Dispose();
                     m_g64File = null;
                 }
 
@@ -433,7 +435,10 @@ namespace Lantedor.UnitSimulator.Entity
         {
             // The ushort addition wraps modulo 65536: dropping 10 at 65530 gives 4, so the next
             // packet sent shows a gap of 10 numbers.
-            m_rtpSequenceNumber += (ushort) nbPackets;
+            lock (m_internalLock)
+            {
+                m_rtpSequenceNumber += (ushort) nbPackets;
+            }
         }
 
         /// <summary>
@@ -468,6 +473,7 @@ namespace Lantedor.UnitSimulator.Entity
         {
             if (m_g64File != null)
             {
+                m_g64File.Dispose();
                 m_g64File = null;
             }
 
@@ -540,7 +546,7 @@ namespace Lantedor.UnitSimulator.Entity
                 // file's timestamps.
                 if (m_rtpTimeStampMultiplier == 1)
                 {
-                    m_rtpTimeStampGap = m_frameEnumerator.Current.RtpPackets.First().TimeStamp - m_firstRtpTimeStamp;
+                    m_rtpTimeStampGap = m_rtpTimestamp - m_firstRtpTimeStamp + (uint)(m_lastTimerCalculated * 90);
                 }
             }
         }
@@ -644,8 +650,12 @@ namespace Lantedor.UnitSimulator.Entity
 
                 // Only ProcessFrameTask passes true. The calls from SetEnumeratorAtBeginningOfFile
                 // pass false, which keeps a restart from recursing into another restart.
-                if (!m_frameEnumerator.MoveNext() && setEnumAtBeginningWhenAtEndOfFile)
+                if (!m_frameEnumerator.MoveNext())
                 {
+                    if (!setEnumAtBeginningWhenAtEndOfFile)
+                    {
+                        return false;
+                    }
                     SetEnumeratorAtBeginningOfFile(false);
                     EOF++;
                 }
@@ -729,8 +739,8 @@ namespace Lantedor.UnitSimulator.Entity
                     // Note that camera may not do this correctly when loss of frame happens,
                     // All timestamp calculations calculated natively are found not necessary where not providing a G64 file with missing
                     // information, apparently the time between frames being send.
-                    m_rtpTimestamp += (uint)(1000D / FrameRate) * 90;
-                    // Example at FrameRate 16: the timestamp step is (uint)62.5 * 90 = 5580 ticks
+                    m_rtpTimestamp += (uint)(1000D / FrameRate * 90);
+                    // Example at FrameRate 16: the timestamp step is (uint)(62.5 * 90) = 5625 ticks
                     // of the 90 kHz clock, while the delay alternates between 62 and 63 ms through
                     // the drift correction.
                     delta = GetAntiDriftCalculation(1000D / FrameRate);
