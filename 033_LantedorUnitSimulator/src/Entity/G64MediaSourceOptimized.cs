@@ -47,7 +47,10 @@ namespace Lantedor.UnitSimulator.Entity
 
         public void DropPackets(int nbPackets)
         {
-            m_rtpSequenceNumber += (ushort)nbPackets;
+            lock (m_lock)
+            {
+                m_rtpSequenceNumber += (ushort)nbPackets;
+            }
         }
 
         public override void Start()
@@ -70,9 +73,11 @@ namespace Lantedor.UnitSimulator.Entity
                 // Initialize using the timestamp of our first packet
                 m_rtpTimestamp = this.GetFrame(0).RtpPackets.First().TimeStamp;
 
-                // Calculate the difference in timestamp of the RTP packets between the first and last frame. This will be the
-                // required gap when it is time to restart the G64 from scratch.
-                m_rtpTimeStampGap = this.GetFrame(this.GetFrameCount() - 1).RtpPackets.First().TimeStamp - this.GetFrame(0).RtpPackets.First().TimeStamp;
+                // Calculate the difference in timestamp of the RTP packets between the first and last frame, plus one frame
+                // interval (taken from the last two frames). This will be the required gap when it is time to restart the G64 from scratch.
+                uint lastTimeStamp = this.GetFrame(this.GetFrameCount() - 1).RtpPackets.First().TimeStamp;
+                m_rtpTimeStampGap = lastTimeStamp - this.GetFrame(0).RtpPackets.First().TimeStamp
+                    + (this.GetFrameCount() > 1 ? lastTimeStamp - this.GetFrame(this.GetFrameCount() - 2).RtpPackets.First().TimeStamp : 0);
 
                 BuildRtpInfo();
 
@@ -191,7 +196,7 @@ namespace Lantedor.UnitSimulator.Entity
                 else
                 {
                     // Calculate the delay between each sends based on frame rate
-                    m_rtpTimestamp += (uint)(1000d / FrameRate) * 90;
+                    m_rtpTimestamp += (uint)(90000d / FrameRate);
                     double frameRate = FrameRate;
                     timerDelay = GetAntiDriftCalculation(1000 / frameRate);
                 }
