@@ -455,6 +455,8 @@ namespace Lantedor.UnitSimulator.Entity
                     // Can not happen normally as G64 frame are self-sufficient and the reader will auto
                     // rewind to keyframe before provided time. If any of this happens, something got
                     // really.. really badly corrupted...
+                    // The timer is not re-armed, so playback is marked as stopped until Start.
+                    m_isRunning = false;
                 }
             }
         }
@@ -538,8 +540,9 @@ namespace Lantedor.UnitSimulator.Entity
                 m_isRunning = false;
                 if (m_g64File != null)
                 {
-                    // The reader reference is only cleared here, and the buffer pool it reads
+                    // The reader is disposed and cleared here, and the buffer pool it reads
                     // through is disposed next.
+                    m_g64File.Dispose();
                     m_g64File = null;
                 }
 
@@ -582,7 +585,8 @@ namespace Lantedor.UnitSimulator.Entity
 
         /// <summary>
         /// Called from ProcessSequenceTask when the frame time leaves the current range. It either
-        /// moves to a later range or leaves m_currentPlaybackSequence null to stop playback.
+        /// moves to a later range (an earlier one in reverse play) or leaves
+        /// m_currentPlaybackSequence null to stop playback.
         /// </summary>
         private void JumpToNextSequence()
         {
@@ -593,12 +597,20 @@ namespace Lantedor.UnitSimulator.Entity
 
                 // Get next playback sequence
                 m_currentPlaybackSequence = null;
-                // Walks Sequences in list order and takes the first entry that starts at or after
-                // the end of the range just played.
+                // Walks Sequences in list order. Forward play takes the first entry that starts at
+                // or after the end of the range just played; reverse play takes the last entry that
+                // ends at or before its start.
                 foreach (StorageSequence sequence in Sequences)
                 {
+                    if (m_playbackParams.Scale < 0)
+                    {
+                        if (sequence.EndTime <= playbackSequence.StartTime)
+                        {
+                            m_currentPlaybackSequence = sequence;
+                        }
+                    }
                     // Next sequence is the first one that starts after the end time of the current sequence
-                    if (sequence.StartTime >= playbackSequence.EndTime)
+                    else if (sequence.StartTime >= playbackSequence.EndTime)
                     {
                         // The file always restarts at its first keyframe for the new range,
                         // whatever point inside the file the previous range reached.
@@ -609,17 +621,27 @@ namespace Lantedor.UnitSimulator.Entity
 
                 if (m_currentPlaybackSequence != null)
                 {
-                    // Go to start of file
-                    SetEnumeratorAtBeginningOfFile();
-
                     // Update RTP params
                     m_rtpSynchronizationSource = (uint)m_randomNumberGenerator.Next();
-                    // The random timestamp is replaced on the next tick by
-                    // ConvertSequenceTimeToRtpTimestamp, which derives it from the frame's file
-                    // time.
                     m_rtpSequenceNumber = (ushort)m_randomNumberGenerator.Next(0, ushort.MaxValue);
-                    m_rtpTimestamp = (uint)m_randomNumberGenerator.Next();
-                    m_currentFrameClockTime = m_currentPlaybackSequence.StartTime;
+                    // Passes counted in the previous range do not apply to the new one.
+                    FileRepeat = 0;
+
+                    if (m_playbackParams.Scale < 0)
+                    {
+                        // Reverse play enters the new range at its end.
+                        Seek(m_currentPlaybackSequence.EndTime);
+                    }
+                    else
+                    {
+                        // Go to start of file
+                        SetEnumeratorAtBeginningOfFile();
+                        // The timestamp is derived from the frame's file time, as on every later
+                        // tick.
+                        m_currentFrameClockTime = ConvertFileTimeToSequenceTime(m_frameEnumerator.Current.Header.StartTime);
+                        m_rtpTimestamp = ConvertSequenceTimeToRtpTimestamp(m_currentFrameClockTime);
+                    }
+
                     // MinValue makes the elapsed-time check in ProcessSequenceTask exceed five
                     // seconds at once.
                     m_lastRtcpSenderReportTime = DateTime.MinValue;  //send RTCP report immediately after this
