@@ -49,6 +49,8 @@ namespace Lantedor.UnitSimulator.Entity
 
         private bool m_isPaused;
 
+        private bool m_timerPending;
+
         public List<StorageSequence> Sequences { get; set; }
 
         private StorageSequence m_currentPlaybackSequence;
@@ -87,6 +89,7 @@ namespace Lantedor.UnitSimulator.Entity
         {
             lock (m_internalLock)
             {
+                m_timerPending = false;
                 if (!m_isRunning || m_isPaused || m_currentPlaybackSequence == null)
                 {
                     return;
@@ -137,6 +140,7 @@ namespace Lantedor.UnitSimulator.Entity
 
                 if (m_ccrTimer != null)
                 {
+                    m_timerPending = true;
                     m_ccrTimer.EnqueueTimer(new TimeSpan(0,0,0,0,GetAntiDriftCalculation(1000.0 / framePerSecond)),
                             new TimerTick(this.OnCcrTimer));
                 }
@@ -144,6 +148,7 @@ namespace Lantedor.UnitSimulator.Entity
                 }
                     catch(Exception stackoverFlow)
                 {
+                    m_isPaused = true;
                 }
             }
         }
@@ -179,13 +184,14 @@ namespace Lantedor.UnitSimulator.Entity
                     m_currentFrameNumber--;
                     if (m_currentFrameNumber == -1)
                     {
-                        m_fileRepeat--;
-                        if (m_fileRepeat == 0)
+                        if (m_fileRepeat <= 0)
                         {
+                            m_currentFrameNumber = 0;
                             this.Pause();
                         }
                         else
                         {
+                            m_fileRepeat--;
                             m_currentFrameNumber = GetFrameCount() - 1;
                         }
                     }
@@ -314,6 +320,7 @@ namespace Lantedor.UnitSimulator.Entity
                 this.m_rtpInfo=string.Empty;
                 m_isPaused=false;
                 var framePerSecond =this.m_playbackParams.Speed *FrameRate;
+                m_timerPending = true;
                 m_ccrTimer.EnqueueTimer(new TimeSpan(0,0,0,0,GetAntiDriftCalculation(1000.0 / framePerSecond)), new TimerTick(this.OnCcrTimer));
             }
         }
@@ -326,7 +333,15 @@ namespace Lantedor.UnitSimulator.Entity
                 m_currentPlaybackSequence = null;
                 foreach (var sequence in Sequences)
                 {
-                    if (sequence.StartTime >= currentSequence.EndTime)
+                    if (m_playbackParams.Scale < 0)
+                    {
+                        if (sequence.EndTime <= currentSequence.StartTime &&
+                            (m_currentPlaybackSequence == null || sequence.EndTime > m_currentPlaybackSequence.EndTime))
+                        {
+                            m_currentPlaybackSequence = sequence;
+                        }
+                    }
+                    else if (sequence.StartTime >= currentSequence.EndTime)
                     {
                         m_currentPlaybackSequence = sequence;
                         break;
@@ -334,10 +349,19 @@ namespace Lantedor.UnitSimulator.Entity
                 }
                 if (m_currentPlaybackSequence != null)
                 {
+                    if (m_playbackParams.Scale < 0)
+                    {
+                        Seek(m_currentPlaybackSequence.EndTime);
+                    }
+                    else
+                    {
+                        m_fileRepeat = 0;
+                        m_currentFrameNumber = 0;
+                    }
                     m_rtpSynchronizationSource = (uint)m_randomNumberGenerator.Next();
                     m_rtpSequenceNumber = (ushort)m_randomNumberGenerator.Next(0, UInt16.MaxValue);
-                    m_rtpTimestamp = ((uint)m_randomNumberGenerator.Next());
-                    m_currentFrameClockTime = m_currentPlaybackSequence.StartTime;
+                    m_currentFrameClockTime = ConvertFileTimeToSequenceTime(GetFrame(m_currentFrameNumber).Header.StartTime);
+                    m_rtpTimestamp = ConvertSequenceTimeToRtpTimestamp(m_currentFrameClockTime);
                     m_lastRtcpSenderReportTime = DateTime.MinValue;
                 }
              }
@@ -387,6 +411,7 @@ namespace Lantedor.UnitSimulator.Entity
                 var sequenceDuration = this.m_currentPlaybackSequence.EndTime - this.m_currentPlaybackSequence.StartTime;
                 var seekRelativeTime = seekTime - this.m_currentPlaybackSequence.StartTime;
 
+                m_fileRepeat = 0;
                 if (sequenceDuration > fileDuration)
                 {
                     m_fileRepeat = (int)(seekRelativeTime.TotalMilliseconds / fileDuration.TotalMilliseconds);
@@ -418,8 +443,12 @@ namespace Lantedor.UnitSimulator.Entity
                 m_octetCount = 0;
 
                 var framePerSecond = this.m_playbackParams.Speed * this.FrameRate;
-                this.m_ccrTimer.EnqueueTimer(new TimeSpan(0,0,0,0,GetAntiDriftCalculation(1000.0 / framePerSecond)), 
-                    new TimerTick(this.OnCcrTimer));
+                if (!m_timerPending)
+                {
+                    m_timerPending = true;
+                    this.m_ccrTimer.EnqueueTimer(new TimeSpan(0,0,0,0,GetAntiDriftCalculation(1000.0 / framePerSecond)), 
+                        new TimerTick(this.OnCcrTimer));
+                }
             }
         }
 
