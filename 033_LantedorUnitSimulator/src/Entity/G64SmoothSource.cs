@@ -143,7 +143,9 @@ namespace Lantedor.UnitSimulator.Entity
             {
                 this.m_rtpSequenceNumber = (ushort)this.m_randomNumberGenerator.Next(0, 65535);
                 this.m_rtpTimestamp = GetFrame(0).RtpPackets.First().TimeStamp;                 //SYCN WITH THE TIMESTAMPS OF THE FIRST FRAME
-                m_rtpTimeStampGap = GetFrame(GetFrameCount() -1).RtpPackets.First().TimeStamp - GetFrame(0).RtpPackets.First().TimeStamp;
+                uint lastFrameTimeStamp = GetFrame(GetFrameCount() -1).RtpPackets.First().TimeStamp;
+                uint lastFrameInterval = GetFrameCount() > 1 ? lastFrameTimeStamp - GetFrame(GetFrameCount() -2).RtpPackets.First().TimeStamp : 0;
+                m_rtpTimeStampGap = lastFrameTimeStamp - GetFrame(0).RtpPackets.First().TimeStamp + lastFrameInterval;
                 BuildRtpInfo();
                 this.m_isRunning = true;
                 SendNextFrame(0);
@@ -179,12 +181,15 @@ namespace Lantedor.UnitSimulator.Entity
                     throw new Exception("Cannot find a suitable frame to send");
 
                 //MAKE SURE WE SEND THE CORRECT ACCESSUNIT AS PER THE TYPE DEFINED BY THE MEDIA SOURCE
+                int framesChecked = 0;
                 while (GetFrame(m_currentFrameNumber).Header.FrameType != this.m_frameType)
                 {
                     if (!m_isRunning)
                     {
                         return;
                     }
+                    if (++framesChecked > GetFrameCount())
+                        throw new Exception("Cannot find a suitable frame to send");
                     m_currentFrameNumber++;
                     m_currentFrameNumber %= GetFrameCount();
                 }
