@@ -381,6 +381,13 @@ namespace Lantedor.UnitSimulator.Entity
             // before m_isRunning is set, so the first task sees them complete.
             lock (m_internalLock)
             {
+                // The server starts the source on each viewer's PLAY: a running source goes on for
+                // the next viewer (a second frame chain would double the rate).
+                if (m_isRunning)
+                {
+                    return;
+                }
+
                 OpenFile();
 
                 // The upper bound of Random.Next is exclusive, so the starting value is 0 to

@@ -67,6 +67,13 @@ namespace Lantedor.UnitSimulator.Entity
 
             lock (m_internalLock)
             {
+                // The server starts the source on each viewer's PLAY: a running source goes on for
+                // the next viewer (a second frame chain would double the rate).
+                if (m_isRunning)
+                {
+                    return;
+                }
+
                 // Get first sequence number from the number generator algorithm proposed in the RFC 3550
                 m_rtpSequenceNumber = (ushort)m_randomNumberGenerator.Next(0, UInt16.MaxValue);
 

@@ -141,6 +141,13 @@ namespace Lantedor.UnitSimulator.Entity
 
             lock (m_internalLock)
             {
+                // The server starts the source on each viewer's PLAY: a running source goes on for
+                // the next viewer (a second frame chain would double the rate).
+                if (m_isRunning)
+                {
+                    return;
+                }
+
                 this.m_rtpSequenceNumber = (ushort)this.m_randomNumberGenerator.Next(0, 65535);
                 this.m_rtpTimestamp = GetFrame(0).RtpPackets.First().TimeStamp;                 //SYCN WITH THE TIMESTAMPS OF THE FIRST FRAME
                 uint lastFrameTimeStamp = GetFrame(GetFrameCount() -1).RtpPackets.First().TimeStamp;

@@ -88,6 +88,7 @@ namespace Lantedor.UnitSimulator.Entity
         readonly object m_internalLock = new object();
         int m_i = 0;
         bool m_isRunning = false;
+        bool m_timerPending = false;
         UInt16 m_rtpSequenceNumber = 0;
         UInt32 m_rtpTimestamp = 0;
         readonly Random m_randomNumberGenerator = new Random(Environment.TickCount);
@@ -119,7 +120,10 @@ namespace Lantedor.UnitSimulator.Entity
                 m_rtpSequenceNumber = (UInt16)m_randomNumberGenerator.Next(0, UInt16.MaxValue);
                 m_rtpTimestamp = (UInt32)m_randomNumberGenerator.Next();
                 m_isRunning = true;
-                ProcessFrame();
+                if (!m_timerPending)
+                {
+                    ProcessFrame();
+                }
             }
         }
 
@@ -144,6 +148,7 @@ namespace Lantedor.UnitSimulator.Entity
         {
             lock (m_internalLock)
             {
+                m_timerPending = false;
                 if (!m_isRunning)
                 {
                     return;
@@ -185,6 +190,7 @@ namespace Lantedor.UnitSimulator.Entity
             {
                 var lateness = (int)((960 * 8000.0) / (this.SamplingRate * this.BitsPerSample));
 
+                m_timerPending = true;
                 m_ccrTimer.EnqueueTimer(lateness, OnCcrTimer);
             }
         }
