@@ -63,6 +63,7 @@ namespace Lantedor.UnitSimulator.Entity
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 		}
 
