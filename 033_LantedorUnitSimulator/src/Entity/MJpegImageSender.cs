@@ -231,6 +231,7 @@ namespace Lantedor.UnitSimulator.Entity
                 }
                 catch
                 {
+                    Thread.Sleep(m_frameDelay);
                 }
 
             }
