@@ -17,7 +17,7 @@ namespace Lantedor.UnitSimulator.Entity
 
 			SearchSessionId = sessionNode.InnerText;
 
-			if (!string.IsNullOrEmpty(maxResultsNode.InnerText))
+			if (maxResultsNode != null && !string.IsNullOrEmpty(maxResultsNode.InnerText))
 			{
 				MaxResults = int.Parse(maxResultsNode.InnerText);
 			}

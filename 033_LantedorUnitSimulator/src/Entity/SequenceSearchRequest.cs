@@ -63,7 +63,7 @@ namespace Lantedor.UnitSimulator.Entity
 				}
 			}
 
-			if (!String.IsNullOrEmpty(maxResultsNode.InnerText))
+			if (maxResultsNode != null && !String.IsNullOrEmpty(maxResultsNode.InnerText))
 			{
 				MaxResults = Int32.Parse(maxResultsNode.InnerText);
 			}
