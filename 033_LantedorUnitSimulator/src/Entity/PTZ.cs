@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Lantedor.UnitSimulator.Common;
 using Lantedor.UnitSimulator.Common.Http;
 using Lantedor.UnitSimulator.Http.Commands;
@@ -38,15 +39,15 @@ namespace Lantedor.UnitSimulator.Entity {
 
         public Double Pan {
             get { return Position.Pan; }
-            set { var p = Position; p.Pan = value; Position = p; }
+            set { var p = Position; Position = new PTZPosition() { Pan = value, Tilt = p.Tilt, Zoom = p.Zoom }; }
         }
         public Double Tilt {
             get { return Position.Tilt; }
-            set { var p = Position; p.Tilt = value; Position = p; }
+            set { var p = Position; Position = new PTZPosition() { Pan = p.Pan, Tilt = value, Zoom = p.Zoom }; }
         }
         public Int32 Zoom {
             get { return Position.Zoom; }
-            set { var p = Position; p.Zoom = value; Position = p; }
+            set { var p = Position; Position = new PTZPosition() { Pan = p.Pan, Tilt = p.Tilt, Zoom = value }; }
         }
 
         public Int32 NumberOfAux { get { return m_unitXmlConfig.GetPTZNumberOfAux(EntityNumber); } }
@@ -211,6 +212,7 @@ namespace Lantedor.UnitSimulator.Entity {
             } catch (Exception ex) {
                 string message = string.Format("An error occured while performing a PTZ command : {0}.", ex.Message);
                 Log(message, ex.StackTrace, LogArgumentSeverity.Error, ex);
+                ptzCommand.Context.Close();
             }
         }
 
@@ -242,7 +244,7 @@ namespace Lantedor.UnitSimulator.Entity {
 
             Position = new PTZPosition() { Pan = pan, Tilt = tilt, Zoom = zoom };
 
-            msg += pan + "," + tilt + "," + zoom + SimulatorHelper.CRLF;
+            msg += pan.ToString(CultureInfo.InvariantCulture) + "," + tilt.ToString(CultureInfo.InvariantCulture) + "," + zoom.ToString(CultureInfo.InvariantCulture) + SimulatorHelper.CRLF;
 
             return msg;
         }
