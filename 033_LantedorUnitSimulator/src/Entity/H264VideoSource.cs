@@ -72,6 +72,11 @@ namespace Lantedor.UnitSimulator.Entity
         private volatile bool m_isRunning;
 
         /// <summary>
+        /// Incremented on every Start; frame tasks and timer calls of an earlier run are ignored.
+        /// </summary>
+        private int m_runGeneration;
+
+        /// <summary>
         /// Owns the buffers the H.264 reader fills; OpenFile replaces it whenever the file is
         /// reopened.
         /// </summary>
@@ -345,9 +350,9 @@ namespace Lantedor.UnitSimulator.Entity
 
         #region Methods
 
-        private void OnCcrTimer(DateTime dateTime)
+        private void OnCcrTimer(int generation)
         {
-            OnIsRunningPump();
+            OnIsRunningPump(generation);
         }
 
         #endregion
@@ -357,12 +362,12 @@ namespace Lantedor.UnitSimulator.Entity
         /// Runs on the CCR queue when a timer fires; the frame work itself is handed to the thread
         /// pool.
         /// </summary>
-        private void OnIsRunningPump()
+        private void OnIsRunningPump(int generation)
         {
             if (!m_isRunning)
                 return;
 
-            ThreadPool.QueueUserWorkItem(ProcessFrameTask);
+            ThreadPool.QueueUserWorkItem(ProcessFrameTask, generation);
         }
 
         /// <summary>
@@ -394,7 +399,8 @@ namespace Lantedor.UnitSimulator.Entity
                 // when it is false.
                 m_isRunning = true;
 
-                ThreadPool.QueueUserWorkItem(ProcessFrameTask); 
+                m_runGeneration++;
+                ThreadPool.QueueUserWorkItem(ProcessFrameTask, m_runGeneration);
             }
         }
 
@@ -527,7 +533,7 @@ namespace Lantedor.UnitSimulator.Entity
 
             lock (m_internalLock)
             {
-                if (!m_isRunning)
+                if (!m_isRunning || (int)context != m_runGeneration)
                     return;
 
                 if(useLeakyBucket)
@@ -695,7 +701,8 @@ namespace Lantedor.UnitSimulator.Entity
             // ends.
             if (m_ccrTimer != null)
             {
-                m_ccrTimer.EnqueueTimer(delay, OnCcrTimer);
+                int generation = m_runGeneration;
+                m_ccrTimer.EnqueueTimer(delay, time => OnCcrTimer(generation));
             }
         }
 

@@ -252,12 +252,12 @@ namespace Lantedor.UnitSimulator.Entity
         /// Runs on the CCR queue when the scheduled interval expires; the frame work itself is
         /// moved to the thread pool so the dispatcher is not blocked while the encoder is busy.
         /// </summary>
-        private void OnCcrTimer(DateTime dateTime)
+        private void OnCcrTimer(int generation)
         {
             if (!m_isRunning)
                 return;
 
-            ThreadPool.QueueUserWorkItem(ProcessFrameTask);
+            ThreadPool.QueueUserWorkItem(ProcessFrameTask, generation);
         }
 
         /// <summary>
@@ -356,7 +356,8 @@ namespace Lantedor.UnitSimulator.Entity
                 m_rtpSequenceNumber = (ushort)m_randomNumberGenerator.Next(0, ushort.MaxValue);
                 BuildRtpInfo();
                 m_isRunning = true;
-                ThreadPool.QueueUserWorkItem(ProcessFrameTask);
+                m_runGeneration++;
+                ThreadPool.QueueUserWorkItem(ProcessFrameTask, m_runGeneration);
             }
         }
 
@@ -512,7 +513,7 @@ namespace Lantedor.UnitSimulator.Entity
             bool success = false;
             bool bRet;
             EncoderStatus encoderStatus = new EncoderStatus();
-            if (!m_isRunning)
+            if (!m_isRunning || (int)context != m_runGeneration)
                 return;
             int ret = 0;
             // A nonzero PutImage result means the encoder cannot take the image; one queued frame
@@ -553,6 +554,8 @@ namespace Lantedor.UnitSimulator.Entity
             // interleave with PutImage or Stop.
             lock (m_internalLock)
             {
+                if ((int)context != m_runGeneration)
+                    return;
                 success = NextFrame(false);
                 if (success)
                 {
@@ -659,7 +662,8 @@ namespace Lantedor.UnitSimulator.Entity
 
             if (m_ccrTimer != null)
             {
-                m_ccrTimer.EnqueueTimer(timeInterval, OnCcrTimer);
+                int generation = m_runGeneration;
+                m_ccrTimer.EnqueueTimer(timeInterval, time => OnCcrTimer(generation));
             }
         }
 
@@ -692,6 +696,11 @@ namespace Lantedor.UnitSimulator.Entity
         /// without taking the lock.
         /// </summary>
         private volatile bool m_isRunning;
+
+        /// <summary>
+        /// Incremented on every Start; frame tasks and timer calls of an earlier run are ignored.
+        /// </summary>
+        private int m_runGeneration;
         private MemoryBufferPool m_memoryBufferPool;
         private string m_sessionDescription;
         private readonly Random m_randomNumberGenerator;

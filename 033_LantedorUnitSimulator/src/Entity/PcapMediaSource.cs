@@ -56,6 +56,11 @@ namespace Lantedor.UnitSimulator.Entity
 		/// </summary>
 		private bool m_isFileNotFound;
 
+		/// <summary>
+		/// Incremented on every Start; timer calls scheduled for an earlier run are ignored.
+		/// </summary>
+		private int m_timerGeneration;
+
 		#endregion
 
 		#region Properties
@@ -105,6 +110,10 @@ namespace Lantedor.UnitSimulator.Entity
 							m_isFileNotFound = true;
 							MessageBox.Show(@"Cannot retrieve PCAP file at path: " + m_pcapFilePath, "Media File Missing", MessageBoxButtons.OK, MessageBoxIcon.Error);
 						}
+					}
+					catch (ArgumentNullException)
+					{
+						// No .sdp path was derived from the capture path; DEFAULT_SDP is used below.
 					}
 
 					if (string.IsNullOrEmpty(m_sessionDescription))
@@ -270,7 +279,7 @@ namespace Lantedor.UnitSimulator.Entity
 
 				if (m_ccrTimer != null && !m_fEndReached)
 				{
-					m_ccrTimer.EnqueueTimer(deltaTime, OnCcrTimer);
+					ScheduleTimer(deltaTime);
 				}
 			}
 		}
@@ -299,7 +308,8 @@ namespace Lantedor.UnitSimulator.Entity
 				m_isRunning = true;
 
 				double fps = FrameRate;
-				m_ccrTimer.EnqueueTimer(new TimeSpan(0, 0, 0, 0, 10), OnCcrTimer);
+				m_timerGeneration++;
+				ScheduleTimer(new TimeSpan(0, 0, 0, 0, 10));
 				m_fEndReached = false;
 			}
 		}
@@ -335,6 +345,24 @@ namespace Lantedor.UnitSimulator.Entity
 		#endregion
 
 		#region Helpers
+
+		/// <summary>
+		/// Schedules OnCcrTimer for the current run only; the call is dropped if Start ran again.
+		/// </summary>
+		private void ScheduleTimer(TimeSpan delay)
+		{
+			int generation = m_timerGeneration;
+			m_ccrTimer.EnqueueTimer(delay, time =>
+			{
+				lock (m_internalLock)
+				{
+					if (generation == m_timerGeneration)
+					{
+						OnCcrTimer(time);
+					}
+				}
+			});
+		}
 
 		/// <summary>
 		/// Creates a fresh buffer pool and reopens the capture, then records the first packet's
