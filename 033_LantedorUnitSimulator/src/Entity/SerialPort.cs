@@ -46,7 +46,7 @@ namespace Lantedor.UnitSimulator.Entity {
 
                 m_serialPort = new System.IO.Ports.SerialPort();
                 m_serialPort.ReadTimeout = SERIAL_PORT_READ_TIMEOUT;
-                m_serialPort.WriteTimeout = SERIAL_PORT_READ_BUFFERSIZE;
+                m_serialPort.WriteTimeout = SERIAL_PORT_WRITE_TIMEOUT;
                 m_serialPort.PortName = m_unit.XMLConfig.GetSerialPortLocalPort(EntityNbr);
                 m_serialPort.BaudRate = m_unit.XMLConfig.GetSerialPortSpeed(EntityNbr);
                 m_serialPort.DataBits = m_unit.XMLConfig.GetSerialPortDataBits(EntityNbr);
@@ -199,6 +199,10 @@ namespace Lantedor.UnitSimulator.Entity {
                             Send(data, bytes);
                         } catch (HttpListenerException) {
                             break;
+                        } catch (TimeoutException) {
+                            break;
+                        } catch (System.IO.IOException) {
+                            break;
                         }
                     } while (bytes > 0);
 
@@ -274,6 +278,7 @@ namespace Lantedor.UnitSimulator.Entity {
                 }
             } catch (ObjectDisposedException) {
                 _ListeningSocket = null;
+            } catch (SocketException) {
             }
         }
 
@@ -316,6 +321,9 @@ namespace Lantedor.UnitSimulator.Entity {
                     }
                 }
             } catch (Exception) {
+                SerialPortConnectionState failedState = ar.AsyncState as SerialPortConnectionState;
+                if (failedState != null && failedState.workSocket != null)
+                    failedState.workSocket.Close();
             }
         }
 
