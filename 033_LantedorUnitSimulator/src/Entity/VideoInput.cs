@@ -229,7 +229,7 @@ namespace Lantedor.UnitSimulator.Entity
                             m_unit.XMLConfig.GetJpegFolder(),
                             jpegVideoCommand.FrameRate);
 
-                        jpegSource.MediaServerStatusChanged += this.MediaServerStatusChanged;
+                        jpegSource.MediaServerStatusChanged += (s, e) => { var h = this.MediaServerStatusChanged; if (h != null) h(s, e); };
 
                         m_jpegMap.Add(streamUri, jpegSource);
                     }
@@ -498,8 +498,8 @@ namespace Lantedor.UnitSimulator.Entity
                             // When the video file is not found, File_1.h264 or File_2.h264 is used
                             if (!File.Exists(fileH264Path))
                             {
-                                String[] beams = filepath.Split('.');
-                                fileH264Path = beams[0] + "_" + this.EntityNbr + "." + beams[1];
+                                int extPos = filepath.LastIndexOf('.');
+                                fileH264Path = filepath.Substring(0, extPos) + "_" + this.EntityNbr + filepath.Substring(extPos);
                             }
                             fileH264Src = new H264VideoSource(uri, fileH264Path, Unit.MasterDispatcher, originalTimeStamp);
                             fileH264Src.FrameRate = GetFrameRate(codec, (int)streamNumber);
@@ -514,14 +514,14 @@ namespace Lantedor.UnitSimulator.Entity
 
                             if (this.EntityNbr == 1)
                             {
-                                var splitString = filepath.Split('.');
-                                NV12FilePath = splitString[0] + ".nv12";
+                                var splitString = filepath.Substring(0, filepath.LastIndexOf('.'));
+                                NV12FilePath = splitString + ".nv12";
                                 bitsPerSample = 12;
                             }
                             else if (this.EntityNbr == 2)
                             {
-                                var splitString = filepath.Split('.');
-                                NV12FilePath = splitString[0] + ".mono8";
+                                var splitString = filepath.Substring(0, filepath.LastIndexOf('.'));
+                                NV12FilePath = splitString + ".mono8";
                                 bitsPerSample = 8;
                             }
 
