@@ -125,6 +125,11 @@ namespace Lantedor.UnitSimulator.Entity
             {
                 m_externalApp.Kill();
             }
+            if (m_externalApp != null)
+            {
+                m_externalApp.Dispose();
+                m_externalApp = null;
+            }
         }
 
         private void InvokeMediaServerStatusChanged(MediaServerStatusEventArgs e)
@@ -144,6 +149,10 @@ namespace Lantedor.UnitSimulator.Entity
                 // The relative name is resolved against the process's current working directory.
                 if (File.Exists(fullPath))
                 {
+                    if (m_externalApp != null)
+                    {
+                        m_externalApp.Dispose();
+                    }
                     m_externalApp = new Process();
                     m_externalApp.StartInfo.FileName = fullPath;
                     m_externalApp.StartInfo.Arguments = "-d " + m_controlConnectionId;
