@@ -1,3 +1,4 @@
+using System.Linq;
 using Lantedor.UnitSimulator.Common.Http;
 using Lantedor.UnitSimulator.Http.Base;
 using Lantedor.UnitSimulator.Http.Commands;
@@ -173,55 +174,70 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                         switch (param[0])
                         {
                             case "VideoSignal":
-                                UnserializeEventStreamSingleParam(cgiParam, out subscribeVideoSignals, out unsubscribeVideoSignals);
+                                MergeEventStreamSingleParam(cgiParam, ref subscribeVideoSignals, ref unsubscribeVideoSignals);
                                 break;
 
                             case "TemperatureAlarm":
-                                UnserializeEventStreamSingleParam(cgiParam, out subscribeTemperatureAlarmEvents, out unsubscribeTemperatureAlarmEvents);
+                                MergeEventStreamSingleParam(cgiParam, ref subscribeTemperatureAlarmEvents, ref unsubscribeTemperatureAlarmEvents);
                                 break;
 
                             case "AudioAlarm":
-                                UnserializeEventStreamSingleParam(cgiParam, out subscribeAudioAlarmEvents, out unsubscribeAudioAlarmEvents);
+                                MergeEventStreamSingleParam(cgiParam, ref subscribeAudioAlarmEvents, ref unsubscribeAudioAlarmEvents);
                                 break;
 
                             case "Tampering":
-                                UnserializeEventStreamSingleParam(cgiParam, out subscribeTamperingEvents, out unsubscribeTamperingEvents);
+                                MergeEventStreamSingleParam(cgiParam, ref subscribeTamperingEvents, ref unsubscribeTamperingEvents);
                                 break;
 
                             case "InputPin":
-                                UnserializeEventStreamSingleParam(cgiParam, out subscribeInputPinEvents, out unsubscribeInputPinEvents);
+                                MergeEventStreamSingleParam(cgiParam, ref subscribeInputPinEvents, ref unsubscribeInputPinEvents);
                                 break;
 
                             case "MotionEvent":
-                                UnserializeEventStreamSingleParam(cgiParam, out subscribeMotionEvents, out unsubscribeMotionEvents);
+                                MergeEventStreamSingleParam(cgiParam, ref subscribeMotionEvents, ref unsubscribeMotionEvents);
                                 break;
 
                             case "VideoAnalyticsEvent":
-                                UnserializeEventStreamSingleParam(cgiParam, out subscribeVideoInputAnalyticsEvents, out unsubscribeVideoInputAnalyticsEvents);
+                                MergeEventStreamSingleParam(cgiParam, ref subscribeVideoInputAnalyticsEvents, ref unsubscribeVideoInputAnalyticsEvents);
                                 break;
 
                             case "CustomEvent":
-                                UnserializeEventStreamSingleParam(cgiParam, out subscribeCustomEvents, out unsubscribeCustomEvents);
+                                MergeEventStreamSingleParam(cgiParam, ref subscribeCustomEvents, ref unsubscribeCustomEvents);
                                 break;
 
                             case "SerialPortEvent":
-                                UnserializeEventStreamSingleParam(cgiParam, out subscribeSerialPortEvents, out unsubscribeSerialPortEvents);
+                                MergeEventStreamSingleParam(cgiParam, ref subscribeSerialPortEvents, ref unsubscribeSerialPortEvents);
                                 break;
 
                             case "PTZEvent":
-                                UnserializeEventStreamSingleParam(cgiParam, out subscribePTZEvents, out unsubscribePTZEvents);
+                                MergeEventStreamSingleParam(cgiParam, ref subscribePTZEvents, ref unsubscribePTZEvents);
                                 break;
 
                             case "StorageStatus":
-                                UnserializeEventStreamSingleParam(cgiParam, out subscribeStorageStatusEvent, out unsubscribeStorageStatusEvent);
+                                MergeEventStreamSingleParam(cgiParam, ref subscribeStorageStatusEvent, ref unsubscribeStorageStatusEvent);
                                 break;
 
                             case "StorageState":
-                                UnserializeEventStreamSingleParam(cgiParam, out subscribeStorageStateEvent, out unsubscribeStorageStateEvent);
+                                MergeEventStreamSingleParam(cgiParam, ref subscribeStorageStateEvent, ref unsubscribeStorageStateEvent);
                                 break;
                         }
                         break;
                 }
+        }
+
+        private void MergeEventStreamSingleParam(ParameterPair cgiParamPair, ref int[] subscribeEntities, ref int[] unsubscribeEntities)
+        {
+            int[] subscribe, unsubscribe;
+            UnserializeEventStreamSingleParam(cgiParamPair, out subscribe, out unsubscribe);
+            subscribeEntities = MergeEntities(subscribeEntities, subscribe);
+            unsubscribeEntities = MergeEntities(unsubscribeEntities, unsubscribe);
+        }
+
+        private static int[] MergeEntities(int[] existing, int[] added)
+        {
+            if (existing == null) return added;
+            if (added == null) return existing;
+            return existing.Concat(added).ToArray();
         }
 
         private void UnserializeEventStreamSingleParam(ParameterPair cgiParamPair, out int[] subscribeEntities, out int[] unsubscribeEntities)
