@@ -39,21 +39,35 @@ namespace Lantedor.UnitSimulator.Http.Cgi
             //
             // Extract params from query
             //
+            if (string.IsNullOrEmpty(url.Query))
+                return;
             string query = url.Query.Substring(1);
             var paramList = new ParameterPairList(query, "&");
             foreach (ParameterPair cgiParam in paramList)
                 switch (cgiParam.Parameter)
                 {
                     case "InputNumber":
-                        inputNumber = int.Parse(cgiParam.Value);
+                        if (!int.TryParse(cgiParam.Value, out inputNumber))
+                        {
+                            inputNumber = 0;
+                            return;
+                        }
                         break;
 
                     case "StreamNumber":
-                        streamNumber = int.Parse(cgiParam.Value);
+                        if (!int.TryParse(cgiParam.Value, out streamNumber))
+                        {
+                            inputNumber = 0;
+                            return;
+                        }
                         break;
 
                     case "FrameRate":
-                        frameRate = int.Parse(cgiParam.Value);
+                        if (!int.TryParse(cgiParam.Value, out frameRate))
+                        {
+                            inputNumber = 0;
+                            return;
+                        }
                         break;
                 }
         }
