@@ -46,7 +46,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
         public override void HandleRequest(HttpContext context)
         {
             int ptzNum;
-            var queryParams = new ParameterPairList(context.Request.Url.Query.Substring(1), "&");
+            var queryParams = new ParameterPairList(context.Request.Url.Query.TrimStart('?'), "&");
 
             ParameterPair ptzParam = queryParams.Find(PTZNUMBER_PARAMNAME);
             //Check method first and ptzNum parameter
@@ -154,6 +154,9 @@ namespace Lantedor.UnitSimulator.Http.Cgi
             catch (Exception ex)
             {
                 Log(string.Format("An error occured while handling a PTZ command : {0}.", ex.Message), ex.StackTrace, Common.LogArgumentSeverity.Error, ex);
+                context.Response.Status = HttpResponseStatusCodes.BadRequest;
+                context.Close();
+                return;
             }
 
             RaiseCommandReceived(cmd);
