@@ -65,16 +65,16 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                     lock (this)
                     {
                         sessionId = m_sessionIdSequence++;
-                    }
 
-                    if (m_streamToSessionIdMap.TryGetValue(command.InputNumber, out uint oldSessionId))
-                    {
-                        m_sessionIdToOutputMap.Remove(oldSessionId);
-                        m_streamToSessionIdMap.Remove(command.InputNumber);
-                    }
+                        if (m_streamToSessionIdMap.TryGetValue(command.InputNumber, out uint oldSessionId))
+                        {
+                            m_sessionIdToOutputMap.Remove(oldSessionId);
+                            m_streamToSessionIdMap.Remove(command.InputNumber);
+                        }
 
-                    m_sessionIdToOutputMap[sessionId] = command.InputNumber;
-                    m_streamToSessionIdMap[command.InputNumber] = sessionId;
+                        m_sessionIdToOutputMap[sessionId] = command.InputNumber;
+                        m_streamToSessionIdMap[command.InputNumber] = sessionId;
+                    }
 
                     Log(string.Format("rtpaudiodecode.cgi: start called on [{0}] to [{1}:{2}], sessionId is [{3}]", command.InputNumber, ipAddressString, dstPortString, sessionId));
 
@@ -88,7 +88,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                 }
                 else if (actionString == "keepalive")
                 {
-                    command.Action = RTPStreamCommand.ActionType.stop;
+                    command.Action = RTPStreamCommand.ActionType.keepalive;
                 }
                 else if (actionString == "sendkeyframe")
                 {
@@ -102,15 +102,18 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                 if (actionString != "start")
                 {
                     UInt32 sessionId = UInt32.Parse(sessionIdStr);
-                    command.InputNumber = m_sessionIdToOutputMap[sessionId];
+                    lock (this)
+                    {
+                        command.InputNumber = m_sessionIdToOutputMap[sessionId];
+
+                        if (actionString == "stop")
+                        {
+                            m_sessionIdToOutputMap.Remove(sessionId);
+                            m_streamToSessionIdMap.Remove(command.InputNumber);
+                        }
+                    }
 
                     Log(string.Format("rtpaudiodecode.cgi: [{0}] called on [{1}], sessionId is [{2}]", actionString, command.InputNumber, sessionIdStr));
-
-                    if (actionString == "stop")
-                    {
-                        m_sessionIdToOutputMap.Remove(sessionId);
-                        m_streamToSessionIdMap.Remove(command.InputNumber);
-                    }
 
                     context.Response.Status = HttpResponseStatusCodes.OK;
                 }

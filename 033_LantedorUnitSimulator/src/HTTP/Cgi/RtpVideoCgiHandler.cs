@@ -90,7 +90,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                 }
                 else if (action == "keepalive")
                 {
-                    cmd.Action = RTPStreamCommand.ActionType.stop;
+                    cmd.Action = RTPStreamCommand.ActionType.keepalive;
                 }
                 else if (action == "sendkeyframe")
                 {

@@ -85,7 +85,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                 }
                 else if (action == "keepalive")
                 {
-                    command.Action = RTPStreamCommand.ActionType.stop;
+                    command.Action = RTPStreamCommand.ActionType.keepalive;
                 }
                 else if (action == "sendkeyframe")
                 {
