@@ -67,16 +67,19 @@ namespace Lantedor.UnitSimulator.Http.Cgi
 
                     String stream = String.Format("{0}/{1}/{2}", inputNumber, codec, streamNumber);
 
-                    UInt32 existingSessionId;
-                    if (m_streamToSessionIdMap.TryGetValue(stream, out existingSessionId))
+                    lock (this)
                     {
-                        //Remove the existing stream to ensure we restart it.
-                        m_sessionIdToStreamMap.Remove(existingSessionId);
-                        m_streamToSessionIdMap.Remove(stream);
-                    }
+                        UInt32 existingSessionId;
+                        if (m_streamToSessionIdMap.TryGetValue(stream, out existingSessionId))
+                        {
+                            //Remove the existing stream to ensure we restart it.
+                            m_sessionIdToStreamMap.Remove(existingSessionId);
+                            m_streamToSessionIdMap.Remove(stream);
+                        }
 
-                    m_sessionIdToStreamMap[newSessionId] = stream;
-                    m_streamToSessionIdMap[stream] = newSessionId;
+                        m_sessionIdToStreamMap[newSessionId] = stream;
+                        m_streamToSessionIdMap[stream] = newSessionId;
+                    }
 
                     Log($"rtpvideo.cgi: start called on [{stream}] to [{ipAddress}:{dstPort}], sessionId is [{newSessionId}]", LogArgumentSeverity.Trace);
 
@@ -107,7 +110,11 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                 {
                     UInt32 parsedSessionId = UInt32.Parse(sessionId);
 
-                    String existingStream = m_sessionIdToStreamMap[parsedSessionId];
+                    String existingStream;
+                    lock (this)
+                    {
+                        existingStream = m_sessionIdToStreamMap[parsedSessionId];
+                    }
 
                     Log($"rtpvideo.cgi: [{action}] called on [{existingStream}], sessionId is [{sessionId}]", LogArgumentSeverity.Trace);
 
@@ -133,8 +140,11 @@ namespace Lantedor.UnitSimulator.Http.Cgi
 
                     if (action == "stop")
                     {
-                        m_sessionIdToStreamMap.Remove(parsedSessionId);
-                        m_streamToSessionIdMap.Remove(existingStream);
+                        lock (this)
+                        {
+                            m_sessionIdToStreamMap.Remove(parsedSessionId);
+                            m_streamToSessionIdMap.Remove(existingStream);
+                        }
 
                     }
 
