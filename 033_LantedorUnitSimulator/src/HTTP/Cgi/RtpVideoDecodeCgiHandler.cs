@@ -62,16 +62,16 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                     lock (this)
                     {
                         sessionId = m_sessionIdSequence++;
-                    }
 
-                    if (m_streamToSessionIdMap.TryGetValue(command.InputNumber, out uint oldSessionId))
-                    {
-                        m_sessionIdToOutputMap.Remove(oldSessionId);
-                        m_streamToSessionIdMap.Remove(command.InputNumber);
-                    }
+                        if (m_streamToSessionIdMap.TryGetValue(command.InputNumber, out uint oldSessionId))
+                        {
+                            m_sessionIdToOutputMap.Remove(oldSessionId);
+                            m_streamToSessionIdMap.Remove(command.InputNumber);
+                        }
 
-                    m_sessionIdToOutputMap[sessionId] = command.InputNumber;
-                    m_streamToSessionIdMap[command.InputNumber] = sessionId;
+                        m_sessionIdToOutputMap[sessionId] = command.InputNumber;
+                        m_streamToSessionIdMap[command.InputNumber] = sessionId;
+                    }
 
                     Log(string.Format("rtpvideodecode.cgi: start called on [{0}] to [{1}:{2}], sessionId is [{3}]", command.InputNumber, ipAddressString, dstPortString, sessionId));
 
@@ -100,14 +100,17 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                 {
                     string sessionIdStr = paramList.GetParamValue("SessionId");
                     UInt32 sessionId = UInt32.Parse(sessionIdStr);
-                    command.InputNumber = m_sessionIdToOutputMap[sessionId];
-
-                    Log(string.Format("rtpvideodecode.cgi: [{0}] called on [{1}], sessionId is [{2}]", action, command.InputNumber, sessionIdStr));
-
-                    if (action == "stop")
+                    lock (this)
                     {
-                        m_sessionIdToOutputMap.Remove(sessionId);
-                        m_streamToSessionIdMap.Remove(command.InputNumber);
+                        command.InputNumber = m_sessionIdToOutputMap[sessionId];
+
+                        Log(string.Format("rtpvideodecode.cgi: [{0}] called on [{1}], sessionId is [{2}]", action, command.InputNumber, sessionIdStr));
+
+                        if (action == "stop")
+                        {
+                            m_sessionIdToOutputMap.Remove(sessionId);
+                            m_streamToSessionIdMap.Remove(command.InputNumber);
+                        }
                     }
 
                     context.Response.Status = HttpResponseStatusCodes.OK;
