@@ -22,7 +22,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
 
         public override void HandleRequest(HttpContext context)
         {
-            ParameterPairList paramList = new ParameterPairList(context.Request.Url.Query.Substring(1), "&");
+            ParameterPairList paramList = new ParameterPairList(context.Request.Url.Query.TrimStart('?'), "&");
             string actionString = paramList.GetParamValue("Action");
             string outputNumberString = paramList.GetParamValue("OutputNumber");
             string codecString = paramList.GetParamValue("Codec");

@@ -22,7 +22,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
 
         public override void HandleRequest(HttpContext context)
         {
-            var queryParams = new ParameterPairList(context.Request.Url.Query.Substring(1), "&");
+            var queryParams = new ParameterPairList(context.Request.Url.Query.TrimStart('?'), "&");
 
             string action = queryParams.GetParamValue("Action");
             string inputNumber = queryParams.GetParamValue("InputNumber");

@@ -23,7 +23,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
         public override void HandleRequest(HttpContext context)
         {
             context.Response.Status = HttpResponseStatusCodes.ServiceUnavailable;
-            ParameterPairList paramList = new ParameterPairList(context.Request.Url.Query.Substring(1), "&");
+            ParameterPairList paramList = new ParameterPairList(context.Request.Url.Query.TrimStart('?'), "&");
             string action = paramList.GetParamValue("Action");
             try
             {

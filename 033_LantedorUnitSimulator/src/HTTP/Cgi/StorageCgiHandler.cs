@@ -18,7 +18,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
 
         public override void HandleRequest(HttpContext context)
         {
-            var queryParams = new ParameterPairList(context.Request.Url.Query.Substring(1), "&");
+            var queryParams = new ParameterPairList(context.Request.Url.Query.TrimStart('?'), "&");
 
             String reqParam = queryParams.GetParamValue("req");
             String body = context.Request.Body;
