@@ -15,13 +15,13 @@ namespace Lantedor.UnitSimulator.Http.Cgi
 
         public override void HandleRequest(HttpContext context)
         {
-            var queryParams = new ParameterPairList(context.Request.Url.Query.Substring(1), "&");
-
-            String commandParam = queryParams.GetParamValue("Command");
-            String body = context.Request.Body;
-
             try
             {
+                var queryParams = new ParameterPairList(context.Request.Url.Query.Substring(1), "&");
+
+                String commandParam = queryParams.GetParamValue("Command");
+                String body = context.Request.Body;
+
                 if (Enum.IsDefined(typeof(StorageRecordingControlCommand.CommandType), commandParam))
                 {
                     StorageRecordingControlCommand cmd = new StorageRecordingControlCommand(context);
@@ -37,6 +37,11 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                     cmd.Type = (StorageDeviceControlCommand.CommandType)Enum.Parse(typeof(StorageDeviceControlCommand.CommandType), commandParam);
                     cmd.DeviceNum = Int32.Parse(queryParams.GetParamValue("StorageDeviceNum"));
                     RaiseCommandReceived(cmd);
+                }
+                else
+                {
+                    context.Response.Status = HttpResponseStatusCodes.BadRequest;
+                    context.Close();
                 }
             }
             catch (Exception)
