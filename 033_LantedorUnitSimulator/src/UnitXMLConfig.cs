@@ -267,7 +267,7 @@ namespace Lantedor.UnitSimulator
 
         public Parity GetSerialPortParity(int serialPortNumber)
         {
-            return (Parity) System.Enum.Parse(typeof(Parity), GetValue(string.Format("SerialPort.{0}.Parity", serialPortNumber)), true);
+            return (Parity) System.Enum.Parse(typeof(Parity), GetValue(string.Format("SerialPort.{0}.Parity", serialPortNumber), Parity.None.ToString()), true);
         }
 
         public string GetStorageCodec(int videoInputNumber)
