@@ -287,11 +287,15 @@ namespace Lantedor.UnitSimulator.Utilities
         /// <summary> Release the resources held by this class. </summary>
         public static void Cleanup()
         {
-            // Releases the frames of every cached archive, whichever source loaded it; the
-            // dictionary entries are not removed.
-            foreach (CachedArchive cachedArchive in s_archivesDictionary.Values)
+            // Releases the frames of every cached archive, whichever source loaded it, and
+            // removes its dictionary entry so a later open reads the file again.
+            foreach (string key in s_archivesDictionary.Keys)
             {
-                cachedArchive.Dispose();
+                CachedArchive cachedArchive;
+                if (s_archivesDictionary.TryRemove(key, out cachedArchive))
+                {
+                    cachedArchive.Dispose();
+                }
             }
         }
 
