@@ -105,12 +105,21 @@ namespace Lantedor.UnitSimulator.Common.Rtsp
 
                     var buffer = message.ToByteArray();
 
+                    var sendChannel = m_workingCommunicationChannel;
+
                     AsyncCallback sendCallback = asyncResult =>
                     {
-                        m_workingCommunicationChannel.EndSend(asyncResult);
+                        try
+                        {
+                            sendChannel.EndSend(asyncResult);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.TraceWarning(ex, "SendMessage : HTTP message failed");
+                        }
                     };
 
-                    m_workingCommunicationChannel.BeginSend(buffer, 0, buffer.Length, sendCallback, null);
+                    sendChannel.BeginSend(buffer, 0, buffer.Length, sendCallback, null);
                 }
             }
             catch (Exception ex)
@@ -367,7 +376,7 @@ namespace Lantedor.UnitSimulator.Common.Rtsp
             response.Version = new Http.HttpVersion(1, 0);
             response.Header.AddHeaderField(new HttpHeaderField("Server", "Lantedor Server"));
             response.Header.AddHeaderField(new HttpHeaderField("Connection", "close"));
-            response.Header.AddHeaderField(new HttpHeaderField("Date", DateTime.Now.ToString(System.Globalization.DateTimeFormatInfo.CurrentInfo.RFC1123Pattern)));
+            response.Header.AddHeaderField(new HttpHeaderField("Date", DateTime.UtcNow.ToString(System.Globalization.DateTimeFormatInfo.CurrentInfo.RFC1123Pattern)));
             response.Header.AddHeaderField(new HttpHeaderField("Cache-Control", "no-store"));
             response.Header.AddHeaderField(new HttpHeaderField("Content-Type", "application/x-rtsp-tunnelled"));
 
