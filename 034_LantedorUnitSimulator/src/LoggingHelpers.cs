@@ -219,7 +219,9 @@ namespace Lantedor.UnitSimulator
                     if (s_CurrentLogFileLength > LoggingHelpers.MaxLogFileLength)
                     {
                         s_CurrentLogFileLength = 0;
-                        DateToUseInLogFileName = System.DateTime.UtcNow;
+                        var nextDate = System.DateTime.UtcNow;
+                        var minimumNextDate = DateToUseInLogFileName.AddMinutes(1);
+                        DateToUseInLogFileName = nextDate > minimumNextDate ? nextDate : minimumNextDate;
                     }
                 }
             }
