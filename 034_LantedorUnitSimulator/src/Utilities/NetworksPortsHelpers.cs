@@ -99,7 +99,13 @@ namespace Lantedor.UnitSimulator.Utilities
 
                 // Returns the free port and moves the cursor one past it, so the next seek starts
                 // beyond it.
-                return currentPort++;
+                UInt16 foundPort = currentPort;
+                if (++currentPort > maxValue)
+                {
+                    currentPort = minValue;
+                }
+
+                return foundPort;
             }
         }
     }
