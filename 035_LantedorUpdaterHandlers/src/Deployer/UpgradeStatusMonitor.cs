@@ -281,6 +281,8 @@ namespace Lantedor.Updater.Handlers.Deployer
             if (!File.Exists(contextFile))
             {
                 // The context file disappeared but we completed the upgrade, we can't signal the event
+                File.Delete(statusFile);
+                ClearMonitoring();
                 return;
             }
 
