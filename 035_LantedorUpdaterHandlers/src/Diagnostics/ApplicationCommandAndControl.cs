@@ -60,12 +60,14 @@ namespace Lantedor.Updater.Handlers.Diagnostics
             if (LaunchApplication(application, result, userToken) == false)
                 return result;
 
-            Process process = GetProcess(application, result);
-            if (process == null)
-                return result;
+            using (Process process = GetProcess(application, result))
+            {
+                if (process == null)
+                    return result;
 
-            if (WaitForGreetings(process, result) == false)
-                return result;
+                if (WaitForGreetings(process, result) == false)
+                    return result;
+            }
 
             m_reconnectedApplication.ProcessId = application.ProcessId;
 
@@ -144,16 +146,19 @@ namespace Lantedor.Updater.Handlers.Diagnostics
                 return true;
             }
 
-            bool processExited = processToWaitFor.WaitForExit((int) duration.TotalMilliseconds);
-            if (processExited && UpdaterServiceConfiguration.IsInSystemTesting() == false)
+            using (processToWaitFor)
             {
-                // Leave time for the OS to proceed to the termination of the process (files handle liberation, for instance.)
-                Thread.Sleep(5000);
-            }
+                bool processExited = processToWaitFor.WaitForExit((int) duration.TotalMilliseconds);
+                if (processExited && UpdaterServiceConfiguration.IsInSystemTesting() == false)
+                {
+                    // Leave time for the OS to proceed to the termination of the process (files handle liberation, for instance.)
+                    Thread.Sleep(5000);
+                }
 
-            // Be sure to get live answer.
-            processToWaitFor.Refresh();
-            return processToWaitFor.HasExited;
+                // Be sure to get live answer.
+                processToWaitFor.Refresh();
+                return processToWaitFor.HasExited;
+            }
         }
 
         private Result StopApplication(Application application)
@@ -182,7 +187,10 @@ namespace Lantedor.Updater.Handlers.Diagnostics
             {
                 try
                 {
-                    Process.GetProcessById(application.ProcessId).Kill();
+                    using (Process processToKill = Process.GetProcessById(application.ProcessId))
+                    {
+                        processToKill.Kill();
+                    }
 
                     if (WaitForProcessToShutdown(application.ProcessId, m_applicationExitTimeout) == false)
                     {
