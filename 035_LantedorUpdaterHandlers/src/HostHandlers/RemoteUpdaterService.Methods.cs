@@ -264,6 +264,7 @@ namespace Lantedor.Updater.Handlers.HostHandlers
                     // Recording this instance as the successor lets a later TakeOver against the
                     // same instance reach here.
                     remoteUpdaterService.ReconnectedInstance = this;
+                    existingRemoteUpdaterService.ReconnectedInstance = this;
 
                     if (null != m_currentAsyncOperation)
                     {
@@ -447,11 +448,17 @@ namespace Lantedor.Updater.Handlers.HostHandlers
         {
             // Moves the operation rather than sharing it, so both instances recompute IsUpgrading.
             // The old instance drops to false, and its later disconnects are raised.
-            m_currentAsyncOperation = existingRemoteUpdaterService.m_currentAsyncOperation;
-            existingRemoteUpdaterService.m_currentAsyncOperation = null;
+            lock (m_currentAsyncOperationSyncRoot)
+            {
+                lock (existingRemoteUpdaterService.m_currentAsyncOperationSyncRoot)
+                {
+                    m_currentAsyncOperation = existingRemoteUpdaterService.m_currentAsyncOperation;
+                    existingRemoteUpdaterService.m_currentAsyncOperation = null;
 
-            SetIsUpgrading();
-            existingRemoteUpdaterService.SetIsUpgrading();
+                    SetIsUpgrading();
+                    existingRemoteUpdaterService.SetIsUpgrading();
+                }
+            }
         }
 
         /// <summary>
