@@ -186,7 +186,7 @@ namespace Lantedor.Updater.Handlers.Management.Manifests.Inventory
             {
                 Logger.Instance.WriteError(e);
                 result.Succeeded = false;
-                result.Failure = Shared.Enumerations.Failure.HostAuthenticationProblem;
+                result.Failure = Shared.Enumerations.Failure.IOError;
             }
             catch (Exception e)
             {
