@@ -29,9 +29,10 @@ namespace Lantedor.Updater.Handlers.Management.Manifests.Inventory
             m_inventoryRequestAsyncState = new InventoryRequestAsyncState
             {
                 RemoteUpdaterService = remoteUpdaterService,
-                BeginSendAsyncResult = remoteInventoryRequestBeginExecuteAsyncResult,
-                BeginInventoryAsyncResult = remoteUpdaterService.BeginInventoryRequest(manifest, EndInventoryRequestCallback, null)
+                BeginSendAsyncResult = remoteInventoryRequestBeginExecuteAsyncResult
             };
+            m_inventoryRequestAsyncState.BeginInventoryAsyncResult =
+                remoteUpdaterService.BeginInventoryRequest(manifest, EndInventoryRequestCallback, null);
 
             return remoteInventoryRequestBeginExecuteAsyncResult;
         }
@@ -86,6 +87,9 @@ namespace Lantedor.Updater.Handlers.Management.Manifests.Inventory
             }
             catch (NullReferenceException)
             {
+                m_result.Succeeded = false;
+                m_result.Failure = Shared.Enumerations.Failure.Unknown;
+                m_inventoryRequestAsyncState.BeginSendAsyncResult.Complete();
             }
             finally
             {
