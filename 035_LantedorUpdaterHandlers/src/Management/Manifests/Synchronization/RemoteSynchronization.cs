@@ -38,16 +38,23 @@ namespace Lantedor.Updater.Handlers.Management.Manifests.Synchronization
             m_requestAsyncState = new SynchronizationRequestAsyncState
                 {
                     RemoteUpdaterService = remoteUpdaterService,
-                    BeginSendAsyncResult = asyncResult,
-                    BeginSynchronizationAsyncResult = remoteUpdaterService.BeginSynchronizationRequest(manifest, EndSynchronizationRequestCallback, null)
+                    BeginSendAsyncResult = asyncResult
                 };
+            m_requestAsyncState.BeginSynchronizationAsyncResult = remoteUpdaterService.BeginSynchronizationRequest(manifest, EndSynchronizationRequestCallback, null);
             return asyncResult;
         }
 
         public SynchronizationResult EndSend(IAsyncResult asyncResult)
         {
-            asyncResult.AsyncWaitHandle.WaitOne();
-            return m_result;
+            try
+            {
+                asyncResult.AsyncWaitHandle.WaitOne();
+                return m_result;
+            }
+            finally
+            {
+                ((IDisposable)asyncResult).Dispose();
+            }
         }
 
         #endregion
