@@ -299,7 +299,7 @@ namespace Lantedor.Updater.Handlers.Management.Pairing
                 return;
             lock (m_expiryTimerSyncRoot)
             {
-                if (m_timerStarted)
+                if (m_timerStarted || m_disposed)
                     return;
 
                 lock (m_unidentifiedHostsSyncRoot)
