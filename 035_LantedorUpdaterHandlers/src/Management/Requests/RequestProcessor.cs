@@ -17,6 +17,10 @@ namespace Lantedor.Updater.Handlers.Management.Requests
 
         private readonly Timer m_pingTimer;
 
+        private readonly object m_pingLock = new object();
+
+        private bool m_pingActive;
+
         /// <summary>
         ///     Initializes a new instance of the <see cref="RequestProcessor" /> class.
         /// </summary>
@@ -155,7 +159,11 @@ namespace Lantedor.Updater.Handlers.Management.Requests
         /// </summary>
         protected void StartPing()
         {
-            m_pingTimer.Change(PingInterval, TimeSpan.FromMilliseconds(-1));
+            lock (m_pingLock)
+            {
+                m_pingActive = true;
+                m_pingTimer.Change(PingInterval, TimeSpan.FromMilliseconds(-1));
+            }
         }
 
         /// <summary>
@@ -165,7 +173,11 @@ namespace Lantedor.Updater.Handlers.Management.Requests
         {
             try
             {
-                m_pingTimer.Change(-1, -1);
+                lock (m_pingLock)
+                {
+                    m_pingActive = false;
+                    m_pingTimer.Change(-1, -1);
+                }
             }
             catch (Exception e)
             {
@@ -178,7 +190,11 @@ namespace Lantedor.Updater.Handlers.Management.Requests
         /// </summary>
         private void PingPatroller()
         {
-            StopPing();
+            lock (m_pingLock)
+            {
+                if (!m_pingActive)
+                    return;
+            }
 
             try
             {
@@ -193,7 +209,11 @@ namespace Lantedor.Updater.Handlers.Management.Requests
             }
             finally
             {
-                StartPing();
+                lock (m_pingLock)
+                {
+                    if (m_pingActive)
+                        StartPing();
+                }
             }
         }
     }
