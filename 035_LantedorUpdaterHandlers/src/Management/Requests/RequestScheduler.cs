@@ -199,6 +199,7 @@ namespace Lantedor.Updater.Handlers.Management.Requests
                             Logger.Instance.WriteInfo(TraceSourceType.UpdateHandlerRequest, string.Format("--> Processing {0}.", mobileSharpRequest.GetType().Name));
                             m_currentProcessor = m_requestProcessorFactory.Get(mobileSharpRequest);
                             m_currentProcessor.RequestProcessed += OnProcessorRequestProcessed;
+                            m_canProcessRequestEvent.Reset();
                             m_currentProcessor.Execute(mobileSharpRequest);
                             m_canProcessRequestEvent.WaitOne();
                         }
@@ -220,6 +221,9 @@ namespace Lantedor.Updater.Handlers.Management.Requests
                 }
             }
             catch (ThreadAbortException)
+            {
+            }
+            catch (ObjectDisposedException)
             {
             }
         }
