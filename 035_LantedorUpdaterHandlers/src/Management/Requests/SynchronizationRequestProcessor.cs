@@ -207,7 +207,7 @@ namespace Lantedor.Updater.Handlers.Management.Requests
             {
                 if(!m_outdatedFiles.Contains(downloadResult.UpdateFile))
                 {
-                    return false;
+                    return true;
                 }
 
                 // Remove from the list of desired downloads and check whether we're done.
