@@ -247,6 +247,7 @@ namespace Lantedor.Updater.Handlers.Net
                 Logger.Instance.WriteError(TraceSourceType.KeyHandler, string.Format("The discovery server faulted. It will be started again in {0} sec. Error will be displayed only once.", DiscoveryRestartedInterval.TotalSeconds));
             }
 
+            StopDiscoveryServer();
             PostponeStartDiscoveryServerAsync();
         }
 
