@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Lantedor.Updater.Shared.Communication.DataContracts;
@@ -14,7 +15,7 @@ namespace Lantedor.Updater.Handlers.Services
     {
         #region Fields
         private readonly ProviderProxy m_providerProxy;
-        private DownloadResult m_downloadResult;
+        private readonly Dictionary<IAsyncResult, DownloadResult> m_downloadResults = new Dictionary<IAsyncResult, DownloadResult>();
         #endregion
 
         #region Constructor
@@ -39,7 +40,10 @@ namespace Lantedor.Updater.Handlers.Services
 
             try
             {
-                m_downloadResult = downloader.Result;
+                lock (m_downloadResults)
+                {
+                    m_downloadResults[downloader.AsyncResult] = downloader.Result;
+                }
                 downloader.AsyncResult.Complete();
             }
             finally
@@ -75,7 +79,13 @@ namespace Lantedor.Updater.Handlers.Services
         {
             asyncResult.AsyncWaitHandle.WaitOne();
 
-            return m_downloadResult;
+            DownloadResult result;
+            lock (m_downloadResults)
+            {
+                m_downloadResults.TryGetValue(asyncResult, out result);
+                m_downloadResults.Remove(asyncResult);
+            }
+            return result;
         }
 
         #endregion
