@@ -88,7 +88,10 @@ namespace Lantedor.Updater.Handlers.Services
                 return;
             }
 
-            CloseFile();
+            lock (m_instanceSyncRoot)
+            {
+                CloseFile();
+            }
 
             m_providerProxy.Disconnected -= OnProviderProxyDisconnected;
             m_providerProxy.FileResponseReceived -= OnProviderProxyFileResponseReceived;
