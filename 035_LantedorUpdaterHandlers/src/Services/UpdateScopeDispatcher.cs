@@ -148,7 +148,7 @@ namespace Lantedor.Updater.Handlers.Services
                     // When the newly added scope was not merged, the element that was
                     // in first position when the dispatcher was blocked must not be truncated.
                     // It is unique thanks to the guaranteed ordering of the scopes collection.
-                    if (m_scopes.Count + 1 == MaximumScopesInQueue)
+                    if (m_scopes.Count > MaximumScopesInQueue)
                         m_scopes.RemoveFirst();
                 }
             }
@@ -229,7 +229,14 @@ namespace Lantedor.Updater.Handlers.Services
             {
                 LogEndOfProcess(updateScope);
 
-                m_canProcessNextScopeEvent.Set();
+                try
+                {
+                    m_canProcessNextScopeEvent.Set();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Dispatcher already deregistered: the event has been closed.
+                }
                 ((IDisposable)asyncResult).Dispose();
             }
         }
