@@ -367,7 +367,10 @@ namespace Lantedor.Updater.Handlers.Services
 
                 // No longer paired, nothing to send
                 if (!m_pairingProxy.IsConnected)
+                {
+                    CompleteDownload(Failure.ProxyNotPaired);
                     return;
+                }
 
                 // Reset the timer
                 ReinitiateRequestTimer();
