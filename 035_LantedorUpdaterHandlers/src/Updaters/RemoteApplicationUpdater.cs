@@ -274,11 +274,19 @@ namespace Lantedor.Updater.Handlers.Updaters
             }
                 try
                 {
-                    Result result = state.Request.EndSend(asyncResult);
+                    Result result = null;
+                    try
+                    {
+                        result = state.Request.EndSend(asyncResult);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Instance.WriteError(ex.Message);
+                    }
 
                     if (result == null)
                     {
-                        return;
+                        result = Result.BuildDisconnectedFailure();
                     }
 
                     string resultMessage = result.Succeeded ? "Success" : string.Format("Error [{0}]", result.Failure);
@@ -299,6 +307,7 @@ namespace Lantedor.Updater.Handlers.Updaters
                         if (m_rollbackRequests.Contains(state.Request))
                         {
                             m_rollbackRequests.Remove(state.Request);
+                            state.Request.Dispose();
                         }
 
                         completed = m_rollbackRequests.Count == 0;
@@ -330,11 +339,19 @@ namespace Lantedor.Updater.Handlers.Updaters
             try
             {
 
-                Result result = state.Request.EndSend(asyncResult);
+                Result result = null;
+                try
+                {
+                    result = state.Request.EndSend(asyncResult);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Instance.WriteError(ex.Message);
+                }
 
                 if (result == null)
                 {
-                    return;
+                    result = Result.BuildDisconnectedFailure();
                 }
 
                 string resultMessage = result.Succeeded ? "Success" : string.Format("Error [{0}]", result.Failure);
@@ -361,6 +378,7 @@ namespace Lantedor.Updater.Handlers.Updaters
                     if (m_remoteUpdateRequests.Contains(state.Request))
                     {
                         m_remoteUpdateRequests.Remove(state.Request);
+                        state.Request.Dispose();
                     }
 
                     completed = m_remoteUpdateRequests.Count == 0;
