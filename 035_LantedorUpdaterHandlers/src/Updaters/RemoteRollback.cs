@@ -73,9 +73,9 @@ namespace Lantedor.Updater.Handlers.Updaters
             var asyncResult = new Shared.Threading.AsyncResult(asyncCallback, state);
             m_rollbackRequestAsyncState = new RollbackRequestAsyncState
                 {
-                    BeginSendAsyncResult = asyncResult,
-                    BeginRollbackRequestAsyncResult = m_remoteUpdaterService.BeginRollbackRequest(targetContext, EndSendCallback, null)
+                    BeginSendAsyncResult = asyncResult
                 };
+            m_rollbackRequestAsyncState.BeginRollbackRequestAsyncResult = m_remoteUpdaterService.BeginRollbackRequest(targetContext, EndSendCallback, null);
             return asyncResult;
         }
 
