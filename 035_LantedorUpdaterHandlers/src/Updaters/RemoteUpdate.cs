@@ -43,9 +43,9 @@ namespace Lantedor.Updater.Handlers.Updaters
       var asyncResult = new AsyncResult(asyncCallback, state);
       m_updateRequestAsyncState = new UpdateRequestAsyncState
       {
-        BeginSendAsyncResult = asyncResult,
-        BeginUpdateRequestAsyncResult = m_remoteUpdaterService.BeginUpdateRequest(context, EndUpdateRequestCallback, null)
+        BeginSendAsyncResult = asyncResult
       };
+      m_updateRequestAsyncState.BeginUpdateRequestAsyncResult = m_remoteUpdaterService.BeginUpdateRequest(context, EndUpdateRequestCallback, null);
 
       return asyncResult;
     }
@@ -94,6 +94,9 @@ namespace Lantedor.Updater.Handlers.Updaters
           {
             if (transaction == null)
             {
+              m_result.ResultState = Result.State.Error;
+              m_result.Failure = Failure.Unknown;
+              m_updateRequestAsyncState.BeginSendAsyncResult.Complete();
               return;
             }
 
