@@ -67,11 +67,11 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
             if (CameraOrientations.Length != associations.CameraOrientations.Length)
                 return false;
 
-            // Membership uses each element's Equals and ignores order, so a collection holding A
+            // Occurrence counts use each element's Equals and ignore order, so a collection holding A
             // then B equals one holding B then A.
             foreach (var item in associations.CameraOrientations)
             {
-                if (!CameraOrientations.Contains(item))
+                if (CameraOrientations.Count(o => object.Equals(o, item)) != associations.CameraOrientations.Count(o => object.Equals(o, item)))
                     return false;
             }
 
