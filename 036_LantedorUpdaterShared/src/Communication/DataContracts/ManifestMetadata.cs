@@ -232,7 +232,8 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
                            CanBeRemoved = CanBeRemoved,
                            PackageName = PackageName,
                            RequirePermission = RequirePermission,
-                           UpdateType = UpdateType
+                           UpdateType = UpdateType,
+                           WebUpdateUrl = WebUpdateUrl
                        };
         }
 
@@ -272,7 +273,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
         {
             // XORs the hash codes of the four fields that Equals compares; PackageName and
             // ApplicationVersion must be non-null, or this call throws.
-            return PackageName.GetHashCode() ^ ApplicationType.GetHashCode() ^ UpdateType.GetHashCode() ^ ApplicationVersion.GetHashCode();
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(PackageName) ^ ApplicationType.GetHashCode() ^ UpdateType.GetHashCode() ^ StringComparer.CurrentCultureIgnoreCase.GetHashCode(ApplicationVersion);
         }
 
         /// <summary>
