@@ -10,6 +10,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts.Notifications
         /// <summary>
         /// Name of the file being reverted.
         /// </summary>
+        [DataMember(Name = "FileName")]
         public string FileName 
         {
             get;
@@ -19,6 +20,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts.Notifications
         /// <summary>
         /// Number of file already reverted.
         /// </summary>
+        [DataMember(Name = "NumberOfFiles")]
         public uint NumberOfFiles 
         {
             get;
@@ -35,6 +37,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts.Notifications
         /// <summary>
         /// Total number of file to revert.
         /// </summary>
+        [DataMember(Name = "TotalNumberOfFiles")]
         public uint TotalNumberOfFiles
         {
             get;
