@@ -201,6 +201,11 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
                 return false;
             }
 
+            if (ReferenceEquals(host, this))
+            {
+                return true;
+            }
+
             if (host.PatrollerApplication == null || PatrollerApplication == null)
             {
                 return false;
