@@ -242,7 +242,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
         /// </returns>
         public override int GetHashCode()
         {
-            return RelativeFilePath.ToLowerInvariant().GetHashCode() ^ ApplicationVersion.GetHashCode();
+            return RelativeFilePath.ToLowerInvariant().GetHashCode() ^ StringComparer.CurrentCultureIgnoreCase.GetHashCode(ApplicationVersion);
         }
 
         public bool IsFileValid(FileInfo otherFileInfo)
@@ -283,7 +283,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
 
         public override string ToString()
         {
-            return string.Format("{0} {1}", m_fileInfo.Name, Hash);
+            return string.Format("{0} {1}", m_fileInfo.Name, BitConverter.ToString(Hash ?? new byte[0]));
         }
 
         private static byte[] ComputeHash(FileSystemInfo file)
