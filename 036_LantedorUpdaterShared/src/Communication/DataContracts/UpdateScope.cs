@@ -191,6 +191,11 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
         public Manifest GetManifest(Host host)
         {
             Application application = host.GetApplication(ApplicationType);
+            if (application == null)
+            {
+                return null;
+            }
+
             return GetManifest(application.Version);
         }
 
@@ -208,7 +213,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
                 return false;
             }
 
-            return GetManifest(application.Version) != null;
+            return m_manifests.Any(m => string.Equals(m.Metadata.ApplicationVersion, application.Version, StringComparison.OrdinalIgnoreCase));
         }
 
         public bool IsAuthorized(Host host)
