@@ -60,9 +60,6 @@ namespace Lantedor.Updater.Shared.Diagnostics
         {
             lock (LogArchiver.FileSyncRoot)
             {
-                // Delete old archived log
-                DeleteOldestLogs(Path.GetFileName(fileInfo.FullName), logsFolder);
-
                 // Date'n'Time Stamp
                 var now = DateTime.Now;
 
@@ -77,12 +74,15 @@ namespace Lantedor.Updater.Shared.Diagnostics
                     fileInfo.CopyTo(archiveName);
 
                     // Delete old log, to allow to start a new one
-                    fileInfo.Delete();
+                    LogArchiver.DeleteArchivedLog(fileInfo);
                 }
                 else
                 {
                     LogArchiver.MergeLogIntoArchive(fileInfo, archiveName);
                 }
+
+                // Delete old archived log, the new archive included in the count
+                DeleteOldestLogs(Path.GetFileName(fileInfo.FullName), logsFolder);
 
                 // Update the fileinfo
                 fileInfo.Refresh();
@@ -98,7 +98,7 @@ namespace Lantedor.Updater.Shared.Diagnostics
             lock (LogArchiver.FileSyncRoot)
             {
                 // Take all archive files
-                var archives = Directory.GetFiles(logsFolder, LogArchiver.PrefixArchive + "*.log").Where(f => f.IndexOf(filename, StringComparison.CurrentCultureIgnoreCase) != -1).ToList();
+                var archives = Directory.GetFiles(logsFolder, LogArchiver.PrefixArchive + "*.log").Where(f => Path.GetFileName(f).Length == LogArchiver.PrefixArchive.Length + 16 + filename.Length && Path.GetFileName(f).EndsWith("_" + filename, StringComparison.CurrentCultureIgnoreCase)).ToList();
 
                 // Don't delete when the maximum isn't reached yet
                 if (archives.Count < LogArchiver.MaxArchiveCount)
@@ -165,14 +165,23 @@ namespace Lantedor.Updater.Shared.Diagnostics
                         writer.WriteLine(reader.ReadLine());
                 }
 
-                try
-                {
-                    // Delete old log, to allow to start a new one
-                    fileInfo.Delete();
-                }
-                catch
-                {
-                }
+                // Delete old log, to allow to start a new one
+                LogArchiver.DeleteArchivedLog(fileInfo);
+            }
+        }
+
+        private static void DeleteArchivedLog(FileSystemInfo fileInfo)
+        {
+            try
+            {
+                fileInfo.Delete();
+            }
+            catch
+            {
+                // A log that cannot be deleted is emptied and restarted instead, so its content,
+                // now in the archive, is not archived again.
+                File.WriteAllText(fileInfo.FullName, string.Empty);
+                File.SetCreationTimeUtc(fileInfo.FullName, DateTime.UtcNow);
             }
         }
     }
