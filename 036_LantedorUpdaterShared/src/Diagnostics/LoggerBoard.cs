@@ -105,10 +105,13 @@ namespace Lantedor.Updater.Shared.Diagnostics
         private bool HasInstance(LoggerTopic topic, TInstanceType instance)
         {
             var result = false;
-            if (m_topics.ContainsKey(topic))
+            lock (m_topicsSyncRoot)
             {
-                var topicsPerInstance = m_topics[topic];
-                result = topicsPerInstance.Any(i => i.Equals(instance));
+                if (m_topics.ContainsKey(topic))
+                {
+                    var topicsPerInstance = m_topics[topic];
+                    result = topicsPerInstance.Any(i => i.Equals(instance));
+                }
             }
 
             return result;
