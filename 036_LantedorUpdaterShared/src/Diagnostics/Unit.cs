@@ -16,7 +16,7 @@ namespace Lantedor.Updater.Shared.Diagnostics
                 order++;
             }
 
-            return string.Format("{0:#0,0}{1}", order >= units.Length ? size : temp, order >= units.Length ? units[0] : units[order]);
+            return string.Format("{0:#,0.##}{1}", order >= units.Length ? size : temp, order >= units.Length ? units[0] : units[order]);
         }
         #endregion Public Methods
     }
