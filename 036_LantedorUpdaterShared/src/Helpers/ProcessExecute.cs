@@ -34,8 +34,8 @@ namespace Lantedor.Updater.Shared.Helpers
         /// </summary>
         private string m_stdOut;
         /// <summary>
-        /// Set by the worker thread on failure or timeout and read by Execute after the wait; once
-        /// set, it is never cleared.
+        /// Set by the worker thread on failure or timeout and read by Execute after the wait; it is
+        /// cleared at the start of each Execute call.
         /// </summary>
         private Exception m_threadWrappedException;
         /// <summary>
@@ -70,16 +70,16 @@ namespace Lantedor.Updater.Shared.Helpers
 
             if (disposing)
             {
-                if (m_wait != null)
-                {
-                    m_wait.Close();
-                }
-
                 // Gives a still-running worker up to one second to finish rather than blocking
                 // indefinitely.
                 if (m_processThread != null && m_processThread.IsAlive)
                 {
                     m_processThread.Join(1000);
+                }
+
+                if (m_wait != null && !m_processThread.IsAlive)
+                {
+                    m_wait.Close();
                 }
             }
 
@@ -144,12 +144,21 @@ namespace Lantedor.Updater.Shared.Helpers
 
             // A fresh event and thread are created per call, so an instance can run several
             // programs one after another.
+            if (m_wait != null && !m_processThread.IsAlive)
+            {
+                m_wait.Close();
+            }
+
+            m_threadWrappedException = null;
             m_wait = new ManualResetEvent(false);
             m_processThread = new Thread(ProcessThread) { IsBackground = true };
             m_processThread.Start();
             // Waits 6000 ms, one second longer than the worker's 5000 ms process wait, so the
             // worker normally records its result or timeout first.
-            m_wait.WaitOne(6000);
+            if (!m_wait.WaitOne(6000))
+            {
+                throw new TimeoutException("The process thread did not finish in time.");
+            }
 
             // A timeout also arrives here as a TimeoutException, so callers never see the
             // int.MinValue exit code as a return value.
@@ -264,14 +273,14 @@ namespace Lantedor.Updater.Shared.Helpers
                     Logger.Instance.WriteDebug(
                         string.Format("(ProcessExecute) Process exited at {0}", DateTimeOffset.Now));
 
-                    // Detaches the handlers before the final wait, so lines that arrive after this
-                    // point are not captured.
-                    process.OutputDataReceived -= OnConsoleDataReceived;
-                    process.ErrorDataReceived -= OnConsoleDataErrorReceived;
-
                     // The parameterless wait also lets the asynchronous output and error readers
                     // drain after the timed wait has succeeded.
                     process.WaitForExit();
+
+                    // Detaches the handlers after the final wait, so lines that arrive before this
+                    // point are captured.
+                    process.OutputDataReceived -= OnConsoleDataReceived;
+                    process.ErrorDataReceived -= OnConsoleDataErrorReceived;
                     m_exitCode = process.ExitCode;
                 }
 
