@@ -36,6 +36,9 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
 
         private static readonly byte[] VersionDetectorBytes = { 0xFF };
 
+        [NonSerialized]
+        private int _serializerVersion = MessageSerializerVersion;
+
         #endregion
 
         #region "Public instance properties"
@@ -79,6 +82,7 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
         /// <param name="message">The message.</param>
         private MessageSerializer(int serializerVersion, TMessage message)
         {
+            _serializerVersion = serializerVersion;
             int messageType = XmlMessageSerializers.GetMessageId(message.GetType());
 
             var serializer = XmlMessageSerializers.Get(message.GetType());
@@ -87,7 +91,7 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
             {
                 serializer.Serialize(ms, message);
 
-                BuildMessageBytes(ms.GetBuffer(), messageType);
+                BuildMessageBytes(ms.ToArray(), messageType);
             }
         }
 
@@ -295,7 +299,7 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
             var byteEnvelopHeader = Encoding.UTF8.GetBytes(EnvelopHeader);
             var byteMessage = messageBytes;
             var byteLength = BitConverter.GetBytes(byteMessage.Length);
-            var byteSerializerVersion = BitConverter.GetBytes(MessageSerializerVersion);
+            var byteSerializerVersion = BitConverter.GetBytes(_serializerVersion);
             var byteType = BitConverter.GetBytes(messageType);
 
             int index = 0;
