@@ -464,7 +464,7 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
                                 manifestMetadata = ReadXmlManifestMetadata(xmlReader);
                             }
 
-                            if (string.Equals(xmlReader.Name, FilesTagName, StringComparison.OrdinalIgnoreCase))
+                            if (string.Equals(xmlReader.Name, FilesTagName, StringComparison.OrdinalIgnoreCase) && !xmlReader.IsEmptyElement)
                             {
                                 files = new List<UpdateFile>(ProcessXmlFiles(xmlReader));
                             }
@@ -782,9 +782,10 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
 
         private static void ProcessXmlCameraOrientation(XmlReader xmlReader, ICollection<CameraOrientationAssociation> cameraAssociations)
         {
+            xmlReader.ReadStartElement(CameraOrientationTagName);
             var cameraOrientationAssociation = new CameraOrientationAssociation
             {
-                CameraOrientation = (Orientation)Enum.Parse(typeof(Orientation), xmlReader.ReadElementString())
+                CameraOrientation = (Orientation)Enum.Parse(typeof(Orientation), xmlReader.ReadElementString(OrientationTagName))
             };
             cameraAssociations.Add(cameraOrientationAssociation);
         }
@@ -960,7 +961,7 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
                             }
 
                             var associations = new List<CameraOrientationAssociation>();
-                            bool exitLoop = false;
+                            bool exitLoop = xmlReader.IsEmptyElement;
                             while (!exitLoop && xmlReader.Read())
                             {
                                 switch (xmlReader.NodeType)
@@ -1003,7 +1004,8 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
                             var patrollerEndPoint = xmlReader.ReadString();
                             if (!string.IsNullOrEmpty(patrollerEndPoint))
                             {
-                                var results = patrollerEndPoint.Split(':');
+                                var ipv6Match = Ipv6DetectionRegex.Match(patrollerEndPoint);
+                                var results = ipv6Match.Success ? new[] { ipv6Match.Groups["IpAddress"].Value, ipv6Match.Groups["IpPort"].Value } : patrollerEndPoint.Split(':');
                                 if (results.Length == 2)
                                 {
                                     IPAddress outAddress;
