@@ -31,6 +31,8 @@ namespace Lantedor.Updater.Shared.Messaging.Service
         {
             base.ReadXml(xmlReader);
 
+            xmlReader.Read();
+            xmlReader.MoveToContent();
             TargetContext = XmlMessageSerializers.ReadXmlTargetContext(xmlReader);
         }
 
