@@ -199,12 +199,13 @@ namespace Lantedor.Updater.Shared.Net {
         /// </summary>
         /// <param name="message">The message to be pushed.</param>
         public virtual void Send(TMessage message) {
-            if (message == null)
+            var endpoint = m_endpoint;
+            if (message == null || endpoint == null)
                 return;
 
             try {
                 var serializer = new MessageSerializer<TMessage>(message);
-                m_endpoint.SendData(serializer.Bytes);
+                endpoint.SendData(serializer.Bytes);
             }
             catch (ObjectDisposedException) {
                 //  We must drop messages since we can no longer send messages to endpoint.
@@ -252,10 +253,12 @@ namespace Lantedor.Updater.Shared.Net {
         /// Process the disconnection of the endpoint.
         /// </summary>
         private void ProcessEndpointDisconnection() {
-            if (IsClientEndpointDisposed)
-                return;
+            lock (m_endPointSyncRoot) {
+                if (IsClientEndpointDisposed)
+                    return;
 
-            DisposeEndpoint();
+                DisposeEndpoint();
+            }
             RaiseDisconnected();
         }
 
