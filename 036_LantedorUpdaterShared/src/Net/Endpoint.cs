@@ -432,7 +432,8 @@ namespace Lantedor.Updater.Shared.Net {
                 if (MessageSerializer<TMessage>.SupportPing(MessageSerializerVersion) && UsePingService) {
                     //  Sends our own serializer version back to the remote host.
                     var serializePing = MessageSerializer<TMessage>.BuildVersionDiscoveryMessage();
-                    m_networkStream.Write(serializePing.Bytes, 0, serializePing.Bytes.Length);
+                    lock (m_networkAccessSyncRoot)
+                        m_networkStream.Write(serializePing.Bytes, 0, serializePing.Bytes.Length);
 
                     //  Start the ping service.
                     m_pingService.Start();
