@@ -74,11 +74,24 @@ namespace Lantedor.Updater.Shared.Threading
                 return;
 
             m_disposedEvent.Set();
+
+            // The worker must leave its loop before the events it waits on are closed.
+            if (Thread.CurrentThread.ManagedThreadId != m_synchronizationThreadId)
+                m_synchronizationThread.Join();
+
+            // Queued actions that have not run yet are executed here, so their callers are released.
+            Action[] remaining;
+            lock (m_pendingActionsSyncRoot)
+            {
+                remaining = m_pendingActions.ToArray();
+                m_pendingActions.Clear();
+            }
+
+            foreach (var pending in remaining)
+                pending();
+
             m_disposedEvent.Close();
             m_newActionPendingEvent.Close();
-
-            // Queued actions that have not run yet are discarded, not executed.
-            m_pendingActions.Clear();
         }
 
         /// <summary>
@@ -127,6 +140,8 @@ namespace Lantedor.Updater.Shared.Threading
 
                     lock (m_pendingActionsSyncRoot)
                     {
+                        if (m_disposed)
+                            throw new ObjectDisposedException(GetType().Name);
                         m_pendingActions.Enqueue(actionToExecute);
                     }
 
