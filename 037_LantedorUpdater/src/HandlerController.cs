@@ -150,13 +150,24 @@ namespace Lantedor.Updater
                 // Only these two exception types reset the handler; any other exception from the
                 // factory or the handler escapes to the caller. After the reset, InjectUpdate
                 // throws until the next successful greeting.
+                ReleaseHostHandler();
                 m_hostHandler = null;
                 Logger.Instance.WriteError(TraceSourceType.UpdaterService, $"Unable to handle Greetings: {e.Message}");
             }
             catch (CommunicationObjectAbortedException e)
             {
+                ReleaseHostHandler();
                 m_hostHandler = null;
                 Logger.Instance.WriteError(TraceSourceType.UpdaterService, $"Unable to handle Greetings: {e.Message}");
+            }
+        }
+
+        private void ReleaseHostHandler()
+        {
+            if (m_hostHandler != null)
+            {
+                m_hostHandler.CurrentHostChanged -= OnHostHandlerHostChanged;
+                m_hostHandler.Dispose();
             }
         }
 
@@ -226,6 +237,7 @@ namespace Lantedor.Updater
             // Subscribing before HandleGreetings lets host changes made while the greetings are
             // processed reach HostUpdated. ApplicationConnected fires before the handler has
             // processed them.
+            m_hostHandler.CurrentHostChanged -= OnHostHandlerHostChanged;
             m_hostHandler.CurrentHostChanged += OnHostHandlerHostChanged;
             RaiseApplicationConnected();
             m_hostHandler.HandleGreetings(mainApplication, additionalApplications);
