@@ -21,6 +21,7 @@ namespace Lantedor.Updater
         private readonly AutoResetEvent m_exitApplicationEvent = new AutoResetEvent(false);
         private IContainer components;
         private UpdaterService m_updaterService;
+        private bool m_stopRequested;
 
         public LantedorUpdater()
         {
@@ -41,6 +42,7 @@ namespace Lantedor.Updater
 
         protected override void OnStart(string[] args)
         {
+            lock (m_exitApplicationEvent) { m_stopRequested = false; }
             ThreadPool.QueueUserWorkItem(AsyncStart);
         }
 
@@ -48,7 +50,14 @@ namespace Lantedor.Updater
         {
             try
             {
-                m_updaterService.Stop();
+                lock (m_exitApplicationEvent)
+                {
+                    m_stopRequested = true;
+                    if (m_updaterService != null)
+                    {
+                        m_updaterService.Stop();
+                    }
+                }
                 m_exitApplicationEvent.Set();
             }
             catch (Exception e)
@@ -59,6 +68,7 @@ namespace Lantedor.Updater
 
         public void Start()
         {
+            lock (m_exitApplicationEvent) { m_stopRequested = false; }
             ThreadPool.QueueUserWorkItem(AsyncStart);
         }
 
@@ -82,19 +92,32 @@ namespace Lantedor.Updater
         private void AsyncStart(object state)
         {
             // Created lazily on the first start and reused if another start is queued.
-            if (m_updaterService == null)
+            lock (m_exitApplicationEvent)
             {
-                m_updaterService = new UpdaterService();
+                if (m_stopRequested)
+                {
+                    return;
+                }
+                if (m_updaterService == null)
+                {
+                    m_updaterService = new UpdaterService();
+                }
+                m_updaterService.Start();
             }
-            m_updaterService.Start();
         }
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing && components != null)
+            if (disposing)
             {
-                components.Dispose();
-                m_updaterService.Dispose();
+                if (components != null)
+                {
+                    components.Dispose();
+                }
+                if (m_updaterService != null)
+                {
+                    m_updaterService.Dispose();
+                }
             }
             base.Dispose(disposing);
         }
