@@ -238,6 +238,7 @@ namespace Lantedor.Updater
                         m_serverTransceiver.IpEndPoint, 
                         m_serverTransceiver.IpEndPoint.Port, 
                         exception.Message));
+                    throw;
                 }
             }
         }
