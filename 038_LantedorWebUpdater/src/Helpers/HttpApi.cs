@@ -235,7 +235,10 @@ namespace Lantedor.WebUpdater.Helpers
 
 				// Once HttpInitialize has succeeded, the block is freed and the session terminated
 				// whether or not the set worked.
+				Marshal.DestroyStructure<HttpServiceConfigSSLSet>(ptrSslConfigSet);
 				Marshal.FreeCoTaskMem(ptrSslConfigSet);
+				handleSockAddr.Free();
+				sslHashPtr.Free();
 				HttpTerminate(HttpInitializeConfig, IntPtr.Zero);
 			}
 
@@ -314,6 +317,7 @@ namespace Lantedor.WebUpdater.Helpers
 
 			Marshal.FreeCoTaskMem(serviceConfigQueryWritePtr);
 			Marshal.FreeCoTaskMem(emptyAllocation);
+			handleSockAddr.Free();
 			HttpTerminate(HttpInitializeConfig, IntPtr.Zero);
 			return certHash;
 		}
@@ -353,6 +357,7 @@ namespace Lantedor.WebUpdater.Helpers
 				returnCode = HttpDeleteServiceConfiguration(IntPtr.Zero, HttpServiceConfigId.HttpServiceConfigSSLCertInfo, ptrSslConfigSet, Marshal.SizeOf(sslConfigSet), IntPtr.Zero);
 
 				Marshal.FreeCoTaskMem(ptrSslConfigSet);
+				handleSockAddr.Free();
 				HttpTerminate(HttpInitializeConfig, IntPtr.Zero);
 			}
 
