@@ -114,6 +114,15 @@ namespace System.ServiceProcess
             File.Delete(PidFile);
         }
 
+        /// <summary>The stand-in never pauses a service, so, as on Windows, only a stopped one refuses to continue.</summary>
+        public void Continue()
+        {
+            if (Status != ServiceControllerStatus.Running)
+            {
+                throw new InvalidOperationException(string.Format("Cannot resume {0} service on computer '.'.", ServiceName));
+            }
+        }
+
         public void Refresh()
         {
         }

@@ -143,12 +143,15 @@ namespace Lantedor.WebUpdater.Helpers
 
 					serviceController.Refresh();
 
-					// Start is sent only if the service is not running after the waits; the
-					// 60-second wait follows either way.
+					// Start (or Continue, for a paused service) is sent only if the service is not
+					// running after the waits; the 60-second wait follows either way.
 					if (serviceController.Status != ServiceControllerStatus.Running)
 					{
 						LogDebug(SourceName, $"Starting service '{serviceName}' and waiting for it to be started.");
-						serviceController.Start();
+						if (serviceController.Status == ServiceControllerStatus.Paused)
+							serviceController.Continue();
+						else
+							serviceController.Start();
 					}
 
 					var timeout = TimeSpan.FromSeconds(60);
