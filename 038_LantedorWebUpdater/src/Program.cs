@@ -150,9 +150,12 @@ namespace Lantedor.WebUpdater
                     portalUrlStr = portalUrlStr.Substring(1, portalUrlStr.Length - 2);
                 }
 
-                // If parsing fails, TryCreate sets PortalUrl to null, so the default "../" is lost
-                // and the log line below shows an empty URL.
-                Uri.TryCreate(portalUrlStr, UriKind.RelativeOrAbsolute, out PortalUrl);
+                // If parsing fails, PortalUrl keeps the default "../" and the log line below shows it.
+                Uri parsedPortalUrl;
+                if (Uri.TryCreate(portalUrlStr, UriKind.RelativeOrAbsolute, out parsedPortalUrl))
+                {
+                    PortalUrl = parsedPortalUrl;
+                }
 
                 Logger.Instance.WriteInfo(TraceSourceType.WebUpdater, "WebUpdater URL for returning to Portal is " + PortalUrl + ".");
             }
