@@ -158,6 +158,10 @@ namespace H264Reader
 
                     bytesPerFrame = bytesPerFrame + frame.BytesTotal;
                     i = i + 1;
+                    if (!ReferenceEquals(frame, CurrentFrame))
+                    {
+                        frame.Dispose();
+                    }
                 }
 
                 if (i > 1)
@@ -230,7 +234,11 @@ namespace H264Reader
             {
                 // At the last frame playback wraps and Reset rereads frame 0, so with any frames
                 // MoveNext always returns true.
-                if (m_currentFrame + 1 == FramesTotal)
+                if (CurrentFrame == null)
+                {
+                    Reset();
+                }
+                else if (m_currentFrame + 1 == FramesTotal)
                 {
                     m_fileRolls++;
                     Reset();
@@ -273,7 +281,7 @@ namespace H264Reader
             m_currentFrame = 0;
             var data = ReadFrame(m_currentFrame);
             double elapsed = Convert.ToDouble((m_currentFrame + (m_fileRolls * FramesTotal)) * FrameRateNum) / FrameRateDen;
-            if (elapsed < Convert.ToDouble(FrameRateNum / FrameRateDen))
+            if (elapsed < Convert.ToDouble(FrameRateNum) / FrameRateDen)
             {
                 FileTime = DateTime.Now;
             }
