@@ -63,9 +63,16 @@ namespace H264Reader
         public RtpPacket GetNextRtpPacket(int index)
         {
             
-            var val = this.RtpPackets.GetEnumerator().Current;
-            this.RtpPackets.GetEnumerator().MoveNext();
-            return val;
+            int position = 0;
+            foreach (var packet in this.RtpPackets)
+            {
+                if (position++ == index)
+                {
+                    return packet;
+                }
+                packet.Buffer.Release();
+            }
+            return null;
         }
         /// <summary>
         /// Copies unmanaged bytes into a new pool buffer and takes no extra reference, since the
