@@ -135,7 +135,7 @@ namespace H264Reader
                         {
                             if (m_frameBuffer.Count != 0)
                             {
-                                for (int x = 0; x < m_frameBuffer.Count; x++)
+                                while (m_frameBuffer.Count > 0)
                                 {
                                     m_frameBuffer.First().Dispose();
                                     m_frameBuffer.RemoveAt(0);
@@ -343,7 +343,7 @@ namespace H264Reader
                 }
                 // Counts are taken from the front, and taking stops once their sum exceeds
                 // maxPacketsPerTick.
-                for (int i = 0; i < m_packetsToSend.Count; i++)
+                while (m_packetsToSend.Count > 0)
                 {
                     packets = packets + m_packetsToSend[0];
                     m_packetsToSend.RemoveAt(0);
@@ -376,7 +376,10 @@ namespace H264Reader
             }
             // Re-arming keeps ticks going while frames remain; with none buffered, PrepareTimer
             // does nothing until the next frame arrives.
-            PrepareTimer();
+            lock (m_internalLock)
+            {
+                PrepareTimer();
+            }
         }
 
         private long lastLogTime = 0;
