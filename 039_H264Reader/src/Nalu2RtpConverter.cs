@@ -105,6 +105,11 @@ namespace H264Reader
                     payloadSent += payloadSize;
                 }
                 while (dataLeft > 0);
+
+                if (sequenceGoesForward == false)
+                {
+                    m_previousSeqNum -= (ushort)(unitCounter - 1);
+                }
             }
         }
 
