@@ -28,7 +28,7 @@ namespace H264Reader
             m_stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             // Integer division drops a partial trailing block: length 1000 with frameSize 300
             // gives 3 frames, and the last 100 bytes are never read.
-            FramesTotal = Convert.ToInt32(m_stream.Length) / frameSize;
+            FramesTotal = Convert.ToInt32(m_stream.Length / frameSize);
             FrameLengh = frameSize;
             // The buffer is allocated once here and refilled by every later read.
             CurrentFrame = new byte[frameSize];
@@ -61,6 +61,7 @@ namespace H264Reader
 
         public IEnumerable<byte[]> GetFrames()
         {
+            if (FramesTotal < 1) yield break;
             Reset();
             // Reset has already loaded frame 0, so the loop starts at 1.
             yield return CurrentFrame;
