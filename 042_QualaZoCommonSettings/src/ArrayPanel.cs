@@ -284,9 +284,15 @@ namespace QualaZo.Common.Settings
                 // Setting the length while _insideUpdateUI is true stops the handler from looping.
                 _numericUpDownPanel.Length = _controls.Count;
                 SuspendLayout();
+                for(Int32 i = Controls.Count - 1; i >= 0; i--)
+                    if(Controls[i] != _numericUpDownPanel && Controls[i] != _lengthLabel)
+                        Controls[i].Dispose();
                 Controls.Clear();
                 for(Int32 i = _controls.Count - 1; i >= 0; i--)
+                {
+                    _controls[i].Visible = _variable.IsExpanded;
                     Controls.Add(_controls[i]);
+                }
 
                 Controls.Add(_numericUpDownPanel);
                 Controls.Add(_lengthLabel);
@@ -342,7 +348,8 @@ namespace QualaZo.Common.Settings
                 #region Nested type: NumericUpDownVariable
 
                 /// <summary>
-                /// Spinner for array length, limited to 0..100. It is highlighted when the length
+                /// Spinner for array length, limited to 0..100, or up to the stored length if that is
+                /// larger. It is highlighted when the length
                 /// differs from the default length; element values are not compared.
                 /// </summary>
                 private sealed class NumericUpDownVariable : NumericUpDown, IResetUiValue
@@ -374,6 +381,8 @@ namespace QualaZo.Common.Settings
                         Maximum = 100;
                         Increment = 1;
                         Array lengthArray = _variable.Value as Array;
+                        if(lengthArray != null && lengthArray.Length > Maximum)
+                            Maximum = lengthArray.Length;
                         // Reads Value, not UserInterfaceValue, for the starting length, while the
                         // group box builds its elements from UserInterfaceValue.
                         Value = lengthArray == null ? 0 : lengthArray.Length;
