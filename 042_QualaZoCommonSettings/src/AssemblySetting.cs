@@ -135,7 +135,7 @@ namespace QualaZo.Common.Settings
                 {
                     object value = variable.Value;
                     object defaultValue = variable.DefaultValue;
-                    if (!value.Equals(defaultValue))
+                    if (value != null && !value.Equals(defaultValue))
                     {
                         settingValues.Add(variable.Path, value.ToString());
                     }
