@@ -11,6 +11,7 @@ namespace QualaZo.Common.Settings
     {
         private Control _control;
         private Font _defaultFont;
+        private Font _boldFont;
         private Color _defaultBackColor;
         private Color _defaultForeColor;
 
@@ -41,9 +42,11 @@ namespace QualaZo.Common.Settings
                 _control.ForeColor = _defaultForeColor;
                 return;
             }
-            // A new bold Font is created on every non-default call; the originals are kept for
-            // restoring.
-            _control.Font = new Font(_defaultFont, FontStyle.Bold);
+            // A bold Font is created once on the first non-default call and reused; the originals
+            // are kept for restoring.
+            if(_boldFont == null)
+                _boldFont = new Font(_defaultFont, FontStyle.Bold);
+            _control.Font = _boldFont;
             _control.BackColor = _nonDefaultBackgroundColor;
             _control.ForeColor = _nonDefaultForegroundColor;
         }
