@@ -69,7 +69,7 @@ namespace QualaZo.Common.Settings
                             for (int i = 0; i < arrayLength; i++)
                             {
                                 string array_item_string = String.Format(CultureInfo.InvariantCulture, "{0}[{1}]", settingName, i);
-                                if (ReflectionUtilities.IsAClass(elementType) || (ReflectionUtilities.IsAStruct(elementType) && !ReflectionUtilities.IsTime(t)))
+                                if (ReflectionUtilities.IsAClass(elementType) || (ReflectionUtilities.IsAStruct(elementType) && !ReflectionUtilities.IsTime(elementType)))
                                 {
                                     object array_item = arrayValue.GetValue(i);
                                     if (SetValues(array_item, array_item_string, values))
@@ -81,10 +81,11 @@ namespace QualaZo.Common.Settings
                                 else
                                 {
                                     string itemValue = values[array_item_string];
-                                    if (itemValue != null)
+                                    object convertedValue = itemValue == null ? null : ConvertToValue(elementType, itemValue);
+                                    if (convertedValue != null)
                                     {
                                         settingsChanged = true;
-                                        arrayValue.SetValue(ConvertToValue(elementType, itemValue), i);
+                                        arrayValue.SetValue(convertedValue, i);
                                     }
                                 }
                             }
@@ -105,10 +106,11 @@ namespace QualaZo.Common.Settings
                         else
                         {
                             string itemValue = values[settingName];
-                            if (itemValue != null)
+                            object convertedValue = itemValue == null ? null : ConvertToValue(t, itemValue);
+                            if (convertedValue != null)
                             {
                                 settingsChanged = true;
-                                memberinfo.SetValue(obj, ConvertToValue(t, itemValue));
+                                memberinfo.SetValue(obj, convertedValue);
                             }
                         }
                     }
