@@ -56,14 +56,14 @@ namespace QualaZo.Common.Settings
                             string settingNameOfArrayItem = String.Format(CultureInfo.InvariantCulture, "{0}[{1}]", settingName, i);
                             object item1 = arrayValue1.GetValue(i);
                             object item2 = arrayValue2 != null && i < arrayLength2 ? arrayValue2.GetValue(i) : SettingValuesApplicator.CreateDefault(elementType, settingName);
-                            if ((ReflectionUtilities.IsAClass(elementType) || ReflectionUtilities.IsAStruct(elementType)) && !ReflectionUtilities.IsTime(t))
+                            if ((ReflectionUtilities.IsAClass(elementType) || ReflectionUtilities.IsAStruct(elementType)) && !ReflectionUtilities.IsTime(elementType))
                             {
                                 pairs.Add(Compare(item1, item2, settingNameOfArrayItem));
                             }
                             else
                             {
-                                if (!item1.Equals(item2))
-                                    pairs.Add(settingNameOfArrayItem, item1.ToString());
+                                if (!Equals(item1, item2))
+                                    pairs.Add(settingNameOfArrayItem, item1 == null ? null : item1.ToString());
                             }
                         }
                     }
@@ -74,12 +74,13 @@ namespace QualaZo.Common.Settings
                         if ((ReflectionUtilities.IsAClass(t) || ReflectionUtilities.IsAStruct(t)) && !ReflectionUtilities.IsTime(t))
                         {
                             // Compare class contents recursively
-                            pairs.Add(Compare(value1, value2, settingName));
+                            if (value1 != null)
+                                pairs.Add(Compare(value1, value2 ?? SettingValuesApplicator.CreateDefault(t, settingName), settingName));
                         }
                         else
                         {
-                            if (!value1.Equals(value2))
-                                pairs.Add(settingName, value1.ToString());
+                            if (!Equals(value1, value2))
+                                pairs.Add(settingName, value1 == null ? null : value1.ToString());
                         }
                     }
                 }
