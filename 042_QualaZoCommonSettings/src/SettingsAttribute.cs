@@ -81,6 +81,14 @@ namespace QualaZo.Common.Settings
                 {
                     m_comment += '.';
                 }
+                if (!double.IsNaN(m_minimum))
+                {
+                    m_comment += " Minimum: " + m_minimum + ".";
+                }
+                if (!double.IsNaN(m_maximum))
+                {
+                    m_comment += " Maximum: " + m_maximum + ".";
+                }
             }
         }
 
@@ -207,7 +215,11 @@ namespace QualaZo.Common.Settings
             {
                 return IsFieldSupported((FieldInfo) pMemberInfo, pIsStructMember);
             }
-            return IsPropertySupported((PropertyInfo) pMemberInfo, pIsStructMember);
+            if (pMemberInfo is PropertyInfo)
+            {
+                return IsPropertySupported((PropertyInfo) pMemberInfo, pIsStructMember);
+            }
+            return true;
         }
 
         private bool IsFieldSupported(FieldInfo pFieldInfo, bool pIsStructMember)
