@@ -105,7 +105,7 @@ namespace QualaZo.Common.Settings
                             innerExceptionMessage = e.InnerException.Message;
                         }
 
-                        Log.LogWarning(SourceName, string.Format("Failed loading assembly {0}. Inner Exception if any: {1}", file, innerExceptionMessage) + innerExceptionMessage, e);
+                        Log.LogWarning(SourceName, string.Format("Failed loading assembly {0}. Inner Exception if any: {1}", file, innerExceptionMessage), e);
                     }
                 }
             }
@@ -117,7 +117,7 @@ namespace QualaZo.Common.Settings
             pPath += "bin\\";
             if (Directory.Exists(pPath))
             {
-                LoadAssembliesInPath(pPath);
+                LoadAssembliesInPath(pPath, callAssemblySettingsInitializer);
             }
         }
 
