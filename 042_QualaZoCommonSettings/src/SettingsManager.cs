@@ -51,8 +51,9 @@ namespace QualaZo.Common.Settings
             get
             {
                 List<SettingGroup> result = new List<SettingGroup>();
-                foreach (InstanceSetting instanceSetting in m_instanceSettings)
-                    result.Add(instanceSetting);
+                lock (m_instanceSettings)
+                    foreach (InstanceSetting instanceSetting in m_instanceSettings)
+                        result.Add(instanceSetting);
                 foreach (AssemblySetting assemblySettings in this.AssemblySettings)
                     result.Add(assemblySettings);
                 return result;
@@ -75,25 +76,29 @@ namespace QualaZo.Common.Settings
         // Add an instance object's settings to the settings manager
         public void AddInstanceSetting(string settingPathInXml, string settingPathInGui, string xmlFilePath, object instanceObject, object defaultValue)
         {
-            m_instanceSettings.Add(new InstanceSetting(settingPathInXml, settingPathInGui, xmlFilePath, instanceObject, defaultValue));
+            lock (m_instanceSettings)
+                m_instanceSettings.Add(new InstanceSetting(settingPathInXml, settingPathInGui, xmlFilePath, instanceObject, defaultValue));
             CheckDoubleAttributes();
         }
 
         public void UpdateInstanceSetting(string settingPathInXml, string settingPathInGui, string xmlFilePath, object instanceObject, object defaultValue)
         {
-            m_instanceSettings.Clear();
+            RemoveInstanceSetting(instanceObject);
             AddInstanceSetting(settingPathInXml, settingPathInGui, xmlFilePath, instanceObject, defaultValue);
         }
 
         // Remove an instance object's settings from the settings manager
         public void RemoveInstanceSetting(object instanceObject)
         {
-            foreach (InstanceSetting instanceSetting in m_instanceSettings)
+            lock (m_instanceSettings)
             {
-                if (instanceSetting.DoesReferenceInstanceObject(instanceObject))
+                foreach (InstanceSetting instanceSetting in m_instanceSettings)
                 {
-                    m_instanceSettings.Remove(instanceSetting);
-                    return;
+                    if (instanceSetting.DoesReferenceInstanceObject(instanceObject))
+                    {
+                        m_instanceSettings.Remove(instanceSetting);
+                        return;
+                    }
                 }
             }
         }
@@ -221,7 +226,7 @@ namespace QualaZo.Common.Settings
             {
                 string msg = string.Format("Loading : {0}\r\n\r\n", pAssemblyLoadEventArgs.LoadedAssembly.FullName);
                 for (int i = 0; i < e.LoaderExceptions.Length; i++)
-                    msg += (string.Format(e.LoaderExceptions[i].GetType() + e.LoaderExceptions[i].Message + "\r\n"));
+                    msg += (e.LoaderExceptions[i].GetType() + e.LoaderExceptions[i].Message + "\r\n");
                 Log.LogError(SettingsInterop.SourceName, msg, e);
             }
             catch (ThreadAbortException)
