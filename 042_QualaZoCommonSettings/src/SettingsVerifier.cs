@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using QualaZo.Common.Utilities.Reflection;
 
@@ -43,12 +44,19 @@ namespace QualaZo.Common.Settings
         /// </summary>
         public static void AssertAllMembersAreReadonly(Type type)
         {
+            AssertAllMembersAreReadonly(type, new HashSet<Type>());
+        }
+
+        private static void AssertAllMembersAreReadonly(Type type, HashSet<Type> visited)
+        {
+            if (!visited.Add(type))
+                return;
             if (type.IsArray)
             {
                 Type elementType = type.GetElementType();
                 if (elementType == null)
                     return;
-                AssertAllMembersAreReadonly(elementType);
+                AssertAllMembersAreReadonly(elementType, visited);
                 return;
             }
             if (!ReflectionUtilities.IsStructOrClass(type))
@@ -63,7 +71,7 @@ namespace QualaZo.Common.Settings
                         if (!memberinfo.IsReadonly())
                             throw new Exception(string.Format("Type {0} has field/property {1} that is not readonly and that can be dangerously modified in runtime.", type.Name, memberinfo.Name));
                     }
-                    AssertAllMembersAreReadonly(memberinfo.GetFieldOrPropertyType());
+                    AssertAllMembersAreReadonly(memberinfo.GetFieldOrPropertyType(), visited);
                 }
             }
         }
@@ -80,12 +88,19 @@ namespace QualaZo.Common.Settings
         // Traverses whole object graph of the type to assert that no object graph contains ref. objects
         private static void AssertValueObjectsDoNotContainReferenceObjects(Type type, Type parentTypeThatIsValueObject)
         {
+            AssertValueObjectsDoNotContainReferenceObjects(type, parentTypeThatIsValueObject, new HashSet<Tuple<Type, Type>>());
+        }
+
+        private static void AssertValueObjectsDoNotContainReferenceObjects(Type type, Type parentTypeThatIsValueObject, HashSet<Tuple<Type, Type>> visited)
+        {
+            if (!visited.Add(Tuple.Create(type, parentTypeThatIsValueObject)))
+                return;
             if (type.IsArray)
             {
                 Type elementType = type.GetElementType();
                 if (elementType == null)
                     return;
-                AssertValueObjectsDoNotContainReferenceObjects(elementType, parentTypeThatIsValueObject);
+                AssertValueObjectsDoNotContainReferenceObjects(elementType, parentTypeThatIsValueObject, visited);
                 return;
             }
             if (!ReflectionUtilities.IsStructOrClass(type))
@@ -102,7 +117,7 @@ namespace QualaZo.Common.Settings
                     }
                 }
 
-                AssertValueObjectsDoNotContainReferenceObjects(memberinfo.GetFieldOrPropertyType(), parentTypeThatIsValueObject);
+                AssertValueObjectsDoNotContainReferenceObjects(memberinfo.GetFieldOrPropertyType(), parentTypeThatIsValueObject, visited);
             }
         }
     }
