@@ -148,6 +148,7 @@ namespace QualaZo.Common.Settings
                 private readonly string _defaultValue;
                 private readonly SettingsForm _settingsForm;
                 private readonly DefaultColors _defaultColors;
+                private Font _invalidFont;
 
                 #region Constructor
                 
@@ -202,10 +203,9 @@ namespace QualaZo.Common.Settings
 
                     _settingsForm.DefaultValueLabel.Text = _defaultValue;
 
-                    if (_variable.Comment != null)
-                    {
-                        _settingsForm.CommentTextBox.Text = _variable.Comment;
-                    }
+                    _settingsForm.CommentTextBox.Text = string.IsNullOrEmpty(_variable.Comment)
+                        ? "No comments for this variable"
+                        : _variable.Comment;
                 }
 
                 protected override void OnLostFocus(EventArgs e)
@@ -228,7 +228,7 @@ namespace QualaZo.Common.Settings
                 private bool ValidateEntry(Variable pVariable, bool pShowMessageBox)
                 {
                     if (!RegexUtility.IsValidExpression(pVariable.RegularExpression, Text) &&
-                        pVariable.DefaultValue.ToString() != Text)
+                        (pVariable.DefaultValue == null || pVariable.DefaultValue.ToString() != Text))
                     {
                         SetInvalidEntryColor();
                         
@@ -255,7 +255,7 @@ namespace QualaZo.Common.Settings
 
                     double lValue;
                     if (!double.TryParse(Text, NumberStyles.Any, CultureInfo.InvariantCulture, out lValue))
-                        return false;
+                        return true;
 
                     if (!double.IsNaN(pVariable.Minimum) && lValue < pVariable.Minimum)
                     {
@@ -284,7 +284,9 @@ namespace QualaZo.Common.Settings
                 {
                     BackColor = Color.Orange;
                     ForeColor = Color.Black;
-                    Font = new Font(Font, FontStyle.Bold);
+                    if (_invalidFont == null)
+                        _invalidFont = new Font(Font, FontStyle.Bold);
+                    Font = _invalidFont;
                 }
                 
                 protected override void OnMouseDown(MouseEventArgs e)
