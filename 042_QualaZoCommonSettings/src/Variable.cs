@@ -352,7 +352,7 @@ namespace QualaZo.Common.Settings
             Path = string.Format("{0}[{1}]", pParent.Path, pIndex);
             m_defaultValue = (pParent.DefaultValue != null && pIndex < ((Array)pParent.DefaultValue).Length) ? ((Array)pParent.DefaultValue).GetValue(pIndex) : null;
 
-            if (Parent.UserInterfaceExpanded != null && pIndex < ((Array)Parent.UserInterfaceExpanded).Length + 1)
+            if (Parent.UserInterfaceExpanded != null && pIndex < ((Array)Parent.UserInterfaceExpanded).Length - 1)
             {
                 if (IsArray) // an array item
                 {
