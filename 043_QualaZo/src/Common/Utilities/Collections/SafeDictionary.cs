@@ -44,7 +44,7 @@ namespace QualaZo.Common.Utilities.Collections
                 {
                     foreach ( TKey key in Keys )
                     {
-                        if ( base[ key ] == pValue )
+                        if ( EqualityComparer< TValue >.Default.Equals( base[ key ], pValue ) )
                         {
                             return key;
                         }
