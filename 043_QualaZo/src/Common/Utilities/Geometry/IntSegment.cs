@@ -242,22 +242,22 @@ namespace QualaZo.Common.Utilities.Geometry
 		// Returns the inverse transform of a segment, ie the segment defined by the given transform which outputs the given input_seg
 		public static IntSegment[] InverseTransform(IntSegment[] input_seg, Point corner, Point hDir, Point vDir)
 		{
-			// Points are moved back by corner, dotted with Hinv and Vinv, scaled by the rounded
-			// lengths and divided by det with truncation. Collinear directions make det 0 and
+			// Points are moved back by corner, dotted with Hinv and Vinv, which carry the rounded
+			// lengths, and divided by det with truncation. Collinear directions make det 0 and
 			// throw DivideByZeroException.
 			int hDirLen = (int) (Lenght(hDir) + 0.5), vDirLen = (int) (Lenght(vDir) + 0.5);
 			int det = hDir.X * vDir.Y - vDir.X * hDir.Y; // Determinant of the tranformation matrix [hDir vDir]
 
-			Point Hinv = new Point(vDir.Y, -vDir.X);
-			Point Vinv = new Point(-hDir.Y, hDir.X);
+			Point Hinv = new Point(vDir.Y * hDirLen, -hDir.Y * vDirLen);
+			Point Vinv = new Point(-vDir.X * hDirLen, hDir.X * vDirLen);
 
 			IntSegment[] seg = new IntSegment[input_seg.Length];
 			for (int i = 0; i < input_seg.Length; i++)
 			{
 				Point tmp = input_seg[i].From - (Size) corner;
-				seg[i].From = new Point(Dot(Hinv, tmp) * hDirLen / det, Dot(Vinv, tmp) * vDirLen / det);
+				seg[i].From = new Point(Dot(Hinv, tmp) / det, Dot(Vinv, tmp) / det);
 				tmp = input_seg[i].To - (Size) corner;
-				seg[i].To = new Point(Dot(Hinv, tmp) * hDirLen / det, Dot(Vinv, tmp) * vDirLen / det);
+				seg[i].To = new Point(Dot(Hinv, tmp) / det, Dot(Vinv, tmp) / det);
 			}
 
 			return seg;
