@@ -116,6 +116,7 @@ namespace QualaZo.Common.Utilities.Geometry
 				double sigma_y = 0;
 
 				_A = _B = _ChiSquare = _SigmaA = _SigmaB = _R = 0;
+				_gotFit = false;
 
 				// At least three points are needed because sigma_y divides by Count − 2.
 				if (Count < 3)
@@ -146,6 +147,11 @@ namespace QualaZo.Common.Utilities.Geometry
 				}
 				// For example, (0,1), (1,3) and (2,5) give x mean 1, Sxx 2, B = (−1 + 5) / 2 = 2,
 				// A = (9 − 3·2) / 3 = 1 and chi-square 0.
+				if (Sxx == 0)
+				{
+					_B = 0;
+					return false;
+				}
 				_B /= Sxx;
 				_A = (sum_y - sum_x * _B) / long_N;
 				// These are unit-error sigmas, later scaled by the residual standard deviation
