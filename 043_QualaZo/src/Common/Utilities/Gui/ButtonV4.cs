@@ -44,15 +44,15 @@ namespace QualaZo.Common.Utilities.Gui
         }
 
         /// <summary>
-        /// The private setters write the base fields directly, so no repaint or resize happens when
-        /// they change.
+        /// The private setters go through the base properties, so the button repaints and resizes
+        /// when they change.
         /// </summary>
         [Browsable(false)]
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public new Image NormalImage
         {
             get { return _normalImage; }
-            private set { _normalImage = value; }
+            private set { base.NormalImage = value; }
         }
 
         [Browsable(false)]
@@ -60,7 +60,7 @@ namespace QualaZo.Common.Utilities.Gui
         public new Image OverImage
         {
             get { return _overImage; }
-            private set { _overImage = value; }
+            private set { base.OverImage = value; }
         }
 
         [Browsable(false)]
@@ -68,7 +68,7 @@ namespace QualaZo.Common.Utilities.Gui
         public new Image DisabledImage
         {
             get { return _disabledImage; }
-            private set { _disabledImage = value; }
+            private set { base.DisabledImage = value; }
         }
 
         [Browsable(false)]
@@ -76,7 +76,7 @@ namespace QualaZo.Common.Utilities.Gui
         public new Image PressedImage
         {
             get { return _pressedImage; }
-            private set { _pressedImage = value; }
+            private set { base.PressedImage = value; }
         }
 
         #region Constructor
