@@ -496,6 +496,7 @@ namespace QualaZo.Common.Utilities.Gui
 
 		private void CreateClickRegion()
 		{
+			DestroyClickRegion();
 			_pathData = new GraphicsPath();
 			_pathData.FillMode = FillMode.Winding;
 			// This creates the window handle if it does not exist yet, so a click region should be
@@ -553,8 +554,8 @@ namespace QualaZo.Common.Utilities.Gui
 		/// <param name="pRadius">Radius of the click region to create</param>
 		public void SetClickRegion(int x, int y, int pRadius)
 		{
-			// Every call makes a new path and graphics object without disposing of any earlier
-			// ones, and the new shape replaces the old rather than adding to it.
+			// Every call disposes of any earlier path and graphics object and makes new ones, and
+			// the new shape replaces the old rather than adding to it.
 			CreateClickRegion();
 			if(_pathData != null) 
 			{
