@@ -598,10 +598,11 @@ namespace QualaZo.Common.Utilities.Gui
         /// </summary>
         private void CreateClickRegion()
         {
+            DestroyClickRegion();
             _pathData = new GraphicsPath();
             _pathData.FillMode = FillMode.Winding;
             // Creates a window-based Graphics for hit testing, which forces the handle to be
-            // created. Each call replaces the previous path and Graphics without disposing them.
+            // created. Each call disposes the previous path and Graphics before replacing them.
             _graphics = Graphics.FromHwnd(Handle);
         }
 
