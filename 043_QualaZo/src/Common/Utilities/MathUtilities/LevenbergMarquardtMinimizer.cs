@@ -67,6 +67,7 @@ namespace QualaZo.Common.Utilities.MathUtilities
             double[]                   parameters)
         {
             m_lambda = m_initialLambda; 
+            m_firstSmallChiSquare = false;
             m_zeroChisquare = Coefficient(function, m_sigmas, parameters, out m_alpha, out m_beta);
 
             for (var i = 0; i < 1000; i++)
@@ -235,20 +236,24 @@ namespace QualaZo.Common.Utilities.MathUtilities
                     var temp = parameters[j];
 
                     parameters[j] += 2 * delta;
-                    function(parameters, valuesLargeStepUp);
+                    var ok = function(parameters, valuesLargeStepUp);
                     parameters[j] = temp;
 
                     parameters[j] -= 2 * delta;
-                    function(parameters, valuesLargeStepDown);
+                    ok &= function(parameters, valuesLargeStepDown);
                     parameters[j] = temp;
 
                     parameters[j] += delta;
-                    function(parameters, valuesSmallStepUp);
+                    ok &= function(parameters, valuesSmallStepUp);
                     parameters[j] = temp;
 
                     parameters[j] -= delta;
-                    function(parameters, valuesSmallStepDown);
+                    ok &= function(parameters, valuesSmallStepDown);
                     parameters[j] = temp;
+                    if (!ok)
+                    {
+                        throw new LevenbergMarquardException("Function error");
+                    }
 
                     for (var i = 0; i < m_numberOfFunctions; ++i)
                     {
