@@ -178,7 +178,7 @@ namespace QualaZo.Common.Utilities.MathUtilities
         /// </summary>    
         public static Vector3d MultiplyByTransposedMatrix(Matrix matrix, Vector3d vector)
         {
-            if (matrix.RowCount != 3 && matrix.ColumnCount != 3)
+            if (matrix.RowCount != 3 || matrix.ColumnCount != 3)
             {
                 throw new MatrixException("vector can only be multiplied by a 3x3 matrix");
             }
