@@ -197,14 +197,15 @@ namespace QualaZo.Common.Utilities.Messages
                         catch(Exception)
                         {
                             _logFileName = null;
+                            value = null;
                         }
                     }
 
-                    if(Path.HasExtension(value))
+                    if(value != null && Path.HasExtension(value))
                     {
                         _logFileName = value;
                     }
-                    else
+                    else if(value != null)
                     {
                         _logFileName = value + ".log";
                     }
@@ -519,7 +520,8 @@ namespace QualaZo.Common.Utilities.Messages
 
                 while(_historyMessageQueue.Count >= _maxHistoryCount)
                 {
-                    _historyMessageQueue.Dequeue();
+                    var aRemoved = _historyMessageQueue.Dequeue();
+                    _historyMessageDictionary.Remove(aRemoved.MessageId);
                 }
                 return true;
             }
