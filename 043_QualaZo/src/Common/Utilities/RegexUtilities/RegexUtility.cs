@@ -128,7 +128,7 @@ namespace QualaZo.Common.Utilities.RegexUtilities
         {
             // Needs two digits each for hours, minutes and seconds, as in 09:05:30. Hours go up to
             // 23 and minutes and seconds up to 59; 9:05:30 fails.
-            var timeRegex = new Regex(@"^([0|1]\d|20|21|22|23):([0-5]\d):([0-5]\d)$");
+            var timeRegex = new Regex(@"^([01]\d|20|21|22|23):([0-5]\d):([0-5]\d)$");
             return timeRegex.IsMatch(pString);
         }
 
