@@ -210,6 +210,8 @@ namespace QualaZo.Common.Utilities.Time
         {
             _totalTicks = 0;
             _numPeriods = 0;
+            _minTicks = long.MaxValue;
+            _maxTicks = long.MinValue;
             Start();
         }
 
