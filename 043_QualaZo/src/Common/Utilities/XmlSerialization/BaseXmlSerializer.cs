@@ -151,10 +151,14 @@ namespace QualaZo.Common.Utilities.XmlSerialization
         {
             // A null stream is ignored and the object keeps its current values.
             if (pStream == null) return;
-            // The stream must report Length. A buffer of exactly that size is filled from the
-            // current position and then decoded as UTF-8 by the byte-array overload.
+            // The stream must report Length. A buffer of that size is filled from the current
+            // position, cut to the bytes actually read, and then decoded as UTF-8 by the
+            // byte-array overload.
             var buffer = new byte[pStream.Length];
-            pStream.Read(buffer, 0, (int)pStream.Length);
+            var total = 0;
+            int read;
+            while (total < buffer.Length && (read = pStream.Read(buffer, total, buffer.Length - total)) > 0) total += read;
+            if (total < buffer.Length) Array.Resize(ref buffer, total);
             Deserialize(buffer);
         }
 
@@ -398,16 +402,16 @@ namespace QualaZo.Common.Utilities.XmlSerialization
                 case "System.Single":
                     var fValue = (float)pValue;
                     // Any value below 0.01, which includes zero and every negative value, uses
-                    // exponent notation with six decimals. For example, 0.005f becomes
-                    // 5.000000E-003, while 0.5f stays 0.5; both use the invariant culture and are
+                    // exponent notation with eight decimals. For example, 0.005f becomes
+                    // 5.00000000E-003, while 0.5f stays 0.5; both use the invariant culture and are
                     // read back by float.Parse.
-                    if (fValue < 0.01f) return fValue.ToString("E", CultureInfo.InvariantCulture);  // handle negative exponent issue
+                    if (fValue < 0.01f) return fValue.ToString("E8", CultureInfo.InvariantCulture);  // handle negative exponent issue
                     return fValue.ToString(CultureInfo.InvariantCulture);
                 case "System.Double":
                     var dValue = (double)pValue;
-                    // Same rule as for float: -2.0 becomes -2.000000E+000, while 12.25 is written
-                    // as 12.25.
-                    if (dValue < 0.01) return dValue.ToString("E", CultureInfo.InvariantCulture); // handle negative exposant issue
+                    // Same rule as for float, with sixteen decimals: -2.0 becomes
+                    // -2.0000000000000000E+000, while 12.25 is written as 12.25.
+                    if (dValue < 0.01) return dValue.ToString("E16", CultureInfo.InvariantCulture); // handle negative exposant issue
                     return dValue.ToString(CultureInfo.InvariantCulture);
                 case "System.Decimal":
                     // Decimal always uses plain invariant-culture notation, with a dot as the
@@ -460,14 +464,21 @@ namespace QualaZo.Common.Utilities.XmlSerialization
                     else
                         return ((Color)pValue).Name;
 
+                case "System.Drawing.RectangleF":
+                    var rValue = (RectangleF)pValue;
+                    return string.Format(CultureInfo.InvariantCulture, "{{X={0},Y={1},Width={2},Height={3}}}", rValue.X, rValue.Y, rValue.Width, rValue.Height);
+                case "System.Drawing.SizeF":
+                    var sValue = (SizeF)pValue;
+                    return string.Format(CultureInfo.InvariantCulture, "{{Width={0}, Height={1}}}", sValue.Width, sValue.Height);
+
                 // Other empirical types
                 default:
                     // Enums are written by member name; Enum.Parse on read also accepts
                     // comma-joined flag combinations.
                     if (valueType.IsEnum) return pValue.ToString();
-                    // Value types not handled above, such as Point, RectangleF and SizeF, fall
-                    // back to ToString. ReadStringValue parses those three back from the brace
-                    // forms that ToString produces.
+                    // Value types not handled above, such as Point, fall back to ToString.
+                    // ReadStringValue parses Point, RectangleF and SizeF back from the brace
+                    // forms written here.
                     if (valueType.IsAnsiClass && !valueType.IsClass) return pValue.ToString();
                     // Reference types other than string and nested serializers end here, so
                     // WriteElementValue and WriteElementArray throw for them.
@@ -698,10 +709,11 @@ namespace QualaZo.Common.Utilities.XmlSerialization
                 // change some characters for String conversion.
                 case "System.String":
                     // A null string becomes empty. Otherwise the loop undoes the escaping,
-                    // replacing each entity with its character in list order.
+                    // replacing each entity with its character in reverse list order, so &amp;
+                    // is undone last.
                     if (pStringValue == null) return string.Empty;
                     var convertedString = pStringValue;
-                    foreach (var xmltextPair in s_XmlTextReplacement)
+                    foreach (var xmltextPair in Enumerable.Reverse(s_XmlTextReplacement))
                     {
                         if (convertedString.Contains(xmltextPair.Value))
                         {
