@@ -86,7 +86,7 @@ namespace QualaZo.Common.Utilities.XmlSerialization
             var stringBuilder = new StringBuilder();
             // The document is first rendered with indentation into memory, then the whole text is
             // passed to FileDirect.WriteAllText in one call.
-            using (var writer = XmlWriter.Create(stringBuilder, new XmlWriterSettings() { Indent = true }))
+            using (var writer = XmlWriter.Create(new Utf8StringWriter(stringBuilder), new XmlWriterSettings() { Indent = true }))
             {
                 pXmlDocument.Save(writer);
             }
@@ -109,6 +109,13 @@ namespace QualaZo.Common.Utilities.XmlSerialization
             attribute.InnerText = pAttributeValue;
             pParentElement.Attributes.Append(attribute);
             
+        }
+
+        private sealed class Utf8StringWriter : StringWriter
+        {
+            public Utf8StringWriter(StringBuilder pBuilder) : base(pBuilder) { }
+
+            public override Encoding Encoding { get { return Encoding.UTF8; } }
         }
         #endregion
     }
