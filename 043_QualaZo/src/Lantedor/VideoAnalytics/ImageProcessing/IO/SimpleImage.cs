@@ -146,10 +146,12 @@ namespace Lantedor.VideoAnalytics.ImageProcessing.IO
 
         public SimpleImage(SimpleImage<T> imageToCopy) : base(imageToCopy)
         {
-            var pixelsToCopy = Pitch * Height;
+            var pixelsToCopy = (FirstY + Height) * Pitch;
             Pixels = new T[pixelsToCopy];
 
-            if (imageToCopy.Pixels.Length == pixelsToCopy)
+            if (imageToCopy.Pixels == null)
+                Pixels = null;
+            else if (imageToCopy.Pixels.Length == pixelsToCopy)
                 imageToCopy.Pixels.CopyTo(Pixels, 0);
             else
                 Array.Copy(imageToCopy.Pixels, Pixels, pixelsToCopy);
