@@ -139,10 +139,12 @@ namespace Lantedor.VideoAnalytics.ImageProcessing.IO
                 Width = width;
                 Height = height;
 
-                FirstX = 0;
-                FirstY = 0;
                 if (!isChild)//if image is a child, the pitch is inherited and cannot be changed
+                {
+                    FirstX = 0;
+                    FirstY = 0;
                     Pitch = Width;
+                }
             }
         }
 
@@ -163,6 +165,8 @@ namespace Lantedor.VideoAnalytics.ImageProcessing.IO
         protected virtual void UpdateSizeAndPitch(int width, int height, int pitch)
         {
             UpdateSize(pitch, height);
+            if (!(m_parent != null && m_parent.Target is SimpleImageAbstract))
+                Pitch = pitch;
 
             Width = width;
         }
