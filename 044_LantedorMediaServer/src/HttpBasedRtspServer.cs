@@ -15,7 +15,7 @@ namespace Lantedor.MediaServer
     {
         public HttpBasedRtspServer(int listeningPort, string name, TimeSpan keepAliveTimeout, IRtspUriBuilder uriBuilder = null,
             bool secure = false, string certificate = "", IpVersion ipVersion = IpVersion.IpDual, int rxBufferSize = 0)
-      : this(listeningPort, name, TimeSpan.Zero, (IPAddress)null, uriBuilder, secure, certificate, ipVersion, rxBufferSize)
+      : this(listeningPort, name, keepAliveTimeout, (IPAddress)null, uriBuilder, secure, certificate, ipVersion, rxBufferSize)
         { }
 
         public HttpBasedRtspServer(int listeningPort, string name, TimeSpan keepAliveTimeout, IPAddress ipAddressToBind,
@@ -86,7 +86,8 @@ namespace Lantedor.MediaServer
 
                 lock (m_httpLock)
                 {
-                    if (!String.IsNullOrEmpty(httpConnection.SessionCookie))
+                    if (!String.IsNullOrEmpty(httpConnection.SessionCookie) && m_httpSessionMap.ContainsKey(httpConnection.SessionCookie)
+                        && m_httpSessionMap[httpConnection.SessionCookie] == httpConnection)
                     {
                         m_httpSessionMap.Remove(httpConnection.SessionCookie);
                     }
