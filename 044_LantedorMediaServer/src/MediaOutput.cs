@@ -33,7 +33,9 @@ namespace Lantedor.MediaServer
         /// </summary>
         public void ThroughputEvent(Int32 bytesSent)
         {
-            ThroughputChanged(this, new MediaServerStatusEventArgs(bytesSent));
+            var handler = ThroughputChanged;
+            if (handler != null)
+                handler(this, new MediaServerStatusEventArgs(bytesSent));
         }
 
         public override int GetHashCode()
