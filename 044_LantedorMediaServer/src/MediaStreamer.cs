@@ -213,6 +213,12 @@ namespace Lantedor.MediaServer
             Dictionary<string, MediaOutput> outputList = this.m_subscriberMap.GetOrAdd(sessionId, new Dictionary<string, MediaOutput>());
             lock (outputList)
             {
+                // An Unsubscribe may have removed this dictionary from m_subscriberMap while this
+                // call waited for its lock; the current dictionary for the session is used instead.
+                if (!this.m_subscriberMap.TryGetValue(sessionId, out var currentList) || currentList != outputList)
+                {
+                    return this.Subscribe(sessionId, rtspUrl, output);
+                }
                 // A session holds at most one output per URL; a repeated subscribe is logged and
                 // returns false.
                 if (!outputList.ContainsKey(rtspUrl))
@@ -246,6 +252,11 @@ namespace Lantedor.MediaServer
                     else
                     {
                         this.m_logger.Warning($"*** Could not find source [{rtspUrl}]");
+                        outputList.Remove(rtspUrl);
+                        if (outputList.Count == 0)
+                        {
+                            this.m_subscriberMap.TryRemove(sessionId, out _);
+                        }
                     }
                 }
                 else
@@ -368,7 +379,12 @@ namespace Lantedor.MediaServer
             if (this.m_subscriberMap.TryGetValue(sessionId, out outputSessionList))
             {
                 MediaOutput output = null;
-                if (outputSessionList.TryGetValue(rtspUrl, out output))
+                bool found;
+                lock (outputSessionList)
+                {
+                    found = outputSessionList.TryGetValue(rtspUrl, out output);
+                }
+                if (found)
                 {
                     // The output is started before the source is looked up; the result is true
                     // only when a source is registered on the URL.
@@ -461,6 +477,11 @@ namespace Lantedor.MediaServer
                     virtualOutputs = outputList.ToArray();
                 }
 
+                if (virtualOutputs.Length == 0)
+                {
+                    args.Release();
+                }
+
                 int index = 0;
                 foreach (var output in virtualOutputs)
                 {
@@ -509,6 +530,10 @@ namespace Lantedor.MediaServer
                 lock (outputList)
                 {
                     var virtualOutputs = outputList.ToArray();
+                    if (virtualOutputs.Length == 0)
+                    {
+                        args.Release();
+                    }
                     foreach (var output in virtualOutputs)
                     {
                         try
@@ -559,6 +584,7 @@ namespace Lantedor.MediaServer
                     else
                     {
                         m_logger.Info($"Could not stop [{output.UniqueId}] on [{rtspUrl}], not on output list");
+                        remainingOutputs = outputList.Count;
                         foreach(var op in outputList)
                         {
                             m_logger.Debug($"Output in list: [{op.UniqueId}] on [{rtspUrl}]");
@@ -578,9 +604,12 @@ namespace Lantedor.MediaServer
                 else
                 {
                     m_logger.Debug($"Source [{rtspUrl}] not stopped. Some outputs remain active: #[{remainingOutputs}]");
-                    foreach(var op in outputList)
+                    lock (outputList)
                     {
-                        m_logger.Debug($"Active outputs in list: [{op.UniqueId}] on [{rtspUrl}]");
+                        foreach(var op in outputList)
+                        {
+                            m_logger.Debug($"Active outputs in list: [{op.UniqueId}] on [{rtspUrl}]");
+                        }
                     }
                 }
             }
