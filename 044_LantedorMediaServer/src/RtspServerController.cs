@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Globalization;
 using System.Collections.Generic;
 using Lantedor.UnitSimulator.Common;
 using Lantedor.UnitSimulator.Common.Http;
@@ -214,7 +215,14 @@ namespace Lantedor.MediaServer
             if (state == null)
                 return;
 
-            state.RtspCallback.EndSendResponse(state.ReceivedEventArgs, ar);
+            try
+            {
+                state.RtspCallback.EndSendResponse(state.ReceivedEventArgs, ar);
+            }
+            catch (Exception e)
+            {
+                m_logger.Warning("SendResponseCallback: " + e.Message);
+            }
         }
 
         public class RtspCallbackState
@@ -580,13 +588,13 @@ namespace Lantedor.MediaServer
             RtspHeaderField speedHeader = rtspHeader.GetHeaderField("Speed");
             if (speedHeader != null)
             {
-                playParams.Speed = float.Parse(speedHeader.Value);
+                playParams.Speed = float.Parse(speedHeader.Value, CultureInfo.InvariantCulture);
             }
 
             RtspHeaderField scaleHeader = rtspHeader.GetHeaderField("Scale");
             if (scaleHeader != null)
             {
-                playParams.Scale = float.Parse(scaleHeader.Value);
+                playParams.Scale = float.Parse(scaleHeader.Value, CultureInfo.InvariantCulture);
             }
 
             RtspHeaderField keyframesOnly = rtspHeader.GetHeaderField("X-Keyframes-Only");
@@ -598,7 +606,7 @@ namespace Lantedor.MediaServer
             RtspHeaderField keyframesInterval = rtspHeader.GetHeaderField("X-Keyframes-Interval");
             if (keyframesInterval != null)
             {
-                playParams.KeyframesInterval = float.Parse(keyframesInterval.Value);
+                playParams.KeyframesInterval = float.Parse(keyframesInterval.Value, CultureInfo.InvariantCulture);
             }
 
             RtspHeaderField bitRate = rtspHeader.GetHeaderField("X-BitRate");
