@@ -77,8 +77,18 @@ namespace Lantedor.MediaServer
                     m_udpClient.BeginSend(args.Buffer.Data, args.Buffer.DataLength, m_remoteEndPoint, SendCallback,
                                          new SendContext { UdpMediaOutputCtx = this, MediaSourceArgsToDispose = args });
                 }
-                catch (SocketException)
-                {}
+                catch (SocketException e)
+                {
+                    if (m_logger != null)
+                    {
+                        m_logger.Fatal("MediaOutputFactory failed. Reason: " + e.Message);
+                    }
+                    args.Release();
+                }
+            }
+            else
+            {
+                args.Release();
             }
         }
 
@@ -94,7 +104,13 @@ namespace Lantedor.MediaServer
                                           new SendContext { UdpMediaOutputCtx = this, MediaSourceArgsToDispose = args });
                 }
                 catch (SocketException)
-                {}
+                {
+                    args.Release();
+                }
+            }
+            else
+            {
+                args.Release();
             }
         }
 
@@ -126,11 +142,6 @@ namespace Lantedor.MediaServer
                 if (context.UdpMediaOutputCtx.m_logger != null)
                 {
                     context.UdpMediaOutputCtx.m_logger.Fatal("MediaOutputFactory failed. Reason: " + e.Message);
-                }
-                if (e is SocketException)
-                {
-                    if (context.UdpMediaOutputCtx.m_udpClient != null)
-                        context.UdpMediaOutputCtx.m_udpClient.Close();
                 }
             }
 
