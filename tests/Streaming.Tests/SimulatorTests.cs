@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Lantedor.UnitSimulator;
 using Lantedor.UnitSimulator.Utilities;
@@ -106,6 +107,57 @@ namespace Streaming.Tests
             Assert.Equal(HttpStatusCode.BadRequest, ((HttpWebResponse)noInput.Response).StatusCode);
             Assert.Contains("<SequenceId>1_1</SequenceId>", m_fixture.Http("/api/storage.cgi?req=SequenceSearch",
                 "<SequenceSearchRequest><VideoInputNum>1</VideoInputNum><TimeSpan><StartTime /><EndTime /></TimeSpan><MaxResults /></SequenceSearchRequest>"));
+        }
+
+        [Fact]
+        public void StorageSearchWithoutMaxResultsPagesThroughTheRecordedSequences()
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                m_fixture.Http("/api/storagecontrol.cgi?Command=StopRecording&VideoInputNum=1");
+                m_fixture.Http("/api/storagecontrol.cgi?Command=StartRecording&VideoInputNum=1");
+            }
+            string first = m_fixture.Http("/api/storage.cgi?req=SequenceSearch",
+                "<SequenceSearchRequest><VideoInputNum>1</VideoInputNum><TimeSpan><StartTime /><EndTime /></TimeSpan></SequenceSearchRequest>");
+            Assert.Equal(2, Regex.Matches(first, "<SequenceId>").Count);
+            Assert.Contains("<MoreResults>true</MoreResults>", first);
+            string session = Regex.Match(first, "<SearchSessionId>(.*?)</SearchSessionId>").Groups[1].Value;
+            Assert.Contains("<SequenceId>1_", m_fixture.Http("/api/storage.cgi?req=NextResults",
+                "<NextResultsRequest><SearchSessionId>" + session + "</SearchSessionId></NextResultsRequest>"));
+        }
+
+        [Fact]
+        public void FirmwareUploadIsRefusedAfterASuccessfulUploadUntilTheNextStart()
+        {
+            Assert.Contains("UploadDelay=5", m_fixture.Http("/api/firmwareupgrade.cgi?action=start"));
+            Thread.Sleep(5500);
+            Assert.Equal(HttpStatusCode.OK, UploadFirmware());
+            Assert.Equal(HttpStatusCode.PreconditionFailed, UploadFirmware());
+        }
+
+        private HttpStatusCode UploadFirmware()
+        {
+            var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + m_fixture.Unit.UnitConfig.Port + "/api/firmwareupgrade.cgi?action=upload");
+            request.Method = "POST";
+            request.ContentType = "application/octet-stream";
+            request.Timeout = 10000;
+            byte[] firmware = new byte[64];
+            request.ContentLength = firmware.Length;
+            using (Stream body = request.GetRequestStream())
+            {
+                body.Write(firmware, 0, firmware.Length);
+            }
+            try
+            {
+                using (var response = (HttpWebResponse)request.GetResponse())
+                {
+                    return response.StatusCode;
+                }
+            }
+            catch (WebException e) when (e.Response != null)
+            {
+                return ((HttpWebResponse)e.Response).StatusCode;
+            }
         }
 
         [Fact]
