@@ -183,6 +183,21 @@ namespace Streaming.Tests
             }
         }
 
+        [Fact]
+        public void EventTypeNamedTwiceInOneRequestKeepsBothSettings()
+        {
+            using (var client = new TcpClient("127.0.0.1", m_fixture.Unit.UnitConfig.Port))
+            {
+                NetworkStream stream = client.GetStream();
+                byte[] request = Encoding.ASCII.GetBytes("GET /api/events.cgi?InputPin:2=on&InputPin:1=off HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                stream.Write(request, 0, request.Length);
+                Assert.StartsWith("HTTP/1.1 200", ReadUntil(stream, "EventStreamId="));
+
+                m_fixture.Http("/simulator.cgi?action=InputPinClose&EntityNbr=2");
+                Assert.Contains("<InputPin EntityNbr=\"2\" State=\"close\" />", ReadUntil(stream, "<InputPin"));
+            }
+        }
+
         /// <summary>Reads until a message (ending with an empty line) holding mustContain has arrived.</summary>
         private static string ReadUntil(NetworkStream stream, string mustContain)
         {
@@ -283,6 +298,30 @@ namespace Streaming.Tests
             {
                 long step = times[i] - times[i - 1];
                 Assert.True(step >= 3598 && Math.Abs(step - Math.Round(step / 3600.0) * 3600) <= 2, "frame times " + string.Join(" ", times));
+            }
+        }
+
+        [Fact]
+        public void RtpVideoStreamGoesOnAfterAKeepalive()
+        {
+            using (var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                int port = ((IPEndPoint)receiver.Client.LocalEndPoint).Port;
+                string session = m_fixture.Http("/api/rtpvideo.cgi?Action=start&InputNumber=1&Codec=h264&StreamNumber=1&IpAddress=127.0.0.1&DstPort=" + port)
+                    .Trim().Substring("SessionId=".Length);
+                receiver.Client.ReceiveTimeout = 5000;
+                IPEndPoint from = null;
+                receiver.Receive(ref from);
+
+                m_fixture.Http("/api/rtpvideo.cgi?Action=keepalive&SessionId=" + session);
+                Thread.Sleep(500);
+                while (receiver.Available > 0)
+                {
+                    receiver.Receive(ref from);
+                }
+                Assert.NotEmpty(receiver.Receive(ref from));
+
+                m_fixture.Http("/api/rtpvideo.cgi?Action=stop&SessionId=" + session);
             }
         }
 
