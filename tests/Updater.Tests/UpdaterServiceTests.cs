@@ -169,6 +169,41 @@ namespace Updater.Tests
             Assert.Equal("new", File.ReadAllText(Path.Combine(app, "Sharp.PlateReader.dll")));
         }
 
+        [Fact]
+        public void UpgradeFoundBusyAtStart_WhoseContextFileIsGone_EndsWhenTheDeployerFinishes()
+        {
+            var data = Path.Combine(m_root, "data");
+            var status = Path.Combine(data, "Status");
+            Directory.CreateDirectory(status);
+            var statusFile = Path.Combine(status, "Unit.status");
+            File.WriteAllText(statusFile, "BUSY");
+            using (var monitor = new Lantedor.Updater.Handlers.Deployer.UpgradeStatusMonitor(new DataFolder(data)))
+            {
+                Assert.True(monitor.LookForExistingUpgrade());
+
+                // The deployer ends; no context file tells which host and manifest it was for.
+                File.WriteAllText(statusFile, "OK");
+
+                // Otherwise the updater stays upgrading and refuses every later upgrade.
+                Assert.True(WaitFor(() => !monitor.IsUpgrading, 20), "still upgrading");
+                Assert.False(File.Exists(statusFile));
+            }
+        }
+
+        /// <summary>The updater's data folder, as the upgrade status monitor finds its Status folder in it.</summary>
+        private sealed class DataFolder : Lantedor.Updater.Handlers.Services.ICacheLocator
+        {
+            public DataFolder(string dataPath) { DataPath = dataPath; }
+            public string DataPath { get; private set; }
+            public string UpdaterServiceFolder { get { return DataPath; } }
+            public string PatrollerFolder { get { return DataPath; } }
+            public string SharpFirmwareFolder { get { return DataPath; } }
+            public string SharpFolder { get { return DataPath; } }
+            public string SharpOSFolder { get { return DataPath; } }
+            public string GetPath(Lantedor.Updater.Shared.Communication.DataContracts.Application application) { return DataPath; }
+            public string GetPath(Lantedor.Updater.Shared.Enumerations.ApplicationType applicationType, string version) { return DataPath; }
+        }
+
         /// <summary>Starts the updater service (-run) in its own folder with these appSettings; returns the service manager's folder.</summary>
         private string StartUpdater(string settings)
         {
