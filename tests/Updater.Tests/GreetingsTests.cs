@@ -1,9 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using Lantedor.Updater.Shared.Communication;
 using Lantedor.Updater.Shared.Communication.DataContracts;
+using Lantedor.Updater.Shared.Enumerations;
 using Lantedor.Updater.Shared.Messaging;
+using Lantedor.Updater.Shared.Messaging.Provider;
+using Lantedor.Updater.Shared.Messaging.Serialization;
+using Lantedor.Updater.Shared.Messaging.Service;
 using Lantedor.Updater.Shared.Net;
 using Xunit;
 
@@ -45,6 +51,39 @@ namespace Updater.Tests
             Assert.Equal("12.1.0", main.Version);
             Assert.Equal(new IPEndPoint(IPAddress.Loopback, 5500), main.SecurityCenterEndPoint);
             Assert.Empty(greetings.AdditionalApplications);
+        }
+
+        [Fact]
+        public void UpdateNotification_WithAManifestWithoutFiles_KeepsTheScopesManifestAndHost()
+        {
+            var manifest = new Manifest(ManifestMetadata.BuildEmptyManifestMetadata(ApplicationType.PlateReaderServer, "1.0.0", UpdateType.Hotfix), new List<UpdateFile>());
+            var host = new FixedSharpHost { Name = "Sharp1", Id = Guid.NewGuid() };
+            host.AddApplication(new PlateReaderApplication { Version = "1.0.0" });
+
+            var received = Assert.IsType<UpdateNotificationMessage>(RoundTrip(new UpdateNotificationMessage(new[] { new UpdateScope(manifest, host) })));
+
+            var scope = Assert.Single(received.Scopes);
+            Assert.Equal("1.0.0", Assert.Single(scope.Manifests).Metadata.ApplicationVersion);
+            Assert.Equal(host.Id, Assert.IsType<FixedSharpHost>(Assert.Single(scope.Hosts)).Id);
+        }
+
+        [Fact]
+        public void HostNotification_OfAMobileSharpWithoutCameraOrientations_KeepsItsPairingPort()
+        {
+            var host = new MobileSharpHost { Name = "Mobile1", PairingPort = 5123 };
+            host.AddApplication(new PlateReaderApplication { Version = "1.0.0" });
+
+            var received = Assert.IsType<HostNotificationMessage>(RoundTrip(new HostNotificationMessage(host)));
+
+            Assert.Equal(5123, received.MobileSharpHost.PairingPort);
+        }
+
+        /// <summary>Serializes a message as an endpoint sends it and reads it back as the other side does.</summary>
+        private static IUpdaterMessage RoundTrip(IUpdaterMessage message)
+        {
+            var bytes = new MessageSerializer<IUpdaterMessage>(message).Bytes;
+            var next = 0;
+            return MessageSerializer<IUpdaterMessage>.Deserialize(bytes, ref next).Single();
         }
     }
 }
