@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Lantedor.Concurrency;
 using Lantedor.Concurrency.Tasks;
+using Lantedor.Threading;
 using Lantedor.Threading.ActiveObject;
 using Xunit;
 
@@ -109,6 +110,22 @@ namespace Core.Tests
         {
             var ex = Record.Exception(() => SleepLong().Execute(50));
             Assert.IsType<TimeoutException>(ex);
+        }
+
+        [Fact]
+        public void QueueAndWaitReturnsWhenTheQueueIsDisposedBeforeItsFunctionRuns()
+        {
+            var busy = new ManualResetEvent(false);
+            var queue = new ThreadedFuncQueue("busy");
+            ThreadedFuncQueue.Queue(queue, () => busy.WaitOne());
+            var waiter = Task.Run(() => ThreadedFuncQueue.QueueAndWait(queue, () => { }));
+            Thread.Sleep(200);
+            var disposer = Task.Run(() => queue.Dispose());
+            Thread.Sleep(200);
+            busy.Set();
+
+            Assert.True(disposer.Wait(5000));
+            Assert.True(waiter.Wait(5000));
         }
 
         [Fact]
