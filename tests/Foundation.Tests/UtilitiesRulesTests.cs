@@ -35,6 +35,22 @@ namespace Foundation.Tests
 		}
 
 		[Fact]
+		public void InverseTransformOfARotatedFrameGivesBackTheSegment ()
+		{
+			// The frame is turned by the 3-4-5 angle: both directions are 5 long.
+			var corner = new System.Drawing.Point (100, 50);
+			var hDir = new System.Drawing.Point (3, 4);
+			var vDir = new System.Drawing.Point (-4, 3);
+			var segment = new IntSegment (new System.Drawing.Point (5, 10), new System.Drawing.Point (10, 0));
+
+			var mapped = IntSegment.Transform (new[] { segment }, corner, hDir, vDir);
+			var back = IntSegment.InverseTransform (mapped, corner, hDir, vDir);
+
+			Assert.Equal (segment.From, back[0].From);
+			Assert.Equal (segment.To, back[0].To);
+		}
+
+		[Fact]
 		public void RotationsReadBackAndPosesInvert ()
 		{
 			// The stored calibration angles are read back by ComputeRotationAngleZyx.
