@@ -349,6 +349,51 @@ namespace Streaming.Tests
             }
         }
 
+        [Fact]
+        public void RtpOutputAskedBeforeItsSourceIsRegisteredIsSentWhenAskedAgain()
+        {
+            var source = new LateSource();
+            using (var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                ushort port = (ushort)((IPEndPoint)receiver.Client.LocalEndPoint).Port;
+                ushort rtspPort = (ushort)m_fixture.RtspPort;
+                // The first request finds no source; once the source is registered, a new request starts the output.
+                m_fixture.Unit.StartOutput(rtspPort, source.ContentBaseUrlPath, ProtocolType.Udp, IPAddress.Loopback, port);
+                m_fixture.Unit.RegisterRTSPSource(rtspPort, source);
+                try
+                {
+                    m_fixture.Unit.StartOutput(rtspPort, source.ContentBaseUrlPath, ProtocolType.Udp, IPAddress.Loopback, port);
+                    var frame = new LateBuffer(Encoding.ASCII.GetBytes("frame"));
+                    source.Send(frame);
+                    receiver.Client.ReceiveTimeout = 5000;
+                    IPEndPoint from = null;
+                    Assert.Equal(frame.Data, receiver.Receive(ref from));
+                }
+                finally
+                {
+                    m_fixture.Unit.StopOutput(rtspPort, source.ContentBaseUrlPath);
+                    m_fixture.Unit.UnregisterRtspSource(rtspPort, source);
+                }
+            }
+        }
+
+        private sealed class LateSource : Lantedor.MediaServer.IMediaSource
+        {
+            public override string MediaDescription { get { return string.Empty; } }
+            public override string ContentBaseUrlPath { get { return "/Late/1"; } }
+            public override void Start() { }
+            public override void Stop() { }
+            public override void Dispose() { }
+        }
+
+        private sealed class LateBuffer : Lantedor.MediaServer.IMediaBuffer
+        {
+            public LateBuffer(byte[] data) { Data = data; }
+            public byte[] Data { get; private set; }
+            public int DataLength { get { return Data.Length; } }
+            public void Release() { }
+        }
+
         /// <summary>A libpcap capture (Ethernet, IPv4, UDP 127.0.0.1:5000 to :6000, 10 ms apart) and its .sdp.</summary>
         private static void WritePcap(string path, List<byte[]> payloads)
         {
