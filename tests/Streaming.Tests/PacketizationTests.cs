@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using H264Reader;
@@ -55,6 +56,36 @@ namespace Streaming.Tests
             RtpPacket packet = new Nalu2RtpConverter(new MemoryBufferPool("test")).ConvertNalu(nal, 0, nal.Length, DateTime.Now, TimeSpan.Zero, true).Single();
             Assert.Equal(nal, packet.Buffer.Data.Skip(RtpPacket.FixedHeaderSizeInBytes).Take(packet.PayloadSize).ToArray());
             Assert.Equal(2, packet.Version);
+        }
+
+        [Fact]
+        public void PlaybackOfAFreshH264FileStartsAtItsFirstFrameStampedWithTheFileTime()
+        {
+            // Three frames of 20, 30 and 40 bytes, each an access unit delimiter and an IDR slice.
+            List<byte[]> frames = new[] { 20, 30, 40 }.Select(size =>
+            {
+                byte[] frame = Enumerable.Repeat((byte)0x11, size).ToArray();
+                new byte[] { 0, 0, 0, 1, 9, 0xF0, 0, 0, 1, 0x65 }.CopyTo(frame, 0);
+                return frame;
+            }).ToList();
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(path, frames.SelectMany(frame => frame).ToArray());
+                using (var file = new H264File(path, new MemoryBufferPool("test"), 1, 30))
+                {
+                    foreach (byte[] frame in frames)
+                    {
+                        Assert.True(file.MoveNext());
+                        Assert.Equal(frame.Length, file.Current.BytesTotal);
+                        Assert.NotEqual(default(DateTime), file.Current.Header.Timestamp);
+                    }
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
     }
 
