@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,12 @@ namespace Foundation.Tests
 
 		[Settings ("FoundationTests.Form.Enabled", Invisible = false)]
 		public static bool Enabled = true;
+	}
+
+	public class FormTimings
+	{
+		[Settings ("Delays")]
+		public TimeSpan[] Delays = { TimeSpan.FromSeconds (1), TimeSpan.FromSeconds (2) };
 	}
 
 	public class SettingsFormTests
@@ -53,6 +60,23 @@ namespace Foundation.Tests
 			Assert.Equal (65, FormSettings.Speed);
 			Assert.Contains ("65", File.ReadAllText (configFile));
 			File.Delete (configFile);
+		}
+
+		[Fact]
+		public void TimeSpanArraySettingOfAnInstanceIsSavedAndReadBack ()
+		{
+			var file = Path.Combine (Path.GetTempPath (), Guid.NewGuid () + ".config");
+			try {
+				var edited = new FormTimings ();
+				edited.Delays [1] = TimeSpan.FromSeconds (7);
+				InstanceSetting.Save ("FoundationTests.Timings", file, edited, new FormTimings (), null);
+
+				var loaded = new FormTimings ();
+				new InstanceSetting ("FoundationTests.Timings", "FoundationTests.Timings", file, loaded, new FormTimings ());
+				Assert.Equal (new [] { TimeSpan.FromSeconds (1), TimeSpan.FromSeconds (7) }, loaded.Delays);
+			} finally {
+				File.Delete (file);
+			}
 		}
 	}
 }
