@@ -28,5 +28,17 @@ namespace LpmCommon.Tests
             byte[] otherKey = Encoding.ASCII.GetBytes("fedcba9876543210fedcba9876543210");
             Assert.False(cryptography.TryDecryptMessage(payload, otherKey, receivedIv, out string wrong) && wrong == message);
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task A_request_body_without_a_content_type_is_encrypted()
+        {
+            ICryptography cryptography = new Cryptography();
+            byte[] key = Encoding.ASCII.GetBytes("0123456789abcdef0123456789abcdef");
+            Assert.True(cryptography.TryGetInitializationVector(out byte[] iv));
+            var request = new HttpRequestMessage(HttpMethod.Post, "http://localhost/") { Content = new ByteArrayContent(Encoding.UTF8.GetBytes("{\"Plate\":\"ABC123\"}")) };
+
+            Assert.False((await request.EncryptBodyAsync(cryptography, key, iv)).Failed);
+            Assert.Null(request.Content.Headers.ContentType);
+        }
     }
 }
