@@ -40,5 +40,14 @@ namespace LpmCommon.Tests
             Assert.False((await request.EncryptBodyAsync(cryptography, key, iv)).Failed);
             Assert.Null(request.Content.Headers.ContentType);
         }
+
+        [Fact]
+        public void A_response_payload_header_that_is_not_base64_fails()
+        {
+            var response = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
+            response.Headers.Add("Payload", "not base64!");
+
+            Assert.True(response.TryGetEncryptedHeader(out byte[] payload).Failed);
+        }
     }
 }
