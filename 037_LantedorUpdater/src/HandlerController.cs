@@ -80,11 +80,7 @@ namespace Lantedor.Updater
             // With no finalizer, only the public Dispose calls this, and always with true.
             if (disposing)
             {
-                if (m_hostHandler != null)
-                {
-                    m_hostHandler.CurrentHostChanged -= OnHostHandlerHostChanged;
-                    m_hostHandler.Dispose();
-                }
+                ReleaseHostHandler();
 
                 AppDomain.CurrentDomain.UnhandledException -= OnCurrentDomainUnhandledException;
             }
@@ -229,8 +225,7 @@ namespace Lantedor.Updater
                 // place for an application of a derived class.
                 if (m_hostHandler.SupportedApplication != mainApplication.GetType() && !m_hostHandler.SupportedApplication.IsInstanceOfType(mainApplication))
                 {
-                    m_hostHandler.CurrentHostChanged -= OnHostHandlerHostChanged;
-                    m_hostHandler.Dispose();
+                    ReleaseHostHandler();
                     m_hostHandler = HostHandlerFactory.GetHostHandler(m_updaterServiceApplication, mainApplication, m_updaterServiceCallback);
                 }
             }

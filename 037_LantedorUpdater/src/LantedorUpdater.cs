@@ -42,8 +42,7 @@ namespace Lantedor.Updater
 
         protected override void OnStart(string[] args)
         {
-            lock (m_exitApplicationEvent) { m_stopRequested = false; }
-            ThreadPool.QueueUserWorkItem(AsyncStart);
+            Start();
         }
 
         protected override void OnStop()

@@ -54,11 +54,7 @@ namespace Lantedor.Deployer.Builder
             // Get original process information before stop.
             int processId = (int) contextState[KnownState.ProcessIdToKill];
             string processIdText = processId.ToString(CultureInfo.InvariantCulture);
-            string startArguments;
-            using (Process process = Process.GetProcessById(processId))
-            {
-                startArguments = process.StartInfo.Arguments;
-            }
+            string startArguments = GetStartArguments(processId);
 
             // Create the nested Upgrade mock files.
             instructions.Add(new StopApplicationInstruction(processId, processIdText));
@@ -78,10 +74,7 @@ namespace Lantedor.Deployer.Builder
                 // Get original process information before stop.
                 int processId = (int)contextState[KnownState.ProcessIdToKill];
                 processIdText = processId.ToString(CultureInfo.InvariantCulture);
-                using (Process process = Process.GetProcessById(processId))
-                {
-                    arguments = process.StartInfo.Arguments;
-                }
+                arguments = GetStartArguments(processId);
 
                 // Create the nested Upgrade mock files.
                 if (stopUpdaterService)
@@ -208,10 +201,7 @@ namespace Lantedor.Deployer.Builder
                 // Get original process information before stop.
                 int processId = (int) contextState[KnownState.ProcessIdToKill];
                 processIdText = processId.ToString(CultureInfo.InvariantCulture);
-                using (Process process = Process.GetProcessById(processId))
-                {
-                    arguments = process.StartInfo.Arguments;
-                }
+                arguments = GetStartArguments(processId);
 
                 // Create the nested Upgrade mock files.
                 if (stopUpdaterService)
@@ -266,6 +256,14 @@ namespace Lantedor.Deployer.Builder
             instructions.Add(new MarkUpgradeCompletedInstruction());
 
             return instructions;
+        }
+
+        private static string GetStartArguments(int processId)
+        {
+            using (Process process = Process.GetProcessById(processId))
+            {
+                return process.StartInfo.Arguments;
+            }
         }
         #endregion Public Static Methods
     }

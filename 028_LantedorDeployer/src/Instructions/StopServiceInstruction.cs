@@ -67,16 +67,10 @@ namespace Lantedor.Deployer.Instructions
                 ctrl.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 return ctrl.Status == ServiceControllerStatus.Stopped;
             }
-            catch (InvalidOperationException ex)
+            catch (InvalidOperationException ex) when ((ex.InnerException as Win32Exception)?.NativeErrorCode == 1060)
             {
                 // ServiceController raises this when no service with that name exists
                 // (ERROR_SERVICE_DOES_NOT_EXIST), and the step counts that as already stopped.
-                var win32 = ex.InnerException as Win32Exception;
-                if (win32 == null || win32.NativeErrorCode != 1060)
-                {
-                    ExceptionThrown = ExceptionThrown == null ? ex : new Exception(ExceptionThrown.Message, ex);
-                    return false;
-                }
                 return true;
             }
             catch (Exception ex)

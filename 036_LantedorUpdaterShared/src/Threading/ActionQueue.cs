@@ -80,14 +80,8 @@ namespace Lantedor.Updater.Shared.Threading
                 m_synchronizationThread.Join();
 
             // Queued actions that have not run yet are executed here, so their callers are released.
-            Action[] remaining;
-            lock (m_pendingActionsSyncRoot)
-            {
-                remaining = m_pendingActions.ToArray();
-                m_pendingActions.Clear();
-            }
-
-            foreach (var pending in remaining)
+            Action pending;
+            while ((pending = GetAction()) != null)
                 pending();
 
             m_disposedEvent.Close();

@@ -201,8 +201,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
 
         public Manifest GetManifest(string version)
         {
-            Manifest manifest = m_manifests.FirstOrDefault(m => string.Equals(m.Metadata.ApplicationVersion, version, StringComparison.OrdinalIgnoreCase));
-            return manifest ?? new Manifest(ManifestMetadata.BuildEmptyManifestMetadata(ApplicationType, version, UpdateType), new List<UpdateFile>());
+            return FindManifest(version) ?? new Manifest(ManifestMetadata.BuildEmptyManifestMetadata(ApplicationType, version, UpdateType), new List<UpdateFile>());
         }
 
         public bool HasVersion(Host host)
@@ -213,7 +212,12 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
                 return false;
             }
 
-            return m_manifests.Any(m => string.Equals(m.Metadata.ApplicationVersion, application.Version, StringComparison.OrdinalIgnoreCase));
+            return FindManifest(application.Version) != null;
+        }
+
+        private Manifest FindManifest(string version)
+        {
+            return m_manifests.FirstOrDefault(m => string.Equals(m.Metadata.ApplicationVersion, version, StringComparison.OrdinalIgnoreCase));
         }
 
         public bool IsAuthorized(Host host)

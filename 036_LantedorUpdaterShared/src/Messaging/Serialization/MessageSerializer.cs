@@ -36,9 +36,6 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
 
         private static readonly byte[] VersionDetectorBytes = { 0xFF };
 
-        [NonSerialized]
-        private int _serializerVersion = MessageSerializerVersion;
-
         #endregion
 
         #region "Public instance properties"
@@ -72,7 +69,7 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
         /// </summary>
         private MessageSerializer()
         {
-            BuildMessageBytes(VersionDetectorBytes, VersionDetectorMessageType); //Message type -1 is the version informationobjects
+            BuildMessageBytes(VersionDetectorBytes, VersionDetectorMessageType, MessageSerializerVersion); //Message type -1 is the version informationobjects
         }
 
         /// <summary>
@@ -82,7 +79,6 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
         /// <param name="message">The message.</param>
         private MessageSerializer(int serializerVersion, TMessage message)
         {
-            _serializerVersion = serializerVersion;
             int messageType = XmlMessageSerializers.GetMessageId(message.GetType());
 
             var serializer = XmlMessageSerializers.Get(message.GetType());
@@ -91,7 +87,7 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
             {
                 serializer.Serialize(ms, message);
 
-                BuildMessageBytes(ms.ToArray(), messageType);
+                BuildMessageBytes(ms.ToArray(), messageType, serializerVersion);
             }
         }
 
@@ -294,12 +290,12 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
 
         #region "Private instance methods"
 
-        private void BuildMessageBytes(byte[] messageBytes, int messageType)
+        private void BuildMessageBytes(byte[] messageBytes, int messageType, int serializerVersion)
         {
             var byteEnvelopHeader = Encoding.UTF8.GetBytes(EnvelopHeader);
             var byteMessage = messageBytes;
             var byteLength = BitConverter.GetBytes(byteMessage.Length);
-            var byteSerializerVersion = BitConverter.GetBytes(_serializerVersion);
+            var byteSerializerVersion = BitConverter.GetBytes(serializerVersion);
             var byteType = BitConverter.GetBytes(messageType);
 
             int index = 0;

@@ -756,17 +756,15 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
             return scopes;
         }
 
-        private static IPEndPoint ExtractEndPoint(string serializedEndPoint)
+        private static string[] SplitEndPoint(string serializedEndPoint)
         {
             Match match = Ipv6DetectionRegex.Match(serializedEndPoint);
-            if (match.Success)
-            {
-                var endPointIpAddress = IPAddress.Parse(match.Groups["IpAddress"].Value);
-                var endPointIpPort = int.Parse(match.Groups["IpPort"].Value);
-                return new IPEndPoint(endPointIpAddress, endPointIpPort);
-            }
+            return match.Success ? new[] { match.Groups["IpAddress"].Value, match.Groups["IpPort"].Value } : serializedEndPoint.Split(':');
+        }
 
-            var splitIpPort = serializedEndPoint.Split(':');
+        private static IPEndPoint ExtractEndPoint(string serializedEndPoint)
+        {
+            var splitIpPort = SplitEndPoint(serializedEndPoint);
             if (splitIpPort.Length == 2)
             {
                 return new IPEndPoint(IPAddress.Parse(splitIpPort[0]), int.Parse(splitIpPort[1]));
@@ -1004,8 +1002,7 @@ namespace Lantedor.Updater.Shared.Messaging.Serialization
                             var patrollerEndPoint = xmlReader.ReadString();
                             if (!string.IsNullOrEmpty(patrollerEndPoint))
                             {
-                                var ipv6Match = Ipv6DetectionRegex.Match(patrollerEndPoint);
-                                var results = ipv6Match.Success ? new[] { ipv6Match.Groups["IpAddress"].Value, ipv6Match.Groups["IpPort"].Value } : patrollerEndPoint.Split(':');
+                                var results = SplitEndPoint(patrollerEndPoint);
                                 if (results.Length == 2)
                                 {
                                     IPAddress outAddress;
