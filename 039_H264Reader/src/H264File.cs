@@ -247,12 +247,9 @@ namespace H264Reader
                 {
                     m_currentFrame = m_currentFrame + 1;
 
-                    if (CurrentFrame != null)
-                    {
-                        // A frame taken from Current is disposed here, so it is valid only until
-                        // the next MoveNext or Reset.
-                        CurrentFrame.Dispose();
-                    }
+                    // A frame taken from Current is disposed here, so it is valid only until
+                    // the next MoveNext or Reset.
+                    CurrentFrame.Dispose();
 
                     var data = ReadFrame(m_currentFrame);
                     // Counts every frame played across loops: 300 frames at 1/30, one roll and

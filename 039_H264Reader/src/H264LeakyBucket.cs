@@ -133,13 +133,9 @@ namespace H264Reader
                         }
                         if (m_frameBuffer != null)
                         {
-                            if (m_frameBuffer.Count != 0)
+                            foreach (H264Frame frame in m_frameBuffer)
                             {
-                                while (m_frameBuffer.Count > 0)
-                                {
-                                    m_frameBuffer.First().Dispose();
-                                    m_frameBuffer.RemoveAt(0);
-                                }
+                                frame.Dispose();
                             }
                             BufferedPackets = 0;
                             BufferedFrames = 0;

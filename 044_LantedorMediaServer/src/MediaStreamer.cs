@@ -223,10 +223,9 @@ namespace Lantedor.MediaServer
                 // returns false.
                 if (!outputList.ContainsKey(rtspUrl))
                 {
-                    outputList[rtspUrl] = output;
-
                     if (this.m_sourceOutputsMap.ContainsKey(rtspUrl))
                     {
+                        outputList[rtspUrl] = output;
                         var sourceOutputList = this.m_sourceOutputsMap[rtspUrl];
                         // The session dictionary is locked before the source's output list, the
                         // same order Unsubscribe uses through StopOutput.
@@ -252,7 +251,6 @@ namespace Lantedor.MediaServer
                     else
                     {
                         this.m_logger.Warning($"*** Could not find source [{rtspUrl}]");
-                        outputList.Remove(rtspUrl);
                         if (outputList.Count == 0)
                         {
                             this.m_subscriberMap.TryRemove(sessionId, out _);
@@ -579,17 +577,16 @@ namespace Lantedor.MediaServer
                         output.Stop();
 
                         outputList.Remove(output);
-                        remainingOutputs = outputList.Count;
                     }
                     else
                     {
                         m_logger.Info($"Could not stop [{output.UniqueId}] on [{rtspUrl}], not on output list");
-                        remainingOutputs = outputList.Count;
                         foreach(var op in outputList)
                         {
                             m_logger.Debug($"Output in list: [{op.UniqueId}] on [{rtspUrl}]");
                         }
                     }
+                    remainingOutputs = outputList.Count;
                 }
                 // When remainingOutputs is zero the source is stopped but left registered with its
                 // empty list, so a later Subscribe and Play can start it again.

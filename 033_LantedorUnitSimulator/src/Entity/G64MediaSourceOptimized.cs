@@ -80,11 +80,8 @@ namespace Lantedor.UnitSimulator.Entity
                 // Initialize using the timestamp of our first packet
                 m_rtpTimestamp = this.GetFrame(0).RtpPackets.First().TimeStamp;
 
-                // Calculate the difference in timestamp of the RTP packets between the first and last frame, plus one frame
-                // interval (taken from the last two frames). This will be the required gap when it is time to restart the G64 from scratch.
-                uint lastTimeStamp = this.GetFrame(this.GetFrameCount() - 1).RtpPackets.First().TimeStamp;
-                m_rtpTimeStampGap = lastTimeStamp - this.GetFrame(0).RtpPackets.First().TimeStamp
-                    + (this.GetFrameCount() > 1 ? lastTimeStamp - this.GetFrame(this.GetFrameCount() - 2).RtpPackets.First().TimeStamp : 0);
+                // The required gap when it is time to restart the G64 from scratch.
+                m_rtpTimeStampGap = GetLoopRtpTimeStampGap();
 
                 BuildRtpInfo();
 

@@ -150,9 +150,7 @@ namespace Lantedor.UnitSimulator.Entity
 
                 this.m_rtpSequenceNumber = (ushort)this.m_randomNumberGenerator.Next(0, 65535);
                 this.m_rtpTimestamp = GetFrame(0).RtpPackets.First().TimeStamp;                 //SYCN WITH THE TIMESTAMPS OF THE FIRST FRAME
-                uint lastFrameTimeStamp = GetFrame(GetFrameCount() -1).RtpPackets.First().TimeStamp;
-                uint lastFrameInterval = GetFrameCount() > 1 ? lastFrameTimeStamp - GetFrame(GetFrameCount() -2).RtpPackets.First().TimeStamp : 0;
-                m_rtpTimeStampGap = lastFrameTimeStamp - GetFrame(0).RtpPackets.First().TimeStamp + lastFrameInterval;
+                m_rtpTimeStampGap = GetLoopRtpTimeStampGap();
                 BuildRtpInfo();
                 this.m_isRunning = true;
                 SendNextFrame(0);

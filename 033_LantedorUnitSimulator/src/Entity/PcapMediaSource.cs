@@ -213,11 +213,11 @@ namespace Lantedor.UnitSimulator.Entity
 		/// to the following packet. Example: packets stamped 0.000, 0.000 and 0.040 s send the
 		/// first two in one call and then wait 40 ms.
 		/// </summary>
-		private void OnCcrTimer(DateTime dateTime)
+		private void OnCcrTimer(int generation)
 		{
 			lock (m_internalLock)
 			{
-				if (!m_isRunning)
+				if (!m_isRunning || generation != m_timerGeneration)
 					return;
 
 				PcapPacket currentPacket = m_packetEnumerator.Current;
@@ -352,16 +352,7 @@ namespace Lantedor.UnitSimulator.Entity
 		private void ScheduleTimer(TimeSpan delay)
 		{
 			int generation = m_timerGeneration;
-			m_ccrTimer.EnqueueTimer(delay, time =>
-			{
-				lock (m_internalLock)
-				{
-					if (generation == m_timerGeneration)
-					{
-						OnCcrTimer(time);
-					}
-				}
-			});
+			m_ccrTimer.EnqueueTimer(delay, time => OnCcrTimer(generation));
 		}
 
 		/// <summary>

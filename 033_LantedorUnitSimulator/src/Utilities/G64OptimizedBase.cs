@@ -16,6 +16,7 @@ namespace Lantedor.UnitSimulator.Utilities
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
     using System.Globalization;
+    using System.Linq;
     using System.Threading;
     using System.Windows.Forms;
 
@@ -340,6 +341,17 @@ namespace Lantedor.UnitSimulator.Utilities
             // Counts only the frames of this source's frame type kept in the cache, starting at
             // the first accepted keyframe.
             return s_archivesDictionary[m_cachedArchiveKey].GetFrameCount();
+        }
+
+        /// <summary>
+        /// Gets the RTP timestamp span of one pass of the archive: first to last frame, plus one frame
+        /// interval (taken from the last two frames), the gap needed to restart it from scratch.
+        /// </summary>
+        protected uint GetLoopRtpTimeStampGap()
+        {
+            uint lastTimeStamp = GetFrame(GetFrameCount() - 1).RtpPackets.First().TimeStamp;
+            uint lastFrameInterval = GetFrameCount() > 1 ? lastTimeStamp - GetFrame(GetFrameCount() - 2).RtpPackets.First().TimeStamp : 0;
+            return lastTimeStamp - GetFrame(0).RtpPackets.First().TimeStamp + lastFrameInterval;
         }
 
         /// <summary>

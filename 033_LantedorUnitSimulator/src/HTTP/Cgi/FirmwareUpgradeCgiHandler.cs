@@ -18,7 +18,7 @@ namespace Lantedor.UnitSimulator.Http.Cgi
 
         public override void HandleRequest(HttpContext context)
         {
-            var query = (context.Request.Url.Query ?? string.Empty).Length >= 8 ? context.Request.Url.Query.Substring(8) : string.Empty;
+            var query = context.Request.Url.Query.Length >= 8 ? context.Request.Url.Query.Substring(8) : string.Empty;
 
             var command = new Commands.FirmwareUpgradeCommand(context);
 

@@ -59,16 +59,13 @@ namespace Lantedor.UnitSimulator.Http.Cgi
                             return;
                     }
 
+                    String stream = String.Format("{0}/{1}/{2}", inputNumber, codec, streamNumber);
+
                     UInt32 newSessionId = 0;
                     lock (this)
                     {
                         newSessionId = m_sessionIdSequence++;
-                    }
 
-                    String stream = String.Format("{0}/{1}/{2}", inputNumber, codec, streamNumber);
-
-                    lock (this)
-                    {
                         UInt32 existingSessionId;
                         if (m_streamToSessionIdMap.TryGetValue(stream, out existingSessionId))
                         {

@@ -158,7 +158,7 @@ namespace QualaZo.Common.Utilities.Geometry
 				// sigma_y.
 				_SigmaA = Math.Sqrt((1.0 + (sum_x * sum_x) / (long_N * Sxx)) / long_N);
 				_SigmaB = Math.Sqrt(1.0 / Sxx);
-				if (Sxx == 0 || Syy == 0)
+				if (Syy == 0)
 				{
 					_R = 1;
 				}

@@ -147,14 +147,15 @@ namespace Lantedor.VideoAnalytics.ImageProcessing.IO
         public SimpleImage(SimpleImage<T> imageToCopy) : base(imageToCopy)
         {
             var pixelsToCopy = (FirstY + Height) * Pitch;
-            Pixels = new T[pixelsToCopy];
 
-            if (imageToCopy.Pixels == null)
-                Pixels = null;
-            else if (imageToCopy.Pixels.Length == pixelsToCopy)
-                imageToCopy.Pixels.CopyTo(Pixels, 0);
-            else
-                Array.Copy(imageToCopy.Pixels, Pixels, pixelsToCopy);
+            if (imageToCopy.Pixels != null)
+            {
+                Pixels = new T[pixelsToCopy];
+                if (imageToCopy.Pixels.Length == pixelsToCopy)
+                    imageToCopy.Pixels.CopyTo(Pixels, 0);
+                else
+                    Array.Copy(imageToCopy.Pixels, Pixels, pixelsToCopy);
+            }
 
             MinValue = imageToCopy.MinValue;
             MaxValue = imageToCopy.MaxValue;
