@@ -264,7 +264,7 @@ namespace Lantedor.Concurrency
             if (isDiposingOrDisposed)
             {
                 if (DisposeIgnoredItems)
-                    items.Skip(offset).Take(count).ToArray().TryDisposeMultiple();
+                    items.Skip(offset).Take(count).TryDisposeMultiple();
             }
             else if (sizeBefore == 0)
             {

@@ -92,7 +92,7 @@ namespace Lantedor.Memory
             // calls.
             var byteCount = GetByteCount(bitsToRead);
             var buffer = new byte[byteCount];
-            ReadFully(buffer, byteCount);
+            BaseStream.ReadBlock(buffer, 0, byteCount);
             m_current = new BitStream(buffer);
             return m_current;
         }
@@ -115,7 +115,7 @@ namespace Lantedor.Memory
                     var byteCount = GetByteCount(bitsToReadLater);
                     var buffer = new byte[byteCount];
                     // Reads until the buffer is full, throwing if the stream ends first.
-                    ReadFully(buffer, byteCount);
+                    BaseStream.ReadBlock(buffer, 0, byteCount);
                     var temp1 = m_current;
                     m_current = new BitStream(buffer);
                     result.CopyFrom(temp1, bitsToReadNow);
@@ -131,7 +131,7 @@ namespace Lantedor.Memory
             {
                 var byteCount = GetByteCount(bitsToRead);
                 var buffer = new byte[byteCount];
-                ReadFully(buffer, byteCount);
+                BaseStream.ReadBlock(buffer, 0, byteCount);
                 m_current = new BitStream(buffer);
                 BitStream result;
                 // A count that isn't a multiple of 8 is copied into a stream of the exact length,
@@ -158,18 +158,6 @@ namespace Lantedor.Memory
         {
             var div = bitCount / 8;
             return (bitCount % 8) != 0 ? (div + 1) : div;
-        }
-
-        private void ReadFully(byte[] buffer, int count)
-        {
-            int offset = 0;
-            while (offset < count)
-            {
-                int read = BaseStream.Read(buffer, offset, count - offset);
-                if (read <= 0)
-                    throw new EndOfStreamException();
-                offset += read;
-            }
         }
 
         public override Boolean ReadBoolean()

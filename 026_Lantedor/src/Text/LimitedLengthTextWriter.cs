@@ -78,19 +78,11 @@ namespace Lantedor.Text
             set { InnerWriter.NewLine = value; }
         }
 
-        public override void Close()
-        {
-            base.Close();
-            // The inner writer is closed only when ownership was handed over in the constructor.
-            if (m_ownWriter)
-            {
-                InnerWriter.Close();
-            }
-        }
-
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
+            // Close and Dispose both come here; the inner writer is closed only when ownership
+            // was handed over in the constructor.
             if (disposing && m_ownWriter)
             {
                 InnerWriter.Dispose();

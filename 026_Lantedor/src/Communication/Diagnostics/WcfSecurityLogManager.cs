@@ -135,7 +135,8 @@ namespace Lantedor.Communication.Diagnostics
 
         private static void Trace(LogMessage msg)
         {
-            if (EnableLogging && (s_logThread == null || !s_logThread.IsAlive))
+            var logThread = s_logThread;
+            if (EnableLogging && (logThread == null || !logThread.IsAlive))
             {
                 InitializeLogFile();
             }

@@ -93,11 +93,7 @@ namespace Lantedor.Configuration.Core
             }
             finally
             {
-                IDisposable disposable = enumerator as IDisposable;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
-                }
+                enumerator.TryDispose();
             }
             return count;
         }

@@ -290,9 +290,7 @@ namespace Lantedor.Threading.ActiveObject
 				// EndImpl runs on the worker like any other item, and the caller waits up to the
 				// timeout for it to run. Run then leaves its loop after that item, so any functors still queued
 				// behind it are never run. Calling End from the worker thread waits for the timeout.
-				Functor f = new Functor(new EndImplDelegate(EndImpl));
-				Push(f);
-				f.AsyncWaitHandle.WaitOne(in_nTimeout, false);
+				BeginInvoke(new EndImplDelegate(EndImpl), null).AsyncWaitHandle.WaitOne(in_nTimeout, false);
             }
 
         } // End

@@ -513,10 +513,6 @@ namespace Lantedor.Threading.Tasks
             get { return m_completion.Task; }
          }
 
-         public TaskTimeout(Task task, TimeSpan timeout) : this(task, timeout, null)
-         {
-         }
-
          public TaskTimeout(Task task, TimeSpan timeout, string message)
          {
             m_completion = new TaskCompletionSource<T>();
