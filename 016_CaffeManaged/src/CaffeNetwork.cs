@@ -173,7 +173,7 @@ namespace CaffeManaged
             {
                 foreach (var blob in m_blobs)
                 {
-                    (blob as IDisposable)?.Dispose();
+                    blob?.Dispose();
                 }
             }
             m_blobs = null;

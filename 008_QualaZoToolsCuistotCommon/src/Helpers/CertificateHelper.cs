@@ -51,8 +51,7 @@ namespace QualaZo.Tools.Cuistot.Common.Helpers
                 storeLocationValue = System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine;
             }
 
-            var store = new X509Store(storeNameValue, storeLocationValue);
-            try
+            using (var store = new X509Store(storeNameValue, storeLocationValue))
             {
                 store.Open(OpenFlags.ReadOnly);
 
@@ -65,10 +64,6 @@ namespace QualaZo.Tools.Cuistot.Common.Helpers
                         return cert;
                     }
                 }
-            }
-            finally
-            {
-                store.Close();
             }
 
             throw new Exception($"Could not find a certificate with the subject {certSubject} in computer store.");
@@ -103,8 +98,7 @@ namespace QualaZo.Tools.Cuistot.Common.Helpers
 
         public static X509Certificate2 GetCertificateFromStore(string certSubject)
         {
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            try
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.ReadOnly);
 
@@ -115,10 +109,6 @@ namespace QualaZo.Tools.Cuistot.Common.Helpers
                         return cert;
                     }
                 }
-            }
-            finally
-            {
-                store.Close();
             }
 
             throw new Exception($"Could not find a certificate with the subject {certSubject} in computer store.");

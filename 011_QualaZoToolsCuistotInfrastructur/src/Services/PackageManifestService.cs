@@ -65,7 +65,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
             var payloads = manifest.Payloads.Where(p => p.RunTimeExpand && p.RunTimeCleanup);
             foreach (var payload in payloads)
             {
-                var path = Path.Combine(packageBasePath, "Root", payload.Path);
+                var path = Path.Combine(PackageManifestConstants.GetPackageRootBase(packageBasePath), payload.Path);
 
                 m_log.Trace($"Removing payload '{payload.Path}' from archive '{path}'...");
 
@@ -176,7 +176,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 
             m_log.Trace($"Extracting zombie files from archive '{archivePath}'...");
             var exclusions = new List<string> {"manifest.json"};
-            exclusions.AddRange(manifest.Payloads.Select(p => m_zipOperationsService.NormalizeRelativePath(Path.Combine("Root", p.Path)) + Path.DirectorySeparatorChar));
+            exclusions.AddRange(manifest.Payloads.Select(p => m_zipOperationsService.NormalizeRelativePath(Path.Combine(PackageManifestConstants.BaseRootPath, p.Path)) + Path.DirectorySeparatorChar));
 
             m_zipOperationsService.ExtractAllFilesExceptStartingWith(archivePath,
                 exclusions,

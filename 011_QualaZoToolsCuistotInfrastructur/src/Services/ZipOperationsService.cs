@@ -21,9 +21,7 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
 
 			var entries = archive.Entries.Where(
 				entry => normalizedRelative.Length == 0 ||
-					NormalizeRelativePath(entry.FullName).Equals(normalizedRelative,
-						StringComparison.OrdinalIgnoreCase) ||
-					NormalizeRelativePath(entry.FullName).StartsWith(normalizedRelative + Path.DirectorySeparatorChar,
+					(NormalizeRelativePath(entry.FullName) + Path.DirectorySeparatorChar).StartsWith(normalizedRelative + Path.DirectorySeparatorChar,
 						StringComparison.OrdinalIgnoreCase));
 
 			// Extract

@@ -107,11 +107,10 @@ namespace Lantedor.Sharp.Firmware.Helpers
                 info.WorkingDirectory = workingFolder;
             }
 
-            Process process = new Process() 
+            using (Process process = new Process() 
             { 
                 StartInfo = info, 
-            };
-            try
+            })
             {
                 process.OutputDataReceived += OnConsoleWriteLine;
                 process.ErrorDataReceived += OnConsoleWriteLine;
@@ -123,10 +122,6 @@ namespace Lantedor.Sharp.Firmware.Helpers
                 process.ErrorDataReceived -= OnConsoleWriteLine;
 
                 return process.ExitCode;
-            }
-            finally
-            {
-                process.Dispose();
             }
         }
 

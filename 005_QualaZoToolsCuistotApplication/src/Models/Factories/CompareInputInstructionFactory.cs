@@ -1,6 +1,7 @@
 using QualaZo.Tools.Cuistot.Application.Interfaces;
 using QualaZo.Tools.Cuistot.Application.Models.Comparison;
 using QualaZo.Tools.Cuistot.Application.Models.Variable;
+using System;
 using System.Collections.Generic;
 using static QualaZo.Tools.Cuistot.Application.Models.Comparison.CompareInput;
 
@@ -17,12 +18,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Factories
             var input = InstructionFactoryHelpers.GetVariableVector<string, CompareInput>(vectorArgs, arguments, "Input");
 
             // Check Type
-            List<string> compType = new List<string>();
-            compType.Add("Contains");
-            compType.Add("StartsWith");
-            compType.Add("EndsWith");
-            compType.Add("Equals");
-            foreach (var t in compType)
+            foreach (var t in Enum.GetNames(typeof(CompareType)))
             {
                 var tVal = GetOptionalArgument(t, arguments);
                 if (tVal != null)
