@@ -30,8 +30,8 @@ namespace Sharp.Storage.SqlServerCe
 
                     // Special case for the C drive, the get full path ends with "C$/" which based on the MSDN
                     // is considered an invalid argument for the DriveSpaceFromBytesToMb, so we are matching it
-                    // to the C drive
-                    if (driveName.ToUpper().Contains("C$") &&
+                    // to the C drive when the share belongs to this machine
+                    if (driveName.ToUpper().Contains("C$") && IsLocalShare(driveName) &&
                         dr.Name.ToUpper() == "C:\\")
                         return DriveSpaceFromBytesToMb(dr.AvailableFreeSpace);
                 }
@@ -43,6 +43,14 @@ namespace Sharp.Storage.SqlServerCe
                 // Only the message is kept; the original exception type and stack trace are lost.
                 throw new Exception(e.Message);
             }
+        }
+
+        private static bool IsLocalShare(string pRoot)
+        {
+            string host = pRoot.TrimStart('\\', '/').Split('\\', '/')[0];
+            return host == "." || host == "127.0.0.1" ||
+                   host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
+                   host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase);
         }
 
         private static long DriveSpaceFromBytesToMb(long pBytes)
