@@ -122,6 +122,9 @@ namespace Sharp.Storage.SqlServerCe
         {
             if (!m_disposed) {
                 m_storePendingReadsTimer.Dispose();
+                lock (Lock) {
+                    m_platesContext.Dispose();
+                }
                 m_disposed = true;
             }
         }
@@ -158,7 +161,7 @@ namespace Sharp.Storage.SqlServerCe
                     }
 
                     // Store the read if there is enough space
-                    if (Drive.AvailableSpace(m_databasePath) < RequiredFreeSpaceOnDriveInMb) {
+                    if (Drive.AvailableSpace(GetDatabaseFilePath()) < RequiredFreeSpaceOnDriveInMb) {
                         if (!m_insufficientDiskSpace) {
                             m_insufficientDiskSpace = true;
                             Log.LogWarning(MessageManagerCategory, string.Format("Insufficient space left on drive to store reads in {0}. Will resume storing reads when space is made available.", m_databasePath), null);
@@ -229,9 +232,9 @@ namespace Sharp.Storage.SqlServerCe
         {
             ulong sizeBefore = GetDatabaseSize();
             DeletePlates();
-            // ulong subtraction wraps instead of going negative, so if the file grew, the result
-            // is a very large number rather than 0.
-            return Math.Max(0, sizeBefore - GetDatabaseSize());
+            ulong sizeAfter = GetDatabaseSize();
+            // If the file grew or kept its size, nothing was freed and the result is 0.
+            return sizeBefore > sizeAfter ? sizeBefore - sizeAfter : 0;
         }
 
         public bool DeletePlateById(Guid id)
@@ -315,14 +318,14 @@ namespace Sharp.Storage.SqlServerCe
         {
             // A missing file counts as 0 bytes, so the size check passes before the database
             // exists.
-            if (!File.Exists(m_databasePath)) {
+            if (!File.Exists(GetDatabaseFilePath())) {
                 return 0;
             }
 
             ulong databaseSize = 0;
 
             try {
-                var dbFile = new FileInfo(m_databasePath);
+                var dbFile = new FileInfo(GetDatabaseFilePath());
                 databaseSize = dbFile.Length < 0 ? 0 : (ulong) dbFile.Length;
             }
             catch (Exception ex) {
@@ -442,8 +445,13 @@ namespace Sharp.Storage.SqlServerCe
                         }
                     }
 
-                    // Save again
-                    Save();
+                    // Save again, or count a failed attempt when no rows were identified
+                    if (ex.Entries.Any()) {
+                        Save();
+                    }
+                    else {
+                        RetrySaveChangesIfNecessary(ex);
+                    }
                 }
                 catch (Exception ex) {
                     var sqlException = ex.GetBaseException() as SqlCeException;
@@ -567,10 +575,15 @@ namespace Sharp.Storage.SqlServerCe
             }
 
             lock (Lock) {
-                // Calls SaveChanges directly, so envelopes stay in use and the counter is not
-                // reset, and an error here ends up on the timer thread.
-                m_platesContext.SaveChanges();
+                // Save releases the envelopes, resets the counter and handles save errors.
+                Save();
             }
+        }
+
+        private string GetDatabaseFilePath()
+        {
+            var dataDirectory = AppDomain.CurrentDomain.GetData("DataDirectory") as string ?? AppDomain.CurrentDomain.BaseDirectory;
+            return Path.Combine(dataDirectory, m_databasePath.TrimStart('\\', '/'));
         }
 
         private void RemoveDatabaseIsFull()
