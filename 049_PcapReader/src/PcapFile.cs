@@ -1,10 +1,11 @@
 using Lantedor.Memory;
+using System;
 using System.Collections.Generic;
 using System.IO;
 
 namespace PcapReader
 {
-    public class PcapFile
+    public class PcapFile : IDisposable
     {
         #region Constructor
 
@@ -21,7 +22,15 @@ namespace PcapReader
                                       FileShare.ReadWrite);
             Header = new PcapGlobalHeader();
 
-            Header.Read(m_stream);
+            try
+            {
+                Header.Read(m_stream);
+            }
+            catch
+            {
+                m_stream.Dispose();
+                throw;
+            }
             m_bufferPool = bufferPool;
         }
 
@@ -42,6 +51,11 @@ namespace PcapReader
                     yield return packet;
                 }
             }
+        }
+
+        public void Dispose()
+        {
+            m_stream.Dispose();
         }
 
         #endregion

@@ -196,6 +196,7 @@ namespace Lantedor.UnitSimulator.Entity
 
 						if (m_pcapFile != null)
 						{
+							m_pcapFile.Dispose();
 							m_pcapFile = null;
 						}
 					}
@@ -326,6 +327,7 @@ namespace Lantedor.UnitSimulator.Entity
 
 				if (m_pcapFile != null)
 				{
+					m_pcapFile.Dispose();
 					m_pcapFile = null;
 				}
 
@@ -364,6 +366,7 @@ namespace Lantedor.UnitSimulator.Entity
 		{
 			if (m_pcapFile != null)
 			{
+				m_pcapFile.Dispose();
 				m_pcapFile = null;
 			}
 
