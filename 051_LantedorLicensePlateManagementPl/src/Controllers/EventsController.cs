@@ -37,7 +37,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
                 return BadRequest();
             }
 
-            string contentType = $"multipart/text, boundary={"event"}";
+            string contentType = $"multipart/text; boundary={"event"}";
 
             return new PushStreamResult(eventStream.OnStreamAvailable, contentType, requestAborted);
         }

@@ -76,7 +76,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 					m_unit.MjpegVideoStreams.Remove(videoStreamData);
 				};
 
-				string contentType = string.Format("multipart/x-mixed-replace, boundary={0}", videoStreamer.VideoAggregator.MultipartBoundary);
+				string contentType = string.Format("multipart/x-mixed-replace; boundary={0}", videoStreamer.VideoAggregator.MultipartBoundary);
 
 				return new PushStreamResult(videoStreamer.OnStreamAvailable, contentType, requestAborted);
 			}
