@@ -111,7 +111,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Infrastructure
             var waitHandle = requestAborted.WaitHandle;
 
             m_outputStream = stream;
-            waitHandle.WaitOne();
+            WaitHandle.WaitAny(new[] { waitHandle, m_disconnectedWaitHandle });
             m_outputStream.Dispose();
             m_outputStream = null;
         }
