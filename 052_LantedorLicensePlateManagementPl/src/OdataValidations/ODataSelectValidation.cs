@@ -43,7 +43,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Integration.OdataValid
             foreach (string propertyName in (selectString ?? string.Empty).Split(','))
             {
                 // We do not want to get in error if there is extra space or extra comma in the request
-                if (!string.IsNullOrWhiteSpace(propertyName) && !s_acceptedProperties.Contains(propertyName))
+                if (!string.IsNullOrWhiteSpace(propertyName) && !s_acceptedProperties.Contains(propertyName.Trim()))
                 {
                     throw new ODataException(string.Format("Select on {0} not allowed", propertyName));
                 }
