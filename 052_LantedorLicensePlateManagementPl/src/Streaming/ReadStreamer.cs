@@ -42,7 +42,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Integration.Streaming
                 return;
             }
 
-            this.m_outputStream.Dispose();
+            this.m_outputStream?.Dispose();
             this.m_disconnectedWaitHandle.Dispose();
 
             this.m_disposed = true;
