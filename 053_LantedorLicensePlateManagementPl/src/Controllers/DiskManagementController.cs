@@ -77,7 +77,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
                 Logger.Current.TraceEvent(TraceEventType.Error, 0, "Could not retrieve the number of reads. {0}", ex);
             }
 
-            return 0;
+            throw new HttpResponseException(HttpStatusCode.InternalServerError);
         }
 
         /// <summary>
