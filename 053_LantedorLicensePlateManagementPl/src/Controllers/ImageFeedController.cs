@@ -68,6 +68,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
             catch (Exception ex)
             {
                 Logger.Current.TraceEvent(TraceEventType.Error, 0, ex.ToString());
+                response.StatusCode = HttpStatusCode.InternalServerError;
             }
             return response;
         }
@@ -104,6 +105,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
             catch (Exception ex)
             {
                 Logger.Current.TraceEvent(TraceEventType.Error, 0, ex.ToString());
+                response.StatusCode = HttpStatusCode.BadRequest;
+                response.Content = new StringContent(ex.Message);
             }
             return response;
         }
