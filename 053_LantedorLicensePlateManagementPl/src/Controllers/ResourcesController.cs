@@ -118,8 +118,9 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
                 //Add custom response header telling whether the zip is full
                 response.Content.Headers.Add("Is-Full", isfull.ToString());
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Current.TraceEvent(TraceEventType.Error, 0, "Generating diagnostics zip file failed: {0}", ex);
                 response.StatusCode = HttpStatusCode.NotFound;
                 return response;
             }
@@ -133,7 +134,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
             var response = new HttpResponseMessage(HttpStatusCode.OK);
             try
             {
-                string zipFilename = HardwareAbstractionFactory.Current.Files.DiagnosticZipTempPath;
+                string zipFilename = Path.ChangeExtension(HardwareAbstractionFactory.Current.Files.DiagnosticZipTempPath, ".settings.zip");
 
                 if (File.Exists(zipFilename))
                 {
@@ -164,8 +165,9 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Controllers
                 //Add custom response header telling whether the zip is full
                 response.Content.Headers.Add("Is-Full", isfull.ToString());
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Current.TraceEvent(TraceEventType.Error, 0, "Generating settings zip file failed: {0}", ex);
                 response.StatusCode = HttpStatusCode.NotFound;
                 return response;
             }
