@@ -19,6 +19,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics
         private volatile bool m_autoStarted;
         private DateTime[] m_modifiedStatus;
         private DateTime[] m_originalStatus;
+        private readonly object m_lock = new object();
         
         #endregion
 
@@ -29,8 +30,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics
         /// </summary>
         public AutoCaptureLogEnabler()
         {
-            m_startTimer = new Timer((object c) => StartLogTracing());
-            m_stopTimer = new Timer((object c) => StopLogTracing());
+            m_startTimer = new Timer((object c) => { lock (m_lock) { StartLogTracing(); } });
+            m_stopTimer = new Timer((object c) => { lock (m_lock) { StopLogTracing(); } });
         }
 
         #endregion
@@ -60,31 +61,34 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Diagnostics
         /// </summary>
         public void StopLogTracingForced()
         {
-            if (!m_autoStarted)
+            lock (m_lock)
             {
-                return;
-            }
-
-            var now = DateTime.UtcNow;
-
-            for (int i = 0; i < m_loggerNames.Length; i++)
-            {
-                //if the log level was not changed by us, don't do anything
-                if (m_modifiedStatus[i] != m_originalStatus[i])
+                if (!m_autoStarted)
                 {
-                    //if it is not expired, restore the previous state
-                    if (m_originalStatus[i] >= now)
+                    return;
+                }
+
+                var now = DateTime.UtcNow;
+
+                for (int i = 0; i < m_loggerNames.Length; i++)
+                {
+                    //if the log level was not changed by us, don't do anything
+                    if (m_modifiedStatus[i] != m_originalStatus[i])
                     {
-                        UpdateSource(m_loggerNames[i], m_originalStatus[i] - now);
-                    }
-                    else //disable the log
-                    {
-                        UpdateSource(m_loggerNames[i], TimeSpan.MinValue);
+                        //if it is not expired, restore the previous state
+                        if (m_originalStatus[i] >= now)
+                        {
+                            UpdateSource(m_loggerNames[i], m_originalStatus[i] - now);
+                        }
+                        else //disable the log
+                        {
+                            UpdateSource(m_loggerNames[i], TimeSpan.MinValue);
+                        }
                     }
                 }
-            }
 
-            m_autoStarted = false;
+                m_autoStarted = false;
+            }
         }
 
         /// <summary>
