@@ -405,6 +405,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models
       catch (Exception ex)
       {
         Log.LogError(LpmProtocolSourceName, $"The following error occured during connection: {ex}.", ex);
+        return Task.FromResult(false);
       }
 
       return Task.FromResult(true);
@@ -422,6 +423,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models
 
       if (m_pendingPlatesProcessingThread != null)
       {
+        m_clientDisposed = true;
         m_plateAvailableEvent.Set();
         m_pendingPlatesProcessingThread.Join(5000);
       }
@@ -710,7 +712,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Models
           SavePlateInStoreForward(plate);
         }
 
-        for (var i = 0; i < 30 && !m_disposed; i++)
+        for (var i = 0; i < 30 && !m_disposed && !m_clientDisposed; i++)
         {
           await Task.Delay(1000);
         }
