@@ -108,10 +108,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
         {
             long spaceTaken = 0;
 
-            var storeAndForwardPath = m_plateReaderManager.StoreAndForwardActivePath;
+            var storeAndForwardPath = m_plateReaderManager?.StoreAndForwardActivePath;
 
             if (m_plateReaderManager is null)
             {
+                if (storeAndForwardPath is null)
+                {
+                    return spaceTaken;
+                }
+
                 var storeAndForwardFile = new FileInfo(storeAndForwardPath);
                 if (storeAndForwardFile.Exists)
                 {
@@ -239,12 +244,17 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
         {
             ulong totalFreedSpace = 0;
 
-            var storeAndForwardPath = m_plateReaderManager.StoreAndForwardActivePath;
+            var storeAndForwardPath = m_plateReaderManager?.StoreAndForwardActivePath;
 
             WebDiagnostics.Logger.Current.TraceEvent(TraceEventType.Information, 0, $"Deleting the persisted reads in {storeAndForwardPath}");
 
             if (m_plateReaderManager is null)
             {
+                if (storeAndForwardPath is null)
+                {
+                    return 0;
+                }
+
                 var file = new FileInfo(storeAndForwardPath);
                 if (!file.Exists)
                 {
