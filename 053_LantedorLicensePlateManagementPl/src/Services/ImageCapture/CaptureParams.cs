@@ -71,7 +71,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services.ImageC
                     now.Year, now.Month, now.Day,
                     now.Hour, now.Minute, now.Second, Interlocked.Increment(ref s_index) - 1);
             Requested = DateTime.UtcNow;
-            CameraNames = cameraNames.ToList();
+            CameraNames = cameraNames != null ? cameraNames.ToList() : new List<string>();
             FeedType = feedType;
             // Convert minutes as double to TimeSpan object.
             MinutesToRecord = TimeSpan.FromMinutes(minutesToRecord);
