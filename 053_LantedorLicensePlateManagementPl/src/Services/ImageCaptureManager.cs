@@ -84,6 +84,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
          }
          private set
          {
+            State oldState;
             m_rwl.EnterWriteLock();
             try
             {
@@ -92,15 +93,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
                   return;
                }
 
-               var oldState = m_state;
+               oldState = m_state;
                m_state = value;
-
-               RaiseStateChanged(oldState);
             }
             finally
             {
                m_rwl.ExitWriteLock();
             }
+
+            RaiseStateChanged(oldState);
          }
       }
 
@@ -232,7 +233,13 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
          }
 
          m_autoLogEnabler.StartLogTracingAsync();
-         var remain = m_client.MinutesToRecord.Subtract(m_capturePauseTime.Subtract(m_captureStartTime));
+         var recorded = m_capturePauseTime.Subtract(m_captureStartTime);
+         var remain = m_client.MinutesToRecord.Subtract(recorded);
+         if (remain < TimeSpan.Zero)
+         {
+            remain = TimeSpan.Zero;
+         }
+         m_captureStartTime = DateTime.Now.Subtract(recorded);
          m_captureTimer.Change(remain, TimeSpan.FromMilliseconds(Timeout.Infinite));
 
          RegisterCallback();
@@ -400,6 +407,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
          m_queueEmptiedReceived.Dispose();
 
          m_capturingThread.Join(TimeSpan.FromSeconds(1));
+         m_captureTimer?.Dispose();
          m_handlerStart?.Dispose();
          m_handlerChunk?.Dispose();
          m_handlerEnd?.Dispose();
@@ -533,7 +541,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
                // case the system is not fast enough to save the images.
                if (m_pendingImages.Count <= 1)
                {
-                  var pendingImage = new List<ImageFeedInfoWrapper>() { lprCapture };
+                  var pendingImage = new List<ImageFeedInfoWrapper>();
+                  if (lprCapture != null)
+                  {
+                     pendingImage.Add(lprCapture);
+                  }
                   if (contextCapture != null)
                   {
                      pendingImage.Add(contextCapture);
@@ -641,6 +653,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
                m_captureTimer.Change(0, Timeout.Infinite);
             }
          }
+
+         try
+         {
+            m_queueEmptiedReceived.Set();
+         }
+         catch (ObjectDisposedException)
+         {
+            // ignored
+         }
       }
 
       private void RaiseRecordingProgressing(Boolean generatingZip, Boolean completed)
@@ -702,6 +723,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Services
       private void StartTimer(TimeSpan duration)
       {
          m_captureStartTime = DateTime.Now;
+         m_captureTimer?.Dispose();
          m_captureTimer = new Timer(OnCaptureTimerElapsed, null, duration, TimeSpan.FromMilliseconds(Timeout.Infinite));
       }
 
