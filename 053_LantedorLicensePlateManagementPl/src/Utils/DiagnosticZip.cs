@@ -77,6 +77,9 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
         [DllImport("Advapi32.dll")]
         public static extern IntPtr OpenEventLog(string serverName, string logFileType);
 
+        [DllImport("Advapi32.dll")]
+        private static extern bool CloseEventLog(IntPtr hEventLog);
+
         public static string ExportLogsToFile(SearchCriteria searchCriteria)
         {
             try
@@ -215,8 +218,18 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
                 }
 
                 var hWnd = OpenEventLog(null, logType);
-                // write events to file
-                BackupEventLog(hWnd, path);
+                try
+                {
+                    // write events to file
+                    BackupEventLog(hWnd, path);
+                }
+                finally
+                {
+                    if (hWnd != IntPtr.Zero)
+                    {
+                        CloseEventLog(hWnd);
+                    }
+                }
                 return path;
             }
             catch (Exception exception)
@@ -467,24 +480,30 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
                 Logger.Current.TraceEvent(TraceEventType.Verbose, 0, "Diagnostic: Appending System Infos");
 
                 var licStatus = VerifyLicenseStatus();
-                var pcCpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
-                var pcRamCounter = new PerformanceCounter("Memory", "Available MBytes");
-                var systemPerformance = new SystemPerformance
+                SystemPerformance systemPerformance;
+                using (var pcCpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total"))
+                using (var pcRamCounter = new PerformanceCounter("Memory", "Available MBytes"))
                 {
-                    TotalCpuUsage =
-                        new CpuStruct
-                        {
-                            Name = "Total",
-                            CpuUsage = pcCpuCounter.NextValue()
-                        },
-                    RamUsage =
-                        new MemoryStruct
-                        {
-                            Name = "RAM",
-                            TotalSpace = GetTotalRam(),
-                            FreeSpace = (long)pcRamCounter.NextValue() * 1048576
-                        }
-                };
+                    // A rate counter needs two samples; the first one is always zero
+                    pcCpuCounter.NextValue();
+                    System.Threading.Thread.Sleep(1000);
+                    systemPerformance = new SystemPerformance
+                    {
+                        TotalCpuUsage =
+                            new CpuStruct
+                            {
+                                Name = "Total",
+                                CpuUsage = pcCpuCounter.NextValue()
+                            },
+                        RamUsage =
+                            new MemoryStruct
+                            {
+                                Name = "RAM",
+                                TotalSpace = GetTotalRam(),
+                                FreeSpace = (long)pcRamCounter.NextValue() * 1048576
+                            }
+                    };
+                }
                 systemPerformance.DriveDSpace = GetDriveInfo(@"D:\", out var driveInfo);
                 systemPerformance.DriveESpace = GetDriveInfo(@"E:\", out driveInfo);
 
@@ -559,12 +578,16 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
         private static long GetTotalRam()
         {
             var query = "SELECT TotalPhysicalMemory FROM Win32_ComputerSystem";
-            var searcher = new ManagementObjectSearcher(query);
-
-            foreach (var o in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher(query))
+            using (var results = searcher.Get())
             {
-                var mo = (ManagementObject)o;
-                return Convert.ToInt64(mo.Properties["TotalPhysicalMemory"].Value);
+                foreach (var o in results)
+                {
+                    using (var mo = (ManagementObject)o)
+                    {
+                        return Convert.ToInt64(mo.Properties["TotalPhysicalMemory"].Value);
+                    }
+                }
             }
 
             return 0;
@@ -632,12 +655,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
                 {
                     resultFiles.Add(kvp.Key, kvp.Value);
                 }
-
-                return resultFiles;
             }
             catch (Exception exception)
             {
                 Logger.Current.TraceEvent(TraceEventType.Error, 0, "Could not retrieve diagnostic files.", exception);
+                throw;
             }
 
             return resultFiles;
