@@ -40,7 +40,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Api.Portal.Utils
                     AddConfigFile(zipArchive, datetimeFolder, Path.Combine(applicationPath, "PlateReader.config"), ref listMissingPart);
                     AddConfigFile(zipArchive, datetimeFolder, Path.Combine(applicationPath, "Sharp.PlateReader.exe.config"), ref listMissingPart);
                     AddConfigFile(zipArchive, datetimeFolder, Path.Combine(applicationPath, "Sharp.Extensions.dll.config"), ref listMissingPart);
-                    AppendFileVersion(zipArchive, datetimeFolder);
+                    if (!AppendFileVersion(zipArchive, datetimeFolder)) listMissingPart.AppendLine(AssembliesVersionXmlSerializer.FileName);
                     AddConfigFile(zipArchive, datetimeFolder, LoggerConfigurationPath, ref listMissingPart);
                     if (listMissingPart.Length > 0)
                     {
