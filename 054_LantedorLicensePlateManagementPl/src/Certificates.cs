@@ -142,7 +142,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Certificate
             {
                 // certreq reads the info file and writes the request to requestFilePath; -f lets
                 // it replace an existing output file.
-                int exitCode = certProcess.Execute(CertReq, $"-f -q -new {requestFileInfoPath} {requestFilePath}");
+                int exitCode = certProcess.Execute(CertReq, $"-f -q -new \"{requestFileInfoPath}\" \"{requestFilePath}\"");
                 if (exitCode != 0)
                 {
                     // The exit code is reported in decimal here, unlike the hex form used when
