@@ -200,7 +200,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Certificate
 
                 // Freed on every path after a successful initialization, including when set or
                 // delete fails.
+                Marshal.DestroyStructure(pInputConfigInfo, typeof(HttpServiceConfigSSLSet));
                 Marshal.FreeCoTaskMem(pInputConfigInfo);
+                ipArrayBytesPinHandle.Free();
+                certificateHashPinHandle.Free();
                 HttpTerminate(HTTP_INITIALIZE_CONFIG, IntPtr.Zero);
             }
 
@@ -283,6 +286,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Certificate
             // initialization.
             Marshal.FreeCoTaskMem(structPtr);
             Marshal.FreeCoTaskMem(returnObjet);
+            ipArrayBytesPinHandle.Free();
             HttpTerminate(HTTP_INITIALIZE_CONFIG, IntPtr.Zero);
             return hash;
         }
@@ -325,6 +329,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Certificate
                 returnCode = HttpDeleteServiceConfiguration(IntPtr.Zero, HttpServiceConfigId.HttpServiceConfigSSLCertInfo,
                     pInputConfigInfo, Marshal.SizeOf(httpServiceConfigSSLSet), IntPtr.Zero);
                 Marshal.FreeCoTaskMem(pInputConfigInfo);
+                ipArrayBytesPinHandle.Free();
                 HttpTerminate(HTTP_INITIALIZE_CONFIG, IntPtr.Zero);
             }
 
