@@ -33,8 +33,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Portal.Helpers
 				return selectedFeeds;
 
 			// For "FrontCamera2" the suffix is "Camera2", which matches both "Camera2" and
-			// "TireCamera2". The search here ignores case, but the EndsWith test in
-			// ShareSameCameraId is case-sensitive.
+			// "TireCamera2". The search here and the EndsWith test in
+			// ShareSameCameraId both ignore case.
 			var currentCameraId = cameraName.Substring(cameraIndex, cameraName.Length - cameraIndex);
 
 			foreach (var availableCamera in availableCameras)
@@ -59,7 +59,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Portal.Helpers
 
 		private static bool ShareSameCameraId(string cameraName, string cameraId)
 		{
-			return cameraName.EndsWith(cameraId);
+			return cameraName.EndsWith(cameraId, StringComparison.InvariantCultureIgnoreCase);
 		}
 	}
 }
