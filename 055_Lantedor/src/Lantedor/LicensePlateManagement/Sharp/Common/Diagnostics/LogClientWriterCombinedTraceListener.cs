@@ -48,7 +48,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Diagnostics
 
         public override void TraceData(TraceEventCache eventCache, string source, TraceEventType eventType, int id, params object[] data)
         {
-            base.TraceData(eventCache, m_uniqueSourceName, eventType, id, data);
+            base.TraceData(eventCache, m_uniqueSourceName, eventType, id, $"{source}: {string.Join(", ", data ?? new object[0])}");
         }
 
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args)
