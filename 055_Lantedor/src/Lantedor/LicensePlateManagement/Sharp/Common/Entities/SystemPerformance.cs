@@ -15,6 +15,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Entities
         public SystemPerformance()
         {
             CpusUsage = new Dictionary<string, CpuStruct>();
+            DriveCSpace = new MemoryStruct();
             DriveDSpace = new MemoryStruct();
             DriveESpace = new MemoryStruct();
             RamUsage = new MemoryStruct();
