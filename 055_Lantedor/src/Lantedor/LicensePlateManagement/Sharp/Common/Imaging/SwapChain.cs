@@ -116,14 +116,16 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Imaging
 
             lock (m_backBufferSyncRoot)
             {
+                ValidateInstance();
+
                 LiveFeedBuffer streamBuffer = m_backBuffer;
 
                 streamBuffer.CopyToBuffer(imageFeedInfos);
-            }
 
-            // Signalled outside the lock and after the copy completes, so a woken reader swaps in
-            // a fully written buffer.
-            m_backBufferUpdatedEvent.Set();
+                // Signalled after the copy completes, so a woken reader swaps in
+                // a fully written buffer.
+                m_backBufferUpdatedEvent.Set();
+            }
         }
 
         #endregion
@@ -141,13 +143,16 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Imaging
             if (!disposing)
                 return;
 
-            // Setting the event before disposing it wakes any thread still waiting on
-            // BackBufferUpdated.
-            m_backBufferUpdatedEvent.Set();
-            m_backBufferUpdatedEvent.Dispose();
+            lock (m_backBufferSyncRoot)
+            {
+                // Setting the event before disposing it wakes any thread still waiting on
+                // BackBufferUpdated.
+                m_backBufferUpdatedEvent.Set();
+                m_backBufferUpdatedEvent.Dispose();
 
-            m_backBuffer.Dispose();
-            m_frontBuffer.Dispose();
+                m_backBuffer.Dispose();
+                m_frontBuffer.Dispose();
+            }
         }
 
         private void ValidateInstance()
