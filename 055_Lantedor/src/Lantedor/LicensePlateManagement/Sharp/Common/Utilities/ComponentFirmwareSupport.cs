@@ -39,7 +39,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities
 				var other = new Version(version.Version);
 
 				int cmp = other.CompareTo(tested);
-				if (cmp <= 0)
+				if (cmp < 0)
 				{
 					return;
 				}
