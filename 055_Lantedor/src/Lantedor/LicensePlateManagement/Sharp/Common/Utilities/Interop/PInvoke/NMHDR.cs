@@ -9,7 +9,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Interop.PInvoke
     public struct NMHDR
     {
         public IntPtr hwndFrom;
-        public int    idFrom;
+        public IntPtr idFrom;
         public int    code;
     }
 }
