@@ -9,8 +9,8 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Interop.PInvoke
         public NMHDR hdr;
         public int uBand;
         public int wID;
-        public int lParam;
+        public System.IntPtr lParam;
         public RECT rc;
-        public int lParamNM;
+        public System.IntPtr lParamNM;
     }
 }
