@@ -264,6 +264,7 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
             }
 
             IsCompressed = source.IsCompressed;
+            Size = source.Size;
             ExposureIndex = source.ExposureIndex;
 
             // m_doubleSize is shared by reference with the source, not cloned.
@@ -339,6 +340,7 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
             try
             {
                 Initialize(width, height, colourFormat, timestamp);
+                Size = Stride * Height;
                 // The buffer only grows: a Data array at least as long as Size is kept even when
                 // larger, so Data.Length can exceed Size.
                 if (Data == null || Data.Length < Size)
@@ -356,8 +358,8 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
         /// <returns> The YUV. to RGB.</returns>
         public byte[] YuvToRgb()
         {
-            // Only YUYV data is converted; any other format returns null.
-            if (m_colourFormat != ColourFormatType.YUYV)
+            // Only uncompressed YUYV data of sufficient length is converted; anything else returns null.
+            if (m_colourFormat != ColourFormatType.YUYV || IsCompressed || Data == null || Data.Length < (long)Width * Height * 2)
             {
                 return null;
             }
