@@ -59,7 +59,7 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
         public bool Run { get; set; }
 
         // Event used to signal that this TireStreamer is stopped.
-        private readonly ManualResetEvent m_stoppedEvent = new ManualResetEvent(false);
+        private readonly ManualResetEvent m_stoppedEvent = new ManualResetEvent(true);
 
         // Event used to signal that we can try to grab tire images again.
         private readonly AutoResetEvent m_waitNextStartEvent = new AutoResetEvent(false);
@@ -100,6 +100,8 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
                 // outer loop instead of going back to wait.
                 Run = false;
                 Stop();
+                // Wake the thread if it is idle, so it sees Run cleared and leaves.
+                m_waitNextStartEvent.Set();
             }
         }
 
@@ -129,6 +131,7 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
                 }
 
                 ContinueGrabbingTireImages = true;
+                m_stoppedEvent.Reset();
                 // Because m_waitNextStartEvent is auto-reset, this one Set releases exactly one
                 // wait of the grabbing thread.
                 m_waitNextStartEvent.Set();
@@ -291,10 +294,6 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
             // Continue running the thread until the Stop command is received.
             while (Run)
             {
-                // Setting m_stoppedEvent while idle is what releases a Stop that is waiting on a
-                // loop that just ended.
-                m_stoppedEvent.Set();
-
                 m_waitNextStartEvent.WaitOne();
                 if (ContinueGrabbingTireImages)
                 {
@@ -303,6 +302,10 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
                     m_stoppedEvent.Reset();
                     GrabTireImages();
                 }
+
+                // Setting m_stoppedEvent once the pass ends is what releases a Stop that is
+                // waiting on a loop that just ended.
+                m_stoppedEvent.Set();
             }
 
             // In case the main thread is still waiting for an answer from this
