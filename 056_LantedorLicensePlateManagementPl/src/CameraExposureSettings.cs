@@ -148,8 +148,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
         public override int GetHashCode()
         {
             // Each double is truncated toward zero before the XOR, so 1.9 and 1.2 both contribute
-            // 1; Lighting contributes its enum number and FlashEnabled contributes 1 or 0.
-            return (int)Gain ^ (int)GainMin ^ (int)GainMax ^ (int)ShutterTime ^ (int)ShutterTimeMin ^ (int)ShutterTimeMax ^ (FlashEnabled ? 1 : 0) ^ (int)Lighting;
+            // 1; Lighting contributes its enum number and FlashEnabled contributes 1 or 0. Only the
+            // values that Equals compares for the current mode are used.
+            return ExposureMode == ExposureMode.ReflectiveAndNonReflective ? (int)Iris
+                : (FlashEnabled ? 1 : 0) ^ (int)Lighting ^ (int)Iris
+                ^ (ExposureMode == ExposureMode.Custom ? (int)GainMin ^ (int)GainMax ^ (int)ShutterTimeMin ^ (int)ShutterTimeMax
+                    : ExposureMode == ExposureMode.Manual ? (int)Gain ^ (int)ShutterTime : 0);
         }
         #endregion
     }
