@@ -310,7 +310,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
 
             // A missing file throws FileNotFoundException naming the path, before any read is
             // tried.
-            if (!File.Exists(path))
+            if (!(fileSystem?.Exists(path) ?? File.Exists(path)))
             {
                 throw new FileNotFoundException(string.Format("Could not find configuration file '{0}'.", path));
             }
