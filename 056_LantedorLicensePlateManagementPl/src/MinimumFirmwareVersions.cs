@@ -24,11 +24,14 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
 
         private static List<ComponentVersion> s_requirements;
 
+        private static SensorType s_requirementsSensorType;
+
         public static List<ComponentVersion> GetRequirements(SensorType contextSensorType)
         {
-            if (s_requirements == null)
+            if (s_requirements == null || s_requirementsSensorType != contextSensorType)
             {
                 s_requirements = InitializeRequirements(contextSensorType);
+                s_requirementsSensorType = contextSensorType;
             }
 
             return s_requirements;
