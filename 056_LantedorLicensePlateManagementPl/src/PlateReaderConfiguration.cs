@@ -58,7 +58,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Configuration
 
                         if (s_currentConfiguration == null)
                         {
-                            CreateDefaultConfiguration(fileSystem);
+                            s_currentConfiguration = new PlateReaderConfiguration();
                         }
                     }
                     else
