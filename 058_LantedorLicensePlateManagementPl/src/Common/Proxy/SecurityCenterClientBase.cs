@@ -330,6 +330,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Common.Proxy
                     m_firstEndpointNotFoundError = true;
                 }
 
+                m_firstConnectionFaultError = true;
+
                 // To reconnect fast, all incremental value is setup to 1
                 m_sleepCounter = 1;
             }
