@@ -561,7 +561,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Ftp
                     // Proceed with reads processing.
                     ProcessPendingPlates();
                 }
-                if (!m_disposed)
+                if (m_disposed)
                 {
                     SavePendingPlatesInStoreForward();
                 }
@@ -587,7 +587,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Ftp
                     try
                     {
                         UploadPlateToServer(m_currentPlate);
-                        if (m_currentPlate.FromStoreForward)
+                        if (m_currentPlate.FromStoreForward && m_connectedToFtp)
                         {
                             m_storeForwardManager?.DeletePlateById(m_currentPlate.Guid);
                         }
@@ -595,6 +595,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Ftp
                     catch
                     {
                         StorePlate(m_currentPlate);
+                    }
+                    finally
+                    {
+                        m_currentPlate.Dispose(); //Frees the bitmap memory
                     }
                 }
             }
@@ -611,7 +615,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Ftp
 
             // #DATE_LOCAL#{yyyy-MM-dd}, #TIME_LOCAL#{HH:mm:ss}, #DATE_UTC#{yyyy-MM-dd} and #TIME_UTC#{HH:mm:ss}.
             System.Text.RegularExpressions.MatchCollection aMatches = System.Text.RegularExpressions.Regex.Matches(xmlTemplate,
-                    string.Format("({0}|{1}|{2}|{3}){{(.*)}}", TagDateLocal, TagTimeLocal, TagDateUtc, TagTimeUtc),
+                    string.Format("({0}|{1}|{2}|{3}){{(.*?)}}", TagDateLocal, TagTimeLocal, TagDateUtc, TagTimeUtc),
                     System.Text.RegularExpressions.RegexOptions.Multiline);
 
             foreach (System.Text.RegularExpressions.Match match in aMatches)
@@ -865,14 +869,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Ftp
                 return;
             }
 
-            int originalSize = image.Size;
-
             if (!image.IsCompressed)
             {
                 image.Compress(RawImage.CompressedImageFormatType.CompressedJpeg);
             }
 
-            Upload(filename, image.Data, originalSize, true);
+            Upload(filename, image.Data, image.Size, true);
         }
 
         private void UploadPlateToServer(IStorageLicensePlate currentPlate)
