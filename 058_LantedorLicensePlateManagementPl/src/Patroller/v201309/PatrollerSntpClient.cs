@@ -82,24 +82,27 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
         /// </summary>
         public void SynchronizeClock()
         {
-            if (!IsConnected)
+            lock (m_lock)
             {
-                Logger.Log.LogWarning(SourceName, "Must connect to SNTP server before trying to synchronize time.", null);
-                return;
-            }
-
-            m_synchDatas.Clear();
-
-            const int nbTestQueries = 10;
-            for (var i = 0; i < nbTestQueries; i++)
-            {
-                if (!AccumulateServerDateTime())
+                if (!IsConnected)
                 {
+                    Logger.Log.LogWarning(SourceName, "Must connect to SNTP server before trying to synchronize time.", null);
                     return;
                 }
-            }
 
-            SetClockAccordingToRoundTripData();
+                m_synchDatas.Clear();
+
+                const int nbTestQueries = 10;
+                for (var i = 0; i < nbTestQueries; i++)
+                {
+                    if (!AccumulateServerDateTime())
+                    {
+                        return;
+                    }
+                }
+
+                SetClockAccordingToRoundTripData();
+            }
         }
 
         private bool AccumulateServerDateTime()
