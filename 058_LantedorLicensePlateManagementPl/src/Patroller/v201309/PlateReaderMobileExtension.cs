@@ -151,6 +151,14 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
         /// change and allocates a fresh RawImage.
         /// </summary>
         private string m_lastCameraName = string.Empty;
+        /// <summary>
+        /// Serializes use of m_lastCameraName and m_lastImage in GetLastImage.
+        /// </summary>
+        private readonly object m_lastImageLock = new object();
+        /// <summary>
+        /// Name of the patroller client toward which time synchronization was last started.
+        /// </summary>
+        private string m_patrollerSntpClientName;
 
         #endregion
 
@@ -248,6 +256,19 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
                     // shutdown does not wait for in-progress calls or sessions. StopHosting still
                     // closes the calibration host gracefully.
                     StopHosting(true);
+
+                    m_plateReaderManager.AsyncBestPlateChanged -= HandleBestPlateChanged;
+
+                    lock (m_clients)
+                    {
+                        foreach (var client in m_clients)
+                        {
+                            lock (client)
+                            {
+                                StopGrabbingImagesForClient(client, true);
+                            }
+                        }
+                    }
 
                     if (m_updaterServiceClient != null)
                     {
@@ -387,77 +408,82 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
             // be only partly updated.
             try
             {
-                // Check if same Patroller did not previously connect with same clientId
-                var existingClient = m_clients.Find(c => c.ClientName == newClient.ClientName);
-
-                // Resolved before the branches because both of them pass it to StartTimeSynch; it
-                // is also the address logged for the connecting patroller.
-                var ip = GetServerIp(newClient);
-                Log.LogInformation(SourceName, string.Format("Patroller {0} (IP: {1}) wishes to connect to this Sharp.", newClient.ClientName, ip));
-
-                // A reconnecting client with a known ClientName keeps its original record,
-                // including StartTime, Application and camera orientation. Only the session, the
-                // callback channel and the SNTP port are refreshed, and ClientAdded is not raised
-                // again.
-                if (existingClient != null)
+                lock (m_clients)
                 {
-                    //Patroller already connected, update the callback
-                    Log.LogInformation(SourceName, string.Format("AddClient: {0} already added. Updating sessionId, callback instance, patroller sntp port and doing time synch.", newClient.ClientName));
-                    // The session id must be refreshed because StartGrabbingTireImages and
-                    // StopGrabbingTireImages find the caller by SessionId, and the old value
-                    // belongs to the previous channel.
-                    existingClient.SessionId = OperationContext.Current.SessionId;
-                    // The callback has to be captured here, during the incoming call, because
-                    // CurrentCallback reads OperationContext.Current, which exists only on a
-                    // thread serving a WCF operation. The timer and best-plate threads later use
-                    // this stored channel.
-                    existingClient.Callback = CurrentCallback;
-                    existingClient.PatrollerSntpPort = newClient.PatrollerSntpPort;
+                    // Check if same Patroller did not previously connect with same clientId
+                    var existingClient = m_clients.Find(c => c.ClientName == newClient.ClientName);
 
-                    // Since time synchronization is done asynchronously on client connection, always try to perform, service will handle ignoring unnecessary synchs.
-                    if (existingClient.Application == ApplicationType.Mobile)
+                    // Resolved before the branches because both of them pass it to StartTimeSynch; it
+                    // is also the address logged for the connecting patroller.
+                    var ip = GetServerIp(newClient);
+                    Log.LogInformation(SourceName, string.Format("Patroller {0} (IP: {1}) wishes to connect to this Sharp.", newClient.ClientName, ip));
+
+                    // A reconnecting client with a known ClientName keeps its original record,
+                    // including StartTime, Application and camera orientation. Only the session, the
+                    // callback channel and the SNTP port are refreshed, and ClientAdded is not raised
+                    // again.
+                    if (existingClient != null)
                     {
-                        StartTimeSynch(ip, existingClient.PatrollerSntpPort);
+                        //Patroller already connected, update the callback
+                        Log.LogInformation(SourceName, string.Format("AddClient: {0} already added. Updating sessionId, callback instance, patroller sntp port and doing time synch.", newClient.ClientName));
+                        // The session id must be refreshed because StartGrabbingTireImages and
+                        // StopGrabbingTireImages find the caller by SessionId, and the old value
+                        // belongs to the previous channel.
+                        existingClient.SessionId = OperationContext.Current.SessionId;
+                        // The callback has to be captured here, during the incoming call, because
+                        // CurrentCallback reads OperationContext.Current, which exists only on a
+                        // thread serving a WCF operation. The timer and best-plate threads later use
+                        // this stored channel.
+                        existingClient.Callback = CurrentCallback;
+                        existingClient.PatrollerSntpPort = newClient.PatrollerSntpPort;
+
+                        // Since time synchronization is done asynchronously on client connection, always try to perform, service will handle ignoring unnecessary synchs.
+                        if (existingClient.Application == ApplicationType.Mobile)
+                        {
+                            m_patrollerSntpClientName = existingClient.ClientName;
+                            StartTimeSynch(ip, existingClient.PatrollerSntpPort);
+                        }
                     }
-                }
-                else
-                {
-                    // Add new client
-                    newClient.Callback = CurrentCallback;
-                    // Local time of registration; here it only feeds the log line below.
-                    newClient.StartTime = DateTime.Now;
-                    // Remember session id
-                    newClient.SessionId = OperationContext.Current.SessionId;
-
-                    // From this point the client receives best-plate callbacks and keep-alives,
-                    // and a failure in either of them removes it again.
-                    m_clients.Add(newClient);
-
-                    if (ClientAdded != null)
+                    else
                     {
-                        ClientAdded(this, new ClientAddedEventArgs(newClient));
-                    }
+                        // Add new client
+                        newClient.Callback = CurrentCallback;
+                        // Local time of registration; here it only feeds the log line below.
+                        newClient.StartTime = DateTime.Now;
+                        // Remember session id
+                        newClient.SessionId = OperationContext.Current.SessionId;
 
-                    // Verify that Sharp is already hosting a viewer to determine
-                    // if a viewer must be started by add-ins that depend on it
-                    // (i.e. smart alert) for this Sharp solution.
-                    if (newClient.Application == ApplicationType.IMMViewer)
-                    {
-                        // Set whenever a viewer connects; RemoveClient clears it again once the
-                        // last client with Application Viewer leaves.
-                        m_plateReaderManager.SupportImmViewer = true;
-                    }
+                        // From this point the client receives best-plate callbacks and keep-alives,
+                        // and a failure in either of them removes it again.
+                        m_clients.Add(newClient);
 
-                    Log.LogInformation(SourceName,
-                        string.Format("AddClient: WCF client added. ClientName: {0}; StartTime: {1}", newClient.ClientName, newClient.StartTime));
+                        if (ClientAdded != null)
+                        {
+                            ClientAdded(this, new ClientAddedEventArgs(newClient));
+                        }
 
-                    // Synch time of client and server by using local Patroller SNTP port.
-                    if (newClient.Application == ApplicationType.Mobile)
-                    {
-                        // Only patroller mobile clients drive time synchronization. A client
-                        // reporting port 0 stops any running synchronization instead of starting
-                        // one.
-                        StartTimeSynch(ip, newClient.PatrollerSntpPort);
+                        // Verify that Sharp is already hosting a viewer to determine
+                        // if a viewer must be started by add-ins that depend on it
+                        // (i.e. smart alert) for this Sharp solution.
+                        if (newClient.Application == ApplicationType.IMMViewer)
+                        {
+                            // Set whenever a viewer connects; RemoveClient clears it again once the
+                            // last client with Application Viewer leaves.
+                            m_plateReaderManager.SupportImmViewer = true;
+                        }
+
+                        Log.LogInformation(SourceName,
+                            string.Format("AddClient: WCF client added. ClientName: {0}; StartTime: {1}", newClient.ClientName, newClient.StartTime));
+
+                        // Synch time of client and server by using local Patroller SNTP port.
+                        if (newClient.Application == ApplicationType.Mobile)
+                        {
+                            // Only patroller mobile clients drive time synchronization. A client
+                            // reporting port 0 stops any running synchronization instead of starting
+                            // one.
+                            m_patrollerSntpClientName = newClient.ClientName;
+                            StartTimeSynch(ip, newClient.PatrollerSntpPort);
+                        }
                     }
                 }
             }
@@ -822,81 +848,84 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
                     return null;
                 }
 
-                // Ordinal comparison: switching from "LPR1" to "Context1" discards the cached
-                // RawImage, while repeated calls for "LPR1" keep filling the same instance.
-                if (m_lastCameraName != cameraName)
+                lock (m_lastImageLock)
                 {
-                    m_lastCameraName = cameraName;
-                    m_lastImage = null;
-                }
+                    // Ordinal comparison: switching from "LPR1" to "Context1" discards the cached
+                    // RawImage, while repeated calls for "LPR1" keep filling the same instance.
+                    if (m_lastCameraName != cameraName)
+                    {
+                        m_lastCameraName = cameraName;
+                        m_lastImage = null;
+                    }
 
-                if (m_lastImage == null)
-                {
-                    // PlateReader.GetLastImage fills this object in place, and it is the same
-                    // object on every call for a given camera.
-                    m_lastImage = new RawImage();
-                }
+                    if (m_lastImage == null)
+                    {
+                        // PlateReader.GetLastImage fills this object in place, and it is the same
+                        // object on every call for a given camera.
+                        m_lastImage = new RawImage();
+                    }
 
-                RawImage image = m_lastImage;
-                PlateReader.GetLastImage(cameraName, image, getLpr);
+                    RawImage image = m_lastImage;
+                    PlateReader.GetLastImage(cameraName, image, getLpr);
 
-                // An image with no data is reported to the client as null rather than as an empty
-                // image.
-                if (image.Data == null)
-                {
-                    return null;
-                }
+                    // An image with no data is reported to the client as null rather than as an empty
+                    // image.
+                    if (image.Data == null)
+                    {
+                        return null;
+                    }
 
-                // Uncompressed frames are compressed in place with the shared compressor, using
-                // the speed-oriented format. The cached RawImage then holds compressed data for
-                // later calls.
-                if (!image.IsCompressed)
-                {
-                    // Compress the image
-                    ImageCompressor compressor = AllocateCompressorIfNeeded();
-                    image.Compress(RawImage.CompressedImageFormatType.OptimizedForSpeed, compressor);
-                }
+                    // Uncompressed frames are compressed in place with the shared compressor, using
+                    // the speed-oriented format. The cached RawImage then holds compressed data for
+                    // later calls.
+                    if (!image.IsCompressed)
+                    {
+                        // Compress the image
+                        ImageCompressor compressor = AllocateCompressorIfNeeded();
+                        image.Compress(RawImage.CompressedImageFormatType.OptimizedForSpeed, compressor);
+                    }
 
-                byte[] buffer;
-                if (image == null || image.Data == null)
-                {
-                    return null;
-                }
-                // Size counts the meaningful bytes and can be smaller than the array. Only then
-                // are Size bytes copied into an array taken from a pool; otherwise the array is
-                // sent as is, with no copy.
-                if (image.Size < image.Data.Length)
-                {
-                    // Currently in some cases (i.e. raw image compression), compressed bytes array returned is optimized,
-                    // the bytes array returned holds the buffer that is the exact size of the data. But the bytes array
-                    // returned by the compressed raw image is larger than the size of the actual data.
-                    //
-                    // Description of this issue:
-                    // When we taking compressed raw image from the camera(IP Camera / FrameGrabber), we get the byte[] 
-                    // for compressed raw image from the camera with some additional uncompressed bytes at the end of the byte[].
-                    // So when we do uncompression of the compressed raw image, we get additional garbage bytes along with actual compressed 
-                    // raw image. Basically we are over communicating because the bytes array  is bigger w.r.t minimum 
-                    // required data because of this we are sending the some ghost data we can avoid this by trimming array 
-                    // at the time of sending it to PlateReader plugin.
-                    //
-                    // A simple example of this:
-                    // Bytes [Metadata] = {128x64}; GetSize[Image size] = {768} , when we get data from camera we have 
-                    // around 823 bytes in the array. so trim the additional bytes in the array based on the data size.
-                    //
-                    // DM#26130: Long Display load in viewer.
-                    var bytesPool = cameraName.ToUpperInvariant().StartsWith("LPR") ? m_bytesPoolLpr : m_bytesPoolContext;
-                    // The pool is picked by an upper-cased name prefix: "lpr2" and "LPR2" both use
-                    // the LPR pool, while "Ctx1" uses the context pool.
-                    buffer = bytesPool.GetBytesArray(image.Size);
-                    Buffer.BlockCopy(image.Data, 0, buffer, 0, image.Size);
-                }
-                else
-                {
-                    buffer = image.Data;
-                }
+                    byte[] buffer;
+                    if (image == null || image.Data == null)
+                    {
+                        return null;
+                    }
+                    // Size counts the meaningful bytes and can be smaller than the array. Only then
+                    // are Size bytes copied into an array taken from a pool; otherwise the array is
+                    // sent as is, with no copy.
+                    if (image.Size < image.Data.Length)
+                    {
+                        // Currently in some cases (i.e. raw image compression), compressed bytes array returned is optimized,
+                        // the bytes array returned holds the buffer that is the exact size of the data. But the bytes array
+                        // returned by the compressed raw image is larger than the size of the actual data.
+                        //
+                        // Description of this issue:
+                        // When we taking compressed raw image from the camera(IP Camera / FrameGrabber), we get the byte[] 
+                        // for compressed raw image from the camera with some additional uncompressed bytes at the end of the byte[].
+                        // So when we do uncompression of the compressed raw image, we get additional garbage bytes along with actual compressed 
+                        // raw image. Basically we are over communicating because the bytes array  is bigger w.r.t minimum 
+                        // required data because of this we are sending the some ghost data we can avoid this by trimming array 
+                        // at the time of sending it to PlateReader plugin.
+                        //
+                        // A simple example of this:
+                        // Bytes [Metadata] = {128x64}; GetSize[Image size] = {768} , when we get data from camera we have 
+                        // around 823 bytes in the array. so trim the additional bytes in the array based on the data size.
+                        //
+                        // DM#26130: Long Display load in viewer.
+                        var bytesPool = cameraName.ToUpperInvariant().StartsWith("LPR") ? m_bytesPoolLpr : m_bytesPoolContext;
+                        // The pool is picked by an upper-cased name prefix: "lpr2" and "LPR2" both use
+                        // the LPR pool, while "Ctx1" uses the context pool.
+                        buffer = bytesPool.GetBytesArray(image.Size);
+                        Buffer.BlockCopy(image.Data, 0, buffer, 0, image.Size);
+                    }
+                    else
+                    {
+                        buffer = image.Data;
+                    }
 
-                // The two-argument mapping sends the trimmed buffer in place of image.Data.
-                return DataMapper.ConvertRawImageToPlateReaderServiceRawImage(image, buffer);
+                    // The two-argument mapping sends the trimmed buffer in place of image.Data.
+                    return DataMapper.ConvertRawImageToPlateReaderServiceRawImage(image, buffer);
+                }
             }
             catch (Exception ex)
             {
@@ -1412,54 +1441,57 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Patroller.v2013
             // keep-alive loop does not stop the remaining removals.
             try
             {
-                // Matching is by exact ClientName, so every removal path, including callback
-                // failures, goes through the name.
-                var existingClient = m_clients.Find(c => c.ClientName == clientName);
-                // Remove client if needed
-                if (existingClient != null)
+                lock (m_clients)
                 {
-                    // The client is taken out of the list first, so no broadcast that starts
-                    // afterwards calls it.
-                    m_clients.Remove(existingClient);
-
-                    // If client is grabbing images, it will stop it
-                    StopGrabbingImagesForClient(existingClient, true);
-
-                    // Send event
-                    if (ClientRemoved != null)
+                    // Matching is by exact ClientName, so every removal path, including callback
+                    // failures, goes through the name.
+                    var existingClient = m_clients.Find(c => c.ClientName == clientName);
+                    // Remove client if needed
+                    if (existingClient != null)
                     {
-                        // ClientRemoved is raised after the client's tire streamer has been told
-                        // to exit.
-                        ClientRemoved(this, new ClientRemovedEventArgs(existingClient));
-                    }
+                        // The client is taken out of the list first, so no broadcast that starts
+                        // afterwards calls it.
+                        m_clients.Remove(existingClient);
 
-                    // Since Sharp supports immediate image viewer, verify
-                    // that must still support it or verify that add-ins such
-                    // as smart alert still need it.
-                    if (m_plateReaderManager.SupportImmViewer)
-                    {
-                        // Counts the remaining clients whose Application is Viewer. If this
-                        // removal took the last one, the immediate viewer support that AddClient
-                        // switched on is switched off again.
-                        if (m_clients.Count(c => c.Application == ApplicationType.IMMViewer) == 0)
+                        // If client is grabbing images, it will stop it
+                        StopGrabbingImagesForClient(existingClient, true);
+
+                        // Send event
+                        if (ClientRemoved != null)
                         {
-                            m_plateReaderManager.SupportImmViewer = false;
+                            // ClientRemoved is raised after the client's tire streamer has been told
+                            // to exit.
+                            ClientRemoved(this, new ClientRemovedEventArgs(existingClient));
                         }
+
+                        // Since Sharp supports immediate image viewer, verify
+                        // that must still support it or verify that add-ins such
+                        // as smart alert still need it.
+                        if (m_plateReaderManager.SupportImmViewer)
+                        {
+                            // Counts the remaining clients whose Application is Viewer. If this
+                            // removal took the last one, the immediate viewer support that AddClient
+                            // switched on is switched off again.
+                            if (m_clients.Count(c => c.Application == ApplicationType.IMMViewer) == 0)
+                            {
+                                m_plateReaderManager.SupportImmViewer = false;
+                            }
+                        }
+
+                        // Logged after the events and viewer bookkeeping, so the message confirms that
+                        // the removal finished.
+                        Log.LogInformation(SourceName, string.Format("Removing client: {0}", existingClient.ClientName));
+
+                        // Stop grabbing from that patrollerAddress if existing.
+                        if (m_patrollerSntpClient != null && m_patrollerSntpClientName == existingClient.ClientName && m_patrollerSntpClient.PatrollerSntpPort == existingClient.PatrollerSntpPort)
+                        {
+                            // The SNTP client is stopped only when it was last started for the removed
+                            // client and its port matches; any other synchronization
+                            // keeps running.
+                            m_patrollerSntpClient.Stop();
+                        }
+
                     }
-
-                    // Logged after the events and viewer bookkeeping, so the message confirms that
-                    // the removal finished.
-                    Log.LogInformation(SourceName, string.Format("Removing client: {0}", existingClient.ClientName));
-
-                    // Stop grabbing from that patrollerAddress if existing.
-                    if (m_patrollerSntpClient != null && m_patrollerSntpClient.PatrollerAddress == existingClient.ClientName && m_patrollerSntpClient.PatrollerSntpPort == existingClient.PatrollerSntpPort)
-                    {
-                        // The SNTP client is stopped only when its address equals the removed
-                        // client's ClientName and its port matches; any other synchronization
-                        // keeps running.
-                        m_patrollerSntpClient.Stop();
-                    }
-
                 }
             }
             catch (Exception ex)
