@@ -119,6 +119,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter
                 {
                     // Restarts the backoff, so the next GetSleepTime call returns 10000 again.
                     m_sleepCounter = 1;
+                    m_firstConnectionFaultError = true;
                 }
                 else
                 {
@@ -319,6 +320,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter
             {
                 Log.LogWarning("Gateway Client",
                     string.Format(CultureInfo.InstalledUICulture, "Could not send data of type: {0}", data.GetType().Name), ex);
+                IsConnected = false;
 
                 if (null != Proxy)
                     Proxy.InitializeProxy();

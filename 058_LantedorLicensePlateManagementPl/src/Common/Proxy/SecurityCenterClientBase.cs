@@ -394,6 +394,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.Common.Proxy
                 {
                     Logger.Log.LogWarning("Gateway Client", String.Format(CultureInfo.InstalledUICulture, "Could not send data of type: {0}", data.GetType().Name), exception);
                 }
+                IsConnected = false;
 
                 if (Proxy != null)
                 {
