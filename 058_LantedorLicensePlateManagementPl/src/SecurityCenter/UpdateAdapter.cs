@@ -86,8 +86,9 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter
 					var mainApplication = BuildSharpOSApplication(roleIpEndPoint);
 
 					// This method call will create a new UpdaterServiceClient for us.
-					m_updaterServiceClient = new UpdaterServiceClient(mainApplication);
-					m_updaterServiceClient.Start();
+					var updaterServiceClient = new UpdaterServiceClient(mainApplication);
+					updaterServiceClient.Start();
+					m_updaterServiceClient = updaterServiceClient;
 
 					Log.LogInformation(SourceName, "Connection to the Updater Service initialized.");
 				}
