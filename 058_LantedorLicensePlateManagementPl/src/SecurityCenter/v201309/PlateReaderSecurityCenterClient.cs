@@ -52,7 +52,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
                 Log.LogDebug("Security Center Extension", $"Added item '{item}' to WatchedItems, Count= {WatchItems.Count}");
 
                 // Restart loading persisted reads (if needed)
-                if (item == PlateReaderWatchItems.PlateEvent || IsConnected || !ServerDatabaseIsDown || !CommunicationDenied)
+                if (item == PlateReaderWatchItems.PlateEvent && IsConnected && !ServerDatabaseIsDown && !CommunicationDenied)
                 {
                     PersistedDataMayExist = true;
                     LoadPersisted();
@@ -211,6 +211,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
                 {
                     PersistReadData(o as LprUnitReadData);
                 }
+                else if (o is ILprUnitReadDataEnvelope envelope && envelope.LprUnitReadData != null)
+                {
+                    PersistReadData(envelope.LprUnitReadData);
+                }
             }
         }
 
@@ -336,18 +340,21 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
             }
             else
             {
-                if (m_queuedPersistedReads.Contains(lprUnitReadData.ReadId))
+                lock (m_queuedPersistedReads)
                 {
-                    if (m_storeForwardManager != null)
+                    if (m_queuedPersistedReads.Contains(lprUnitReadData.ReadId))
                     {
-                        Log.LogDebug("Security Center Extension (Verbose)", $"Removing persisted read '{lprUnitReadData.PlateNumber}'");
-                        m_storeForwardManager.DeletePlateById(lprUnitReadData.ReadId);
-                    }
+                        if (m_storeForwardManager != null)
+                        {
+                            Log.LogDebug("Security Center Extension (Verbose)", $"Removing persisted read '{lprUnitReadData.PlateNumber}'");
+                            m_storeForwardManager.DeletePlateById(lprUnitReadData.ReadId);
+                        }
 
-                    // If the event has been persisted before calling this method, we
-                    // need to remove it from the list of queued persisted read so we
-                    // won't delete one of the new ones.
-                    m_queuedPersistedReads.Remove(lprUnitReadData.ReadId);
+                        // If the event has been persisted before calling this method, we
+                        // need to remove it from the list of queued persisted read so we
+                        // won't delete one of the new ones.
+                        m_queuedPersistedReads.Remove(lprUnitReadData.ReadId);
+                    }
                 }
             }
         }
@@ -414,7 +421,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
                         }
                     }
 
-                    m_queuedPersistedReads.Add(lprUnitReadData.ReadId);
+                    lock (m_queuedPersistedReads)
+                    {
+                        m_queuedPersistedReads.Add(lprUnitReadData.ReadId);
+                    }
                     Log.LogInformation("Security Center Extension (Verbose)", $"Queuing persisted read {lprUnitReadData.PlateNumber}.");
                     AsyncProcess.AddProcessData(lprUnitReadData);
                 }
@@ -446,11 +456,14 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
                 return;
             }
 
-            if (m_queuedPersistedReads.Contains(readData.ReadId))
+            lock (m_queuedPersistedReads)
             {
-                // The read data has already been queued
-                Log.LogDebug("Security Center Extension (Verbose)", $"No need to persist read '{readData.PlateNumber}': already persisted.");
-                return;
+                if (m_queuedPersistedReads.Contains(readData.ReadId))
+                {
+                    // The read data has already been queued
+                    Log.LogDebug("Security Center Extension (Verbose)", $"No need to persist read '{readData.PlateNumber}': already persisted.");
+                    return;
+                }
             }
 
             // Convert the read data into a parsed license plate object
