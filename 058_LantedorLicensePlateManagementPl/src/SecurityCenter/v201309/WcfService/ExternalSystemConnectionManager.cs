@@ -360,6 +360,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
             }
             lock (Connections)
             {
+                foreach (var externalConnection in Connections.Values)
+                {
+                    ((IDisposable)externalConnection).Dispose();
+                }
                 Connections.Clear();
             }
         }
