@@ -32,6 +32,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions
             catch (Exception ex)
             {
                 Log.LogError(SourceName, "Unable to create a proxy of UpdaterService.", ex);
+                updaterServiceClient = null;
             }
 
             return updaterServiceClient;
