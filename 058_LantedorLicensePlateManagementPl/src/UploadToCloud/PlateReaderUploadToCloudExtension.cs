@@ -393,15 +393,22 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.UploadToCloud
         {
             var macAddress = Network.GetMacAddress().Replace("-", ""); // Sent by the service as all capital anyway.
             var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-            store.Open(OpenFlags.ReadOnly);
-            foreach (var certificate in store.Certificates)
+            try
             {
-                if (certificate.SubjectName.Name.Contains(macAddress))
+                store.Open(OpenFlags.ReadOnly);
+                foreach (var certificate in store.Certificates)
                 {
-                    m_logClient?.LogInformation(SourceName,
-                        $"The UploadToCloud certificate was found (valid until {certificate.NotAfter.ToString("yyyy-MM-dd")}).");
-                    return;
+                    if (certificate.SubjectName.Name.Contains(macAddress))
+                    {
+                        m_logClient?.LogInformation(SourceName,
+                            $"The UploadToCloud certificate was found (valid until {certificate.NotAfter.ToString("yyyy-MM-dd")}).");
+                        return;
+                    }
                 }
+            }
+            finally
+            {
+                store.Close();
             }
 
             m_logClient?.LogInformation(SourceName,
