@@ -273,7 +273,7 @@ namespace Lantedor.Sharp.Hal {
                 m_clientPipeWriter.WriteLine("GetFrameRate()");
                 string reply = m_clientPipeReader.ReadLine();
                 ValidateLine(reply);
-                double rate = Double.Parse(reply);
+                double rate = Double.Parse(reply, NumberStyles.Float, CultureInfo.InvariantCulture);
                 return rate;
             }
             finally {
@@ -625,10 +625,10 @@ namespace Lantedor.Sharp.Hal {
             if (frameRate > 60.0) frameRate = 60.0;
             if (frameRate < 10.0) frameRate = 10.0;
             try {
-                m_clientPipeWriter.WriteLine("SetFrameRate({0})", frameRate.ToString("E"));
+                m_clientPipeWriter.WriteLine("SetFrameRate({0})", frameRate.ToString("E", CultureInfo.InvariantCulture));
                 string reply = m_clientPipeReader.ReadLine();
                 ValidateLine(reply);
-                double rate = Double.Parse(reply);
+                double rate = Double.Parse(reply, NumberStyles.Float, CultureInfo.InvariantCulture);
                 return rate;
             }
             finally {
