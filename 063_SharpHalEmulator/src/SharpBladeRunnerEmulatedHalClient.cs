@@ -68,7 +68,7 @@ namespace Sharp.Hal.Emulator
 
         public double GetIlluminatorConsecutivePulsesSumDurationsMax(uint cameraIndex)
         {
-            if (cameraIndex > ListCameras.Count)
+            if (cameraIndex >= ListCameras.Count)
             {
                 return -1;
             }
@@ -77,7 +77,7 @@ namespace Sharp.Hal.Emulator
 
         public double GetIlluminatorPulseDurationMax(uint cameraIndex)
         {
-            if (cameraIndex > ListCameras.Count)
+            if (cameraIndex >= ListCameras.Count)
             {
                 return -1;
             }
