@@ -422,7 +422,7 @@ namespace Lantedor.Sharp.Hal
             bool result = ShutdownHelper.ChangePlateReaderServices(false);
             s_systemOkDone = false;
             if (result)
-                s_platereaderHold = MaxShutdownHold;
+                s_platereaderHold = ThermalShutTime;
             else
                 PlatereaderControlInProgress = false;
             return result;
@@ -475,7 +475,7 @@ namespace Lantedor.Sharp.Hal
             }
             ShutdownHelper.ChangePlateReaderServices(true);
             PlatereaderControlInProgress = false;
-            return (!cardDown);
+            return ((stat == Status.Valid) && !cardDown);
         }
 
 
@@ -603,6 +603,7 @@ namespace Lantedor.Sharp.Hal
             pro.WaitForExit(300000); // 5 minutes
             Log.LogDebug(LoggerSource, "AppPath => " + normalOutput);
             bool result = ((pro.ExitCode == 0)  &&  (string.IsNullOrEmpty(normalOutput)));
+            pro.Dispose();
             return result;
         }
         #endregion
