@@ -40,7 +40,7 @@ namespace Lantedor.Sharp.Hal
         /// <returns>true if all versions found, otherwise false</returns>
         public static bool GetVersionsDictionary(out Dictionary<string, Version> versionsDict)
         {
-            var res = false;
+            var res = true;
             versionsDict = new Dictionary<string, Version>();
             List<NodeClass> versions = GetVersionsList(false);
             foreach (var version in versions)
@@ -53,6 +53,7 @@ namespace Lantedor.Sharp.Hal
                 else
                 {
                     ver = null;
+                    res = false;
                 }
                 versionsDict.Add(key: version.Name, value: ver);
             }
