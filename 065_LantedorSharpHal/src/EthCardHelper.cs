@@ -53,7 +53,7 @@ namespace Lantedor.Sharp.Hal
 
             if (status != Status.Valid)
             {
-                Log.LogWarning(LoggerSource, $"[GetEthCardStatus] I210 Ethernet controller not Found! Network list: {totalNetworkAdapters}");
+                Log.LogWarning(LoggerSource, $"[GetEthCardStatus] I210 Ethernet controller not Found! Network list: {string.Join(", ", Array.ConvertAll(totalNetworkAdapters, a => a.Description))}");
             }
 
             return status;
@@ -63,18 +63,25 @@ namespace Lantedor.Sharp.Hal
         public static bool ControlNetworkCard(bool cardStatus)
         {
             var query = new SelectQuery(@"SELECT * FROM Win32_NetworkAdapter WHERE Description LIKE ""%I210%""");
-            var search = new ManagementObjectSearcher(query);
-            foreach (ManagementObject nic in search.Get())
+            using (var search = new ManagementObjectSearcher(query))
+            using (var results = search.Get())
             {
-                if (cardStatus)
+                foreach (ManagementObject nic in results)
                 {
-                    nic.InvokeMethod("Enable", null);
+                    using (nic)
+                    {
+                        object result;
+                        if (cardStatus)
+                        {
+                            result = nic.InvokeMethod("Enable", null);
+                        }
+                        else
+                        {
+                            result = nic.InvokeMethod("Disable", null);
+                        }
+                        return Convert.ToUInt32(result) == 0;
+                    }
                 }
-                else
-                {
-                    nic.InvokeMethod("Disable", null);
-                }
-                return true;
             }
             Log.LogWarning(LoggerSource, $"[ControlNetworkCard] I210 Ethernet controller not Found! ");
             return false;
