@@ -437,9 +437,11 @@ namespace Lantedor.Sharp.Hal
             {
                 using (Quanevik.DriverAdapter driver = new Quanevik.DriverAdapter())
                 {
-                    driver.GetCounts(out drvInfo);
+                    if (driver.GetCounts(out drvInfo) != 0)
+                        drvInfo = new GetCountsInfo();
                     m_cntrsResetValue = drvInfo;
-                    m_perfCountersResetValue = GetTotalReadOnlyCounter(FpsPerformanceCounterName).RawValue;
+                    using (PerformanceCounter counter = GetTotalReadOnlyCounter(FpsPerformanceCounterName))
+                        m_perfCountersResetValue = counter.RawValue;
                     ok = true;
                 }
             }
@@ -758,7 +760,9 @@ namespace Lantedor.Sharp.Hal
             try
             {
                 TimeSpan now = s_stopwatch.Elapsed;
-                long perfCnt = GetTotalReadOnlyCounter(counterName).RawValue;
+                long perfCnt;
+                using (PerformanceCounter counter = GetTotalReadOnlyCounter(counterName))
+                    perfCnt = counter.RawValue;
                 value = (perfCnt - m_perfCountersResetValue) / (now - m_perfCountersResetTime).TotalSeconds;
 
                 m_perfCountersResetTime = now;
