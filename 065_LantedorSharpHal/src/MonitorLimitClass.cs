@@ -154,10 +154,10 @@ namespace Lantedor.Sharp.Hal
 
             if (RunActionMaxRetries != 0)
             {
-                return RunCount < RunActionMaxRetries && FailCount % FailsToRunAction == 0;
+                return RunCount < RunActionMaxRetries && FailCount % Math.Max(FailsToRunAction, 1u) == 0;
             }
 
-            return FailCount % FailsToRunAction == 0;
+            return FailCount % Math.Max(FailsToRunAction, 1u) == 0;
         }
 
         /// <summary>
