@@ -240,7 +240,10 @@ namespace Lantedor.Sharp.Hal
                     m_timeFromStart.Start();
                     // Opens the 20-second window at agent start. A PoE+ grant 20000 ms or more
                     // after this point is what the callback counts as a recovery.
-                    m_powerDownEventMilliseconds = m_timeFromStart.ElapsedMilliseconds;
+                    lock (m_lock)
+                    {
+                        m_powerDownEventMilliseconds = m_timeFromStart.ElapsedMilliseconds;
+                    }
                     // Enables GetPoeInfo and lets PausePoeClient stop the agent.
                     m_poeInitialized = true;
                     poeClientStarted = true;
@@ -277,7 +280,10 @@ namespace Lantedor.Sharp.Hal
                     m_agent.Start(PoeMessageCallback);
                     m_timeFromStart.Start();
                     // Resets the power-down baseline, so the 20-second window restarts at resume.
-                    m_powerDownEventMilliseconds = m_timeFromStart.ElapsedMilliseconds;
+                    lock (m_lock)
+                    {
+                        m_powerDownEventMilliseconds = m_timeFromStart.ElapsedMilliseconds;
+                    }
                     m_poeInitialized = true;
                 }
             }
