@@ -101,6 +101,16 @@ namespace Lantedor.Sharp.Hal
             }
             catch (WebException wEx)
             {
+                using (wEx.Response)
+                {
+                    var errorResponse = wEx.Response as HttpWebResponse;
+                    if (errorResponse != null)
+                    {
+                        httpStatusCode = errorResponse.StatusCode;
+                        status = Status.Valid;
+                    }
+                }
+
                 if (!s_isFirstQuery)
                 {
                     Log.LogDebug(LoggerVerboseSource, "[GetHttpStatusCode] Problem (WebException) quering Portal: " + wEx);
