@@ -36,8 +36,8 @@ namespace Lantedor.Sharp.Hal
         {
             // The name must match the ServiceName set in InitializeComponent, or Start fails
             // because no such service exists.
-            ServiceController hal = new ServiceController("SharpHal");
-            hal.Start();
+            using (ServiceController hal = new ServiceController("SharpHal"))
+                hal.Start();
         }
 
         #region Component Designer generated code
