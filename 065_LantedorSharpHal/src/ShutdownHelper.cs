@@ -81,7 +81,8 @@ namespace Lantedor.Sharp.Hal
             }
 
             holdRequests[holdingRequester] = (int)timeout;
-            int ret = IsHoldActive(0, out holdingRequester);
+            string longestHolder;
+            int ret = IsHoldActive(0, out longestHolder);
             Log.LogInformation(LoggerSource, string.Format("Shutdown hold request by: {0}. Holding timeout for {1} seconds max.", holdingRequester, ret));
             return ret;
         }
@@ -221,7 +222,7 @@ namespace Lantedor.Sharp.Hal
 
                     if (service.Status != ServiceControllerStatus.Running)
                     {
-                        Log.LogWarning(LoggerSource, string.Format("Could not start service '{0}' within {1} seconds (status = {2}).", serviceName, waitTime.Seconds, service.Status));
+                        Log.LogWarning(LoggerSource, string.Format("Could not start service '{0}' within {1} seconds (status = {2}).", serviceName, waitTime.TotalSeconds, service.Status));
                     }
                     else
                     {
@@ -285,7 +286,7 @@ namespace Lantedor.Sharp.Hal
                     holdRequests[row.Key] = row.Value - decrementTime;
                     if ((row.Value - decrementTime) > max)
                     {
-                        max = row.Value;
+                        max = row.Value - decrementTime;
                         requester = row.Key;
                     }
                 }
