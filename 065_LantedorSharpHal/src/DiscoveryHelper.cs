@@ -460,7 +460,7 @@ namespace Lantedor.Sharp.Hal
             {
                 const Status stat = Status.Valid;
                 var drv = driverList.FirstOrDefault();
-                if (drv != null)
+                if (drv?.Ver != null)
                 {
                     version = NodeVersion.ParseVersion(drv.Ver, stat, out status);
                 }
@@ -487,7 +487,7 @@ namespace Lantedor.Sharp.Hal
             {
                 const Status stat = Status.Valid;
                 var drv = driverList.FirstOrDefault();
-                if (drv != null)
+                if (drv?.Ver != null)
                 {
                     version = NodeVersion.ParseVersion(drv.Ver, stat, out status);
                 }
@@ -514,7 +514,7 @@ namespace Lantedor.Sharp.Hal
             {
                 const Status stat = Status.Valid;
                 var drv = driverList.FirstOrDefault();
-                if (drv != null)
+                if (drv?.Ver != null)
                 {
                     version = NodeVersion.ParseVersion(drv.Ver, stat, out status);
                 }

@@ -81,20 +81,24 @@ namespace Lantedor.Sharp.Hal
                 eo.DirectRead = true;
 
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\CIMV2", @"SELECT * FROM Win32_PnPSignedDriver WHERE " + queryBy + " LIKE '" + escapedMatch + "'", eo))
+                using (ManagementObjectCollection moc = searcher.Get())
                 {
-                    ManagementObjectCollection moc = searcher.Get();
                     if (moc.Count > 0)
                     {
                         foreach (ManagementObject mo in moc)
                         {
                             DriverInfoClass driverInfo = new DriverInfoClass();
-                            driverInfo.Name = mo["DeviceName"].ToString();
-                            driverInfo.DeviceId = mo["DeviceID"].ToString();
-                            driverInfo.Ver = Version.Parse(mo["DriverVersion"].ToString());
-                            string driverDate = mo["DriverDate"].ToString().Substring(0, 8);
-                            driverInfo.Date = DateTime.ParseExact(driverDate, "yyyyMMdd", CultureInfo.InvariantCulture);
-                            driverInfo.Manufacturer = mo["Manufacturer"].ToString();
+                            driverInfo.Name = mo["DeviceName"]?.ToString();
+                            driverInfo.DeviceId = mo["DeviceID"]?.ToString();
+                            string driverVersion = mo["DriverVersion"]?.ToString();
+                            if (driverVersion != null)
+                                driverInfo.Ver = Version.Parse(driverVersion);
+                            string driverDate = mo["DriverDate"]?.ToString();
+                            if (driverDate != null)
+                                driverInfo.Date = DateTime.ParseExact(driverDate.Substring(0, 8), "yyyyMMdd", CultureInfo.InvariantCulture);
+                            driverInfo.Manufacturer = mo["Manufacturer"]?.ToString();
                             driverInfo.InfoIsValid = true;
+                            mo.Dispose();
 
                             driversInfo.Add(driverInfo);
                         }
@@ -130,8 +134,8 @@ namespace Lantedor.Sharp.Hal
             try
             {
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\CIMV2", @"SELECT * FROM Win32_BIOS"))
+                using (ManagementObjectCollection moc = searcher.Get())
                 {
-                    ManagementObjectCollection moc = searcher.Get();
                     if (moc.Count == 1)
                     {
                         ManagementObject mo = moc.OfType<ManagementObject>().FirstOrDefault();
@@ -139,6 +143,7 @@ namespace Lantedor.Sharp.Hal
                         string temp = mo["SMBIOSBIOSVersion"].ToString();
                         string biosDate = mo["ReleaseDate"].ToString().Substring(0, 8);
                         biosInfo.Manufacturer = mo["Manufacturer"].ToString();
+                        mo.Dispose();
 
                         if(temp.Substring(0, 4).Equals("AVU1") && temp.Length == 32)
                         {
