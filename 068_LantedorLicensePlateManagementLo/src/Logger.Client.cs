@@ -62,6 +62,7 @@ namespace Lantedor.LicensePlateManagement.Logger
         private readonly int m_udpPort;
         private readonly string m_endpointUri;
         private ILogger m_service;
+        private ChannelFactory<ILogger> m_factory;
         private bool m_connected;
 
         public LogClient()
@@ -291,7 +292,9 @@ namespace Lantedor.LicensePlateManagement.Logger
             try
             {
                 this.CheckChannelState();
-                m_service?.UnregisterSource(sourceName);
+                if (m_service == null)
+                    return false;
+                m_service.UnregisterSource(sourceName);
             }
             catch
             {
@@ -305,7 +308,9 @@ namespace Lantedor.LicensePlateManagement.Logger
             try
             {
                 this.CheckChannelState();
-                m_service?.UpdateSource(sourceName, activeTimeSpan);
+                if (m_service == null)
+                    return false;
+                m_service.UpdateSource(sourceName, activeTimeSpan);
             }
             catch
             {
@@ -362,7 +367,8 @@ namespace Lantedor.LicensePlateManagement.Logger
                 };
                 binding.ReceiveTimeout = TimeSpan.MaxValue;
                 binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
-                var factory = new ChannelFactory<ILogger>(binding, new EndpointAddress(m_endpointUri));
+                m_factory?.Abort();
+                var factory = m_factory = new ChannelFactory<ILogger>(binding, new EndpointAddress(m_endpointUri));
                 foreach (var operation in factory.Endpoint.Contract.Operations)
                 {
                     DataContractSerializerOperationBehavior dataContractBehavior =
@@ -413,6 +419,10 @@ namespace Lantedor.LicensePlateManagement.Logger
                         communicationObject.Close();
                         communicationObject.Dispose();
                     }
+                    else
+                    {
+                        communicationObject.Abort();
+                    }
                 }
                 catch (CommunicationException)
                 {
@@ -429,6 +439,8 @@ namespace Lantedor.LicensePlateManagement.Logger
                 }
             }
 
+            m_factory?.Abort();
+            m_factory = null;
             m_service = null;
         }
 
