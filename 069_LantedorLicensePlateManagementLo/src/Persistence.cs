@@ -16,6 +16,7 @@ namespace Lantedor.LicensePlateManagement.Logger
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.Text;
 
     /// <summary>
     /// LogFile supports the following file format:
@@ -181,7 +182,7 @@ namespace Lantedor.LicensePlateManagement.Logger
             {
                 m_filename = filename;
 
-                if (createFile)
+                if (createFile || !File.Exists(m_filename))
                 {
                     // CreateDatabaseFile rewrites the 6-byte header and sets the length to 32774,
                     // so any entries in an existing file are discarded.
@@ -507,9 +508,9 @@ namespace Lantedor.LicensePlateManagement.Logger
                     return new List<Source>();
                 }
 
-                // The returned sequence is lazy: it seeks m_reader to byte 5 and reads only when
-                // the caller enumerates it.
-                return SelectSourcesV2(m_reader);
+                // The sources are read here, while the lock is held, by seeking m_reader to
+                // byte 5.
+                return SelectSourcesV2(m_reader).ToArray();
             }
         }
 
@@ -725,9 +726,10 @@ namespace Lantedor.LicensePlateManagement.Logger
                         {
                             isCorrupted = true;
                             // RecoverNextEntry finds the next position where a complete entry
-                            // validates, shifts the rest of the file down to lastCleanPosition and
-                            // seeks there, so this loop re-reads from the clean point.
-                            reader = RecoverNextEntry(reader, lastCleanPosition);
+                            // validates, shifts the rest of the file down to lastCleanPosition (or
+                            // the first entry position when none parsed yet) and seeks there, so
+                            // this loop re-reads from the clean point.
+                            reader = RecoverNextEntry(reader, lastCleanPosition == -1 ? 32774 : lastCleanPosition);
                         }
                     }
                 }
@@ -1158,12 +1160,14 @@ namespace Lantedor.LicensePlateManagement.Logger
 
             foreach (var source in sources)
             {
-                // Each source is charged its name length in characters plus 6 against
-                // SourceSegmentSize.
-                var sourceLength = source.Name.Length + 6;
+                // Each source is charged the bytes it takes on disk against SourceSegmentSize:
+                // the length prefix and UTF-8 name, plus 8 expiration and 4 level bytes.
+                var nameLength = Encoding.UTF8.GetByteCount(source.Name);
+                var prefixLength = nameLength < 0x80 ? 1 : nameLength < 0x4000 ? 2 : nameLength < 0x200000 ? 3 : nameLength < 0x10000000 ? 4 : 5;
+                var sourceLength = prefixLength + nameLength + 12;
                 // The loop stops at the first source that would exceed the budget or the count
                 // limit; that source and all later ones are not written.
-                if (recordLength + sourceLength > SourceSegmentSize || recordCount > 255)
+                if (recordLength + sourceLength > SourceSegmentSize || recordCount >= 255)
                 {
                     break;
                 }
@@ -1288,9 +1292,9 @@ namespace Lantedor.LicensePlateManagement.Logger
         private static BinaryReader RecoverNextEntry(BinaryReader reader, long? validationPosition)
         {
             var originalValidationPosition = validationPosition;
-            // Tries every byte position from the last clean one until an entry validates fully:
+            // Tries every byte position after the last clean one until an entry validates fully:
             // length, both delimiters and matching trailing length.
-            for (; validationPosition <= reader.BaseStream.Length; validationPosition++)
+            for (validationPosition++; validationPosition <= reader.BaseStream.Length; validationPosition++)
             {
                 reader.BaseStream.Seek((long)validationPosition, SeekOrigin.Begin);
                 if (ValidateEntry(reader))    // This will end the first loop.
@@ -1596,7 +1600,11 @@ namespace Lantedor.LicensePlateManagement.Logger
                     var newFileName = Path.Combine(logdir, Path.GetRandomFileName() + LogFileExtension);
 
                     CreateDatabaseFile(newFileName);
-                    MigrateV1ToV2(reader, newFileName);
+                    if (!MigrateV1ToV2(reader, newFileName))
+                    {
+                        File.Delete(newFileName);
+                        throw new InvalidDataException("The log file could not be converted.");
+                    }
                     return newFileName;
                 }
             }
@@ -1647,7 +1655,7 @@ namespace Lantedor.LicensePlateManagement.Logger
                                 {
                                     if (CheckIntegrity(newFileName))
                                     {
-                                        goodFile = new FileInfo(newFileName);
+                                        goodFile = goodFile ?? new FileInfo(newFileName);
                                         file.Delete();
                                     }
                                     else
@@ -1712,13 +1720,22 @@ namespace Lantedor.LicensePlateManagement.Logger
                 var futureWriter = new BinaryWriter(futureFileStream);
                 var futureReader = new BinaryReader(futureFileStream);
 
-                // Reads through the current m_reader, so it must run before CloseStream releases
-                // it.
-                TransferNewestEntries(obsoleteEntryCount, m_reader, futureWriter);
+                try
+                {
+                    // Reads through the current m_reader, so it must run before CloseStream releases
+                    // it.
+                    TransferNewestEntries(obsoleteEntryCount, m_reader, futureWriter);
 
-                CloseStream();
-                // The old file is removed only after its newest entries have been copied.
-                File.Delete(m_filename);
+                    CloseStream();
+                    // The old file is removed only after its newest entries have been copied.
+                    File.Delete(m_filename);
+                }
+                catch
+                {
+                    futureFileStream.Dispose();
+                    File.Delete(futureLogFileName);
+                    throw;
+                }
 
                 m_filename = futureLogFileName;
                 m_fileStream = futureFileStream;

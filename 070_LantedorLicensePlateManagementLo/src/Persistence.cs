@@ -1054,13 +1054,22 @@ namespace Lantedor.LicensePlateManagement.Logger
                 BinaryWriter targetWriter = new BinaryWriter(targetStream);
                 BinaryReader targetReader = new BinaryReader(targetStream);
 
-                TransferNewestEntries(obsoleteEntryCount, m_reader, targetWriter);
+                try
+                {
+                    TransferNewestEntries(obsoleteEntryCount, m_reader, targetWriter);
 
-                // delete the file.
-                CloseStream();
-                // The old file is deleted only after the newest entries are fully copied and its
-                // stream is closed.
-                File.Delete(m_filename);
+                    // delete the file.
+                    CloseStream();
+                    // The old file is deleted only after the newest entries are fully copied and its
+                    // stream is closed.
+                    File.Delete(m_filename);
+                }
+                catch
+                {
+                    targetStream.Dispose();
+                    File.Delete(newFileName);
+                    throw;
+                }
 
                 // Update internal state
                 m_filename = newFileName;
