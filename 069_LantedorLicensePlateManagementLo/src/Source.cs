@@ -88,6 +88,7 @@ namespace Lantedor.LicensePlateManagement.Logger
             return new Source
             {
                 Name = this.Name,
+                Level = this.Level,
                 IsSelected = this.IsSelected,
                 ExpiresOn = this.ExpiresOn,
             };
