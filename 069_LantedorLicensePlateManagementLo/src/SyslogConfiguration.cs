@@ -3,8 +3,8 @@
  * between memory and XML with XmlSerializer. Save serializes the instance and writes the same text
  * first to the backup file, then to the main file, both one directory above the application base
  * directory. Load reads the main file and falls back to the backup only when the main file is
- * absent or cannot be read. When neither file exists, Load returns the defaults. Deserialize turns
- * any parse failure into the default settings instead of throwing.
+ * absent, cannot be read or cannot be parsed. When neither file exists, Load returns the defaults.
+ * Deserialize turns any parse failure into the default settings instead of throwing.
  */
 namespace Lantedor.LicensePlateManagement.Logger
 {
@@ -109,8 +109,7 @@ namespace Lantedor.LicensePlateManagement.Logger
             }
             catch (Exception)
             {
-                // Every exception is swallowed here, so in Load a main file with malformed XML
-                // loads as defaults rather than falling through to the backup.
+                // Every exception is swallowed here, so malformed XML yields the defaults.
                 return SyslogConfiguration.Default;
             }
         }
@@ -132,7 +131,10 @@ namespace Lantedor.LicensePlateManagement.Logger
                 {
                     // Load the serialized string from the XML file
                     string serializedXml = File.ReadAllText(configPath);
-                    return Deserialize(serializedXml);
+                    using (StringReader stringReader = new StringReader(serializedXml))
+                    {
+                        return (SyslogConfiguration)new XmlSerializer(typeof(SyslogConfiguration)).Deserialize(stringReader);
+                    }
                 }
                 catch
                 {
@@ -140,8 +142,8 @@ namespace Lantedor.LicensePlateManagement.Logger
                 }
             }
 
-            // Reached when the main file is absent or reading it threw, for example because it is
-            // locked or access is denied.
+            // Reached when the main file is absent or reading or parsing it threw, for example
+            // because it is locked, access is denied or its XML is malformed.
             if (File.Exists(backupConfigPath))
             {
                 try
