@@ -83,7 +83,7 @@ namespace Lantedor.LicensePlateManagement.Logger
         /// <returns></returns>
         public override Task OnConnected()
         {
-            s_count += 1;
+            System.Threading.Interlocked.Increment(ref s_count);
             System.Console.WriteLine($"OnConnected");
 
             return base.OnConnected();
@@ -95,8 +95,8 @@ namespace Lantedor.LicensePlateManagement.Logger
         /// <returns></returns>
         public override Task OnDisconnected(bool stopCalled)
         {
-            s_count -= 1;
-            if (s_count <= 0) s_count = 0;
+            var count = System.Threading.Interlocked.Decrement(ref s_count);
+            if (count < 0) System.Threading.Interlocked.Increment(ref s_count);
             return base.OnDisconnected(stopCalled);
 
         }
@@ -108,7 +108,7 @@ namespace Lantedor.LicensePlateManagement.Logger
         /// <returns></returns>
         public override Task OnReconnected()
         {
-            if (s_count == 0) s_count += 1;
+            System.Threading.Interlocked.CompareExchange(ref s_count, 1, 0);
             return base.OnReconnected();
         }
 
