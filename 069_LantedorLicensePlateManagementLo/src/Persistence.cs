@@ -414,8 +414,8 @@ namespace Lantedor.LicensePlateManagement.Logger
         /// <returns>the resized string.</returns>
         public static string Truncate(string source, int length)
         {
-            // Null and empty strings are returned as they are; Insert applies ?? only to
-            // ExceptionText before calling this.
+            // Null and empty strings are returned as they are; Insert applies ?? to each string
+            // before calling this.
             if (string.IsNullOrEmpty(source))
             {
                 return source;
@@ -441,16 +441,16 @@ namespace Lantedor.LicensePlateManagement.Logger
         /// </param>
         public void CleanUp(DateTime dateTime)
         {
-            // Force clean up only when the persistence has been initialized.
-            if (m_initializationException != null)
-            {
-                // Nothing is culled while the instance is disabled, because the reader may be
-                // missing or unusable.
-                return;
-            }
-
             lock (m_lock)
             {
+                // Force clean up only when the persistence has been initialized.
+                if (m_initializationException != null)
+                {
+                    // Nothing is culled while the instance is disabled, because the reader may be
+                    // missing or unusable.
+                    return;
+                }
+
                 // Counts only the leading run of entries older than dateTime and stops at the
                 // first newer one, so an older entry after a newer one is kept.
                 var obsoleteEntryCount = GetOlderLogCount(dateTime, m_reader);
@@ -1115,8 +1115,8 @@ namespace Lantedor.LicensePlateManagement.Logger
                     entryWriter.Write(entry.Timestamp.ToUniversalTime().Ticks);
                     entryWriter.Write((byte)entry.Severity);
                     entryWriter.Write(entry.LogType);
-                    entryWriter.Write(Truncate(entry.Source, 100));
-                    entryWriter.Write(Truncate(entry.Message, 1000));
+                    entryWriter.Write(Truncate(entry.Source ?? string.Empty, 100));
+                    entryWriter.Write(Truncate(entry.Message ?? string.Empty, 1000));
                     entryWriter.Write(Truncate(entry.ExceptionText ?? string.Empty, 4000));
                     entryWriter.Write(EntryEndDelimiter);
                     // Counts from the start delimiter to the end of the trailing length: Position

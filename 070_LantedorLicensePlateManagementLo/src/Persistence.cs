@@ -218,14 +218,13 @@ namespace Lantedor.LicensePlateManagement.Logger
         /// </summary>
         public void CleanUp(DateTime dateTime)
         {
-            // This check runs before the lock is taken. Every other step below runs under the
-            // lock.
-            if (m_initializationException != null)
-            {
-                return;
-            }
             lock (m_lock)
             {
+                // This check and every other step below run under the lock.
+                if (m_initializationException != null)
+                {
+                    return;
+                }
                 // Counts the leading run of records older than dateTime, reading forward from the
                 // first record.
                 int oldLogCount = GetOlderLogCount(dateTime, m_reader);
@@ -313,9 +312,9 @@ namespace Lantedor.LicensePlateManagement.Logger
                     return new List<Source>();
                 }
 
-                // SelectSources is lazy, so the file is read only when the caller enumerates the
-                // returned sequence.
-                return SelectSources(m_reader);
+                // SelectSources is lazy, so the sequence is read into a list here while the lock
+                // is held.
+                return SelectSources(m_reader).ToList();
             }
         }
 
@@ -876,8 +875,8 @@ namespace Lantedor.LicensePlateManagement.Logger
                     recordWriter.Write(entry.Timestamp.ToUniversalTime().Ticks);
                     recordWriter.Write((byte)entry.Severity);
                     recordWriter.Write(entry.LogType);
-                    recordWriter.Write(Truncate(entry.Source, 100));
-                    recordWriter.Write(Truncate(entry.Message, Int32.MaxValue));
+                    recordWriter.Write(Truncate(entry.Source ?? string.Empty, 100));
+                    recordWriter.Write(Truncate(entry.Message ?? string.Empty, Int32.MaxValue));
                     recordWriter.Write(Truncate(entry.ExceptionText ?? string.Empty, Int32.MaxValue));
 
                     // Record length offset at the start of the record
@@ -920,9 +919,9 @@ namespace Lantedor.LicensePlateManagement.Logger
 
             foreach (Source source in sources)
             {
-                // Each source is budgeted at its name length plus 6 bytes against the 32768-byte
-                // segment.
-                int frameSize = source.Name.Length + 6; // UTF-8, 2 to 4 bytes per char worst case, ...
+                // Each source is budgeted at its encoded name size plus prefix and ticks against
+                // the 32768-byte segment.
+                int frameSize = System.Text.Encoding.UTF8.GetByteCount(source.Name) + 5 + 8; // UTF-8 bytes, up to 5 prefix bytes, 8 tick bytes
                 // The count is stored in one byte, so at most 255 sources are kept. Sources beyond
                 // either limit are dropped silently.
                 if (size + frameSize > SourceSegmentSize || count >= 255)
