@@ -133,13 +133,17 @@ namespace Lantedor.LicensePlateManagement.Logger
         /// <param name="entry">the entry containing the message.</param>
         public void Send(LogEntry entry)
         {
-            if (!IsConnected)
-            {
-                throw new CommunicationException("Not connected to a syslog server");
-            }
-
             SyslogMessage message = CreateSyslogMessage(entry);
-            m_sender.Send(message, m_serializer);
+
+            lock (m_senderSyncRoot)
+            {
+                if (!IsConnected)
+                {
+                    throw new CommunicationException("Not connected to a syslog server");
+                }
+
+                m_sender.Send(message, m_serializer);
+            }
         }
         #endregion // Public methods
 
@@ -183,13 +187,16 @@ namespace Lantedor.LicensePlateManagement.Logger
         /// </summary>
         private void Disconnect()
         {
-            if (m_sender == null)
+            lock (m_senderSyncRoot)
             {
-                return;
-            }
+                if (m_sender == null)
+                {
+                    return;
+                }
 
-            m_sender.Dispose();
-            m_sender = null;
+                m_sender.Dispose();
+                m_sender = null;
+            }
         }
         /// <summary>
         /// Gets the hostname of the machine.
