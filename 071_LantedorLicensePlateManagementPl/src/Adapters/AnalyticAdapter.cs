@@ -51,8 +51,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
             {
                 Log.LogError("Plate Reader", "ClassFactory returned null AnalyticScheduler object");
                 // With a null scheduler the adapter still exists. Begin and End then return early
-                // after logging, but RecommendedResultQueueLength and LogDiagnosticOnDeadlock are
-                // not guarded.
+                // after logging, and LogDiagnosticOnDeadlock does nothing, but
+                // RecommendedResultQueueLength is not guarded.
                 return;
             }
 
@@ -249,7 +249,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
         /// </summary>
         public void LogDiagnosticOnDeadlock()
         {
-            m_analyticScheduler.LogDiagnosticOnDeadlock();
+            m_analyticScheduler?.LogDiagnosticOnDeadlock();
         }
 
         #endregion
