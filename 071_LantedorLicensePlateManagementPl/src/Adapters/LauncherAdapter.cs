@@ -205,17 +205,17 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Adapters
 
         public void SetRegionOfInterestSettings(NamedRegions regions, int imageWidth, int imageHeight)
         {
+            if (regions.Dictionary.Any(r => !m_scheduler.IsRegionOfInterestValid(imageWidth, imageHeight, r.Value)))
+            {
+                throw new LprAdapter.PolygonException("LprInterop: Polygonal ROI is invalid and will be ignored.");
+            }
+
             m_regionOfInterestCollection.AutoSave = false;
             m_regionOfInterestCollection.Remove(m_cameraName);
             var stringBuilder = new System.Text.StringBuilder();
 
             foreach (var namedRegion in regions.Dictionary)
             {
-                if (!m_scheduler.IsRegionOfInterestValid(imageWidth, imageHeight, namedRegion.Value))
-                {
-                    throw new LprAdapter.PolygonException("LprInterop: Polygonal ROI is invalid and will be ignored.");
-                }
-                
                 var region = new RegionOfInterest
                 {
                     CameraName = m_cameraName,
