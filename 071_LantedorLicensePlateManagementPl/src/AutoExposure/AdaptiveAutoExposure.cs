@@ -451,6 +451,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.AutoExposure
                 public void Reset()
                 {
                     m_sumGoodExposureIndex = m_sumDenominator = 0;
+                    m_isLogoRead = false;
                 }
 
                 public void SaveState(XmlWriter xmlWriter)
@@ -651,7 +652,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.AutoExposure
             public void SetExposureFromDirectInfluenceRead(int exposureIndex)
             {
                 m_exposureIndicesSetByDirectInfluenceRead.Enqueue(exposureIndex);
-                if (m_exposureIndicesSetByDirectInfluenceRead.Count >= m_maxLatency)
+                if (m_exposureIndicesSetByDirectInfluenceRead.Count > m_maxLatency)
                 {
                     m_exposureIndicesSetByDirectInfluenceRead.Dequeue();
                 }
