@@ -69,7 +69,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.AutoExposure
         /// </summary>
         public float[] AverageForegrounds { get; set; }
 
-        public string LprRead => LprReads?[0];
+        public string LprRead => LprReads?.FirstOrDefault();
 
         public string[] LprReads { get; set; }
 
