@@ -21,7 +21,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.AutoExposure
             }
 
             var numExposures = exposureAndGains.Count;
-            m_sequence = autoExposureSettings.FixedSequenceExposures.Select(x => Math.Min(numExposures - 1, Math.Max(0, (int) Math.Round(x * (numExposures - 1))))).ToArray();
+            m_sequence = autoExposureSettings.FixedSequenceExposures?.Select(x => Math.Min(numExposures - 1, Math.Max(0, (int) Math.Round(x * (numExposures - 1))))).ToArray();
 
             if (m_sequence == null || m_sequence.Length == 0)
             {
