@@ -77,8 +77,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.AutoExposure
                 // Make a sunny conditions evaluation, if that's the exposure.
                 if (readExposure == m_sunnyConditionsEvaluationIndex)
                 {
-                    var bottomPercentsAreSunny = (m_lastBottom1PercentGrey >= m_exposureInfo.SunnyConditionsBottom1PercentGrey) &&
-                                          (m_lastTop1PercentGrey >= m_exposureInfo.SunnyConditionsTop1PercentGrey);
+                    var bottomPercentsAreSunny = (exposureInfo.Bottom1PercentGrey >= m_exposureInfo.SunnyConditionsBottom1PercentGrey) &&
+                                          (exposureInfo.Top1PercentGrey >= m_exposureInfo.SunnyConditionsTop1PercentGrey);
                     var sunnyConditionsElement = new SunnyConditionsElement
                     {
                         SunnyConditions = bottomPercentsAreSunny,
