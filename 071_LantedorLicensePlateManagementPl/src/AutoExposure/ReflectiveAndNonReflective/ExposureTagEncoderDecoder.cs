@@ -103,7 +103,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.AutoExposure.ReflectiveAnd
         /// <returns>True if valid, false otherwise.</returns>
         public static bool IsExposureCountValid(int exposureCount)
         {
-            return exposureCount < (1 << ExposureTagSourceBitPosition);
+            return exposureCount <= (1 << ExposureTagSourceBitPosition);
         }
     }
 }
