@@ -2,7 +2,7 @@
  * Holds the auto-exposure, gain and iris tuning values for a camera as properties with defaults,
  * clamps the range of many of them in their setters, and round-trips them through XML with the
  * base serializer's helpers. A new instance starts from the field initializers plus five values
- * set in the default constructor, and the copy constructor reassigns nearly every property from
+ * set in the default constructor, and the copy constructor reassigns every property from
  * another instance. Deserialize finds a child element named by ClassName, reads its version, then
  * overwrites each property from its key. Serialize writes the same keys in the same order after
  * stamping CurrentVersion. Loaded values pass through the same setters as code assignments, so
@@ -103,6 +103,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
             ImageMemoryFrames = exposureInfo.ImageMemoryFrames;
             PlateMemoryFramesSunnyConditions = exposureInfo.PlateMemoryFramesSunnyConditions;
             PlateMemoryFramesDarkConditions = exposureInfo.PlateMemoryFramesDarkConditions;
+            NoLargeIncrementsFramesWhenNoRead = exposureInfo.NoLargeIncrementsFramesWhenNoRead;
+            LoggerMaximumEntries = exposureInfo.LoggerMaximumEntries;
             // The sunny-condition level reclamps to [0, 1], the polling interval to at least 1,
             // and both grey values to 0..255. All copied values are already inside those ranges.
             SunnyConditionsEvaluationRelativeLevel = exposureInfo.SunnyConditionsEvaluationRelativeLevel;
