@@ -69,7 +69,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
 
                 using (Stream stream = FileStreamWithFlush.CreateForRead(configFilePath))
                 {
-                    FromXmlStream(stream, conditions, out autoExposureSettings, out cameraExposureSettings, out exposureCapabilities, out exposureCapabilitiesForFocus);
+                    AutoExposureSettings loadedAutoExposureSettings;
+                    CameraExposureSettings loadedCameraExposureSettings;
+                    QualaZo.Common.Objects.PlateReader.Interface.ExposureCapabilities loadedExposureCapabilities;
+                    QualaZo.Common.Objects.PlateReader.Interface.ExposureCapabilities loadedExposureCapabilitiesForFocus;
+                    FromXmlStream(stream, conditions, out loadedAutoExposureSettings, out loadedCameraExposureSettings, out loadedExposureCapabilities, out loadedExposureCapabilitiesForFocus);
+                    autoExposureSettings = loadedAutoExposureSettings;
+                    cameraExposureSettings = loadedCameraExposureSettings;
+                    exposureCapabilities = loadedExposureCapabilities;
+                    exposureCapabilitiesForFocus = loadedExposureCapabilitiesForFocus;
                 }
 
                 string logPath;
@@ -257,7 +265,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
                 if (conditions.TryGetValue(tag, out condValue))
                 {
                     // The condition exists in the given conditions.
-                    if (value != condValue)
+                    if (condValue != null && value != condValue)
                     {
                         // The value of the condition doesn't match the given one.
                         conditionsFullfilled = false;
