@@ -286,6 +286,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
             {
                 Log.LogWarning(SourceName, $"{m_cameraName} : Received exposure configuration while in ZoomAndFocus. Leaving ZoomAndFocus.", null);
                 IsFocusModeActive = false;
+                m_actionToPerformOnEndZoomAndFocus?.Invoke();
+                m_focusTimeoutHelper.Stop();
             }
 
             SetExposureConfiguration(exposureSettings, true, true);
