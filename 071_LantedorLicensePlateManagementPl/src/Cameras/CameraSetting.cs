@@ -65,6 +65,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
                     i++;
                 }
             }
+            else if ((AssociatedCameraNames?.Length ?? 0) != (cameraSetting.AssociatedCameraNames?.Length ?? 0))
+            {
+                return false;
+            }
 
             return result;
         }
