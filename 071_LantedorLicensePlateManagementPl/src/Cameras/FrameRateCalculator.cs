@@ -93,7 +93,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
 
                 m_numberOfFramesGrabbed = 0;
 
-                m_frameRate = elapsedTimeInSec > 0 ? NumFramesToComputeFps / elapsedTimeInSec : 0;
+                lock (m_lockFrameRate)
+                {
+                    m_frameRate = elapsedTimeInSec > 0 ? NumFramesToComputeFps / elapsedTimeInSec : 0;
+                }
 
                 m_fpsTimer.Start();
             }
