@@ -55,7 +55,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Cameras
             }
 
             // Set the new timeout and start the timer.
-            m_timer.Interval = timeout.TotalMilliseconds;
+            m_timer.Interval = Math.Max(timeout.TotalMilliseconds, 1);
             m_timer.Start();
         }
 
