@@ -166,11 +166,23 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Gps
                 return DateTime.MinValue;
 
             var dt = DateTime.UtcNow.Date;
-            return
+            var result =
                 dt.Add(new TimeSpan(int.Parse(dateTime.Substring(0, 2), CultureInfo.InvariantCulture),
                    int.Parse(dateTime.Substring(2, 2), CultureInfo.InvariantCulture),
                    int.Parse(dateTime.Substring(4, 2), CultureInfo.InvariantCulture)));
+            return result - DateTime.UtcNow > TimeSpan.FromHours(12) ? result.AddDays(-1) : result;
 
+        }
+
+        private static DateTime ParseGpsDateTime(string time, string date)
+        {
+            var t = ParseGpsTime(time);
+            DateTime day;
+            if (t == DateTime.MinValue || date.Length < 6 ||
+                !DateTime.TryParseExact(date.Substring(0, 6), "ddMMyy", CultureInfo.InvariantCulture,
+                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out day))
+                return t;
+            return day.Add(t.TimeOfDay);
         }
 
         /// <summary>
@@ -197,14 +209,14 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Gps
             return new GpsEventArgs
             {
                 GpsMessageType = GpsMessageType.RMC,
-                Heading = strings[8].Length == 0 ? 0 : Convert.ToDouble(strings[8], CultureInfo.InvariantCulture),
+                Heading = strings[8].Length == 0 ? (double?)null : Convert.ToDouble(strings[8], CultureInfo.InvariantCulture),
                 Latitude = LatitudeDecimalDegree(strings[3], strings[4] == "S"),
                 Longitude = LongitudeDecimalDegree(strings[5], strings[6] == "W"),
                 OriginalMessage = message,
                 SatelliteCount = null,
                 // Convert knots to MPH (1.15077944802), then MPH to KPH (1.609344)
                 Speed = strings[7].Length == 0 ? 0 : Convert.ToDouble(strings[7], CultureInfo.InvariantCulture) * 1.15077944802 * 1.609344,
-                Timestamp = ParseGpsTime(strings[1]),
+                Timestamp = ParseGpsDateTime(strings[1], strings.Length > 9 ? strings[9] : string.Empty),
             };
         }
     }
