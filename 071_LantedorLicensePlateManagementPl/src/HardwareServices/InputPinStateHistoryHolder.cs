@@ -79,9 +79,14 @@ namespace Lantedor.LicensePlateManagement.PlateReader.HardwareServices
                     return null;
                 }
 
-                // Find the record with the closest time
+                // Find the record with the closest time at or before the stamp
                 foreach ( var historyElement in m_historyElements )
                 {
+                    if ( historyElement.TimeSpan > stamp.TimeSpan )
+                    {
+                        continue;
+                    }
+
                     var timeDifference = ( stamp.TimeSpan - historyElement.TimeSpan ).Duration();
                     if ( timeDifference < minTimeDifference )
                     {
