@@ -206,14 +206,17 @@ namespace Lantedor.Sharp.Hal
                     if (service.Status == ServiceControllerStatus.StartPending)
                     {
                         Log.LogDebug(LoggerVerboseSource, string.Format("Waiting for service '{0}' to start.", serviceName));
-                        service.WaitForStatus(ServiceControllerStatus.Running);
+                        service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
                     }
 
                     service.Refresh();
                     if (service.Status != ServiceControllerStatus.Running)
                     {
                         Log.LogDebug(LoggerVerboseSource, string.Format("Starting service '{0}' and waiting for it to be started.", serviceName));
-                        service.Start();
+                        if (service.Status == ServiceControllerStatus.Paused)
+                            service.Continue();
+                        else
+                            service.Start();
                     }
 
                     TimeSpan waitTime = TimeSpan.FromSeconds(60);

@@ -57,12 +57,12 @@ namespace Lantedor.WebUpdater.Helpers
 			{
 				// ServiceController rejects an invalid name with ArgumentException, reported below
 				// as NotInstalled with the name as DisplayName. For an absent service the
-				// converter returns NotInstalled, but if reading DisplayName then throws, the
-				// general catch logs it and null is returned.
+				// converter returns NotInstalled and the name stands as DisplayName, whose
+				// reading would throw.
 				using (var serviceController = new ServiceController(serviceName))
 				{
 					var serviceStatus = ServiceStatusConverter(serviceController);
-					var displayName = serviceController.DisplayName;
+					var displayName = serviceStatus == ServiceStatus.NotInstalled ? serviceName : serviceController.DisplayName;
 					return new ServiceData
 					{
 						ServiceName = serviceName,
@@ -107,8 +107,8 @@ namespace Lantedor.WebUpdater.Helpers
 						return;
 					}
 
-					// Pending transitions are waited out in a fixed order, each with no timeout,
-					// so a service stuck in a pending state blocks this call indefinitely.
+					// Pending transitions are waited out in a fixed order. Only the StartPending wait has
+					// a timeout, so a service stuck in another pending state blocks this call indefinitely.
 					// Example: a service in StopPending is waited to Stopped and then started
 					// below.
 					if (serviceController.Status == ServiceControllerStatus.PausePending)
@@ -138,7 +138,7 @@ namespace Lantedor.WebUpdater.Helpers
 					if (serviceController.Status == ServiceControllerStatus.StartPending)
 					{
 						LogDebug(SourceName, $"Waiting for service '{serviceName}' to start.");
-						serviceController.WaitForStatus(ServiceControllerStatus.Running);
+						serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
 					}
 
 					serviceController.Refresh();
@@ -200,7 +200,7 @@ namespace Lantedor.WebUpdater.Helpers
 					if (serviceController.Status == ServiceControllerStatus.StartPending)
 					{
 						LogDebug(SourceName, $"Waiting for service '{serviceName}' to start.");
-						serviceController.WaitForStatus(ServiceControllerStatus.Running);
+						serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
 					}
 
 					serviceController.Refresh();

@@ -57,6 +57,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities
                 System.ServiceProcess.ServiceController serviceController;
                 Sharp.Common.Entities.ServiceStatus status;
                 string displayName;
+                bool notInstalled = false;
 
                 try
                 {
@@ -80,6 +81,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities
                 {
                     //this exception does not appear to be documented, but is nevertheless thrown if the service is not installed in LIN 12 with the requsted service name
                     serviceController = null;
+                    notInstalled = true;
                     displayName = serviceName;
                     status = Sharp.Common.Entities.ServiceStatus.NotInstalled;
                 }
@@ -92,10 +94,10 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities
                     break;
                 }
 
-                // Only names whose lookups finished without an exception yield an entry. Such an
-                // entry can still carry NotFound, because the converter itself turns
-                // InvalidOperationException into that status.
-                if (serviceController != null)
+                // Names whose lookups finished without an exception yield an entry, as do names
+                // found not installed. Such an entry can still carry NotFound, because the converter
+                // itself turns InvalidOperationException into that status.
+                if (serviceController != null || notInstalled)
                 {
                     yield return new ServiceData()
                     {
@@ -104,6 +106,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities
                         ServiceStatus = status
                     };
                 }
+                serviceController?.Dispose();
             }
         }
 
@@ -169,7 +172,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities
                         //We cannot start a service that has StartPending status
                         //https://stackoverflow.com/questions/5684271/why-does-windows-wait-for-status-paused-from-started-pending-to-fail-at-random
                         Log.LogDebug(SourceName, $"Waiting for service '{serviceName}' to start.");
-                        service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running);
+                        service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
                     }
 
                     service.Refresh();
@@ -181,7 +184,10 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities
                     if (service.Status != System.ServiceProcess.ServiceControllerStatus.Running)
                     {
                         Log.LogDebug(SourceName, $"Starting service '{serviceName}' and waiting for it to be started.");
-                        service.Start();
+                        if (service.Status == System.ServiceProcess.ServiceControllerStatus.Paused)
+                            service.Continue();
+                        else
+                            service.Start();
                     }
 
                     // The same timeout value feeds the wait and the warning text.
@@ -242,7 +248,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities
                         //We cannot stop a service that has StartPending status
                         //https://stackoverflow.com/questions/5684271/why-does-windows-wait-for-status-paused-from-started-pending-to-fail-at-random
                         Log.LogDebug(SourceName, $"Waiting for service '{serviceName}' to start.");
-                        service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running);
+                        service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
                     }
 
                     service.Refresh();
