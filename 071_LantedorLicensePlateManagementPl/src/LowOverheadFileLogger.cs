@@ -95,6 +95,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
 			{
 				// ReSharper disable once PossibleNullReferenceException
 				m_streamWriter.Dispose();
+				m_streamWriter = null;
 
 				FileRename(m_logFilePath, m_logBackupFilePath);
 				m_backupDone = true;
