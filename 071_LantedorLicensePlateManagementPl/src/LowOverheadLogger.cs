@@ -137,7 +137,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
 			Log.RegisterSourceIfNecessary(sourceName);
 			CheckIfLogIsActive();
 
-			lock (s_Loggers)
+			lock (s_Lock)
 			{
 				if (s_fileDirectory == null)
 				{
