@@ -81,6 +81,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
       /// Signalled by Dispose so the watchdog loop wakes at once instead of waiting out its period.
       /// </summary>
       private readonly ManualResetEvent m_disposeEvent;
+      private readonly Thread m_watchdogThread;
 
       /// <summary>
       /// Guards m_lastImages and m_lastPlateInfos together, so a copy never pairs the images of one
@@ -325,8 +326,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader
          m_disposeEvent = new ManualResetEvent(false);
          // A background thread does not keep the process alive; it ends on the dispose signal or
          // after its first stuck report.
-         Thread watchdogThread = new Thread(Watchdog){Name="LprCamera.Watchdog", IsBackground=true};
-         watchdogThread.Start();
+         m_watchdogThread = new Thread(Watchdog){Name="LprCamera.Watchdog", IsBackground=true};
+         m_watchdogThread.Start();
 
       }
 
@@ -412,6 +413,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                {
                   m_vehicleDetector.Dispose();
                }
+               m_watchdogThread.Join();
+               m_disposeEvent.Dispose();
             }
          }
          m_disposed = true;
@@ -843,14 +846,16 @@ namespace Lantedor.LicensePlateManagement.PlateReader
             try
             {
                // Frames are skipped while the detector waits for configuration. Exceptions are
-               // swallowed so they do not prevent storing the last read or feeding the watchdog.
+               // caught and logged so they do not prevent storing the last read or feeding the watchdog.
                if ((m_vehicleDetector != null) && !m_vehicleDetector.GetCalibrationProgress().WaitingForConfiguration)
                {
                   m_vehicleDetector.SendToVehicleDetection(imagesForAnalytics, lprResult.ImageInfo.PlateInfos);
                }
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+               Log.LogError(SourceName, "Vehicle detection failed.", ex);
+            }
 
             lock (m_lastReadLock)
             {
