@@ -165,12 +165,18 @@ namespace Lantedor.LicensePlateManagement.PlateReader
         {
             if (isValidRead)
             {
-                NumFramesRead = NumFramesRead == int.MaxValue ? 0 : NumFramesRead + 1;
+                lock (m_lockReadRate)
+                {
+                    NumFramesRead = NumFramesRead == int.MaxValue ? 0 : NumFramesRead + 1;
+                }
             }
 
             if (lprResult.State == ProcessResultState.ProcessingCompleted)
             {
-                NumFramesAttempted = NumFramesAttempted == int.MaxValue ? 0 : NumFramesAttempted + 1;
+                lock (m_lockAttemptedRate)
+                {
+                    NumFramesAttempted = NumFramesAttempted == int.MaxValue ? 0 : NumFramesAttempted + 1;
+                }
             }
         }
 
