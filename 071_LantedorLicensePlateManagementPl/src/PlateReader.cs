@@ -909,7 +909,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                         break;
                 }
 
-                if (!string.IsNullOrEmpty(camera.ContextCameraName))
+                if (!string.IsNullOrEmpty(associatedCamera))
                 {
                     return associatedCamera;
                 }
