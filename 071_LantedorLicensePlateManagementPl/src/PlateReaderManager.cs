@@ -133,7 +133,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
 
         /// <summary>
         /// WCF host opened by SetupConfigurationService. It is null when no extension needs it and
-        /// after TearDownConfigurationService aborts an opened host.
+        /// after TearDownConfigurationService aborts the host.
         /// </summary>
         private ServiceHost m_configurationService;
 
@@ -1905,7 +1905,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
         /// </summary>
         private void TearDownConfigurationService()
         {
-            if (m_configurationService != null && m_configurationService.State == CommunicationState.Opened)
+            if (m_configurationService != null)
             {
                 m_configurationService.Abort();
                 m_configurationService = null;
