@@ -129,7 +129,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                         lenses.Append(", ");
                     }
 
-                    hello.Lens = lenses.ToString(0, lenses.Length - 2);
+                    if (lenses.Length >= 2)
+                        hello.Lens = lenses.ToString(0, lenses.Length - 2);
                 }
 
                 hello.Name = Environment.MachineName;
