@@ -65,7 +65,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                     SecurityProvider.DisableProtocol(SecurityProvider.Protocols.Tls10);
                     SecurityProvider.DisableProtocol(SecurityProvider.Protocols.Tls11);
 
-                    System.Net.ServicePointManager.SecurityProtocol &= ~System.Net.SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
                     SecurityProvider.SetSystemDefaultTlsAndStrongCrypto();
                 }
                 else
