@@ -279,9 +279,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader
             if (string.IsNullOrEmpty(camera) || m_regionOfInterestList == null
                 )
                 return new string[0];
-            var keyName = camera + RegionOfInterest.Separator;
-            return m_regionOfInterestList.Keys.Where(key => key.StartsWith(keyName))
-                .Select(key => key.Substring(keyName.Length))
+            return m_regionOfInterestList.Values.Where(roi => roi.CameraName == camera && !roi.IsDefault)
+                .Select(roi => roi.RegionName)
                 .ToArray();
         }
 
@@ -391,6 +390,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                 }
                 catch (Exception exception)
                 {
+                    m_regionOfInterestList.Clear();
                     Log.LogError("Plate Reader", "Could not read the Region of Interest configuration file. No ROI will be set.", exception);
                 }
             }
