@@ -183,6 +183,18 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                     }
 
                     m_lprImages.Clear();
+
+                    if (m_contextImage != null)
+                    {
+                        m_contextImage.Dispose();
+                        m_contextImage = null;
+                    }
+
+                    if (m_lprImage != null)
+                    {
+                        m_lprImage.Dispose();
+                        m_lprImage = null;
+                    }
                 }
 
                 m_disposedValue = true;
@@ -306,8 +318,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader
                         var nameIndex = string.Format(indexFormat, 0);
                         var defaultSimImageLprPath = Path.Combine(simPathDirectory, nameIndex) + "-image[LPR].jpg";
                         var defaultSimImageContextPath = Path.Combine(simPathDirectory, nameIndex) + "-image[CONTEXT].jpg";
-                        FileDirect.WriteAllBytes(defaultSimImageLprPath, memoryStream.GetBuffer());
-                        FileDirect.WriteAllBytes(defaultSimImageContextPath, memoryStream.GetBuffer());
+                        FileDirect.WriteAllBytes(defaultSimImageLprPath, memoryStream.ToArray());
+                        FileDirect.WriteAllBytes(defaultSimImageContextPath, memoryStream.ToArray());
                     }
                 }
             }
