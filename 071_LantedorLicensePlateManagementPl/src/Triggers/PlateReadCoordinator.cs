@@ -64,7 +64,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Triggers
             var handler = PlateReadActiveChanged;
             if (handler != null)
             {
-                PlateReadActiveChanged(this, new PlateReadActiveChangedEventArgs(plateReadActivate));
+                handler(this, new PlateReadActiveChangedEventArgs(plateReadActivate));
             }
         }
 
@@ -77,7 +77,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Triggers
             var handler = PlateReadTriggered;
             if (handler != null)
             {
-                PlateReadTriggered(this, ea);
+                handler(this, ea);
             }
         }
 
