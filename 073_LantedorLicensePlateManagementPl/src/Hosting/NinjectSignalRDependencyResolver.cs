@@ -41,11 +41,13 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
             }
 
             // The kernel is only disposed on an explicit Dispose, not from a finalizer path. The
-            // base class's own Dispose is never called here.
+            // base class's own Dispose is called afterwards.
             if (disposing && m_kernel != null)
             {
                 m_kernel.Dispose();
             }
+
+            base.Dispose(disposing);
 
             m_disposed = true;
         }
