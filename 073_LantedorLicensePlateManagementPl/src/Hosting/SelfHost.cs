@@ -160,7 +160,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
         {
             var hubConfig = new HubConfiguration
             {
-                EnableJSONP = true,
+                EnableJSONP = false,
                 EnableDetailedErrors = false,
                 EnableJavaScriptProxies = false,
                 Resolver = container.Resolve<IDependencyResolver>()
