@@ -94,8 +94,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Models
             // of throwing.
             try
             {
-                m_platesContext = dbFactory();
                 m_timer = new Timer(250);
+                m_platesContext = dbFactory();
                 m_timer.Elapsed += TimerOnElapsed;
 
 
@@ -228,6 +228,13 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Models
                 }
             }
 
+
+            if (disposing)
+            {
+                m_performanceTotalCpu?.Dispose();
+                m_performancesRam?.Dispose();
+                m_platesContext?.Dispose();
+            }
 
             // Cleared so a GetSystemPerformance call after disposal skips the per-core refresh.
             m_performanceCores = null;
@@ -424,12 +431,15 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Models
             if (s_CachedTotalMemory == 0)
             {
                 const string query = "SELECT TotalPhysicalMemory FROM Win32_ComputerSystem";
-                var search = new ManagementObjectSearcher(query);
-                foreach (var managementBaseObject in search.Get())
+                using (var search = new ManagementObjectSearcher(query))
+                using (var results = search.Get())
                 {
-                    var managementObject = (ManagementObject)managementBaseObject;
-                    s_CachedTotalMemory = Convert.ToInt64(managementObject.Properties["TotalPhysicalMemory"].Value);
-                    break;
+                    foreach (var managementBaseObject in results)
+                    {
+                        var managementObject = (ManagementObject)managementBaseObject;
+                        s_CachedTotalMemory = Convert.ToInt64(managementObject.Properties["TotalPhysicalMemory"].Value);
+                        break;
+                    }
                 }
             }
 
