@@ -83,7 +83,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Models
                 var serializer = new XmlSerializer(typeof(UpdateInfo));
                 serializer.Serialize(buffer, updateInfo);
 
-                FileDirect.WriteAllBytes(localFile, buffer.GetBuffer());
+                FileDirect.WriteAllBytes(localFile, buffer.ToArray());
             }
         }
 
@@ -308,15 +308,16 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Models
 
             try
             {
-                var updaterServiceKey = Registry.LocalMachine.OpenSubKey(LantedorUpdaterServiceKey);
-
-                if (updaterServiceKey == null)
+                using (var updaterServiceKey = Registry.LocalMachine.OpenSubKey(LantedorUpdaterServiceKey))
                 {
-                    Logger.Current.TraceEvent(TraceEventType.Error, 0, "The LantedorUpdater service is not installed on the machine. Key {0} has not been found in the registry.", LantedorUpdaterServiceKey);
-                    return updaterServicePath;
-                }
+                    if (updaterServiceKey == null)
+                    {
+                        Logger.Current.TraceEvent(TraceEventType.Error, 0, "The LantedorUpdater service is not installed on the machine. Key {0} has not been found in the registry.", LantedorUpdaterServiceKey);
+                        return updaterServicePath;
+                    }
 
-                updaterServicePath = Path.GetDirectoryName(((string)updaterServiceKey.GetValue("ImagePath")).Replace("\"", string.Empty));
+                    updaterServicePath = Path.GetDirectoryName(((string)updaterServiceKey.GetValue("ImagePath")).Replace("\"", string.Empty));
+                }
             }
             catch (Exception exception)
             {
