@@ -37,6 +37,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Models
 
             if (!m_registered)
             {
+                m_plateReaderManager.PlateReaderRestarted -= PlateReaderRestartedHandler;
                 m_plateReaderManager.PlateReaderRestarted += PlateReaderRestartedHandler;
 
                 var vdm = m_plateReaderManager.PlateReader.GetVehicleDetectionManager();
@@ -51,10 +52,10 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Models
 
         public void Stop()
         {
+            m_plateReaderManager.PlateReaderRestarted -= PlateReaderRestartedHandler;
+
             if (m_registered)
             {
-                m_plateReaderManager.PlateReaderRestarted -= PlateReaderRestartedHandler;
-
                 var vdm = m_plateReaderManager.PlateReader.GetVehicleDetectionManager();
 
                 if (vdm != null)
