@@ -91,10 +91,24 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
         public long CalculateReclaimableDiskSpace()
         {
             long diskSpaceReclaimable = 0L;
-            long spaceTakenByLogging = Log.GetSpaceTaken();
-            // A negative value from the logger is treated as 0, so it cannot reduce the total.
-            diskSpaceReclaimable += spaceTakenByLogging > 0L ? spaceTakenByLogging : 0L;
-            diskSpaceReclaimable += GetUpdaterServiceCacheSpaceTaken();
+            try
+            {
+                long spaceTakenByLogging = Log.GetSpaceTaken();
+                // A negative value from the logger is treated as 0, so it cannot reduce the total.
+                diskSpaceReclaimable += spaceTakenByLogging > 0L ? spaceTakenByLogging : 0L;
+            }
+            catch (Exception exception)
+            {
+                Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to assess disk space taken by the logs: {0}.", (object)exception.Message), exception);
+            }
+            try
+            {
+                diskSpaceReclaimable += GetUpdaterServiceCacheSpaceTaken();
+            }
+            catch (Exception exception)
+            {
+                Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to assess disk space taken by the Updater Service cache: {0}.", (object)exception.Message), exception);
+            }
             diskSpaceReclaimable += GetStoreAndForwardSpaceTaken();
             return diskSpaceReclaimable;
         }
@@ -182,8 +196,9 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
                 try
                 {
                     // The length has to be read before File.Delete, while the file still exists.
-                    sizeTakenInBytes += new FileInfo(filePath).Length;
+                    long fileLength = new FileInfo(filePath).Length;
                     File.Delete(filePath);
+                    sizeTakenInBytes += fileLength;
                 }
                 catch (Exception exception)
                 {
