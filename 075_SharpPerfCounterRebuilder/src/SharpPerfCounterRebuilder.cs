@@ -146,7 +146,7 @@ namespace SharpPerfCounterRebuilder
                 return false;
             }
 
-            ProcessStartInfo ps = new ProcessStartInfo(exeName);
+            ProcessStartInfo ps = new ProcessStartInfo(Path.Combine(directory, exeName));
             ps.Arguments = args;
             ps.RedirectStandardError = true;
             ps.CreateNoWindow = true;
