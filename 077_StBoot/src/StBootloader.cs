@@ -213,12 +213,18 @@ namespace StBoot
 
 			Log($"Reading {length} bytes");
 
-			int bytesRead = m_serialPortStream.Read(data, offset, length);
+			int bytesRead = 0;
+			int chunk;
+			while (bytesRead < length && (chunk = m_serialPortStream.Read(data, offset + bytesRead, length - bytesRead)) > 0)
+				bytesRead += chunk;
 
 			Log($"Read {bytesRead} bytes");
 
 			m_serialPortStream.GetSerialCommStatus(out SerialPortStream.SerialStatus status);
 			Log($"Errors: {status.Errors}");
+
+			if (bytesRead != length)
+				throw new StBootloaderException("ReadMemory failed.");
 		}
 
 		/// <summary>
