@@ -99,7 +99,7 @@ namespace StBoot
 			if (buffer == null)
 				throw new ArgumentNullException(nameof(buffer), "buffer is null.");
 
-			var remainder = count;
+			var remainder = (int)Math.Min(count, Math.Max(0L, Length - Position));
 			var currOffset = offset;
 			var totalBytesRead = 0;
 			while (remainder > 0)
