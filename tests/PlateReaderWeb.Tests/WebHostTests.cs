@@ -214,6 +214,30 @@ namespace PlateReaderWeb.Tests
             }
         }
 
+        [Fact]
+        public async Task AnImageCaptureOfTheContextCameraAloneRecordsItsFramesIntoTheZip()
+        {
+            var jwt = Bearer().Substring("Authorization: Bearer ".Length);
+            var url = $"https://{StartedPlateReader.OwnAddress}:{StartedPlateReader.HttpsPort}/api/portal/";
+            string token;
+            using (var register = new WebClient())
+            {
+                register.Headers[HttpRequestHeader.ContentType] = "application/json";
+                register.Headers[HttpRequestHeader.Authorization] = "Bearer " + jwt;
+                token = register.UploadString(url + "registerImageCapture?feedType=LiveImages&minutesToRecord=1", "[\"Context Camera\"]");
+            }
+
+            var download = new WebClient().DownloadDataTaskAsync(url + $"downloadCapturedImages?bearer={jwt}&token={token}");
+            // No LPR image comes with the context camera's frames: each frame is written on its own.
+            Assert.True(await Task.Run(() => PlateReaderProgram.WaitUntil(() => m_program.Log.Contains("Writing '00001 - Context.jpg'"), 60)), m_program.Log);
+            Assert.Equal(200, Send("POST", "portal/stopImageCapture/" + token, Bearer()).Status);
+
+            using (var zip = new System.IO.Compression.ZipArchive(new MemoryStream(await download)))
+            {
+                Assert.Contains(zip.Entries, e => e.Name == "00001 - Context.jpg" && e.Length > 0);
+            }
+        }
+
         private static string Bearer(string key = StartedPlateReader.JwtKey)
         {
             var credentials = new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key)), SecurityAlgorithms.HmacSha256);
