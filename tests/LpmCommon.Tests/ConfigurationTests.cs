@@ -101,5 +101,22 @@ namespace LpmCommon.Tests
             Assert.Equal(SharpExtensions.HttpExtension.Name, loaded.LastRequestedExtensionName);
             Assert.True(loaded.GenerateDumpFiles);
         }
+
+        [Fact]
+        public void A_malformed_PlateReader_config_is_read_as_defaults_and_left_on_disk()
+        {
+            var fileSystem = new MemoryFileSystem();
+            var current = typeof(PlateReaderConfiguration).GetField("s_currentConfiguration", BindingFlags.NonPublic | BindingFlags.Static);
+            current.SetValue(null, null);
+            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PlateReader.config");
+            const string saved = "<PlateReaderConfiguration><LastRequestedExtensionName>Http</LastRequestedExtensionName><GenerateDumpFiles>yes</GenerateDumpFiles></PlateReaderConfiguration>";
+            fileSystem.Files[path] = saved;
+
+            var config = PlateReaderConfiguration.GetPlateReaderConfiguration(fileSystem);
+            current.SetValue(null, null);
+
+            Assert.Equal(SharpExtensions.NoneExtension.Name, config.LastRequestedExtensionName);
+            Assert.Equal(saved, fileSystem.Files[path]);
+        }
     }
 }
