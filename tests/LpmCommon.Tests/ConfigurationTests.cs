@@ -4,6 +4,8 @@ using System.IO;
 using System.Reflection;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration.IO;
+using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface;
+using Lantedor.LicensePlateManagement.Sharp.Common.Utilities;
 using Xunit;
 
 namespace LpmCommon.Tests
@@ -117,6 +119,21 @@ namespace LpmCommon.Tests
 
             Assert.Equal(SharpExtensions.NoneExtension.Name, config.LastRequestedExtensionName);
             Assert.Equal(saved, fileSystem.Files[path]);
+        }
+
+        [Fact]
+        public void Context_camera_firmware_is_checked_against_the_minimum_of_its_sensor()
+        {
+            MinimumFirmwareVersions.GetRequirements(SensorType.Ar0134);
+            var reported = new ComponentFirmwareVersion { ComponentType = "Evoi_CtxCam_CmosVersion", Version = "1876.08704" };
+
+            foreach (var requirement in MinimumFirmwareVersions.GetRequirements(SensorType.Ar0135Color))
+            {
+                ComponentFirmwareSupport.TagMinimalSupport(new[] { reported }, requirement.ComponentType, requirement.Version);
+            }
+
+            Assert.Equal("1876.8704", reported.MinimumVersion);
+            Assert.True(reported.IsVersionAcceptable);
         }
     }
 }
