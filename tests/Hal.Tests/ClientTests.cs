@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
+using System.Threading;
 using System.Threading.Tasks;
 using Lantedor.Sharp.Hal;
 using Lantedor.Sharp.Hal.Io;
@@ -59,6 +61,36 @@ namespace Hal.Tests
             Assert.True(served.Wait(5000));
             Assert.Equal(new[] { "GetAuxInputStates()", "GetRelays()", "GetAuxInputStates()", "HoldReboot(tester,30)", "CancelHoldReboot(tester)", "GetLedStatus()", "GetEnableWatchdog()" },
                          served.Result);
+        }
+
+        [Fact]
+        public void UnderACommaCultureTheFrameRateGoesWithADot()
+        {
+            var served = Serve(new Dictionary<string, string>
+            {
+                { "GetAuxInputStates()", "True|False" },
+                { "GetRelays()", "False|True" },
+                { "GetFrameRate()", "2.500000E+001" },
+                { "SetFrameRate(3.000000E+001)", "3.000000E+001" },
+            });
+
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var client = new Client())
+                {
+                    client.Connect(5000);
+                    Assert.Equal(25.0, client.GetFrameRate());
+                    Assert.Equal(30.0, client.SetFrameRate(30.0));
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.True(served.Wait(5000));
         }
     }
 }
