@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Sockets;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
+using Lantedor.LicensePlateManagement.PlateReader.Extensions.Ftp;
 using PlateReaderTesting;
 using Xunit;
 
@@ -25,6 +26,7 @@ namespace PlateReaderExtensions.Tests
             Root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "PlateReaderExtensions", Guid.NewGuid().ToString("N"))).FullName;
             FtpFolder = Directory.CreateDirectory(Path.Combine(Root, "ftp")).FullName;
             var ftpPort = FreePort();
+            FtpServer = $"127.0.0.1:{ftpPort}";
             Run("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {ftpPort} -w -d {FtpFolder}", Root);
             WaitUntil(() => IsListening(ftpPort), 10);
 
@@ -72,6 +74,8 @@ namespace PlateReaderExtensions.Tests
         public string Root { get; }
 
         public string FtpFolder { get; }
+
+        public string FtpServer { get; }
 
         public string UpdaterData { get; private set; }
 
@@ -136,6 +140,16 @@ namespace PlateReaderExtensions.Tests
             Assert.True(PlateReaderProgram.WaitUntil(() => Directory.GetFiles(m_run.FtpFolder, "*_lpr.xml").Any(isRead)), "no read uploaded; the program said: " + m_run.Log);
             Assert.NotEmpty(Directory.GetFiles(m_run.FtpFolder, "*_ctx.jpg"));
             Assert.NotEmpty(Directory.GetFiles(m_run.FtpFolder, "*_lpr.jpg"));
+        }
+
+        /// <summary>Job 4, template: a date tag and a time tag on one line each get their own format.</summary>
+        [Fact]
+        public void ADateAndATimeOnOneLineOfTheTemplateAreBothReplaced()
+        {
+            var settings = new FtpExtensionSettings { Server = m_run.FtpServer, Username = "anonymous", Template = "<When>#DATE_LOCAL#{yyyy-MM-dd} #TIME_LOCAL#{HH:mm:ss}</When>" };
+            Assert.True(PlateReaderFtpExtension.SimulateUpload(settings));
+            var uploaded = Directory.GetFiles(m_run.FtpFolder, "*_lpr.xml").Select(File.ReadAllText).Single(t => t.StartsWith("<When>"));
+            Assert.Matches(@"^<When>\d{4}-\d\d-\d\d \d\d:\d\d:\d\d</When>$", uploaded);
         }
 
         /// <summary>Job 6: the upload to cloud extension sends each read as a zip (Read.json and images) through its transport to the device client.</summary>
