@@ -31,5 +31,23 @@ namespace Camera.Tests
             firmware.ExitBootMode(McuTarget.Cmu);
             Assert.Equal(new System.Version(1, 7, 2470, 0), firmware.GetVersion(McuTarget.Cmu));
         }
+
+        [Fact]
+        public void TheFlashStreamReadsUpToItsLengthAndThenReturnsZero()
+        {
+            var firmware = new FirmwareController();
+            Assert.True(firmware.EnterBootMode(McuTarget.Cmu));
+            var bootloader = new StBootloader(firmware.GetBootloaderSerialPortStream());
+            using (var flash = new StFlashStream(bootloader, StBootloader.Stm32CmuAppStartAddress))
+            {
+                flash.Open();
+                flash.SetLength(300);
+                var buffer = new byte[512];
+                Assert.Equal(300, flash.Read(buffer, 0, buffer.Length));
+                Assert.Equal(0, flash.Read(buffer, 0, buffer.Length));
+                flash.Go(StBootloader.Stm32CmuAppStartAddress);
+            }
+            firmware.ExitBootMode(McuTarget.Cmu);
+        }
     }
 }
