@@ -155,6 +155,42 @@ namespace HalService.Tests
         }
 
         [Fact]
+        public void ThePlateReaderIsBackTenMinutesAfterTheTenMinuteShutdown()
+        {
+            var services = Path.Combine(Path.GetTempPath(), "hal-services-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(services);
+            File.WriteAllText(Path.Combine(services, "LantedorPlateReader.service"), "sleep 300");
+            var pidFile = Path.Combine(services, "LantedorPlateReader.pid");
+            var running = Process.Start("sleep", "300");
+            File.WriteAllText(pidFile, running.Id.ToString());
+            Environment.SetEnvironmentVariable("LANTEDOR_SERVICES", services);
+            var actions = new ActionsHelper(true, new PoeManager());
+            try
+            {
+                Assert.True(actions.RunAction(FailAction.ShutdownPlatereader10Min));
+                Assert.True(running.WaitForExit(1000));
+
+                actions.TimerEntryPoint(600);
+                Assert.True(File.Exists(pidFile));
+                Assert.False(Process.GetProcessById(int.Parse(File.ReadAllText(pidFile))).HasExited);
+            }
+            finally
+            {
+                actions.TimerEntryPoint(3600);   // ends any longer hold, so no other test finds the plate reader held
+                Environment.SetEnvironmentVariable("LANTEDOR_SERVICES", null);
+                if (!running.HasExited)
+                {
+                    running.Kill();
+                }
+                if (File.Exists(pidFile))
+                {
+                    Process.Start("kill", File.ReadAllText(pidFile).Trim()).WaitForExit();
+                }
+                Directory.Delete(services, true);
+            }
+        }
+
+        [Fact]
         public void SharpEvoRefreshesTheWatchdogAndShowsHealthFailuresOnTheLed()
         {
             var evo = new SharpEvo();
