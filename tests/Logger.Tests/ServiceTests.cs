@@ -155,5 +155,28 @@ namespace Logger.Tests
             Assert.Contains("<LogEntries>", xml);
             Assert.Contains("<Message>exported</Message>", xml);
         }
+
+        private static string NewLogDir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "LoggerTests" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public void UpdatingSourcesKeepsTheEntriesAndAsManySourcesAsTheHeaderHolds()
+        {
+            using (var persistence = new Persistence(NewLogDir()))
+            {
+                persistence.Insert(new LogEntry(SeverityLevels.Information, "Reader", "kept"));
+
+                persistence.UpdateSources(Enumerable.Range(0, 256).Select(i => new Source { Name = "Source" + i }));
+                Assert.Equal(255, persistence.GetSources().Count());
+
+                // Long names fill the header zone that precedes the entries.
+                persistence.UpdateSources(Enumerable.Range(0, 255).Select(i => new Source { Name = i + new string('x', 124) }));
+                Assert.Equal("kept", persistence.Select(new SearchCriteria { Severity = SeverityLevels.All }).Single().Message);
+            }
+        }
     }
 }
