@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Lantedor.LicensePlateManagement.Logger;
 using Lantedor.LicensePlateManagement.Logger.Internals;
 using Xunit;
@@ -176,6 +177,32 @@ namespace Logger.Tests
                 // Long names fill the header zone that precedes the entries.
                 persistence.UpdateSources(Enumerable.Range(0, 255).Select(i => new Source { Name = i + new string('x', 124) }));
                 Assert.Equal("kept", persistence.Select(new SearchCriteria { Severity = SeverityLevels.All }).Single().Message);
+            }
+        }
+
+        [Fact]
+        public void AnEntryCorruptInsideItsFrameIsCutOutWhenTheLogIsOpenedAgain()
+        {
+            var dir = NewLogDir();
+            using (var persistence = new Persistence(dir))
+            {
+                persistence.Insert(new LogEntry(SeverityLevels.Information, "Reader", "first"));
+                persistence.Insert(new LogEntry(SeverityLevels.Information, "Reader", "second"));
+            }
+            using (var file = File.OpenWrite(Directory.GetFiles(dir, "*.lf").Single()))
+            {
+                // The first entry's source length, after its length, delimiter, ticks, severity and type.
+                file.Seek(32774 + 4 + 4 + 8 + 1 + 4, SeekOrigin.Begin);
+                file.WriteByte(0x7F);
+            }
+
+            var opening = Task.Run(() => new Persistence(dir));
+            Assert.True(opening.Wait(TimeSpan.FromSeconds(30)));
+            using (var persistence = opening.Result)
+            {
+                var messages = persistence.Select(new SearchCriteria { Severity = SeverityLevels.All }).Select(e => e.Message).ToList();
+                Assert.Contains("second", messages);
+                Assert.DoesNotContain("first", messages);
             }
         }
     }
