@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using Lantedor.Geometry;
 using Xunit;
 
 namespace PlateReading.Tests
@@ -83,6 +84,28 @@ namespace PlateReading.Tests
             RunningPlateReader.Hal.SetInputState(1, true);
             Assert.True(RunningPlateReader.WaitUntil(() => m_reader.ReadsSince(on).Count >= 2, 10));
             RunningPlateReader.Hal.SetInputState(1, false);
+        }
+
+        /// <summary>
+        /// A region of interest with a corner off the image is refused, and the LPR camera keeps the region it had.
+        /// </summary>
+        [Fact]
+        public void ARefusedRegionOfInterestLeavesTheCamerasRegion()
+        {
+            var reader = m_reader.Manager.PlateReader;
+            reader.GetRegionOfInterest("Lpr Camera", out var width, out var height);
+            var wholeImage = new[] { new Point2D(0, 0), new Point2D(width, 0), new Point2D(width, height), new Point2D(0, height) };
+            reader.SetRegionOfInterest("Lpr Camera", wholeImage, width, height);
+            try
+            {
+                var offImage = new[] { new Point2D(0, 0), new Point2D(width + 10, 0), new Point2D(0, height) };
+                Assert.ThrowsAny<ApplicationException>(() => reader.SetRegionOfInterest("Lpr Camera", offImage, width, height));
+                Assert.Equal(4, reader.GetRegionOfInterest("Lpr Camera", out _, out _)?.Count);
+            }
+            finally
+            {
+                reader.SetRegionOfInterest("Lpr Camera", null, width, height);
+            }
         }
 
         private void Restart(string readingMode)
