@@ -120,6 +120,15 @@ namespace PlateReaderDevices.Tests
         }
 
         [Fact]
+        public void ZoomAndFocusWithAZeroTimeoutEndsAtOnce()
+        {
+            m_fixture.Manager.PlateReader.BeginZoomAndFocus("Lpr Camera", TimeSpan.Zero);
+
+            Assert.True(PlateReaderFixture.WaitUntil(() => m_fixture.Log.Contains("Lpr Camera : Zoom and focus timed out."), 5));
+            Assert.True(PlateReaderFixture.WaitUntil(() => !PlateReaderFixture.Hal.GetStatusLedFocusMode(), 5));
+        }
+
+        [Fact]
         public void TheLprCameraMeasuresItsRates()
         {
             var reader = m_fixture.Manager.PlateReader;
