@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using Lantedor.LicensePlateManagement.PlateReader;
 using Lantedor.LicensePlateManagement.PlateReader.Gps;
@@ -7,7 +8,7 @@ namespace PlateReaderDevices.Tests
 {
     /// <summary>
     /// The rules the GPS and recovery jobs rest on: sentences cut across serial reads, the RMC fix (southern and
-    /// western hemispheres, knots), and the recovery plate's tolerance of one misread character.
+    /// western hemispheres, knots, its date), and the recovery plate's tolerance of one misread character.
     /// </summary>
     public class DeviceRulesTests
     {
@@ -33,6 +34,13 @@ namespace PlateReaderDevices.Tests
                 Assert.Equal(0.926, fix.Speed.Value, 3);
                 Assert.Equal(54.7, fix.Heading.Value, 3);
             }
+        }
+
+        [Fact]
+        public void AnRmcFixTakesTheDayOfItsDateField()
+        {
+            var fix = GpsEventArgs.Build("$GPRMC,225446,A,4916.45,S,12311.12,W,000.5,054.7,191194,020.3,E*68");
+            Assert.Equal(new DateTime(1994, 11, 19, 22, 54, 46), fix.Timestamp);
         }
 
         [Fact]
