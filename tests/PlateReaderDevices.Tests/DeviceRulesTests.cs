@@ -2,13 +2,16 @@ using System;
 using System.Collections.Concurrent;
 using Lantedor.LicensePlateManagement.PlateReader;
 using Lantedor.LicensePlateManagement.PlateReader.Gps;
+using Lantedor.LicensePlateManagement.PlateReader.HardwareServices;
+using QualaZo.Common.Objects.PlateReader.Interface;
 using Xunit;
 
 namespace PlateReaderDevices.Tests
 {
     /// <summary>
     /// The rules the GPS and recovery jobs rest on: sentences cut across serial reads, the RMC fix (southern and
-    /// western hemispheres, knots, its date), and the recovery plate's tolerance of one misread character.
+    /// western hemispheres, knots, its date), the input pin states an image carries, and the recovery plate's
+    /// tolerance of one misread character.
     /// </summary>
     public class DeviceRulesTests
     {
@@ -41,6 +44,19 @@ namespace PlateReaderDevices.Tests
         {
             var fix = GpsEventArgs.Build("$GPRMC,225446,A,4916.45,S,12311.12,W,000.5,054.7,191194,020.3,E*68");
             Assert.Equal(new DateTime(1994, 11, 19, 22, 54, 46), fix.Timestamp);
+        }
+
+        [Fact]
+        public void AnImageCarriesThePinStatesInEffectWhenItWasTaken()
+        {
+            var history = new InputPinStateHistoryHolder(null);
+            history.SetInputPinNames(new[] { "A", "B" });
+            history.RememberPinStates(new ImageStamp(DateTime.UtcNow, TimeSpan.FromMilliseconds(1000), 0, true), new[] { false, false });
+            history.RememberPinStates(new ImageStamp(DateTime.UtcNow, TimeSpan.FromMilliseconds(1100), 0, true), new[] { true, false });
+
+            // Taken 10 ms before input A went on.
+            var states = history.GetStatesAtPreviousTime(new ImageStamp(DateTime.UtcNow, TimeSpan.FromMilliseconds(1090), 0, true));
+            Assert.False(states["A"]);
         }
 
         [Fact]
