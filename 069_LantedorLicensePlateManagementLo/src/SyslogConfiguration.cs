@@ -99,18 +99,22 @@ namespace Lantedor.LicensePlateManagement.Logger
             {
                 // A null string makes the StringReader constructor throw, which lands in the catch
                 // below and yields the defaults.
-                using (StringReader stringReader = new StringReader(xml))
-                {
-                    XmlSerializer serializer = new XmlSerializer(typeof(SyslogConfiguration));
-                    SyslogConfiguration result = serializer.Deserialize(stringReader) as SyslogConfiguration;
-                    return result;
-                }
-
+                return Parse(xml);
             }
             catch (Exception)
             {
                 // Every exception is swallowed here, so malformed XML yields the defaults.
                 return SyslogConfiguration.Default;
+            }
+        }
+
+        private static SyslogConfiguration Parse(string xml)
+        {
+            using (StringReader stringReader = new StringReader(xml))
+            {
+                XmlSerializer serializer = new XmlSerializer(typeof(SyslogConfiguration));
+                SyslogConfiguration result = serializer.Deserialize(stringReader) as SyslogConfiguration;
+                return result;
             }
         }
 
@@ -131,10 +135,8 @@ namespace Lantedor.LicensePlateManagement.Logger
                 {
                     // Load the serialized string from the XML file
                     string serializedXml = File.ReadAllText(configPath);
-                    using (StringReader stringReader = new StringReader(serializedXml))
-                    {
-                        return (SyslogConfiguration)new XmlSerializer(typeof(SyslogConfiguration)).Deserialize(stringReader);
-                    }
+                    // Parse throws on malformed XML, where Deserialize would give the defaults.
+                    return Parse(serializedXml);
                 }
                 catch
                 {
