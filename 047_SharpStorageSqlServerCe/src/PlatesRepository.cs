@@ -318,14 +318,15 @@ namespace Sharp.Storage.SqlServerCe
         {
             // A missing file counts as 0 bytes, so the size check passes before the database
             // exists.
-            if (!File.Exists(GetDatabaseFilePath())) {
+            var databaseFilePath = GetDatabaseFilePath();
+            if (!File.Exists(databaseFilePath)) {
                 return 0;
             }
 
             ulong databaseSize = 0;
 
             try {
-                var dbFile = new FileInfo(GetDatabaseFilePath());
+                var dbFile = new FileInfo(databaseFilePath);
                 databaseSize = dbFile.Length < 0 ? 0 : (ulong) dbFile.Length;
             }
             catch (Exception ex) {
