@@ -41,7 +41,7 @@ namespace HalService.Tests
         public void FwUpdateRegeneratesTheManifestReportsTheBundleAndFlashesItOnFourProcessors()
         {
             var dir = Path.Combine(Path.GetTempPath(), "fwupdate-test-" + Guid.NewGuid().ToString("N"));
-            var updaterDir = Path.Combine(s_repo, "025_LantedorSharpFirmware", "bin", s_testDir.Parent.Name, "net48");
+            var updaterDir = Path.Combine(s_repo, "FWUPDATE", "bin", s_testDir.Parent.Name, "net48");
             try
             {
                 foreach (var file in Directory.GetFiles(updaterDir, "*", SearchOption.AllDirectories).Concat(Directory.GetFiles(Path.Combine(s_testDir.FullName, "FwBundle"), "*", SearchOption.AllDirectories)))

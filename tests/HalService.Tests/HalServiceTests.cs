@@ -27,7 +27,7 @@ namespace HalService.Tests
         [Fact]
         public void TheClientGetsTheRunningServiceReplyForEachCommandFamily()
         {
-            var serverDir = Path.Combine(s_repo, "065_LantedorSharpHal", "bin", s_testDir.Parent.Name, "net48");
+            var serverDir = Path.Combine(s_repo, "Sharp.Hal.Server", "bin", s_testDir.Parent.Name, "net48");
             var lockFile = Path.Combine(Path.GetTempPath(), "SharpHal-test.lock");
             File.Delete(lockFile);
             var start = new ProcessStartInfo("mono-service", $"--no-daemon -l:{lockFile} -d:{serverDir} -m:SharpHal Sharp.Hal.Server.exe")

@@ -35,7 +35,7 @@ namespace PlateReading.Tests
             Directory.CreateDirectory("/SIMPATH");
             File.Copy(Path.Combine(s_bin.FullName, "SIMPATH", "simpath.json"), "/SIMPATH/simpath.json", true);
 
-            var hal = Path.Combine(s_repo, "065_LantedorSharpHal", "bin", s_bin.Parent.Name, "net48");
+            var hal = Path.Combine(s_repo, "Sharp.Hal.Server", "bin", s_bin.Parent.Name, "net48");
             var script =
                 "hostname SHARP-TEST && ip link set lo up && ip link add I210 type veth peer name halpse0 && ip link set halpse0 up && ip link set I210 up && " +
                 $"export CMU_INPUTS_FILE='{inputs}' && (cd '{hal}' && PATH='{s_repo}/stubs/HalTools':$PATH mono-service --no-daemon -l:'{work}/hal.lock' -m:SharpHal Sharp.Hal.Server.exe > '{work}/hal.log' 2>&1 &) && " +
