@@ -38,7 +38,7 @@ namespace QualaZo.Tools.Cuistot.Application.Windows.Factories
             var user = InstructionFactoryHelpers.GetVariableVector<string, ICACLS>(vectorSpecifications, arguments, "User");
             var permissions = InstructionFactoryHelpers.GetVariableVector<string, ICACLS>(vectorSpecifications, arguments, "Permissions");
             var integrityLevelOptions = InstructionFactoryHelpers.GetVariableVector<string, ICACLS>(vectorSpecifications, arguments, "IntegrityLevelOptions");
-            var inivelLevel = InstructionFactoryHelpers.GetVariableVector<string, ICACLS>(vectorSpecifications, arguments, "IntegrityLevel");
+            var integrityLevel = InstructionFactoryHelpers.GetVariableVector<string, ICACLS>(vectorSpecifications, arguments, "IntegrityLevel");
             var traverse = InstructionFactoryHelpers.GetVariableVector<bool, ICACLS>(vectorSpecifications, arguments, "Traverse");
 
             return new ICACLS(
@@ -49,7 +49,7 @@ namespace QualaZo.Tools.Cuistot.Application.Windows.Factories
                 user,
                 permissions,
                 integrityLevelOptions,
-                inivelLevel,
+                integrityLevel,
                 traverse,
                 m_mediator);
         }

@@ -568,13 +568,13 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Gpack.Services
             }
             else
             {
-                var bNewValue = classified[classifiedIndex].GetSubstring(normalizedText).Trim('\"');
+                var newValue = classified[classifiedIndex].GetSubstring(normalizedText).Trim('\"');
 
-                CreateInstruction(ref parentSection, ref id, "SetVariableValue", $"Set the variable '{assignationName}' value to {StringHelpers.FormatAndTruncate(bNewValue, 50)}.",
+                CreateInstruction(ref parentSection, ref id, "SetVariableValue", $"Set the variable '{assignationName}' value to {StringHelpers.FormatAndTruncate(newValue, 50)}.",
                     new Dictionary<string, string>()
                     {
                         {"Name", assignationName},
-                        {"NewValue", bNewValue}
+                        {"NewValue", newValue}
                     }, assignationLine, assignationSyntax);
                 classifiedIndex += 1;
 

@@ -20,12 +20,12 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Factories
             var vectorArgs = InstructionFactoryHelpers.GetVectorSpecifications<ExecuteProcess>();
             InstructionFactoryHelpers.CheckFactoryArguments<ExecuteProcess>(vectorArgs, arguments);
 
-            var home = InstructionFactoryHelpers.GetVariableVector<string, ExecuteProcess>(vectorArgs, arguments, "Program");
+            var program = InstructionFactoryHelpers.GetVariableVector<string, ExecuteProcess>(vectorArgs, arguments, "Program");
             var arg = InstructionFactoryHelpers.GetVariableVector<string, ExecuteProcess>(vectorArgs, arguments, "Arguments");
-            var wd = InstructionFactoryHelpers.GetVariableVector<string, ExecuteProcess>(vectorArgs, arguments, "WorkingDirectory");
-            var ec = InstructionFactoryHelpers.GetVariableVector<string, ExecuteProcess>(vectorArgs, arguments, "ExitCodes");
+            var workingDirectory = InstructionFactoryHelpers.GetVariableVector<string, ExecuteProcess>(vectorArgs, arguments, "WorkingDirectory");
+            var exitCodes = InstructionFactoryHelpers.GetVariableVector<string, ExecuteProcess>(vectorArgs, arguments, "ExitCodes");
 
-            return new ExecuteProcess(id, instructionDisplayName, home, arg, wd, ec, m_mediator);
+            return new ExecuteProcess(id, instructionDisplayName, program, arg, workingDirectory, exitCodes, m_mediator);
         }
     }
 }

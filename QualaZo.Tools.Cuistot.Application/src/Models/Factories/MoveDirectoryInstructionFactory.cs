@@ -60,8 +60,8 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Factories
 
             // Create the instruction with all the required vector on proper type
             // This pattern is used so you cannot create an instruction without being forced to respect the specifications.
-            var moveFile = new MoveDirectory(id, instructionDisplayName, sourceVector, destinationVector, m_mediator);
-            return moveFile;
+            var moveDirectory = new MoveDirectory(id, instructionDisplayName, sourceVector, destinationVector, m_mediator);
+            return moveDirectory;
         }
     }
 }

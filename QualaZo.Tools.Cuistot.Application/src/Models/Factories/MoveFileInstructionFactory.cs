@@ -63,8 +63,8 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Factories
 
             // Create the instruction with all the required vector on proper type
             // This pattern is used so you cannot create an instruction without being forced to respect the specifications.
-            var copyFile = new MoveFile(id, instructionDisplayName, sourceVector, destinationVector, overwriteVector, m_mediator);
-            return copyFile;
+            var moveFile = new MoveFile(id, instructionDisplayName, sourceVector, destinationVector, overwriteVector, m_mediator);
+            return moveFile;
         }
     }
 }

@@ -56,12 +56,12 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Service
             string name = await Name.GetValueAsync(executionContext).ConfigureAwait(false);
             StartMode startMode = await StartMode.GetValueAsync(executionContext).ConfigureAwait(false);
 
-            var stateReques = new ServiceGetStateRequest
+            var stateRequest = new ServiceGetStateRequest
             {
                 ServiceName = name
             };
 
-            var currentState = (ServiceState)await m_mediator.Send(stateReques).ConfigureAwait(false);
+            var currentState = (ServiceState)await m_mediator.Send(stateRequest).ConfigureAwait(false);
 
             if (currentState == ServiceState.Uninstalled)
             {
