@@ -58,7 +58,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Service
             {
                 ServiceName = resolvedName
             };
-            var currentState = (ServiceState)await m_mediator.Send(request).ConfigureAwait(false);
+            var currentState = await m_mediator.Send(request).ConfigureAwait(false);
 
             executionContext.Trace($"Service '{resolvedName}' current status is '{currentState}'.");
 

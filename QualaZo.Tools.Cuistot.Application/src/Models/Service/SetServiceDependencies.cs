@@ -61,7 +61,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Service
             {
                 ServiceName = name
             };
-            var currentState = (ServiceState)await m_mediator.Send(stateRequest).ConfigureAwait(false);
+            var currentState = await m_mediator.Send(stateRequest).ConfigureAwait(false);
 
             executionContext.Trace($"Service '{name}' current state is '{currentState}'.");
 
@@ -80,7 +80,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Service
                     ServiceName = dependencyServiceName
                 };
 
-                var dependencyServiceState = (ServiceState)await m_mediator.Send(dependencyStateRequest).ConfigureAwait(false);
+                var dependencyServiceState = await m_mediator.Send(dependencyStateRequest).ConfigureAwait(false);
 
                 executionContext.Trace($"Service '{name}' dependency '{dependencyServiceName}' current state is '{dependencyServiceState}'.");
 

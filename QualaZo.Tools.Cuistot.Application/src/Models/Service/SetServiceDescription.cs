@@ -60,7 +60,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Service
             {
                 ServiceName = resolvedName
             };
-            var currentState = (ServiceState)await m_mediator.Send(request).ConfigureAwait(false);
+            var currentState = await m_mediator.Send(request).ConfigureAwait(false);
 
             if (currentState == ServiceState.Uninstalled)
             {

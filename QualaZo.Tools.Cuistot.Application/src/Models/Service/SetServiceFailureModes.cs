@@ -75,7 +75,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Service
             {
                 ServiceName = name
             };
-            var currentState = (ServiceState)await m_mediator.Send(stateRequest).ConfigureAwait(false);
+            var currentState = await m_mediator.Send(stateRequest).ConfigureAwait(false);
 
             executionContext.Trace($"Service '{name}' current state is '{currentState}'.");
 

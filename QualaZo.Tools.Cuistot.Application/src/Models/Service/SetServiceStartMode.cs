@@ -61,7 +61,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Service
                 ServiceName = name
             };
 
-            var currentState = (ServiceState)await m_mediator.Send(stateRequest).ConfigureAwait(false);
+            var currentState = await m_mediator.Send(stateRequest).ConfigureAwait(false);
 
             if (currentState == ServiceState.Uninstalled)
             {
@@ -73,7 +73,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Service
                 ServiceName = name
             };
 
-            var currentStartMode = (StartMode)await m_mediator.Send(getAutomaticStartModeRequest).ConfigureAwait(false);
+            var currentStartMode = await m_mediator.Send(getAutomaticStartModeRequest).ConfigureAwait(false);
             executionContext.Trace($"Service '{name}' current automatic start mode is '{currentStartMode}'. " +
                         $"{(currentStartMode != startMode ? $"Mode will be changed to '{startMode}'" : "No further action required.")}");
 

@@ -67,7 +67,7 @@ namespace QualaZo.Tools.Cuistot.Application.Models.Service
             {
                 ServiceName = resolvedName
             };
-            var currentState = (ServiceState)await m_mediator.Send(stateRequest).ConfigureAwait(false);
+            var currentState = await m_mediator.Send(stateRequest).ConfigureAwait(false);
 
             executionContext.Trace($"Service '{resolvedName}' current status is '{currentState}'.");
 
