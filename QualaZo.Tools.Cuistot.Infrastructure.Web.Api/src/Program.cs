@@ -1,5 +1,5 @@
 /*
- * Builds and runs the web host for the launcher (004): configuration from appsettings.json (and
+ * Builds and runs the web host for the launcher (Cuistot): configuration from appsettings.json (and
  * appsettings.{environment}.json, environment variables, command line), the launcher's logger
  * handed to Startup, Kestrel on the endpoints of the "Kestrel" configuration section; off Windows,
  * the stand-ins of stubs/CuistotWindowsStandIns in place of the Windows pieces.

@@ -1,4 +1,4 @@
-// Stand-in for the Sharp HAL service (part 065) on its named pipe "SharpService": one text line
+// Stand-in for the Sharp HAL service (Sharp.Hal.Server) on its named pipe "SharpService": one text line
 // "Command(arg,...)" in, one reply line out, "Error: ..." for a command it does not know. It serves the
 // commands Cuistot's HAL client sends (GetVersion, Get/SetEnableWatchdog, Get/SetStatusLedUpdateMode,
 // Get/SetEnableHealthMonitor) and keeps the three device states in hal-state.txt of the stand-in state

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the kernel32 calls of Cuistot's Windows layer (015 Interops: SetComputerNameEx,
+ * Stand-in for the kernel32 calls of Cuistot's Windows layer (Infrastructure.Windows Interops: SetComputerNameEx,
  * CreateFile, DeviceIoControl, CloseHandle), which Linux lacks: built as libkernel32.so beside the
  * assemblies, where .NET finds [DllImport("kernel32")] by name. The state is kept in the stand-in
  * state folder ($CUISTOT_STANDIN_STATE, default: cuistot-standins in the temporary folder):
