@@ -360,8 +360,8 @@ namespace QualaZo.Common.Settings
                 }
                 else if (IsStructOrClass)
                 {
-                    object bool_ = ((Array)Parent.UserInterfaceExpanded).GetValue(pIndex + 1);
-                    m_isExpanded = bool_ != null && (bool)bool_;
+                    object expandedValue = ((Array)Parent.UserInterfaceExpanded).GetValue(pIndex + 1);
+                    m_isExpanded = expandedValue != null && (bool)expandedValue;
                 }
             }
 
