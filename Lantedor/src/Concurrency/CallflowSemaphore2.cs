@@ -58,7 +58,7 @@ namespace Lantedor.Concurrency
         /// </summary>
         public CallflowSemaphore2(int maximumCount, int initialCount = 0)
         {
-            if (maximumCount > 0x3FFFFFFF)
+            if (maximumCount > MaximumCountLimit)
             {
                 throw new ArgumentException("Value cannot be greater than than MaximumCountLimit.", "maximumCount");
             }

@@ -145,7 +145,7 @@ namespace Lantedor.Drawing
 							break;
 						}
 						loopCount++;
-						if (loopCount >= 65)
+						if (loopCount >= MaxLoops)
 						{
 							result = DrawUtil.ImageResizerEngine.ConvertImageToSpecificType(image, imageFormat);
 							break;
