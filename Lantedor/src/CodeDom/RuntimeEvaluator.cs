@@ -78,8 +78,7 @@ namespace Lantedor.CodeDom
                 {
                     if (result != null)
                     {
-                        bool returnedValue = Convert.ToBoolean(result);
-                        return returnedValue;
+                        return Convert.ToBoolean(result);
                     }
                 }
             }

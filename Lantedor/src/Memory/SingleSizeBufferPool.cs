@@ -346,8 +346,7 @@ namespace Lantedor.Memory
         public IBuffer GetBuffer(int size, string owner)
         {
             // Same as the three-argument overload with approx set to true.
-            IBuffer buffer = GetBuffer(size, owner, true);
-            return buffer;
+            return GetBuffer(size, owner, true);
         }
 
         /// <summary>

@@ -100,8 +100,7 @@ namespace Lantedor.Threading
 		public TObjectContext CreateObjectContext(object[] Args)
 		{
 			Object o = Activator.CreateInstance(m_oType,Args);
-			TObjectContext oc = new TObjectContext(o,this,m_iTimeout);
-			return oc;
+			return new TObjectContext(o,this,m_iTimeout);
 		}
 
         public TObjectContext GetObjectContext(object[] Args)

@@ -80,8 +80,7 @@ namespace Lantedor.Communication.Dispatcher
                         if (AcceptNonEncryptedMessages)
                         {
                             //If the message is not secure and we accept that, we just return a Correlation State with no action
-                            var correState = new ServerCorrelationState(CorrelationAction.None);
-                            return correState;
+                            return new ServerCorrelationState(CorrelationAction.None);
                         }
                         else
                         {

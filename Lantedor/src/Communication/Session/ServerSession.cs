@@ -86,8 +86,7 @@ namespace Lantedor.Communication.Session
             };
 
             Message basicResponse = MessageConverter<OpenSessionResponse>.Instance.ConvertToBasicMessage(response, version);
-            var correlationState = new ServerCorrelationState(CorrelationAction.ReplaceMessage) { InnerMessage = basicResponse };
-            return correlationState;
+            return new ServerCorrelationState(CorrelationAction.ReplaceMessage) { InnerMessage = basicResponse };
         }
 
         /// <summary>

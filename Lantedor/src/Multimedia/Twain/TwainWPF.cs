@@ -303,8 +303,7 @@ namespace Lantedor.Multimedia.Twain
                 palettesize = (1 << (int)bmi.biBitCount);
 
             palettesize *= 4;
-            var ptr = IntPtr.Add(bmpptr, bmi.biSize + palettesize);
-            return ptr;
+            return IntPtr.Add(bmpptr, bmi.biSize + palettesize);
         }
 
         /// <summary>

@@ -223,8 +223,7 @@ namespace Lantedor.Diagnostics.Logging.Etw
 
             c = unchecked((short)((c & 0x0FFF) | (5 << 12)));
 
-            Guid result = new Guid(a, b, c, hash[8], hash[9], hash[10], hash[11], hash[12], hash[13], hash[14], hash[15]);
-            return result;
+            return new Guid(a, b, c, hash[8], hash[9], hash[10], hash[11], hash[12], hash[13], hash[14], hash[15]);
         }
 
         /// <summary>

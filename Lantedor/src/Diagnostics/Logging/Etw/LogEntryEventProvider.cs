@@ -162,8 +162,7 @@ namespace Lantedor.Diagnostics.Logging.Etw
             if (formatCharIndex >= 0)
                 builder.Replace('%', '٪');
 
-            string result = StringBuilderCache.GetStringAndRelease(builder);
-            return result;
+            return StringBuilderCache.GetStringAndRelease(builder);
         }
 
         private static int GetStringSize(string s)
@@ -215,8 +214,7 @@ namespace Lantedor.Diagnostics.Logging.Etw
             manifestPrototype = manifestPrototype.Replace("{#ProviderSymbol}", providerName.Replace("-", ""));
             manifestPrototype = manifestPrototype.Replace("{#ManifestDllPath}", manifestDllPath);
 
-            byte[] manifestContent = Encoding.UTF8.GetBytes(manifestPrototype);
-            return manifestContent;
+            return Encoding.UTF8.GetBytes(manifestPrototype);
         }
 
         public static string CreateManifestFile(string providerName)

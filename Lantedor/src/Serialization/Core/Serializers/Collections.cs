@@ -173,8 +173,7 @@ namespace Lantedor.Serialization.Core.Serializers
         private object GenericDeserialize<T>(DeserializerContext context)
         {
             var items = (T[])DataSerializer.Deserialize(context, m_arraySerializer);
-            var collection = new HashSet<T>(items, LantedorEqualityComparer<T>.Default);
-            return collection;
+            return new HashSet<T>(items, LantedorEqualityComparer<T>.Default);
         }
     }
 }
