@@ -46,7 +46,7 @@ namespace Lantedor.Drawing
 				double dpiY = bitmapSource.DpiY > 0.0 ? bitmapSource.DpiY : 96.0;
 				double ratio = (double)width / (double)height;
 				int newWidth = (int)Math.Sqrt((double)width * (double)height / reductionRatio * ratio);
-				int newHeight = (int)((double)newWidth / ratio);
+				int newHeight = (int)(newWidth / ratio);
 				double scaleX = ((double)newWidth / (double)width) * 96.0 / dpiX;
 				double scaleY = ((double)newHeight / (double)height) * 96.0 / dpiY;
 				return new TransformedBitmap(bitmapSource, new ScaleTransform(scaleX, scaleY));
@@ -126,8 +126,8 @@ namespace Lantedor.Drawing
 						}
 						int currentSide = (upperBound + lowerBound) / 2;
 						ratio = largestSide / (double)currentSide;
-						int width = (int)((double)originalImage.Width / ratio);
-						int height = (int)((double)originalImage.Height / ratio);
+						int width = (int)(originalImage.Width / ratio);
+						int height = (int)(originalImage.Height / ratio);
 						image = new Bitmap(width, height);
 						((Bitmap)image).SetResolution(originalImage.HorizontalResolution, originalImage.VerticalResolution);
 						using (Graphics graphics = Graphics.FromImage(image))
@@ -208,11 +208,11 @@ namespace Lantedor.Drawing
 					Process currentProcess = Process.GetCurrentProcess();
 					long memoryBefore = currentProcess.PrivateMemorySize64;
 					long rawSize = (long)bitmapSource.PixelWidth * (long)bitmapSource.PixelHeight * (long)bitmapSource.Format.BitsPerPixel / 8L;
-					long estimatedSize = (long)((double)rawSize / 3.0);
-					if ((double)estimatedSize - (double)estimatedSize * 0.1 / 2.0 <= (double)targetSizeInBytes)
+					long estimatedSize = (long)(rawSize / 3.0);
+					if (estimatedSize - estimatedSize * 0.1 / 2.0 <= targetSizeInBytes)
 					{
 						estimatedSize = DrawUtil.ImageResizerEngine.ComputeSizeOnDisk(bitmapSource, useJpegEncoder);
-						if ((double)estimatedSize - (double)estimatedSize * 0.1 <= (double)targetSizeInBytes)
+						if (estimatedSize - estimatedSize * 0.1 <= targetSizeInBytes)
 						{
 							result = bitmapSource;
 							return result;
@@ -223,7 +223,7 @@ namespace Lantedor.Drawing
 					int iteration;
 					for (iteration = 0; iteration < 10; iteration++)
 					{
-						double reductionRatio = (double)rawSize / compressionFactor / (double)targetSizeInBytes;
+						double reductionRatio = rawSize / compressionFactor / targetSizeInBytes;
 						resizedBitmap = DrawUtil.ImageResizerEngine.ResizeImage(bitmapSource, reductionRatio);
 						estimatedSize = DrawUtil.ImageResizerEngine.ComputeSizeOnDisk(resizedBitmap, useJpegEncoder);
 						double error = Math.Abs((double)estimatedSize - (double)targetSizeInBytes) / (double)targetSizeInBytes;
@@ -231,7 +231,7 @@ namespace Lantedor.Drawing
 						{
 							break;
 						}
-						compressionFactor = compressionFactor * (double)targetSizeInBytes / (double)estimatedSize;
+						compressionFactor = compressionFactor * targetSizeInBytes / estimatedSize;
 					}
 					BitmapSource finalBitmap = null;
 					if (resizedBitmap != null)
@@ -246,7 +246,7 @@ namespace Lantedor.Drawing
 						byte[] array = new byte[stride * height];
 						resizedBitmap.CopyPixels(array, stride, 0);
 						finalBitmap = BitmapSource.Create(width, height, dpiX, dpiY, resizedBitmap.Format, null, array, stride);
-						long length = (long)array.Length;
+						long length = array.Length;
 						stopwatch.Stop();
 						Process currentProcess2 = Process.GetCurrentProcess();
 						long memoryAfter = currentProcess2.PrivateMemorySize64;
