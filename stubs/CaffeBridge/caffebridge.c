@@ -1,6 +1,6 @@
 /*
- * Stand-in for the CaffeBridge native library (045's NetworkBridge/BlobBridge over the Caffe engine,
- * which no registry serves), reached by 016 CaffeManaged through its DllImport name "CaffeBridge"
+ * Stand-in for the CaffeBridge native library (the CaffeBridge folder's NetworkBridge/BlobBridge over the Caffe engine,
+ * which no registry serves), reached by CaffeManaged through its DllImport name "CaffeBridge"
  * (libCaffeBridge.so beside CaffeManaged.dll). It is no neural network and reads no weights:
  *  - A network reads its input blobs (names and shapes) from the .prototxt: `input` with
  *    `input_dim` (four per input) or `input_shape { dim }`, or an `Input` layer's `top` and
@@ -18,7 +18,7 @@
  *    CopyAndNormalizeImageFrom fills one plane with (pixel - mean) / stddev. Layers hold no
  *    parameter blobs.
  * A refusal sets the text that CaffeBridge_GetLastError returns and raises SEHException in the
- * calling Mono runtime, as the Windows bridge's native exception reaches 016's catch blocks.
+ * calling Mono runtime, as the Windows bridge's native exception reaches CaffeManaged's catch blocks.
  * Build: gcc -shared -fPIC -o libCaffeBridge.so caffebridge.c -ldl -lm
  */
 #define _GNU_SOURCE

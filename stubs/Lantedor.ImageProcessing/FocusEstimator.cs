@@ -1,5 +1,5 @@
 // Stand-in for the absent image processing engine (Lantedor.ImageProcessing.dll): the focus
-// estimator 071's Camera loads through ClassFactory<IFocusEstimator>. The focus figure is the
+// estimator PlateReader's Camera loads through ClassFactory<IFocusEstimator>. The focus figure is the
 // gradient energy of the 8-bit image (mean of the squared horizontal and vertical differences
 // between neighbouring pixels) over the whole image or a rectangle: the sharper, the higher. A
 // sequence keeps the figures of its images; its result is the highest one.

@@ -1,5 +1,5 @@
 // Stand-in for the absent vehicle detection engine (QualaZo.LPR.VehicleDetection.dll): the vehicle
-// detector 071's VehicleDetectionAdapter loads through ClassFactory<IVehicleDetector>. It detects
+// detector PlateReader's VehicleDetectionAdapter loads through ClassFactory<IVehicleDetector>. It detects
 // motion in the context image (the luma of each frame against a background that follows the still
 // frames) on a grid of samples. A vehicle is a run of frames with motion; when the motion stops it
 // has left: VehicleLeftWithLicensePlate when a plate was expected on one of its frames, else

@@ -1,5 +1,5 @@
 // Stand-in for the absent LPR engine (QualaZo.LPR.dll): the analytic container and its factory,
-// created by 071 through ClassFactory<IAnalyticContainerFactory>. The container holds one LPR
+// created by PlateReader through ClassFactory<IAnalyticContainerFactory>. The container holds one LPR
 // scheduler (agents, engine settings) and gives each camera a launcher that reads its frames.
 using System;
 using System.Collections.Generic;

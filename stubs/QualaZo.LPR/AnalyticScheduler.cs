@@ -1,5 +1,5 @@
 // Stand-in for the absent LPR engine (QualaZo.LPR.dll): the scheduler of one analytic (such as
-// "State Name" or "Vehicle Class"), created by 071 through ClassFactory<IAnalyticScheduler> with
+// "State Name" or "Vehicle Class"), created by PlateReader through ClassFactory<IAnalyticScheduler> with
 // (number of agents, config scope, analytic key, log). The stand-in has no such analytic: each
 // result, computed on the scheduler's agents, holds the unknown value "-".
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the absent LPR engine (QualaZo.LPR.dll): the exposure figures the engine gives with
-// each frame's result, which 071's auto-exposure reads. From the grey levels: the average, the
+// each frame's result, which PlateReader's auto-exposure reads. From the grey levels: the average, the
 // levels under which 1 % of the pixels lie and over which 1 % lie, over-exposure (the top 1 % is
 // saturated), and the image and plate exposure qualities, -1 (black) to 1 (white) with 0 at mid
 // grey. ExposureInfo's setters are internal to QualaZo.LPR.Interface, so they are set by reflection.

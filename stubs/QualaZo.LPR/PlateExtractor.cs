@@ -1,4 +1,4 @@
-// Stand-in for the absent LPR engine (QualaZo.LPR.dll): the plate extractor, created by 071
+// Stand-in for the absent LPR engine (QualaZo.LPR.dll): the plate extractor, created by PlateReader
 // through ClassFactory<IPlateExtractor>. It crops the plate's rectangle out of the 8-bit image.
 using System;
 using QualaZo.Common.Utilities;

@@ -1,4 +1,4 @@
-// Stand-in for the absent LPR engine (QualaZo.LPR.dll): the result queue, created by 071 through
+// Stand-in for the absent LPR engine (QualaZo.LPR.dll): the result queue, created by PlateReader through
 // ClassFactory<ILprResultQueue<IAnalyticResult>>. A bounded queue of pending results kept in the
 // order they were begun: Enqueue waits for room, Dequeue waits for the oldest result and for its
 // completion. Null results are queued as they come (the caller reports them).

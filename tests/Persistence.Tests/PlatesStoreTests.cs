@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Persistence.Tests
 {
-    // The plates store and forward as the plate reader's container builds it (071 ContainerConfiguration):
+    // The plates store and forward as the plate reader's container builds it (PlateReader's ContainerConfiguration):
     // a PlatesContext on a SQLite file, EnsureCreated, and the PlatesRepository that owns one context per call.
     public class PlatesStoreTests : IDisposable
     {
