@@ -131,7 +131,7 @@ namespace PlateReaderExtensions.Tests
             m_run = run;
         }
 
-        /// <summary>Job 4: each read of the program goes to the FTP server, its data (XML) and its LPR and context images.</summary>
+        /// <summary>Each read of the program goes to the FTP server, its data (XML) and its LPR and context images.</summary>
         [Fact]
         public void TheProgramsReadsAreUploadedToTheFtpServer()
         {
@@ -142,7 +142,7 @@ namespace PlateReaderExtensions.Tests
             Assert.NotEmpty(Directory.GetFiles(m_run.FtpFolder, "*_lpr.jpg"));
         }
 
-        /// <summary>Job 4, template: a date tag and a time tag on one line each get their own format.</summary>
+        /// <summary>The FTP upload's template: a date tag and a time tag on one line each get their own format.</summary>
         [Fact]
         public void ADateAndATimeOnOneLineOfTheTemplateAreBothReplaced()
         {
@@ -152,7 +152,7 @@ namespace PlateReaderExtensions.Tests
             Assert.Matches(@"^<When>\d{4}-\d\d-\d\d \d\d:\d\d:\d\d</When>$", uploaded);
         }
 
-        /// <summary>Job 6: the upload to cloud extension sends each read as a zip (Read.json and images) through its transport to the device client.</summary>
+        /// <summary>The upload to cloud extension sends each read as a zip (Read.json and images) through its transport to the device client.</summary>
         [Fact]
         public void TheProgramsReadsAreSentThroughTheDeviceClient()
         {
@@ -181,7 +181,7 @@ namespace PlateReaderExtensions.Tests
             }
         }
 
-        /// <summary>Job 9: with no extension of its own for it, the program greets the updater service with its application.</summary>
+        /// <summary>With no extension of its own for it, the program greets the updater service with its application.</summary>
         [Fact]
         public void TheProgramGreetsTheUpdaterService()
         {

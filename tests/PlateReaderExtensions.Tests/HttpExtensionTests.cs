@@ -73,7 +73,7 @@ namespace PlateReaderExtensions.Tests
             m_run = run;
         }
 
-        /// <summary>Job 5: each read of the program is posted (JSON, with its images) to the configured endpoint.</summary>
+        /// <summary>Each read of the program is posted (JSON, with its images) to the configured endpoint.</summary>
         [Fact]
         public void TheProgramsReadsArePostedToTheEndpoint()
         {

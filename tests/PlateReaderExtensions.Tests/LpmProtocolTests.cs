@@ -67,7 +67,7 @@ namespace PlateReaderExtensions.Tests
             m_run = run;
         }
 
-        /// <summary>Job 7: the program registers the unit with the LPM server and sends it its reads.</summary>
+        /// <summary>The program registers the unit with the LPM server and sends it its reads.</summary>
         [Fact]
         public void TheProgramRegistersWithTheLpmServerAndSendsItsReads()
         {

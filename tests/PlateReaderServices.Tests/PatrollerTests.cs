@@ -24,7 +24,7 @@ namespace PlateReaderServices.Tests
     public class PatrollerTests : IClassFixture<PatrollerPlateReader>
     {
         /// <summary>
-        /// Job 3: the stand-in vehicle connects in a session, receives the unit's reads through its callback,
+        /// The stand-in vehicle connects in a session, receives the unit's reads through its callback,
         /// sends a camera calibration, and records a camera's frames to a folder.
         /// </summary>
         [Fact]
@@ -55,7 +55,7 @@ namespace PlateReaderServices.Tests
         }
 
         /// <summary>
-        /// Job 3, time: the extension's SNTP client reads the vehicle's SNTP service ten times and, the clocks
+        /// The extension's SNTP client reads the vehicle's SNTP service ten times and, the clocks
         /// agreeing within 100 ms, declares the unit's clock synchronized. (The started program skips this on a
         /// workstation, whose HAL can't set the clock, and declares the clock synchronized at once.)
         /// </summary>

@@ -36,7 +36,7 @@ namespace PlateReaderServices.Tests
         private const string UnitUrl = "http://127.0.0.1:18001/PlateReader";
 
         /// <summary>
-        /// Job 1: a WCF client gets the unit's configuration (SayHello) and sets the extension (LoadExtension):
+        /// A WCF client gets the unit's configuration (SayHello) and sets the extension (LoadExtension):
         /// the loaded auto extension's own name is accepted, another extension is refused with a fault.
         /// </summary>
         [Fact]
@@ -64,7 +64,7 @@ namespace PlateReaderServices.Tests
         }
 
         /// <summary>
-        /// Job 2: the stand-in Security Center hosts its LpmService, asks the unit to connect to it and to watch
+        /// The stand-in Security Center hosts its LpmService, asks the unit to connect to it and to watch
         /// plate events; the unit connects (LprUnitConnect) and sends the simulated cameras' reads to it. Paired, the
         /// unit greets the updater service as the Sharp's SharpOS application whose provider is that security center.
         /// </summary>
@@ -94,7 +94,7 @@ namespace PlateReaderServices.Tests
         }
 
         /// <summary>
-        /// Job 8: a discovery request on the extension's discovery port is answered with the unit's identity:
+        /// A discovery request on the extension's discovery port is answered with the unit's identity:
         /// the extension, the service port and the LPR camera.
         /// </summary>
         [Fact]

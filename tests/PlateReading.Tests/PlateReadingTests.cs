@@ -7,7 +7,7 @@ using Xunit;
 namespace PlateReading.Tests
 {
     /// <summary>
-    /// Plates read from the simulated cameras of the started program (issue 11, jobs 1, 2, 6 and 7).
+    /// Plates read from the simulated cameras of the started program.
     /// </summary>
     public class PlateReadingTests : IClassFixture<RunningPlateReader>
     {
