@@ -1,4 +1,4 @@
-// Stand-in for the IoT Hub device SDK's authentication and retry types that 058's UploadToCloud names.
+// Stand-in for the IoT Hub device SDK's authentication and retry types that PlateReader.Extensions' UploadToCloud names.
 using System;
 using System.Security.Cryptography.X509Certificates;
 

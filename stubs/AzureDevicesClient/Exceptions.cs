@@ -1,4 +1,4 @@
-// Stand-in for the IoT Hub device SDK's exceptions that 058's AzureIoTHubTransport sorts into connection states.
+// Stand-in for the IoT Hub device SDK's exceptions that PlateReader.Extensions' AzureIoTHubTransport sorts into connection states.
 using System;
 
 namespace Microsoft.Azure.Devices.Client.Exceptions

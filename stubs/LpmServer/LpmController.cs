@@ -1,4 +1,4 @@
-// Stand-in for the LPM server: the REST resources the unit's LPM protocol client (030) calls.
+// Stand-in for the LPM server: the REST resources the unit's LPM protocol client (Protocol.Client.Net) calls.
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -1,4 +1,4 @@
-// Stand-in for the LPM server the unit's LPM protocol client (030) talks to. Built from the
+// Stand-in for the LPM server the unit's LPM protocol client (Protocol.Client.Net) talks to. Built from the
 // client's calls: the REST resources under api/v1|v0/units/{unitId}/ and the SignalR hub
 // "NotificationHub" whose "Notify" method pushes notifications. Every request must carry the
 // unit id and a time stamp encrypted with the pre-shared key (Payload + IV headers), else 401.

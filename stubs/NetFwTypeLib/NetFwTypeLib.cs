@@ -1,5 +1,5 @@
 // Stand-in for the Windows Firewall COM type library (HNetCfg.FwMgr, HNetCfg.FwPolicy2, HNetCfg.FWRule):
-// the interfaces and enums that 071's FirewallHelper names. The COM classes themselves exist only on
+// the interfaces and enums that the plate reader's FirewallHelper names. The COM classes themselves exist only on
 // Windows; elsewhere Type.GetTypeFromProgID finds none and FirewallHelper logs and carries on.
 using System.Collections;
 

@@ -1,4 +1,4 @@
-// Stand-in for Windows certreq.exe, for the two uses of 054's Certificates:
+// Stand-in for Windows certreq.exe, for the two uses of PlateReader.Certificate's Certificates:
 //   certreq -f -q -new <request info file> <request file>: makes an RSA key and a PKCS#10 request
 //     from the [NewRequest] Subject, KeyLength and the DNS/ipaddress names of the info file, writes
 //     the request (base64) and lists the pending request in the local machine REQUEST store, as

@@ -1,5 +1,5 @@
 /*
- * Stand-in for Windows httpapi.dll (HTTP Server API): the SSL certificate bindings that 054's
+ * Stand-in for Windows httpapi.dll (HTTP Server API): the SSL certificate bindings that PlateReader.Certificate's
  * HttpApi sets, queries and deletes (HttpServiceConfigSSLCertInfo only). Mono maps httpapi.dll to
  * this library (dllmap in Lantedor.LicensePlateManagement.PlateReader.Certificate.dll.config).
  * Bindings are kept as lines "<ip:port key hex> <certificate hash hex>" in the file named by the

@@ -10,7 +10,7 @@ namespace PlateReader.Tests
         /// <summary>
         /// The service's start (StartService, as OnStart queues it) with the shipped Hardware.config,
         /// User.config and simulated images, on the emulated HAL, reaches READY; StopService ends it.
-        /// On a workstation the service selects the HAL emulator (063), which then serves the web API.
+        /// On a workstation the service selects the HAL emulator (Sharp.Hal.Emulator), which then serves the web API.
         /// </summary>
         [Fact]
         public void TheServiceStartsWithTheShippedConfigurationAndStops()

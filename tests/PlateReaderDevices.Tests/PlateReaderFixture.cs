@@ -19,7 +19,7 @@ namespace PlateReaderDevices.Tests
     /// Starts the plate reader service once for the device tests: web ports 18280/18643, and a GPS on port
     /// COM7, a pseudo-terminal whose device the program opens by that name from the working directory (this
     /// test's bin folder, where its Config/ copy is).
-    /// The logger service (070) runs in this process at the App.config's LoggerServiceUri, and the
+    /// The logger service (Logger.Service) runs in this process at the App.config's LoggerServiceUri, and the
     /// program's log client is pointed at it; the performance counter category is made beforehand.
     /// </summary>
     public sealed class PlateReaderFixture : PlateReaderProgram
@@ -33,7 +33,7 @@ namespace PlateReaderDevices.Tests
 
         public PlateReaderFixture()
         {
-            // On a unit, 075's script makes the category machine-wide; Mono keeps a custom category only in
+            // On a unit, SharpPerfCounterRebuilder's script makes the category machine-wide; Mono keeps a custom category only in
             // the process that made it, so it is made here, in the process the program runs in.
             if (!PerformanceCounterCategory.Exists(PlateReaderPerformanceCounterFactory.CategoryName))
             {

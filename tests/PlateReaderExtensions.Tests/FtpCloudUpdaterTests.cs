@@ -15,7 +15,7 @@ namespace PlateReaderExtensions.Tests
     /// <summary>
     /// One start of the program with the FTP extension chosen in User.config (its GUID and settings), the upload to
     /// cloud enabled beside it, and the updater service running: the FTP server is Debian's pyftpdlib on loopback,
-    /// the cloud is the device client stand-in's folder, the updater service is 037 run from a copy.
+    /// the cloud is the device client stand-in's folder, the updater service is Lantedor.UpdaterService run from a copy.
     /// </summary>
     public sealed class FtpCloudUpdaterRun : PlateReaderProgram
     {

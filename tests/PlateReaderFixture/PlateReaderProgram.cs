@@ -18,7 +18,7 @@ using Xunit;
 namespace PlateReaderTesting
 {
     /// <summary>
-    /// The plate reader program (071) started in the test's process as its service starts (StartService), with the
+    /// The plate reader program (PlateReader) started in the test's process as its service starts (StartService), with the
     /// test's copies of the shipped Hardware.config and User.config (the test's exe.config is the program's: Config/
     /// under its bin folder) and the simulated images, on the emulated HAL; the web host on ports above 1024 (it listens
     /// on 80/443 by default), every log entry (also written to the console) kept. Stopped at the end, User.config then

@@ -8,7 +8,7 @@ using Xunit;
 namespace PlateReading.Tests
 {
     /// <summary>
-    /// The unit's own path, started as the README starts it: the HAL service (065) and then the plate reader (this
+    /// The unit's own path, started as the README starts it: the HAL service (Sharp.Hal.Server) and then the plate reader (this
     /// test's bin folder) in namespaces of their own whose host name starts with SHARP (as root), the I210 veth up, the
     /// QuaneVik camera channels fed with the shipped simulation images (QUANEVIK_FRAMES), the board's inputs in a
     /// file (CMU_INPUTS_FILE); Single mode with a read triggered by input A going on.

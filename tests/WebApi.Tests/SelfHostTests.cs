@@ -43,7 +43,7 @@ using Xunit;
 
 namespace WebApi.Tests
 {
-    // The web host as 071 starts it: the controllers of the three API assemblies registered by name,
+    // The web host as the plate reader starts it: the controllers of the three API assemblies registered by name,
     // SelfHost.Configure(container), then WebAppFactory.CreateWebApp on the configured addresses
     // (ports above 1024 here), with the plates store on a SQLite file.
     public sealed class WebHostFixture : IDisposable
