@@ -52,7 +52,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
             }
             catch (Exception exception)
             {
-                Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("An error occurred while freeing space on disk: {0}.", (object)exception.Message));
+                Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("An error occurred while freeing space on disk: {0}.", exception.Message));
             }
             try
             {
@@ -61,7 +61,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
             }
             catch (Exception exception1)
             {
-                Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("An error occurred while freeing space on disk: {0}.", (object)exception1.Message));
+                Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("An error occurred while freeing space on disk: {0}.", exception1.Message));
             }
             try
             {
@@ -73,11 +73,11 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
             }
             catch (Exception exception2)
             {
-                Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("An error occurred while freeing space on disk: {0}.", (object)exception2.Message));
+                Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("An error occurred while freeing space on disk: {0}.", exception2.Message));
             }
             // Converts bytes to whole megabytes by dividing by 1,048,576 and rounding down. For
             // example, 5,500,000 bytes gives 5.245, which is logged as 5.
-            Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("{0} MB has been freed.", (object)Math.Floor((decimal)spaceFreed / new decimal(1048576))));
+            Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("{0} MB has been freed.", Math.Floor((decimal)spaceFreed / new decimal(1048576))));
             // Measured again after the deletions, so the result reports the space still
             // reclaimable rather than the space before cleaning.
             var updatedTotalSpaced = CalculateReclaimableDiskSpace();
@@ -99,7 +99,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
             }
             catch (Exception exception)
             {
-                Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to assess disk space taken by the logs: {0}.", (object)exception.Message), exception);
+                Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to assess disk space taken by the logs: {0}.", exception.Message), exception);
             }
             try
             {
@@ -107,7 +107,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
             }
             catch (Exception exception)
             {
-                Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to assess disk space taken by the Updater Service cache: {0}.", (object)exception.Message), exception);
+                Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to assess disk space taken by the Updater Service cache: {0}.", exception.Message), exception);
             }
             diskSpaceReclaimable += GetStoreAndForwardSpaceTaken();
             return diskSpaceReclaimable;
@@ -124,7 +124,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
             }
             catch (Exception exception)
             {
-                Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to assess records disk space from the extension store & forward: {0}.",  (object) exception.Message), exception);
+                Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to assess records disk space from the extension store & forward: {0}.",  exception.Message), exception);
             }
             return spaceTakenByStoreAndForward;
         }
@@ -150,7 +150,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
                 }
                 catch (Exception exception)
                 {
-                    Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to assess disk space for file {0}: {1}.", (object)filePath, (object)exception.Message), exception);
+                    Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to assess disk space for file {0}: {1}.", filePath, exception.Message), exception);
                 }
             }
             return sizeTakenInBytes;
@@ -171,7 +171,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
             }
             catch (Exception exception)
             {
-                Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to delete entries in the logs: {0}.", (object)exception.Message), exception);
+                Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to delete entries in the logs: {0}.", exception.Message), exception);
             }
             // The logger's ulong result is cast to long and added to the freed total as it is.
             return (long)num;
@@ -202,7 +202,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
                 }
                 catch (Exception exception)
                 {
-                    Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to delete file {0}: {1}.",  (object) filePath,  (object) exception.Message), exception);
+                    Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to delete file {0}: {1}.",  filePath,  exception.Message), exception);
                 }
             }
 
@@ -222,9 +222,9 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
             {
                 // The exception is passed in an explicit object array, which reaches the same
                 // params argument as the other log calls.
-                Logger.Current.TraceEvent(TraceEventType.Error, 0,  string.Format("Unable to delete records from the store & forward: {0}.",  (object) exception.Message), new object[1]
+                Logger.Current.TraceEvent(TraceEventType.Error, 0,  string.Format("Unable to delete records from the store & forward: {0}.",  exception.Message), new object[1]
                 {
-                    (object) exception
+                    exception
                 });
             }
             return  (long) n;

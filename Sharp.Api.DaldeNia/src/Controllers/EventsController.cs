@@ -111,7 +111,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
 
             }
 
-            switch ((string) pair.Value)
+            switch (pair.Value)
             {
                 case "on":
                     subscribeEntities = pinNumbers;
