@@ -59,9 +59,9 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
                 Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("Received command to free space on the disk."));
                 spaceFreed += DeletePersistedReads();
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
-                Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("An error occurred while freeing space on disk: {0}.", exception1.Message));
+                Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("An error occurred while freeing space on disk: {0}.", exception.Message));
             }
             try
             {
@@ -71,9 +71,9 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
                 // failures are caught inside it.
                 wasUpdaterServiceCacheCleared = true;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("An error occurred while freeing space on disk: {0}.", exception2.Message));
+                Logger.Current.TraceEvent(TraceEventType.Information, 0, string.Format("An error occurred while freeing space on disk: {0}.", exception.Message));
             }
             // Converts bytes to whole megabytes by dividing by 1,048,576 and rounding down. For
             // example, 5,500,000 bytes gives 5.245, which is logged as 5.
@@ -163,18 +163,18 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
                 return 0;
             }
             // If DeleteAllRecords throws, this stays 0 and nothing is added to the freed total.
-            ulong num = 0;
+            ulong spaceFreed = 0;
             Logger.Current.TraceEvent(TraceEventType.Information, 0, "Deleting the logs files from " + LogsDirectory);
             try
             {
-                num = Log.DeleteAllRecords();
+                spaceFreed = Log.DeleteAllRecords();
             }
             catch (Exception exception)
             {
                 Logger.Current.TraceEvent(TraceEventType.Error, 0, string.Format("Unable to delete entries in the logs: {0}.", exception.Message), exception);
             }
             // The logger's ulong result is cast to long and added to the freed total as it is.
-            return (long)num;
+            return (long)spaceFreed;
         }
 
         /// <summary>
@@ -211,12 +211,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
         
         private long DeletePersistedReads()
         {
-            ulong n = 0;
+            ulong spaceFreed = 0;
             try
             {
                 // Clean's ulong result becomes this method's return value. An exception leaves it
                 // at 0.
-                n = m_platesRepository.Clean();
+                spaceFreed = m_platesRepository.Clean();
             }
             catch (Exception exception)
             {
@@ -227,7 +227,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Utilities
                     exception
                 });
             }
-            return  (long) n;
+            return  (long) spaceFreed;
         }
     }
 }

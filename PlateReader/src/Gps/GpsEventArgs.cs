@@ -124,9 +124,9 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Gps
         /// <returns>The converted value in decimal degree format.</returns>
         private static double DegreeMinuteToDecimalDegree(double coordinate)
         {
-            var d = (int) coordinate/100;
-            var temp = coordinate - d*100;
-            return d + temp/60;
+            var degrees = (int) coordinate/100;
+            var minutes = coordinate - degrees*100;
+            return degrees + minutes/60;
         }
 
         private static double LatitudeDecimalDegree(string latitude, bool isSouth)

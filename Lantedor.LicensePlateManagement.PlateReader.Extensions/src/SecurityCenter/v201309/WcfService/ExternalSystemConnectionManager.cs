@@ -596,12 +596,12 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
 
             // Stay null when an image has no data; the release callback below redeems both either
             // way.
-            byte[] bytes1 = null;
-            byte[] bytes2 = null;
+            byte[] contextImageBytes = null;
+            byte[] lprImageBytes = null;
             if (bestPlate.ContextImage.Data != null)
             {
-                bytes1 = m_bytesPool.GetBytesArrayExclusive(bestPlate.ContextImage.Size);
-                lprUnitReadData.ContextImage = bytes1;
+                contextImageBytes = m_bytesPool.GetBytesArrayExclusive(bestPlate.ContextImage.Size);
+                lprUnitReadData.ContextImage = contextImageBytes;
                 // Copies Size bytes into the pooled buffer, so the envelope does not share the
                 // plate's image array.
                 Buffer.BlockCopy(bestPlate.ContextImage.Data, 0, lprUnitReadData.ContextImage, 0, bestPlate.ContextImage.Size);
@@ -609,8 +609,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
 
             if (bestPlate.LprSubImage.Data != null)
             {
-                bytes2 = m_bytesPool.GetBytesArrayExclusive(bestPlate.LprSubImage.Size);
-                lprUnitReadData.LprImage = bytes2;
+                lprImageBytes = m_bytesPool.GetBytesArrayExclusive(bestPlate.LprSubImage.Size);
+                lprUnitReadData.LprImage = lprImageBytes;
                 Buffer.BlockCopy(bestPlate.LprSubImage.Data, 0, lprUnitReadData.LprImage, 0, bestPlate.LprSubImage.Size);
             }
 
@@ -625,8 +625,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.
             {
                 lprUnitReadData.ContextImage = null;
                 lprUnitReadData.LprImage = null;
-                m_bytesPool.Redeem(bytes1);
-                m_bytesPool.Redeem(bytes2);
+                m_bytesPool.Redeem(contextImageBytes);
+                m_bytesPool.Redeem(lprImageBytes);
             });
         }
 

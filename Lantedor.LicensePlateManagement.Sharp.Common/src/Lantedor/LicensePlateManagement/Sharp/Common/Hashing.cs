@@ -28,8 +28,8 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common
 
 			string textWithSalt = text + salt;
 			byte[] data = Encoding.UTF8.GetBytes(textWithSalt);
-			var mySHA256 = new SHA1Managed();
-			byte[] hash = mySHA256.ComputeHash(data);
+			var sha1 = new SHA1Managed();
+			byte[] hash = sha1.ComputeHash(data);
 
 			string b64Hash = Convert.ToBase64String(hash);
 			string uid = b64Hash.ToUpperInvariant();
