@@ -6,8 +6,8 @@ namespace SharpPerfCounterRebuilder
     {
         static void Main(string[] args)
         {
-            var a = new SharpPerfCounterRebuilder();
-            a.Rebuild();
+            var rebuilder = new SharpPerfCounterRebuilder();
+            rebuilder.Rebuild();
         }
     }
 }

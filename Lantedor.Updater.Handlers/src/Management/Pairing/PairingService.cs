@@ -178,8 +178,8 @@ namespace Lantedor.Updater.Handlers.Management.Pairing
                 do
                 {
                     changed = newChanged;
-                    var value2 = (EventHandler<PairingChangedEventArgs>)Delegate.Combine(changed, value);
-                    newChanged = Interlocked.CompareExchange(ref m_changed, value2, changed);
+                    var combined = (EventHandler<PairingChangedEventArgs>)Delegate.Combine(changed, value);
+                    newChanged = Interlocked.CompareExchange(ref m_changed, combined, changed);
                 }
                 while (newChanged != changed);
             }
@@ -191,8 +191,8 @@ namespace Lantedor.Updater.Handlers.Management.Pairing
                 do
                 {
                     changed = newChanged;
-                    var value2 = (EventHandler<PairingChangedEventArgs>)Delegate.Remove(changed, value);
-                    newChanged = Interlocked.CompareExchange(ref m_changed, value2, changed);
+                    var remaining = (EventHandler<PairingChangedEventArgs>)Delegate.Remove(changed, value);
+                    newChanged = Interlocked.CompareExchange(ref m_changed, remaining, changed);
                 }
                 while (newChanged != changed);
             }

@@ -46,15 +46,15 @@ namespace Lantedor.Updater.Handlers.Management.Pairing
 
         public override bool Equals(object obj)
         {
-            var obj2 = obj as UnidentifiedHost;
-            if (obj2 == null)
+            var other = obj as UnidentifiedHost;
+            if (other == null)
                 return false;
 
-            if (m_remoteEndPoint == null || obj2.m_remoteEndPoint == null)
+            if (m_remoteEndPoint == null || other.m_remoteEndPoint == null)
                 return false;
 
-            return m_remoteEndPoint.Address.Equals(obj2.m_remoteEndPoint.Address) &&
-                   m_remoteEndPoint.Port.Equals(obj2.m_remoteEndPoint.Port);
+            return m_remoteEndPoint.Address.Equals(other.m_remoteEndPoint.Address) &&
+                   m_remoteEndPoint.Port.Equals(other.m_remoteEndPoint.Port);
         }
 
         public override int GetHashCode()

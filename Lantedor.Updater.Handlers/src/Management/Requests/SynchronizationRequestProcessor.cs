@@ -147,8 +147,8 @@ namespace Lantedor.Updater.Handlers.Management.Requests
         /// <returns>True if enough space, False otherwise.</returns>
         static private bool IsEnoughSpaceOnDrive(string drive, long spaceRequired)
         {
-            var drive2 = new DriveInfo(drive);
-            return drive2.AvailableFreeSpace > (2 * spaceRequired);
+            var driveInfo = new DriveInfo(drive);
+            return driveInfo.AvailableFreeSpace > (2 * spaceRequired);
         }
 
         private bool CheckForSpaceAvailability()
