@@ -886,7 +886,7 @@ namespace Lantedor.LicensePlateManagement.Logger
                     // Goes back to offset 0 to fill the reserved leading size with the same value
                     // as the trailing size.
                     recordWriter.BaseStream.Seek(recordSizeOffset - 4, SeekOrigin.Begin);
-                    recordWriter.Write((Int32)recordSize);
+                    recordWriter.Write(recordSize);
 
                     // The whole record is built in memory first and written at the end of the file
                     // in one call.

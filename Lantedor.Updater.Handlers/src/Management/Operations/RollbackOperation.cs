@@ -48,7 +48,7 @@ namespace Lantedor.Updater.Handlers.Management.Operations
         {
             if (!this.IsTransactionPending)
             {
-                Logger.Instance.WriteWarning(TraceSourceType.UpdaterManager, string.Format("[{0} {1}] Message {2} received but no transaction has been initiated.", this.m_remoteUpdaterService.Host.Type.ToString(), this.m_remoteUpdaterService.Host.Name, ((object)message).GetType().Name));
+                Logger.Instance.WriteWarning(TraceSourceType.UpdaterManager, string.Format("[{0} {1}] Message {2} received but no transaction has been initiated.", this.m_remoteUpdaterService.Host.Type.ToString(), this.m_remoteUpdaterService.Host.Name, message.GetType().Name));
                 return false;
             }
 
