@@ -113,8 +113,7 @@ namespace Lantedor.LicensePlateManagement.Logger
             using (StringReader stringReader = new StringReader(xml))
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(SyslogConfiguration));
-                SyslogConfiguration result = serializer.Deserialize(stringReader) as SyslogConfiguration;
-                return result;
+                return serializer.Deserialize(stringReader) as SyslogConfiguration;
             }
         }
 

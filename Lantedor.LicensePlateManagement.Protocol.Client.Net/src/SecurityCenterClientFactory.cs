@@ -31,8 +31,7 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net
 
             InitializeLogger(loggerFactory);
             var lpmClientFactory = new LpmProtocolClients(configuration, clientCertificate);
-            var lpmClient =  new SecurityCenterClient(lpmClientFactory, configuration);
-            return lpmClient;
+            return new SecurityCenterClient(lpmClientFactory, configuration);
         }
 
         /// <summary>

@@ -16,8 +16,7 @@ namespace Lantedor.LicensePlateManagement.Protocol.Client.Net.Versioning
         public int Match(Controller clientController, int clientControllerVersion, List<ControllerVersion> serverCapabilities)
         {
             var serverVersion = GetControllerCapability(serverCapabilities, clientController);
-            var clientVersionToReturn = clientControllerVersion > serverVersion ? serverVersion : clientControllerVersion;
-            return clientVersionToReturn;
+            return clientControllerVersion > serverVersion ? serverVersion : clientControllerVersion;
         }
 
         private int GetControllerCapability(List<ControllerVersion> controllerCapabilities, Controller controller)

@@ -228,8 +228,7 @@ namespace Lantedor.Updater.Handlers.Diagnostics
                 }
             }
 
-            var result = new Result { ResultState = Result.State.Success };
-            return result;
+            return new Result { ResultState = Result.State.Success };
         }
 
         /// <summary>

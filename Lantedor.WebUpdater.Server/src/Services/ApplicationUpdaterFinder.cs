@@ -157,8 +157,7 @@ namespace Lantedor.WebUpdater.Services
             if (File.Exists(versionFilePath))
             {
                 string version = File.ReadAllText(versionFilePath);
-                var formattedVersion = version.Replace(Environment.NewLine, string.Empty);
-                return formattedVersion;
+                return version.Replace(Environment.NewLine, string.Empty);
             }
             return string.Empty;
         }

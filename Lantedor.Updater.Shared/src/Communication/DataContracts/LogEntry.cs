@@ -112,8 +112,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
         public byte[] Serialize()
         {
             var jsonString = JsonConvert.SerializeObject(this);
-            var result = Encoding.UTF8.GetBytes(jsonString);
-            return result;
+            return Encoding.UTF8.GetBytes(jsonString);
         }
 
         /// <summary>
@@ -123,8 +122,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
         public static LogEntry Unserialize(byte[] data)
         {
             var jsonString = Encoding.UTF8.GetString(data);
-            var result = JsonConvert.DeserializeObject<LogEntry>(jsonString);
-            return result;
+            return JsonConvert.DeserializeObject<LogEntry>(jsonString);
         }
     }
 }
