@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.ServiceModel;
 using System.ServiceProcess;
+using Lantedor.Updater.Shared.Communication;
 using Lantedor.Updater.Shared.Communication.DataContracts;
 using Lantedor.Updater.Shared.Configuration;
 using Lantedor.Updater.Shared.Diagnostics;
@@ -62,7 +63,7 @@ namespace Lantedor.Updater
 
         #region Constructors
 
-        public UpdaterService() : this(8666)
+        public UpdaterService() : this(UpdaterServiceClient.UpdaterServicePort)
         {
             
         }

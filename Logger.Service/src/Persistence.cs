@@ -631,8 +631,7 @@ namespace Lantedor.LicensePlateManagement.Logger
         /// </summary>
         private static void AdjustFileLength(BinaryReader reader)
         {
-            // Same layout as 1 + 4 + 1 + SourceSegmentSize; the literal has to stay equal to it.
-            const int headerLength = 1 + 4 + 1 + 32768;
+            const int headerLength = 1 + 4 + 1 + SourceSegmentSize;
             int count = 0;
             long pos = -1;
             try
