@@ -1,5 +1,5 @@
 /*
- * The logger client interface (Sharp.Logger.Client, the namespace the HAL helpers and 021 import): what the
+ * The logger client interface (Sharp.Logger.Client, the namespace the HAL helpers and DualH264Streamer import): what the
  * HAL service's Log hands its entries to.
  */
 using System;

@@ -16,7 +16,7 @@
  *       Sharp's plate reader ("ROLLBACK <n>"), as its user would.
  *   mobilesharp  the plate reader of a mobile Sharp (it is paired with a Patroller).
  *   sharpos  the plate reader of a fixed Sharp as it greets once paired with its security center
- *       (058 UpdateAdapter): the Sharp's SharpOS application, installed in that folder.
+ *       (the Extensions project's UpdateAdapter): the Sharp's SharpOS application, installed in that folder.
  */
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,7 @@ namespace Lantedor.LicensePlateManagement.OwinMiddlewares.Extensions
     public static class AppBuilderExtensions
     {
         /// <summary>
-        /// When the host's first (primary) address is https, as in 053's WebAppConfig once the web app
+        /// When the host's first (primary) address is https, as in Sharp.Api.Portal's WebAppConfig once the web app
         /// is secured, a request that arrives over http is redirected (307, method kept) to the same
         /// path and query on that address; an unsecured host (http first) answers over http.
         /// </summary>
