@@ -49,7 +49,7 @@ using Microsoft.AspNet.SignalR.Infrastructure;
 
 namespace Lantedor.LicensePlateManagement.PlateReader
 {
-    // 026's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
+    // Lantedor's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
     using Network = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking.Network;
 
     /// <summary>

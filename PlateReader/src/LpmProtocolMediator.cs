@@ -7,7 +7,7 @@ using Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface
 namespace Lantedor.LicensePlateManagement.PlateReader
 {
     /// <summary>
-    /// Joins the plate reader manager and the LPM protocol manager (053) without either knowing the
+    /// Joins the plate reader manager and the LPM protocol manager (Sharp.Api.Portal) without either knowing the
     /// other: the manager's best plates, LPM connect/disconnect, forced time synchronization and
     /// certificate thumbprint changes are raised again here, and the protocol manager's requests
     /// (disable the extensions, switch time synchronization, trigger a read) go to the manager.

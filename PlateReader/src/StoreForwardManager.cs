@@ -11,8 +11,9 @@ namespace Lantedor.LicensePlateManagement.PlateReader
 {
     /// <summary>
     /// Store and forward of reads that could not be sent: each read is kept as a Plate row of the
-    /// plates repository (066, SQLite), its images as their (compressed) bytes and its custom fields
-    /// as plate analytics, and comes back as a storage license plate marked FromStoreForward.
+    /// plates repository (Sharp.Infrastructure.Persistence, SQLite), its images as their (compressed) bytes
+    /// and its custom fields as plate analytics, and comes back as a storage license plate marked
+    /// FromStoreForward.
     /// </summary>
     public class StoreForwardManager : IStoreForwardManager
     {

@@ -21,7 +21,7 @@ using Lantedor.LicensePlateManagement.Logger;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.UploadToCloud
 {
-    // 026's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
+    // Lantedor's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
     using Network = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking.Network;
 
     // Class declaration for Plate Reader extension

@@ -86,7 +86,8 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebService.Hosting
             ConfigureFilters(configuration.Filters);
             configuration.MapHttpAttributeRoutes();
 
-            // OData query options of the [EnableQuery] routes (Integration's reads), as 050's host set them.
+            // OData query options of the [EnableQuery] routes (Integration's reads), as PlateReader.WebHostCore's
+            // host set them.
             configuration.EnableDependencyInjection();
             configuration.Count().Filter().OrderBy().Expand().Select().MaxTop(250);
 

@@ -7,7 +7,7 @@ using Sharp.Hal.Emulator;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.HardwareServices
 {
-    // 026's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
+    // Lantedor's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
     using Network = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking.Network;
 
     internal class NetworkSettingsManager : INetworkSettingsManager

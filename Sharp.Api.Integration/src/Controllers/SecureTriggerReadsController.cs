@@ -13,7 +13,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
     {
         private readonly IPlateReader m_plateReader;
 
-        // The plate reader the manager initialized (071 resolves IPlateReader anew in each lifetime scope).
+        // The plate reader the manager initialized (PlateReader resolves IPlateReader anew in each lifetime scope).
         public SecureTriggerReadsController(IPlateReaderManager plateReaderManager)
         {
             m_plateReader = plateReaderManager.PlateReader;

@@ -27,7 +27,7 @@ namespace Lantedor.LicensePlateManagement.PlateReader.WebHostCore.Areas.V1.Contr
             }
         }
 
-        // The plate reader the manager initialized (071 resolves IPlateReader anew in each lifetime scope,
+        // The plate reader the manager initialized (PlateReader resolves IPlateReader anew in each lifetime scope,
         // so a request's own scope would give one without cameras).
         public TriggerReadsController(IPlateReaderManager plateReaderManager, IFileSystem fileSystem)
         {

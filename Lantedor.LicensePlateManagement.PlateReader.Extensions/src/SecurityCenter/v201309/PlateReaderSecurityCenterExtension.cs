@@ -28,7 +28,7 @@ using ExternalSystemConnection = System.Collections.Generic.KeyValuePair<string,
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.v201309
 {
-    // 026's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
+    // Lantedor's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
     using Network = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking.Network;
 
     /// <summary>

@@ -34,7 +34,7 @@ using Log = Lantedor.LicensePlateManagement.Logger.Log;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.v201309.WcfService
 {
-    // 026's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
+    // Lantedor's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
     using Network = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking.Network;
 
     /// <summary>

@@ -19,7 +19,7 @@ using Timer=System.Timers.Timer;
 
 namespace Lantedor.LicensePlateManagement.PlateReader.Extensions.SecurityCenter.v201309.WcfService
 {
-    // 026's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
+    // Lantedor's namespace Lantedor.Network hides a Network class imported at file level: name the class here.
     using Network = Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Networking.Network;
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single,

@@ -2,7 +2,7 @@
  * Reuses byte arrays of a given size for image copies. GetBytesArray returns the one shared array of
  * that size (its content is only valid until the next call for the same size); GetBytesArrayExclusive
  * hands out an array no one else gets until it is given back with Redeem. The Security Center and
- * patroller extensions (058) copy camera images into them.
+ * patroller extensions (PlateReader.Extensions) copy camera images into them.
  */
 using System.Collections.Generic;
 

@@ -1,7 +1,7 @@
 /*
  * Counts the users of an object shared between threads (StartUse/EndUse) and runs its final action,
  * once, when the last user is done. ReferenceCounterUsage holds one use for a using block. The
- * Security Center extension (058) releases the pooled image buffers of a read this way.
+ * Security Center extension (PlateReader.Extensions) releases the pooled image buffers of a read this way.
  */
 using System;
 using System.Threading;

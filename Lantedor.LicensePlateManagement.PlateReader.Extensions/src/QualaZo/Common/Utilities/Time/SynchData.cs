@@ -1,5 +1,5 @@
 /*
- * One SNTP-style sample taken by the patroller SNTP client (058): when the request left, the server's
+ * One SNTP-style sample taken by the patroller SNTP client (PlateReader.Extensions): when the request left, the server's
  * time, and when the answer came back. The sample with the shortest round trip is the smallest, and
  * its offset (server time less the local time at half the round trip) is the one trusted.
  */

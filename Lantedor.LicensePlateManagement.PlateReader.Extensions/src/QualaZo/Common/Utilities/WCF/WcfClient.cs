@@ -1,7 +1,7 @@
 /*
  * A client of one WCF service of contract T at a URL (HTTP, basic binding): Initialize opens a channel
  * to the URL, ServiceInterface calls it, TerminateExistingConnection closes it. A faulted channel
- * counts as disconnected. The patroller SNTP client (058) derives from it.
+ * counts as disconnected. The patroller SNTP client (PlateReader.Extensions) derives from it.
  */
 using System;
 using System.ServiceModel;

@@ -3,7 +3,7 @@
  * handler given to the constructor. Items added with first priority go to the head of the queue. With
  * UseKeepAlive, a KeepAliveObject is handed to the handler whenever the queue has stayed empty for
  * KeepAlivePeriod milliseconds. QueueEmpty is raised each time the handler has emptied the queue.
- * The Security Center client (058) sends its outbound LpmService calls through it.
+ * The Security Center client (PlateReader.Extensions) sends its outbound LpmService calls through it.
  */
 using System;
 using System.Collections.Generic;

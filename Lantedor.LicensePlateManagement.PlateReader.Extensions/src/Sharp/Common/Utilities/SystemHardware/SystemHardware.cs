@@ -1,7 +1,7 @@
 /*
  * Facts about the machine's hardware. GetMotherboardSerialNumber asks WMI (Win32_BaseBoard); where WMI
  * does not answer (Mono; the service-manager stand-in answers only service queries), it reads the board serial the Linux kernel publishes. Empty when neither answers.
- * The patroller extension (058) reports it as the unit's serial number.
+ * The patroller extension (PlateReader.Extensions) reports it as the unit's serial number.
  */
 using System;
 using System.IO;

@@ -264,7 +264,7 @@ namespace QualaZo.Common.Objects.PlateReader.Interface
         ContextLpr,
         // A camera facing the other way: an LPR camera associated with it takes it as its context camera.
         Reverse,
-        // A camera reported only as connected (071's Discovery).
+        // A camera reported only as connected (PlateReader's Discovery).
         Connectivity,
         // A camera whose purpose is not known (announced as an LPR camera to a security center).
         Undefined

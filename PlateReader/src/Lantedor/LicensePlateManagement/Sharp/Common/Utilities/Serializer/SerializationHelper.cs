@@ -7,7 +7,7 @@ namespace Lantedor.LicensePlateManagement.Sharp.Common.Utilities.Serializer
 {
     /// <summary>
     /// XML (de)serialization of any serializable type, arrays included (the regions of interest
-    /// file): the compact form is 026's XmlHelpers one, without declaration.
+    /// file): the compact form is Lantedor's XmlHelpers one, without declaration.
     /// </summary>
     public static class SerializationHelper
     {

@@ -4,7 +4,8 @@ using QualaZo.LPR.Interface;
 namespace Lantedor.LicensePlateManagement.Sharp.Common.Objects.PlateReader.Interface
 {
     /// <summary>
-    /// The custom fields of a plate kept in a plain dictionary, with the call 002's CustomFieldsDictionary has.
+    /// The custom fields of a plate kept in a plain dictionary, with the call QualaZo.LPR.Interface's
+    /// CustomFieldsDictionary has.
     /// </summary>
     public static class CustomFieldDictionaryExtensions
     {
