@@ -158,50 +158,40 @@ public partial class H264EncoderWrapper : IEncoderWrapper
 		// Profile has no fallback. Any enum value, including one that is not defined, is passed on
 		// unchanged.
 		this.settings.encoderProfile = profile;
-		int result;
 		// Returns the native status code unchanged. Settings are updated before the call, so they
 		// hold the new values even if the configuration fails.
-		int returnCode = Module1.EncoderConfigure(this.pH264SimpleEncoder, this.settings.bitrate, this.settings.keyInterval, this.settings.pFrameInterval, this.settings.frameRateN, this.settings.frameRateD, (int)this.settings.encoderProfile);
-		result = returnCode;
-		return result;
+		return Module1.EncoderConfigure(this.pH264SimpleEncoder, this.settings.bitrate, this.settings.keyInterval, this.settings.pFrameInterval, this.settings.frameRateN, this.settings.frameRateD, (int)this.settings.encoderProfile);
 	}
 
 	public virtual unsafe int DeConfigureEncoder()
 	{
-		int result;
-		int returnCode = Module1.EncoderDeConfigure(this.pH264SimpleEncoder);
-		result = returnCode;
-		return result;
+		return Module1.EncoderDeConfigure(this.pH264SimpleEncoder);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	public virtual unsafe bool StartEncoder()
 	{
-		bool result = Module1.EncoderStart(this.pH264SimpleEncoder);
-		return result;
+		return Module1.EncoderStart(this.pH264SimpleEncoder);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	public virtual unsafe bool StopEncoder()
 	{
-		bool result = Module1.EncoderStop(this.pH264SimpleEncoder);
-		return result;
+		return Module1.EncoderStop(this.pH264SimpleEncoder);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	public virtual unsafe bool ResetCounters()
 	{
-		bool result = Module1.EncoderResetCounters(this.pH264SimpleEncoder);
-		return result;
+		return Module1.EncoderResetCounters(this.pH264SimpleEncoder);
 	}
 
 	[SpecialName]
 	protected virtual void raise_NewImageHandler(nint value0, int value1, ulong value2)
 	{
-		EncoderWrapperNewImageDelegate handler = null;
 		// A local copy is taken so that a concurrent remove cannot null the field between the
 		// check and the invoke.
-		handler = newImageEvent;
+		EncoderWrapperNewImageDelegate handler = newImageEvent;
 		if (handler != null)
 		{
 			handler(value0, value1, value2);
@@ -210,7 +200,6 @@ public partial class H264EncoderWrapper : IEncoderWrapper
 
 	protected void OnNewImage(nint framePtr, int allocatedSize, ulong indexStamp)
 	{
-		nint frame = framePtr;
-		this.raise_NewImageHandler(frame, allocatedSize, indexStamp);
+		this.raise_NewImageHandler(framePtr, allocatedSize, indexStamp);
 	}
 }
