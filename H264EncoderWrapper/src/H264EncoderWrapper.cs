@@ -187,14 +187,14 @@ public partial class H264EncoderWrapper : IEncoderWrapper
 	}
 
 	[SpecialName]
-	protected virtual void raise_NewImageHandler(nint value0, int value1, ulong value2)
+	protected virtual void raise_NewImageHandler(nint framePtr, int allocatedSize, ulong indexStamp)
 	{
 		// A local copy is taken so that a concurrent remove cannot null the field between the
 		// check and the invoke.
 		EncoderWrapperNewImageDelegate handler = newImageEvent;
 		if (handler != null)
 		{
-			handler(value0, value1, value2);
+			handler(framePtr, allocatedSize, indexStamp);
 		}
 	}
 

@@ -307,8 +307,8 @@ namespace Lantedor.Sharp.Hal {
                 m_clientPipeWriter.WriteLine("GetIlluminatorConsecutivePulsesSumDurationsMax()");
                 string reply = m_clientPipeReader.ReadLine();
                 ValidateLine(reply);
-                double bState = Double.Parse(reply, NumberStyles.Float, CultureInfo.InvariantCulture);
-                return bState;
+                double sumDurationsMax = Double.Parse(reply, NumberStyles.Float, CultureInfo.InvariantCulture);
+                return sumDurationsMax;
             }
             finally {
                 Monitor.Exit(m_clientLock);
@@ -324,8 +324,8 @@ namespace Lantedor.Sharp.Hal {
                 m_clientPipeWriter.WriteLine("GetIlluminatorPulseDurationMax()");
                 string reply = m_clientPipeReader.ReadLine();
                 ValidateLine(reply);
-                double bState = Double.Parse(reply, NumberStyles.Float, CultureInfo.InvariantCulture);
-                return bState;
+                double pulseDurationMax = Double.Parse(reply, NumberStyles.Float, CultureInfo.InvariantCulture);
+                return pulseDurationMax;
             }
             finally {
                 Monitor.Exit(m_clientLock);

@@ -314,7 +314,7 @@ namespace Lantedor.UnitSimulator.Entity
         {
             string newRoot = null;
             string newChild;
-            int newuint = 0;
+            int streamNumber = 0;
 
             int posOfFirstPoint = param.IndexOf('.');
             if (posOfFirstPoint >= 0)
@@ -330,7 +330,7 @@ namespace Lantedor.UnitSimulator.Entity
             if (newChild != null && char.IsDigit(newChild[0]))
             {
                 posOfFirstPoint = newChild.IndexOf('.');
-                newuint = Convert.ToInt32(newChild.Substring(0, posOfFirstPoint));
+                streamNumber = Convert.ToInt32(newChild.Substring(0, posOfFirstPoint));
                 newChild = newChild.Substring(posOfFirstPoint + 1,
                             newChild.Length - (posOfFirstPoint + 1));
             }
@@ -338,7 +338,7 @@ namespace Lantedor.UnitSimulator.Entity
 
             if (newChild == FrameRate)
             {
-                string uri = GetUri(newRoot, (int)newuint);
+                string uri = GetUri(newRoot, (int)streamNumber);
 
                 IMediaSource t;
                 if (m_sourceMap.TryGetValue(uri, out t))
