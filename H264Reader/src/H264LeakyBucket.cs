@@ -470,7 +470,7 @@ namespace H264Reader
             {
                 foreach (var pkt in frame.RtpPackets)
                 {
-                    pkt.Sequence = (ushort)(m_rtpSequenceNumber);
+                    pkt.Sequence = m_rtpSequenceNumber;
                     payloadSize += pkt.PayloadSize;
                     m_rtpSequenceNumber++;
                     packets++;

@@ -242,7 +242,7 @@ namespace Lantedor.Sharp.Firmware.Helpers
                 return -1;
             }
 
-            return (int)NativeMethods.ErrorSuccess;
+            return NativeMethods.ErrorSuccess;
         }
 
         // Finds the folder in s_DevConDirs that contains devcon.exe

@@ -851,7 +851,7 @@ namespace Lantedor.UnitSimulator.Entity
                 m_memoryBufferPool = new MemoryBufferPool("G64MediaSource");
 
                 // Must always be 'memory buffered' due to VoID operator behavior
-                m_g64File = (IG64ArchiveReader)ArchiveFile.OpenG64Archive(m_filePath, m_memoryBufferPool);
+                m_g64File = ArchiveFile.OpenG64Archive(m_filePath, m_memoryBufferPool);
 
                 // Leaves Current on the first keyframe so StartPlayback has a frame to time
                 // against even when no seek follows.

@@ -205,12 +205,12 @@ namespace Lantedor.UnitSimulator.Entity
 
                 if (timeBeforeNextFrame != 0)
                 {
-                    m_smoothSender.Send(GetFrame(m_currentFrameNumber).RtpPackets as IList<RtpPacket>, TimeSpan.FromMilliseconds(timeBeforeNextFrame),
+                    m_smoothSender.Send(GetFrame(m_currentFrameNumber).RtpPackets, TimeSpan.FromMilliseconds(timeBeforeNextFrame),
                       m_rtpTimestamp);
                     return;
                 }
 
-                m_smoothSender.Send(GetFrame(m_currentFrameNumber).RtpPackets as IList<RtpPacket>, m_rtpTimestamp);
+                m_smoothSender.Send(GetFrame(m_currentFrameNumber).RtpPackets, m_rtpTimestamp);
             }
         }
 

@@ -234,7 +234,7 @@ namespace Lantedor.UnitSimulator.Entity
 					// Check IPHeaders Selected
 					var packetHeader = currentPacket.NetworkPacketHeaders;
 					bool istIpHeader = true;
-					if ((IpHeader.IpProtocol)packetHeader.Protocol == IpHeader.IpProtocol.Unknown)
+					if (packetHeader.Protocol == IpHeader.IpProtocol.Unknown)
 					{
 						istIpHeader = false;
 					}
@@ -245,7 +245,7 @@ namespace Lantedor.UnitSimulator.Entity
 						 packetHeader.Source.Equals(m_ipConversation.Source) &&
 						 packetHeader.Destination.Equals(m_ipConversation.Destination) &&
 						 currentPacket.NetworkPacketDataSize > 0 &&
-						 (IpHeader.IpProtocol)packetHeader.Protocol == IpHeader.IpProtocol.UDP)
+						 packetHeader.Protocol == IpHeader.IpProtocol.UDP)
 					{
 						SendPacket(currentPacket);
 					}

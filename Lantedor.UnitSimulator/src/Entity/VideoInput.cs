@@ -338,7 +338,7 @@ namespace Lantedor.UnitSimulator.Entity
 
             if (newChild == FrameRate)
             {
-                string uri = GetUri(newRoot, (int)streamNumber);
+                string uri = GetUri(newRoot, streamNumber);
 
                 IMediaSource t;
                 if (m_sourceMap.TryGetValue(uri, out t))
@@ -428,7 +428,7 @@ namespace Lantedor.UnitSimulator.Entity
         private bool IsRtspSupportedByVideoInput(int entityNbr, string codec)
         {
             bool ret = false;
-            string[] conTypesVec = (string[])m_unit.XMLConfig.GetConnectionTypeList(entityNbr, codec);
+            string[] conTypesVec = m_unit.XMLConfig.GetConnectionTypeList(entityNbr, codec);
             foreach (string t in conTypesVec)
             {
                 if (t == UNICAST_UDP || t == MULTICAST_UDP || t == RTSP_TCP || t == RTSP_HTTP)
@@ -457,13 +457,13 @@ namespace Lantedor.UnitSimulator.Entity
             foreach (var codec in codecs)
             {
 
-                uint streamCount = (uint)m_unit.XMLConfig.GetStreamCount(EntityNbr, codec);
+                uint streamCount = m_unit.XMLConfig.GetStreamCount(EntityNbr, codec);
                 string filepath = m_unit.XMLConfig.GetVideoFile(codec);
                 if (IsRtspSupportedByVideoInput(EntityNbr, codec) && filepath.Length > 0)
                 {
                     for (uint streamNumber = 1; streamNumber <= streamCount; ++streamNumber)
                     {
-                        ushort rtspPort = (ushort)this.m_unit.XMLConfig.GetStreamRtspPort(EntityNbr, codec, streamNumber);
+                        ushort rtspPort = this.m_unit.XMLConfig.GetStreamRtspPort(EntityNbr, codec, streamNumber);
                         bool rtspOverHttpSupport = IsRtspOverHttpSupportedByVideoInput(EntityNbr, codec);
 
                         string uri = GetUri(codec, (int)streamNumber);
