@@ -545,8 +545,8 @@ namespace EvoInterfaceControl
         public void Init()
         {
             // check camera is available
-            uint gpioData = m_gpioAccess.Read(0);
-            if ((gpioData & 0x40000) == 0x00000000) // if Color processor disabled, it means not use Color sensor
+            uint gpioData = m_gpioAccess.Read(GpioAccess.GPIO0);
+            if ((gpioData & GpioAccess.GPIO0_LOGIISP_COLOR_EN) == 0x00000000) // if Color processor disabled, it means not use Color sensor
             {
                 throw new Exception("GpioAccess.GPIO0_LOGIISP_COLOR_EN must be enabled to access Logiisp Color");
             }
@@ -673,7 +673,7 @@ namespace EvoInterfaceControl
 
         private uint Read(uint address)
         {
-            uint result = m_fpgaMemoryAccess.ReadAddress(0x30000, address);
+            uint result = m_fpgaMemoryAccess.ReadAddress(FpgaMemoryAccess.COLOR_PROCESSOR_CONTROLLER_BASE, address);
             return result;
         }
 
@@ -793,7 +793,7 @@ namespace EvoInterfaceControl
 
         private void Write(uint address, uint value)
         {
-            m_fpgaMemoryAccess.WriteAddress(0x30000, address, value);
+            m_fpgaMemoryAccess.WriteAddress(FpgaMemoryAccess.COLOR_PROCESSOR_CONTROLLER_BASE, address, value);
         }
 
         private void SetFpgaGammaStart(double desiredGamma, bool synchronous)

@@ -75,7 +75,7 @@ namespace EvoInterfaceControl
         {
             m_gpioAccess = gpioAccess;
             m_timebaseController = timebaseController;
-            m_controller = new AptinaController(fpgaMemoryAccess, gpioAccess, i2CControllerBaseAddress: 327680U, aptinaReceiverBaseAddress: 393216U, gpioSensorResetPin: 16777216U, gpioEnablePin: 2097152U);
+            m_controller = new AptinaController(fpgaMemoryAccess, gpioAccess, i2CControllerBaseAddress: FpgaMemoryAccess.CTX_I2C_BASE, aptinaReceiverBaseAddress: FpgaMemoryAccess.CTX_APTINA_RX_BASE, gpioSensorResetPin: 16777216U, gpioEnablePin: 2097152U);
             m_fixedPatternNoiseRemoverFpgaController = new FixedPatternNoiseRemoverFpgaController(fpgaMemoryAccess, new Size(Width, Height));
             m_colorProcessorController = new ColorProcessorController(fpgaMemoryAccess, gpioAccess, m_fixedPatternNoiseRemoverFpgaController, colorAdaptationMatrices);
             m_vdmaController = new ContextVdmaController(fpgaMemoryAccess, new VdmaController.ImageSize
@@ -85,7 +85,7 @@ namespace EvoInterfaceControl
                 Hsize = (uint)m_controller.Width,
                 Vsize = (uint)m_controller.Height
             });
-            m_bypassFpgaController = new ContextPipelineBypassFpgaController(new FpgaMemoryZoneAccess(fpgaMemoryAccess, 589824U));
+            m_bypassFpgaController = new ContextPipelineBypassFpgaController(new FpgaMemoryZoneAccess(fpgaMemoryAccess, FpgaMemoryAccess.COLOR_SPLITTER_BYPASS_BASE));
             m_pixels = new byte[GrabbedPixelsLengthBytes];
             m_rawMetaData = new byte[RawMetadataLengthBytes];
             m_controller.CmosVersionFound += delegate (string s)
@@ -151,13 +151,13 @@ namespace EvoInterfaceControl
             {
                 throw new Exception("ContextCameraChannel: Start before PowerOn");
             }
-            m_gpioAccess.Modify(0U, 0U, 393216U);
+            m_gpioAccess.Modify(GpioAccess.GPIO0, 0U, 393216U);
             m_controller.Init(0, 0, fps);
             m_controller.LvdsTuning();
             m_controller.StreamingControl(false);
             SleepUtilities.Sleep(66);
             m_vdmaController.InitStart(m_bypassFpgaController);
-            m_gpioAccess.Modify(0U, 393216U, 0U);
+            m_gpioAccess.Modify(GpioAccess.GPIO0, 393216U, 0U);
             m_colorProcessorController.Init();
             m_controller.StreamingControl(true);
         }

@@ -64,12 +64,12 @@ namespace EvoInterfaceControl
 
         private void AssertNoIllegalUnsequencedAccess(uint baseAddress)
         {
-            if (m_i2CSequencerAccessStartedLpr && baseAddress == 0x80000)
+            if (m_i2CSequencerAccessStartedLpr && baseAddress == FpgaMemoryAccess.LPR_I2C_BASE)
             {
                 LogError("LPR");
             }
 
-            if (m_i2CSequencerAccessStartedCtx && baseAddress == 0x50000)
+            if (m_i2CSequencerAccessStartedCtx && baseAddress == FpgaMemoryAccess.CTX_I2C_BASE)
             {
                 LogError("Context");
             }

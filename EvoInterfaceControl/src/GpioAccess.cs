@@ -34,7 +34,7 @@ namespace EvoInterfaceControl
 
         public GpioAccess(IFpgaMemoryAccess fpgaMemoryAccess)
         {
-            m_fpgaMemoryAccess = new FpgaMemoryZoneAccess(fpgaMemoryAccess, GPIO0_LOGIISP_COLOR_EN);
+            m_fpgaMemoryAccess = new FpgaMemoryZoneAccess(fpgaMemoryAccess, FpgaMemoryAccess.GPIO0_BASE);
         }
 
         /// <summary>

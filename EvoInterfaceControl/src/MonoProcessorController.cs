@@ -220,7 +220,7 @@ namespace EvoInterfaceControl
 
         private uint Read(uint address)
         {
-            return m_fpgaMemoryAccess.ReadAddress(baseAddress: 0x150000, address);
+            return m_fpgaMemoryAccess.ReadAddress(baseAddress: FpgaMemoryAccess.MONO_PROCESSOR_CONTROLLER_BASE, address);
         }
 
         private static uint RoffsetTooUint32(double value)
@@ -236,7 +236,7 @@ namespace EvoInterfaceControl
 
         private void Write(uint address, uint value)
         {
-            m_fpgaMemoryAccess.WriteAddress(baseAddress: 0x150000, address, value);
+            m_fpgaMemoryAccess.WriteAddress(baseAddress: FpgaMemoryAccess.MONO_PROCESSOR_CONTROLLER_BASE, address, value);
         }
 
         public class MonoPipelineParameters

@@ -147,34 +147,34 @@ namespace EvoInterfaceControl
 
                 if ( s_hasContextCamera )
                 {
-                    m_gpioAccess.Modify( 0x00000000, GpioAccess.GPIO0_S1_PWR_EN[0], 0 );   // Enable 3.3V to S1.
+                    m_gpioAccess.Modify( GpioAccess.GPIO0, GpioAccess.GPIO0_S1_PWR_EN[0], 0 );   // Enable 3.3V to S1.
                     SleepUtilities.Sleep( 10 );
-                    m_gpioAccess.Modify( 0x00000000, GpioAccess.GPIO0_S1_PWR_EN[1] | GpioAccess.GPIO0_S2_PWR_EN[0], 0 ); // Enable 1.8V to S1 and enable 3.3V to S2.
+                    m_gpioAccess.Modify( GpioAccess.GPIO0, GpioAccess.GPIO0_S1_PWR_EN[1] | GpioAccess.GPIO0_S2_PWR_EN[0], 0 ); // Enable 1.8V to S1 and enable 3.3V to S2.
                     // 1.8V on CTX must be pre-charged if the 1.8V is ramping up later than the power up.
                     SleepUtilities.Sleep( 10 );
-                    m_gpioAccess.Modify( 0x00000000, GpioAccess.GPIO0_S2_PWR_EN[1], 0 );                      // Enable 1.8V to S2.
+                    m_gpioAccess.Modify( GpioAccess.GPIO0, GpioAccess.GPIO0_S2_PWR_EN[1], 0 );                      // Enable 1.8V to S2.
                     SleepUtilities.Sleep( 10 );
-                    m_gpioAccess.Modify( 0x00000000, GpioAccess.GPIO0_S1_PWR_EN[2] | GpioAccess.GPIO0_S2_PWR_EN[2], 0 );   // Enable 1.2V to S1 and S2.
+                    m_gpioAccess.Modify( GpioAccess.GPIO0, GpioAccess.GPIO0_S1_PWR_EN[2] | GpioAccess.GPIO0_S2_PWR_EN[2], 0 );   // Enable 1.2V to S1 and S2.
                     SleepUtilities.Sleep( 10 );
                 }
                 else
                 {
                     // Context disabled, just power LPR
-                    m_gpioAccess.Modify( 0x00000000, GpioAccess.GPIO0_S2_PWR_EN[0], 0 );                                              // Enable 3.3V to S2.
+                    m_gpioAccess.Modify( GpioAccess.GPIO0, GpioAccess.GPIO0_S2_PWR_EN[0], 0 );                                              // Enable 3.3V to S2.
                     SleepUtilities.Sleep( 10 );
-                    m_gpioAccess.Modify( 0x00000000, GpioAccess.GPIO0_S2_PWR_EN[1], 0 ); // Enable 1.8V to S2.
+                    m_gpioAccess.Modify( GpioAccess.GPIO0, GpioAccess.GPIO0_S2_PWR_EN[1], 0 ); // Enable 1.8V to S2.
                     SleepUtilities.Sleep( 10 );
-                    m_gpioAccess.Modify( 0x00000000, GpioAccess.GPIO0_S2_PWR_EN[2], 0 );                                              // Enable 1.2V to S2.
+                    m_gpioAccess.Modify( GpioAccess.GPIO0, GpioAccess.GPIO0_S2_PWR_EN[2], 0 );                                              // Enable 1.2V to S2.
                     SleepUtilities.Sleep( 10 );
                 }
-                m_gpioAccess.Modify( 0x00000004, 0x00000000, GpioAccess.GPIO0_TP_18[0] | GpioAccess.GPIO0_TP_18[1] ); // 6Z shutdown trigger
+                m_gpioAccess.Modify( GpioAccess.GPIO0_DIR, 0x00000000, GpioAccess.GPIO0_TP_18[0] | GpioAccess.GPIO0_TP_18[1] ); // 6Z shutdown trigger
 
                 // At this stage, all camera were (hopefully) reset A NEW DRIVER_RESET IS REQUIRED !
                 PowerOn = true;
             }
             else
             {
-                m_gpioAccess.Write( 0x00000000, 0x00300000 );
+                m_gpioAccess.Write( GpioAccess.GPIO0, 0x00300000 );
                 PowerOn = false;
             }
         }
@@ -289,7 +289,7 @@ namespace EvoInterfaceControl
 
         private void Init()
         {
-            m_gpioAccess.Modify( 0, 0, 0x00400000 ); // Power off SFP
+            m_gpioAccess.Modify( GpioAccess.GPIO0, 0, 0x00400000 ); // Power off SFP
 
             // -- Reset all camera syncs
             InfoIsValid = false;

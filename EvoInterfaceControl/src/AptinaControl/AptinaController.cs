@@ -700,7 +700,7 @@ namespace EvoInterfaceControl.AptinaControl
       {
         m_i2CControllerSequencer.Init(400, 62500);
         Sleep(100);
-        m_gpioAccess.Modify(0x00, 0x00, m_gpioEnablePin);
+        m_gpioAccess.Modify(GpioAccess.GPIO0, 0x00, m_gpioEnablePin);
         Sleep(10);
         SensorReset(0); //low (0 = high) 
         Sleep(100);
@@ -847,7 +847,7 @@ namespace EvoInterfaceControl.AptinaControl
 
     private void SensorReset(uint resetStatus)
     {
-      m_gpioAccess.Modify(0x00, (resetStatus == 0)? m_gpioSensorResetPin : 0x00, (resetStatus == 1) ? m_gpioSensorResetPin : 0x00); //bit2 = 0 (low), bit2 = 1 (high)
+      m_gpioAccess.Modify(GpioAccess.GPIO0, (resetStatus == 0)? m_gpioSensorResetPin : 0x00, (resetStatus == 1) ? m_gpioSensorResetPin : 0x00); //bit2 = 0 (low), bit2 = 1 (high)
     }
 
     private static void Sleep(int milliseconds)

@@ -87,7 +87,7 @@ namespace EvoInterfaceControl.LprControl
             m_vdmaController = new LprVdmaController(fpgaMemoryAccess, GetControllerImageSize(m_controller));
 
             if (m_controller.HeaderHeight > 0 || m_controller.FooterHeight > 0)
-                m_splitterController = new SplitterFpgaController(new FpgaMemoryZoneAccess(fpgaMemoryAccess, 0x13_0000));
+                m_splitterController = new SplitterFpgaController(new FpgaMemoryZoneAccess(fpgaMemoryAccess, FpgaMemoryAccess.MONO_SPLITTER_BASE));
 
             m_lens = new LensControllerWrapper(
                 lensController,
@@ -238,7 +238,7 @@ namespace EvoInterfaceControl.LprControl
             if (!m_powerOn)
                 throw new Exception("LprCameraChannel: Init before PowerOn");
 
-            m_gpioAccess.Modify(0x0, 0x0, 0x40); // GPIO 22 : LCDD_C6  output, signals that we're resetting.
+            m_gpioAccess.Modify(GpioAccess.GPIO0, 0x0, 0x40); // GPIO 22 : LCDD_C6  output, signals that we're resetting.
 
             m_controller.Initialize(FrameRate);
             m_controller.LvdsTuning();
@@ -248,7 +248,7 @@ namespace EvoInterfaceControl.LprControl
 
             m_vdmaController.InitStart(m_splitterController);
 
-            m_gpioAccess.Modify(0x0, 0x800040, 0);
+            m_gpioAccess.Modify(GpioAccess.GPIO0, 0x800040, 0);
 
             MonoProcessorController.MonoPipelineParameters pars = new MonoProcessorController.MonoPipelineParameters
             {
