@@ -30,7 +30,7 @@ namespace Lantedor.UnitSimulator.Entity
             eventXml.SetAttributeNode(entityNbrAttribute);
 
             XmlAttribute stateAttribute = doc.CreateAttribute("State");
-            stateAttribute.Value = ((int)State == 0) ? "present" : "lost";
+            stateAttribute.Value = (State == VideoSignalStates.PRESENT) ? "present" : "lost";
             eventXml.SetAttributeNode(stateAttribute);
 
             return eventXml;
