@@ -1,8 +1,8 @@
 /*
  * Stand-in for the unit's kernel drivers \\.\Cmu and \\.\FpgaFlash and the boards behind them,
- * reached from 020 DriverHelper through the dllmap in DriverHelper.dll.config (kernel32.dll ->
+ * reached from DriverHelper through the dllmap in DriverHelper.dll.config (kernel32.dll ->
  * libDeviceDrivers.so on Mono). It exports the kernel32 calls DriverHelper imports (CreateFile,
- * CloseHandle, DeviceIoControl, ReadFile, WriteFile) and answers the IOCTLs 018, 024 and 065 send:
+ * CloseHandle, DeviceIoControl, ReadFile, WriteFile) and answers the IOCTLs CmuInterfaceControl, FpgaFlashInterface and the HAL service send:
  *  - \\.\Cmu: the CMU and PMU microcontrollers. Messages ('e' 'v', class, type, length16, payload,
  *    Fletcher checksum) are checked (sync, length, checksum) and answered as the MCU firmware
  *    would: a Set stores its payload and is ACKed, a Get returns the stored state, an unknown

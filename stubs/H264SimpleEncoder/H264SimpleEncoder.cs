@@ -1,10 +1,10 @@
 /*
- * Stand-in for H264SimpleEncoder, the native (Intel Media SDK) encoder compiled into 040's mixed-mode
+ * Stand-in for H264SimpleEncoder, the native (Intel Media SDK) encoder compiled into H264EncoderWrapper's mixed-mode
  * assembly, which Mono cannot load. It supplies the Module1 entry points H264EncoderWrapper calls
  * (EncoderConstruct ... EncoderGetStatus, new/delete, DestroyEncoder) and hands the encoding on to
  * Debian's ffmpeg with libx264 (apt-get install ffmpeg): raw NV12 (or luma-only) pictures go to
  * ffmpeg's stdin, the H.264 Annex-B stream comes back on stdout and is cut into pictures at the
- * access unit delimiters. Compiled into 040's assembly (H264EncoderWrapper.csproj).
+ * access unit delimiters. Compiled into H264EncoderWrapper's assembly (H264EncoderWrapper.csproj).
  */
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for Quanevik.DriverAdapter, the adapter of the unit's PCIe FPGA kernel driver (BAR
  * registers, I2C controllers, frame sequencer, DMA buffer manager), which can't be had here.
- * Compiled into 022's assembly (Quanevik.csproj). The FPGA is one register file shared by every
+ * Compiled into the Quanevik assembly (Quanevik.csproj). The FPGA is one register file shared by every
  * adapter of the process, with the few parts that answer on their own: the GPIO inputs and
  * version register describing the board, the monitoring registers of a healthy FPGA (status
  * bits, clock counters, exposure delta T, XADC temperature), the two I2C masters with an Aptina AR0134 sensor on

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Camera.Tests
 {
-    // 023 context auto exposure: one step per frame, from the frame's histogram to the next exposure request.
+    // EvoInterfaceControl's context auto exposure: one step per frame, from the frame's histogram to the next exposure request.
     public class AutoExposureTests
     {
         [Fact]

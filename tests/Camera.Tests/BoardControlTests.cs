@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Camera.Tests
 {
-    // 018 board protocol against the CMU/PMU stand-in (stubs/DeviceDrivers) reached through 020's dllmap.
+    // CmuInterfaceControl's board protocol against the CMU/PMU stand-in (stubs/DeviceDrivers) reached through DriverHelper's dllmap.
     public class BoardControlTests
     {
         [Fact]

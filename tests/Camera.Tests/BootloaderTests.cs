@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Camera.Tests
 {
-    // 077 STM32 bootloader over 020's SerialPortStream on the CMU driver, the MCU put in boot mode through 018,
+    // StBoot's STM32 bootloader over DriverHelper's SerialPortStream on the CMU driver, the MCU put in boot mode through CmuInterfaceControl,
     // as the firmware updater drives it; the MCU is the CMU/PMU stand-in (stubs/DeviceDrivers).
     public class BootloaderTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Camera.Tests
 {
-    // 022/023: the camera channels brought up as the plate reader does (CameraChannelFactory, imager Start) on the
+    // Quanevik/EvoInterfaceControl: the camera channels brought up as the plate reader does (CameraChannelFactory, imager Start) on the
     // PCIe FPGA stand-in (registers, I2C sensors, HiSPI receivers, VDMA, DMA rings): an LPR frame grabbed, one
     // context auto exposure step taken on the frames.
     public class CameraChannelTests

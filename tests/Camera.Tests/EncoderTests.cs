@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Camera.Tests
 {
-    // 040 encoder interface as 021/033 drive it; the encoding is done by the ffmpeg/libx264 stand-in.
+    // H264EncoderWrapper's encoder interface as DualH264Streamer and the unit simulator drive it; the encoding is done by the ffmpeg/libx264 stand-in.
     public class EncoderTests
     {
         private const int Width = 64, Height = 48, Frames = 5;

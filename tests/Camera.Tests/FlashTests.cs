@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Camera.Tests
 {
-    // 024 NOR flash against the file-backed flash stand-in (stubs/DeviceDrivers).
+    // FpgaFlashInterface's NOR flash against the file-backed flash stand-in (stubs/DeviceDrivers).
     public class FlashTests
     {
         [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Camera.Tests
 {
-    // 049 reading a capture file made here, over 026's MemoryBufferPool as 033 joins them.
+    // PcapReader reading a capture file made here, over Lantedor's MemoryBufferPool as the unit simulator joins them.
     public class PcapTests
     {
         [Fact]
