@@ -20,7 +20,8 @@ namespace Lantedor.Sharp.Hal.Io
             Normal_mode,
             Camera_startup,
 
-            // Names of the later LED set, used by the HAL service (065), its client (062) and the emulator (063).
+            // Names of the later LED set, used by the HAL service (Sharp.Hal.Server), its client
+            // (Lantedor.Sharp.Hal) and the emulator (Sharp.Hal.Emulator).
             LedOff,
             LiveReady,
             OverTemperatureShutdown,
@@ -49,7 +50,7 @@ namespace Lantedor.Sharp.Hal.Io
             Wavelength940nmLongRange = 24,
             InvalidId = 32,
 
-            // Names of the later illuminator id set (063 emulator, 053 portal); the module ids below
+            // Names of the later illuminator id set (Sharp.Hal.Emulator, Sharp.Api.Portal); the module ids below
             // are not given anywhere in the code and only need to be distinct from the ids above.
             IllumIDInvalid = InvalidId,
             IllumID_NoIllum = NoneInstalled,

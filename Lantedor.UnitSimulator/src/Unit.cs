@@ -2,9 +2,9 @@
  * One simulated unit. Initialize reads the unit's XML configuration, writes the identity of the
  * UnitConfig into it (HTTP port, MAC, host name, address) and creates the entities it describes;
  * Start opens the HTTP server (CGI commands) and the discovery server. Video and audio inputs
- * register their media sources on RTSP ports: one media server (044) per port, created on first
- * use. HandleCommand answers the commands the CGI handlers raise, and events of the entities are
- * written to the event streams that subscribed to them.
+ * register their media sources on RTSP ports: one media server (Lantedor.MediaServer) per port,
+ * created on first use. HandleCommand answers the commands the CGI handlers raise, and events of
+ * the entities are written to the event streams that subscribed to them.
  */
 using System;
 using System.Collections.Generic;
@@ -38,7 +38,7 @@ namespace Lantedor.UnitSimulator
         private bool m_enableOutput = true;
 
         /// <param name="name">The unit's name.</param>
-        /// <param name="isEmbedded">True when the unit only streams for its host program (021): no discovery server.</param>
+        /// <param name="isEmbedded">True when the unit only streams for its host program (DualH264Streamer): no discovery server.</param>
         public Unit(string name, bool isEmbedded)
         {
             Name = name;

@@ -10,7 +10,7 @@ namespace EvoInterfaceControl.ContextControl
         YellowSpot,
         WhiteSpot,
 
-        // The plate reader's (071) names for its LightingType, each on the preset with the nearest light source.
+        // The plate reader's names for its LightingType, each on the preset with the nearest light source.
         Neutral = Sun,
         DlInverse = Cloud,
         HighPressureSodium = YellowSpot,

@@ -10,7 +10,7 @@ namespace Lantedor.Sharp.Hal.BladeRunner
         NAV_uC,
         POE_uC,
         COM_uC,
-        // The I/O board, as the emulator (063) lists it.
+        // The I/O board, as the emulator (Sharp.Hal.Emulator) lists it.
         IoBoard
     }
 
