@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using QualaZo.Tools.Cuistot.Domain.Enumerations;
 using Xunit;
 
 namespace Cuistot.Tests
@@ -107,7 +106,7 @@ namespace Cuistot.Tests
 
             var deleted = await m_host.Client.DeleteAsync($"api/v1/cookbooks/{id}");
             Assert.True(deleted.StatusCode == HttpStatusCode.NoContent, await deleted.Content.ReadAsStringAsync());
-            Assert.Equal((int)PackageStatus.Skipped, (int)(await GetCookbookAsync(id))["packages"][0]["status"]);
+            Assert.Equal(5 /* PackageStatus.Skipped */, (int)(await GetCookbookAsync(id))["packages"][0]["status"]);
         }
     }
 }

@@ -15,7 +15,6 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.IdentityModel.Tokens;
 using QualaZo.Tools.Cuistot.Common.Logging;
-using QualaZo.Tools.Cuistot.Domain.Enumerations;
 using QualaZo.Tools.Cuistot.Infrastructure.Configurations;
 using QualaZo.Tools.Cuistot.Infrastructure.Implementations;
 using WebApiProgram = QualaZo.Tools.Cuistot.Infrastructure.Web.Api.Program;
@@ -176,7 +175,7 @@ namespace Cuistot.Tests
                 var cookbook = JObject.Parse(await Client.GetStringAsync($"api/v1/cookbooks/{id}"));
                 var status = (int)cookbook["packages"][0]["status"];
                 // Skipped, Succeeded, Failed, FailedPull
-                if (status >= (int)PackageStatus.Skipped || (finished != null && finished()) || i == 120)
+                if (status >= 5 || (finished != null && finished()) || i == 120)
                 {
                     return (JObject)cookbook["packages"][0];
                 }

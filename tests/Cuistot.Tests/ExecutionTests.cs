@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using QualaZo.Tools.Cuistot.Domain.Enumerations;
 using Xunit;
 
 namespace Cuistot.Tests
@@ -48,7 +47,7 @@ DeleteDirectory ""delete the folder"" Path: ""{dir}-moved"" Recursive: ""true""
 ";
             var package = await m_host.CookAsync("families", recipe);
 
-            Assert.True((int)PackageStatus.Succeeded == (int)package["status"], package.ToString());
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
             Assert.Equal("version 2.0.0", File.ReadAllText(Path.Combine(dir, "d.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "never.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "a.txt")));
@@ -76,7 +75,7 @@ WriteFile ""read after"" Path: ""{dir}/after.txt"" Content: $v
 ";
             var package = await m_host.CookAsync("scopes", recipe);
 
-            Assert.True((int)PackageStatus.Succeeded == (int)package["status"], package.ToString());
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
             Assert.Equal("root", File.ReadAllText(Path.Combine(dir, "seen.txt")));
             Assert.Equal("changed", File.ReadAllText(Path.Combine(dir, "after.txt")));
         }
@@ -97,7 +96,7 @@ WriteFile ""keep"" Path: ""{dir}/sibling.txt"" Content: $sibling
                 payloads: "[{\"Path\":\"data\",\"RunTimeExpand\":true,\"RunTimeCleanup\":true}]",
                 entries: new[] { ("Root/data/tool.txt", "tool"), ("Root/database/other.txt", "other") });
 
-            Assert.True((int)PackageStatus.Succeeded == (int)package["status"], package.ToString());
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
             Assert.Equal("True", File.ReadAllText(Path.Combine(dir, "payload.txt")), ignoreCase: true);
             Assert.Equal("False", File.ReadAllText(Path.Combine(dir, "sibling.txt")), ignoreCase: true);
             // The cookbook's end removes the payload expanded for the run.
@@ -129,8 +128,8 @@ WriteFile ""after"" Path: ""{after}"" Content: ""2""
             var cookbooks = JObject.Parse(await second.Client.GetStringAsync("api/v1/cookbooks"));
             var package = await second.WaitForPackageAsync((string)cookbooks["cookbooks"].Single(c => (string)c["description"] == "cookbook of resumed")["cookbookId"]);
 
-            Assert.True((int)PackageStatus.Succeeded == (int)package["status"], package.ToString());
-            Assert.Equal((int)ExecutionStatus.Success, (int)package["packageExecution"]["status"]);
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
+            Assert.Equal(2 /* ExecutionStatus.Success */, (int)package["packageExecution"]["status"]);
             Assert.Equal("2", File.ReadAllText(after));
         }
 
@@ -146,7 +145,7 @@ WriteFile ""after"" Path: ""{after}"" Content: ""2""
                     File.WriteAllBytes(path, bytes);
                 });
 
-            Assert.Equal((int)PackageStatus.Failed, (int)package["status"]);
+            Assert.Equal(7 /* Failed */, (int)package["status"]);
             Assert.False(File.Exists(marker));
         }
     }

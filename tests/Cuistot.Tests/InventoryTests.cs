@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using QualaZo.Tools.Cuistot.Domain.Enumerations;
 using Xunit;
 
 namespace Cuistot.Tests
@@ -18,13 +17,13 @@ namespace Cuistot.Tests
         public async Task RunPackage_IsInTheInventory_AndSatisfiesTheDependenciesOfLaterOnes()
         {
             var needsNewer = await m_host.CookAsync("needsnewer", "// nothing\n", dependencies: "{\"base\":\"2.0.0\"}");
-            Assert.Equal((int)PackageStatus.Failed /* dependency not installed */, (int)needsNewer["status"]);
+            Assert.Equal(7 /* Failed: dependency not installed */, (int)needsNewer["status"]);
 
-            Assert.Equal((int)PackageStatus.Succeeded, (int)(await m_host.CookAsync("base", "// nothing\n"))["status"]);
+            Assert.Equal(6, (int)(await m_host.CookAsync("base", "// nothing\n"))["status"]);
             var inventory = JObject.Parse(await m_host.Client.GetStringAsync("api/v1/inventory"));
             Assert.Contains(inventory["packages"], p => (string)p["packageName"] == "base" && (string)p["packageVersion"] == "1.0.0");
 
-            Assert.Equal((int)PackageStatus.Succeeded, (int)(await m_host.CookAsync("needsbase", "// nothing\n", dependencies: "{\"base\":\"1.0\"}"))["status"]);
+            Assert.Equal(6, (int)(await m_host.CookAsync("needsbase", "// nothing\n", dependencies: "{\"base\":\"1.0\"}"))["status"]);
         }
     }
 }

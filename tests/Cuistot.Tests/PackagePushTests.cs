@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
-using QualaZo.Tools.Cuistot.Domain.Enumerations;
 using Xunit;
 
 namespace Cuistot.Tests
@@ -78,9 +77,9 @@ namespace Cuistot.Tests
             await SendAsync(HttpMethod.Put, "api/v1/packages/complete", new JObject { ["packageTransferId"] = transferId });
 
             var package = JObject.Parse(await m_host.Client.GetStringAsync($"api/v1/packages/{packageId}"));
-            Assert.Equal((int)PackageStatus.AwaitingExecution /* pushed, not yet run */, (int)package["status"]);
+            Assert.Equal(3 /* PackageStatus.AwaitingExecution: pushed, not yet run */, (int)package["status"]);
             Assert.Equal(transferId, (string)package["packageTransfer"]["packageTransferId"]);
-            Assert.Equal((int)TransferStatus.Succeeded, (int)package["packageTransfer"]["status"]);
+            Assert.Equal(2 /* TransferStatus.Succeeded */, (int)package["packageTransfer"]["status"]);
         }
     }
 }

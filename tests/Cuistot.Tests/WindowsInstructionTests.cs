@@ -1,6 +1,5 @@
 using System.IO;
 using System.Threading.Tasks;
-using QualaZo.Tools.Cuistot.Domain.Enumerations;
 using Xunit;
 
 namespace Cuistot.Tests
@@ -25,7 +24,7 @@ SetNtfsTimestamp ""no last access time"" Enabled: ""false""
 ";
             var package = await m_host.CookAsync("registry", recipe);
 
-            Assert.True((int)PackageStatus.Succeeded == (int)package["status"], package.ToString());
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
             var registry = File.ReadAllText(Path.Combine(CuistotHost.StandInState, "registry.json"));
             Assert.Contains("LocalMachine\\\\SOFTWARE\\\\CuistotTest\\\\Created", registry);
             Assert.Contains("\"1.2.3\"", registry);
@@ -56,7 +55,7 @@ WriteFile ""keep installed"" Path: ""{dir}/service-installed.txt"" Content: $ins
 ";
             var package = await m_host.CookAsync("services", recipe);
 
-            Assert.True((int)PackageStatus.Succeeded == (int)package["status"], package.ToString());
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
             Assert.Equal("4" /* ServiceState.Running */, File.ReadAllText(Path.Combine(dir, "service-state.txt")));
             Assert.Equal("False", File.ReadAllText(Path.Combine(dir, "service-installed.txt")), ignoreCase: true);
             var calls = File.ReadAllText(Path.Combine(CuistotHost.StandInState, "calls.log"));
@@ -110,7 +109,7 @@ RenameDirectory ""rename dir"" Path: ""{dir}/old"" NewPath: ""{dir}/New""
 ";
             var package = await m_host.CookAsync("misc", recipe);
 
-            Assert.True((int)PackageStatus.Succeeded == (int)package["status"], package.ToString());
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
             Assert.True(File.Exists(Path.Combine(dir, "executed.txt")));
             Assert.True(File.Exists(Path.Combine(dir, "compared.txt")));
             // The new computer name is pending until the restart (the running name stays).
@@ -142,7 +141,7 @@ SetHealthMonitorState ""monitor reports only"" State: ""false""
             stop.Cancel();
             await hal;
 
-            Assert.True((int)PackageStatus.Succeeded == (int)package["status"], package.ToString());
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
             var state = File.ReadAllText(Path.Combine(CuistotHost.StandInState, "hal-state.txt"));
             Assert.Contains("EnableWatchdog=True", state);
             Assert.Contains("StatusLedUpdateMode=True", state);
