@@ -144,5 +144,37 @@ namespace Core.Tests
                 busy.Set();
             }
         }
+
+        [Fact]
+        public void ActiveObjectPushAndBlockHandsTheDelegatesExceptionToTheCaller()
+        {
+            var activeObject = new ActiveObject();
+            activeObject.Begin("failing");
+            try
+            {
+                var ex = Record.Exception(() => activeObject.PushAndBlock(new Func<object>(() => throw new InvalidOperationException("boom"))));
+                Assert.IsType<InvalidOperationException>(ex?.InnerException);
+            }
+            finally
+            {
+                activeObject.End(1000);
+            }
+        }
+
+        [Fact]
+        public void ActiveObjectRunsACallQueuedBehindEndBeforeItsThreadStops()
+        {
+            var activeObject = new ActiveObject();
+            var busy = new ManualResetEvent(false);
+            activeObject.Begin("ending");
+            activeObject.Push(new Action(() => busy.WaitOne()));
+            activeObject.End(100);
+            var caller = Task.Run(() => activeObject.PushAndBlock(new Func<int>(() => 42)));
+            Thread.Sleep(200);
+            busy.Set();
+
+            Assert.True(caller.Wait(5000));
+            Assert.Equal(42, caller.Result);
+        }
     }
 }

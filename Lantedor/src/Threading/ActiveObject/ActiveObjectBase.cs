@@ -172,10 +172,12 @@ namespace Lantedor.Threading.ActiveObject
         public object EndInvoke (IAsyncResult result)
         {
 			// The event is set in Functor.Invoke's finally block, so this returns even when the
-			// delegate threw. In that case ReturnValue is still null, and the exception goes to
-			// Run's catch and OnError rather than to the caller.
+			// delegate threw. In that case the exception, which Run's catch also hands to OnError,
+			// is thrown here to the caller, wrapped by DynamicInvoke as on the worker thread itself.
 			result.AsyncWaitHandle.WaitOne ();
 			Functor f = (Functor) result;
+			if (f.Exception != null)
+				throw f.Exception;
 			return f.ReturnValue;
         }
 
@@ -288,8 +290,8 @@ namespace Lantedor.Threading.ActiveObject
             if (Running) 
             {
 				// EndImpl runs on the worker like any other item, and the caller waits up to the
-				// timeout for it to run. Run then leaves its loop after that item, so any functors still queued
-				// behind it are never run. Calling End from the worker thread waits for the timeout.
+				// timeout for it to run. Run then runs the functors still queued behind it and leaves its
+				// loop once the queue is empty. Calling End from the worker thread waits for the timeout.
 				BeginInvoke(new EndImplDelegate(EndImpl), null).AsyncWaitHandle.WaitOne(in_nTimeout, false);
             }
 
@@ -365,7 +367,7 @@ namespace Lantedor.Threading.ActiveObject
                 OnBegin();
 
 
-            while (Running) 
+            while (Running || _queue?.Size > 0) 
             {
                 try
                 {
@@ -397,8 +399,8 @@ namespace Lantedor.Threading.ActiveObject
 
             } // eo-while
             
-            // Reached only after EndImpl has cleared _continue; OnEnd then runs once before the
-            // thread exits.
+            // Reached only after EndImpl has cleared _continue and the queue is empty; OnEnd then
+            // runs once before the thread exits.
             if (OnEnd != null)
                 OnEnd();
 
@@ -518,6 +520,10 @@ namespace Lantedor.Threading.ActiveObject
 		public object ReturnValue {
 			get { return _oReturnValue;}
 		}
+
+		public Exception Exception {
+			get { return _oException;}
+		}
 		
 		protected bool isCompleted
         {
@@ -562,14 +568,19 @@ namespace Lantedor.Threading.ActiveObject
 		}
 
         /// <summary>
-        /// Runs the delegate with the stored arguments and keeps its result. The finally block
-        /// marks completion and sets the event whether the call returned, threw or had no delegate.
+        /// Runs the delegate with the stored arguments and keeps its result, or the exception it
+        /// threw, which EndInvoke hands to the waiting caller and which still leaves this method. The
+        /// finally block marks completion and sets the event whether the call returned, threw or had no delegate.
         /// </summary>
         public void Invoke () {
 			try {
 				if (_oFunction != null) {
 					_oReturnValue = _oFunction.DynamicInvoke(_aoArgs);
 				} 
+			}
+			catch (Exception e) {
+				_oException = e;
+				throw;
 			}
 			finally {
 				isCompleted = true;
@@ -580,6 +591,7 @@ namespace Lantedor.Threading.ActiveObject
         private Delegate  _oFunction;				
         private object[]  _aoArgs; 				
         private object    _oReturnValue;		
+        private Exception _oException;
 		private bool      _isCompleted;
         private ManualResetEvent _mutex;					
 

@@ -233,9 +233,12 @@ namespace Lantedor.Threading.ActiveObject
         public object EndInvoke(IAsyncResult result)
         {
             // Blocks until the functor's wait handle is signalled. The result must be a Functor
-            // returned by this object's BeginInvoke, or the cast below throws.
+            // returned by this object's BeginInvoke, or the cast below throws. An exception the
+            // delegate threw is thrown here to the caller.
             result.AsyncWaitHandle.WaitOne();
             Functor func = (Functor) result;
+            if (func.Exception != null)
+                throw func.Exception;
             return func.ReturnValue;
         }
 
@@ -244,6 +247,8 @@ namespace Lantedor.Threading.ActiveObject
             result.AsyncWaitHandle.WaitOne();
             Functor func = (Functor)result;
             args = func.Arguments;
+            if (func.Exception != null)
+                throw func.Exception;
             return func.ReturnValue;
         }
 
