@@ -110,12 +110,12 @@ namespace Lantedor.Diagnostics.DeadCodeDebug
         }
 
         /// <summary>
-        /// A null name is treated as empty. Keys are compared ignoring case but spaces are not
-        /// converted, so "my logger" does not match the key "my_logger".
+        /// A null name is treated as empty. Keys are compared ignoring case and spaces are
+        /// converted as in CreateLogger, so "my logger" matches the key "my_logger".
         /// </summary>
         public bool Contains(string sLoggerName)
         {
-            sLoggerName = sLoggerName ?? string.Empty;
+            sLoggerName = (sLoggerName ?? string.Empty).Replace(' ', '_');
             lock (m_aLogger)
             {
                 foreach (DictionaryEntry de in m_aLogger)
@@ -194,8 +194,8 @@ namespace Lantedor.Diagnostics.DeadCodeDebug
             DeadCodeLogger aLogger;
             lock (m_aLogger)
             {
-                // Lowercases but does not replace spaces; returns null when no key matches.
-                aLogger = (DeadCodeLogger)m_aLogger[szUniqueName.ToLower()];
+                // Same normalization as CreateLogger; returns null when no key matches.
+                aLogger = (DeadCodeLogger)m_aLogger[szUniqueName.ToLower().Replace(' ', '_')];
             }
             return aLogger;
         }
