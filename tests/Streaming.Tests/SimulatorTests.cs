@@ -281,6 +281,39 @@ namespace Streaming.Tests
             }
         }
 
+        [Fact]
+        public void RtspStreamOfAnNv12FileShowsItsImagesOneAfterAnother()
+        {
+            // 320x240 images (the unit's resolution), each of one brightness: 40, 43, 46, ...
+            using (var nv12Unit = new SimulatedUnitFixture("sample.nv12", path => WriteGrayNv12(path, 320 * 240, 50)))
+            {
+                double[] brightness = SimulatedUnitFixture.Run("timeout", "60 ffmpeg -v error -analyzeduration 20000000 -rtsp_transport tcp -i rtsp://127.0.0.1:" +
+                        nv12Unit.RtspPort + "/VideoInput/1/h264/1 -frames:v 8 -vf signalstats,metadata=print:key=lavfi.signalstats.YAVG:file=- -f null -")
+                    .Split('\n').Where(line => line.StartsWith("lavfi.signalstats.YAVG="))
+                    .Select(line => double.Parse(line.Substring("lavfi.signalstats.YAVG=".Length), System.Globalization.CultureInfo.InvariantCulture)).Take(8).ToArray();
+                Assert.Equal(8, brightness.Length);
+                // The first picture may repeat and a picture may be dropped; each other step is one image.
+                double[] steps = brightness.Skip(2).Select((value, i) => value - brightness[i + 1]).ToArray();
+                Assert.True(steps.All(step => step > 1 && step < 10) && steps.Any(step => step < 5), "brightness " + string.Join(" ", brightness));
+            }
+        }
+
+        private static void WriteGrayNv12(string path, int pixels, int images)
+        {
+            using (var file = File.Create(path))
+            {
+                for (int i = 0; i < images; i++)
+                {
+                    byte[] image = Enumerable.Repeat((byte)128, pixels * 3 / 2).ToArray();
+                    for (int p = 0; p < pixels; p++)
+                    {
+                        image[p] = (byte)(40 + 3 * i);
+                    }
+                    file.Write(image, 0, image.Length);
+                }
+            }
+        }
+
         /// <summary>
         /// Decodes frames of the stream: each picture differs from the others (testsrc moves) and
         /// their times advance by whole frames of the unit's 25 fps (3600 of the 90 kHz clock; the

@@ -80,7 +80,7 @@ namespace Lantedor.UnitSimulator.Entity
         {
             set
             {
-                frameLengh = this.VerticalResolution * this.HorizontalResolution * this.BitsPerSample / 8;
+                frameLengh = value * this.HorizontalResolution * this.BitsPerSample / 8;
                 verticalResolution = value;
             }
             get
@@ -93,7 +93,7 @@ namespace Lantedor.UnitSimulator.Entity
         {
             set
             {
-                frameLengh = this.VerticalResolution * this.HorizontalResolution * this.BitsPerSample / 8;
+                frameLengh = this.VerticalResolution * value * this.BitsPerSample / 8;
                 horizontalResolution = value;
             }
             get
@@ -116,7 +116,7 @@ namespace Lantedor.UnitSimulator.Entity
         {
             set
             {
-                frameLengh = this.VerticalResolution * this.HorizontalResolution * this.BitsPerSample / 8;
+                frameLengh = this.VerticalResolution * this.HorizontalResolution * value / 8;
                 bitsPerSample = value;
             }
             get
