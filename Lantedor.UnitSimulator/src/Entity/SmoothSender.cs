@@ -99,7 +99,7 @@ namespace Lantedor.UnitSimulator.Entity
                 firstSend = false;
             }
 
-            GlobalSender.AddTasks(startTime.Millisecond, forcedEndTime.Millisecond, tasks);
+            GlobalSender.AddTasks(startTime.Millisecond, startTime.Millisecond + sendDuration, tasks);
         }
 
         private Action CreateAction(bool firstSend, List<RtpPacketMediaBuffer> packets)
