@@ -385,6 +385,12 @@ namespace Lantedor.UnitSimulator.Entity
                     return;
                 }
 
+                // Stop released the buffer pool the reader fills: reopen the file with a new one.
+                if (m_memoryBufferPool == null)
+                {
+                    OpenFile();
+                }
+
                 // Passing true captures the first frame's RTP timestamp and aligns the stopwatch
                 // reference with that frame's recorded elapsed time.
                 SetEnumeratorAtBeginningOfFile(true);
