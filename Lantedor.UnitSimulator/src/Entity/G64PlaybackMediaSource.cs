@@ -517,9 +517,14 @@ namespace Lantedor.UnitSimulator.Entity
                         // and the parameters have already been replaced by then.
                         Seek(m_playbackParams.AbsoluteBegin);
                     }
+                    else if (m_currentPlaybackSequence == null)
+                    {
+                        // No begin time and no range chosen yet: play from the first range's start.
+                        Seek(Sequences[0].StartTime);
+                    }
 
                     // StartPlayback converts times against m_currentPlaybackSequence, so a range
-                    // must already be chosen, either by this seek or by earlier playback.
+                    // must already be chosen, by a seek or by earlier playback.
                     this.StartPlayback();
                 }
             }

@@ -284,6 +284,11 @@ namespace Lantedor.UnitSimulator.Entity
                     //seek to requested playback start time and start playback
                     Seek(m_playbackParams.AbsoluteBegin);
                 }
+                else if (m_currentPlaybackSequence == null)
+                {
+                    //no start time and nothing seeked yet: start at the beginning of the first sequence
+                    Seek(Sequences[0].StartTime);
+                }
 
                 //start playback at the time that was previously seeked
                 StartPlayback();
