@@ -53,6 +53,20 @@ namespace Camera.Tests
         }
 
         [Fact]
+        public void TcpPayloadLengthIsRead()
+        {
+            var record = new MemoryStream();
+            WritePacket(new BinaryWriter(record), 6, new byte[] { 0x00, 0x50, 0xC0, 0x01, 0, 0, 0, 1, 0, 0, 0, 0, 0x50, 0x18, 0xFF, 0xFF, 0, 0, 0, 0 }, "GET /index");
+            record.Position = 0;
+            var packet = new PcapPacket(new MemoryBufferPool("PcapTests"));
+            packet.Read(record);
+
+            Assert.Equal(10u, packet.NetworkPacketHeaders.DataLength);
+            Assert.Equal(10, packet.NetworkPacketDataSize);
+            packet.Dispose();
+        }
+
+        [Fact]
         public void TruncatedRecordIsRefused()
         {
             string path = Path.Combine(Path.GetTempPath(), "camera-tests-" + Guid.NewGuid() + ".pcap");

@@ -118,6 +118,9 @@ namespace PcapReader.Headers
                             Protocol = ipHeader.Protocol;
                             Source = new IPEndPoint(new IPAddress(ipHeader.SourceAddress), (int)tcpHeader.SourcePort);
                             Destination = new IPEndPoint(new IPAddress(ipHeader.DestinationAddress), (int)tcpHeader.DestinationPort);
+                            DataLength = ipHeader.TotalLength >= ipHeader.Size + tcpHeader.Size
+                                ? ipHeader.TotalLength - ipHeader.Size - tcpHeader.Size
+                                : 0u;
                             break;
                         }
                 }
