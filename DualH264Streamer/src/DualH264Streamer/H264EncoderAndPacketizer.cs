@@ -183,7 +183,8 @@ namespace DualH264Streamer
         private EncoderWrapperNewImageDelegate encoderNewImage;
         /// <summary>
         /// Last encoded frame built in OnEncoderNewImage. It is disposed and nulled right after a
-        /// direct send or a drop, but not when the leaky bucket accepts it.
+        /// direct send, a drop or its arrival while stopped or restarting, but not when the leaky
+        /// bucket accepts it.
         /// </summary>
         private H264Frame h264Frame;
 
@@ -590,10 +591,10 @@ namespace DualH264Streamer
                     if (disposing)
                     {
                         // dispose managed resources
-                        if (m_isRunning)
+                        if (m_isRunning || m_isRestarting)
                         {
                             // Stopping first unhooks the callback and tears down the leaky bucket
-                            // while the encoder still exists.
+                            // while the encoder still exists, after any restart under way ends.
                             Stop();
                         }
 
@@ -647,8 +648,13 @@ namespace DualH264Streamer
             m_rtpTimestamp = (uint)((frameStamp * 90000) / Convert.ToUInt64(FrameRate));
 
             // Frames that arrive while the stream is stopped or mid-restart go no further than
-            // this point.
-            if (!m_isRunning || m_isRestarting) return;
+            // this point, and are released here.
+            if (!m_isRunning || m_isRestarting)
+            {
+                h264Frame.Dispose();
+                h264Frame = null;
+                return;
+            }
 
             if (useLeakyBucket)
             {
@@ -816,8 +822,8 @@ namespace DualH264Streamer
             lock (m_internalLock)
             {
                 // If a Reconfigure is under way, this polls every 100 ms, up to m_restartTimeout
-                // (5000 ms, so 50 checks), for it to finish. The flag is cleared afterwards either
-                // way.
+                // (5000 ms, so 50 checks), for it to finish, releasing the lock while it waits so
+                // the restart can complete. The flag is cleared afterwards either way.
                 if (m_isRestarting)
                 {
                     // wait for restart to finish
@@ -828,7 +834,7 @@ namespace DualH264Streamer
                         {
                             break;
                         }
-                        Thread.Sleep(100);
+                        Monitor.Wait(m_internalLock, 100);
                     }
                     // Reaching 5000 means the flag never cleared within the timeout.
                     if (i >= m_restartTimeout)
