@@ -255,7 +255,8 @@ namespace Lantedor.Sharp.Hal
                 // Mono has neither message mode nor pipe ACLs; a byte-mode pipe carries the same lines.
                 return new NamedPipeServerStream("SharpService", PipeDirection.InOut, NumberOfThreads, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             }
-            var security = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            // Only the services (LocalSystem) and administrators' tools may send commands.
+            var security = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
             var pipeSecurity = new PipeSecurity();
 
             var rule = new PipeAccessRule(security, PipeAccessRights.ReadData
@@ -267,6 +268,7 @@ namespace Lantedor.Sharp.Hal
                     | PipeAccessRights.CreateNewInstance
                     | PipeAccessRights.ReadPermissions, AccessControlType.Allow);
             pipeSecurity.AddAccessRule(rule);
+            pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), rule.PipeAccessRights, AccessControlType.Allow));
             return new NamedPipeServerStream("SharpService", PipeDirection.InOut, NumberOfThreads, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 512, 512, pipeSecurity);
         }
 
