@@ -148,14 +148,21 @@ namespace Lantedor.Sharp.Hal
 
         private void AgentThread(object obj)
         {
-            var packetDevice    = IdentifyPacketDevice();
-            var ourMacAddress   = packetDevice.GetMacAddress();
-            m_pdController.MacAddress   = GetMacAddressBytes(ourMacAddress);
-            m_pdController.Callback     = obj as PoeDllClassificationResult;
-            m_lldpEthernetLayer         = PrepareLldpEthernetLayer(ourMacAddress);
-            
-            InitializePcap(packetDevice);
-            ProcessPoeFrames();
+            try
+            {
+                var packetDevice    = IdentifyPacketDevice();
+                var ourMacAddress   = packetDevice.GetMacAddress();
+                m_pdController.MacAddress   = GetMacAddressBytes(ourMacAddress);
+                m_pdController.Callback     = obj as PoeDllClassificationResult;
+                m_lldpEthernetLayer         = PrepareLldpEthernetLayer(ourMacAddress);
+                
+                InitializePcap(packetDevice);
+                ProcessPoeFrames();
+            }
+            catch (Exception)
+            {
+                // No I210 or no capture on it: no LLDP frame is read or sent. The agent stays started until Stop.
+            }
         }
 
         private void InitialTimerCallback(object sender, ElapsedEventArgs e)

@@ -67,6 +67,17 @@ namespace HalService.Tests
             }
         }
 
+        [Fact]
+        public void AnAgentStartedWithoutItsNetworkCardLeavesTheServiceRunning()
+        {
+            Assert.False(Directory.Exists("/sys/class/net/I210"), "this case needs a machine without I210");
+            var agent = new PoeLldpAgent();
+            agent.Start((supported, allocatedPower) => { });
+            // The agent's thread looks for I210 at once and finds none; the process (here the test run) lives on.
+            System.Threading.Thread.Sleep(2000);
+            agent.Stop();
+        }
+
         private static void Ip(string arguments)
         {
             using (var ip = Process.Start(new ProcessStartInfo("ip", arguments) { UseShellExecute = false, RedirectStandardError = true }))
