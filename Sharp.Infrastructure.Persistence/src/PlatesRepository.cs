@@ -202,18 +202,18 @@ namespace Sharp.Infrastructure.Persistence
                     {
                         var plates = context.Value.Plates
                                             .Where(p => p.ForwardFirst)
+                                            .OrderBy(t => t.TimeStamp)
                                             .Take(numberOfPlates)
                                             .Include(a => a.PlateAnalytics)
-                                            .OrderBy(t => t.TimeStamp)
                                             .ToList();
 
                         if (plates.Count < numberOfPlates)
                         {
                             plates.AddRange(context.Value.Plates
                                                    .Where(p => !p.ForwardFirst)
+                                                   .OrderBy(t => t.TimeStamp)
                                                    .Take(numberOfPlates - plates.Count)
                                                    .Include(a => a.PlateAnalytics)
-                                                   .OrderBy(t => t.TimeStamp)
                                                    .ToList());
                         }
 

@@ -368,11 +368,11 @@ namespace Sharp.Storage.SqlServerCe
 
                     // Priority reads fill the batch first; for example, asking for 10 with 3
                     // flagged returns those 3 plus 7 unflagged ones.
-                    var plates = m_platesContext.Plates.Where(p => p.ForwardFirst).Take(numberOfPlates).Include(a => a.PlateAnalytics).ToList();
+                    var plates = m_platesContext.Plates.Where(p => p.ForwardFirst).OrderBy(t => t.TimeStamp).Take(numberOfPlates).Include(a => a.PlateAnalytics).ToList();
 
                     // Fill the others with non marked ids.
                     if (plates.Count < numberOfPlates) {
-                        plates.AddRange(m_platesContext.Plates.Where(p => !p.ForwardFirst).Take(numberOfPlates - plates.Count)
+                        plates.AddRange(m_platesContext.Plates.Where(p => !p.ForwardFirst).OrderBy(t => t.TimeStamp).Take(numberOfPlates - plates.Count)
                             .Include(a => a.PlateAnalytics).ToList());
                     }
 

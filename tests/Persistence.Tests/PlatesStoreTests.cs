@@ -78,6 +78,17 @@ namespace Persistence.Tests
             Assert.Equal(new[] { "XYZ789" }, repository.GetPlates(q => q).Select(p => p.PlateRead));
         }
 
+        [Fact]
+        public void TheOldestReadsAreForwardedWhenMoreAreStoredThanAsked()
+        {
+            var repository = m_container.Resolve<IPlatesRepository>();
+            Store(repository, "NEW333", DateTime.Now);
+            var oldest = Store(repository, "OLD111", DateTime.Now.AddMinutes(-2));
+            var older = Store(repository, "OLD222", DateTime.Now.AddMinutes(-1));
+
+            Assert.Equal(new[] { oldest, older }, repository.GetPlates(2).Select(p => p.Id));
+        }
+
         private static Guid Store(IPlatesRepository repository, string read, DateTime timeStamp)
         {
             var plate = new Plate { Id = Guid.NewGuid(), PlateRead = read, TimeStamp = timeStamp, PlateImage = new byte[100000], PlateImageSize = 100000 };
