@@ -4,11 +4,15 @@
  * Name='<service>'. It answers from the service manager stand-in (see ServiceController): one
  * object for an installed service, whose ProcessId is the service's process, or 0 when it is
  * stopped; no object for an unknown service. It also answers SELECT TotalPhysicalMemory FROM
- * Win32_ComputerSystem from this machine's /proc/meminfo.
+ * Win32_ComputerSystem from this machine's /proc/meminfo, and SELECT <property> FROM Win32_Process
+ * WHERE ProcessId = <id> from /proc/<id>/cmdline: one object whose CommandLine is the process's
+ * arguments joined into one line, each quoted as Process.Start under Mono splits it again, or no
+ * object for a process that is gone.
  */
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
 
@@ -18,6 +22,7 @@ namespace System.Management
     {
         private static readonly Regex ServiceQuery = new Regex(@"^\s*SELECT\s+.+\s+FROM\s+Win32_Service\s+WHERE\s+Name\s*=\s*'(?<name>(?:[^'\\]|\\.)*)'\s*$", RegexOptions.IgnoreCase);
         private static readonly Regex ComputerSystemQuery = new Regex(@"^\s*SELECT\s+.+\s+FROM\s+Win32_ComputerSystem\s*$", RegexOptions.IgnoreCase);
+        private static readonly Regex ProcessQuery = new Regex(@"^\s*SELECT\s+.+\s+FROM\s+Win32_Process\s+WHERE\s+ProcessId\s*=\s*(?<id>\d+)\s*$", RegexOptions.IgnoreCase);
         private readonly string m_query;
 
         public ManagementObjectSearcher(string queryString)
@@ -34,6 +39,24 @@ namespace System.Management
                 {
                     new ManagementObject(new Dictionary<string, object> { { "TotalPhysicalMemory", ulong.Parse(memTotal.Groups[1].Value) * 1024 } })
                 });
+            }
+
+            var processMatch = ProcessQuery.Match(m_query ?? string.Empty);
+            if (processMatch.Success)
+            {
+                var processes = new List<ManagementObject>();
+                var cmdline = "/proc/" + processMatch.Groups["id"].Value + "/cmdline";
+                if (File.Exists(cmdline))
+                {
+                    var arguments = File.ReadAllText(cmdline).TrimEnd('\0').Split('\0');
+                    processes.Add(new ManagementObject(new Dictionary<string, object>
+                    {
+                        { "ProcessId", uint.Parse(processMatch.Groups["id"].Value) },
+                        { "CommandLine", string.Join(" ", arguments.Select(Quote)) }
+                    }));
+                }
+
+                return new ManagementObjectCollection(processes);
             }
 
             var match = ServiceQuery.Match(m_query ?? string.Empty);
@@ -65,6 +88,12 @@ namespace System.Management
 
         public void Dispose()
         {
+        }
+
+        /// <summary>Quotes an argument unless it is plain, escaping the backslashes and quotes in it.</summary>
+        private static string Quote(string argument)
+        {
+            return Regex.IsMatch(argument, @"^[\w./:=,+@%-]+$") ? argument : "\"" + argument.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
         }
     }
 

@@ -94,6 +94,32 @@ namespace Updater.Tests
             Assert.Contains(events, e => e.Contains("\"Text\":\"Marking upgrade as completed\"") && e.Contains("\"Result\":\"3\""));
         }
 
+        [Fact]
+        public void SuccessfulTestUpgrade_RestartsTheProcessToKillWithItsOwnArguments()
+        {
+            var deployerFolder = CopyDeployer();
+            var install = Path.Combine(m_root, "install");
+            Directory.CreateDirectory(install);
+            var script = "sleep 120; : " + Guid.NewGuid().ToString("N");
+            var application = Process.Start(new ProcessStartInfo("sh", "-c \"" + script + "\"") { UseShellExecute = false });
+
+            RunDeployer(deployerFolder, install, "SuccessfulTest", AddServices(), application.Id.ToString());
+
+            Assert.True(application.WaitForExit(1000), "the application was not stopped");
+            Assert.Equal("OK", File.ReadAllText(Path.Combine(m_root, "status.txt")).Trim());
+            // The restarted application, found by its arguments.
+            var restarted = Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(id => id.All(char.IsDigit))
+                .Select(id => new { Id = int.Parse(id), Arguments = ReadArguments(id) }).FirstOrDefault(p => p.Arguments.Contains(script));
+            Assert.NotNull(restarted);
+            Process.GetProcessById(restarted.Id).Kill();
+            Assert.Equal(new[] { "-c", script }, restarted.Arguments.Skip(1));
+        }
+
+        private static string[] ReadArguments(string processId)
+        {
+            try { return File.ReadAllText("/proc/" + processId + "/cmdline").TrimEnd('\0').Split('\0'); } catch (Exception) { return new string[0]; }
+        }
+
         private static string Config(string greetingsTimeout, string other)
         {
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>" +
@@ -143,7 +169,7 @@ namespace Updater.Tests
         }
 
         /// <summary>Runs the deployer from the package folder and returns the bodies posted to /addevent.</summary>
-        private List<string> RunDeployer(string deployerFolder, string install, string type, string services)
+        private List<string> RunDeployer(string deployerFolder, string install, string type, string services, string processToKill = null)
         {
             var port = 18000 + new Random().Next(1000);
             var events = new List<string>();
@@ -173,8 +199,8 @@ namespace Updater.Tests
                 }) { IsBackground = true };
                 thread.Start();
 
-                var psi = new ProcessStartInfo("mono", string.Format("\"{0}\" /i:\"{1}\" /s:\"{2}\" /l:deploy.log /t:{3} /w:http://127.0.0.1:{4}/WebUpdate",
-                    Path.Combine(deployerFolder, "Lantedor.Deployer.exe"), install, Path.Combine(m_root, "status.txt"), type, port))
+                var psi = new ProcessStartInfo("mono", string.Format("\"{0}\" /i:\"{1}\" /s:\"{2}\" /l:deploy.log /t:{3} /w:http://127.0.0.1:{4}/WebUpdate{5}",
+                    Path.Combine(deployerFolder, "Lantedor.Deployer.exe"), install, Path.Combine(m_root, "status.txt"), type, port, processToKill == null ? string.Empty : " /k:" + processToKill))
                 {
                     UseShellExecute = false,
                     WorkingDirectory = m_root

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Management;
 using Lantedor.Deployer.Enumerations;
 using Lantedor.Deployer.Instructions;
 using Lantedor.Deployer.Runtime;
@@ -261,8 +262,18 @@ namespace Lantedor.Deployer.Builder
         private static string GetStartArguments(int processId)
         {
             using (Process process = Process.GetProcessById(processId))
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(string.Format(CultureInfo.InvariantCulture, "SELECT CommandLine FROM Win32_Process WHERE ProcessId = {0}", process.Id)))
             {
-                return process.StartInfo.Arguments;
+                // StartInfo holds no arguments for a process that this one did not start: they are
+                // taken from its command line, which begins with the executable (quoted when it holds a space).
+                foreach (ManagementObject found in searcher.Get())
+                {
+                    string commandLine = ((string)found["CommandLine"] ?? string.Empty).Trim();
+                    int end = commandLine.StartsWith("\"") ? commandLine.IndexOf('"', 1) + 1 : commandLine.IndexOfAny(new[] { ' ', '\t' });
+                    return end > 0 ? commandLine.Substring(end).TrimStart() : string.Empty;
+                }
+
+                return string.Empty;
             }
         }
         #endregion Public Static Methods
