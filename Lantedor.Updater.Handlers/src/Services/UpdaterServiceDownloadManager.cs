@@ -191,6 +191,10 @@ namespace Lantedor.Updater.Handlers.Services
                 {
                     WaitHandle.WaitAll(new WaitHandle[] { m_itemPendingSignal, m_downloadActivatedSignal });
                 }
+                else
+                {
+                    m_downloadActivatedSignal.WaitOne();
+                }
 
                 if (Disposed)
                     break;
