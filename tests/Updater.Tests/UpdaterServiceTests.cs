@@ -74,6 +74,32 @@ namespace Updater.Tests
         }
 
         [Fact]
+        public void FixedSharpHotfix_WhoseOnlyFileCannotBeReplaced_IsReportedAndItsEmptyRollbackRunsCleanly()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var services = StartUpdater(string.Empty);
+            var app = Path.Combine(m_root, "app");
+            var package = Path.Combine(m_root, "package");
+            // A folder holds the file's name in the application folder, so the file cannot be moved in.
+            Directory.CreateDirectory(Path.Combine(app, "Sharp.PlateReader.dll"));
+            Directory.CreateDirectory(package);
+            File.WriteAllText(Path.Combine(package, "Sharp.PlateReader.dll"), "new");
+
+            var hostApplication = "\"" + Path.Combine(bin, "HostApplication.exe") + "\" \"" + app + "\" 1.0.0 LantedorPlateReader " + m_port;
+            File.WriteAllText(Path.Combine(services, "LantedorPlateReader.service"), "mono " + hostApplication);
+            Start(Path.Combine(bin, "UpdateProvider.exe") + "\" " + m_port + " \"" + package + "\" PlateReaderServer 1.0.0 1.0.1 Hotfix", bin, services, m_providerOutput, quoteFirst: true);
+            var plateReader = Start(hostApplication.Substring(1), app, services, null, quoteFirst: true);
+            File.WriteAllText(Path.Combine(services, "LantedorPlateReader.pid"), plateReader.Id.ToString());
+            new Thread(() => plateReader.WaitForExit()) { IsBackground = true }.Start();
+
+            var data = Path.Combine(m_root, "data");
+            Assert.True(WaitFor(() => Output().Contains(" Error UnableToMoveSourceFile"), 90), "no Error status; provider said: " + Output() + ReadLog(data));
+            // Nothing was installed, so the rollback has no entry to undo and logs an empty transcript.
+            Assert.True(WaitFor(() => ReadLog(data).Contains("Hotfix 1.0.1 uninstallation:"), 10), ReadLog(data));
+            Assert.DoesNotContain("Unable to perform rollback", ReadLog(data));
+        }
+
+        [Fact]
         public void FixedSharpReleaseOfTheUpdater_IsDeployedAndTheRestartedUpdaterReportsItsResult()
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;

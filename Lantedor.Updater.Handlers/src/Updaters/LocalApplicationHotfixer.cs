@@ -735,7 +735,7 @@ namespace Lantedor.Updater.Handlers.Updaters
           progressReport.ReportFileCopy(Path.GetFileName(entry.RelativeFilePath), fileToCopyCount, ++fileCopiedCount);
         }
 
-        Logger.Instance.WriteInfo(TraceSourceType.Updater, string.Format("Transcript of {0} uninstallation:{1}{2}", updateName, Environment.NewLine, logs.ToString(0, logs.Length - Environment.NewLine.Length)));
+        Logger.Instance.WriteInfo(TraceSourceType.Updater, string.Format("Transcript of {0} uninstallation:{1}{2}", updateName, Environment.NewLine, logs.ToString(0, Math.Max(0, logs.Length - Environment.NewLine.Length))));
       }
       catch (Exception rollbackException)
       {
