@@ -119,7 +119,7 @@ WriteFile ""keep"" Path: ""{dir}/sibling.txt"" Content: $sibling
 Reboot ""restart"" Force: ""true"" Timeout: ""0""
 WriteFile ""after"" Path: ""{after}"" Content: ""2""
 ";
-            // The reboot pauses the execution and ends the schedule service until Cuistot starts again.
+            // The reboot pauses the execution of its cookbook until Cuistot starts again.
             await first.CookAsync("resumed", recipe, finished: () => File.Exists(log) && File.ReadAllText(log).Contains("was paused"));
             first.Dispose();
             Assert.False(File.Exists(after));
@@ -131,6 +131,21 @@ WriteFile ""after"" Path: ""{after}"" Content: ""2""
             Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
             Assert.Equal(2 /* ExecutionStatus.Success */, (int)package["packageExecution"]["status"]);
             Assert.Equal("2", File.ReadAllText(after));
+        }
+
+        [Fact]
+        public async Task Cookbook_PausedByAReboot_LetsTheNextCookbookRun()
+        {
+            using var host = new CuistotHost();
+            var log = Path.Combine(host.Root, "Cuistot.log");
+            var next = Path.Combine(host.Root, "next.txt");
+            await host.CookAsync("pausing", "Reboot \"restart\" Force: \"true\" Timeout: \"0\"\n",
+                finished: () => File.Exists(log) && File.ReadAllText(log).Contains("was paused"));
+
+            var package = await host.CookAsync("next", $"WriteFile \"w\" Path: \"{next}\" Content: \"x\"\n");
+
+            Assert.True(6 /* Succeeded */ == (int)package["status"], package.ToString());
+            Assert.Equal("x", File.ReadAllText(next));
         }
 
         [Fact]

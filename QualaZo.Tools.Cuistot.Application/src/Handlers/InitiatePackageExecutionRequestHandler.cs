@@ -140,7 +140,7 @@ namespace QualaZo.Tools.Cuistot.Application.Handlers
 
         var runnerContext = m_runnerContextFactory.Create(request.PackageId, packageExecutionId, manifest, recipe, completedInstructionIndex);
         await m_instructionRunnerService.ExecuteRecipeAsync(runnerContext, cancellationToken).ConfigureAwait(false);
-        // The abort flag is raised by a pause request (reboot, shutdown): the schedule service must stop there.
+        // The abort flag is raised by a pause request (reboot, shutdown): the schedule service must stop the cookbook there.
         paused = runnerContext.AbortExecFlag;
 
         if (!runnerContext.AbortExecFlag) // @HACK: within a recipe ... there could be failures that do not stop the execution...

@@ -228,7 +228,8 @@ namespace QualaZo.Tools.Cuistot.Application.Services
                             continue;
                         }
 
-                        foreach (var cookbookPackage in cookbook.Packages)
+                        var paused = false;
+                        foreach (var cookbookPackage in cookbook.Packages.TakeWhile(p => !paused))
                         {
                             var executionContext = await mediator.Send(
                                     new InitiatePackageExecutionRequest
@@ -242,8 +243,9 @@ namespace QualaZo.Tools.Cuistot.Application.Services
                                 case ExecutionStatus.Paused:
                                     m_log.Trace($"The package '{cookbookPackage.PackageId}' execution was paused and will need to be resumed later...");
 
-                                    // abort - cookbook cannot advance yet
-                                    return;
+                                    // abort - cookbook cannot advance yet, it is scheduled again when the service starts again
+                                    paused = true;
+                                    break;
 
                                 case ExecutionStatus.Failed:
                                     m_log.Warning($"The package '{cookbookPackage.PackageId}' execution FAILED at {executionContext.ProgressPercentage}%.");
@@ -258,6 +260,11 @@ namespace QualaZo.Tools.Cuistot.Application.Services
                         }
 
                         awaiterService.Delete(cookbookId);
+
+                        if (paused)
+                        {
+                            continue;
+                        }
 
                         await scope.ServiceProvider.GetRequiredService<IPackageService>().CleanupPackagesAsync(
                             cookbook.Packages.Select(s => s.PackageId), cancelTokenSource.Token);
