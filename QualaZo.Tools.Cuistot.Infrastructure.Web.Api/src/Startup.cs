@@ -126,11 +126,12 @@ namespace QualaZo.Tools.Cuistot.Infrastructure.Web.Api
                         dbContext.Database.Migrate();
                     }
                 } 
-                catch (Exception)
+                catch (Microsoft.Data.Sqlite.SqliteException e) when (e.SqliteErrorCode == 11 || e.SqliteErrorCode == 26)
                 {
-                    // Repair the database by deleting the file.
+                    // Repair a corrupt file (SQLITE_CORRUPT, SQLITE_NOTADB) by deleting it; any other failure keeps the data and stops the start.
                     var builder = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = Configuration.GetConnectionString("CuistotDatabase") };
                     var databaseFilePath = builder["data source"] as string;
+                    Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                     File.Delete(databaseFilePath);
                     dbContext.Database.Migrate();
                 }

@@ -24,6 +24,29 @@ namespace Cuistot.Tests
             Assert.Contains("\"cookbooks\"", (await response.Content.ReadAsStringAsync()).ToLowerInvariant());
         }
 
+        [Fact]
+        public async Task Host_StartingOnALockedDatabase_KeepsItsData()
+        {
+            var first = new CuistotHost();
+            await first.CookAsync("kept", "// nothing to do\n");
+            first.Dispose();
+
+            using (var locker = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={System.IO.Path.Combine(first.Root, "cuistot.db")};Pooling=False"))
+            {
+                locker.Open();
+                using (var command = locker.CreateCommand())
+                {
+                    command.CommandText = "BEGIN EXCLUSIVE";
+                    command.ExecuteNonQuery();
+                }
+
+                Assert.ThrowsAny<System.Exception>(() => new CuistotHost(first));
+            }
+
+            using var second = new CuistotHost(first);
+            Assert.Contains("cookbook of kept", await second.Client.GetStringAsync("api/v1/cookbooks"));
+        }
+
         [Theory]
         [InlineData(null)]
         [InlineData("another key, not the one the program reads from JWTKeyPath")]
