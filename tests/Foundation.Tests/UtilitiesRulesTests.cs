@@ -2,6 +2,7 @@ using System.Threading;
 using QualaZo.Common.Utilities.Calibration;
 using QualaZo.Common.Utilities.Geometry;
 using QualaZo.Common.Utilities.MathUtilities;
+using QualaZo.Common.Utilities.RegexUtilities;
 using QualaZo.Common.Utilities.Time;
 using Xunit;
 
@@ -67,6 +68,13 @@ namespace Foundation.Tests
 			Assert.Equal (point.X, back.X, 9);
 			Assert.Equal (point.Y, back.Y, 9);
 			Assert.Equal (point.Z, back.Z, 9);
+		}
+
+		[Fact]
+		public void FilePathNeedsADotBeforeItsExtension ()
+		{
+			Assert.True (RegexUtility.IsValidExpression (RegexType.FilePath, @"C:\Logs\run.txt"));
+			Assert.False (RegexUtility.IsValidExpression (RegexType.FilePath, @"C:\Logs\runtxt"));
 		}
 	}
 }

@@ -211,9 +211,9 @@ namespace QualaZo.Common.Utilities.RegexUtilities
         private static bool IsFilePath(string pString)
         {
             // Only letter and numbers and space(-1) last follow by Double Backslash which represent an folder. 
-            var regex = new Regex( @"^[A-Za-z]{1}:(\\{1}[^\\/|:*?<>""]+)+.[a-zA-Z]+$");
+            var regex = new Regex( @"^[A-Za-z]{1}:(\\{1}[^\\/|:*?<>""]+)+\.[a-zA-Z]+$");
             // Uses the same drive and folder segments as IsFolderPath, but with no closing
-            // backslash and ending in a run of letters, so C:\Logs\run.txt matches.
+            // backslash and ending in a dot and a run of letters, so C:\Logs\run.txt matches.
             return regex.IsMatch(pString);
         }
         #endregion
