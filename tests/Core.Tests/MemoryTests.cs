@@ -1,3 +1,4 @@
+using System.IO;
 using Lantedor.Diagnostics.Logging.Core;
 using Lantedor.Memory;
 using Xunit;
@@ -61,6 +62,21 @@ namespace Core.Tests
 
                 Assert.Contains("debugged", output);
                 Assert.Contains("camera-owner", output);
+            }
+        }
+
+        [Fact]
+        public void TwelveBitsReadAcrossTwoBytesKeepTheirOrderAndLeaveTheRestPending()
+        {
+            using (var reader = new BitwiseBinaryReader(new MemoryStream(new byte[] { 0xAB, 0xCD })))
+            {
+                var bits = reader.ReadBits(12);
+                var value = 0;
+                for (var i = 0; i < bits.BitCount; i++)
+                    value = value * 2 + (bits.Read() ? 1 : 0);
+
+                Assert.Equal(0xABC, value);
+                Assert.Equal(0xD, reader.ReadBits(4).ToByte());
             }
         }
     }

@@ -110,14 +110,15 @@ namespace Lantedor.Memory
             if (BitOffset + bitCount > BitCount)
                 throw new InvalidOperationException("Cannot jump farther than the end of the stream");
 
-            // The read cursor's byte base moves by whole bytes crossed. For example, from offset
-            // 0, Skip(10) sees a distance of 8, adds one byte so the base becomes 15, and sets
-            // BitOffset to 10. The next Read then maps index 10 to 15 - 2 = 13.
+            // The read cursor's byte base moves by whole bytes crossed, at most to the last
+            // position. For example, from offset 0, Skip(10) sees a distance of 8, adds one byte
+            // so the base becomes 15 (11 in a 12-bit stream), and sets BitOffset to 10. The next
+            // Read then maps index 10 to 15 - 2 = 13 (9).
             int distanceToByteBoundary = BitOffset == 0 ? 8 : 7 - ((BitOffset - 1) % 8);
             if (bitCount > distanceToByteBoundary)
             {
                 int byteCount = ((bitCount - distanceToByteBoundary - 1) / 8) + 1;
-                m_currentReadByteBitOffset += (byteCount * 8);
+                m_currentReadByteBitOffset = Math.Min(m_currentReadByteBitOffset + (byteCount * 8), BitCount - 1);
             }
             BitOffset += bitCount;
         }
@@ -189,18 +190,20 @@ namespace Lantedor.Memory
         /// <summary>
         /// Turns a sequential index into a BitArray position, moving the base up 8 whenever the
         /// index reaches a byte boundary. Starting from 7, indexes 0..7 give 7..0, then index 8
-        /// moves the base to 15 and returns 15, and index 9 returns 14. Skipping a multiple of 8
-        /// would leave the base behind.
+        /// moves the base to 15 and returns 15, and index 9 returns 14. A last byte shorter than
+        /// eight bits gets the last position as its base, as a stream shorter than a byte does:
+        /// in a 12-bit stream indexes 8..11 give 11..8. An index past the end is returned as
+        /// is, so BitArray rejects it. Skipping a multiple of 8 would leave the base behind.
         /// </summary>
-        private static int FindIndex(int index, ref int currentByteBitOffset)
+        private int FindIndex(int index, ref int currentByteBitOffset)
         {
             if (index == 0)
                 return currentByteBitOffset;
 
             int indexMod = index % 8;
             if (indexMod == 0)
-                currentByteBitOffset = currentByteBitOffset + 8;
-            return currentByteBitOffset - indexMod;
+                currentByteBitOffset = Math.Min(currentByteBitOffset + 8, BitCount - 1);
+            return index < BitCount ? currentByteBitOffset - indexMod : index;
         }
     }
 }
