@@ -79,5 +79,15 @@ namespace Core.Tests
                 Assert.Equal(0xD, reader.ReadBits(4).ToByte());
             }
         }
+
+        [Fact]
+        public void ByteTakenByBitsIsNotReadAgain()
+        {
+            using (var reader = new BitwiseBinaryReader(new MemoryStream(new byte[] { 0x12, 0x34 })))
+            {
+                Assert.Equal(0x12, reader.ReadBits(8).ToByte());
+                Assert.Equal(0x34, reader.ReadByte());
+            }
+        }
     }
 }

@@ -25,7 +25,8 @@ namespace Lantedor.Memory
 
         /// <summary>
         /// Holds the bytes most recently pulled for bit reading, with its read cursor marking how
-        /// many bits are used. CanRead on it decides which path every override takes.
+        /// many bits are used, or null once they are handed out whole. CanRead on it decides
+        /// which path every override takes.
         /// </summary>
         private BitStream m_current;
 
@@ -136,7 +137,8 @@ namespace Lantedor.Memory
                 BitStream result;
                 // A count that isn't a multiple of 8 is copied into a stream of the exact length,
                 // leaving the remaining bits pending in m_current. For example, 12 bits read 2
-                // bytes and leave 4 bits. A whole-byte count returns m_current itself.
+                // bytes and leave 4 bits. A whole-byte count returns the new stream itself and
+                // leaves no bits pending.
                 if ((bitsToRead % 8) != 0)
                 {
                     result = new BitStream(bitsToRead);
@@ -145,6 +147,7 @@ namespace Lantedor.Memory
                 else
                 {
                     result = m_current;
+                    m_current = null;
                 }
                 return result;
             }
