@@ -44,24 +44,24 @@ namespace QualaZo.LPR.Interface
 		private Boolean m_disposed;
 
 		/// <summary>
-		/// Stores the LPR image to be processed.
+		/// Stores the LPR image to be processed; null for a result built completed.
 		/// </summary>
 		public ISimpleImage LprImage
 		{
 			get
 			{
-				return m_LprArguments.LprImage;
+				return m_LprArguments?.LprImage;
 			}
 		}
 
 		/// <summary>
-		/// Corresponds to index in the VideoProcessingSettings.LprCameras file.
+		/// Corresponds to index in the VideoProcessingSettings.LprCameras file; -1 for a result built completed.
 		/// </summary>
 		public int CameraId
 		{
 			get
 			{
-				return m_LprArguments.CameraId;
+				return m_LprArguments?.CameraId ?? -1;
 			}
 		}
 
@@ -233,7 +233,7 @@ namespace QualaZo.LPR.Interface
 			// call does nothing.
 			if (State == LprResultState.ProcessingCompleted)
 			{
-				m_LprArguments.ReleaseImage();
+				m_LprArguments?.ReleaseImage();
 			}
 		}
 
