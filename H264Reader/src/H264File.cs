@@ -192,6 +192,7 @@ namespace H264Reader
                 var data = ReadFrame(i);
                 double elapsed = Convert.ToDouble(i * FrameRateNum) / FrameRateDen;
                 H264Frame frame = new H264Frame(data, m_bufferPool, FileTime, TimeSpan.FromSeconds(elapsed));
+                data.Release();
                 yield return frame;
             }
         }

@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using DualH264Streamer;
+using H264Reader;
+using Lantedor.Memory;
 using Lantedor.LicensePlateManagement.PlateReader.Configuration;
 using Sharp.H264.Interfaces;
 using Xunit;
@@ -115,6 +118,30 @@ namespace Streaming.Tests
                 Assert.True(listed, "the encoder never reported a frame");
                 Assert.Equal("stream|codec_name=h264", probe.StandardOutput.ReadToEnd().Trim());
                 unit.Stop();
+            }
+        }
+
+        [Fact]
+        public void MeasuringTheBitRateOfAnH264FileGivesItsFrameBuffersBackToThePool()
+        {
+            // Four frames of 40 bytes, each an access unit delimiter and an IDR slice.
+            byte[] frame = Enumerable.Repeat((byte)0x11, 40).ToArray();
+            new byte[] { 0, 0, 0, 1, 9, 0xF0, 0, 0, 1, 0x65 }.CopyTo(frame, 0);
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(path, Enumerable.Repeat(frame, 4).SelectMany(bytes => bytes).ToArray());
+                var pool = new MemoryBufferPool("test");
+                using (var file = new H264File(path, pool, 1, 30))
+                {
+                    Assert.Equal(40 * 30 * 8, file.GetBitRate());
+                    // The first frame stays current; the three read after it share one buffer.
+                    Assert.Equal(2, pool.AllocatedBuffers);
+                }
+            }
+            finally
+            {
+                File.Delete(path);
             }
         }
     }
