@@ -347,9 +347,9 @@ namespace Sharp.Storage.SqlServerCe
                 m_platesContext.InitializeIfNecessary();
 
                 try {
-                    // The query runs later, outside the lock, so errors while reading it are not
+                    // The plates are read here, under the lock, so errors while reading them are
                     // caught here.
-                    return m_platesContext.Plates.Include(t => t.PlateAnalytics).AsQueryable();
+                    return m_platesContext.Plates.Include(t => t.PlateAnalytics).ToList().AsQueryable();
                 }
                 catch (Exception ex) {
                     HandleSqlException(ex, "Error getting plates from database. Database is full and no more records will be inserted.");
