@@ -42,5 +42,23 @@ namespace LpmCommon.Tests
 
             Assert.Equal("-", DataMapper.ConvertLicensePlateToPlateReaderServiceLicensePlate(new LicensePlate("Lpr Camera", "Context Camera")).State);
         }
+
+        [Fact]
+        public void A_compressed_contract_image_uncompresses_to_the_size_of_its_pixels()
+        {
+            var pixels = new byte[4 * 3 * 3];
+            for (var i = 0; i < pixels.Length; i++)
+            {
+                pixels[i] = (byte)(i * 7);
+            }
+            var image = new RawImage(4, 3, ImageColorFormat.RGB, pixels, false, new ImageStamp(DateTime.Now));
+            image.Compress(RawImage.CompressedImageFormatType.Png);
+            var contract = DataMapper.ConvertRawImageToPlateReaderServiceRawImage(image);
+
+            Assert.True(contract.Uncompress());
+
+            Assert.Equal(pixels, contract.Data);
+            Assert.Equal(pixels.Length, contract.Size);
+        }
     }
 }

@@ -315,7 +315,10 @@ namespace QualaZo.Common.Objects.PlateReader.Service.Interface
                 IsCompressed = false;
 
                 // The decoded array is taken over as is, not copied; when the strides already
-                // matched, width, height and format are left untouched.
+                // matched, width and format are left untouched, and height and size follow the
+                // decoded image.
+                Height = uncompressedImage.Height;
+                Size = uncompressedImage.Size;
                 Data = uncompressedImage.Data;
             }
             catch (Exception e)
