@@ -349,8 +349,10 @@ namespace Lantedor.UnitSimulator.Entity {
                 try {
                     if (m_serialPort != null && m_serialPort.IsOpen)
                         m_serialPort.Write(data, 0, numBytes);
-                    else if (m_unixPort != null)
+                    else if (m_unixPort != null) {
                         m_unixPort.Write(data, 0, numBytes);
+                        m_unixPort.Flush();
+                    }
                 } catch (SocketException) {
                 }
             }
