@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -256,6 +257,65 @@ namespace Streaming.Tests
                 Assert.Contains(replies, reply => reply.Contains("<MacAddress>" + second[0].UnitConfig.MAC + "</MacAddress>"));
             }
         }
+
+        [Fact]
+        public void SerialDataPutOverHttpWithoutATcpClientIsWrittenToTheDevice()
+        {
+            // The device: a pseudo-terminal linked under a name Mono lists as a serial port.
+            int master = posix_openpt(0x102 /* O_RDWR | O_NOCTTY */);
+            Assert.True(master >= 0 && grantpt(master) == 0 && unlockpt(master) == 0);
+            string device = "/dev/ttyUSB" + Guid.NewGuid().ToString("N");
+            Assert.Equal(0, symlink(Marshal.PtrToStringAnsi(ptsname(master)), device));
+            string unitsXml = Path.Combine(m_fixture.Folder, "SerialUnits.xml");
+            File.WriteAllText(unitsXml, File.ReadAllText(Path.Combine(m_fixture.Folder, "Units.xml")).Replace("  <PTZ>",
+                "  <SerialPort><Capabilities><EntityCount>1</EntityCount></Capabilities><_1><LocalPort>" + device + "</LocalPort><Port>0</Port></_1></SerialPort>\n  <PTZ>"));
+            try
+            {
+                using (var units = new SimulatedUnits())
+                {
+                    units.CreateUnits(1, unitsXml);
+                    var listener = new TcpListener(IPAddress.Loopback, 0);
+                    listener.Start();
+                    using (var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+                    {
+                        var channel = new Lantedor.Net.Streaming.CommunicationChannel.SocketCommunicationChannel(listener.AcceptSocket());
+                        listener.Stop();
+                        var request = new Lantedor.UnitSimulator.Common.Http.HttpRequest { Method = Lantedor.UnitSimulator.Common.Http.HttpMethodTypes.Put, Body = "ABC" };
+                        units[0].SerialPorts[0].OnSimulatedSerialData(new Lantedor.UnitSimulator.Common.Http.HttpContext(request, channel));
+                    }
+                    var buffer = new byte[16];
+                    var received = System.Threading.Tasks.Task.Run(() => (int)read(master, buffer, (IntPtr)buffer.Length));
+                    Assert.True(received.Wait(5000), "nothing written to the device");
+                    Assert.Equal("ABC", Encoding.ASCII.GetString(buffer, 0, received.Result));
+                }
+            }
+            finally
+            {
+                File.Delete(device);
+                close(master);
+            }
+        }
+
+        [DllImport("libc")]
+        private static extern int posix_openpt(int flags);
+
+        [DllImport("libc")]
+        private static extern int grantpt(int fd);
+
+        [DllImport("libc")]
+        private static extern int unlockpt(int fd);
+
+        [DllImport("libc")]
+        private static extern IntPtr ptsname(int fd);
+
+        [DllImport("libc")]
+        private static extern IntPtr read(int fd, byte[] buffer, IntPtr count);
+
+        [DllImport("libc")]
+        private static extern int close(int fd);
+
+        [DllImport("libc")]
+        private static extern int symlink(string target, string linkPath);
 
         [Theory]
         [InlineData("tcp")]

@@ -345,16 +345,14 @@ namespace Lantedor.UnitSimulator.Entity {
         }
 
         public void Send(byte[] data, int numBytes) {
-            if (_ConnectedSocket != null && _ConnectedSocket.Connected) {
-                try {
-                    if (m_serialPort != null && m_serialPort.IsOpen)
-                        m_serialPort.Write(data, 0, numBytes);
-                    else if (m_unixPort != null) {
-                        m_unixPort.Write(data, 0, numBytes);
-                        m_unixPort.Flush();
-                    }
-                } catch (SocketException) {
+            try {
+                if (m_serialPort != null && m_serialPort.IsOpen)
+                    m_serialPort.Write(data, 0, numBytes);
+                else if (m_unixPort != null) {
+                    m_unixPort.Write(data, 0, numBytes);
+                    m_unixPort.Flush();
                 }
+            } catch (SocketException) {
             }
         }
 
