@@ -196,6 +196,37 @@ namespace Updater.Tests
         }
 
         [Fact]
+        public void MobileSharpSynchronization_WhoseFileDoesNotFitInTheCache_IsAnsweredAsFailed()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var cache = Path.Combine(m_root, "data", "Cache");
+            Directory.CreateDirectory(cache);
+            // A full disk: the cache holds 16 KB, the file is 64 KB.
+            Process.Start("mount", "-t tmpfs -o size=16k tmpfs \"" + cache + "\"").WaitForExit();
+            try
+            {
+                var services = StartUpdater("<add key=\"PairingPort\" value=\"" + (m_port + 3) + "\" />");
+                var app = Path.Combine(m_root, "app");
+                var package = Path.Combine(m_root, "package");
+                Directory.CreateDirectory(package);
+                File.WriteAllText(Path.Combine(app, "Sharp.PlateReader.dll"), "old");
+                File.WriteAllText(Path.Combine(package, "Sharp.PlateReader.dll"), new string('n', 64 * 1024));
+                var hostApplication = "\"" + Path.Combine(bin, "HostApplication.exe") + "\" \"" + app + "\" 1.0.0 LantedorPlateReader " + m_port + " mobilesharp";
+                Start(hostApplication.Substring(1), app, services, null, quoteFirst: true);
+                var patroller = new StringBuilder();
+                Start(Path.Combine(bin, "PairingPeer.exe") + "\" patroller " + (m_port + 2) + " " + (m_port + 3) + " \"" + package + "\" PlateReaderServer 1.0.0 1.0.1 Hotfix", bin, services, patroller, quoteFirst: true);
+
+                // The synchronization is answered with the download's failure, and the Patroller asks for no update.
+                Assert.True(WaitFor(() => Read(patroller).Contains("SYNC "), 90), "patroller said: " + Read(patroller) + ReadLog(Path.Combine(m_root, "data")));
+                Assert.Contains("SYNC False FileTransferFailure", Read(patroller));
+            }
+            finally
+            {
+                Process.Start("umount", "-l \"" + cache + "\"").WaitForExit();
+            }
+        }
+
+        [Fact]
         public void UpgradeFoundBusyAtStart_WhoseContextFileIsGone_EndsWhenTheDeployerFinishes()
         {
             var data = Path.Combine(m_root, "data");

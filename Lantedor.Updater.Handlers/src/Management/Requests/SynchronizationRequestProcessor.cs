@@ -212,7 +212,7 @@ namespace Lantedor.Updater.Handlers.Management.Requests
 
                 // Remove from the list of desired downloads and check whether we're done.
                 m_outdatedFiles.Remove(downloadResult.UpdateFile);
-                return downloadResult.IsFatalError || (m_outdatedFiles.Count != 0);
+                return !downloadResult.IsFatalError && (m_outdatedFiles.Count != 0);
             }
         }
 
