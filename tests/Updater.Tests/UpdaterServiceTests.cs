@@ -100,6 +100,43 @@ namespace Updater.Tests
         }
 
         [Fact]
+        public void FixedSharpHotfix_WhoseCacheCopyCannotBeMovedIn_LeavesTheApplicationsFileInPlace()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var app = Path.Combine(m_root, "app");
+            var package = Path.Combine(m_root, "package");
+            Directory.CreateDirectory(app);
+            Directory.CreateDirectory(package);
+            File.WriteAllText(Path.Combine(app, "Sharp.PlateReader.dll"), "old");
+            File.WriteAllText(Path.Combine(package, "Sharp.PlateReader.dll"), "new");
+            // The copy is already downloaded, and it cannot be moved out of the cache (as a locked file).
+            var cached = Path.Combine(m_root, "data", "Cache", "Plate Reader", "1.0.0", "Sharp.PlateReader.dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(cached));
+            File.WriteAllText(cached, "new");
+            Process.Start("chattr", "+i \"" + cached + "\"").WaitForExit();
+            try
+            {
+                var services = StartUpdater(string.Empty);
+                var hostApplication = "\"" + Path.Combine(bin, "HostApplication.exe") + "\" \"" + app + "\" 1.0.0 LantedorPlateReader " + m_port;
+                File.WriteAllText(Path.Combine(services, "LantedorPlateReader.service"), "mono " + hostApplication);
+                Start(Path.Combine(bin, "UpdateProvider.exe") + "\" " + m_port + " \"" + package + "\" PlateReaderServer 1.0.0 1.0.1 Hotfix", bin, services, m_providerOutput, quoteFirst: true);
+                var plateReader = Start(hostApplication.Substring(1), app, services, null, quoteFirst: true);
+                File.WriteAllText(Path.Combine(services, "LantedorPlateReader.pid"), plateReader.Id.ToString());
+                new Thread(() => plateReader.WaitForExit()) { IsBackground = true }.Start();
+
+                var data = Path.Combine(m_root, "data");
+                Assert.True(WaitFor(() => Output().Contains(" Error UnableToMoveSourceFile"), 90), "no Error status; provider said: " + Output() + ReadLog(data));
+                // The file moved to the backup is back in the application, not left in the backup.
+                var file = Path.Combine(app, "Sharp.PlateReader.dll");
+                Assert.True(File.Exists(file) && File.ReadAllText(file) == "old", ReadLog(data));
+            }
+            finally
+            {
+                Process.Start("chattr", "-i \"" + cached + "\"").WaitForExit();
+            }
+        }
+
+        [Fact]
         public void FixedSharpReleaseOfTheUpdater_IsDeployedAndTheRestartedUpdaterReportsItsResult()
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;

@@ -470,6 +470,7 @@ namespace Lantedor.Updater.Handlers.Updaters
         // An existing file makes this an Update that needs a backup; a missing one is an Add,
         // which rollback undoes by removing the file.
         bool updateOperation = localFileInfo.Exists;
+        string backupFilePath = null;
         if (updateOperation)
         {
           //Create a backup
@@ -482,7 +483,7 @@ namespace Lantedor.Updater.Handlers.Updaters
             Directory.CreateDirectory(backupDestinationDirectoryPath);
           }
 
-          string backupFilePath = Path.Combine(backupDestinationDirectoryPath, fileName);
+          backupFilePath = Path.Combine(backupDestinationDirectoryPath, fileName);
 
           updateResult.Failure = Failure.UnableToDeletePreviousBackupFile;
           if (File.Exists(backupFilePath))
@@ -506,7 +507,18 @@ namespace Lantedor.Updater.Handlers.Updaters
         updateResult.Failure = Failure.UnableToMoveSourceFile;
         // The file is moved, not copied, so the cache no longer holds it; rollback moves the
         // installed copy back there.
-        File.Move(sourceFilePath, localFilePath);
+        try
+        {
+          File.Move(sourceFilePath, localFilePath);
+        }
+        catch (Exception)
+        {
+          // No transcript entry records the backup yet, so the current file is put back: a retry
+          // backs it up again, and a failure leaves it in place.
+          if (updateOperation)
+            File.Copy(backupFilePath, localFilePath, true);
+          throw;
+        }
 
         transcript.AddEntry(updateFile, updateOperation ? TranscriptOperation.Updated : TranscriptOperation.Added);
 
