@@ -124,8 +124,15 @@ namespace Lantedor.Updater.Handlers.Services
             EventHandler<DownloadCompletedEventArgs> completedHandler = (s, e) =>
                 {
                     ThreadPool.QueueUserWorkItem(_ => RaiseFileDownloaded(e));
-                    if (!Disposed)
-                        m_itemProcessedSignal.Set();
+                    try
+                    {
+                        if (!Disposed)
+                            m_itemProcessedSignal.Set();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // Disposed after the check: the signal is closed.
+                    }
                 };
 
             try
@@ -185,24 +192,31 @@ namespace Lantedor.Updater.Handlers.Services
 
         private void ProcessThreadWorkItem()
         {
-            while (!Disposed)
+            try
             {
-                if (!IsPendingRequest())
+                while (!Disposed)
                 {
-                    WaitHandle.WaitAll(new WaitHandle[] { m_itemPendingSignal, m_downloadActivatedSignal });
+                    if (!IsPendingRequest())
+                    {
+                        WaitHandle.WaitAll(new WaitHandle[] { m_itemPendingSignal, m_downloadActivatedSignal });
+                    }
+                    else
+                    {
+                        m_downloadActivatedSignal.WaitOne();
+                    }
+
+                    if (Disposed)
+                        break;
+
+                    var downloadItem = GetDownloadItem();
+
+                    if (downloadItem != null)
+                        Download(downloadItem);
                 }
-                else
-                {
-                    m_downloadActivatedSignal.WaitOne();
-                }
-
-                if (Disposed)
-                    break;
-
-                var downloadItem = GetDownloadItem();
-
-                if (downloadItem != null)
-                    Download(downloadItem);
+            }
+            catch (ObjectDisposedException)
+            {
+                // Disposed after the loop's check: the signals are closed.
             }
         }
 
