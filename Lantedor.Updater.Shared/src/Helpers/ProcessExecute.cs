@@ -2,7 +2,8 @@
  * Runs an external program on a background thread and blocks the caller until that thread signals
  * that it is done, rethrowing anything it failed with. Execute stores the request in fields,
  * starts ProcessThread and waits on a ManualResetEvent. ProcessThread launches the process with
- * redirected streams and logs warnings from standard error. It appends standard output to a buffer
+ * redirected streams (through the shell, without them, when elevation is requested) and logs
+ * warnings from standard error. It appends standard output to a buffer
  * that GetStdOut returns, then writes the exit code or a wrapped exception back into fields before
  * setting the event. Call Execute before GetStdOut, and Dispose when finished.
  */
@@ -208,13 +209,14 @@ namespace Lantedor.Updater.Shared.Helpers
                 Logger.Instance.WriteDebug(debugText);
 
                 // Redirecting the streams requires UseShellExecute to be false; standard input is
-                // redirected but never written to.
+                // redirected but never written to. The RunAs verb of an elevation needs the shell,
+                // so an elevated process runs without redirected streams.
                 var startInfo = new ProcessStartInfo(m_program, m_arguments)
                 {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    RedirectStandardInput = true,
+                    UseShellExecute = m_requestPrivilegeElevation,
+                    RedirectStandardOutput = !m_requestPrivilegeElevation,
+                    RedirectStandardError = !m_requestPrivilegeElevation,
+                    RedirectStandardInput = !m_requestPrivilegeElevation,
                     CreateNoWindow = true
                 };
 
@@ -240,10 +242,13 @@ namespace Lantedor.Updater.Shared.Helpers
                         string.Format("(ProcessExecute) Process started at {0}", DateTimeOffset.Now));
 
                     // Start reading the output and error streams
-                    process.BeginOutputReadLine();
-                    // Both reads must begin after Start and before waiting, so that the event
-                    // handlers receive lines while the process runs.
-                    process.BeginErrorReadLine();
+                    if (!m_requestPrivilegeElevation)
+                    {
+                        process.BeginOutputReadLine();
+                        // Both reads must begin after Start and before waiting, so that the event
+                        // handlers receive lines while the process runs.
+                        process.BeginErrorReadLine();
+                    }
 
                     // Wait for the process to exit...
                     if (!process.WaitForExit(5000))

@@ -135,12 +135,13 @@ namespace Lantedor.Updater.Shared.Helpers
                     m_workingFolder ?? "<NULL>",
                 m_requestPrivilegeElevation ? " with requested privileges elevation" : ""));
 
+                // The RunAs verb of an elevation needs the shell, so an elevated process runs without redirected streams.
                 ProcessStartInfo _processStartInfo = new ProcessStartInfo(m_program, m_arguments)
                 {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    RedirectStandardInput = true,
+                    UseShellExecute = m_requestPrivilegeElevation,
+                    RedirectStandardOutput = !m_requestPrivilegeElevation,
+                    RedirectStandardError = !m_requestPrivilegeElevation,
+                    RedirectStandardInput = !m_requestPrivilegeElevation,
                     CreateNoWindow = true,
                 };
 
@@ -160,8 +161,11 @@ namespace Lantedor.Updater.Shared.Helpers
 
                     p.Start();
                     Logger.WriteLine(string.Format("(ProcessExecute) Process started at {0}", DateTimeOffset.Now));
-                    p.BeginOutputReadLine();
-                    p.BeginErrorReadLine();
+                    if (!m_requestPrivilegeElevation)
+                    {
+                        p.BeginOutputReadLine();
+                        p.BeginErrorReadLine();
+                    }
 
                     if (!p.WaitForExit(5000))
                     {
