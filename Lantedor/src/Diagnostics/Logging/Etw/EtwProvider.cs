@@ -243,6 +243,7 @@ namespace Lantedor.Diagnostics.Logging.Etw
         /// <param name="manifestPath">Path to the ETW manifest.</param>
         /// <param name="createManifestDll">if set to <c>true</c> the manifest DLL will be created before registration. (default: true)</param>
         /// <param name="verbose">if set to <c>true</c> output wevtutil and manifest generation steps.</param>
+        /// <exception cref="InvalidOperationException">wevtutil failed to install the manifest (e.g. without elevated rights).</exception>
         public static void RegisterEventLog(string manifestPath, bool createManifestDll = true, bool verbose = false)
         {
             manifestPath = Path.GetFullPath(manifestPath);
@@ -254,7 +255,11 @@ namespace Lantedor.Diagnostics.Logging.Etw
                 CreateManifestDll(manifestPath, verbose);
             }
 
-            Run(Environment.CurrentDirectory, "wevtutil", string.Format("im \"{0}\"", manifestPath), verbose);
+            int exitCode = Run(Environment.CurrentDirectory, "wevtutil", string.Format("im \"{0}\"", manifestPath), verbose);
+            if (exitCode != 0)
+            {
+                throw new InvalidOperationException(string.Format("wevtutil failed to install the manifest '{0}' (exit code {1}).", manifestPath, exitCode));
+            }
         }
 
         public static void CreateManifestDll(string manifestPath, bool verbose = false)
