@@ -78,6 +78,18 @@ namespace Updater.Tests
             Assert.Equal(5123, received.MobileSharpHost.PairingPort);
         }
 
+        [Fact]
+        public void HostNotification_OfAMobileSharpWithItsHotfixInstalled_ReportsThatHotfixInstalled()
+        {
+            var hotfix = new ManifestMetadata { ApplicationType = ApplicationType.PlateReaderServer, ApplicationVersion = "1.0.0", PackageName = "1.0.1", UpdateType = UpdateType.Hotfix };
+            var host = new MobileSharpHost { Name = "Mobile1" };
+            host.AddApplication(new PlateReaderApplication { Version = "1.0.0", LatestPackageInstalled = hotfix });
+
+            var received = Assert.IsType<HostNotificationMessage>(RoundTrip(new HostNotificationMessage(host)));
+
+            Assert.Equal(Status.Installed, received.MobileSharpHost.GetStatus(hotfix));
+        }
+
         /// <summary>Serializes a message as an endpoint sends it and reads it back as the other side does.</summary>
         private static IUpdaterMessage RoundTrip(IUpdaterMessage message)
         {

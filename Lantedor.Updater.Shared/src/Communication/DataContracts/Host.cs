@@ -217,8 +217,9 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
             {
                 return Status.Entitled;
             }
-            // For an upgrade, the package is installed when the names of the installed and
-            // manifest packages match, ignoring case. Any mismatch falls through to Entitled.
+            // For an upgrade, as for a hotfix, the package is installed when the names of the
+            // installed and manifest packages match, ignoring case. Any mismatch falls through to
+            // Entitled.
             if (manifestMetadata.UpdateType == UpdateType.Release)
             {
                 if (string.Equals(app.LatestPackageInstalled.PackageName, manifestMetadata.PackageName, StringComparison.CurrentCultureIgnoreCase))
@@ -228,7 +229,7 @@ namespace Lantedor.Updater.Shared.Communication.DataContracts
             }
             else
             {
-                if (string.Equals(app.LatestPackageInstalled.ApplicationVersion, manifestMetadata.PackageName, StringComparison.CurrentCultureIgnoreCase))
+                if (string.Equals(app.LatestPackageInstalled.PackageName, manifestMetadata.PackageName, StringComparison.CurrentCultureIgnoreCase))
                 {
                     return Status.Installed;
                 }
